@@ -1,0 +1,14 @@
+using Scheduling;
+
+namespace ConstraintModel
+{
+    /// <summary>
+    /// Common base for constraints: an identifying key, a display name and an HTML summary.
+    /// </summary>
+    internal abstract class ConstraintBase
+    {
+        internal abstract string Name();
+        internal abstract string RenderHtml(EvaluationContext r);
+        internal abstract string Key();
+    }
+}

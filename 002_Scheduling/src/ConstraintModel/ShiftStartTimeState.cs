@@ -1,0 +1,49 @@
+namespace ConstraintModel
+{
+    using Constraints;
+
+    /// <summary>
+    /// Mutable evaluation state for ShiftStartTimeRule: per-day cached penalties, their total, and
+    /// cloned constraints.
+    /// </summary>
+    class ShiftStartTimeState
+    {
+        internal double[] SlotPenalties;
+        internal double TotalPenalty;
+        internal StartTimeConstraint[][] Constraints;
+
+        internal ShiftStartTimeState(ShiftStartTimeRule rule)
+        {
+            int num = rule.StartTimeConstraints.Length;
+            this.SlotPenalties = new double[num];
+            this.TotalPenalty = 0.0;
+            this.Constraints = new StartTimeConstraint[num][];
+            // Days without constraints keep a null entry, and readers check for null before
+            // iterating.
+            for (int i = 0; i < rule.StartTimeConstraints.Length; i++)
+            {
+                StartTimeConstraint[] array = rule.StartTimeConstraints[i];
+                if (array != null)
+                {
+                    this.Constraints[i] = new StartTimeConstraint[array.Length];
+                    for (int j = 0; j < array.Length; j++)
+                    {
+                        this.Constraints[i][j] = array[j].Clone();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Clears the cached penalties but keeps the constraints.
+        /// </summary>
+        internal void Reset()
+        {
+            for (int i = 0; i < this.SlotPenalties.Length; i++)
+            {
+                this.SlotPenalties[i] = 0.0;
+            }
+            this.TotalPenalty = 0.0;
+        }
+    }
+}

@@ -1,0 +1,56 @@
+namespace ConstraintModel
+{
+    using Constraints;
+
+    /// <summary>
+    /// Mutable evaluation state for ShiftWorkTimeRule. It holds cloned constraints so the
+    /// evaluation does not share instances with the rule.
+    /// </summary>
+    class ShiftWorkTimeState
+    {
+        internal double[] SlotPenalties;
+        internal int[] SlotCounts;
+        internal double TotalPenalty;
+        internal int Count;
+        internal WorkTimeConstraint[][] Constraints;
+
+        internal ShiftWorkTimeState(WorkTimeConstraint[][] array)
+        {
+            int num = array.Length;
+            this.SlotPenalties = new double[num];
+            this.SlotCounts = new int[num];
+            this.TotalPenalty = 0.0;
+            this.Count = 0;
+            this.Constraints = new WorkTimeConstraint[num][];
+            for (int i = 0; i < array.Length; i++)
+            {
+                WorkTimeConstraint[] array2 = array[i];
+                if (array2 != null)
+                {
+                    this.Constraints[i] = new WorkTimeConstraint[array2.Length];
+                    for (int j = 0; j < array2.Length; j++)
+                    {
+                        this.Constraints[i][j] = array2[j].Clone();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Zeroes the penalties, the counts and the total, while keeping the constraints.
+        /// </summary>
+        internal void Reset()
+        {
+            for (int i = 0; i < this.SlotPenalties.Length; i++)
+            {
+                this.SlotPenalties[i] = 0.0;
+            }
+            for (int j = 0; j < this.SlotCounts.Length; j++)
+            {
+                this.SlotCounts[j] = 0;
+            }
+            this.TotalPenalty = 0.0;
+            this.Count = 0;
+        }
+    }
+}

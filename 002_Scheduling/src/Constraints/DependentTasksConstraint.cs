@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Scheduling;
+
+
+namespace Constraints
+{
+    /// <summary>
+    /// Adds the link's weight for each assigned block whose first or last task has a non-zero start
+    /// or end cost.
+    /// </summary>
+    internal class DependentTasksConstraint : ConstraintCostBase
+    {
+        internal Dictionary<int, TaskLink> TasksById;
+
+        internal override string Key()
+        {
+            return "DependentTasks";
+        }
+
+        internal override string Name()
+        {
+            return "DependentTasks";
+        }
+
+        internal DependentTasksConstraint(TaskLink[] bs, Schedule x)
+        {
+            // Slot times are cached up front so that cost evaluation can use them.
+            x.CacheSlotTimes();
+
+            TasksById = new Dictionary<Int32, TaskLink>(bs.Length);
+
+            for (int i = 0; i < bs.Length; i++)
+            {
+                TaskLink n = bs[i];
+                int id = n.Task.vu;
+                // Links for the same task are merged into the first one: its start fields are
+                // replaced only when the later link has a start note, and the same for the end
+                // fields.
+                if (TasksById.ContainsKey(id))
+                {
+                    TaskLink j = TasksById[id];
+                    if (!string.IsNullOrEmpty(n.StartNote))
+                    {
+                        j.StartNote = n.StartNote;
+                        j.StartCost = n.StartCost;
+                        j.StartOffset = n.StartOffset;
+                    }
+                    if (!string.IsNullOrEmpty(n.EndNote))
+                    {
+                        j.EndNote = n.EndNote;
+                        j.EndCost = n.EndCost;
+                        j.EndOffset = n.EndOffset;
+                    }
+                }
+                else
+                {
+                    TasksById.Add(id, n);
+                }
+            }
+        }
+
+        internal override string RenderHtml(EvaluationContext r)
+        {
+            StringBuilder sb = new StringBuilder("<p style=\"padding-top:2px;\">");
+            ConstraintSummary f = GetResult(r, false);
+
+            if (f != null)
+            {
+                foreach (ConstraintRule x in f.GetRules())
+                {
+                    sb.Append("Day = " + x.Priority().ToString() + ", Task = " + System.Net.WebUtility.HtmlEncode(x.Label()) + ", Weight=" + x.Weight().ToString() + "<br/>");
+                }
+            }
+            else
+            {
+                sb.Append("No dependent tasks assigned");
+            }
+
+            return sb.ToString() + "</p>";
+        }
+
+        internal override ConstraintSummary GetResult(EvaluationContext r, bool f)
+        {
+            double d = ComputeCost(r);
+            // With f false, a zero cost yields null so that no empty summary is built.
+            if (!f && Tolerance.AreEqual(d, 0))
+            {
+                return null;
+            }
+
+            List<ConstraintRule> hs = new List<ConstraintRule>();
+
+            int i = r.Vy.vJ.DayCount;
+
+            for (int v = 0; v < i; v++)
+            {
+                Sequence s = r.Vu[v];
+
+                if (s == null || s.Mode != CoverMode.Vd)
+                {
+                    continue;
+                }
+
+                for (int u = 0; u < s.Segments.Count; u++)
+                {
+                    TaskLink j;
+                    List<Assignment> ds = s.Segments[u].WH;
+                    if (ds.Count > 0)
+                    {
+                        // Block.a and Block.B give the task ids used for the start and end checks.
+                        j = FindTask(Block.a(ds));
+                        // This also requires a positive weight, which the cost loop does not, so
+                        // the listed rules can differ from the computed cost.
+                        if ((j != null) && Tolerance.IsGreater(j.StartCost, 0) && ( j.Weight > 0f ))
+                        {
+                            ConstraintRule rule = new ConstraintRule();
+                            rule.SetPriority(v);
+                            rule.SetMaxCount(v);
+                            rule.SetWeight(j.Weight);
+                            rule.SetName(Schedule.GetCostKindName(j.Kind));
+                            rule.SetDescription(j.Label ?? "");
+                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.ux));
+                            rule.SetScope(Schedule.FormatNumber(0d));
+                            rule.SetTarget(Schedule.FormatNumber(j.StartCost));
+                            rule.SetLabel(j.Task.vs);
+                            rule.SetThreshold(j.Weight);
+                            hs.Add(rule);
+                        }
+
+                        j = FindTask(Block.B(ds));
+                        if ((j != null) && Tolerance.IsGreater(j.EndCost, 0) && ( j.Weight > 0f ))
+                        {
+                            ConstraintRule rule = new ConstraintRule();
+                            rule.SetPriority(v);
+                            rule.SetMaxCount(v);
+                            rule.SetWeight(j.Weight);
+                            rule.SetName(Schedule.GetCostKindName(j.Kind));
+                            rule.SetDescription(j.Label ?? "");
+                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.ux));
+                            rule.SetScope(Schedule.FormatNumber(0d));
+                            rule.SetTarget(Schedule.FormatNumber(j.EndCost));
+                            rule.SetLabel(j.Task.vs);
+                            rule.SetThreshold(j.Weight);
+                            hs.Add(rule);
+                        }
+                    }
+                }
+            }
+
+            if (hs.Count != 0)
+            {
+                return new ConstraintSummary(this.Name(), d, hs.ToArray());
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null for a task without a link.
+        /// </summary>
+        internal TaskLink FindTask(int x)
+        {
+            TaskLink j;
+            this.TasksById.TryGetValue(x, out j);
+            return j;
+        }
+
+        internal override double ComputeCost(EvaluationContext r)
+        {
+            // Covers every day and writes the per-day results into the cache.
+            return this.ComputeCostRange(r, 0, r.A().A().DayCount - 1, true);
+        }
+
+        internal override double ComputeCostRange(EvaluationContext r, int tb, int tf, bool tn)
+        {
+            return this.ComputeCostRangeLimited(r, tb, tf, tn, false, 0);
+        }
+
+        /// <summary>
+        /// Returns the cost of the days from tb to tf.
+        /// </summary>
+        /// <param name="r">the evaluation context</param>
+        /// <param name="tb">first day</param>
+        /// <param name="tf">last day</param>
+        /// <param name="tn">true if the cost should be cached</param>
+        internal override double ComputeCostRangeLimited(EvaluationContext r, int tb, int tf, bool tn, bool tm, double tx)
+        {
+            CostTable m = r.vE;
+            // Starts from the cached total and replaces each day's cached cost in the range, so
+            // days outside the range keep their cached values. Example: a total of 30 with day 2
+            // cached at 10 and now 0 gives 20.
+            double d = m.vh;
+
+            for (int i = tb, j = tf; i <= j; i++)
+            {
+                double h = 0;
+                Sequence k = r.Vu[i];
+                if (k != null && k.Mode == CoverMode.Vd)
+                {
+                    for (int ds = 0; ds < k.Segments.Count; ds++)
+                    {
+                        List<Assignment> ts = k.Segments[ds].WH;
+                        if (ts.Count > 0)
+                        {
+                            TaskLink s;
+                            s = this.FindTask(Block.a(ts));
+                            if ((s != null) && Tolerance.IsGreater(s.StartCost, 0))
+                            {
+                                h += s.Weight;
+                            }
+                            s = this.FindTask(Block.B(ts));
+                            if ((s != null) && Tolerance.IsGreater(s.EndCost, 0))
+                            {
+                                h += s.Weight;
+                            }
+                        }
+                    }
+                }
+                d = d - m.vH[i] + h;
+                // With tn false the cache is left unchanged and the result is only a trial value.
+                if (tn)
+                {
+                    m.vH[i] = h;
+                }
+            }
+
+            if (tn)
+            {
+                m.vh = d;
+            }
+
+            return d;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using ConstraintModel;
+using Scheduling;
+
+namespace Constraints {
+    /// <summary>
+    /// A negative day marks a default that applies to days without their own rule. kind picks
+    /// maximum (uZ) or minimum (uY) and is separate from Kind, which is the penalty function.
+    /// isSoft is stored but not read by ShiftLengthConstraint.
+    /// </summary>
+    class ShiftLengthRule : WeightedCost {
+        internal double length;
+        internal LimitKind kind;
+        internal int day;
+        internal bool isSoft;
+        internal ShiftLengthRule(int day, double length, LimitKind kind, double weight, PenaltyFunction function, string label, bool isSoft) {
+            this.day = day;
+            Weight = weight;
+            Kind = function;
+            this.length = length;
+            Label = label;
+            this.kind = kind;
+            this.isSoft = isSoft;
+        }
+    }
+}

@@ -1,0 +1,317 @@
+namespace Constraints
+{
+    using System.Collections.Generic;
+    using System.Text;
+
+    using ConstraintModel;
+    using Scheduling;
+
+    /// <summary>
+    /// Soft rule on the amount of work time per day, compared against a maximum or minimum length.
+    /// </summary>
+    class ShiftWorkTimeRule : ConstraintCostBase
+    {
+        internal WorkTimeConstraint[][] WorkTimeConstraints;
+
+        internal override string Key
+        {
+            get
+            {
+                return "ShiftWorkTime";
+            }
+        }
+
+        internal override string Name
+        {
+            get
+            {
+                return "ShiftWorkTime";
+            }
+        }
+
+        /// <summary>
+        /// Day-specific constraints are placed first. General constraints (Day &lt; 0) then fill
+        /// only the days that have none.
+        /// </summary>
+        internal ShiftWorkTimeRule(Schedule schedule, List<WorkTimeConstraint> constraints)
+        {
+            WorkTimeConstraints = new WorkTimeConstraint[schedule.DayCount][];
+            bool[] hasDayConstraint = new bool[schedule.DayCount];
+            for (int i = 0; i < constraints.Count; i++)
+            {
+                WorkTimeConstraint constraint = constraints[i];
+                int day = constraint.Day;
+                if (day >= 0)
+                {
+                    ArrayHelper.A(WorkTimeConstraints, day, constraint);
+                    hasDayConstraint[day] = true;
+                    // The schedule's min/max is updated once per day-specific constraint.
+                    schedule.UpdateMinMaxHours(constraint.Weight);
+                }
+            }
+            for (int i = 0; i < constraints.Count; i++)
+            {
+                WorkTimeConstraint generalConstraint = constraints[i];
+                if (generalConstraint.Day < 0)
+                {
+                    bool flag = false;
+                    for (int day = 0; day < schedule.DayCount; day++)
+                    {
+                        if (!hasDayConstraint[day])
+                        {
+                            flag = true;
+                            ArrayHelper.A(WorkTimeConstraints, day, generalConstraint);
+                        }
+                    }
+                    // A general constraint updates the min/max only once, and only when it was
+                    // placed on at least one day.
+                    if (flag)
+                    {
+                        schedule.UpdateMinMaxHours(generalConstraint.Weight);
+                    }
+                }
+            }
+        }
+
+        internal override string RenderHtml(EvaluationContext context)
+        {
+            Schedule schedule = context.Vy.vJ;
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
+            stringBuilder.Append("<tr class=\"cnstHdr\">");
+            stringBuilder.Append("<td class=\"cnstHdrCell\">Satisfied</td>");
+            stringBuilder.Append("<td class=\"cnstHdrCell\">Constraint</td>");
+            stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
+            stringBuilder.Append("</tr>");
+            int slotMinutes = context.A().A().SlotMinutes;
+            int dayCount = context.vc.Constraints.Length;
+            for (int day = 0; day < dayCount; day++)
+            {
+                WorkTimeConstraint[] constraints = context.vc.Constraints[day];
+                if (constraints != null)
+                {
+                    Sequence sequence = context.Vu[day];
+                    for (int index = 0; index < constraints.Length; index++)
+                    {
+                        WorkTimeConstraint constraint = constraints[index];
+                        // Work time is 0 when the day has no sequence.
+                        double num = 0.0;
+                        if (sequence != null)
+                        {
+                            num = sequence.ComputeValue(slotMinutes, context.Vy);
+                        }
+                        stringBuilder.Append("<tr>");
+                        bool flag = false;
+                        if (sequence != null)
+                        {
+                            // Only uX and uY are checked here. Any other limit never marks the
+                            // row.
+                            if (constraint.Limit == LimitKind.uX)
+                            {
+                                if (Tolerance.IsGreater(num, constraint.Length))
+                                {
+                                    flag = true;
+                                }
+                            }
+                            else if (constraint.Limit == LimitKind.uY && Tolerance.IsLess(num, constraint.Length))
+                            {
+                                flag = true;
+                            }
+                        }
+                        if (flag)
+                        {
+                            stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
+                        }
+                        else
+                        {
+                            stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstTick\"></span></td>");
+                        }
+                        stringBuilder.Append("<td class=\"ptrnTblCell\">");
+                        if (!string.IsNullOrEmpty(constraint.Label))
+                        {
+                            stringBuilder.Append("<i>" + constraint.Label + " (Date=" + schedule.GetDayDate(day).ToString("yyyy-MM-dd") + ")</i><br/>");
+                        }
+                        if (constraint.Limit == LimitKind.uX)
+                        {
+                            stringBuilder.Append("Max ");
+                        }
+                        else
+                        {
+                            stringBuilder.Append("Min ");
+                        }
+                        stringBuilder.Append("length=" + Schedule.FormatNumber(constraint.Length) + " (units=WorkTime)");
+                        stringBuilder.Append("<br/>[Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", function=" + Schedule.GetCostKindName(constraint.Kind) + "].");
+                        stringBuilder.Append("</td>");
+                        // Shows the work time both as a number and as a formatted duration.
+                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(num) + " [" + DurationFormatter.A(num) + "]</td>");
+                        stringBuilder.Append("</tr>");
+                    }
+                }
+            }
+            stringBuilder.Append("</table>");
+            return stringBuilder.ToString();
+        }
+
+        /// <summary>
+        /// Returns null when the total is zero (unless includeAll is set) or when no violation was
+        /// found.
+        /// </summary>
+        internal override ConstraintSummary GetResult(EvaluationContext context, bool includeAll)
+        {
+            double total = this.ComputeCost(context);
+            if (!includeAll && Tolerance.AreEqual(total, 0.0))
+            {
+                return null;
+            }
+            List<ConstraintRule> list = new List<ConstraintRule>();
+            int dayCount = context.Vy.vJ.DayCount;
+            int slotMinutes = context.Vy.vJ.SlotMinutes;
+            for (int day = 0; day < dayCount; day++)
+            {
+                WorkTimeConstraint[] constraints = context.vc.Constraints[day];
+                if (constraints != null)
+                {
+                    Sequence sequence = context.Vu[day];
+                    if (sequence != null)
+                    {
+                        // Work time is computed once per day and shared across all of that day's
+                        // constraints.
+                        double workTime = sequence.ComputeValue(slotMinutes, context.Vy);
+                        for (int index = 0; index < constraints.Length; index++)
+                        {
+                            WorkTimeConstraint constraint = constraints[index];
+                            bool flag = false;
+                            double penalty = 0.0;
+                            if (constraint.Limit == LimitKind.uX)
+                            {
+                                if (Tolerance.IsGreater(workTime, constraint.Length))
+                                {
+                                    // The penalty is weighted from the excess. For example, 540
+                                    // worked against a maximum of 480 weights 60.
+                                    penalty = constraint.ApplyWeight(workTime - constraint.Length);
+                                    flag = true;
+                                }
+                            }
+                            else if (Tolerance.IsLess(workTime, constraint.Length))
+                            {
+                                penalty = constraint.ApplyWeight(constraint.Length - workTime);
+                                flag = true;
+                            }
+                            if (flag)
+                            {
+                                ConstraintRule rule = new ConstraintRule();
+                                rule.SetPriority(day);
+                                rule.SetMaxCount(day);
+                                rule.SetWeight(constraint.Weight);
+                                rule.SetName(Schedule.GetCostKindName(constraint.Kind));
+                                rule.SetDescription((constraint.Label == null) ? "" : constraint.Label);
+                                rule.SetSkills(Schedule.GetObjectiveName(constraint.Limit));
+                                rule.SetScope(Schedule.FormatNumber(constraint.Length));
+                                rule.SetTarget(Schedule.FormatNumber(workTime));
+                                rule.SetLabel("");
+                                rule.SetThreshold(penalty);
+                                list.Add(rule);
+                            }
+                        }
+                    }
+                }
+            }
+            if (list.Count != 0)
+            {
+                return new ConstraintSummary(this.Name, total, list.ToArray());
+            }
+            return null;
+        }
+
+        internal override double ComputeCost(EvaluationContext context)
+        {
+            return this.ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+        }
+
+        internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
+        {
+            return this.ComputeCostRangeLimited(context, firstDay, lastDay, update, false, 0.0);
+        }
+
+        /// <summary>
+        /// limited and limit are not read here. The cached per-day penalty is replaced as in the
+        /// start-time rule.
+        /// </summary>
+        internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
+        {
+            int slotMinutes = context.A().A().SlotMinutes;
+            ShiftWorkTimeState state = context.vc;
+            double total = state.TotalPenalty;
+            for (int day = firstDay; day <= lastDay; day++)
+            {
+                Sequence sequence = context.Vu[day];
+                double dayPenalty = 0.0;
+                if (sequence != null)
+                {
+                    WorkTimeConstraint[] constraints = state.Constraints[day];
+                    // A day with a sequence but no constraints is skipped, and its cached penalty
+                    // stays as it was.
+                    if (constraints == null)
+                    {
+                        continue;
+                    }
+                    double workTime = sequence.ComputeValue(slotMinutes, context.Vy);
+                    for (int index = 0; index < constraints.Length; index++)
+                    {
+                        WorkTimeConstraint constraint = constraints[index];
+                        if (constraint.Limit == LimitKind.uX)
+                        {
+                            if (Tolerance.IsGreater(workTime, constraint.Length))
+                            {
+                                dayPenalty += constraint.ApplyWeight(workTime - constraint.Length);
+                            }
+                        }
+                        else if (Tolerance.IsLess(workTime, constraint.Length))
+                        {
+                            dayPenalty += constraint.ApplyWeight(constraint.Length - workTime);
+                        }
+                    }
+                }
+                // Swaps the day's old penalty for the new one in the running total. A day with no
+                // sequence resets to 0.
+                total -= state.SlotPenalties[day] - dayPenalty;
+                if (update)
+                {
+                    state.SlotPenalties[day] = dayPenalty;
+                }
+            }
+            if (update)
+            {
+                state.TotalPenalty = total;
+            }
+            return total;
+        }
+    }
+
+    /// <summary>
+    /// Work-time bound for one day, or for all uncovered days when Day is negative.
+    /// </summary>
+    class WorkTimeConstraint : WeightedCost
+    {
+        internal double Length;
+        internal LimitKind Limit;
+        internal int Day;
+        internal bool IsEnabled;
+
+        internal WorkTimeConstraint(int day, double length, LimitKind limit, double weight, PenaltyFunction kind, string label, bool isEnabled)
+        {
+            Day = day;
+            Weight = weight;
+            Kind = kind;
+            Length = length;
+            Label = label;
+            Limit = limit;
+            IsEnabled = isEnabled;
+        }
+
+        internal WorkTimeConstraint Clone()
+        {
+            return new WorkTimeConstraint(Day, Length, Limit, Weight, Kind, Label, IsEnabled);
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using ConstraintModel;
+using System.Text;
+
+namespace Constraints
+{
+    /// <summary>
+    /// A list of tasks (with weight) which can be assigned to an employee.
+    /// </summary>
+    class ValidTasksEmployee : ConstraintBase
+    {
+        [System.Runtime.CompilerServices.SpecialName]
+        override internal string Key()
+        {
+            return "ValidTasks";
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        override internal string Name()
+        {
+            return "ValidTasks";
+        }
+
+        internal TaskAssignment[] ValidTasks;
+
+        internal ValidTasksEmployee(TaskAssignment[] validTasks)
+        {
+            this.ValidTasks = validTasks;
+        }
+
+        internal override string RenderHtml(Scheduling.EvaluationContext context)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append("<p style=\"padding-top:2px;\">Tasks which can be assigned to this employee:<br/>");
+            for (int i = 0; i < ValidTasks.Length; i++)
+            {
+                TaskAssignment vt = ValidTasks[i];
+                sb.Append(vt.Task.Title);
+                // A weight and function are shown only when the weight is above zero within
+                // tolerance.
+                if (Scheduling.Tolerance.IsGreater(vt.Weight, 0.0))
+                {
+                    sb.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(vt.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(vt.Kind) + "].");
+                }
+                // A line break goes only between entries, never after the last one.
+                if ((i + 1) < ValidTasks.Length)
+                {
+                    sb.Append("<br/>");
+                }
+            }
+            sb.Append("</p>");
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,196 @@
+using System.Collections.Generic;
+using ConstraintModel;
+using System.Text;
+
+namespace Constraints {
+	/// <summary>
+	/// A list of tasks (with weight) which can be assigned to an employee,
+	/// evaluated per day.
+	/// </summary>
+	internal class WeightedValidTasks : Scheduling.ConstraintCostBase {
+		private Dictionary<int, TaskAssignment[]> tasks;
+
+
+		[System.Runtime.CompilerServices.SpecialName]
+		internal override string Key() {
+			return "ValidTasksWeighted";
+		}
+
+		[System.Runtime.CompilerServices.SpecialName]
+		internal override string Name() {
+			return "ValidTasksWeighted";
+		}
+
+
+		internal WeightedValidTasks(TaskAssignment[] assignments) {
+			tasks = new Dictionary<int, TaskAssignment[]>();
+			for (int i = 0; i < assignments.Length; i++) {
+				TaskAssignment assignment = assignments[i];
+				TaskAssignment[] value;
+				// A duplicate task id appends to the existing array instead of replacing it.
+				if (tasks.TryGetValue(assignment.Task.Id, out value)) {
+					ArrayHelper.Append<TaskAssignment>(ref value, assignment);
+					tasks[assignment.Task.Id] = value;
+					continue;
+				}
+				tasks.Add(assignment.Task.Id, new TaskAssignment[]
+				{
+					assignment
+				});
+			}
+		}
+
+		internal override string RenderHtml(Scheduling.EvaluationContext context) {
+			Scheduling.Schedule schedule = context.Employee.Schedule;
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
+			stringBuilder.Append("<tr class=\"cnstHdr\">");
+			stringBuilder.Append("<td class=\"cnstHdrCell\">Satisfied</td>");
+			stringBuilder.Append("<td class=\"cnstHdrCell\">Constraint</td>");
+			stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
+			stringBuilder.Append("</tr>");
+			double slotMinutes = context.Employee.Schedule.SlotMinutes;
+			for (int dayCount = context.Employee.Schedule.DayCount, i = 0; i < dayCount; i++) {
+				Scheduling.Sequence sequence = context.Sequences[i];
+				foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
+					TaskAssignment[] value = current.Value;
+					foreach (TaskAssignment assignment in value) {
+						double length = 0;
+						// A day with no sequence reports a length of 0 for every task.
+						if (sequence != null) {
+							length = sequence.TotalFor(assignment.Task.Id) * slotMinutes;
+						}
+						stringBuilder.Append("<tr>");
+						bool exceeded = false;
+						// Any time at all on a listed task counts as a violation, so a row is
+						// ticked only when its length is zero.
+						if (Scheduling.Tolerance.IsGreater(length, 0)) {
+							exceeded = true;
+						}
+						if (exceeded) {
+							stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
+						}
+						else {
+							stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstTick\"></span></td>");
+						}
+						stringBuilder.Append("<td class=\"ptrnTblCell\">");
+						stringBuilder.Append("<i>Valid Task : " + assignment.Task.Title + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i>");
+						stringBuilder.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(assignment.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(assignment.Kind) + "].");
+						stringBuilder.Append("</td>");
+						stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Scheduling.Schedule.FormatNumber(length) + " [" + DurationFormatter.Format(length) + "]</td>");
+						stringBuilder.Append("</tr>");
+					}
+				}
+			}
+			stringBuilder.Append("</table>");
+			return stringBuilder.ToString();
+		}
+
+		/// <summary>
+		/// Returns null when the cost is zero within tolerance, unless always is set. Otherwise
+		/// each day and task with positive time becomes a rule row.
+		/// </summary>
+		internal override Scheduling.ConstraintSummary GetResult(Scheduling.EvaluationContext context, bool always) {
+			double cost = ComputeCost(context);
+			if (!always && Scheduling.Tolerance.AreEqual(cost, 0)) {
+				return null;
+			}
+			List<Scheduling.ConstraintRule> list = new List<Scheduling.ConstraintRule>();
+			Scheduling.Schedule schedule = context.Employee.Schedule;
+			double slotMinutes = schedule.SlotMinutes;
+			for (int dayCount = schedule.DayCount, i = 0; i < dayCount; i++) {
+				Scheduling.Sequence sequence = context.Sequences[i];
+				if (sequence != null) {
+					foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
+						TaskAssignment[] value = current.Value;
+						foreach (TaskAssignment assignment in value) {
+							double length = sequence.TotalFor(assignment.Task.Id) * slotMinutes;
+							if (!Scheduling.Tolerance.IsLessOrEqual(length, 0)) {
+								double penalty = assignment.ApplyWeight(length);
+								Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();
+								// The day index is stored in both the priority and max-count slots
+								// of the row.
+								item.SetPriority(i);
+								item.SetMaxCount(i);
+								item.SetWeight(assignment.Weight);
+								item.SetName(Scheduling.Schedule.GetCostKindName(assignment.Kind));
+								item.SetDescription((assignment.Label == null) ? "" : assignment.Label);
+								item.SetSkills(Scheduling.Schedule.GetObjectiveName(Scheduling.LimitKind.Max));
+								item.SetScope(Scheduling.Schedule.FormatNumber(0.0));
+								item.SetTarget(Scheduling.Schedule.FormatNumber(length));
+								item.SetLabel(assignment.Task.Name);
+								item.SetThreshold(penalty);
+								list.Add(item);
+							}
+						}
+					}
+				}
+			}
+			if (list.Count != 0) {
+				return new Scheduling.ConstraintSummary(this.Name(), cost, list.ToArray());
+			}
+			return null;
+		}
+
+		internal override double ComputeCost(Scheduling.EvaluationContext context) {
+			return this.ComputeCostRange(context, 0, context.GetProblem().GetSchedule().DayCount - 1, true);
+		}
+
+		internal override double ComputeCostRange(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update) {
+			return this.ComputeCostRangeLimited(context, firstDay, lastDay, update, false, 0.0);
+		}
+
+		/// <summary>
+		/// Sums the slots per task id for each day, then prices each matching assignment on
+		/// minutes. For example, 3 slots of 15 minutes charge ApplyWeight(45) for each weight.
+		/// </summary>
+		internal override double ComputeCostRangeLimited(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit) {
+			double slotMinutes = context.Employee.Schedule.SlotMinutes;
+			Scheduling.CostTable costs = context.Costs;
+			double total = costs.Total;
+			// One dictionary is reused across days and cleared after each day that has a sequence.
+			// A day without a sequence leaves it empty, so it gets a cost of 0.
+			Dictionary<int, int> dictionary = new Dictionary<int, int>();
+			for (int day = firstDay; day <= lastDay; day++) {
+				double dayCost = 0;
+				Scheduling.Sequence sequence = context.Sequences[day];
+				if (sequence != null) {
+					for (int k = 0; k < sequence.Segments.Count; k++) {
+						Scheduling.Block block = sequence.Segments[k];
+						for (int l = 0; l < block.Assignments.Count; l++) {
+							Scheduling.Assignment assignment = block.Assignments[l];
+							if (assignment.SlotCount > 0) {
+								if (dictionary.TryGetValue(assignment.TaskId, out int slots)) {
+									dictionary[assignment.TaskId] = slots + assignment.SlotCount;
+								}
+								else {
+									dictionary.Add(assignment.TaskId, assignment.SlotCount);
+								}
+							}
+						}
+					}
+					foreach (KeyValuePair<int, int> current in dictionary) {
+						TaskAssignment[] array;
+						if (tasks.TryGetValue(current.Key, out array)) {
+							for (int m = 0; m < array.Length; m++) {
+								dayCost += array[m].ApplyWeight((double)current.Value * slotMinutes);
+							}
+						}
+					}
+					dictionary.Clear();
+				}
+				// Swaps the cached day cost for the new one, so the total stays consistent without
+				// rescanning other days. DayTotals is written only when update is set.
+				total -= costs.DayTotals[day] - dayCost;
+				if (update) {
+					costs.DayTotals[day] = dayCost;
+				}
+			}
+			// Without update the cache is left untouched, so the result is a trial cost.
+			if (update) {
+				costs.Total = total;
+			}
+			return total;
+		}
+	}
+}

@@ -1,0 +1,1548 @@
+namespace Scheduling
+{
+    /// <summary>
+    /// Keeps track, per roster, of the number of consecutive tasks counted for a consecutive tasks constraint.
+    /// </summary>
+    internal class AssignmentTally
+    {
+        internal int Total;
+
+        internal double TotalWeight;
+
+        /// <summary>
+        /// The constraint to which this list applies.
+        /// </summary>
+        internal Constraints.ConsecutiveTasksConstraint Constraint;
+
+        /// <summary>
+        /// Initializes a new instance of the AssignmentTally class.
+        /// </summary>
+        /// <param name="constraint">The constraint to which this list is relevant.</param>
+        internal AssignmentTally(Constraints.ConsecutiveTasksConstraint constraint)
+        {
+            this.Constraint = constraint;
+        }
+
+        /// <summary>
+        /// For each roster, keeps track of its number of consecutive tasks.
+        /// </summary>
+        internal System.Collections.Generic.List<AssignmentTally.TallyEntry> Entries = new System.Collections.Generic.List<AssignmentTally.TallyEntry>();
+
+        /// <summary>
+        /// Track the number of consecutive tasks of 'resource' that will be used by the consecutive tasks soft constraint optimizer.
+        /// </summary>
+        /// <param name="resource">The resource whose num. of consecutive tasks to track.</param>
+        /// <param name="numConsTasks">If positive, the number of consecutive tasks for the provided resource.
+        /// If zero or negative, the provided resource is forgotten.
+        /// </param>
+        internal void SetCount(EvaluationContext resource, int numConsTasks)
+        {
+            // Matches rosters by employee Id, so each employee has at most one entry.
+            int index = -1;
+            for (int i = 0; i < this.Entries.Count; i++) {
+                if ((this.Entries[i].Roster.Employee.Id == resource.Employee.Id)) {
+                    index = i;
+                    break;
+                }
+            }
+            // A count of zero or below removes the entry, so only positive counts are stored.
+            if ((numConsTasks > 0)) {
+                if ((index >= 0)) {
+                    this.Entries[index].Count = numConsTasks;
+                } else {
+                    this.Entries.Add(new AssignmentTally.TallyEntry(resource, numConsTasks));
+                }
+            } else {
+                if ((index >= 0)) {
+                    this.Entries.RemoveAt(index);
+                }
+            }
+        }
+
+        internal class TallyEntry
+        {
+            internal EvaluationContext Roster;
+
+            internal int Count;
+
+            internal TallyEntry(EvaluationContext roster, int count)
+            {
+                this.Roster = roster;
+                this.Count = count;
+            }
+        }
+    }
+    /// <summary>
+    /// Holds penalty data for a day span soft constraint.
+    /// </summary>
+    internal class ConstraintPenalty
+    {
+        internal ConstraintPenalty(Constraints.DaySpanConstraint constraint)
+        {
+            this.Constraint = constraint;
+        }
+
+        internal double Penalty;
+
+        internal double Limit;
+
+        internal int Count;
+
+        internal Constraints.DaySpanConstraint Constraint;
+
+
+    }
+}
+namespace Scheduling
+{
+    /// <summary>
+    /// Represents one (weighted) objective within an objective function.
+    /// </summary>
+    public class ConstraintRule
+    {
+        internal ConstraintRule()
+        {
+            this.SetNote((string)null);
+        }
+
+        private int priority;
+
+        public int Priority()
+        {
+            return this.priority;
+        }
+
+        internal void SetPriority(int value)
+        {
+            this.priority = value;
+        }
+
+        private int maxCount;
+
+        public int MaxCount()
+        {
+            return this.maxCount;
+        }
+
+        internal void SetMaxCount(int value)
+        {
+            this.maxCount = value;
+        }
+
+        private string name;
+
+        /// <summary>
+        /// Gets the name of the constraint that generated this objective (score component).
+        /// </summary>
+        public string Name()
+        {
+            return this.name;
+        }
+
+        internal void SetName(string value)
+        {
+            this.name = value;
+        }
+
+        private double weight;
+
+        /// <summary>
+        /// Gets the weight of this objective.
+        /// </summary>
+        public double Weight()
+        {
+            return this.weight;
+        }
+
+        internal void SetWeight(double value)
+        {
+            this.weight = value;
+        }
+
+        private string description;
+
+        public string Description()
+        {
+            return this.description;
+        }
+
+        internal void SetDescription(string value)
+        {
+            this.description = value;
+        }
+
+        private string skills;
+
+        public string Skills()
+        {
+            return this.skills;
+        }
+
+        internal void SetSkills(string value)
+        {
+            this.skills = value;
+        }
+
+        private string scope;
+
+        public string Scope()
+        {
+            return this.scope;
+        }
+
+        internal void SetScope(string value)
+        {
+            this.scope = value;
+        }
+
+        private string target;
+
+        public string Target()
+        {
+            return this.target;
+        }
+
+        internal void SetTarget(string value)
+        {
+            this.target = value;
+        }
+
+        private string label;
+
+        public string Label()
+        {
+            return this.label;
+        }
+
+        internal void SetLabel(string value)
+        {
+            this.label = value;
+        }
+
+        private double threshold;
+
+        public double Threshold()
+        {
+            return this.threshold;
+        }
+
+        internal void SetThreshold(double value)
+        {
+            this.threshold = value;
+        }
+
+        private string note;
+
+        public string Note()
+        {
+            return this.note;
+        }
+
+        internal void SetNote(string value)
+        {
+            this.note = value;
+        }
+
+        internal bool SameAs(ConstraintRule other)
+        {
+            if ((other == null)) {
+                return false;
+            }
+            if ((this.Priority() != other.Priority())) {
+                return false;
+            }
+            if ((this.MaxCount() != other.MaxCount())) {
+                return false;
+            }
+            // Weights and thresholds are compared with a tolerance, and strings by ordinal
+            // comparison, where two nulls count as equal.
+            if (((Tolerance.AreNotEqual(this.Weight(), other.Weight()) == true))) {
+                return false;
+            }
+            if (((Tolerance.AreNotEqual(this.Threshold(), other.Threshold()) == true))) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Skills(), other.Skills()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Scope(), other.Scope()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Target(), other.Target()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Note(), other.Note()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Label(), other.Label()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Name(), other.Name()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Description(), other.Description()) != 0)) {
+                return false;
+            }
+            return true;
+        }
+    }
+    public class ConstraintReport
+    {
+        private EvaluationContext context;
+
+        internal ConstraintReport(EvaluationContext context)
+        {
+            this.context = context;
+            this.summaries = new Scheduling.ConstraintSummary[0];
+        }
+
+        internal void CollectSummaries()
+        {
+            System.Collections.Generic.List<Scheduling.ConstraintSummary> list = new System.Collections.Generic.List<Scheduling.ConstraintSummary>(32);
+            foreach (Scheduling.ConstraintCostBase x in this.context.Employee.Constraints) {
+                // Passing false for the second argument; only non-null results are kept, from
+                // regular constraints first and then extra ones.
+                Scheduling.ConstraintSummary df = x.GetResult(this.context, false);
+                if ((df != null)) {
+                    list.Add(df);
+                }
+            }
+            foreach (Scheduling.ConstraintCostBase x in this.context.Employee.ExtraConstraints()) {
+                Scheduling.ConstraintSummary df = x.GetResult(this.context, false);
+                if ((df != null)) {
+                    list.Add(df);
+                }
+            }
+
+            this.summaries = list.ToArray();
+        }
+
+        public string ScheduleName()
+        {
+            return this.context.Employee.Name();
+        }
+
+        public double TotalWeight()
+        {
+            // Total cost is the regular cost plus the extra cost.
+            return (this.context.Cost + this.context.ExtraCost);
+        }
+
+        public string ProblemNote()
+        {
+            if (this.context.Employee.Problem != null) {
+                return this.context.Employee.Problem.Text;
+            } else {
+                return "";
+            }
+        }
+
+        public string ProblemDescription()
+        {
+            return this.context.Employee.ProblemDescription;
+        }
+
+        public string ProblemCode()
+        {
+            return this.context.Employee.ProblemCode();
+        }
+
+        private ConstraintSummary[] summaries;
+
+        /// <summary>
+        /// Gets what soft constraints were violated for the enclosing solution.
+        /// </summary>
+        public ConstraintSummary[] GetSummaries()
+        {
+            return this.summaries;
+        }
+
+        internal void AddSummary(ConstraintSummary item)
+        {
+            // Grows the array by one element per call, copying it each time.
+            System.Array.Resize<Scheduling.ConstraintSummary>(ref this.summaries, (this.summaries.Length + 1));
+            this.summaries[(this.summaries.Length - 1)] = item;
+        }
+    }
+    public class ConstraintSummary
+    {
+        private string constraintName;
+
+        /// <summary>
+        /// This obsolete field is no longer used and may be removed in future versions. Use ConstraintName instead.
+        /// </summary>
+        [System.Obsolete("This field is no longer used and may be removed in future versions. Use ConstraintName instead.")]
+        public string LegacyName {
+            get {
+                return this.ConstraintName();
+            }
+        }
+
+        /// <summary>
+        /// gets the name of the soft constraint that this object represents.
+        /// </summary>
+        public string ConstraintName()
+        {
+            return this.constraintName;
+        }
+
+        internal void SetConstraintName(string value)
+        {
+            this.constraintName = value;
+        }
+
+        private double weight;
+
+        /// <summary>
+        /// Gets the total penalty resulting from the soft constraint that this object represents.
+        /// </summary>
+        public double GetWeight()
+        {
+            return this.weight;
+        }
+
+        internal void SetWeight(double value)
+        {
+            this.weight = value;
+        }
+
+        private Scheduling.ConstraintRule[] rules;
+
+        /// <summary>
+        /// Gets a breakdown of the components that form to the total penalty resulting from the soft constraint that this object represents.
+        /// </summary>
+        public Scheduling.ConstraintRule[] GetRules()
+        {
+            return this.rules;
+        }
+
+        internal void SetRules(ConstraintRule[] value)
+        {
+            this.rules = value;
+        }
+
+        internal ConstraintSummary(string name, double weight, ConstraintRule[] rules)
+        {
+            SetConstraintName(name);
+            SetWeight(weight);
+            SetRules(rules);
+
+        }
+    }
+    public class ScheduleEntry
+    {
+        internal ScheduleEntry()
+        {
+            this.SetCode((string)null);
+
+        }
+
+        private string code;
+
+        /// <summary>
+        /// This obsolete field is no longer used and may be removed in future versions. Use ConstraintName instead.
+        /// </summary>
+        [System.Obsolete("This field is no longer used and may be removed in future versions. Use ConstraintName instead.")]
+        public string LegacyTitle {
+            get {
+                return this.Title();
+            }
+        }
+
+        public string Code()
+        {
+            return this.code;
+        }
+
+        internal void SetCode(string value)
+        {
+            this.code = value;
+        }
+
+        private string title;
+
+        public string Title()
+        {
+            return this.title;
+        }
+
+        internal void SetTitle(string value)
+        {
+            this.title = value;
+        }
+
+        private System.DateTime startDate;
+
+        public System.DateTime StartDate()
+        {
+            return this.startDate;
+        }
+
+        internal void SetStartDate(System.DateTime value)
+        {
+            this.startDate = value;
+        }
+
+        private System.DateTime endDate;
+
+        public System.DateTime EndDate()
+        {
+            return this.endDate;
+        }
+
+        internal void SetEndDate(System.DateTime value)
+        {
+            this.endDate = value;
+        }
+
+        private string category;
+
+        public string Category()
+        {
+            return this.category;
+        }
+
+        internal void SetCategory(string value)
+        {
+            this.category = value;
+        }
+
+        private string location;
+
+        public string Location()
+        {
+            return this.location;
+        }
+
+        internal void SetLocation(string value)
+        {
+            this.location = value;
+        }
+
+        private string notes;
+
+        public string Notes()
+        {
+            return this.notes;
+        }
+
+        internal void SetNotes(string value)
+        {
+            this.notes = value;
+        }
+
+        private double minHours;
+
+        public double MinHours()
+        {
+            return this.minHours;
+        }
+
+        internal void SetMinHours(double value)
+        {
+            this.minHours = value;
+        }
+
+        private string description;
+
+        public string Description()
+        {
+            return this.description;
+        }
+
+        internal void SetDescription(string value)
+        {
+            this.description = value;
+        }
+
+        private string comment;
+
+        public string Comment()
+        {
+            return this.comment;
+        }
+
+        internal void SetComment(string value)
+        {
+            this.comment = value;
+        }
+
+        private string owner;
+
+        public string Owner()
+        {
+            return this.owner;
+        }
+
+        internal void SetOwner(string value)
+        {
+            this.owner = value;
+        }
+
+        private string department;
+
+        public string Department()
+        {
+            return this.department;
+        }
+
+        internal void SetDepartment(string value)
+        {
+            this.department = value;
+        }
+
+        private double capacity;
+
+        public double Capacity()
+        {
+            return this.capacity;
+        }
+
+        internal void SetCapacity(double value)
+        {
+            this.capacity = value;
+        }
+
+        internal bool SameAs(ScheduleEntry other)
+        {
+            if ((other == null)) {
+                return false;
+            }
+            // Dates are compared by ticks, so the DateTime Kind is ignored.
+            if ((this.StartDate().Ticks != other.StartDate().Ticks)) {
+                return false;
+            }
+            if ((this.EndDate().Ticks != other.EndDate().Ticks)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Owner(), other.Owner()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Department(), other.Department()) != 0)) {
+                return false;
+            }
+            if (((Tolerance.AreNotEqual(this.MinHours(), other.MinHours()) == true))) {
+                return false;
+            }
+            if (((Tolerance.AreNotEqual(this.Capacity(), other.Capacity()) == true))) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Code(), other.Code()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Title(), other.Title()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Category(), other.Category()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Location(), other.Location()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Notes(), other.Notes()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Comment(), other.Comment()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.Description(), other.Description()) != 0)) {
+                return false;
+            }
+            return true;
+        }
+    }
+}
+namespace Constraints
+{
+    /// <summary>
+    /// Soft constraint on the number of tasks between two slot indexes.
+    /// </summary>
+    internal class IndexSpanConstraint : ConstraintModel.WeightedCost
+    {
+        internal Scheduling.PatternGroup.GroupKind Kind3;
+
+        internal Scheduling.LimitKind Objective;
+
+        /// <summary>
+        /// Gets the weight of this constraint.
+        /// </summary>
+        internal double Weight3;
+
+        /// <summary>
+        /// Gets the Label for this constraint, i.e., a descriptive name.
+        /// </summary>
+        internal string Label3;
+
+        internal int Target;
+
+        internal IndexSpanConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startIndex, int endIndex, int target, string name)
+        {
+            this.Kind3 = kind;
+            this.Objective = objective;
+            this.Target = target;
+            // Negative one is the weight until something else sets it, and Describe prints it as
+            // given.
+            this.Weight3 = -1d;
+            this.StartIndex = startIndex;
+            this.EndIndex = endIndex;
+            this.Name = name;
+        }
+
+        private string RangeText()
+        {
+            return (this.StartIndex.ToString() + ("-" + this.EndIndex.ToString()));
+        }
+
+        internal string Describe(Scheduling.Schedule schedule)
+        {
+            string skills = schedule.GetRequirementName(this.SkillScope, this.Skills);
+
+            if (!string.IsNullOrEmpty(skills)) {
+                skills = (" (Skill(s)" + (skills + ")"));
+            }
+
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight3.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.Kind3, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label3 + "\')"))))))))))));
+        }
+
+        internal string SoftDescription()
+        {
+            return ("Soft constraint [weight=" + (Scheduling.Schedule.FormatNumber(this.Weight) + (", function=" + (Scheduling.Schedule.GetCostKindName(this.Kind) + "]. "))));
+        }
+
+        internal Scheduling.PatternGroup.ScopeMode SkillScope;
+
+        /// <summary>
+        /// Gets the Shift Skill Set that corresponds to this constraint, or string.Empty if this constraint does not refer to a shift skill set.
+        /// </summary>
+        internal string Skills;
+
+        /// <summary>
+        /// Gets the index for the initial interval for this constraint.
+        /// </summary>
+        internal int StartIndex;
+
+        internal int EndIndex;
+
+        internal string Name;
+    }
+
+    /// <summary>
+    /// Soft constraint on the number of tasks between two days.
+    /// This overload adds control on whether the range must be founded by shift end times.
+    /// </summary>
+    internal class DaySpanConstraint : ConstraintModel.WeightedCost
+    {
+        internal Scheduling.PatternGroup.GroupKind Kind2;
+
+        internal Scheduling.LimitKind Objective;
+
+        /// <summary>
+        /// Gets the weight of this constraint.
+        /// </summary>
+        internal double Weight2;
+
+        /// <summary>
+        /// Gets the Label for this constraint, i.e., a descriptive name.
+        /// </summary>
+        internal string Label2;
+
+        internal int Target;
+
+        internal DaySpanConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startDay, int endDay, int target, string name, bool byShiftEnd)
+        {
+            this.Kind2 = kind;
+            this.Objective = objective;
+            this.Target = target;
+            this.Weight2 = -1d;
+            this.StartDay = startDay;
+            this.EndDay = endDay;
+            this.Name = name;
+            this.ByShiftEnd = byShiftEnd;
+        }
+
+        private string RangeText()
+        {
+            return (this.StartDay.ToString() + ("-" + this.EndDay.ToString()));
+        }
+
+        internal string Describe(Scheduling.Schedule schedule)
+        {
+            string skills = schedule.GetRequirementName(this.SkillScope, this.Skills);
+
+            if (!string.IsNullOrEmpty(skills)) {
+                skills = (" (Skill(s)" + (skills + ")"));
+            }
+
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight2.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.Kind2, this.Target) + ("\' tasks between days " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label2 + ("\')" + (this.ByShiftEnd == true ? " [by shift end time]" : ""))))))))))))));
+        }
+
+        internal string SoftDescription()
+        {
+            return ("Soft constraint [weight=" + (Scheduling.Schedule.FormatNumber(this.Weight) + (", function=" + (Scheduling.Schedule.GetCostKindName(this.Kind) + "]. "))));
+        }
+
+        internal Scheduling.PatternGroup.ScopeMode SkillScope;
+
+        /// <summary>
+        /// Gets the Shift Skill Set that corresponds to this constraint, or string.Empty if this constraint does not refer to a shift skill set.
+        /// </summary>
+        internal string Skills;
+
+        /// <summary>
+        /// Gets the index for the initial day for this constraint.
+        /// </summary>
+        internal int StartDay;
+
+        internal int EndDay;
+
+        internal string Name;
+
+        internal bool ByShiftEnd;
+    }
+
+    /// <summary>
+    /// Soft constraint on the number of consecutive tasks between two slot indexes.
+    /// </summary>
+    internal class ConsecutiveTasksConstraint : ConstraintModel.WeightedCost
+    {
+        internal Scheduling.PatternGroup.GroupKind Kind4;
+
+        internal Scheduling.LimitKind Objective;
+
+        /// <summary>
+        /// Gets the weight of this constraint.
+        /// </summary>
+        internal double Weight4;
+
+        /// <summary>
+        /// Gets the Label for this constraint, i.e., a descriptive name.
+        /// </summary>
+        internal string Label4;
+
+        internal int Target;
+
+        internal ConsecutiveTasksConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startIndex, int endIndex, int target, string name)
+        {
+            this.Kind4 = kind;
+            this.Objective = objective;
+            this.Target = target;
+            this.Weight4 = -1d;
+            this.StartIndex = startIndex;
+            this.EndIndex = endIndex;
+            this.Name = name;
+        }
+
+        private string RangeText()
+        {
+            return (this.StartIndex.ToString() + ("-" + this.EndIndex.ToString()));
+        }
+
+        internal string Describe(Scheduling.Schedule schedule)
+        {
+            string skills = schedule.GetRequirementName(this.SkillScope, this.Skills);
+
+            if (!string.IsNullOrEmpty(skills)) {
+                skills = (" (Skill(s)" + (skills + ")"));
+            }
+
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight4.ToString() + (" CONSECUTIVE \'" + (schedule.GetRequirementTargetName(this.Kind4, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label4 + "\')"))))))))))));
+        }
+
+        internal string SoftDescription()
+        {
+            return ("Soft constraint [weight=" + (Scheduling.Schedule.FormatNumber(this.Weight) + (", function=" + (Scheduling.Schedule.GetCostKindName(this.Kind) + "]. "))));
+        }
+
+        internal Scheduling.PatternGroup.ScopeMode SkillScope;
+
+        /// <summary>
+        /// Gets the Shift Skill Set that corresponds to this constraint, or string.Empty if this constraint does not refer to a shift skill set.
+        /// </summary>
+        internal string Skills;
+
+        internal int StartIndex;
+
+        /// <summary>
+        /// Gets the index for the final interval for this constraint.
+        /// </summary>
+        internal int EndIndex;
+
+        internal string Name;
+
+        /// <summary>
+        /// Shift kind checks the target task directly; otherwise having any skill in the target
+        /// group is enough, and an empty group gives false.
+        /// </summary>
+        internal bool IsSatisfied(Scheduling.Employee employee)
+        {
+            if ((this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift)) {
+                return (employee.HasPrimarySkill(this.Target) || employee.HasSecondarySkill(this.Target));
+            } else {
+                Scheduling.SkillSet skillSet = employee.Schedule.GetTaskGroup(this.Target);
+
+                for (int i = 0; (i < skillSet.Members.Length); i++) {
+                    int taskId = skillSet.Members[i].Id;
+
+                    if ((employee.HasPrimarySkill(taskId) || employee.HasSecondarySkill(taskId))) {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Returns the longest run of matching slots between StartIndex and EndIndex inclusive; for
+        /// example, matches at slots 2, 3 and 5 give 2. With stopEarly it returns as soon as a
+        /// finished run reaches threshold, so the result can be shorter than the true longest run.
+        /// </summary>
+        internal int LongestRun(Scheduling.EvaluationContext context, bool stopEarly, double threshold)
+        {
+            int longest = 0;
+            int index = this.StartIndex;
+
+            Scheduling.SkillSet skillSet = (this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift ? null : context.Employee.Schedule.GetTaskGroup(this.Target));
+
+            if ((this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift)) {
+                int run = 0;
+
+                for (; (index <= this.EndIndex); index++) {
+                    if ((context.TaskSlots[index] == this.Target)) {
+                        run++;
+                    } else {
+                        if ((run > 0)) {
+                            if ((run > longest)) {
+                                longest = run;
+
+                                if (stopEarly && Scheduling.Tolerance.IsGreaterOrEqual(longest, threshold)) {
+                                    return longest;
+                                }
+                            }
+
+                            run = 0;
+                        }
+                    }
+                }
+
+                // Takes in a run that is still open at EndIndex, which the loop never closes
+                // because no non-matching slot follows it.
+                if ((run > longest)) {
+                    longest = run;
+                }
+            } else {
+                int run = 0;
+
+                for (; (index <= this.EndIndex); index++) {
+                    int task = context.TaskSlots[index];
+
+                    // Idle slots always break a run, even if the idle task belongs to the group.
+                    if ((task != context.GetSchedule().IdleTaskId && skillSet.Contains(task))) {
+                        run++;
+                    } else {
+                        if ((run > 0)) {
+                            if ((run > longest)) {
+                                longest = run;
+
+                                if (stopEarly && Scheduling.Tolerance.IsGreaterOrEqual(longest, threshold)) {
+                                    return longest;
+                                }
+                            }
+
+                            run = 0;
+                        }
+                    }
+                }
+
+                if ((run > longest)) {
+                    longest = run;
+                }
+            }
+
+            return longest;
+        }
+    }
+}
+namespace Scheduling
+{
+    /// <summary>
+    /// Represents the consolidation of ConstraintInput soft constraint specifications that resolve to the same kind, id, scope, key and filter.
+    /// </summary>
+    internal class PatternGroup : System.IComparable<Scheduling.PatternGroup>
+    {
+        /// <summary>
+        /// The shared weighted costs, per slot.
+        /// </summary>
+        internal WeightedCost[][] Slots;
+
+        internal int Index;
+
+        internal int Id;
+
+        internal PatternGroup.GroupKind Kind;
+
+        internal string Key;
+
+        internal PatternGroup.ScopeMode Scope;
+
+        internal string Filter;
+
+        /// <summary>
+        /// Initializes a new instance of the PatternGroup class.
+        /// </summary>
+        /// <param name="world">The schedule.</param>
+        /// <param name="df">The group kind.</param>
+        /// <param name="number">The id of the task or task group to which this object refers.</param>
+        /// <param name="taskIdCollection">The filter of this object.</param>
+        internal PatternGroup(Schedule world, PatternGroup.GroupKind df, int number, string taskIdCollection)
+        {
+            this.Kind = df;
+            this.Id = number;
+            this.Filter = taskIdCollection;
+
+            this.Slots = new WeightedCost[world.SlotCount][];
+        }
+
+        public int CompareTo(PatternGroup other)
+        {
+            // Sorts Shift patterns (rank 2) after Day patterns (rank 1), then by Key with
+            // culture-sensitive comparison, then by Id. Subtracting the Ids is exact only while
+            // they stay far from int overflow.
+            int num = (KindRank(this.Kind) - KindRank(other.Kind));
+
+            if ((num != 0)) {
+                return num;
+            }
+            num = string.Compare(this.Key, other.Key);
+
+            if ((num != 0)) {
+                return num;
+            }
+            return (this.Id - other.Id);
+        }
+
+        /// <summary>
+        /// Appends the cost to the array held for slot contextNr; one slot can collect several
+        /// costs.
+        /// </summary>
+        internal void SetSlot(WeightedCost value, int contextNr)
+        {
+            ConstraintModel.ArrayHelper.Add<WeightedCost>(this.Slots, contextNr, value);
+        }
+
+        internal enum ScopeMode
+        {
+            Any = 0,
+
+            Primary = 1,
+
+            Secondary = 2,
+        }
+
+        internal enum GroupKind
+        {
+            Shift = 0,
+
+            Day = 1,
+        }
+
+        internal bool MatchesFilter(string tgId)
+        {
+            // Two null filters match each other; null never matches a non-null filter, and
+            // non-null filters must be equal ordinally.
+            if ((this.Filter == null && tgId == null)) {
+                return true;
+            }
+            if ((this.Filter != null && tgId != null)) {
+                return this.Filter.Equals(tgId, System.StringComparison.Ordinal);
+            } else {
+                return false;
+            }
+        }
+
+        internal static int KindRank(PatternGroup.GroupKind df)
+        {
+            switch (df) {
+                case PatternGroup.GroupKind.Shift:
+                    return 2;
+
+                case PatternGroup.GroupKind.Day:
+                    return 1;
+
+                default:
+                    return 0;
+            }
+        }
+
+
+        internal static string ObjectiveName(LimitKind goal)
+        {
+            switch (goal) {
+                case Scheduling.LimitKind.Minimum:
+                    return "Minimum";
+
+                case Scheduling.LimitKind.Maximum:
+                    return "Maximum";
+
+                default:
+                    return "";
+            }
+        }
+
+
+        internal static string DirectionName(bool isMinimization)
+        {
+            return (isMinimization) ? "Minimum" : "Maximum";
+
+        }
+    }
+}
+namespace Scheduling
+{
+    /// <summary>
+    /// Holds all unique soft constraint specifications to a given planning.
+    /// </summary>
+    internal class PatternBuilder
+    {
+        private Schedule schedule;
+
+        private bool weightsSaved;
+
+        internal System.Collections.Generic.List<ConstraintModel.ConstraintGroup> Groups = new System.Collections.Generic.List<ConstraintModel.ConstraintGroup>();
+
+        internal Scheduling.PatternGroup[] Patterns = new PatternGroup[0];
+
+        /// <summary>
+        /// Maps each distinct weighted cost to its first instance, so inputs with equal value,
+        /// weight, function and objective share one object and a re-weighting in ApplyWeights
+        /// reaches every pattern that uses it.
+        /// </summary>
+        private System.Collections.Generic.Dictionary<WeightedCost, WeightedCost> costs = new System.Collections.Generic.Dictionary<WeightedCost, WeightedCost>();
+
+        private System.Collections.Generic.List<System.ValueTuple<WeightedCost, double>> savedWeights;
+
+        /// <summary>
+        /// Initializes a new instance of the PatternBuilder class.
+        /// </summary>
+        /// <param name="schedule">The schedule.</param>
+        internal PatternBuilder(Schedule schedule)
+        {
+            this.schedule = schedule;
+        }
+
+        internal void Build()
+        {
+            // Starts from an empty pattern list; patterns from an earlier Build are discarded, not
+            // merged.
+            Patterns = new PatternGroup[0];
+            PatternIndex clvContextNrDict = new PatternIndex();
+            System.Collections.Generic.Dictionary<PatternBuilder.PatternKey, PatternBuilder.PatternKey> dict;
+            foreach (ConstraintModel.ConstraintGroup i in this.Groups) {
+                int w = i.Slot;
+
+                foreach (Scheduling.ConstraintInput j in i.Inputs) {
+                    Scheduling.PatternGroup df = GetOrCreatePattern(j, clvContextNrDict);
+                    WeightedCost objectiveID = new WeightedCost(j.Value, j.Kind, j.Weight, j.Objective, j.Label);
+                    WeightedCost objectiveID2;
+
+                    // Reuses an equal existing cost instead of the new one. Because the hash
+                    // covers Weight, costs must not be re-weighted while this lookup is in use.
+                    if ((!this.costs.TryGetValue(objectiveID, out objectiveID2))) {
+                        objectiveID2 = objectiveID;
+                        this.costs.Add(objectiveID2, objectiveID2);
+                    }
+
+                    df.SetSlot(objectiveID2, w);
+                    this.schedule.UpdateMinMaxHours(j.Weight);
+
+                }
+            }
+            // Sorting assigns each pattern its Index in the order set by CompareTo; Index must be
+            // read only after Build finishes.
+            if ((this.Patterns.Length > 0)) {
+                System.Array.Sort<Scheduling.PatternGroup>(this.Patterns);
+                for (int i = 0; (i < Patterns.Length); i++) {
+                    Patterns[i].Index = i;
+                }
+            }
+            dict = new System.Collections.Generic.Dictionary<PatternBuilder.PatternKey, PatternBuilder.PatternKey>();
+            for (int iDictArray = 0; (iDictArray < this.Patterns.Length); iDictArray++) {
+                Scheduling.PatternGroup df = this.Patterns[iDictArray];
+                for (int objNr = 0; (objNr < df.Slots.Length); objNr++) {
+                    WeightedCost[] value = df.Slots[objNr];
+                    if ((value != null)) {
+                        PatternBuilder.PatternKey tempKey = new PatternBuilder.PatternKey(value);
+                        PatternBuilder.PatternKey tempValue;
+                        dict.TryGetValue(tempKey, out tempValue);
+                        if ((tempValue != null)) {
+                            // Replaces this slot's array with an equal earlier one, so patterns
+                            // with the same cost set share a single array.
+                            df.Slots[objNr] = tempValue.Items;
+                        } else {
+                            // Caps the number of distinct slot sets remembered at 100; sets seen
+                            // after that keep their own arrays, which is still correct, just
+                            // without sharing.
+                            if ((dict.Count < 100)) {
+                                dict.Add(tempKey, tempKey);
+                            }
+                        }
+                    }
+                }
+            }
+            // Drops the inputs once folded into patterns, so a second Build call finds no groups
+            // and ends with an empty Patterns array.
+            this.Groups = new System.Collections.Generic.List<ConstraintModel.ConstraintGroup>(0);
+        }
+
+        /// <summary>
+        /// Shift inputs use the task Id and Day inputs the task-group Index as their id; any other
+        /// group kind uses 0. A pattern is reused when id, kind, scope, key and filter all match.
+        /// </summary>
+        private PatternGroup GetOrCreatePattern(ConstraintInput input, PatternIndex index)
+        {
+            int id = 0;
+            if ((input.Group == PatternGroup.GroupKind.Shift)) {
+                id = this.schedule.FindTask(input.TargetName).Id;
+            } else if ((input.Group == PatternGroup.GroupKind.Day)) {
+                id = this.schedule.FindTaskGroup(input.TargetName).Index;
+            }
+            PatternGroup existing = index.Find(input, id);
+            if ((existing != null)) {
+                return existing;
+            }
+            PatternGroup created = new PatternGroup(this.schedule, input.Group, id, input.Filter);
+            created.Key = input.Key;
+            created.Scope = input.Scope;
+            ConstraintModel.ArrayHelper.Add<PatternGroup>(ref this.Patterns, created);
+            index.Add(created, id);
+            return created;
+        }
+
+        private class PatternIndex
+        {
+            private System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>>> byId = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>>>();
+
+            internal Scheduling.PatternGroup Find(Scheduling.ConstraintInput input, int id)
+            {
+                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> df;
+
+                this.byId.TryGetValue(id, out df);
+                if ((df == null)) {
+                    return null;
+                }
+                System.Collections.Generic.List<Scheduling.PatternGroup> list;
+                df.TryGetValue(input.Group, out list);
+                if ((list == null)) {
+                    return null;
+                }
+                for (int i = 0; (i < list.Count); i++) {
+                    Scheduling.PatternGroup df2 = list[i];
+                    // Key is compared with ordinal string equality here, while CompareTo orders
+                    // keys culture-sensitively.
+                    if (((df2.Scope == input.Scope) && ((df2.Key == input.Key) && df2.MatchesFilter(input.Filter)))) {
+                        return df2;
+                    }
+                }
+                return null;
+            }
+
+            internal void Add(Scheduling.PatternGroup value, int id)
+            {
+                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> df;
+
+                this.byId.TryGetValue(id, out df);
+                if ((df == null)) {
+                    df = new System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>>();
+                    this.byId.Add(id, df);
+                }
+                System.Collections.Generic.List<Scheduling.PatternGroup> list;
+                df.TryGetValue(value.Kind, out list);
+                if ((list == null)) {
+                    list = new System.Collections.Generic.List<Scheduling.PatternGroup>();
+                    df.Add(value.Kind, list);
+                }
+                list.Add(value);
+            }
+        }
+
+        /// <summary>
+        /// A key over a set of shared weighted costs, independent of their order.
+        /// </summary>
+        internal class PatternKey
+        {
+            private bool sorted;
+
+            internal Scheduling.WeightedCost[] Items;
+
+            private readonly int hash;
+
+            private void Sort()
+            {
+                if ((this.sorted)) {
+                    return;
+                }
+                
+                // insertion sort
+                for (int i = 1; (i < this.Items.Length); i++) {
+                    Scheduling.WeightedCost df = this.Items[i];
+                    int j = (i - 1);
+                        
+                    // Orders by hash code only, so two distinct costs with equal hashes can end up
+                    // in a different order in each key and make equal sets compare unequal; that
+                    // only costs a missed sharing, never a wrong merge.
+                    while ((j >= 0 && (this.Items[j].GetHashCode() > df.GetHashCode()))) {
+                        this.Items[(j + 1)] = this.Items[j];
+                        j = (j - 1);
+                    }
+                    this.Items[(j + 1)] = df;
+                }
+                this.sorted = true;
+            }
+
+            public PatternKey(Scheduling.WeightedCost[] other)
+            {
+                this.Items = other;
+                this.hash = 1;
+                
+                // hashcode calc.
+                for (int i = 0; (i < other.Length); i++) {
+                    // Multiplying per-item terms makes the hash independent of item order,
+                    // matching Equals, which sorts before comparing. Overflow wraps silently under
+                    // default unchecked arithmetic, which only weakens the hash.
+                    this.hash *= (0x6A09E667 + (2 * other[i].GetHashCode()));
+                }
+            }
+
+            
+            public override int GetHashCode()
+            {
+                return hash;
+            }
+
+            public override bool Equals(object obj)
+            {
+                if (((obj == null) || (GetType() != obj.GetType()))) {
+                    return false;
+                }
+                Scheduling.PatternBuilder.PatternKey other2 = (PatternBuilder.PatternKey)obj;
+
+                if ((other2.Items.Length != this.Items.Length)) {
+                    return false;
+                }
+
+                // Sorting rearranges the Items array in place, and that array may be the same one
+                // stored in a pattern slot, so slot contents can change order after a lookup.
+                other2.Sort();
+                Sort();
+                
+                for (int i = 0; (i < this.Items.Length); i++) {
+                    // Compares by reference, which works because Build gives equal costs one
+                    // shared instance through the costs dictionary.
+                    if (((object)other2.Items[i] != (object)this.Items[i])) {
+                        return false;
+                    }
+                }
+
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The first call snapshots every shared cost's current weight; later calls reuse that
+        /// first snapshot, so RestoreWeights always goes back to the weights from before the first
+        /// call. Any objective other than Minimum is treated as maximum.
+        /// </summary>
+        internal void ApplyWeights(bool changeMinObj, double newMinWeight, bool changeMaxObj, double newMaxWeight)
+        {
+            if ((this.weightsSaved == false)) {
+                this.savedWeights = new System.Collections.Generic.List<System.ValueTuple<WeightedCost, double>>(this.costs.Count);
+                foreach (System.Collections.Generic.KeyValuePair<Scheduling.WeightedCost, Scheduling.WeightedCost> kvp in this.costs) {
+                    this.savedWeights.Add(new System.ValueTuple<WeightedCost, double>(kvp.Key, kvp.Key.Weight));
+                }
+                this.weightsSaved = true;
+            }
+            foreach (System.ValueTuple<WeightedCost, double> tupleDEP in this.savedWeights) {
+                Scheduling.WeightedCost item = tupleDEP.Item1;
+                if ((item.Objective == Scheduling.LimitKind.Minimum)) {
+                    if ((changeMinObj == true)) {
+                        // Changing Weight after construction leaves the stored hash stale, so the
+                        // costs dictionary cannot reliably find these entries until the weights
+                        // are restored.
+                        item.Weight = newMinWeight;
+                    }
+                } else {
+                    if ((changeMaxObj == true)) {
+                        item.Weight = newMaxWeight;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Needs ApplyWeights to have run at least once, because savedWeights is null before that
+        /// and this loop would throw.
+        /// </summary>
+        internal void RestoreWeights()
+        {
+            foreach (System.ValueTuple<WeightedCost, double> tupleDEP in this.savedWeights) {
+                Scheduling.WeightedCost item = tupleDEP.Item1;
+                double weight = tupleDEP.Item2;
+                item.Weight = weight;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Holds the offset, dates and slot range of a period.
+    /// </summary>
+    internal class PeriodWindow
+    {
+        private int offset;
+
+        internal int Offset()
+        {
+            return this.offset;
+        }
+
+        private System.DateTime endDate;
+
+        internal System.DateTime EndDate()
+        {
+            return this.endDate;
+        }
+
+        private System.DateTime startDate;
+
+        internal System.DateTime StartDate()
+        {
+            return this.startDate;
+        }
+
+        private int length;
+
+        internal int Length()
+        {
+            return this.length;
+        }
+
+        internal int StartIndex;
+
+        internal int Lead;
+
+        internal int Trail;
+
+        /// <summary>
+        /// Gets the index of the last slot of this period.
+        /// </summary>
+        internal int EndIndex()
+        {
+            // For example, StartIndex 10 with length 7 gives 16, since the end is inclusive.
+            return ((this.StartIndex + this.length) - 1);
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the PeriodWindow class.
+        /// </summary>
+        internal PeriodWindow(int offset, System.DateTime startDate, System.DateTime endDate, int length)
+        {
+            this.offset = offset;
+            this.startDate = startDate;
+            this.endDate = endDate;
+            this.length = length;
+        }
+    }
+}
+namespace Scheduling
+{
+    internal class WeightedCost
+    {
+        private int hash;
+
+        /// <summary>
+        /// Gets the cost of the given number according to the penalty function and weight.
+        /// </summary>
+        internal double Cost(double number)
+        {
+            // Examples: number 3 with weight 10 gives 30 for Linear, 90 for Quadratic and 10 for
+            // Constant. Any other function gives 0.
+            switch (Function) {
+                case Scheduling.PenaltyFunction.Linear:
+                    return (number * this.Weight);
+                case Scheduling.PenaltyFunction.Quadratic:
+                    return (number * number * this.Weight);
+                case Scheduling.PenaltyFunction.Constant:
+                    return this.Weight;
+            }
+            return 0;
+        }
+
+        internal double Weight = 1000d;
+
+        /// <summary>
+        /// The name argument is never stored; Name remains null.
+        /// </summary>
+        internal WeightedCost(double value, PenaltyFunction function, double weight, Scheduling.LimitKind objective, string name)
+        {
+            Value = value;
+            Function = function;
+            Weight = weight;
+            Objective = objective;
+            hash = 17;
+            this.hash = ((this.hash * 23) + Value.GetHashCode());
+            this.hash = ((this.hash * 23) + Objective.GetHashCode());
+            // The hash includes Weight and Value but not Name, matching SameAs, so costs that
+            // differ only in Name count as the same cost.
+            this.hash = ((this.hash * 23) + Weight.GetHashCode());
+            this.hash = ((this.hash * 23) + Function.GetHashCode());
+        }
+
+        internal Scheduling.PenaltyFunction Function;
+
+        internal Scheduling.LimitKind Objective;
+
+        internal string Name;
+
+        internal double Value;
+
+        public override int GetHashCode()
+        {
+            return this.hash;
+        }
+
+        public override bool Equals(object b)
+        {
+
+            if (ReferenceEquals(null, b)) return false;
+            if (ReferenceEquals(this, b)) return true;
+            if (b.GetType() != this.GetType()) return false;
+            return SameAs((WeightedCost)b);
+        }
+
+        internal bool SameAs(WeightedCost other)
+        {
+            if ((other == null)) {
+                return false;
+            }
+
+            if ((this.Value != other.Value)) {
+                return false;
+            }
+
+            // Uses exact floating-point equality, unlike the tolerance used by
+            // ConstraintRule.SameAs, so it stays consistent with the hash.
+            if ((this.Weight != other.Weight)) {
+                return false;
+            }
+
+            if ((this.Function != other.Function)) {
+                return false;
+            }
+
+            if ((this.Objective != other.Objective)) {
+                return false;
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Scheduling {
+	internal class Results {
+		internal double[][] Values;
+		internal DayState State;
+
+
+
+		internal Results(PatternGroup group) {
+			WeightedCost[][] slots = group.Slots;
+			this.Values = new double[slots.Length][];
+			for (int i = 0; i < slots.Length; i++) {
+				WeightedCost[] array = slots[i];
+				// A null slot array leaves its row null in Values.
+				if (array != null) {
+					this.Values[i] = new double[array.Length];
+				}
+			}
+		}
+	}
+}

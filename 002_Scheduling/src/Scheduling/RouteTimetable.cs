@@ -1,0 +1,108 @@
+using System;
+using System.Text;
+
+namespace Scheduling
+{
+    public class RouteTimetable
+    {
+        private int offset;
+        private EvaluationContext context;
+        // Ｈパターン
+        private Sequence forwardSequence;
+        private EvaluationContext returnContext;
+        // Ｓパターン
+        private Sequence returnSequence;
+
+        internal RouteTimetable(int offset, EvaluationContext context, Sequence forwardSequence, EvaluationContext returnContext, Sequence returnSequence)
+        {
+            this.offset = offset;
+            this.context = context;
+            this.forwardSequence = forwardSequence;
+            this.returnContext = returnContext;
+            this.returnSequence = returnSequence;
+        }
+
+        // Ｈパターンがあるか
+        public bool HasForward()
+        {
+            return forwardSequence != null;
+        }
+
+        // Ｓパターンがあるか
+        public bool HasReturn()
+        {
+            return returnSequence != null;
+        }
+
+        // 便名
+        public string RouteName()
+        {
+            // Route name of the forward context. The return context is not used here.
+            return context.Vy.A();
+        }
+
+        // 発時刻
+        public DateTime ServiceDate()
+        {
+            // The date is looked up by the day offset this timetable was built with.
+            return context.A().A().GetDayDate(offset);
+        }
+
+        // 旅行idx
+        public int Offset()
+        {
+            return offset;
+        }
+
+        // Ｈパターン文字列
+        public string ForwardSchedule()
+        {
+            return FormatSequence(forwardSequence);
+        }
+
+        // Ｓパターン文字列
+        public string ReturnSchedule()
+        {
+            return FormatSequence(returnSequence);
+        }
+
+        // パターンを文字列に変換
+        private string FormatSequence(Sequence sequence)
+        {
+            if (sequence == null)
+            {
+                return string.Empty;
+            }
+            // Both the slot times and the slot length come from this one schedule, so the printed
+            // times and minutes use the same slot grid.
+            Schedule schedule = context.A().A();
+            StringBuilder builder = new StringBuilder();
+            for (int segmentIndex = 0; segmentIndex < sequence.Segments.Count; segmentIndex++)
+            {
+                Block block = sequence.Segments[segmentIndex];
+                if (segmentIndex > 0)
+                {
+                    builder.Append("\t");
+                }
+                // The time runs on from the block's start slot. Each assignment starts where the
+                // previous one ended.
+                int slot = block.WI;
+                for (int assignmentIndex = 0; assignmentIndex < block.WH.Count; assignmentIndex++)
+                {
+                    Assignment assignment = block.WH[assignmentIndex];
+                    string time = schedule.GetSlotTime(slot).ToString("HH:mm");
+                    if (assignmentIndex > 0)
+                    {
+                        builder.Append("|");
+                    }
+                    // Minutes are slot counts times SlotMinutes. For example, WK 2 with 15-minute
+                    // slots prints "30m".
+                    builder.Append(time + "," + schedule.GetTask(assignment.Wj).vt + "," + (assignment.WK * schedule.SlotMinutes).ToString() + "m");
+                    // For example, a block at slot 4 with WK 2 puts the next assignment at slot 6.
+                    slot += assignment.WK;
+                }
+            }
+            return builder.ToString();
+        }
+    }
+}

@@ -1,0 +1,472 @@
+using System;
+using System.Collections.Generic;
+
+namespace Scheduling
+{
+    /// <summary>
+    /// Reads totals and uncovered-rule rows from a solved roster. The lookups by name are cached
+    /// per analyzer, so replacing the solution leaves stale cache entries behind.
+    /// </summary>
+    public class ScheduleAnalyzer
+    {
+        private Schedule2 solution;
+
+        internal Schedule Problem()
+        {
+            return this.Solution().GetProblem();
+        }
+        internal Schedule2 Solution()
+        {
+            return this.solution;
+        }
+        internal void Solution(Schedule2 value)
+        {
+            this.solution = value;
+        }
+
+        private Dictionary<string, Evaluation[]> shiftTermCache = new Dictionary<string, Evaluation[]>();
+        private Dictionary<string, ConstraintPenalty[]> breakTermCache = new Dictionary<string, ConstraintPenalty[]>();
+        private Dictionary<string, AssignmentTally[]> spanTermCache = new Dictionary<string, AssignmentTally[]>();
+        internal bool CoversEnabled = true;
+
+        internal ScheduleAnalyzer(Schedule2 value)
+        {
+            this.Solution(value);
+        }
+        public bool IsFeasible()
+        {
+            return this.Solution().IsLocked();
+        }
+        /// <summary>
+        /// Finds the shift terms whose constraint name matches exactly, using an ordinal
+        /// comparison. An empty result is cached as an empty array, so the search runs only once
+        /// per name.
+        /// </summary>
+        private Evaluation[] GetShiftTerms(string name)
+        {
+            Evaluation[] terms = null;
+            this.shiftTermCache.TryGetValue(name, out terms);
+            if (terms == null)
+            {
+                List<Evaluation> matches = new List<Evaluation>();
+                for (int i = 0; i < this.Solution().ShiftTerms.Length; i++)
+                {
+                    Evaluation term = this.Solution().ShiftTerms[i];
+                    Constraints.IndexSpanConstraint constraint = term.Source;
+                    if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
+                    {
+                        matches.Add(term);
+                    }
+                }
+                terms = matches.ToArray();
+                this.shiftTermCache.Add(name, terms);
+            }
+            return terms;
+        }
+        /// <summary>
+        /// Same caching as the shift terms, applied to break terms.
+        /// </summary>
+        private ConstraintPenalty[] GetBreakTerms(string name)
+        {
+            ConstraintPenalty[] terms = null;
+            this.breakTermCache.TryGetValue(name, out terms);
+            if (terms == null)
+            {
+                List<ConstraintPenalty> matches = new List<ConstraintPenalty>();
+                for (int i = 0; i < this.Solution().BreakTerms.Length; i++)
+                {
+                    ConstraintPenalty term = this.Solution().BreakTerms[i];
+                    Constraints.DaySpanConstraint constraint = term.Constraint;
+                    if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
+                    {
+                        matches.Add(term);
+                    }
+                }
+                terms = matches.ToArray();
+                this.breakTermCache.Add(name, terms);
+            }
+            return terms;
+        }
+        /// <summary>
+        /// Same caching as the shift terms, applied to span terms.
+        /// </summary>
+        private AssignmentTally[] GetSpanTerms(string name)
+        {
+            AssignmentTally[] terms = null;
+            this.spanTermCache.TryGetValue(name, out terms);
+            if (terms == null)
+            {
+                List<AssignmentTally> matches = new List<AssignmentTally>();
+                for (int i = 0; i < this.Solution().SpanTerms.Length; i++)
+                {
+                    AssignmentTally term = this.Solution().SpanTerms[i];
+                    Constraints.ConsecutiveTasksConstraint constraint = term.Constraint;
+                    if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
+                    {
+                        matches.Add(term);
+                    }
+                }
+                terms = matches.ToArray();
+                this.spanTermCache.Add(name, terms);
+            }
+            return terms;
+        }
+
+        /// <summary>
+        /// Totals come from the solution object; this class only adds the parts together.
+        /// </summary>
+        public double TotalCost()
+        {
+            return this.Solution().CostTotal() + this.Solution().PenaltyTotal();
+        }
+        public double TotalPenalty()
+        {
+            return this.Solution().PrimaryCost + this.Solution().PrimaryPenalty;
+        }
+        public double TotalBonus()
+        {
+            return this.Solution().SecondaryCost + this.Solution().SecondaryPenalty;
+        }
+        public string Summary()
+        {
+            return this.Solution().ExportXml(false);
+        }
+        /// <summary>
+        /// Sums the target weights of the named constraints and of the matching pattern groups,
+        /// then scales by the slot length in minutes. A null name gives 0.
+        /// </summary>
+        public double CostOf(string name)
+        {
+            if (name == null)
+            {
+                return 0.0;
+            }
+            double total = 0.0;
+            if (this.Solution().HasShiftCoverage)
+            {
+                foreach (Evaluation term in this.GetShiftTerms(name))
+                {
+                    Constraints.IndexSpanConstraint constraint = term.Source;
+                    total += constraint.Weight3;
+                }
+            }
+            if (this.Solution().HasBreakCoverage)
+            {
+                foreach (ConstraintPenalty term in this.GetBreakTerms(name))
+                {
+                    Constraints.DaySpanConstraint constraint = term.Constraint;
+                    total += constraint.Weight2;
+                }
+            }
+            if (this.Solution().HasSpanCoverage)
+            {
+                foreach (AssignmentTally tally in this.GetSpanTerms(name))
+                {
+                    Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
+                    total += constraint.Weight4;
+                }
+            }
+            // Slot costs are counted for every slot of each matching group, whatever the
+            // shortfall.
+            for (int r = 0; r < this.Solution().GetProblem().Constraints.tU.Length; r++)
+            {
+                PatternGroup group = this.Solution().GetProblem().Constraints.tU[r];
+                if (group.MatchesFilter(name))
+                {
+                    double[] demand = this.Solution().DemandRows[r].State.td;
+                    for (int slot = 0; slot < demand.Length; slot++)
+                    {
+                        WeightedCost[] costs = group.Slots[slot];
+                        if (costs != null)
+                        {
+                            for (int k = 0; k < costs.Length; k++)
+                            {
+                                double value = costs[k].Value;
+                                total += value;
+                            }
+                        }
+                    }
+                }
+            }
+            // For example, a weight total of 3 with 15-minute slots gives 45.
+            return total * this.Solution().GetProblem().SlotMinutes;
+        }
+        /// <summary>
+        /// Adds the distance between target and actual, but only for terms whose shortfall is above
+        /// tolerance. The result is scaled by the slot minutes.
+        /// </summary>
+        public double PenaltyOf(string name)
+        {
+            if (name == null)
+            {
+                return 0.0;
+            }
+            double total = 0.0;
+            if (this.Solution().HasShiftCoverage)
+            {
+                foreach (Evaluation term in this.GetShiftTerms(name))
+                {
+                    Constraints.IndexSpanConstraint constraint = term.Source;
+                    if (Tolerance.IsGreater(term.Cost, 0.0))
+                    {
+                        double actual = term.Penalty;
+                        double deviation = Tolerance.Abs(constraint.Weight3 - actual);
+                        total += deviation;
+                    }
+                }
+            }
+            if (this.Solution().HasBreakCoverage)
+            {
+                foreach (ConstraintPenalty term in this.GetBreakTerms(name))
+                {
+                    Constraints.DaySpanConstraint constraint = term.Constraint;
+                    if (Tolerance.IsGreater(term.Penalty, 0.0))
+                    {
+                        double actual = term.Limit;
+                        double deviation = Tolerance.Abs(constraint.Weight2 - actual);
+                        total += deviation;
+                    }
+                }
+            }
+            if (this.Solution().HasSpanCoverage)
+            {
+                foreach (AssignmentTally tally in this.GetSpanTerms(name))
+                {
+                    Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
+                    if (Tolerance.IsGreater(tally.TotalWeight, 0.0))
+                    {
+                        // The actual value for a span term is the longest run count among its
+                        // entries.
+                        int longest = 0;
+                        foreach (AssignmentTally.TallyEntry entry in tally.Entries)
+                        {
+                            if (entry.Count > longest)
+                            {
+                                longest = entry.Count;
+                            }
+                        }
+                        double actual = longest;
+                        double deviation = Tolerance.Abs(constraint.Weight4 - actual);
+                        total += deviation;
+                    }
+                }
+            }
+            for (int r = 0; r < this.Solution().GetProblem().Constraints.tU.Length; r++)
+            {
+                PatternGroup group = this.Solution().GetProblem().Constraints.tU[r];
+                if (group.MatchesFilter(name))
+                {
+                    Results results = this.Solution().DemandRows[r];
+                    double[] demand = results.State.td;
+                    for (int slot = 0; slot < demand.Length; slot++)
+                    {
+                        WeightedCost[] costs = group.Slots[slot];
+                        if (costs != null)
+                        {
+                            for (int k = 0; k < costs.Length; k++)
+                            {
+                                // Only slots with a positive shortfall count, and each adds the
+                                // absolute difference between the target value and the demand.
+                                if (Tolerance.IsGreater(results.Values[slot][k], 0.0))
+                                {
+                                    WeightedCost cost = costs[k];
+                                    double actual = demand[slot];
+                                    double deviation = Tolerance.Abs(cost.Value - actual);
+                                    total += deviation;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            return total * this.Solution().GetProblem().SlotMinutes;
+        }
+        /// <summary>
+        /// Sums every employee's sequence value for each day; a day with no sequence adds nothing.
+        /// </summary>
+        public double TotalValue()
+        {
+            double total = 0.0;
+            int slotMinutes = this.Solution().GetProblem().SlotMinutes;
+            for (int i = 0; i < this.Solution().Employees.Length; i++)
+            {
+                EvaluationContext employee = this.Solution().Employees[i];
+                for (int day = 0; day < this.Solution().GetProblem().DayCount; day++)
+                {
+                    Sequence sequence = employee.Vu[day];
+                    if (sequence != null)
+                    {
+                        total += sequence.ComputeValue(slotMinutes, employee.Vy);
+                    }
+                }
+            }
+            return total;
+        }
+        public string[] PeriodLabels()
+        {
+            string[] labels = new string[this.Solution().Employees.Length];
+            for (int i = 0; i < labels.Length; i++)
+            {
+                labels[i] = this.Solution().Employees[i].Vy.A();
+            }
+            return labels;
+        }
+        /// <summary>
+        /// Returns null for an unknown employee. Summaries are collected only when covers are
+        /// enabled.
+        /// </summary>
+        public ConstraintReport GetRosterView(string name)
+        {
+            EvaluationContext employee = this.Solution().FindEmployee(name);
+            if (employee == null)
+            {
+                return null;
+            }
+            ConstraintReport report = new ConstraintReport(employee);
+            if (this.CoversEnabled)
+            {
+                report.CollectSummaries();
+            }
+            return report;
+        }
+        /// <summary>
+        /// One report row per unmet rule, of four kinds: per slot, over several periods, by day,
+        /// and by consecutive run. Only amounts above tolerance produce a row.
+        /// </summary>
+        public ScheduleEntry[] BuildCoverRows()
+        {
+            if (!this.CoversEnabled)
+            {
+                return new ScheduleEntry[0];
+            }
+            List<ScheduleEntry> rows = new List<ScheduleEntry>();
+            Schedule problem = this.Solution().GetProblem();
+            for (int i = 0; i < problem.Constraints.tU.Length; i++)
+            {
+                PatternGroup group = problem.Constraints.tU[i];
+                Results results = this.Solution().DemandRows[i];
+                double[] demand = results.State.td;
+                for (int slot = 0; slot < demand.Length; slot++)
+                {
+                    WeightedCost[] costs = group.Slots[slot];
+                    if (costs != null)
+                    {
+                        for (int k = 0; k < costs.Length; k++)
+                        {
+                            WeightedCost cost = costs[k];
+                            double shortfall = results.Values[slot][k];
+                            if (Tolerance.IsGreater(shortfall, 0.0))
+                            {
+                                List<ScheduleEntry> target = rows;
+                                ScheduleEntry row = new ScheduleEntry();
+                                row.SetTitle("Cover");
+                                row.SetCapacity(shortfall);
+                                row.SetDepartment(Schedule.FormatNumber(demand[slot]));
+                                row.SetOwner(Schedule.FormatNumber(cost.Value));
+                                row.SetComment(Schedule.GetObjectiveName(cost.Objective));
+                                row.SetLocation(problem.GetRequirementName(group.Scope, group.Key));
+                                row.SetCategory(problem.GetRequirementTargetName(group.Kind, group.Id));
+                                row.SetStartDate(problem.GetSlotTime(slot));
+                                // A slot row ends at the start of the next slot, so the last slot
+                                // needs the time of slot count.
+                                row.SetEndDate(problem.GetSlotTime(slot + 1));
+                                row.SetMinHours(cost.Weight);
+                                row.SetNotes(Schedule.GetCostKindName(cost.Function));
+                                row.SetDescription(cost.Name);
+                                target.Add(row);
+                            }
+                        }
+                    }
+                }
+            }
+            for (int i = 0; i < this.Solution().ShiftTerms.Length; i++)
+            {
+                Evaluation term = this.Solution().ShiftTerms[i];
+                Constraints.IndexSpanConstraint constraint = term.Source;
+                if (Tolerance.IsGreater(term.Cost, 0.0))
+                {
+                    List<ScheduleEntry> target = rows;
+                    ScheduleEntry row = new ScheduleEntry();
+                    row.SetTitle("CoverMultiPeriod");
+                    row.SetCapacity(term.Cost);
+                    row.SetDepartment(Schedule.FormatNumber(term.Penalty));
+                    row.SetOwner(Schedule.FormatNumber(constraint.Weight3));
+                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind3, constraint.Target));
+                    row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
+                    row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
+                    row.SetMinHours(constraint.Weight);
+                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetDescription(constraint.Label3);
+                    target.Add(row);
+                }
+            }
+            for (int i = 0; i < this.Solution().BreakTerms.Length; i++)
+            {
+                ConstraintPenalty term = this.Solution().BreakTerms[i];
+                Constraints.DaySpanConstraint constraint = term.Constraint;
+                if (Tolerance.IsGreater(term.Penalty, 0.0))
+                {
+                    List<ScheduleEntry> target = rows;
+                    ScheduleEntry row = new ScheduleEntry();
+                    row.SetTitle("CoverMultiPeriodByDay");
+                    row.SetCapacity(term.Penalty);
+                    row.SetDepartment(Schedule.FormatNumber(term.Limit));
+                    row.SetOwner(Schedule.FormatNumber(constraint.Weight2));
+                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind2, constraint.Target));
+                    row.SetStartDate(problem.GetDayDate(constraint.StartDay));
+                    row.SetEndDate(problem.GetDayDate(constraint.EndDay));
+                    row.SetMinHours(constraint.Weight);
+                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetDescription(constraint.Label2);
+                    target.Add(row);
+                }
+            }
+            for (int i = 0; i < this.Solution().SpanTerms.Length; i++)
+            {
+                AssignmentTally tally = this.Solution().SpanTerms[i];
+                Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
+                if (Tolerance.IsGreater(tally.TotalWeight, 0.0))
+                {
+                    // For consecutive rules, the row shows the longest run when Objective is 0 and
+                    // the shortest otherwise.
+                    int lowest = tally.Entries.Count > 0 ? tally.Entries[0].Count : 0;
+                    int highest = lowest;
+                    // The else-if is enough, because a count below lowest can never also be above
+                    // highest.
+                    for (int j = 1; j < tally.Entries.Count; j++)
+                    {
+                        int count = tally.Entries[j].Count;
+                        if (count < lowest)
+                        {
+                            lowest = count;
+                        }
+                        else if (count > highest)
+                        {
+                            highest = count;
+                        }
+                    }
+                    List<ScheduleEntry> target = rows;
+                    ScheduleEntry row = new ScheduleEntry();
+                    row.SetTitle("CoverMultiPeriodConsecutive");
+                    row.SetCapacity(tally.TotalWeight);
+                    row.SetDepartment((constraint.Objective == 0 ? highest : lowest).ToString());
+                    row.SetOwner(Schedule.FormatNumber(constraint.Weight4));
+                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind4, constraint.Target));
+                    row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
+                    row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
+                    row.SetMinHours(constraint.Weight);
+                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetDescription(constraint.Label4);
+                    target.Add(row);
+                }
+            }
+            return rows.ToArray();
+        }
+    }
+}

@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+
+namespace Scheduling
+{
+    /// <summary>
+    /// One worked sequence for a day, made of one or more blocks in order. Start, length and end
+    /// all read the first and last block, so Segments must never be empty.
+    /// </summary>
+    class Sequence
+    {
+        internal string Label;
+        internal int Offset;
+        internal DaySlot Days;
+        internal double Weight;
+        internal List<Block> Segments;
+        internal CoverMode Mode;
+        internal bool IsLocked;
+
+        internal int Start()
+        {
+            return this.Segments[0].WI;
+        }
+        /// <summary>
+        /// For several blocks the length runs from the start of the first to the end of the last,
+        /// gaps included. Blocks starting at 10 (len 4) and 20 (len 3) give 20+3-10 = 13.
+        /// </summary>
+        internal int Length()
+        {
+            if (this.Segments.Count == 1)
+            {
+                return this.Segments[0].Wi;
+            }
+            else
+            {
+                Block last = this.Segments[this.Segments.Count - 1];
+                return last.WI + last.Wi - this.Segments[0].WI;
+            }
+        }
+        internal bool HasMultipleSegments()
+        {
+            return this.Segments.Count > 1;
+        }
+        /// <summary>
+        /// The end is inclusive: a last block starting at 20 with length 3 ends at slot 22.
+        /// </summary>
+        internal int End()
+        {
+            Block last = this.Segments[this.Segments.Count - 1];
+            return last.WI + last.Wi - 1;
+        }
+        internal Sequence(int offset, double weight, DaySlot days, int capacity, CoverMode mode, bool isLocked, string label = null)
+        {
+            this.Label = label;
+            this.Offset = offset;
+            this.Weight = weight;
+            this.Days = days;
+            this.Mode = mode;
+            this.IsLocked = isLocked;
+            this.Segments = new List<Block>(capacity);
+        }
+        /// <summary>
+        /// Deep copy: each block is copied through A(), so editing the clone's segments leaves this
+        /// sequence untouched.
+        /// </summary>
+        internal Sequence Clone()
+        {
+            Sequence copy = new Sequence(this.Offset, this.Weight, this.Days, this.Segments.Count, this.Mode, this.IsLocked, this.Label);
+            List<Block> segments = new List<Block>(this.Segments.Count);
+            foreach (Block segment in this.Segments)
+            {
+                segments.Add(segment.A());
+            }
+            copy.SetSegments(segments);
+            return copy;
+        }
+        /// <summary>
+        /// Days is derived from the schedule after the segments are set, because GetShiftBounds
+        /// needs the start and length they provide.
+        /// </summary>
+        internal static Sequence Create(List<Block> segments, int offset, Schedule schedule)
+        {
+            Sequence sequence = new Sequence(offset, 0.0, DaySlot.Empty, segments.Count, CoverMode.Vd, true);
+            sequence.SetSegments(segments);
+            sequence.Days = schedule.GetShiftBounds(sequence.Start(), sequence.Length(), offset);
+            return sequence;
+        }
+
+        internal static bool AreEqual(Sequence first, Sequence second)
+        {
+            if (first == null && second == null)
+            {
+                return true;
+            }
+            if (first == null || second == null)
+            {
+                return false;
+            }
+            return first.IsEqualTo(second);
+        }
+        /// <summary>
+        /// Cheap scalar checks run before the per-block assignment comparison. Weight, label, mode
+        /// and lock state are not compared.
+        /// </summary>
+        private bool IsEqualTo(Sequence other)
+        {
+            if (other == null)
+            {
+                return false;
+            }
+            if (this.Offset != other.Offset)
+            {
+                return false;
+            }
+            if (Length() != other.Length())
+            {
+                return false;
+            }
+            if (Start() != other.Start())
+            {
+                return false;
+            }
+            if (!DaySlot.SameIndex(this.Days, other.Days))
+            {
+                return false;
+            }
+            if (this.Segments.Count != other.Segments.Count)
+            {
+                return false;
+            }
+            for (int i = 0; i < this.Segments.Count; i++)
+            {
+                Block mine = this.Segments[i];
+                Block theirs = other.Segments[i];
+                if (!this.AssignmentsEqual(mine.WH, theirs.WH))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+        /// <summary>
+        /// Order matters here: the same assignments in a different order count as unequal.
+        /// </summary>
+        private bool AssignmentsEqual(List<Assignment> first, List<Assignment> second)
+        {
+            if (first == null && second == null)
+            {
+                return true;
+            }
+            if (first == null || second == null)
+            {
+                return false;
+            }
+            if (first.Count != second.Count)
+            {
+                return false;
+            }
+            for (int i = 0; i < first.Count; i++)
+            {
+                if (first[i].WK != second[i].WK || first[i].Wj != second[i].Wj)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        internal int TotalFor(int value)
+        {
+            int total = 0;
+            for (int i = 0; i < this.Segments.Count; i++)
+            {
+                total += this.Segments[i].a(value);
+            }
+            return total;
+        }
+        internal void SetSegment(int index, Block segment)
+        {
+            this.Segments[index] = segment;
+        }
+        internal void SetSegments(List<Block> segments)
+        {
+            this.Segments = segments;
+        }
+
+        /// <summary>
+        /// The value is the block length in minutes plus each block's own extra amount. A 4-slot
+        /// block at 15 minutes gives 60 + a().
+        /// </summary>
+        internal double ComputeValue(int slotMinutes, Employee employee)
+        {
+            double value = 0.0;
+            if (this.Segments.Count == 1)
+            {
+                Block block = this.Segments[0];
+                value = block.Wi * slotMinutes + block.a();
+            }
+            else
+            {
+                // With several blocks, null entries are skipped. The single-block path above does
+                // not check for null.
+                foreach (Block segment in this.Segments)
+                {
+                    if (segment != null)
+                    {
+                        value += segment.Wi * slotMinutes + segment.a();
+                    }
+                }
+            }
+            // Start and end costs of the linked tasks are added only for flat-rate sequences whose
+            // employee has a link table.
+            if (employee.vo != null && this.Mode == CoverMode.FlatRate)
+            {
+                foreach (Block segment in this.Segments)
+                {
+                    if (segment != null)
+                    {
+                        List<Assignment> tasks = segment.WH;
+                        if (tasks.Count > 0)
+                        {
+                            TaskLink link = employee.vo.A(Block.a(tasks));
+                            if (link != null)
+                            {
+                                value += link.StartCost;
+                            }
+                            link = employee.vo.A(Block.B(tasks));
+                            if (link != null)
+                            {
+                                value += link.EndCost;
+                            }
+                        }
+                    }
+                }
+            }
+            return value;
+        }
+    }
+}
