@@ -7,8 +7,8 @@ namespace ConstraintModel
     /// </summary>
     internal abstract class ConstraintBase
     {
-        internal abstract string Name();
+        internal abstract string Name { get; }
         internal abstract string RenderHtml(EvaluationContext r);
-        internal abstract string Key();
+        internal abstract string Key { get; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using NORRELIX.ShiftSolver.Tools;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
@@ -49,7 +50,7 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.A("Error: " + ex.Message);
+                ErrorLogger.WriteError("Error: " + ex.Message);
                 fs?.Dispose();
                 return null;
             }
@@ -77,7 +78,7 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.A("Error: " + ex.Message);
+                ErrorLogger.WriteError("Error: " + ex.Message);
                 return null;
             }
         }
@@ -90,7 +91,7 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.A("Error: " + ex.Message);
+                ErrorLogger.WriteError("Error: " + ex.Message);
                 return null;
             }
         }

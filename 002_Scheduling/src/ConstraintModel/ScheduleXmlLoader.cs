@@ -1,4 +1,5 @@
 using System;
+using NORRELIX.ShiftSolver.Tools;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -60,7 +61,7 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.Write("Error: " + ex.Message);
+                ErrorLogger.WriteError("Error: " + ex.Message);
                 if (stream != null) { stream.Dispose(); }
                 return null;
             }
@@ -83,7 +84,7 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.Write("Error: " + ex.Message);
+                ErrorLogger.WriteError("Error: " + ex.Message);
                 if (textReader != null) { textReader.Dispose(); }
                 return null;
             }
@@ -125,7 +126,7 @@ namespace ConstraintModel
                 endDate = new DateTime(endDate.Year, endDate.Month, endDate.Day);
                 if (startDate > endDate)
                 {
-                    Log.Write("Error: End date is earlier than start date (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Error: End date is earlier than start date (" + DescribeLocation(reader) + ").");
                     return null;
                 }
                 // A slot length of 15 minutes is the default when IntervalLength is absent. Every
@@ -186,22 +187,22 @@ namespace ConstraintModel
                 {
                     // The four request sections below are older forms of Requests. They are still
                     // read, and they only warn when WarnOnObsolete is set.
-                    if (WarnOnObsolete) { Log.Write("Warning: DayOffRequests element is obsolete, use Requests instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: DayOffRequests element is obsolete, use Requests instead."); }
                     ReadDayOffRequests(reader, schedule, WarnOnObsolete);
                 }
                 if (MoveToSection(ref reader, textReader, "DayOnRequests"))
                 {
-                    if (WarnOnObsolete) { Log.Write("Warning: DayOnRequests element is obsolete, use Requests instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: DayOnRequests element is obsolete, use Requests instead."); }
                     ReadDayOnRequests(reader, schedule, WarnOnObsolete);
                 }
                 if (MoveToSection(ref reader, textReader, "ShiftOffRequests"))
                 {
-                    if (WarnOnObsolete) { Log.Write("Warning: ShiftOffRequests element is obsolete, use Requests instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: ShiftOffRequests element is obsolete, use Requests instead."); }
                     ReadShiftOffRequests(reader, schedule, WarnOnObsolete);
                 }
                 if (MoveToSection(ref reader, textReader, "ShiftOnRequests"))
                 {
-                    if (WarnOnObsolete) { Log.Write("Warning: ShiftOnRequests element is obsolete, use Requests instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: ShiftOnRequests element is obsolete, use Requests instead."); }
                     ReadShiftOnRequests(reader, schedule, WarnOnObsolete);
                 }
                 if (MoveToSection(ref reader, textReader, "Requests")) { ReadRequests(reader, schedule); }
@@ -240,8 +241,8 @@ namespace ConstraintModel
             }
             catch (Exception ex)
             {
-                Log.Write("Error: " + ex.Message);
-                Logger.Write(ex.StackTrace);
+                ErrorLogger.WriteError("Error: " + ex.Message);
+                ErrorLogger.WriteError(ex.StackTrace);
                 return null;
             }
         }
@@ -355,7 +356,7 @@ namespace ConstraintModel
                 string taskId = reader.ReadElementContentAsString("Task", "");
                 global::Scheduling.Task2 task = schedule.FindTask(taskId);
                 if (task == null) {
-                    Log.Write("Warning: Task: '" + taskId + "' in TaskGroup '" + groupId + "' is not defined (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Task: '" + taskId + "' in TaskGroup '" + groupId + "' is not defined (" + DescribeLocation(reader) + ").");
                 }
                 else { taskGroup.AddTask(task); }
             }
@@ -377,19 +378,19 @@ namespace ConstraintModel
                 reader.ReadStartElement("Employee");
                 if (reader.Name.Equals("EmployeeID", StringComparison.Ordinal))
                 {
-                    if (WarnOnObsolete) { Log.Write("Warning: <EmployeeID> element in <FixedAssignments> is obsolete. Use the ID attribute instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: <EmployeeID> element in <FixedAssignments> is obsolete. Use the ID attribute instead."); }
                     employeeId = reader.ReadElementContentAsString("EmployeeID", "");
                 }
                 else if (reader.Name.Equals("Employee", StringComparison.Ordinal))
                 {
-                    if (WarnOnObsolete) { Log.Write("Warning: <Employee> element in <FixedAssignments> is obsolete. Use the ID attribute instead."); }
+                    if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: <Employee> element in <FixedAssignments> is obsolete. Use the ID attribute instead."); }
                     employeeId = reader.ReadElementContentAsString("Employee", "");
 
                 }
                 // An unknown employee is only warned about. Their NoShift spans are still read and
                 // then dropped, while Shift entries still go on under the unresolved ID.
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
-                if (employee == null) { Log.Write("Warning: Employee ID: '" + employeeId + "' in FixedAssignments not defined in Employees (" + DescribeLocation(reader) + ")."); }
+                if (employee == null) { ErrorLogger.WriteError("Warning: Employee ID: '" + employeeId + "' in FixedAssignments not defined in Employees (" + DescribeLocation(reader) + ")."); }
                 while (!reader.Name.Equals("Employee", StringComparison.Ordinal))
                 {
                     string elementName = reader.Name;
@@ -427,7 +428,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: Unexpected value '" + typeText + "' for attribute 'type' in Shift element in FixedAssignments (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unexpected value '" + typeText + "' for attribute 'type' in Shift element in FixedAssignments (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
@@ -448,7 +449,7 @@ namespace ConstraintModel
                             if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                             else
                             {
-                                Log.Write("Warning: Unable to assign fixed shift to employee '" + employeeId + "'. Date : '" + dayText + "' outside of scheduling range.");
+                                ErrorLogger.WriteError("Warning: Unable to assign fixed shift to employee '" + employeeId + "'. Date : '" + dayText + "' outside of scheduling range.");
                                 valid = false;
                             }
                         }
@@ -457,7 +458,7 @@ namespace ConstraintModel
                             day = int.Parse(dayText, Culture);
                             if (!schedule.IsValidDay(day))
                             {
-                                Log.Write("Warning: Unable to assign fixed shift to employee '" + employeeId + "'. Day : '" + day.ToString() + "' outside of scheduling range.");
+                                ErrorLogger.WriteError("Warning: Unable to assign fixed shift to employee '" + employeeId + "'. Day : '" + day.ToString() + "' outside of scheduling range.");
                                 valid = false;
                             }
                         }
@@ -488,7 +489,7 @@ namespace ConstraintModel
                     }
                     else
                     {
-                        Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                         SkipElement(reader);
                     }
                 }
@@ -538,7 +539,7 @@ namespace ConstraintModel
                             isBreak = XmlConvert.ToBoolean(reader.ReadElementContentAsString());
                             break;
                         default:
-                            Log.Write("Warning: Unknown element '" + reader.Name + "' in Task (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Unknown element '" + reader.Name + "' in Task (" + DescribeLocation(reader) + ").");
                             SkipElement(reader);
                             break;
                     }
@@ -548,7 +549,7 @@ namespace ConstraintModel
             if (isBreak)
             {
                 task.AutoAllocate = false;
-                if (schedule.BreakTask != null) { Log.Write("Warning: More than one break task has been defined. The maximum number of break tasks that can be defined is one (" + DescribeLocation(reader) + ")."); }
+                if (schedule.BreakTask != null) { ErrorLogger.WriteError("Warning: More than one break task has been defined. The maximum number of break tasks that can be defined is one (" + DescribeLocation(reader) + ")."); }
                 schedule.BreakTask = task;
             }
             schedule.AddTask(task);
@@ -572,7 +573,7 @@ namespace ConstraintModel
                     {
                         string employeeId = reader.ReadElementContentAsString();
                         global::Scheduling.Employee found = schedule.FindEmployee(employeeId);
-                        if (found == null) { Log.Write("Warning: Employee: '" + employeeId + "' in <FixedTask> is not defined in <Employees> (" + DescribeLocation(reader) + ")."); }
+                        if (found == null) { ErrorLogger.WriteError("Warning: Employee: '" + employeeId + "' in <FixedTask> is not defined in <Employees> (" + DescribeLocation(reader) + ")."); }
                         else { employee = found; }
                     }
                     else if (reader.Name.Equals("Day", StringComparison.Ordinal))
@@ -580,14 +581,14 @@ namespace ConstraintModel
                         string dayText = reader.ReadElementContentAsString();
                         int dayValue = int.Parse(dayText, Culture);
                         if (schedule.IsValidDay(dayValue)) { day = dayValue; }
-                        else { Log.Write("Warning: Day : '" + dayText + "' in <FixedTask> is outside of the scheduling range (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: Day : '" + dayText + "' in <FixedTask> is outside of the scheduling range (" + DescribeLocation(reader) + ")."); }
                     }
                     else if (reader.Name.Equals("Date", StringComparison.Ordinal))
                     {
                         string dateText = reader.ReadElementContentAsString();
                         DateTime date = DateTime.Parse(dateText, Culture);
                         if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                        else { Log.Write("Warning: Date : '" + dateText + "' in <FixedTask> is outside of the scheduling range (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: Date : '" + dateText + "' in <FixedTask> is outside of the scheduling range (" + DescribeLocation(reader) + ")."); }
                     }
                     else if (reader.Name.Equals("Task", StringComparison.Ordinal))
                     {
@@ -608,7 +609,7 @@ namespace ConstraintModel
                             {
                                 string taskId = reader.ReadElementContentAsString();
                                 global::Scheduling.Task2 foundTask = schedule.FindTask(taskId);
-                                if (foundTask == null) { Log.Write("Warning: Task: '" + taskId + "' in <FixedTask> is not defined (" + DescribeLocation(reader) + ")."); }
+                                if (foundTask == null) { ErrorLogger.WriteError("Warning: Task: '" + taskId + "' in <FixedTask> is not defined (" + DescribeLocation(reader) + ")."); }
                                 else { task = foundTask; }
                             }
                             else if (reader.Name.Equals("Length", StringComparison.Ordinal))
@@ -633,11 +634,11 @@ namespace ConstraintModel
                                 // 15-minute slots, 30 minutes gives 1, and any value of 0 minutes
                                 // or less gives a negative result, which triggers the warning.
                                 startFromEnd = (int)Math.Ceiling(double.Parse(reader.ReadElementContentAsString(), Culture) / schedule.SlotMinutes) - 1;
-                                if (startFromEnd < 0) { Log.Write("Warning: StartFromEnd in <FixedTask> must be greater than zero (" + DescribeLocation(reader) + ")."); }
+                                if (startFromEnd < 0) { ErrorLogger.WriteError("Warning: StartFromEnd in <FixedTask> must be greater than zero (" + DescribeLocation(reader) + ")."); }
                             }
                             else
                             {
-                                Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                                 SkipElement(reader);
                             }
                         }
@@ -647,10 +648,10 @@ namespace ConstraintModel
                         // overrun a StartFromEnd position. With 15-minute slots, Length 45 (3
                         // slots) against StartFromEnd 30 (1) gives 3-1=2, which is rejected, while
                         // Length 30 (2) passes.
-                        if (startTicks < 0 && start < 0 && startFromEnd < 0) { Log.Write("Warning: Neither a valid StartTime, Start or StartFromEnd are defined in FixedTask (" + DescribeLocation(reader) + ")."); }
-                        else if (length <= 0) { Log.Write("Warning: Length is not defined in FixedTask (" + DescribeLocation(reader) + ")."); }
-                        else if (startFromEnd >= 0 && (length - startFromEnd) >= 2) { Log.Write("Warning: Length exceeds StartFromEnd in FixedTask (" + DescribeLocation(reader) + ")."); }
-                        else if (task == null) { Log.Write("Warning: Task is not defined in FixedTask (" + DescribeLocation(reader) + ")."); }
+                        if (startTicks < 0 && start < 0 && startFromEnd < 0) { ErrorLogger.WriteError("Warning: Neither a valid StartTime, Start or StartFromEnd are defined in FixedTask (" + DescribeLocation(reader) + ")."); }
+                        else if (length <= 0) { ErrorLogger.WriteError("Warning: Length is not defined in FixedTask (" + DescribeLocation(reader) + ")."); }
+                        else if (startFromEnd >= 0 && (length - startFromEnd) >= 2) { ErrorLogger.WriteError("Warning: Length exceeds StartFromEnd in FixedTask (" + DescribeLocation(reader) + ")."); }
+                        else if (task == null) { ErrorLogger.WriteError("Warning: Task is not defined in FixedTask (" + DescribeLocation(reader) + ")."); }
                         else
                         {
                             global::Scheduling.SortableEvent fixedEvent = new global::Scheduling.SortableEvent(splitShift, task, length, start, startFromEnd, startTicks);
@@ -659,7 +660,7 @@ namespace ConstraintModel
                     }
                     else
                     {
-                        Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                         SkipElement(reader);
                     }
                 }
@@ -680,7 +681,7 @@ namespace ConstraintModel
                             global::Scheduling.Priority position = schedule.GetDayPosition(eventStart);
                             if (position.Level != 0)
                             {
-                                Log.Write("Warning: Unable to add FixedShiftTask constraint. StartTime : '" + eventStart.ToString(DateTimeFormat) + "' is outside the scheduling range.");
+                                ErrorLogger.WriteError("Warning: Unable to add FixedShiftTask constraint. StartTime : '" + eventStart.ToString(DateTimeFormat) + "' is outside the scheduling range.");
                                 // The index is stepped back after removal so the element that
                                 // moved into this position is not skipped.
                                 events.RemoveAt(i);
@@ -729,7 +730,7 @@ namespace ConstraintModel
                     else if (reader.Name.Equals("AllowTaskTransfers", StringComparison.Ordinal)) { contract.AllowTaskTransfers = System.Xml.XmlConvert.ToBoolean(reader.ReadElementContentAsString()); }
                     else if (reader.Name.Equals("Patterns", StringComparison.Ordinal))
                     {
-                        if (WarnOnObsolete) { Log.Write("Warning: <Patterns> element in <Contract> is obsolete. Use <Sequence> instead."); }
+                        if (WarnOnObsolete) { ErrorLogger.WriteError("Warning: <Patterns> element in <Contract> is obsolete. Use <Sequence> instead."); }
                         ReadPatterns(reader, schedule, contract.Sequences);
                     }
                     else if (reader.Name.Equals("Sequence", StringComparison.Ordinal)) { ReadSequence(reader, schedule, contract.Sequences); }
@@ -870,7 +871,7 @@ namespace ConstraintModel
                                 else if (reader.Name.Equals("MaxSplitLength", StringComparison.Ordinal)) { maxSplitLength = double.Parse(reader.ReadElementContentAsString(), Culture); }
                                 else
                                 {
-                                    Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                                    ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                                     SkipElement(reader);
                                 }
                             }
@@ -925,7 +926,7 @@ namespace ConstraintModel
                         // on or after the day count.
                         if (periodEnd <= schedule.StartDate || startDay >= schedule.DayCount)
                         {
-                            Log.Write("Warning: Not adding MinRestInPeriod constraint. Start and end times are outside planning horizon (start=" + periodStart.ToString("G") + " end=" + periodEnd.ToString("G") + ") (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Not adding MinRestInPeriod constraint. Start and end times are outside planning horizon (start=" + periodStart.ToString("G") + " end=" + periodEnd.ToString("G") + ") (" + DescribeLocation(reader) + ").");
                         }
                         else
                         {
@@ -958,12 +959,12 @@ namespace ConstraintModel
                                     reader.ReadEndElement();
                                 }
                                 global::Scheduling.Task2 task = schedule.FindTask(taskID);
-                                if (task == null) { Log.Write("Warning: Task '" + taskID + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
-                                else if (task == schedule.BreakTask) { Log.Write("Warning: The task in a FixedDependentTask constraint cannot be the break task (" + DescribeLocation(reader) + ")."); }
+                                if (task == null) { ErrorLogger.WriteError("Warning: Task '" + taskID + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
+                                else if (task == schedule.BreakTask) { ErrorLogger.WriteError("Warning: The task in a FixedDependentTask constraint cannot be the break task (" + DescribeLocation(reader) + ")."); }
                                 else
                                 {
                                     global::Scheduling.Task2 taskAfter = schedule.FindTask(taskIDAfter);
-                                    if (taskAfter == null) { Log.Write("Warning: Task '" + taskIDAfter + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
+                                    if (taskAfter == null) { ErrorLogger.WriteError("Warning: Task '" + taskIDAfter + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
                                     else { contract.FixedDependentTasks.Add(new FixedDependency(task, taskAfter, minutesAfter, (int)Math.Ceiling(minutesAfter / schedule.SlotMinutes))); }
                                 }
                             }
@@ -972,14 +973,14 @@ namespace ConstraintModel
                     }
                     else
                     {
-                        Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                         SkipElement(reader);
                     }
                 }
                 reader.ReadEndElement();
             }
             // When the ID is a duplicate, the first contract wins and this one is discarded.
-            if (!AddContract(contract)) { Log.Write("Warning: Unable to add contract '" + contractId + "' because a contract with the same ID already exists (" + DescribeLocation(reader) + ")."); }
+            if (!AddContract(contract)) { ErrorLogger.WriteError("Warning: Unable to add contract '" + contractId + "' because a contract with the same ID already exists (" + DescribeLocation(reader) + ")."); }
         }
 
         /// <summary>
@@ -1017,7 +1018,7 @@ namespace ConstraintModel
                 {
                     string shiftId = reader.ReadElementContentAsString();
                     global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
-                    if (shiftType == null) { Log.Write("Warning: Shift '" + shiftId + "' in BreakDefinition not defined (" + DescribeLocation(reader) + ")."); valid = false; }
+                    if (shiftType == null) { ErrorLogger.WriteError("Warning: Shift '" + shiftId + "' in BreakDefinition not defined (" + DescribeLocation(reader) + ")."); valid = false; }
                     else { shiftValues.Add(shiftType.Value()); }
                 }
                 else if (reader.Name.Equals("MinShiftLength", StringComparison.Ordinal)) { minShiftLength = double.Parse(reader.ReadElementContentAsString(), Culture); }
@@ -1029,12 +1030,12 @@ namespace ConstraintModel
                     minShiftStart = TimeSpan.Parse(reader.ReadElementContentAsString());
                     // Start bounds must lie within one day. MinShiftStart must be below 24h, while
                     // MaxShiftStart may equal 24h.
-                    if (global::Scheduling.Tolerance.IsGreaterOrEqual(minShiftStart.TotalHours, 24.0)) { Log.Write("Warning: BreakDefinition (" + DescribeLocation(reader) + ") MinShiftStart >= 24h (MinShiftStart=" + minShiftStart.ToString() + ")."); valid = false; }
+                    if (global::Scheduling.Tolerance.IsGreaterOrEqual(minShiftStart.TotalHours, 24.0)) { ErrorLogger.WriteError("Warning: BreakDefinition (" + DescribeLocation(reader) + ") MinShiftStart >= 24h (MinShiftStart=" + minShiftStart.ToString() + ")."); valid = false; }
                 }
                 else if (reader.Name.Equals("MaxShiftStart", StringComparison.Ordinal))
                 {
                     maxShiftStart = TimeSpan.Parse(reader.ReadElementContentAsString());
-                    if (global::Scheduling.Tolerance.IsGreater(maxShiftStart.TotalHours, 24.0)) { Log.Write("Warning: BreakDefinition (" + DescribeLocation(reader) + ") MaxShiftStart > 24h (MaxShiftStart=" + maxShiftStart.ToString() + ")."); valid = false; }
+                    if (global::Scheduling.Tolerance.IsGreater(maxShiftStart.TotalHours, 24.0)) { ErrorLogger.WriteError("Warning: BreakDefinition (" + DescribeLocation(reader) + ") MaxShiftStart > 24h (MaxShiftStart=" + maxShiftStart.ToString() + ")."); valid = false; }
                 }
                 else if (reader.Name.Equals("MinShiftEnd", StringComparison.Ordinal)) { minShiftEnd = TimeSpan.Parse(reader.ReadElementContentAsString()); }
                 else if (reader.Name.Equals("MaxShiftEnd", StringComparison.Ordinal)) { maxShiftEnd = TimeSpan.Parse(reader.ReadElementContentAsString()); }
@@ -1042,24 +1043,24 @@ namespace ConstraintModel
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), Culture);
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                    else { Log.Write("Warning: BreakDefinition->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: BreakDefinition->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else if (reader.Name.Equals("DayIndex", StringComparison.Ordinal))
                 {
                     int dayIndex = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
-                    else { Log.Write("Warning: BreakDefinition->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: BreakDefinition->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
             reader.ReadEndElement();
             ShiftPattern definition = new ShiftPattern(schedule, day, unused, minShiftLength, maxShiftLength, minWorkLength, maxWorkLength, breaks.ToArray(), minShiftStart, maxShiftStart, minShiftEnd, maxShiftEnd, shiftValues.ToArray(), definitionId);
-            if (minShiftStart.Ticks > maxShiftStart.Ticks) { Log.Write("Warning: Break definition (" + DescribeLocation(reader) + ") MinShiftStart > MaxShiftStart"); valid = false; }
-            if (minShiftEnd.Ticks > maxShiftEnd.Ticks) { Log.Write("Warning: Break definition (" + DescribeLocation(reader) + ") MinShiftEnd > MaxShiftEnd"); valid = false; }
+            if (minShiftStart.Ticks > maxShiftStart.Ticks) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") MinShiftStart > MaxShiftStart"); valid = false; }
+            if (minShiftEnd.Ticks > maxShiftEnd.Ticks) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") MinShiftEnd > MaxShiftEnd"); valid = false; }
             // Sums each break's length with the work allowed before the first break and after each
             // one, which gives the longest and shortest shift the breaks can fit. For example,
             // MaxWorkBefore 240 plus a 30-minute break plus MaxWorkAfter 240 gives 510. Longer
@@ -1075,8 +1076,8 @@ namespace ConstraintModel
                     longest = longest + segment.Length + segment.MaxWorkAfter;
                     shortest = shortest + segment.Length + segment.MinWorkAfter;
                 }
-                if (global::Scheduling.Tolerance.IsLess(longest, definition.MaxWork) == true) { Log.Write("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is greater than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts longer than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
-                if (global::Scheduling.Tolerance.IsGreater(shortest, definition.MinWork)) { Log.Write("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is less than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts shorter than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
+                if (global::Scheduling.Tolerance.IsLess(longest, definition.MaxWork) == true) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is greater than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts longer than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
+                if (global::Scheduling.Tolerance.IsGreater(shortest, definition.MinWork)) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is less than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts shorter than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
             }
             if (valid) { return definition; }
             return null;
@@ -1115,14 +1116,14 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("MaxWorkAfter", StringComparison.Ordinal)) { maxWorkAfter = double.Parse(reader.ReadElementContentAsString(), Culture); }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
             reader.ReadEndElement();
             if (global::Scheduling.Tolerance.IsLessOrEqual(length, 0.0))
             {
-                Log.Write("Warning: Break 'Length' must be greater than zero (" + DescribeLocation(reader) + "). Break will not be added.");
+                ErrorLogger.WriteError("Warning: Break 'Length' must be greater than zero (" + DescribeLocation(reader) + "). Break will not be added.");
                 return null;
             }
             // The work length defaults to the full break length when it is not given.
@@ -1150,28 +1151,28 @@ namespace ConstraintModel
             {
                 DateTime date = DateTime.Parse(dateText, Culture);
                 if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                else { Log.Write("Warning: ShiftStartEndTimes->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndTimes->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             string dayText = reader.GetAttribute("day");
             if (dayText != null)
             {
                 int dayIndex = int.Parse(dayText, Culture);
                 if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
-                else { Log.Write("Warning: ShiftStartEndTimes->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndTimes->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             string startDateText = reader.GetAttribute("startDate");
             if (startDateText != null)
             {
                 DateTime startDate = DateTime.Parse(startDateText, Culture);
                 if (schedule.IsInScheduleRange(startDate)) { startDay = schedule.GetDayIndex(startDate); }
-                else { Log.Write("Warning: ShiftStartEndTimes->StartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndTimes->StartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             string endDateText = reader.GetAttribute("endDate");
             if (endDateText != null)
             {
                 DateTime endDate = DateTime.Parse(endDateText, Culture);
                 if (schedule.IsInScheduleRange(endDate)) { endDay = schedule.GetDayIndex(endDate); }
-                else { Log.Write("Warning: ShiftStartEndTimes->EndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndTimes->EndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             reader.ReadStartElement("Shift");
             while (!reader.Name.Equals("Shift", StringComparison.Ordinal))
@@ -1182,7 +1183,7 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("MaxEnd", StringComparison.Ordinal)) { maxEnd = TimeSpan.Parse(reader.ReadElementContentAsString()); }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1202,7 +1203,7 @@ namespace ConstraintModel
             else if (reader.Name.Equals("Range", StringComparison.Ordinal)) { ReadShiftTimeRange(reader, schedule, ranges, isStart); }
             else
             {
-                Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                 SkipElement(reader);
             }
         }
@@ -1231,14 +1232,14 @@ namespace ConstraintModel
             {
                 DateTime date = DateTime.Parse(dateText, Culture);
                 if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                else { Log.Write("Warning: ShiftStartEndRange->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndRange->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             string dayText = reader.GetAttribute("day");
             if (dayText != null)
             {
                 int dayIndex = int.Parse(dayText, Culture);
                 if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
-                else { Log.Write("Warning: ShiftStartEndRange->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                else { ErrorLogger.WriteError("Warning: ShiftStartEndRange->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
             }
             reader.ReadStartElement("Range");
             while (!reader.Name.Equals("Range", StringComparison.Ordinal))
@@ -1247,7 +1248,7 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("Max", StringComparison.Ordinal)) { max = TimeSpan.Parse(reader.ReadElementContentAsString()); }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1279,17 +1280,17 @@ namespace ConstraintModel
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), Culture);
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                    else { Log.Write("Warning: ShiftStartEndTime->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: ShiftStartEndTime->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else if (reader.Name.Equals("DayIndex", StringComparison.Ordinal))
                 {
                     int dayIndex = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
-                    else { Log.Write("Warning: ShiftStartEndTime->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: ShiftStartEndTime->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1323,7 +1324,7 @@ namespace ConstraintModel
                     task = schedule.FindTask(taskId);
                     if (task == null)
                     {
-                        Log.Write("Warning: Task: '" + taskId + "' in TaskLength constraint not defined (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Task: '" + taskId + "' in TaskLength constraint not defined (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -1339,17 +1340,17 @@ namespace ConstraintModel
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), Culture);
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                    else { Log.Write("Warning: TaskLength->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: TaskLength->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else if (reader.Name.Equals("DayIndex", StringComparison.Ordinal))
                 {
                     int dayIndex = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
-                    else { Log.Write("Warning: TaskLength->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: TaskLength->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1414,7 +1415,7 @@ namespace ConstraintModel
                     {
                         if (unitText.Equals("ShiftLength", StringComparison.OrdinalIgnoreCase)) { unit = global::Constraints.WorkloadRule.WorkloadUnit.ShiftLength; }
                         else if (unitText.Equals("WorkTime", StringComparison.OrdinalIgnoreCase)) { unit = global::Constraints.WorkloadRule.WorkloadUnit.WorkTime; }
-                        else { Log.Write("Warning: Unknown unit attribute '" + unitText + "' (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: Unknown unit attribute '" + unitText + "' (" + DescribeLocation(reader) + ")."); }
                     }
                     length = double.Parse(reader.ReadElementContentAsString(), Culture);
                 }
@@ -1435,7 +1436,7 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                     else
                     {
-                        Log.Write("Warning: ShiftLength->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: ShiftLength->Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -1445,13 +1446,13 @@ namespace ConstraintModel
                     if (dayIndex >= 0 && dayIndex < schedule.DayCount) { day = dayIndex; }
                     else
                     {
-                        Log.Write("Warning: ShiftLength->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: ShiftLength->DayIndex '" + dayIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1519,13 +1520,13 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: Unknown skill group: " + skillText + ". Unable to add cover constraint for this skill group (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown skill group: " + skillText + ". Unable to add cover constraint for this skill group (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
                         else
                         {
-                            Log.Write("Warning: Unknown skill or group: " + skillText + ". Unable to add cover constraint for this skill or group (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Unknown skill or group: " + skillText + ". Unable to add cover constraint for this skill or group (" + DescribeLocation(reader) + ").");
                             valid = false;
                         }
                     }
@@ -1546,7 +1547,7 @@ namespace ConstraintModel
                             else if (schedule.FindTaskGroup(taskId) != null) { taskKind = global::Scheduling.PatternGroup.GroupKind.Day; }
                             else
                             {
-                                Log.Write("Warning: Unknown task or group: " + taskId + ". Unable to add cover constraint for this task or group (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown task or group: " + taskId + ". Unable to add cover constraint for this task or group (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
@@ -1560,13 +1561,13 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: Unknown task group: " + taskText + ". Unable to add cover constraint for this task group (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown task group: " + taskText + ". Unable to add cover constraint for this task group (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
                         else
                         {
-                            Log.Write("Warning: Unknown task or group: " + taskText + ". Unable to add cover constraint for this task or group (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Unknown task or group: " + taskText + ". Unable to add cover constraint for this task or group (" + DescribeLocation(reader) + ").");
                             valid = false;
                         }
                     }
@@ -1617,7 +1618,7 @@ namespace ConstraintModel
                         {
                             global::Scheduling.Span dateSpan = schedule.GetDayIndexRange(start, end);
                             if (dateSpan != null) { AddCoverConstraints(schedule, dateSpan, inputs); }
-                            else { Log.Write("Warning: Non-valid date range for cover constraint '" + startText + " to " + endText + "' (" + DescribeLocation(reader) + ")."); }
+                            else { ErrorLogger.WriteError("Warning: Non-valid date range for cover constraint '" + startText + " to " + endText + "' (" + DescribeLocation(reader) + ")."); }
                         }
                         else
                         {
@@ -1654,7 +1655,7 @@ namespace ConstraintModel
                         requirementSpan = new global::Scheduling.Span(slotIndex, slotIndex);
                         if (schedule.IsValidSlot(slotIndex) == false)
                         {
-                            Log.Write("Warning: Cover for index : " + slotIndex.ToString() + " not in scheduling period range (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Cover for index : " + slotIndex.ToString() + " not in scheduling period range (" + DescribeLocation(reader) + ").");
                             requirementValid = false;
                         }
                     }
@@ -1674,7 +1675,7 @@ namespace ConstraintModel
                 }
                 else 
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -1794,7 +1795,7 @@ namespace ConstraintModel
             else if (reader.Name.Equals("SkillGroup", StringComparison.Ordinal)) { scope = global::Scheduling.PatternGroup.ScopeMode.Secondary; skillId = reader.ReadElementContentAsString(); }
             if (reader.Name.Equals("Task", StringComparison.Ordinal)) { taskKind = global::Scheduling.PatternGroup.GroupKind.Shift; taskId = reader.ReadElementContentAsString(); }
             else if (reader.Name.Equals("TaskGroup", StringComparison.Ordinal)) { taskKind = global::Scheduling.PatternGroup.GroupKind.Day; taskId = reader.ReadElementContentAsString(); }
-            else { Log.Write("Warning: Unknown cover type. (" + DescribeLocation(reader) + ")."); }
+            else { ErrorLogger.WriteError("Warning: Unknown cover type. (" + DescribeLocation(reader) + ")."); }
             double minValue = -1;
             double maxValue = -1;
             global::Scheduling.PenaltyFunction minFunction = global::Scheduling.PenaltyFunction.Linear;
@@ -1829,12 +1830,12 @@ namespace ConstraintModel
             reader.ReadEndElement();
             if (taskKind == global::Scheduling.PatternGroup.GroupKind.Shift && schedule.FindTask(taskId) == null)
             {
-                Log.Write("Warning: Unknown task: " + taskId + ". Unable to add cover constraint for this task (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Unknown task: " + taskId + ". Unable to add cover constraint for this task (" + DescribeLocation(reader) + ").");
                 return;
             }
             if (taskKind == global::Scheduling.PatternGroup.GroupKind.Day && schedule.FindTaskGroup(taskId) == null)
             {
-                Log.Write("Warning: Unknown task group: " + taskId + ". Unable to add cover constraint for this task group (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Unknown task group: " + taskId + ". Unable to add cover constraint for this task group (" + DescribeLocation(reader) + ").");
                 return;
             }
             if (global::Scheduling.Tolerance.IsGreaterOrEqual(minValue, 0))
@@ -1871,7 +1872,7 @@ namespace ConstraintModel
             if (text.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Linear; }
             else if (text.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Quadratic; }
             else if (text.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Constant; }
-            else { Log.Write("Warning: Unknown function attribute '" + text + "' (" + DescribeLocation(reader) + ")."); }
+            else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + text + "' (" + DescribeLocation(reader) + ")."); }
             return global::Scheduling.PenaltyFunction.Linear;
         }
         
@@ -1889,7 +1890,7 @@ namespace ConstraintModel
                 if (functionText.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { function = global::Scheduling.PenaltyFunction.Linear; }
                 else if (functionText.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { function = global::Scheduling.PenaltyFunction.Quadratic; }
                 else if (functionText.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { function = global::Scheduling.PenaltyFunction.Constant; }
-                else { Log.Write("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
+                else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
             }
             else { function = global::Scheduling.PenaltyFunction.Linear; }
             weight = double.Parse(reader.ReadElementContentAsString(), Culture);
@@ -1958,24 +1959,24 @@ namespace ConstraintModel
                         string dateText = reader.ReadElementContentAsString();
                         date = DateTime.Parse(dateText, Culture);
                         if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
-                        else { Log.Write("Warning: DayRange Date '" + dateText + "' outside of scheduling range (" + DescribeLocation(reader) + ")."); valid = false; }
+                        else { ErrorLogger.WriteError("Warning: DayRange Date '" + dateText + "' outside of scheduling range (" + DescribeLocation(reader) + ")."); valid = false; }
                     }
                     else if (reader.Name.Equals("Day", StringComparison.Ordinal))
                     {
                         day = int.Parse(reader.ReadElementContentAsString(), Culture);
                         if (schedule.IsValidDay(day)) { date = schedule.GetDayDate(day); }
-                        else { Log.Write("Warning: DayRange Day '" + day.ToString() + "' outside of scheduling range (" + DescribeLocation(reader) + ")."); valid = false; }
+                        else { ErrorLogger.WriteError("Warning: DayRange Day '" + day.ToString() + "' outside of scheduling range (" + DescribeLocation(reader) + ")."); valid = false; }
                     }
                     else if (reader.Name.Equals("StartTime", StringComparison.Ordinal)) { startTime = TimeSpan.Parse(reader.ReadElementContentAsString()); }
                     else if (reader.Name.Equals("EndTime", StringComparison.Ordinal))
                     {
                         endTime = TimeSpan.Parse(reader.ReadElementContentAsString());
                         // EndTime is capped at one day, with a warning, instead of being rejected.
-                        if (global::Scheduling.Tolerance.IsGreater(endTime.TotalHours, 24.0)) { Log.Write("Warning: DayRange EndTime > 1.00:00 (" + DescribeLocation(reader) + ")"); endTime = new TimeSpan(1, 0, 0, 0); }
+                        if (global::Scheduling.Tolerance.IsGreater(endTime.TotalHours, 24.0)) { ErrorLogger.WriteError("Warning: DayRange EndTime > 1.00:00 (" + DescribeLocation(reader) + ")"); endTime = new TimeSpan(1, 0, 0, 0); }
                     }
                     else
                     {
-                        Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                         SkipElement(reader);
                     }
                 }
@@ -1984,7 +1985,7 @@ namespace ConstraintModel
             DateTime midnight = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, 0, DateTimeKind.Utc);
             if (valid) { rangeStart = midnight.Add(startTime); }
             int length = 0;
-            if (startTime.Ticks > endTime.Ticks) { Log.Write("Warning: DayRange StartTime later or equal to EndTime (" + DescribeLocation(reader) + ")"); valid = false; }
+            if (startTime.Ticks > endTime.Ticks) { ErrorLogger.WriteError("Warning: DayRange StartTime later or equal to EndTime (" + DescribeLocation(reader) + ")"); valid = false; }
             else { length = (int)(endTime.Subtract(startTime).TotalMinutes / schedule.SlotMinutes); }
             if (valid)
             {
@@ -2033,53 +2034,53 @@ namespace ConstraintModel
                 }
                 else if (reader.Name.Equals("RegionStart", StringComparison.Ordinal))
                 {
-                    if (warnObsolete) { Log.Write("Warning: <RegionStart> element in <TimeUnits> is obsolete. Use <PeriodStart> instead."); }
+                    if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionStart> element in <TimeUnits> is obsolete. Use <PeriodStart> instead."); }
                     int regionStart = int.Parse(reader.ReadElementContentAsString(), Culture);
                     int dayCount = schedule.DayCount;
                     if (regionStart >= 0 && regionStart < dayCount) { startDay = regionStart; }
                     else
                     {
-                        Log.Write("Warning: TimeUnits->RegionStart '" + regionStart.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: TimeUnits->RegionStart '" + regionStart.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
                 else if (reader.Name.Equals("RegionStartDate", StringComparison.Ordinal))
                 {
-                    if (warnObsolete) { Log.Write("Warning: <RegionStartDate> element in <TimeUnits> is obsolete. Use <PeriodStart> instead."); }
+                    if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionStartDate> element in <TimeUnits> is obsolete. Use <PeriodStart> instead."); }
                     DateTime regionStartDate = DateTime.Parse(reader.ReadElementContentAsString(), Culture);
                     if (schedule.IsInScheduleRange(regionStartDate)) { startDay = schedule.GetDayIndex(regionStartDate); }
                     else
                     {
-                        Log.Write("Warning: TimeUnits->RegionStartDate '" + regionStartDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: TimeUnits->RegionStartDate '" + regionStartDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
                 else if (reader.Name.Equals("RegionEnd", StringComparison.Ordinal))
                 {
-                    if (warnObsolete) { Log.Write("Warning: <RegionEnd> element in <TimeUnits> is obsolete. Use <PeriodEnd> instead."); }
+                    if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionEnd> element in <TimeUnits> is obsolete. Use <PeriodEnd> instead."); }
                     int regionEnd = int.Parse(reader.ReadElementContentAsString(), Culture);
                     int dayCount = schedule.DayCount;
                     if (regionEnd >= 0 && regionEnd < dayCount) { endDay = regionEnd; }
                     else
                     {
-                        Log.Write("Warning: TimeUnits->RegionEnd '" + regionEnd.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: TimeUnits->RegionEnd '" + regionEnd.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
                 else if (reader.Name.Equals("RegionEndDate", StringComparison.Ordinal))
                 {
-                    if (warnObsolete) { Log.Write("Warning: <RegionEndDate> element in <TimeUnits> is obsolete. Use <PeriodEnd> instead."); }
+                    if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionEndDate> element in <TimeUnits> is obsolete. Use <PeriodEnd> instead."); }
                     DateTime regionEndDate = DateTime.Parse(reader.ReadElementContentAsString(), Culture);
                     if (schedule.IsInScheduleRange(regionEndDate)) { endDay = schedule.GetDayIndex(regionEndDate); }
                     else
                     {
-                        Log.Write("Warning: TimeUnits->RegionEndDate '" + regionEndDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: TimeUnits->RegionEndDate '" + regionEndDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -2087,7 +2088,7 @@ namespace ConstraintModel
             if (invalid) return null;
             if (endDay < startDay)
             {
-                Log.Write("Warning: Workload end region '" + endDay.ToString() + "' is before start region '" + startDay.ToString() + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Workload end region '" + endDay.ToString() + "' is before start region '" + startDay.ToString() + "' (" + DescribeLocation(reader) + ").");
                 return null;
             }
             if (minRule != null) { minRule.StartDay = startDay; minRule.EndDay = endDay; rules[0] = minRule; }
@@ -2119,7 +2120,7 @@ namespace ConstraintModel
                     {
                         if (unitText.Equals("ShiftLength", StringComparison.OrdinalIgnoreCase)) { rule.Unit = global::Constraints.WorkloadRule.WorkloadUnit.ShiftLength; }
                         else if (unitText.Equals("WorkTime", StringComparison.OrdinalIgnoreCase)) { rule.Unit = global::Constraints.WorkloadRule.WorkloadUnit.WorkTime; }
-                        else { Log.Write("Warning: Unknown unit attribute '" + unitText + "' (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: Unknown unit attribute '" + unitText + "' (" + DescribeLocation(reader) + ")."); }
                     }
                     string byShiftEndText = reader.GetAttribute("byShiftEndTime");
                     if (byShiftEndText != null) { rule.EndsByShift = System.Xml.XmlConvert.ToBoolean(byShiftEndText); }
@@ -2133,7 +2134,7 @@ namespace ConstraintModel
                         if (functionText.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { rule.Kind = global::Scheduling.PenaltyFunction.Linear; }
                         else if (functionText.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { rule.Kind = global::Scheduling.PenaltyFunction.Quadratic; }
                         else if (functionText.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { rule.Kind = global::Scheduling.PenaltyFunction.Constant; }
-                        else { Log.Write("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
                     }
                     else { rule.Kind = global::Scheduling.PenaltyFunction.Linear; }
                     rule.Weight = double.Parse(reader.ReadElementContentAsString(), Culture);
@@ -2142,7 +2143,7 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("Label", StringComparison.Ordinal)) { rule.Label = reader.ReadElementContentAsString(); }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -2174,7 +2175,7 @@ namespace ConstraintModel
                     if (reader.Name.Equals("Name", StringComparison.Ordinal)) { name = reader.ReadElementContentAsString(); }
                     else if (reader.Name.Equals("InRoster", StringComparison.Ordinal))
                     {
-                        if (warnObsolete) { Log.Write("Warning: <InRoster> element in <Employee> is obsolete."); }
+                        if (warnObsolete) { ErrorLogger.WriteError("Warning: <InRoster> element in <Employee> is obsolete."); }
                         inRoster = reader.ReadElementContentAsBoolean();
                     }
                     else if (reader.Name.Equals("ContractID", StringComparison.Ordinal))
@@ -2184,10 +2185,10 @@ namespace ConstraintModel
                         // counts once toward the shared problem data.
                         if (!contractIds.Contains(contractId))
                         {
-                            if (this.FindContract(contractId) == null) { Log.Write("Warning: ContractID '" + contractId + "' (for employee " + employeeId + ") not defined (" + DescribeLocation(reader) + ")."); }
+                            if (this.FindContract(contractId) == null) { ErrorLogger.WriteError("Warning: ContractID '" + contractId + "' (for employee " + employeeId + ") not defined (" + DescribeLocation(reader) + ")."); }
                             else { contractIds.Add(contractId); }
                         }
-                        else { Log.Write("Warning: ContractID '" + contractId + "' is defined more than once for employee " + employeeId + " (" + DescribeLocation(reader) + ")."); }
+                        else { ErrorLogger.WriteError("Warning: ContractID '" + contractId + "' is defined more than once for employee " + employeeId + " (" + DescribeLocation(reader) + ")."); }
                     }
                     else if (reader.Name.Equals("Skills", StringComparison.Ordinal))
                     {
@@ -2222,13 +2223,13 @@ namespace ConstraintModel
                                     if (function.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Linear; }
                                     else if (function.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Quadratic; }
                                     else if (function.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Constant; }
-                                    else { Log.Write("Warning: Unknown function attribute '" + function + "' (" + DescribeLocation(reader) + ")."); }
+                                    else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + function + "' (" + DescribeLocation(reader) + ")."); }
                                 }
                                 string taskId = reader.ReadElementContentAsString("Task", "");
                                 global::Scheduling.Task2 validTask = schedule.FindTask(taskId);
                                 if (validTask == null)
                                 {
-                                    Log.Write("Warning: Task '" + taskId + "' in ValidTasks not defined (" + DescribeLocation(reader) + ").");
+                                    ErrorLogger.WriteError("Warning: Task '" + taskId + "' in ValidTasks not defined (" + DescribeLocation(reader) + ").");
                                     continue;
                                 }
                                 validTasks.Add(new global::Constraints.TaskAssignment(validTask, taskWeight, taskFunction));
@@ -2250,7 +2251,7 @@ namespace ConstraintModel
                                 {
                                     string transferTaskId = reader.ReadElementContentAsString("Task", "");
                                     global::Scheduling.Task2 transferTask = schedule.FindTask(transferTaskId);
-                                    if (transferTask == null) { Log.Write("Warning: Task '" + transferTaskId + "' in TaskGroup not defined (" + DescribeLocation(reader) + ")."); }
+                                    if (transferTask == null) { ErrorLogger.WriteError("Warning: Task '" + transferTaskId + "' in TaskGroup not defined (" + DescribeLocation(reader) + ")."); }
                                     else if (!transferGroup.Contains(transferTask)) { transferGroup.Add(transferTask); }
                                 }
                                 reader.ReadEndElement();
@@ -2289,7 +2290,7 @@ namespace ConstraintModel
                                 global::Scheduling.Task2 task = schedule.FindTask(taskID);
                                 if (task == null)
                                 {
-                                    Log.Write("Warning: Task '" + taskID + "' in DependentTasks not defined (" + DescribeLocation(reader) + ").");
+                                    ErrorLogger.WriteError("Warning: Task '" + taskID + "' in DependentTasks not defined (" + DescribeLocation(reader) + ").");
                                     continue;
                                 }
                                 // The before and after durations are rounded up to slots. With
@@ -2301,7 +2302,7 @@ namespace ConstraintModel
                     }
                     else
                     {
-                        Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                         SkipElement(reader);
                     }
                 }
@@ -2441,7 +2442,7 @@ namespace ConstraintModel
                             TimeSpan afterStart = maxStart.Add(new TimeSpan(0, schedule.SlotMinutes, 0));
                             minEnd = schedule.RoundDownToSlot(afterStart);
                             hasBounds = true;
-                            if (warnObsolete) { Log.Write("Warning: <EndsAfter> element in <Shift> is obsolete. Use <MaxStart> and <MinEnd> instead."); }
+                            if (warnObsolete) { ErrorLogger.WriteError("Warning: <EndsAfter> element in <Shift> is obsolete. Use <MaxStart> and <MinEnd> instead."); }
                             break;
                         case "MinLength":
                             minLength = double.Parse(reader.ReadElementContentAsString(), Culture);
@@ -2456,7 +2457,7 @@ namespace ConstraintModel
                             hasBounds = true;
                             if (global::Scheduling.Tolerance.IsGreaterOrEqual(minStart.TotalHours, 24.0))
                             {
-                                Log.Write("Warning: Shift definition (" + DescribeLocation(reader) + ") MinStart >= 24h (MinStart=" + minStart.ToString() + ").");
+                                ErrorLogger.WriteError("Warning: Shift definition (" + DescribeLocation(reader) + ") MinStart >= 24h (MinStart=" + minStart.ToString() + ").");
                                 valid = false;
                             }
                             break;
@@ -2465,7 +2466,7 @@ namespace ConstraintModel
                             hasBounds = true;
                             if (global::Scheduling.Tolerance.IsGreater(maxStart.TotalHours, 24.0))
                             {
-                                Log.Write("Warning: Shift definition (" + DescribeLocation(reader) + ") MaxStart > 24h (MaxStart=" + maxStart.ToString() + ").");
+                                ErrorLogger.WriteError("Warning: Shift definition (" + DescribeLocation(reader) + ") MaxStart > 24h (MaxStart=" + maxStart.ToString() + ").");
                                 valid = false;
                             }
                             break;
@@ -2478,7 +2479,7 @@ namespace ConstraintModel
                             hasBounds = true;
                             break;
                         case "Resources":
-                            if (warnObsolete) { Log.Write("Warning: <Resources> element in <Shift> is obsolete."); }
+                            if (warnObsolete) { ErrorLogger.WriteError("Warning: <Resources> element in <Shift> is obsolete."); }
                             // Resource values are parsed only to check the format, and are then
                             // dropped.
                             reader.ReadStartElement();
@@ -2489,7 +2490,7 @@ namespace ConstraintModel
                             reader.ReadEndElement();
                             break;
                         default:
-                            Log.Write("Warning: Unknown element <" + reader.Name + "> in <Shift> (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> in <Shift> (" + DescribeLocation(reader) + ").");
                             SkipElement(reader);
                             break;
                     }
@@ -2499,12 +2500,12 @@ namespace ConstraintModel
                 {
                     if (minStart.Ticks > maxStart.Ticks)
                     {
-                        Log.Write("Warning: Shift definition (" + DescribeLocation(reader) + ") MinStart > MaxStart");
+                        ErrorLogger.WriteError("Warning: Shift definition (" + DescribeLocation(reader) + ") MinStart > MaxStart");
                         valid = false;
                     }
                     if (minEnd.Ticks > maxEnd.Ticks)
                     {
-                        Log.Write("Warning: Shift definition (" + DescribeLocation(reader) + ") MinEnd > MaxEnd");
+                        ErrorLogger.WriteError("Warning: Shift definition (" + DescribeLocation(reader) + ") MinEnd > MaxEnd");
                         valid = false;
                     }
                     if (valid) { shiftType.Bounds = new global::Scheduling.TimeLimits(schedule, minLength, maxLength, minStart, maxStart, minEnd, maxEnd); }
@@ -2516,7 +2517,7 @@ namespace ConstraintModel
         private bool AddContract(Contract contract)
         {
             string contractId = contract.Id;
-            if (this.contracts.ContainsKey(contractId)) { Log.Write("Warning: Unable to add contract '" + contractId + "' because a contract with the same ID already exists."); return false; }
+            if (this.contracts.ContainsKey(contractId)) { ErrorLogger.WriteError("Warning: Unable to add contract '" + contractId + "' because a contract with the same ID already exists."); return false; }
             this.contracts.Add(contractId, contract);
             return true;
         }
@@ -2662,7 +2663,7 @@ namespace ConstraintModel
             {
                 string shiftId = reader.ReadElementContentAsString("Shift", "");
                 global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
-                if (shiftType == null) { Log.Write("Warning: Unable to add ShiftType: '" + shiftId + "' to ShiftGroup '" + groupId + "' because the ShiftType is not defined (" + DescribeLocation(reader) + ")."); }
+                if (shiftType == null) { ErrorLogger.WriteError("Warning: Unable to add ShiftType: '" + shiftId + "' to ShiftGroup '" + groupId + "' because the ShiftType is not defined (" + DescribeLocation(reader) + ")."); }
                 else { shiftGroup.AddShift(shiftType); }
             }
             reader.ReadEndElement();
@@ -2681,7 +2682,7 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("OnShift", StringComparison.Ordinal)) { ReadShiftRequest(reader, schedule, false); }
                 else
                 {
-                    Log.Write("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element : <" + reader.Name + ">  (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -2711,7 +2712,7 @@ namespace ConstraintModel
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                 if (employee == null)
                 {
-                    Log.Write("Warning: Unable to add day on/off. Unknown employee: " + employeeId);
+                    ErrorLogger.WriteError("Warning: Unable to add day on/off. Unknown employee: " + employeeId);
                     return;
                 }
                 if (isOff) { global::Constraints.ShiftRequests.SetDayOff(employee, day, weight); }
@@ -2744,7 +2745,7 @@ namespace ConstraintModel
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                 if (employee == null)
                 {
-                    Log.Write("Warning: Unable to add shift on/off. Unknown employee: " + employeeId);
+                    ErrorLogger.WriteError("Warning: Unable to add shift on/off. Unknown employee: " + employeeId);
                     return;
                 }
                 if (isOff)
@@ -2752,7 +2753,7 @@ namespace ConstraintModel
                     global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
                     if (shiftType == null)
                     {
-                        Log.Write("Warning: Unable to add shift off. Unknown ShiftType: " + shiftId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift off. Unknown ShiftType: " + shiftId);
                         return;
                     }
                     global::Constraints.ShiftRequests.SetShiftOff(employee, shiftType, day, weight);
@@ -2762,7 +2763,7 @@ namespace ConstraintModel
                     List<global::Constraints.Shift> shiftTypes = ResolveShiftTypes(SplitIds(shiftId), schedule, reader);
                     if (shiftTypes == null)
                     {
-                        Log.Write("Warning: '" + shiftId + "' is not a valid shift group, shift type or list of shift types (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: '" + shiftId + "' is not a valid shift group, shift type or list of shift types (" + DescribeLocation(reader) + ").");
                         return;
                     }
                     if (shiftTypes.Count == 1)
@@ -2792,15 +2793,15 @@ namespace ConstraintModel
                 if (shiftGroup != null) { return new List<global::Constraints.Shift>(shiftGroup.Shifts); }
                 global::Constraints.Shift shiftType = schedule.FindShiftType(id);
                 if (shiftType != null) { return new List<global::Constraints.Shift> { shiftType }; }
-                Log.Write("Warning: '" + id + "' is not a defined ShiftType or ShiftGroup ID (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: '" + id + "' is not a defined ShiftType or ShiftGroup ID (" + DescribeLocation(reader) + ").");
                 return null;
             }
             List<global::Constraints.Shift> shiftTypes = new List<global::Constraints.Shift>(ids.Count);
             foreach (string shiftId in ids)
             {
                 global::Constraints.Shift found = schedule.FindShiftType(shiftId);
-                if (found == null) { Log.Write("Warning: Undefined ShiftType: '" + shiftId + "' (" + DescribeLocation(reader) + ")."); }
-                else if (shiftTypes.Contains(found)) { Log.Write("Warning: Duplicate ShiftType: '" + shiftId + "' (" + DescribeLocation(reader) + ")."); }
+                if (found == null) { ErrorLogger.WriteError("Warning: Undefined ShiftType: '" + shiftId + "' (" + DescribeLocation(reader) + ")."); }
+                else if (shiftTypes.Contains(found)) { ErrorLogger.WriteError("Warning: Duplicate ShiftType: '" + shiftId + "' (" + DescribeLocation(reader) + ")."); }
                 else { shiftTypes.Add(found); }
             }
             if (shiftTypes.Count > 0) { return shiftTypes; }
@@ -2815,7 +2816,7 @@ namespace ConstraintModel
                 for (int i = 0; i < limits.Length; i++)
                 {
                     if (limits[i] == null) { continue; }
-                    if (!SequenceConstraint.TryAdd(schedule, limits[i], sequences)) { Log.Write("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
+                    if (!SequenceConstraint.TryAdd(schedule, limits[i], sequences)) { ErrorLogger.WriteError("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
                 }
             }
         }
@@ -2864,7 +2865,7 @@ namespace ConstraintModel
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -2872,7 +2873,7 @@ namespace ConstraintModel
             if (invalid) { return null; }
             if (periodEnd < periodStart)
             {
-                Log.Write("Warning: Sequence end period '" + periodEnd.ToString() + "' is before the start period '" + periodStart.ToString() + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Sequence end period '" + periodEnd.ToString() + "' is before the start period '" + periodStart.ToString() + "' (" + DescribeLocation(reader) + ").");
                 return null;
             }
             if (patterns.Count == 0) { return null; }
@@ -3029,7 +3030,7 @@ namespace ConstraintModel
                 if (state != Pattern.PatternState.Include && state != Pattern.PatternState.Exclude) { continue; }
                 string idText = ids[i];
                 List<string> shiftIds = SplitIds(idText);
-                if (shiftIds.Count == 0) { Log.Write("Warning: '" + idText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ")."); valid = false; }
+                if (shiftIds.Count == 0) { ErrorLogger.WriteError("Warning: '" + idText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ")."); valid = false; }
                 else if (shiftIds.Count > 1)
                 {
                     global::Constraints.ShiftSet listGroup = schedule.GetOrCreateShiftGroup(shiftIds);
@@ -3039,7 +3040,7 @@ namespace ConstraintModel
                         if (state == Pattern.PatternState.Include) { states[i] = Pattern.PatternState.AnyOf; }
                         else if (state == Pattern.PatternState.Exclude) { states[i] = Pattern.PatternState.NoneOf; }
                     }
-                    else { Log.Write("Warning: '" + idText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: '" + idText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else
                 {
@@ -3057,7 +3058,7 @@ namespace ConstraintModel
                         }
                         else
                         {
-                            Log.Write("Warning: '" + idText + "' in constraint Sequences is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: '" + idText + "' in constraint Sequences is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
                             valid = false;
                         }
                     }
@@ -3133,7 +3134,7 @@ namespace ConstraintModel
             DateTime date = DateTime.Parse(text, Culture);
             if (!schedule.IsInScheduleRange(date))
             {
-                Log.Write("Warning: In element <" + elementName + "> '" + text + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: In element <" + elementName + "> '" + text + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                 return null;
             }
             PatternStep step = new PatternStep();
@@ -3171,7 +3172,7 @@ namespace ConstraintModel
             else if (text.Equals("Sunday", StringComparison.OrdinalIgnoreCase)) { dayOfWeek = DayOfWeek.Sunday; index = order.GetSundayIndex(); }
             else
             {
-                Log.Write("Warning: Unknown value in <" + elementName + "> : '" + text + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Unknown value in <" + elementName + "> : '" + text + "' (" + DescribeLocation(reader) + ").");
                 return null;
             }
             return new WeekdayIndex(dayOfWeek, index);
@@ -3273,7 +3274,7 @@ namespace ConstraintModel
             int day = int.Parse(text, Culture);
             if ((day < 0) || (day >= schedule.DayCount))
             {
-                Log.Write("Warning: In element <" + elementName + "> '" + day.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: In element <" + elementName + "> '" + day.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                 return null;
             }
             PatternStep step = new PatternStep();
@@ -3319,7 +3320,7 @@ namespace ConstraintModel
                 if (functionText.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { constraint.CostFunction = global::Scheduling.PenaltyFunction.Linear; }
                 else if (functionText.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { constraint.CostFunction = global::Scheduling.PenaltyFunction.Quadratic; }
                 else if (functionText.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { constraint.CostFunction = global::Scheduling.PenaltyFunction.Constant; }
-                else { Log.Write("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
+                else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
             }
             if (startText != null)
             {
@@ -3327,7 +3328,7 @@ namespace ConstraintModel
                 if (startIndex >= 0 && startIndex < schedule.DayCount) { windowStart = startIndex; }
                 else
                 {
-                    Log.Write("Warning: UseIfNeeded->WindowStart '" + startIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: UseIfNeeded->WindowStart '" + startIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                     invalid = true;
                 }
             }
@@ -3337,7 +3338,7 @@ namespace ConstraintModel
                 if (schedule.IsInScheduleRange(startDate)) { windowStart = schedule.GetDayIndex(startDate); }
                 else
                 {
-                    Log.Write("Warning: UseIfNeeded->WindowStartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: UseIfNeeded->WindowStartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                     invalid = true;
                 }
             }
@@ -3347,7 +3348,7 @@ namespace ConstraintModel
                 if (endIndex >= 0 && endIndex < schedule.DayCount) { windowEnd = endIndex; }
                 else
                 {
-                    Log.Write("Warning: UseIfNeeded->WindowEnd '" + endIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: UseIfNeeded->WindowEnd '" + endIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                     invalid = true;
                 }
             }
@@ -3357,7 +3358,7 @@ namespace ConstraintModel
                 if (schedule.IsInScheduleRange(endDate)) { windowEnd = schedule.GetDayIndex(endDate); }
                 else
                 {
-                    Log.Write("Warning: UseIfNeeded->WindowEndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: UseIfNeeded->WindowEndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                     invalid = true;
                 }
             }
@@ -3373,7 +3374,7 @@ namespace ConstraintModel
                     global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
                     if (shiftType == null)
                     {
-                        Log.Write("Warning: ShiftType '" + shiftText + "', in constraint UseIfNeeded is not defined (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: ShiftType '" + shiftText + "', in constraint UseIfNeeded is not defined (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                     else
@@ -3387,7 +3388,7 @@ namespace ConstraintModel
                     global::Constraints.ShiftSet shiftGroup = schedule.GetOrCreateShiftGroup(shiftIds);
                     if (shiftGroup == null)
                     {
-                        Log.Write("Warning: ShiftGroup '" + shiftText + "', in constraint UseIfNeeded is not valid (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: ShiftGroup '" + shiftText + "', in constraint UseIfNeeded is not valid (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                     else
@@ -3415,7 +3416,7 @@ namespace ConstraintModel
                         global::Constraints.Shift namedShift = schedule.FindShiftType(groupId);
                         if (namedShift == null)
                         {
-                            Log.Write("Warning: ShiftType or ShiftGroup '" + shiftGroupText + "', in constraint UseIfNeeded is not defined (" + DescribeLocation(reader) + ").");
+                            ErrorLogger.WriteError("Warning: ShiftType or ShiftGroup '" + shiftGroupText + "', in constraint UseIfNeeded is not defined (" + DescribeLocation(reader) + ").");
                             valid = false;
                         }
                         else
@@ -3430,7 +3431,7 @@ namespace ConstraintModel
                     global::Constraints.ShiftSet listGroup = schedule.GetOrCreateShiftGroup(groupIds);
                     if (listGroup == null)
                     {
-                        Log.Write("Warning: ShiftGroup '" + shiftGroupText + "', in constraint UseIfNeeded not defined (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: ShiftGroup '" + shiftGroupText + "', in constraint UseIfNeeded not defined (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                     else
@@ -3445,14 +3446,14 @@ namespace ConstraintModel
             if (!valid | invalid) { return null; }
             if (windowEnd < windowStart)
             {
-                Log.Write("Warning: UseIfNeeded end window '" + windowEnd.ToString() + "' is before match start window '" + windowStart.ToString() + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: UseIfNeeded end window '" + windowEnd.ToString() + "' is before match start window '" + windowStart.ToString() + "' (" + DescribeLocation(reader) + ").");
                 return null;
             }
             Pattern pattern = new Pattern(0, DayOfWeek.Sunday, Pattern.StartDayType.AnyDay, states, values);
             constraint.WindowStart = windowStart;
             constraint.WindowEnd = windowEnd;
             constraint.Patterns = new List<Pattern>() { pattern };
-            if (!SequenceConstraint.TryAdd(schedule, constraint, sequences)) { Log.Write("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
+            if (!SequenceConstraint.TryAdd(schedule, constraint, sequences)) { ErrorLogger.WriteError("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
             return constraint;
         }
         
@@ -3525,7 +3526,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: '" + shiftText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: '" + shiftText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
@@ -3540,19 +3541,19 @@ namespace ConstraintModel
                     }
                     else
                     {
-                        Log.Write("Warning: '" + shiftText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: '" + shiftText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: '" + shiftText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: '" + shiftText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
                     valid = false;
                 }
             }
             if (windowEnd < windowStart)
             {
-                Log.Write("Warning: Constraint end window '" + windowEnd.ToString() + "' is before constraint start window '" + windowStart.ToString() + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Constraint end window '" + windowEnd.ToString() + "' is before constraint start window '" + windowStart.ToString() + "' (" + DescribeLocation(reader) + ").");
                 valid = false;
             }
             if (!valid) { return; }
@@ -3609,7 +3610,7 @@ namespace ConstraintModel
                     constraint.Patterns = shortRuns;
                 }
             }
-            if (!SequenceConstraint.TryAdd(schedule, constraint, sequences)) { Log.Write("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
+            if (!SequenceConstraint.TryAdd(schedule, constraint, sequences)) { ErrorLogger.WriteError("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
         }
         
         /// <summary>
@@ -3626,12 +3627,12 @@ namespace ConstraintModel
                     day = schedule.GetDayIndex(date);
                     return true;
                 }
-                Log.Write("Warning: Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Date '" + date.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                 return false;
             }
             if (day < 0 || day >= schedule.DayCount)
             {
-                Log.Write("Warning: Index '" + day.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Index '" + day.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                 return false;
             }
             return true;
@@ -3642,7 +3643,7 @@ namespace ConstraintModel
             if (text.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Linear; }
             else if (text.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Quadratic; }
             else if (text.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { return global::Scheduling.PenaltyFunction.Constant; }
-            Log.Write("Warning: Unknown function '" + text + "' (" + DescribeLocation(reader) + ").");
+            ErrorLogger.WriteError("Warning: Unknown function '" + text + "' (" + DescribeLocation(reader) + ").");
             return global::Scheduling.PenaltyFunction.Linear;
         }
 
@@ -3671,7 +3672,7 @@ namespace ConstraintModel
                     for (int i = 0; i < limits.Length; i++)
                     {
                         if (limits[i] == null) { continue; }
-                        if (!SequenceConstraint.TryAdd(schedule, limits[i], sequences)) { Log.Write("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
+                        if (!SequenceConstraint.TryAdd(schedule, limits[i], sequences)) { ErrorLogger.WriteError("Warning: Not adding constraint because the constraint will always be satisfied (" + DescribeLocation(reader) + ")."); }
                     }
                 }
             }
@@ -3711,7 +3712,7 @@ namespace ConstraintModel
                     if (startIndex >= 0 && startIndex < schedule.DayCount) { regionStart = startIndex; }
                     else
                     {
-                        Log.Write("Warning: Match->RegionStart '" + startIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Match->RegionStart '" + startIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
@@ -3721,7 +3722,7 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(startDate)) { regionStart = schedule.GetDayIndex(startDate); }
                     else
                     {
-                        Log.Write("Warning: Match->RegionStartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Match->RegionStartDate '" + startDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
@@ -3731,7 +3732,7 @@ namespace ConstraintModel
                     if (endIndex >= 0 && endIndex < schedule.DayCount) { regionEnd = endIndex; }
                     else
                     {
-                        Log.Write("Warning: Match->RegionEnd '" + endIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Match->RegionEnd '" + endIndex.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
@@ -3741,7 +3742,7 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(endDate)) { regionEnd = schedule.GetDayIndex(endDate); }
                     else
                     {
-                        Log.Write("Warning: Match->RegionEndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Match->RegionEndDate '" + endDate.ToString(DateFormat, Culture) + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
                         invalid = true;
                     }
                 }
@@ -3752,7 +3753,7 @@ namespace ConstraintModel
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -3760,7 +3761,7 @@ namespace ConstraintModel
             if (invalid) { return null; }
             if (regionEnd < regionStart)
             {
-                Log.Write("Warning: Match end window '" + regionEnd.ToString() + "' is before match start window '" + regionStart.ToString() + "' (" + DescribeLocation(reader) + ").");
+                ErrorLogger.WriteError("Warning: Match end window '" + regionEnd.ToString() + "' is before match start window '" + regionStart.ToString() + "' (" + DescribeLocation(reader) + ").");
                 return null;
             }
             if (patterns.Count == 0) { return null; }
@@ -3810,7 +3811,7 @@ namespace ConstraintModel
                 else if (reader.Name.Equals("Label", StringComparison.Ordinal)) { limit.Description = reader.ReadElementContentAsString(); }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -3903,7 +3904,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                                 SkipElement(reader);
                             }
                         }
@@ -3939,7 +3940,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                                 SkipElement(reader);
                             }
                         }
@@ -3968,7 +3969,7 @@ namespace ConstraintModel
                 if (state != Pattern.PatternState.Include && state != Pattern.PatternState.Exclude && state != Pattern.PatternState.AnyOf && state != Pattern.PatternState.NoneOf) { continue; }
                 string idText = ids[i];
                 List<string> shiftIds = SplitIds(idText);
-                if (shiftIds.Count == 0) { Log.Write("Warning: '" + idText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ")."); valid = false; }
+                if (shiftIds.Count == 0) { ErrorLogger.WriteError("Warning: '" + idText + "' is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ")."); valid = false; }
                 else if (shiftIds.Count > 1)
                 {
                     global::Constraints.ShiftSet listGroup = schedule.GetOrCreateShiftGroup(shiftIds);
@@ -3978,7 +3979,7 @@ namespace ConstraintModel
                         if (state == Pattern.PatternState.Include) { states[i] = Pattern.PatternState.AnyOf; }
                         else if (state == Pattern.PatternState.Exclude) { states[i] = Pattern.PatternState.NoneOf; }
                     }
-                    else { Log.Write("Warning: '" + idText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ")."); valid = false; }
+                    else { ErrorLogger.WriteError("Warning: '" + idText + "' is not a valid list of shift type IDs (" + DescribeLocation(reader) + ")."); valid = false; }
                 }
                 else
                 {
@@ -3998,7 +3999,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: '" + idText + "' in constraint Patterns is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: '" + idText + "' in constraint Patterns is not a defined Shift or ShiftGroup ID (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
@@ -4018,7 +4019,7 @@ namespace ConstraintModel
                             }
                             else
                             {
-                                Log.Write("Warning: ShiftGroup '" + singleId + "', in constraint Patterns not defined (" + DescribeLocation(reader) + ").");
+                                ErrorLogger.WriteError("Warning: ShiftGroup '" + singleId + "', in constraint Patterns not defined (" + DescribeLocation(reader) + ").");
                                 valid = false;
                             }
                         }
@@ -4116,7 +4117,7 @@ namespace ConstraintModel
                     day = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (!schedule.IsValidDay(day))
                     {
-                        Log.Write("Warning: Unable to add day off. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add day off. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -4127,13 +4128,13 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                     else
                     {
-                        Log.Write("Warning: Unable to add day off. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add day off. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -4143,7 +4144,7 @@ namespace ConstraintModel
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                 if (employee == null)
                 {
-                    Log.Write("Warning: Unable to add day off. Unknown employee: " + employeeId);
+                    ErrorLogger.WriteError("Warning: Unable to add day off. Unknown employee: " + employeeId);
                     return;
                 }
                 global::Constraints.ShiftRequests.SetDayOff(employee, day, weight);
@@ -4166,7 +4167,7 @@ namespace ConstraintModel
                     day = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (!schedule.IsValidDay(day))
                     {
-                        Log.Write("Warning: Unable to add day on. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add day on. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -4177,13 +4178,13 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                     else
                     {
-                        Log.Write("Warning: Unable to add day on. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add day on. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -4193,7 +4194,7 @@ namespace ConstraintModel
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                 if (employee == null)
                 {
-                    Log.Write("Warning: Unable to add day on. Unknown employee: " + employeeId);
+                    ErrorLogger.WriteError("Warning: Unable to add day on. Unknown employee: " + employeeId);
                     return;
                 }
                 global::Constraints.ShiftRequests.SetDayOn(employee, day, weight);
@@ -4219,7 +4220,7 @@ namespace ConstraintModel
                     day = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (!schedule.IsValidDay(day))
                     {
-                        Log.Write("Warning: Unable to add shift off. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add shift off. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -4230,13 +4231,13 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                     else
                     {
-                        Log.Write("Warning: Unable to add shift off. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add shift off. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -4246,13 +4247,13 @@ namespace ConstraintModel
                 global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                 if (employee == null)
                 {
-                    Log.Write("Warning: Unable to add shift off. Unknown Employee: " + employeeId);
+                    ErrorLogger.WriteError("Warning: Unable to add shift off. Unknown Employee: " + employeeId);
                     return;
                 }
                 global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
                 if (shiftType == null)
                 {
-                    Log.Write("Warning: Unable to add shift off. Unknown ShiftType: " + shiftId);
+                    ErrorLogger.WriteError("Warning: Unable to add shift off. Unknown ShiftType: " + shiftId);
                     return;
                 }
                 global::Constraints.ShiftRequests.SetShiftOff(employee, shiftType, day, weight);
@@ -4286,7 +4287,7 @@ namespace ConstraintModel
                     {
                         string memberId = reader.ReadElementContentAsString("Shift", "");
                         global::Constraints.Shift member = schedule.FindShiftType(memberId);
-                        if (member == null) { Log.Write("Warning: ShiftType: '" + memberId + " not defined (" + DescribeLocation(reader) + ")."); }
+                        if (member == null) { ErrorLogger.WriteError("Warning: ShiftType: '" + memberId + " not defined (" + DescribeLocation(reader) + ")."); }
                         else { groupShifts.Add(member); }
                     }
                     reader.ReadEndElement();
@@ -4296,7 +4297,7 @@ namespace ConstraintModel
                     day = int.Parse(reader.ReadElementContentAsString(), Culture);
                     if (!schedule.IsValidDay(day))
                     {
-                        Log.Write("Warning: Unable to add shift on. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add shift on. Day : " + day.ToString() + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
@@ -4307,13 +4308,13 @@ namespace ConstraintModel
                     if (schedule.IsInScheduleRange(date)) { day = schedule.GetDayIndex(date); }
                     else
                     {
-                        Log.Write("Warning: Unable to add shift on. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
+                        ErrorLogger.WriteError("Warning: Unable to add shift on. Date : " + dateText + " outside of scheduling period (" + DescribeLocation(reader) + ").");
                         valid = false;
                     }
                 }
                 else
                 {
-                    Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Warning: Unknown element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     SkipElement(reader);
                 }
             }
@@ -4325,13 +4326,13 @@ namespace ConstraintModel
                     global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                     if (employee == null)
                     {
-                        Log.Write("Warning: Unable to add shift on. Unknown Employee: " + employeeId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift on. Unknown Employee: " + employeeId);
                         return;
                     }
                     global::Constraints.Shift shiftType = schedule.FindShiftType(shiftId);
                     if (shiftType == null)
                     {
-                        Log.Write("Warning: Unable to add shift on. Unknown ShiftType: " + shiftId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift on. Unknown ShiftType: " + shiftId);
                         return;
                     }
                     global::Constraints.ShiftRequests.SetShiftOn(employee, shiftType, day, weight);
@@ -4341,13 +4342,13 @@ namespace ConstraintModel
                     global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                     if (employee == null)
                     {
-                        Log.Write("Warning: Unable to add shift group on. Unknown Employee: " + employeeId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift group on. Unknown Employee: " + employeeId);
                         return;
                     }
                     global::Constraints.ShiftSet shiftGroup = schedule.FindShiftGroup(shiftId);
                     if (shiftGroup == null)
                     {
-                        Log.Write("Warning: Unable to add shift group on. Unknown ShiftGroup: " + shiftId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift group on. Unknown ShiftGroup: " + shiftId);
                         return;
                     }
                     global::Constraints.ShiftRequests.AddGroup(employee, shiftGroup, day, weight);
@@ -4357,7 +4358,7 @@ namespace ConstraintModel
                     global::Scheduling.Employee employee = schedule.FindEmployee(employeeId);
                     if (employee == null)
                     {
-                        Log.Write("Warning: Unable to add shift group on. Unknown Employee: " + employeeId);
+                        ErrorLogger.WriteError("Warning: Unable to add shift group on. Unknown Employee: " + employeeId);
                         return;
                     }
                     global::Constraints.ShiftRequests.AddGroupOfShifts(employee, groupShifts, day, weight);
@@ -4377,7 +4378,7 @@ namespace ConstraintModel
                 if (reader.Name.Equals("Rule", StringComparison.Ordinal)) { reader.ReadElementContentAsString(); }
                 else
                 {
-                    Log.Write("Error: Unexpected element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
+                    ErrorLogger.WriteError("Error: Unexpected element <" + reader.Name + "> (" + DescribeLocation(reader) + ").");
                     break;
                 }
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NORRELIX.ShiftSolver.Tools;
 using Scheduling;
 
 namespace ConstraintModel
@@ -108,7 +109,7 @@ namespace ConstraintModel
                 }
                 else
                 {
-                    Logger.A("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
+                    ErrorLogger.WriteError("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
                 }
             }
             return num;

@@ -1,4 +1,5 @@
 using System;
+using NORRELIX.ShiftSolver.Tools;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -72,7 +73,7 @@ namespace ConstraintModel
 						{
 							if (reportErrors)
 							{
-								Log.Write("Warning: Unable to assign shift to employee '" + employeeName + "'. Employee cannot do Task: " + assignment.TaskId.ToString() + ".");
+								ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Employee cannot do Task: " + assignment.TaskId.ToString() + ".");
 							}
 							return false;
 						}
@@ -89,7 +90,7 @@ namespace ConstraintModel
 						{
 							if (reportErrors)
 							{
-								Log.Write("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift contains a non-valid task transfer for this employee.");
+								ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift contains a non-valid task transfer for this employee.");
 							}
 							return false;
 						}
@@ -97,7 +98,7 @@ namespace ConstraintModel
 				}
 				if (!context.CheckMinRestTime(day, shift))
 				{
-					Log.Write("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift breaks MinRestTime constraint.");
+					ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift breaks MinRestTime constraint.");
 					return false;
 				}
 				if (shift.Segments.Count > 1)
@@ -106,7 +107,7 @@ namespace ConstraintModel
 					{
 						if (reportErrors)
 						{
-							Log.Write("Warning: Unable to assign split-shift to employee '" + employeeName + "' because the employee cannot be assigned split-shifts according to their contract.");
+							ErrorLogger.WriteError("Warning: Unable to assign split-shift to employee '" + employeeName + "' because the employee cannot be assigned split-shifts according to their contract.");
 						}
 						return false;
 					}
@@ -117,7 +118,7 @@ namespace ConstraintModel
 						{
 							if (reportErrors)
 							{
-								Log.Write("Warning: Unable to assign split-shift to employee '" + employeeName + "'. A shift in the the split-shift is shorter than the MinShiftLength.");
+								ErrorLogger.WriteError("Warning: Unable to assign split-shift to employee '" + employeeName + "'. A shift in the the split-shift is shorter than the MinShiftLength.");
 							}
 							return false;
 						}
@@ -125,7 +126,7 @@ namespace ConstraintModel
 						{
 							if (reportErrors)
 							{
-								Log.Write("Warning: Unable to assign split-shift to employee '" + employeeName + "'. A shift in the the split-shift is longer than the MaxShiftLength.");
+								ErrorLogger.WriteError("Warning: Unable to assign split-shift to employee '" + employeeName + "'. A shift in the the split-shift is longer than the MaxShiftLength.");
 							}
 							return false;
 						}
@@ -140,7 +141,7 @@ namespace ConstraintModel
 							{
 								if (reportErrors)
 								{
-									Log.Write("Warning: Unable to assign split shift to employee '" + employeeName + "'. The split length (" + splitLength.ToString() + " intervals) is not valid according to the Min/Max SplitLength constraints.");
+									ErrorLogger.WriteError("Warning: Unable to assign split shift to employee '" + employeeName + "'. The split length (" + splitLength.ToString() + " intervals) is not valid according to the Min/Max SplitLength constraints.");
 								}
 								return false;
 							}
@@ -155,7 +156,7 @@ namespace ConstraintModel
 				{
 					if (!ShiftPattern.CanAssign(context, shift.Offset, segment, breakTaskId, true, shift.Mode != default(Scheduling.CoverMode)))
 					{
-						Log.Write("Warning: Unable to assign shift to employee '" + employeeName + "'. No matching break definition found.");
+						ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. No matching break definition found.");
 						return false;
 					}
 				}
@@ -164,14 +165,14 @@ namespace ConstraintModel
 			// placed on this day.
 			if (context.FindShiftAt(day, shift.Start()) >= 0 || context.FindShiftAtEnd(day, shift.Start() + shift.Length() - 1) >= 0)
 			{
-				Log.Write("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift overlaps with an assigned shift.");
+				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift overlaps with an assigned shift.");
 				return false;
 			}
 			Scheduling.DaySlot dayShift = shift.Days;
 			// A shift-type conflict only logs a warning; the shift is still assigned below.
 			if (!context.CanAssignShiftType(day, dayShift))
 			{
-				Log.Write("Warning: Unable to assign shift type to employee '" + employeeName + "'.");
+				ErrorLogger.WriteError("Warning: Unable to assign shift type to employee '" + employeeName + "'.");
 			}
 			context.GetSchedule().AddAssignments(context, new Scheduling.DaySlot[]
 			{
@@ -202,7 +203,7 @@ namespace ConstraintModel
 			// is 100.
 			if (shift.Start() + shift.Length() > problem.SlotCount)
 			{
-				Log.Write("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside of scheduling horizon.");
+				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside of scheduling horizon.");
 				return false;
 			}
 			// Any locked slot covered by a segment rejects the shift without a warning.
@@ -224,7 +225,7 @@ namespace ConstraintModel
 			// accepted.
 			if (shift.Start() + shift.Length() - 1 >= window.Lead)
 			{
-				Log.Write("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside the defined scheduling period on day " + day.ToString() + ".");
+				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside the defined scheduling period on day " + day.ToString() + ".");
 				return false;
 			}
 			return true;
@@ -260,7 +261,7 @@ namespace ConstraintModel
 							}
 							var current = new Scheduling.DaySlot(new List<int>(context.ShiftTypes[day]));
 							if (!Scheduling.DaySlot.SameIndex(current, semiFixed.Days)) {
-								Log.Write("Warning: Missing Semi-fixed shift type @ MakeAssignments.");
+								ErrorLogger.WriteError("Warning: Missing Semi-fixed shift type @ MakeAssignments.");
 							}
 							// Shift-type assignments are removed only when some type is set for
 							// the day, even if it differs from the semi-fixed shift's type (that
@@ -281,7 +282,7 @@ namespace ConstraintModel
 				Scheduling.EvaluationContext target = schedule.FindEmployee(request.EmployeeId);
 				if (target == null)
 				{
-					Log.Write("Warning: Unable to assign shift. Unknown EmployeeID: " + request.EmployeeId + ".");
+					ErrorLogger.WriteError("Warning: Unable to assign shift. Unknown EmployeeID: " + request.EmployeeId + ".");
 				}
 				else
 				{
@@ -289,7 +290,7 @@ namespace ConstraintModel
 					int day = request.Day;
 					if (!problem.IsValidDay(day))
 					{
-						Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Day : '" + day.ToString() + "' outside of scheduling range.");
+						ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Day : '" + day.ToString() + "' outside of scheduling range.");
 					}
 					else
 					{
@@ -305,7 +306,7 @@ namespace ConstraintModel
 							// A mismatch with the fixed shift is only logged; the shift built from
 							// the solution is still assigned.
 							if (mode == Scheduling.CoverMode.Fixed && !this.ShiftsMatch(target.Employee.FixedShifts[day], created, problem.BreakTask.Id))
-								Log.Write("Warning: A fixed shift loaded from the solution does not appear to match the fixed shift in the instance description (day " + day.ToString() + ", employee " + request.EmployeeId + ")");
+								ErrorLogger.WriteError("Warning: A fixed shift loaded from the solution does not appear to match the fixed shift in the instance description (day " + day.ToString() + ", employee " + request.EmployeeId + ")");
 							// Fixed-day shifts skip the fixed-day check here, since they are meant
 							// to land on their own fixed day; breaks are always enforced for
 							// loaded shifts.

@@ -14,14 +14,14 @@ namespace Constraints
     {
         internal Dictionary<int, TaskLink> TasksById;
 
-        internal override string Key()
+        internal override string Key
         {
-            return "DependentTasks";
+            get { return "DependentTasks"; }
         }
 
-        internal override string Name()
+        internal override string Name
         {
-            return "DependentTasks";
+            get { return "DependentTasks"; }
         }
 
         internal DependentTasksConstraint(TaskLink[] bs, Schedule x)
@@ -151,7 +151,7 @@ namespace Constraints
 
             if (hs.Count != 0)
             {
-                return new ConstraintSummary(this.Name(), d, hs.ToArray());
+                return new ConstraintSummary(this.Name, d, hs.ToArray());
             }
             return null;
         }

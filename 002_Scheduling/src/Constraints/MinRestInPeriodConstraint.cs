@@ -16,14 +16,14 @@ namespace Constraints
 
         internal MinRestConstraint[] constraints = new MinRestConstraint[0];
 
-        internal override string Key()
+        internal override string Key
         {
-            return "MinRestInPeriod";
+            get { return "MinRestInPeriod"; }
         }
 
-        internal override string Name()
+        internal override string Name
         {
-            return "MinRestInPeriod";
+            get { return "MinRestInPeriod"; }
         }
 
         internal MinRestInPeriodConstraint(Schedule x)
@@ -148,14 +148,14 @@ namespace Constraints
                     rule.SetTarget(Schedule.FormatNumber(tc / (Double)TimeSpan.TicksPerMinute));
                     rule.SetLabel("");
                     rule.SetThreshold(r.penalties[i]);
-                    rule.SetNote(this.Name());
+                    rule.SetNote(this.Name);
                     hs.Add(rule);
                 }
             }
 
             if (hs.Count != 0)
             {
-                return new ConstraintSummary(this.Name(), cost, hs.ToArray());
+                return new ConstraintSummary(this.Name, cost, hs.ToArray());
             }
             return null;
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NORRELIX.ShiftSolver.Tools;
 using System.Text;
 using ConstraintModel;
 using Scheduling;
@@ -195,7 +196,7 @@ namespace Constraints
                 }
                 else
                 {
-                    Logger.A("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
+                    ErrorLogger.WriteError("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
                 }
             }
         }

@@ -7,7 +7,7 @@ namespace Constraints {
     /// maximum (uZ) or minimum (uY) and is separate from Kind, which is the penalty function.
     /// isSoft is stored but not read by ShiftLengthConstraint.
     /// </summary>
-    class ShiftLengthRule : WeightedCost {
+    class ShiftLengthRule : ConstraintModel.WeightedCost {
         internal double length;
         internal LimitKind kind;
         internal int day;

@@ -1,4 +1,5 @@
 using ConstraintModel;
+using NORRELIX.ShiftSolver.Tools;
 using System;
 using System.Text;
 
@@ -36,7 +37,7 @@ namespace Constraints
         {
             if (ContainsShift(shift))
             {
-                Log.A("Warning: ShiftSet: '" + Name + "' already contains Shift " + shift.Code + ".");
+                ErrorLogger.WriteError("Warning: ShiftSet: '" + Name + "' already contains Shift " + shift.Code + ".");
             }
             else
             {

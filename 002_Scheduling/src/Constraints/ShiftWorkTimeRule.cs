@@ -291,7 +291,7 @@ namespace Constraints
     /// <summary>
     /// Work-time bound for one day, or for all uncovered days when Day is negative.
     /// </summary>
-    class WorkTimeConstraint : WeightedCost
+    class WorkTimeConstraint : ConstraintModel.WeightedCost
     {
         internal double Length;
         internal LimitKind Limit;

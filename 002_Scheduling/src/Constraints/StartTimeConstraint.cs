@@ -9,7 +9,7 @@ namespace Constraints
     /// A start-time constraint resolved to one day: a slot index, with the absolute time used in
     /// exact mode.
     /// </summary>
-    class StartTimeConstraint : WeightedCost
+    class StartTimeConstraint : ConstraintModel.WeightedCost
     {
         internal int StartIndex;
         internal DateTime StartTime;
@@ -40,7 +40,7 @@ namespace Constraints
     /// Raw input. A negative Day means the request applies to every day that has no day-specific
     /// request.
     /// </summary>
-    class StartTimeRequest : WeightedCost
+    class StartTimeRequest : ConstraintModel.WeightedCost
     {
         internal TimeSpan Offset;
         internal LimitKind Limit;

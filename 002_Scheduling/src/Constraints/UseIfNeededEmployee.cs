@@ -12,13 +12,13 @@ namespace Constraints {
 
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Key() {
-			return "UseIfNeeded";
+		internal override string Key {
+			get { return "UseIfNeeded"; }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Name() {
-			return "UseIfNeeded";
+		internal override string Name {
+			get { return "UseIfNeeded"; }
 		}
 
 

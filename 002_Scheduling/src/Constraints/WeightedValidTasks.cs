@@ -12,13 +12,13 @@ namespace Constraints {
 
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Key() {
-			return "ValidTasksWeighted";
+		internal override string Key {
+			get { return "ValidTasksWeighted"; }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Name() {
-			return "ValidTasksWeighted";
+		internal override string Name {
+			get { return "ValidTasksWeighted"; }
 		}
 
 
@@ -127,7 +127,7 @@ namespace Constraints {
 				}
 			}
 			if (list.Count != 0) {
-				return new Scheduling.ConstraintSummary(this.Name(), cost, list.ToArray());
+				return new Scheduling.ConstraintSummary(this.Name, cost, list.ToArray());
 			}
 			return null;
 		}

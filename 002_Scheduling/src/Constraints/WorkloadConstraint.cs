@@ -15,13 +15,13 @@ namespace Constraints {
 
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Key() {
-			return "Workload";
+		internal override string Key {
+			get { return "Workload"; }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		internal override string Name() {
-			return "Workload";
+		internal override string Name {
+			get { return "Workload"; }
 		}
 
 
@@ -145,7 +145,7 @@ namespace Constraints {
 				}
 			}
 			if (list.Count != 0) {
-				return new Scheduling.ConstraintSummary(this.Name(), cost, list.ToArray());
+				return new Scheduling.ConstraintSummary(this.Name, cost, list.ToArray());
 			}
 			return null;
 		}

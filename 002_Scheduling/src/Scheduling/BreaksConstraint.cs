@@ -21,14 +21,14 @@ namespace Scheduling
 
         private bool hasDateSpecific;
 
-        internal override string Key()
+        internal override string Key
         {
-            return "Breaks";
+            get { return "Breaks"; }
         }
 
-        internal override string Name()
+        internal override string Name
         {
-            return "Breaks";
+            get { return "Breaks"; }
         }
 
         internal BreaksConstraint(Schedule x, List<ConstraintModel.ShiftPattern> bs)

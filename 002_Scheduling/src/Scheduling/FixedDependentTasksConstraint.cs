@@ -14,14 +14,14 @@ namespace Scheduling
     {
         internal Dictionary<int, ConstraintModel.FixedDependency> FixedLinks;
 
-        internal override string Key()
+        internal override string Key
         {
-            return "FixedDependentTasks";
+            get { return "FixedDependentTasks"; }
         }
 
-        internal override string Name()
+        internal override string Name
         {
-            return "FixedDependentTasks";
+            get { return "FixedDependentTasks"; }
         }
 
         internal FixedDependentTasksConstraint(Schedule x, List<ConstraintModel.FixedDependency> xs)

@@ -12,14 +12,14 @@ namespace Scheduling
 
         internal readonly Int64 MinRestTicks;
 
-        internal override string Key()
+        internal override string Key
         {
-            return "MinRestTime";
+            get { return "MinRestTime"; }
         }
 
-        internal override string Name()
+        internal override string Name
         {
-            return "MinRestTime";
+            get { return "MinRestTime"; }
         }
 
         internal MinRestTimeConstraint(double x, Int32 xG)

@@ -1,4 +1,5 @@
 using System;
+using NORRELIX.ShiftSolver.Tools;
 using System.Collections.Generic;
 using ConstraintModel;
 using Constraints;
@@ -216,7 +217,7 @@ namespace Scheduling
       string id = employee.Id();
       if (this.employeesById.ContainsKey(id))
       {
-        Log.Write("Warning: Unable to add Employee : " + id + " because employeeDescription with same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add Employee : " + id + " because employeeDescription with same ID already exists.");
         return false;
       }
       employee.Index = this.EmployeeCount();
@@ -243,7 +244,7 @@ namespace Scheduling
       string id = task.Id;
       if (this.tasksById.ContainsKey(id))
       {
-        Log.Write("Warning: Unable to add Task : " + id + " because a task with same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add Task : " + id + " because a task with same ID already exists.");
         return false;
       }
       task.Index = this.TaskCount();
@@ -299,7 +300,7 @@ namespace Scheduling
       string id = group.Id;
       if (this.taskGroupsById.ContainsKey(id))
       {
-        Log.Write("Warning: Unable to add TaskGroup : " + id + " because a TaskGroup with the same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add TaskGroup : " + id + " because a TaskGroup with the same ID already exists.");
         return false;
       }
       group.Index = this.TaskGroupCount();
@@ -377,7 +378,7 @@ namespace Scheduling
         if (task == null)
         {
           valid = false;
-          Log.Write("Warning: Task: '" + taskId + "' is not defined.");
+          ErrorLogger.WriteError("Warning: Task: '" + taskId + "' is not defined.");
         }
         else
         {
@@ -399,7 +400,7 @@ namespace Scheduling
     {
       if (this.FindSkill(skill.Code) != null)
       {
-        Log.Write("Warning: Unable to add Skill : " + skill.Code + " because a Skill with the same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add Skill : " + skill.Code + " because a Skill with the same ID already exists.");
         return false;
       }
       this.skillsByCode.Add(skill.Code, skill);
@@ -426,7 +427,7 @@ namespace Scheduling
       string name = group.Name;
       if (this.skillGroupsById.ContainsKey(name))
       {
-        Log.Write("Warning: Unable to add SkillGroup : " + name + " because a SkillGroup with the same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add SkillGroup : " + name + " because a SkillGroup with the same ID already exists.");
         return false;
       }
       // Rank is the group's position in skillGroups.
@@ -1217,20 +1218,20 @@ namespace Scheduling
         Employee employee = this.FindEmployee(shift.EmployeeId);
         if (employee == null)
         {
-          Log.Write("Warning: Unable to assign fixed shift. Unknown EmployeeID: " + shift.EmployeeId + ".");
+          ErrorLogger.WriteError("Warning: Unable to assign fixed shift. Unknown EmployeeID: " + shift.EmployeeId + ".");
           continue;
         }
         int day = shift.Day;
         if (!this.IsValidDay(day))
         {
-          Log.Write("Warning: Unable to assign fixed shift to employee '" + shift.EmployeeId + "'. Day : '" + day + "' outside of scheduling range.");
+          ErrorLogger.WriteError("Warning: Unable to assign fixed shift to employee '" + shift.EmployeeId + "'. Day : '" + day + "' outside of scheduling range.");
           continue;
         }
         // Any day that already holds a fixed shift rejects later requests for it, semi-fixed ones
         // included.
         if (employee.FixedShifts[day] != null)
         {
-          Log.Write("Warning: More than one fixed shift set for EmployeeID " + shift.EmployeeId + " on day index " + shift.Day + ".");
+          ErrorLogger.WriteError("Warning: More than one fixed shift set for EmployeeID " + shift.EmployeeId + " on day index " + shift.Day + ".");
           continue;
         }
         CoverMode mode = shift.Mode;
@@ -1261,14 +1262,14 @@ namespace Scheduling
         {
           if (employee.SemiFixedShifts[day] != null)
           {
-            Log.Write("Warning: More than one semi-fixed shift set for EmployeeID " + shift.EmployeeId + " on day index " + shift.Day + ".");
+            ErrorLogger.WriteError("Warning: More than one semi-fixed shift set for EmployeeID " + shift.EmployeeId + " on day index " + shift.Day + ".");
             continue;
           }
           employee.SemiFixedShifts[day] = sequence;
         }
         else
         {
-          ConstraintModel.Logger.Write("Warning: Unexpected ShiftStatus for fixed assignment @ParsingFinished.");
+          ErrorLogger.WriteError("Warning: Unexpected ShiftStatus for fixed assignment @ParsingFinished.");
         }
       }
       foreach (ForcedDayRange range in blockedRanges)
@@ -1378,12 +1379,12 @@ namespace Scheduling
       int day = request.Day;
       if (request.Length <= 0)
       {
-        Log.Write("Warning: Unable to assign shift of length '" + request.Length + "' to employee '" + request.EmployeeId + "'. The shift length must be greater than zero.");
+        ErrorLogger.WriteError("Warning: Unable to assign shift of length '" + request.Length + "' to employee '" + request.EmployeeId + "'. The shift length must be greater than zero.");
         return null;
       }
       if (!this.IsValidDay(day))
       {
-        Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Day : '" + day + "' outside of scheduling range.");
+        ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Day : '" + day + "' outside of scheduling range.");
         return null;
       }
       DateTime date = GetDayDate(day);
@@ -1393,7 +1394,7 @@ namespace Scheduling
       // The start must fall inside a slot. Times in a gap between day windows are rejected.
       if (position.Level != Priority.PriorityLevel.Lowest)
       {
-        Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. StartTime : '" + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + "' outside of scheduling range.");
+        ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. StartTime : '" + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + "' outside of scheduling range.");
         return null;
       }
       bool addBreaks = request.AddBreaks;
@@ -1461,7 +1462,7 @@ namespace Scheduling
           Task2 task = this.FindTask(segment.TaskId);
           if (task == null)
           {
-            Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Unknown Task: " + segment.TaskId + ".");
+            ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Unknown Task: " + segment.TaskId + ".");
             return null;
           }
           assignments.Add(new Assignment(task.Index, slots));
@@ -1490,7 +1491,7 @@ namespace Scheduling
           if (addBreaks && breaks.Count > 0)
           {
             addBreaks = false;
-            Log.Write("Warning: The solver is unable to add breaks to a fixed shift with breaks already present (Employee: '" + request.EmployeeId + "' Day: " + day + ").");
+            ErrorLogger.WriteError("Warning: The solver is unable to add breaks to a fixed shift with breaks already present (Employee: '" + request.EmployeeId + "' Day: " + day + ").");
           }
         }
         blocks.Add(block);
@@ -1517,7 +1518,7 @@ namespace Scheduling
           {
             if (logWarnings)
             {
-              Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Employee cannot do Task: " + GetTask(assignment.TaskIndex).Name + ".");
+              ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. Employee cannot do Task: " + GetTask(assignment.TaskIndex).Name + ".");
             }
             return null;
           }
@@ -1530,7 +1531,7 @@ namespace Scheduling
         {
           if (logWarnings)
           {
-            Log.Write("Warning: Unable to assign the shift starting at " + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + " to employee " + request.EmployeeId + "  because the shift start or end time is defined as not valid for this employee.");
+            ErrorLogger.WriteError("Warning: Unable to assign the shift starting at " + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + " to employee " + request.EmployeeId + "  because the shift start or end time is defined as not valid for this employee.");
           }
           return null;
         }
@@ -1539,7 +1540,7 @@ namespace Scheduling
       {
         if (logWarnings)
         {
-          Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not contain a required FixedShiftTask.");
+          ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not contain a required FixedShiftTask.");
         }
         return null;
       }
@@ -1551,7 +1552,7 @@ namespace Scheduling
           {
             if (logWarnings)
             {
-              Log.Write("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not satisfy the FixedDependentTask constraint.");
+              ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not satisfy the FixedDependentTask constraint.");
             }
             return null;
           }
@@ -1901,7 +1902,7 @@ namespace Scheduling
       string code = shiftType.Code;
       if (this.shiftTypesById.ContainsKey(code))
       {
-        Log.Write("Warning: Unable to add ShiftType : " + code + " because shift with same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add ShiftType : " + code + " because shift with same ID already exists.");
         return false;
       }
       shiftType.Value(this.shiftTypes.Length);
@@ -1940,7 +1941,7 @@ namespace Scheduling
       string name = group.Name;
       if (this.shiftGroupsById.ContainsKey(name))
       {
-        Log.Write("Warning: Unable to add ShiftGroup : " + name + " because a ShiftGroup with the same ID already exists.");
+        ErrorLogger.WriteError("Warning: Unable to add ShiftGroup : " + name + " because a ShiftGroup with the same ID already exists.");
         return false;
       }
       group.Value(this.ShiftGroupCount());
@@ -2034,7 +2035,7 @@ namespace Scheduling
           knownCodes.Add(code);
           continue;
         }
-        Log.Write("Warning: ShiftType: '" + code + "' is not defined.");
+        ErrorLogger.WriteError("Warning: ShiftType: '" + code + "' is not defined.");
       }
       if (knownCodes.Count == 0)
       {

@@ -1,4 +1,5 @@
 using System;
+using NORRELIX.ShiftSolver.Tools;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -1406,7 +1407,7 @@ namespace Scheduling
                 {
                     // If a break has no matching definition entry, a warning is logged and its
                     // full length counts as work.
-                    Logger.Log("Warning: Break in shift does not match assigned break definition.");
+                    ErrorLogger.WriteError("Warning: Break in shift does not match assigned break definition.");
                     workLength = lengthText;
                 }
             }
@@ -1740,7 +1741,7 @@ namespace Scheduling
                     // and the shift types are still added.
                     if (!context.AssignShiftType(day, days))
                     {
-                        Logger.Log("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.GetId() + "'");
+                        ErrorLogger.WriteError("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.GetId() + "'");
                     }
                     context.GetSolution().AddAssignments(context, new DaySlot[1] { days }, day);
                 }

@@ -1,4 +1,5 @@
 using ConstraintModel;
+using NORRELIX.ShiftSolver.Tools;
 
 namespace Scheduling
 {
@@ -28,7 +29,7 @@ namespace Scheduling
             }
             if (ContainsSkill(skill))
             {
-                Log.A("Warning: SkillGroup: '" + this.Name + "' already contains skill " + skill + ".");
+                ErrorLogger.WriteError("Warning: SkillGroup: '" + this.Name + "' already contains skill " + skill + ".");
             }
             else
             {
