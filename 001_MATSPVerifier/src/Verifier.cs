@@ -10,7 +10,7 @@ namespace MATSP_Verifier
             verifier.Start();
         }
 
-        private NORRELIX.ShiftSolver.Core.Solution? solution = null;
+        private Scheduling.ScheduleAnalyzer? solution = null;
 
         private string? xmlProblemFile = null;
         private string? xmlSolutionFile = null;
@@ -76,7 +76,7 @@ namespace MATSP_Verifier
                 {
                     // Numbers are formatted with the invariant culture so the decimal separator is
                     // always a dot, for example 12.5 and never 12,5, whatever the locale.
-                    Console.WriteLine("Objective function value = " + solution.Penalty.ToString("G", System.Globalization.CultureInfo.InvariantCulture));
+                    Console.WriteLine("Objective function value = " + solution.TotalCost().ToString("G", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 catch (Exception)
                 {
@@ -90,53 +90,53 @@ namespace MATSP_Verifier
             }
         }
 
-        private void PrintSolutionViolations(NORRELIX.ShiftSolver.Core.Solution solution)
+        private void PrintSolutionViolations(Scheduling.ScheduleAnalyzer solution)
         {
             // All employee violations are collected first and printed afterwards, so the output
             // follows the order of GetEmployees.
-            string[] employees = solution.GetEmployees();
-            NORRELIX.ShiftSolver.Core.EmployeeViolations[] violations = new NORRELIX.ShiftSolver.Core.EmployeeViolations[employees.Length];
+            string[] employees = solution.PeriodLabels();
+            Scheduling.ConstraintReport[] violations = new Scheduling.ConstraintReport[employees.Length];
 
             for (int i = 0; i < employees.Length; i++)
             {
-                violations[i] = solution.GetViolationsForEmployee(employees[i]);
+                violations[i] = solution.GetRosterView(employees[i]);
             }
 
             for (int i = 0; i < violations.Length; i++)
             {
-                NORRELIX.ShiftSolver.Core.EmployeeViolations violation = violations[i];
+                Scheduling.ConstraintReport violation = violations[i];
                 Console.WriteLine("------------------");
-                Console.WriteLine(violation.Name);
+                Console.WriteLine(violation.ScheduleName());
                 Console.WriteLine("------------------");
                 // An employee with no violations still gets a header block, so every employee
                 // appears in the listing.
-                if (violation.Violations.Length == 0)
+                if (violation.GetSummaries().Length == 0)
                     Console.WriteLine("No violations");
                 else
                 {
-                    for (int j = 0; j < violation.Violations.Length; j++)
+                    for (int j = 0; j < violation.GetSummaries().Length; j++)
                     {
-                        NORRELIX.ShiftSolver.Core.ConstraintViolations constraint = violation.Violations[j];
-                        Console.WriteLine(constraint.ConstraintName + " " + constraint.ConstraintPenalty.ToString("G", System.Globalization.CultureInfo.InvariantCulture));
+                        Scheduling.ConstraintSummary constraint = violation.GetSummaries()[j];
+                        Console.WriteLine(constraint.ConstraintName() + " " + constraint.GetWeight().ToString("G", System.Globalization.CultureInfo.InvariantCulture));
 
-                        for (int k = 0; k < constraint.Violations.Length; k++)
+                        for (int k = 0; k < constraint.GetRules().Length; k++)
                         {
-                            NORRELIX.ShiftSolver.Core.ScheduleViolation scheduleViolation = constraint.Violations[k];
+                            Scheduling.ConstraintRule scheduleViolation = constraint.GetRules()[k];
                             Console.Write("    ");
                             // A violation covering a single day prints "Day 3"; one spanning
                             // several days prints "Days 3-5".
-                            if (scheduleViolation.FirstDay == scheduleViolation.LastDay)
-                                Console.Write("Day " + scheduleViolation.FirstDay.ToString());
+                            if (scheduleViolation.Priority() == scheduleViolation.MaxCount())
+                                Console.Write("Day " + scheduleViolation.Priority().ToString());
                             else
-                                Console.Write("Days " + scheduleViolation.FirstDay.ToString() + "-" + scheduleViolation.LastDay.ToString());
+                                Console.Write("Days " + scheduleViolation.Priority().ToString() + "-" + scheduleViolation.MaxCount().ToString());
 
-                            Console.Write(", Pen " + scheduleViolation.Penalty.ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
-                            Console.Write(scheduleViolation.MinMax + " " + scheduleViolation.TargetValue + " (" + scheduleViolation.SolutionValue + " solution),");
+                            Console.Write(", Pen " + scheduleViolation.Threshold().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
+                            Console.Write(scheduleViolation.Skills() + " " + scheduleViolation.Scope() + " (" + scheduleViolation.Target() + " solution),");
                             // The unit is printed only when present, so unitless targets omit the
                             // ", unit" part.
-                            if (!String.IsNullOrEmpty(scheduleViolation.TargetUnit))
-                                Console.Write(" unit " + scheduleViolation.TargetUnit + ",");
-                            Console.WriteLine(" weight " + scheduleViolation.Weight.ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + scheduleViolation.WeightFunction + ". [" + scheduleViolation.Label + "]");
+                            if (!String.IsNullOrEmpty(scheduleViolation.Label()))
+                                Console.Write(" unit " + scheduleViolation.Label() + ",");
+                            Console.WriteLine(" weight " + scheduleViolation.Weight().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + scheduleViolation.Name() + ". [" + scheduleViolation.Description() + "]");
                         }
                     }
                 }
@@ -145,7 +145,7 @@ namespace MATSP_Verifier
             Console.WriteLine("------------------");
             Console.WriteLine("Other constraints");
             Console.WriteLine("------------------");
-            NORRELIX.ShiftSolver.Core.OtherViolation[] otherViolations = solution.GetOtherViolations();
+            Scheduling.ScheduleEntry[] otherViolations = solution.BuildCoverRows();
             if (otherViolations.Length == 0)
                 Console.WriteLine("No violations");
             else
@@ -153,24 +153,24 @@ namespace MATSP_Verifier
                 // Seeding with the first name means no blank line is printed before the first
                 // group; afterwards, a blank line separates each change of constraint name.
                 // Grouping only works if entries with the same name arrive next to each other.
-                string lastViolationName = otherViolations[0].ConstraintName;
-                foreach (NORRELIX.ShiftSolver.Core.OtherViolation violation in otherViolations)
+                string lastViolationName = otherViolations[0].Title();
+                foreach (Scheduling.ScheduleEntry violation in otherViolations)
                 {
-                    if (!violation.ConstraintName.Equals(lastViolationName, StringComparison.InvariantCulture))
+                    if (!violation.Title().Equals(lastViolationName, StringComparison.InvariantCulture))
                     {
-                        lastViolationName = violation.ConstraintName;
+                        lastViolationName = violation.Title();
                         Console.WriteLine("");
                     }
                     // Times are printed in a fixed sortable pattern, for example
                     // 2024-03-01T06:00:00, regardless of the machine's culture settings.
-                    Console.Write(violation.ConstraintName + " " + violation.StartTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.EndTime.ToString("yyyy-MM-dd'T'HH:mm:ss"));
-                    if (!String.IsNullOrEmpty(violation.Task))
-                        Console.Write(", task " + violation.Task);
-                    if (!String.IsNullOrEmpty(violation.Skill))
-                        Console.Write(", skill " + violation.Skill);
-                    Console.Write(", Pen " + violation.Penalty.ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
-                    Console.Write(violation.MinMax + " " + violation.TargetValue + " (" + violation.SolutionValue + " solution),");
-                    Console.WriteLine(" weight " + violation.Weight.ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + violation.WeightFunction + ". [" + violation.Label + "]");
+                    Console.Write(violation.Title() + " " + violation.StartDate().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.EndDate().ToString("yyyy-MM-dd'T'HH:mm:ss"));
+                    if (!String.IsNullOrEmpty(violation.Category()))
+                        Console.Write(", task " + violation.Category());
+                    if (!String.IsNullOrEmpty(violation.Location()))
+                        Console.Write(", skill " + violation.Location());
+                    Console.Write(", Pen " + violation.Capacity().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
+                    Console.Write(violation.Comment() + " " + violation.Owner() + " (" + violation.Department() + " solution),");
+                    Console.WriteLine(" weight " + violation.MinHours().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + violation.Notes() + ". [" + violation.Description() + "]");
                 }
             }
         }

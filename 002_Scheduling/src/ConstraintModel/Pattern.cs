@@ -116,12 +116,12 @@ namespace ConstraintModel
                 }
                 else if (state == PatternState.Include)
                 {
-                    Shift shift = (Shift)(object)Items[j];
+                    Constraints.Shift shift = (Constraints.Shift)(object)Items[j];
                     stringBuilder.Append(shift.Label);
                 }
                 else if (state == PatternState.Exclude)
                 {
-                    Shift shift2 = (Shift)(object)Items[j];
+                    Constraints.Shift shift2 = (Constraints.Shift)(object)Items[j];
                     stringBuilder.Append("<nobr>Not " + shift2.Label + "</nobr>");
                 }
                 else if (state == PatternState.AnyOf)

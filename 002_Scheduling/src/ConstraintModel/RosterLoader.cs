@@ -197,7 +197,7 @@ namespace ConstraintModel
 
                     x.ReadEndElement();
 
-                    sh = new Shift(id, day, start, tsks, Scheduling.CoverMode.Vd, true, externalID);
+                    sh = new Shift(id, day, start, tsks, Scheduling.CoverMode.Normal, true, externalID);
 
                     this.solution.AddRequest(sh);
                 }

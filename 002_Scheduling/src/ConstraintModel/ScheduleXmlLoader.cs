@@ -416,7 +416,7 @@ namespace ConstraintModel
                         bool valid = true;
                         string externalId = reader.GetAttribute("ExternalID");
                         string typeText = reader.GetAttribute("type");
-                        global::Scheduling.CoverMode coverMode = global::Scheduling.CoverMode.Regular;
+                        global::Scheduling.CoverMode coverMode = global::Scheduling.CoverMode.Fixed;
                         if (typeText != null)
                         {
                             // Only "external" is accepted, case-insensitively. Any other value
@@ -424,7 +424,7 @@ namespace ConstraintModel
                             // stays in step.
                             if (typeText.Equals("external", StringComparison.OrdinalIgnoreCase))
                             {
-                                coverMode = global::Scheduling.CoverMode.External;
+                                coverMode = global::Scheduling.CoverMode.SemiFixed;
                             }
                             else
                             {
@@ -1472,7 +1472,7 @@ namespace ConstraintModel
         /// </summary>
         private void ReadCoverRequirements(XmlReader reader, global::Scheduling.Schedule schedule)
         {
-            List<ConstraintGroup> coverDays = schedule.Constraints.CoverDays;
+            List<ConstraintGroup> coverDays = schedule.Constraints.Groups;
             while (!reader.Name.Equals("CoverRequirements", StringComparison.Ordinal))
             {
                 if (reader.Name.Equals("Cov", StringComparison.Ordinal))
@@ -1556,7 +1556,7 @@ namespace ConstraintModel
                             global::Scheduling.SkillSet taskGroup = schedule.GetOrCreateTaskGroup(taskIds);
                             if (taskGroup != null)
                             {
-                                taskId = taskGroup.Name;
+                                taskId = taskGroup.Id;
                                 taskKind = global::Scheduling.PatternGroup.GroupKind.Day;
                             }
                             else
@@ -2605,23 +2605,23 @@ namespace ConstraintModel
                 fixedDependencies.AddRange(contract.FixedDependentTasks);
                 sequences.AddRange(contract.Sequences);
             }
-            data.ContractNames = contractNames.ToString();
+            data.Description = contractNames.ToString();
             data.TaskTransfers = new global::Constraints.TaskTransfersRule(allowTransfers);
             if (data.SplitShifts == null) { data.SplitShifts = new global::Constraints.SplitShiftsRule(false); }
             if (data.Workload != null) { data.Workload.Reset(); }
             if (data.MinRestInPeriod != null) { data.MinRestInPeriod.Reset(); }
-            if (taskLengths.Count > 0) { data.TaskLengths = new global::Constraints.TaskLengthRule(schedule, taskLengths); }
+            if (taskLengths.Count > 0) { data.TaskLength = new global::Constraints.TaskLengthRule(schedule, taskLengths); }
             if (useIfNeeded.Count > 0) { data.UseIfNeeded = new global::Constraints.UseIfNeededEmployee(useIfNeeded); }
             if (breakDefinitions.Count > 0) { data.Breaks = new global::Scheduling.BreaksConstraint(schedule, breakDefinitions); }
-            if (shiftLengths.Count > 0) { data.ShiftLengths = new global::Constraints.ShiftLengthConstraint(schedule, shiftLengths); }
-            if (workTimes.Count > 0) { data.ShiftWorkTimes = new global::Constraints.ShiftWorkTimeRule(schedule, workTimes); }
-            if (startTimes.Count > 0) { data.ShiftStartTimes = new global::Constraints.ShiftStartTimeRule(schedule, startTimes); }
-            if (startRanges.Count > 0) { data.ShiftStartRanges = new global::Constraints.ShiftStartRangeConstraint(schedule, startRanges); }
-            if (endTimes.Count > 0) { data.ShiftEndTimes = new global::Constraints.ShiftEndTimeConstraint(schedule, endTimes); }
-            if (endRanges.Count > 0) { data.ShiftEndRanges = new global::Constraints.ShiftEndRangeConstraint(schedule, endRanges); }
+            if (shiftLengths.Count > 0) { data.ShiftLength = new global::Constraints.ShiftLengthConstraint(schedule, shiftLengths); }
+            if (workTimes.Count > 0) { data.ShiftWorkTime = new global::Constraints.ShiftWorkTimeRule(schedule, workTimes); }
+            if (startTimes.Count > 0) { data.ShiftStartTime = new global::Constraints.ShiftStartTimeRule(schedule, startTimes); }
+            if (startRanges.Count > 0) { data.ShiftStartRange = new global::Constraints.ShiftStartRangeConstraint(schedule, startRanges); }
+            if (endTimes.Count > 0) { data.ShiftEndTime = new global::Constraints.ShiftEndTimeConstraint(schedule, endTimes); }
+            if (endRanges.Count > 0) { data.ShiftEndRange = new global::Constraints.ShiftEndRangeConstraint(schedule, endRanges); }
             if (startEndTimes.Count > 0) { data.ShiftStartEndTimes = new global::Constraints.ShiftStartEndTimesConstraint(schedule, startEndTimes); }
             if (fixedDependencies.Count > 0) { data.FixedDependentTasks = new global::Scheduling.FixedDependentTasksConstraint(schedule, fixedDependencies); }
-            if (sequences.Count > 0) { data.Sequences = new global::Constraints.SequenceRequests(schedule, sequences); }
+            if (sequences.Count > 0) { data.SequenceRequests = new global::Constraints.SequenceRequests(schedule, sequences); }
             this.problemDataCache.Add(data);
             return data;
         }

@@ -43,7 +43,7 @@ namespace ConstraintModel
         internal double Penalty(int count)
         {
             int excess;
-            if (Direction == LimitKind.uY)
+            if (Direction == LimitKind.Min)
             {
                 excess = Limit - count;
             }
@@ -58,7 +58,7 @@ namespace ConstraintModel
                 {
                     penalty = Weight * excess;
                 }
-                else if (CostFunction == PenaltyFunction.uZ)
+                else if (CostFunction == PenaltyFunction.Quadratic)
                 {
                     penalty = Weight * excess * excess;
                 }
@@ -138,7 +138,7 @@ namespace ConstraintModel
             {
                 return false;
             }
-            if (constraint.Direction == LimitKind.uY && constraint.Limit == 0)
+            if (constraint.Direction == LimitKind.Min && constraint.Limit == 0)
             {
                 return false;
             }

@@ -170,7 +170,7 @@ namespace Constraints {
             int maxIndex = schedule.GetStartSlot(spec.maxOffset , day, false);
             DateTime dayDate = schedule.GetDayDate(day);
             ShiftRangeBounds range = new ShiftRangeBounds(minIndex, maxIndex, dayDate.Add(spec.minOffset), dayDate.Add(spec.maxOffset));
-            ArrayHelper.A<ShiftRangeBounds>(rangesByDay, day, range);
+            ArrayHelper.Add<ShiftRangeBounds>(rangesByDay, day, range);
             return true;
         }
     }

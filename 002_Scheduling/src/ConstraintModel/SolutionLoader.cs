@@ -42,8 +42,8 @@ namespace ConstraintModel
 		/// <returns>True if the shift was assigned, otherwise false.</returns>
 		internal static bool TryAssignShift(Scheduling.Schedule2 schedule, Scheduling.EvaluationContext context, Scheduling.Sequence shift, bool checkFixed, bool enforceBreaks)
 		{
-			int breakTaskId = schedule.GetProblem().BreakTask.Id;
-			string employeeName = context.Employee.GetName();
+			int breakTaskId = schedule.GetProblem().BreakTask.Index;
+			string employeeName = context.Employee.Name;
 			if (!IsShiftWithinSchedule(shift, context.Employee, checkFixed)) {
 				return false;
 			}
@@ -86,7 +86,7 @@ namespace ConstraintModel
 				{
 					foreach (Scheduling.Block segment in shift.Segments)
 					{
-						if (!context.Employee.TaskTransfers.IsValid(context.Employee, segment, breakTaskId))
+						if (!context.Employee.TaskTransfers.IsChainValid(context.Employee, segment, breakTaskId))
 						{
 							if (reportErrors)
 							{
@@ -103,7 +103,7 @@ namespace ConstraintModel
 				}
 				if (shift.Segments.Count > 1)
 				{
-					if (!context.Employee.GetContract().AllowSplitShifts)
+					if (!context.Employee.GetContract().Allowed)
 					{
 						if (reportErrors)
 						{
@@ -114,7 +114,7 @@ namespace ConstraintModel
 					for (int segmentIndex = 0; segmentIndex < shift.Segments.Count; segmentIndex++)
 					{
 						Scheduling.Block current = shift.Segments[segmentIndex];
-						if (current.Length < context.Employee.GetContract().MinShiftLength)
+						if (current.Length < context.Employee.GetContract().MinShiftSlots)
 						{
 							if (reportErrors)
 							{
@@ -122,7 +122,7 @@ namespace ConstraintModel
 							}
 							return false;
 						}
-						if (current.Length > context.Employee.GetContract().MaxShiftLength)
+						if (current.Length > context.Employee.GetContract().MaxShiftSlots)
 						{
 							if (reportErrors)
 							{
@@ -203,17 +203,17 @@ namespace ConstraintModel
 			// is 100.
 			if (shift.Start() + shift.Length() > problem.SlotCount)
 			{
-				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside of scheduling horizon.");
+				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.Name + "'. Shift ends outside of scheduling horizon.");
 				return false;
 			}
 			// Any locked slot covered by a segment rejects the shift without a warning.
-			if (checkFixed && employee.LockedSlots != null)
+			if (checkFixed && employee.BlockedSlots != null)
 			{
 				foreach (Scheduling.Block segment in shift.Segments)
 				{
 					for (int offset = 0; offset < segment.Length; offset++)
 					{
-						if (employee.LockedSlots[segment.Start + offset])
+						if (employee.BlockedSlots[segment.Start + offset])
 						{
 							return false;
 						}
@@ -225,7 +225,7 @@ namespace ConstraintModel
 			// accepted.
 			if (shift.Start() + shift.Length() - 1 >= window.Lead)
 			{
-				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.GetName() + "'. Shift ends outside the defined scheduling period on day " + day.ToString() + ".");
+				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employee.Name + "'. Shift ends outside the defined scheduling period on day " + day.ToString() + ".");
 				return false;
 			}
 			return true;
@@ -305,7 +305,7 @@ namespace ConstraintModel
 						{
 							// A mismatch with the fixed shift is only logged; the shift built from
 							// the solution is still assigned.
-							if (mode == Scheduling.CoverMode.Fixed && !this.ShiftsMatch(target.Employee.FixedShifts[day], created, problem.BreakTask.Id))
+							if (mode == Scheduling.CoverMode.Fixed && !this.ShiftsMatch(target.Employee.FixedShifts[day], created, problem.BreakTask.Index))
 								ErrorLogger.WriteError("Warning: A fixed shift loaded from the solution does not appear to match the fixed shift in the instance description (day " + day.ToString() + ", employee " + request.EmployeeId + ")");
 							// Fixed-day shifts skip the fixed-day check here, since they are meant
 							// to land on their own fixed day; breaks are always enforced for

@@ -18,15 +18,15 @@ namespace ConstraintModel
         /// </summary>
         internal double CalculatePenalty(double value)
         {
-            if (this.Function == PenaltyFunction.uy)
+            if (this.Function == PenaltyFunction.Linear)
             {
                 return value * this.Weight;
             }
-            if (this.Function == PenaltyFunction.uZ)
+            if (this.Function == PenaltyFunction.Quadratic)
             {
                 return value * value * this.Weight;
             }
-            if (this.Function == PenaltyFunction.uz)
+            if (this.Function == PenaltyFunction.Constant)
             {
                 return this.Weight;
             }

@@ -16,22 +16,22 @@ namespace ConstraintModel
         /// <returns></returns>
         internal Double ApplyWeight(Double x)
         { 
-            if (this.Kind == PenaltyFunction.uY)
+            if (this.Kind == PenaltyFunction.Linear)
             {
                 return this.Weight * x;
             }
 
-            if( this.Kind == PenaltyFunction.uZ)
+            if( this.Kind == PenaltyFunction.Quadratic)
             {
                 return this.Weight * (x*x);
             }
 
-            if (this.Kind == PenaltyFunction.uz)
+            if (this.Kind == PenaltyFunction.Constant)
             {
                 return this.Weight;
             }
 
-            // Any other Kind, including uy, contributes no cost.
+            // Any other Kind contributes no cost.
             return 0;
         }
         /// <summary>

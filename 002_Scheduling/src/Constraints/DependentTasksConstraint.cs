@@ -34,7 +34,7 @@ namespace Constraints
             for (int i = 0; i < bs.Length; i++)
             {
                 TaskLink n = bs[i];
-                int id = n.Task.vu;
+                int id = n.Task.Index;
                 // Links for the same task are merged into the first one: its start fields are
                 // replaced only when the later link has a start note, and the same for the end
                 // fields.
@@ -92,13 +92,13 @@ namespace Constraints
 
             List<ConstraintRule> hs = new List<ConstraintRule>();
 
-            int i = r.Vy.vJ.DayCount;
+            int i = r.Vy.Schedule.DayCount;
 
             for (int v = 0; v < i; v++)
             {
                 Sequence s = r.Vu[v];
 
-                if (s == null || s.Mode != CoverMode.Vd)
+                if (s == null || s.Mode != CoverMode.Normal)
                 {
                     continue;
                 }
@@ -121,10 +121,10 @@ namespace Constraints
                             rule.SetWeight(j.Weight);
                             rule.SetName(Schedule.GetCostKindName(j.Kind));
                             rule.SetDescription(j.Label ?? "");
-                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.ux));
+                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetScope(Schedule.FormatNumber(0d));
                             rule.SetTarget(Schedule.FormatNumber(j.StartCost));
-                            rule.SetLabel(j.Task.vs);
+                            rule.SetLabel(j.Task.Name);
                             rule.SetThreshold(j.Weight);
                             hs.Add(rule);
                         }
@@ -138,10 +138,10 @@ namespace Constraints
                             rule.SetWeight(j.Weight);
                             rule.SetName(Schedule.GetCostKindName(j.Kind));
                             rule.SetDescription(j.Label ?? "");
-                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.ux));
+                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetScope(Schedule.FormatNumber(0d));
                             rule.SetTarget(Schedule.FormatNumber(j.EndCost));
-                            rule.SetLabel(j.Task.vs);
+                            rule.SetLabel(j.Task.Name);
                             rule.SetThreshold(j.Weight);
                             hs.Add(rule);
                         }
@@ -196,7 +196,7 @@ namespace Constraints
             {
                 double h = 0;
                 Sequence k = r.Vu[i];
-                if (k != null && k.Mode == CoverMode.Vd)
+                if (k != null && k.Mode == CoverMode.Normal)
                 {
                     for (int ds = 0; ds < k.Segments.Count; ds++)
                     {

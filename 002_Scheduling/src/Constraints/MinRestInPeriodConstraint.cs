@@ -39,10 +39,8 @@ namespace Constraints
 
         internal void AddConstraint(MinRestConstraint x)
         {
-            // Only rules with a cost-bearing Kind update the schedule's min/max. The
-            // MinRestConstraint constructor sets uy, so a rule's Kind must be changed before it is
-            // added for this to happen.
-            if ((x.Kind == PenaltyFunction.uY) || (x.Kind == PenaltyFunction.uZ) || (x.Kind == PenaltyFunction.uz))
+            // Only rules with a cost-bearing Kind update the schedule's min/max.
+            if ((x.Kind == PenaltyFunction.Linear) || (x.Kind == PenaltyFunction.Quadratic) || (x.Kind == PenaltyFunction.Constant))
             {
                 this.schedule.UpdateMinMaxHours(x.Weight);
             }
@@ -143,7 +141,7 @@ namespace Constraints
                     rule.SetWeight(p.Weight);
                     rule.SetName(Schedule.GetCostKindName(p.Kind));
                     rule.SetDescription(p.Label ?? "");
-                    rule.SetSkills(Schedule.GetObjectiveName(LimitKind.uY));
+                    rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Min));
                     rule.SetScope(Schedule.FormatNumber(p.MinRest.TotalMinutes));
                     rule.SetTarget(Schedule.FormatNumber(tc / (Double)TimeSpan.TicksPerMinute));
                     rule.SetLabel("");
@@ -225,7 +223,7 @@ namespace Constraints
                         // between segments can count as rest.
                         if (!b)
                         {
-                            Int64 ah = r.Vy.A(ag) - tc;
+                            Int64 ah = r.Vy.StartTicks(ag) - tc;
 
                             if (ah >= k.MinRest.Ticks)
                             {
@@ -237,14 +235,14 @@ namespace Constraints
                             {
                                 j = ah;
                             }
-                            tc = r.Vy.a(ag);
+                            tc = r.Vy.EndTicks(ag);
                             continue;
                         }
 
-                        bool ai = (ag.Mode != CoverMode.Vd);
+                        bool ai = (ag.Mode != CoverMode.Normal);
                         for (int y1 = 0; y1 < ag.Segments.Count; y1++)
                         {
-                            Int64 ah = r.Vy.A(ag.Segments[y1], ai) - tc;
+                            Int64 ah = r.Vy.StartTicks(ag.Segments[y1], ai) - tc;
 
                             if (ah >= k.MinRest.Ticks)
                             {
@@ -256,7 +254,7 @@ namespace Constraints
                             {
                                 j = ah;
                             }
-                            tc = r.Vy.B(ag.Segments[y1], ai);
+                            tc = r.Vy.EndTicks(ag.Segments[y1], ai);
                         }
 
                         if (l)
@@ -271,7 +269,7 @@ namespace Constraints
                         Sequence ag = r.Vu[k.EndShift];
                         if (!b)
                         {
-                            Int64 ah = r.Vy.A(ag);
+                            Int64 ah = r.Vy.StartTicks(ag);
                             if (ah < k.PeriodEnd.Ticks)
                             {
                                 u = ah - tc;
@@ -285,16 +283,16 @@ namespace Constraints
                                     {
                                         j = u;
                                     }
-                                    tc = r.Vy.a(ag);
+                                    tc = r.Vy.EndTicks(ag);
                                 }
                             }
                         }
                         else
                         {
-                            bool ai = (ag.Mode != CoverMode.Vd);
+                            bool ai = (ag.Mode != CoverMode.Normal);
                             for (int y1 = 0; y1 < ag.Segments.Count; y1++)
                             {
-                                Int64 ah = r.Vy.A(ag.Segments[y1], ai);
+                                Int64 ah = r.Vy.StartTicks(ag.Segments[y1], ai);
                                 if (ah >= k.PeriodEnd.Ticks)
                                 {
                                     break;
@@ -312,7 +310,7 @@ namespace Constraints
                                 {
                                     j = u;
                                 }
-                                tc = r.Vy.B(ag.Segments[y1], ai);
+                                tc = r.Vy.EndTicks(ag.Segments[y1], ai);
                             }
                         }
                     }

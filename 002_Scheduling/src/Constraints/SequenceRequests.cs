@@ -127,7 +127,7 @@ namespace Constraints
         {
             foreach (SequenceConstraint item in constraints)
             {
-                ArrayHelper.A(ref sequences, item);
+                ArrayHelper.Append(ref sequences, item);
                 schedule.UpdateMinMaxHours(item.Weight);
             }
             BuildNodes(schedule);
@@ -220,7 +220,7 @@ namespace Constraints
             }
             if (node != null)
             {
-                ArrayHelper.A(ref node.Indices, index);
+                ArrayHelper.Append(ref node.Indices, index);
                 return;
             }
             SequenceNode created = new SequenceNode
@@ -230,12 +230,12 @@ namespace Constraints
             created.Pattern = pattern;
             created.Depth = 0;
             node = created;
-            ArrayHelper.A(nodesByDay, day, node);
+            ArrayHelper.Add(nodesByDay, day, node);
         }
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.Vy.vJ.DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.Vy.Schedule.DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit)
@@ -326,13 +326,13 @@ namespace Constraints
                             matched = true;
                             break;
                         case Pattern.PatternState.Include:
-                            if (assigned.Contains(pattern.Items[depth].Value))
+                            if (assigned.Contains(pattern.Items[depth].Value()))
                             {
                                 matched = true;
                             }
                             break;
                         case Pattern.PatternState.Exclude:
-                            if (!assigned.Contains(pattern.Items[depth].Value))
+                            if (!assigned.Contains(pattern.Items[depth].Value()))
                             {
                                 matched = true;
                             }
@@ -342,7 +342,7 @@ namespace Constraints
                         case Pattern.PatternState.AnyOf:
                             if (!dayOff)
                             {
-                                int group = pattern.Items[depth].Value;
+                                int group = pattern.Items[depth].Value();
                                 for (int l = 0; l < assigned.Count; l++)
                                 {
                                     if (schedule.IsShiftGroupUsed(group, assigned[l]))
@@ -360,7 +360,7 @@ namespace Constraints
                             }
                             else
                             {
-                                int group = pattern.Items[depth].Value;
+                                int group = pattern.Items[depth].Value();
                                 bool inGroup = false;
                                 for (int l = 0; l < assigned.Count; l++)
                                 {

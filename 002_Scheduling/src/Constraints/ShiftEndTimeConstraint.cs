@@ -6,7 +6,7 @@ using Scheduling;
 
 namespace Constraints {
     /// <summary>
-    /// Soft rule on when a shift ends. The uZ limit penalises ending after the target and the other
+    /// Soft rule on when a shift ends. The Max limit penalises ending after the target and the other
     /// limit penalises ending before it. The penalty is the weighted number of minutes by which the
     /// target is missed.
     /// </summary>
@@ -46,7 +46,7 @@ namespace Constraints {
         }
 
         internal override string RenderHtml(EvaluationContext context) {
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -74,9 +74,9 @@ namespace Constraints {
                         if (!string.IsNullOrEmpty(rule.Label)) {
                             stringBuilder.Append("<i>" + rule.Label + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        // For a uZ rule, StartIndex is an exclusive end bound, so the last allowed
+                        // For a Max rule, StartIndex is an exclusive end bound, so the last allowed
                         // end slot shown is StartIndex minus one.
-                        if (rule.Limit == LimitKind.uZ) {
+                        if (rule.Limit == LimitKind.Max) {
                             stringBuilder.Append("Max end index = " + (rule.StartIndex-1).ToString());
                         }
                         else {
@@ -89,7 +89,7 @@ namespace Constraints {
                             // Start + Length is the exclusive end slot, so the displayed end slot
                             // is that value minus one.
                             int endIndex = sequence.Start + sequence.Length;
-                            DateTime endTime = new DateTime(context.Vy.a(sequence));
+                            DateTime endTime = new DateTime(context.Vy.EndTicks(sequence));
                             stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
                             stringBuilder.Append((endIndex-1).ToString() + " (" + endTime.ToString("HH:mm") + ")");
                             stringBuilder.Append("</td>");
@@ -115,7 +115,7 @@ namespace Constraints {
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             int dayCount = schedule.DayCount;
             for (int i = 0; i < dayCount; i++) {
                 StartTimeConstraint[] rules = endTimesByDay[i];
@@ -135,7 +135,7 @@ namespace Constraints {
                                 constraintRule.SetDescription(rule.Label == null ? "" : rule.Label);
                                 constraintRule.SetSkills(Schedule.GetObjectiveName(rule.Limit));
                                 constraintRule.SetScope(rule.StartTime.ToString("HH:mm:ss"));
-                                constraintRule.SetTarget(new DateTime(context.Vy.a(sequence)).ToString("HH:mm:ss"));
+                                constraintRule.SetTarget(new DateTime(context.Vy.EndTicks(sequence)).ToString("HH:mm:ss"));
                                 constraintRule.SetLabel(""); 
                                 constraintRule.SetThreshold(evaluation.Penalty);
                                 list.Add(constraintRule);
@@ -201,11 +201,11 @@ namespace Constraints {
             bool violated = false;
             double penalty = 0;
             double minutes = 0;
-            // Tick-based end times are used only when vo is set and the sequence mode is uX.
+            // Tick-based end times are used only when vo is set and the sequence mode is Normal.
             // Otherwise the slot indices are used.
-            if (context.Vy.vo != null && sequence.Mode == Dg.uX) {
-                long endTicks = context.Vy.a(sequence);
-                if (rule.Limit == LimitKind.uZ) {
+            if (context.Vy.DependentTasks != null && sequence.Mode == CoverMode.Normal) {
+                long endTicks = context.Vy.EndTicks(sequence);
+                if (rule.Limit == LimitKind.Max) {
                     if (endTicks > rule.StartTime.Ticks) {
                         // 600,000,000 ticks make one minute, and integer division drops partial
                         // minutes. 90 seconds late counts as 1 minute.
@@ -222,17 +222,17 @@ namespace Constraints {
             }
             else {
                 int endIndex = sequence.Start + sequence.Length;
-                if (rule.Limit == LimitKind.uZ) {
+                if (rule.Limit == LimitKind.Max) {
                     // An exclusive end index above the bound means the shift ended late. Ending at
                     // 12 against a bound of 10 is 2 slots times SlotMinutes.
                     if (endIndex > rule.StartIndex) {
-                        minutes = (double)((endIndex - rule.StartIndex) * (long)context.Vy.vJ.SlotMinutes);
+                        minutes = (double)((endIndex - rule.StartIndex) * (long)context.Vy.Schedule.SlotMinutes);
                         penalty = rule.ApplyWeight(minutes);
                         violated = true;
                     }
                 }
                 else if (endIndex <= rule.StartIndex) {
-                    minutes = (double)((rule.StartIndex - endIndex + 1) * (long)context.Vy.vJ.SlotMinutes);
+                    minutes = (double)((rule.StartIndex - endIndex + 1) * (long)context.Vy.Schedule.SlotMinutes);
                     penalty = rule.ApplyWeight(minutes);
                     violated = true;
                 }
@@ -241,12 +241,12 @@ namespace Constraints {
         }
 
         /// <summary>
-        /// A uY limit rounds the target offset with GetLatestEndSlot and other limits use
+        /// A Min limit rounds the target offset with GetLatestEndSlot and other limits use
         /// GetEarliestEndSlot. Every added rule's weight is passed to UpdateMinMaxHours.
         /// </summary>
         private bool AddEndTime(Schedule schedule, int day, StartTimeRequest request, StartTimeConstraint[][] rulesByDay) {
             int endIndex;
-            if (request.Limit == LimitKind.uY) {
+            if (request.Limit == LimitKind.Min) {
                 endIndex = schedule.GetLatestEndSlot(request.Offset, day);
             }
             else {
@@ -254,7 +254,7 @@ namespace Constraints {
             }
             DateTime date = schedule.GetDayDate(day).Add(request.Offset);
             StartTimeConstraint rule = new StartTimeConstraint(request.Weight, request.Kind, endIndex, request.Label, request.Limit, date, request.IsEnabled);
-            ArrayHelper.A<StartTimeConstraint>(rulesByDay, day, rule);
+            ArrayHelper.Add<StartTimeConstraint>(rulesByDay, day, rule);
             schedule.UpdateMinMaxHours(rule.Weight);
             return true;
         }

@@ -5,8 +5,8 @@ using Scheduling;
 
 namespace Constraints {
     /// <summary>
-    /// Soft rule on shift length in minutes, computed as Length times SlotMinutes. uZ is a maximum
-    /// and uY a minimum. The penalty is the weighted excess or shortfall.
+    /// Soft rule on shift length in minutes, computed as Length times SlotMinutes. Max is a maximum
+    /// and Min a minimum. The penalty is the weighted excess or shortfall.
     /// </summary>
     class ShiftLengthConstraint : ConstraintCostBase {
         private Schedule schedule;
@@ -51,12 +51,12 @@ namespace Constraints {
                         stringBuilder.Append("<tr>");
                         bool violated = false;
                         if (sequence != null) {
-                            if (rule.kind == LimitKind.uZ) {
+                            if (rule.kind == LimitKind.Max) {
                                 if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                     violated = true;
                                 }
                             }
-                            else if (rule.kind == LimitKind.uY && Tolerance.IsLess(shiftLength, rule.length)) {
+                            else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                                 violated = true;
                             }
                         }
@@ -70,7 +70,7 @@ namespace Constraints {
                         if (!string.IsNullOrEmpty(rule.Label)) {
                             stringBuilder.Append("<i>" + rule.Label + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        if (rule.kind == LimitKind.uZ) {
+                        if (rule.kind == LimitKind.Max) {
                             stringBuilder.Append("Max ");
                         }
                         else {
@@ -79,7 +79,7 @@ namespace Constraints {
                         stringBuilder.Append("length=" + Schedule.FormatNumber(rule.length) + " (units=ShiftLength)");
                         stringBuilder.Append("<br/>[Soft constraint, weight=" + Schedule.FormatNumber(rule.Weight) + ", function=" + Schedule.GetCostKindName(rule.Kind) + "].");
                         stringBuilder.Append("</td>");
-                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(shiftLength) + " [" + DurationFormatter.A(shiftLength) + "]</td>");
+                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(shiftLength) + " [" + DurationFormatter.Format(shiftLength) + "]</td>");
                         stringBuilder.Append("</tr>");
                     }
                 }
@@ -107,7 +107,7 @@ namespace Constraints {
                             ShiftLengthRule rule = rules[j];
                             bool violated = false;
                             double penalty = 0;
-                            if (rule.kind == LimitKind.uZ) {
+                            if (rule.kind == LimitKind.Max) {
                                 if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                     // Comparisons use Tolerance so that float noise at the exact
                                     // limit adds no penalty.
@@ -115,7 +115,7 @@ namespace Constraints {
                                     violated = true;
                                 }
                             }
-                            else if (rule.kind == LimitKind.uY && Tolerance.IsLess(shiftLength, rule.length)) {
+                            else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                                 penalty = rule.ApplyWeight(rule.length-shiftLength);
                                 violated = true;
                             }
@@ -175,12 +175,12 @@ namespace Constraints {
                     double shiftLength = (double)(sequence.Length * slotMinutes);
                     for (int j = 0; j < rules.Length; j++) {
                         ShiftLengthRule rule = rules[j];
-                        if (rule.kind == LimitKind.uZ) {
+                        if (rule.kind == LimitKind.Max) {
                             if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                 dayCost += rule.ApplyWeight(shiftLength - rule.length);
                             }
                         }
-                        else if (rule.kind == LimitKind.uY && Tolerance.IsLess(shiftLength, rule.length)) {
+                        else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                             dayCost += rule.ApplyWeight(rule.length - shiftLength);
                         }
                     }
@@ -207,7 +207,7 @@ namespace Constraints {
                 ShiftLengthRule rule = rules[i];
                 int day = rule.day;
                 if (day >= 0) {
-                    ArrayHelper.A<ShiftLengthRule>(rulesByDay, day, rule);
+                    ArrayHelper.Add<ShiftLengthRule>(rulesByDay, day, rule);
                     dayHasRule[day] = true;
                     schedule.UpdateMinMaxHours(rule.Weight);
                 }
@@ -219,7 +219,7 @@ namespace Constraints {
                     for (int k = 0; k < schedule.DayCount; k++) {
                         if (!dayHasRule[k]) {
                             added = true;
-                            ArrayHelper.A<ShiftLengthRule>(rulesByDay, k, rule);
+                            ArrayHelper.Add<ShiftLengthRule>(rulesByDay, k, rule);
                         }
                     }
                     // A default rule's weight is passed to UpdateMinMaxHours only when it landed

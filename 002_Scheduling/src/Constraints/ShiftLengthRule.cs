@@ -4,7 +4,7 @@ using Scheduling;
 namespace Constraints {
     /// <summary>
     /// A negative day marks a default that applies to days without their own rule. kind picks
-    /// maximum (uZ) or minimum (uY) and is separate from Kind, which is the penalty function.
+    /// maximum (Max) or minimum (Min) and is separate from Kind, which is the penalty function.
     /// isSoft is stored but not read by ShiftLengthConstraint.
     /// </summary>
     class ShiftLengthRule : ConstraintModel.WeightedCost {

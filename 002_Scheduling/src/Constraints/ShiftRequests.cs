@@ -216,7 +216,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.Vy.vJ.DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.Vy.Schedule.DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit)
@@ -293,7 +293,7 @@ namespace Constraints
                             bool satisfied = false;
                             for (int s = 0; s < request.Shifts.Shifts.Length; s++)
                             {
-                                int shift = request.Shifts.Shifts[s].Value;
+                                int shift = request.Shifts.Shifts[s].Value();
                                 if (assigned.Contains(shift))
                                 {
                                     satisfied = true;
@@ -332,9 +332,9 @@ namespace Constraints
             rule.SetPriority(day);
             rule.SetMaxCount(day);
             rule.SetWeight(weight);
-            rule.SetName(Schedule.GetCostKindName(PenaltyFunction.uz));
+            rule.SetName(Schedule.GetCostKindName(PenaltyFunction.Constant));
             rule.SetDescription(description);
-            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.uY));
+            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Min));
             rule.SetScope("0");
             rule.SetTarget("0");
             rule.SetLabel("");
@@ -355,7 +355,7 @@ namespace Constraints
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
             int shiftCount = context.A().A().ShiftTypeCount();
-            int dayCount = context.Vy.vJ.DayCount;
+            int dayCount = context.Vy.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
                 List<int> assigned = context.vF[day];
@@ -406,7 +406,7 @@ namespace Constraints
                     {
                         for (int s = 0; s < shifts.Shifts.Length; s++)
                         {
-                            int shift = shifts.Shifts[s].Value;
+                            int shift = shifts.Shifts[s].Value();
                             if (assigned.Contains(shift))
                             {
                                 satisfied = true;
@@ -439,19 +439,19 @@ namespace Constraints
             {
                 return false;
             }
-            if (employee.J() == null)
+            if (employee.Requests == null)
             {
-                employee.A(new ShiftRequests());
+                employee.Requests = new ShiftRequests();
             }
-            ShiftRequests requests = employee.J();
+            ShiftRequests requests = employee.Requests;
             if (requests.DayOffRequests == null || Tolerance.AreEqual(requests.DayOffRequests[day], 0.0))
             {
                 if (requests.DayOffRequests == null)
                 {
-                    requests.DayOffRequests = new double[employee.vJ.DayCount];
+                    requests.DayOffRequests = new double[employee.Schedule.DayCount];
                 }
                 requests.DayOffRequests[day] = weight;
-                employee.vJ.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateMinMaxHours(weight);
                 return true;
             }
             return false;
@@ -466,19 +466,19 @@ namespace Constraints
             {
                 return false;
             }
-            if (employee.J() == null)
+            if (employee.Requests == null)
             {
-                employee.A(new ShiftRequests());
+                employee.Requests = new ShiftRequests();
             }
-            ShiftRequests requests = employee.J();
+            ShiftRequests requests = employee.Requests;
             if (requests.DayOnRequests == null || Tolerance.AreEqual(requests.DayOnRequests[day], 0.0))
             {
                 if (requests.DayOnRequests == null)
                 {
-                    requests.DayOnRequests = new double[employee.vJ.DayCount];
+                    requests.DayOnRequests = new double[employee.Schedule.DayCount];
                 }
                 requests.DayOnRequests[day] = weight;
-                employee.vJ.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateMinMaxHours(weight);
                 return true;
             }
             return false;
@@ -494,20 +494,20 @@ namespace Constraints
             {
                 return false;
             }
-            if (employee.J() == null)
+            if (employee.Requests == null)
             {
-                employee.A(new ShiftRequests());
+                employee.Requests = new ShiftRequests();
             }
-            ShiftRequests requests = employee.J();
-            int index = day * employee.vJ.ShiftTypeCount() + shift.Value;
+            ShiftRequests requests = employee.Requests;
+            int index = day * employee.Schedule.ShiftTypeCount() + shift.Value();
             if (requests.ShiftOffRequests == null || Tolerance.AreEqual(requests.ShiftOffRequests[index], 0.0))
             {
                 if (requests.ShiftOffRequests == null)
                 {
-                    requests.ShiftOffRequests = new double[employee.vJ.DayCount * employee.vJ.ShiftTypeCount()];
+                    requests.ShiftOffRequests = new double[employee.Schedule.DayCount * employee.Schedule.ShiftTypeCount()];
                 }
                 requests.ShiftOffRequests[index] = weight;
-                employee.vJ.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateMinMaxHours(weight);
                 return true;
             }
             return false;
@@ -522,20 +522,20 @@ namespace Constraints
             {
                 return false;
             }
-            if (employee.J() == null)
+            if (employee.Requests == null)
             {
-                employee.A(new ShiftRequests());
+                employee.Requests = new ShiftRequests();
             }
-            ShiftRequests requests = employee.J();
-            int index = day * employee.vJ.ShiftTypeCount() + shift.Value;
+            ShiftRequests requests = employee.Requests;
+            int index = day * employee.Schedule.ShiftTypeCount() + shift.Value();
             if (requests.ShiftOnRequests == null || Tolerance.AreEqual(requests.ShiftOnRequests[index], 0.0))
             {
                 if (requests.ShiftOnRequests == null)
                 {
-                    requests.ShiftOnRequests = new double[employee.vJ.DayCount * employee.vJ.ShiftTypeCount()];
+                    requests.ShiftOnRequests = new double[employee.Schedule.DayCount * employee.Schedule.ShiftTypeCount()];
                 }
                 requests.ShiftOnRequests[index] = weight;
-                employee.vJ.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateMinMaxHours(weight);
                 return true;
             }
             return false;
@@ -583,15 +583,15 @@ namespace Constraints
         /// </summary>
         internal static void AddGroupRequest(Employee employee, GroupRequest request)
         {
-            if (employee.J() == null)
+            if (employee.Requests == null)
             {
-                employee.A(new ShiftRequests());
+                employee.Requests = new ShiftRequests();
             }
-            ShiftRequests requests = employee.J();
-            ArrayHelper.A(ref requests.GroupRequests, request);
+            ShiftRequests requests = employee.Requests;
+            ArrayHelper.Append(ref requests.GroupRequests, request);
             if (requests.GroupRequestsByDay == null)
             {
-                requests.GroupRequestsByDay = new GroupRequest[employee.vJ.DayCount][];
+                requests.GroupRequestsByDay = new GroupRequest[employee.Schedule.DayCount][];
             }
             int day = request.DayIndex;
             if (requests.GroupRequestsByDay[day] == null)
@@ -605,7 +605,7 @@ namespace Constraints
                 Array.Resize(ref requests.GroupRequestsByDay[day], requests.GroupRequestsByDay[day].Length + 1);
                 requests.GroupRequestsByDay[day][requests.GroupRequestsByDay[day].Length - 1] = request;
             }
-            employee.vJ.UpdateMinMaxHours(request.Weight);
+            employee.Schedule.UpdateMinMaxHours(request.Weight);
         }
     }
 }

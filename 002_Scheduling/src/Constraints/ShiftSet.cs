@@ -41,7 +41,7 @@ namespace Constraints
             }
             else
             {
-                ArrayHelper.A(ref Shifts, shift);
+                ArrayHelper.Append(ref Shifts, shift);
                 // The summary is rebuilt from every label on each add, for example "Early or
                 // Late".
                 StringBuilder text = new StringBuilder(Shifts[0].Label);

@@ -131,7 +131,7 @@ namespace Constraints {
             int maxEndIndex = schedule.GetEarliestEndSlot(spec.maxEnd, day);
             DateTime dayDate = schedule.GetDayDate(day);
             ShiftStartEndTimesBounds bounds = new ShiftStartEndTimesBounds(minStartIndex, maxStartIndex, minEndIndex, maxEndIndex, dayDate.Add(spec.minStart), dayDate.Add(spec.maxStart), dayDate.Add(spec.minEnd), dayDate.Add(spec.maxEnd));
-            ArrayHelper.A<ShiftStartEndTimesBounds>(boundsTable, day, bounds);
+            ArrayHelper.Add<ShiftStartEndTimesBounds>(boundsTable, day, bounds);
             return true;
         }
     }

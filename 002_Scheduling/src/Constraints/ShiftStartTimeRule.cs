@@ -76,7 +76,7 @@ namespace Constraints
         /// </summary>
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -112,9 +112,9 @@ namespace Constraints
                         {
                             stringBuilder.Append("<i>" + constraint.Label + " (Date=" + schedule.GetDayDate(day).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        // uX is rendered as a maximum start and every other limit as a minimum,
+                        // Max is rendered as a maximum start and every other limit as a minimum,
                         // which matches the comparison direction in Evaluate.
-                        if (constraint.Limit == LimitKind.uX)
+                        if (constraint.Limit == LimitKind.Max)
                         {
                             stringBuilder.Append("Max ");
                         }
@@ -128,7 +128,7 @@ namespace Constraints
                         // Days with no sequence show "-" in the Start column.
                         if (sequence != null)
                         {
-                            DateTime dateTime = new DateTime(context.Vy.A(sequence));
+                            DateTime dateTime = new DateTime(context.Vy.StartTicks(sequence));
                             stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
                             stringBuilder.Append(sequence.Start().ToString() + " (" + dateTime.ToString("HH:mm") + ")");
                             stringBuilder.Append("</td>");
@@ -160,7 +160,7 @@ namespace Constraints
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
             context.A().A();
-            int dayCount = context.Vy.vJ.DayCount;
+            int dayCount = context.Vy.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
                 StartTimeConstraint[] constraints = context.vB.Constraints[day];
@@ -187,7 +187,7 @@ namespace Constraints
                                 rule.SetScope(constraint.StartTime.ToString("HH:mm:ss"));
                                 // The actual start is turned from ticks into a time of day so it
                                 // can be compared with the requested StartTime in Scope.
-                                rule.SetTarget(new DateTime(context.Vy.A(sequence)).ToString("HH:mm:ss"));
+                                rule.SetTarget(new DateTime(context.Vy.StartTicks(sequence)).ToString("HH:mm:ss"));
                                 rule.SetLabel("");
                                 rule.SetThreshold(evaluation.Penalty);
                                 list.Add(rule);
@@ -276,10 +276,10 @@ namespace Constraints
             double offset = 0.0;
             // In the exact-time mode, start times come from ticks. Otherwise they come from slot
             // indices multiplied by SlotMinutes.
-            if (context.Vy.vo != null && sequence.Mode == SequenceMode.Exact)
+            if (context.Vy.DependentTasks != null && sequence.Mode == CoverMode.Normal)
             {
-                long startTicks = context.Vy.A(sequence);
-                if (constraint.Limit == LimitKind.uX)
+                long startTicks = context.Vy.StartTicks(sequence);
+                if (constraint.Limit == LimitKind.Max)
                 {
                     if (constraint.StartTime.Ticks < startTicks)
                     {
@@ -297,20 +297,20 @@ namespace Constraints
                     violated = true;
                 }
             }
-            else if (constraint.Limit == LimitKind.uX)
+            else if (constraint.Limit == LimitKind.Max)
             {
                 if (constraint.StartIndex < sequence.Start())
                 {
                     // A slot distance converts to minutes. For example, 3 slots at 15 minutes each
                     // gives 45.
-                    offset = (double)((sequence.Start() - constraint.StartIndex) * context.Vy.vJ.SlotMinutes);
+                    offset = (double)((sequence.Start() - constraint.StartIndex) * context.Vy.Schedule.SlotMinutes);
                     penalty = constraint.ApplyWeight(offset);
                     violated = true;
                 }
             }
             else if (constraint.StartIndex > sequence.Start())
             {
-                offset = (double)((constraint.StartIndex - sequence.Start()) * context.Vy.vJ.SlotMinutes);
+                offset = (double)((constraint.StartIndex - sequence.Start()) * context.Vy.Schedule.SlotMinutes);
                 penalty = constraint.ApplyWeight(offset);
                 violated = true;
             }
@@ -324,8 +324,8 @@ namespace Constraints
         private bool AddConstraint(Schedule schedule, int day, StartTimeRequest request, StartTimeConstraint[][] constraints)
         {
             int startIndex;
-            // For uY the end slot of the offset is used, and for other limits the start slot.
-            if (request.Limit == LimitKind.uY)
+            // For Min the end slot of the offset is used, and for other limits the start slot.
+            if (request.Limit == LimitKind.Min)
             {
                 startIndex = schedule.GetEndSlot(request.Offset, day, false);
             }
@@ -335,7 +335,7 @@ namespace Constraints
             }
             DateTime dateTime = schedule.GetDayDate(day).Add(request.Offset);
             StartTimeConstraint constraint = new StartTimeConstraint(request.Weight, request.Kind, startIndex, request.Label, request.Limit, dateTime, request.IsEnabled);
-            ArrayHelper.A(constraints, day, constraint);
+            ArrayHelper.Add(constraints, day, constraint);
             // Called once per day the constraint is added to, so a general request updates the
             // min/max once per day.
             schedule.UpdateMinMaxHours(constraint.Weight);

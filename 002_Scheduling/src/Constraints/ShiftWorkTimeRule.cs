@@ -43,7 +43,7 @@ namespace Constraints
                 int day = constraint.Day;
                 if (day >= 0)
                 {
-                    ArrayHelper.A(WorkTimeConstraints, day, constraint);
+                    ArrayHelper.Add(WorkTimeConstraints, day, constraint);
                     hasDayConstraint[day] = true;
                     // The schedule's min/max is updated once per day-specific constraint.
                     schedule.UpdateMinMaxHours(constraint.Weight);
@@ -60,7 +60,7 @@ namespace Constraints
                         if (!hasDayConstraint[day])
                         {
                             flag = true;
-                            ArrayHelper.A(WorkTimeConstraints, day, generalConstraint);
+                            ArrayHelper.Add(WorkTimeConstraints, day, generalConstraint);
                         }
                     }
                     // A general constraint updates the min/max only once, and only when it was
@@ -75,7 +75,7 @@ namespace Constraints
 
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -104,16 +104,16 @@ namespace Constraints
                         bool flag = false;
                         if (sequence != null)
                         {
-                            // Only uX and uY are checked here. Any other limit never marks the
+                            // Only Max and Min are checked here. Any other limit never marks the
                             // row.
-                            if (constraint.Limit == LimitKind.uX)
+                            if (constraint.Limit == LimitKind.Max)
                             {
                                 if (Tolerance.IsGreater(num, constraint.Length))
                                 {
                                     flag = true;
                                 }
                             }
-                            else if (constraint.Limit == LimitKind.uY && Tolerance.IsLess(num, constraint.Length))
+                            else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(num, constraint.Length))
                             {
                                 flag = true;
                             }
@@ -131,7 +131,7 @@ namespace Constraints
                         {
                             stringBuilder.Append("<i>" + constraint.Label + " (Date=" + schedule.GetDayDate(day).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        if (constraint.Limit == LimitKind.uX)
+                        if (constraint.Limit == LimitKind.Max)
                         {
                             stringBuilder.Append("Max ");
                         }
@@ -143,7 +143,7 @@ namespace Constraints
                         stringBuilder.Append("<br/>[Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", function=" + Schedule.GetCostKindName(constraint.Kind) + "].");
                         stringBuilder.Append("</td>");
                         // Shows the work time both as a number and as a formatted duration.
-                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(num) + " [" + DurationFormatter.A(num) + "]</td>");
+                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(num) + " [" + DurationFormatter.Format(num) + "]</td>");
                         stringBuilder.Append("</tr>");
                     }
                 }
@@ -164,8 +164,8 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            int dayCount = context.Vy.vJ.DayCount;
-            int slotMinutes = context.Vy.vJ.SlotMinutes;
+            int dayCount = context.Vy.Schedule.DayCount;
+            int slotMinutes = context.Vy.Schedule.SlotMinutes;
             for (int day = 0; day < dayCount; day++)
             {
                 WorkTimeConstraint[] constraints = context.vc.Constraints[day];
@@ -182,7 +182,7 @@ namespace Constraints
                             WorkTimeConstraint constraint = constraints[index];
                             bool flag = false;
                             double penalty = 0.0;
-                            if (constraint.Limit == LimitKind.uX)
+                            if (constraint.Limit == LimitKind.Max)
                             {
                                 if (Tolerance.IsGreater(workTime, constraint.Length))
                                 {
@@ -259,7 +259,7 @@ namespace Constraints
                     for (int index = 0; index < constraints.Length; index++)
                     {
                         WorkTimeConstraint constraint = constraints[index];
-                        if (constraint.Limit == LimitKind.uX)
+                        if (constraint.Limit == LimitKind.Max)
                         {
                             if (Tolerance.IsGreater(workTime, constraint.Length))
                             {

@@ -89,9 +89,9 @@ namespace Constraints
         internal bool IsValidSplit(Block first, Block second, EvaluationContext context, bool flag)
         {
             long gap;
-            if (context.Vy.M())
+            if (context.Vy.UsesExactTimes())
             {
-                gap = context.Vy.A(second, flag) - context.Vy.B(first, flag);
+                gap = context.Vy.StartTicks(second, flag) - context.Vy.EndTicks(first, flag);
                 return gap <= maxSplitTicks && !(gap < minSplitTicks);
             }
             // The gap in slots is the second start minus the first start plus its length. A

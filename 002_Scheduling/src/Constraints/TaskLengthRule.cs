@@ -43,7 +43,7 @@ namespace Constraints
 
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -52,7 +52,7 @@ namespace Constraints
             stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
             stringBuilder.Append("</tr>");
             int taskCount = schedule.TaskCount();
-            int dayCount = context.Vy.vJ.DayCount;
+            int dayCount = context.Vy.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
                 for (int taskIndex = 0; taskIndex < taskCount; taskIndex++)
@@ -61,11 +61,11 @@ namespace Constraints
                     TaskLengthConstraint[] array;
                     // The day-specific lookup wins. Defaults are shown only when the day has no
                     // entry for this task.
-                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.vu, out array))
+                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out array))
                     {
                         this.AppendRows(array, stringBuilder, day, context);
                     }
-                    else if (this.defaultConstraints.TryGetValue(task.vu, out array))
+                    else if (this.defaultConstraints.TryGetValue(task.Index, out array))
                     {
                         this.AppendRows(array, stringBuilder, day, context);
                     }
@@ -81,7 +81,7 @@ namespace Constraints
         /// </summary>
         private void AppendRows(TaskLengthConstraint[] array, StringBuilder stringBuilder, int day, EvaluationContext context)
         {
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             double slotMinutes = schedule.SlotMinutes;
             Sequence sequence = context.Vu[day];
             for (int index = 0; index < array.Length; index++)
@@ -95,21 +95,21 @@ namespace Constraints
                     {
                         foreach (Assignment assignment in block.WH)
                         {
-                            if (assignment.Wj == constraint.Task.vu)
+                            if (assignment.Wj == constraint.Task.Index)
                             {
                                 // Assignment length in slots is converted to minutes. Zero-length
                                 // assignments are ignored.
                                 double num = assignment.WK * slotMinutes;
                                 if (Tolerance.IsGreater(num, 0.0))
                                 {
-                                    if (constraint.Limit == LimitKind.uX)
+                                    if (constraint.Limit == LimitKind.Max)
                                     {
                                         if (Tolerance.IsGreater(num, constraint.Length))
                                         {
                                             flag = true;
                                         }
                                     }
-                                    else if (constraint.Limit == LimitKind.uY && Tolerance.IsLess(num, constraint.Length))
+                                    else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(num, constraint.Length))
                                     {
                                         flag = true;
                                     }
@@ -131,7 +131,7 @@ namespace Constraints
                 {
                     stringBuilder.Append("<i>" + constraint.Label + " (Date=" + schedule.GetDayDate(day).ToString("yyyy-MM-dd") + ")</i><br/>");
                 }
-                if (constraint.Limit == LimitKind.uX)
+                if (constraint.Limit == LimitKind.Max)
                 {
                     stringBuilder.Append("Max ");
                 }
@@ -139,7 +139,7 @@ namespace Constraints
                 {
                     stringBuilder.Append("Min ");
                 }
-                stringBuilder.Append("length=" + Schedule.FormatNumber(constraint.Length) + " of Task " + constraint.Task.vt + " on day " + day.ToString());
+                stringBuilder.Append("length=" + Schedule.FormatNumber(constraint.Length) + " of Task " + constraint.Task.Id + " on day " + day.ToString());
                 stringBuilder.Append("<br/>[Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", function=" + Schedule.GetCostKindName(constraint.Function) + "].");
                 stringBuilder.Append("</td>");
                 stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
@@ -154,10 +154,10 @@ namespace Constraints
                         for (int position = 0; position < block.WH.Count; position++)
                         {
                             Assignment assignment = block.WH[position];
-                            if (assignment.Wj == constraint.Task.vu)
+                            if (assignment.Wj == constraint.Task.Index)
                             {
                                 double num2 = assignment.WK * slotMinutes;
-                                stringBuilder.Append(Schedule.FormatNumber(num2) + " [" + DurationFormatter.A(num2) + "]");
+                                stringBuilder.Append(Schedule.FormatNumber(num2) + " [" + DurationFormatter.Format(num2) + "]");
                                 // The separator is written before the next assignment in the
                                 // block, whether or not that assignment is for this task.
                                 if (position + 1 < block.WH.Count)
@@ -181,7 +181,7 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             int dayCount = schedule.DayCount;
             int taskCount = schedule.TaskCount();
             for (int day = 0; day < dayCount; day++)
@@ -192,11 +192,11 @@ namespace Constraints
                     TaskLengthConstraint[] array;
                     // Uses the same precedence as rendering: the day's own constraints replace the
                     // defaults for that task.
-                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.vu, out array))
+                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out array))
                     {
                         this.AddViolations(array, list, context, day);
                     }
-                    else if (this.defaultConstraints.TryGetValue(task.vu, out array))
+                    else if (this.defaultConstraints.TryGetValue(task.Index, out array))
                     {
                         this.AddViolations(array, list, context, day);
                     }
@@ -220,7 +220,7 @@ namespace Constraints
             {
                 return;
             }
-            Schedule schedule = context.Vy.vJ;
+            Schedule schedule = context.Vy.Schedule;
             double slotMinutes = schedule.SlotMinutes;
             for (int index = 0; index < array.Length; index++)
             {
@@ -229,12 +229,12 @@ namespace Constraints
                 {
                     foreach (Assignment assignment in block.WH)
                     {
-                        if (assignment.Wj == constraint.Task.vu && assignment.WK > 0)
+                        if (assignment.Wj == constraint.Task.Index && assignment.WK > 0)
                         {
                             double num = assignment.WK * slotMinutes;
                             double penalty = 0.0;
                             bool flag = false;
-                            if (constraint.Limit == LimitKind.uX)
+                            if (constraint.Limit == LimitKind.Max)
                             {
                                 if (Tolerance.IsGreater(num, constraint.Length))
                                 {
@@ -260,7 +260,7 @@ namespace Constraints
                                 rule.SetTarget(Schedule.FormatNumber(num));
                                 // The label takes the task of the assignment, looked up by its
                                 // key.
-                                rule.SetLabel(schedule.GetTask(assignment.Wj).vs);
+                                rule.SetLabel(schedule.GetTask(assignment.Wj).Name);
                                 rule.SetThreshold(penalty);
                                 list.Add(rule);
                             }
@@ -288,7 +288,7 @@ namespace Constraints
         {
             CostTable table = context.vD;
             double total = table.vh;
-            double slotMinutes = context.Vy.vJ.SlotMinutes;
+            double slotMinutes = context.Vy.Schedule.SlotMinutes;
             for (int day = firstDay; day <= lastDay; day++)
             {
                 double dayPenalty = 0.0;
@@ -313,7 +313,7 @@ namespace Constraints
                                         TaskLengthConstraint constraint = array[index];
                                         double num4 = 0.0;
                                         bool flag = false;
-                                        if (constraint.Limit == LimitKind.uX)
+                                        if (constraint.Limit == LimitKind.Max)
                                         {
                                             if (Tolerance.IsGreater(num3, constraint.Length))
                                             {
@@ -341,7 +341,7 @@ namespace Constraints
                                         TaskLengthConstraint constraint2 = array[index];
                                         double num6 = 0.0;
                                         bool flag2 = false;
-                                        if (constraint2.Limit == LimitKind.uX)
+                                        if (constraint2.Limit == LimitKind.Max)
                                         {
                                             if (Tolerance.IsGreater(num5, constraint2.Length))
                                             {
@@ -396,7 +396,7 @@ namespace Constraints
                     if (dictionary == null)
                     {
                         dictionary = new Dictionary<int, TaskLengthConstraint[]>();
-                        dictionary.Add(constraint.Task.vu, new TaskLengthConstraint[]
+                        dictionary.Add(constraint.Task.Index, new TaskLengthConstraint[]
                         {
                             constraint
                         });
@@ -405,16 +405,16 @@ namespace Constraints
                     else
                     {
                         TaskLengthConstraint[] array;
-                        if (dictionary.TryGetValue(constraint.Task.vu, out array))
+                        if (dictionary.TryGetValue(constraint.Task.Index, out array))
                         {
                             // Appends to the array by reference, and the result is stored back
                             // because the array may be a new instance.
-                            ArrayHelper.A(ref array, constraint);
-                            dictionary[constraint.Task.vu] = array;
+                            ArrayHelper.Append(ref array, constraint);
+                            dictionary[constraint.Task.Index] = array;
                         }
                         else
                         {
-                            dictionary.Add(constraint.Task.vu, new TaskLengthConstraint[]
+                            dictionary.Add(constraint.Task.Index, new TaskLengthConstraint[]
                             {
                                 constraint
                             });
@@ -431,14 +431,14 @@ namespace Constraints
                 if (constraint2.Day < 0)
                 {
                     TaskLengthConstraint[] array2;
-                    if (this.defaultConstraints.TryGetValue(constraint2.Task.vu, out array2))
+                    if (this.defaultConstraints.TryGetValue(constraint2.Task.Index, out array2))
                     {
-                        ArrayHelper.A(ref array2, constraint2);
-                        this.defaultConstraints[constraint2.Task.vu] = array2;
+                        ArrayHelper.Append(ref array2, constraint2);
+                        this.defaultConstraints[constraint2.Task.Index] = array2;
                     }
                     else
                     {
-                        this.defaultConstraints.Add(constraint2.Task.vu, new TaskLengthConstraint[]
+                        this.defaultConstraints.Add(constraint2.Task.Index, new TaskLengthConstraint[]
                         {
                             constraint2
                         });

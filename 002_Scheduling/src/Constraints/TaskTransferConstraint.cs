@@ -10,13 +10,13 @@ namespace Constraints {
 		internal Scheduling.Task2[][] Transfers;
 
 		[System.Runtime.CompilerServices.SpecialName]
-		override internal string Key() {
-			return "ValidTaskTransfers";
+		override internal string Key {
+			get { return "ValidTaskTransfers"; }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		override internal string Name() {
-			return "ValidTaskTransfers";
+		override internal string Name {
+			get { return "ValidTaskTransfers"; }
 		}
 
 
@@ -62,7 +62,7 @@ namespace Constraints {
 				bool hasSecond = false;
 				Scheduling.Task2[] array = Transfers[num];
 				foreach (Scheduling.Task2 task in array) {
-					int id = task.Id;
+					int id = task.Index;
 					if (id == first) {
 						hasFirst = true;
 					}

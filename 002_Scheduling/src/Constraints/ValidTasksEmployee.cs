@@ -9,15 +9,15 @@ namespace Constraints
     class ValidTasksEmployee : ConstraintBase
     {
         [System.Runtime.CompilerServices.SpecialName]
-        override internal string Key()
+        override internal string Key
         {
-            return "ValidTasks";
+            get { return "ValidTasks"; }
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        override internal string Name()
+        override internal string Name
         {
-            return "ValidTasks";
+            get { return "ValidTasks"; }
         }
 
         internal TaskAssignment[] ValidTasks;
@@ -34,7 +34,7 @@ namespace Constraints
             for (int i = 0; i < ValidTasks.Length; i++)
             {
                 TaskAssignment vt = ValidTasks[i];
-                sb.Append(vt.Task.Title);
+                sb.Append(vt.Task.Name);
                 // A weight and function are shown only when the weight is above zero within
                 // tolerance.
                 if (Scheduling.Tolerance.IsGreater(vt.Weight, 0.0))

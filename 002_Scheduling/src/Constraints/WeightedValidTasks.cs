@@ -28,12 +28,12 @@ namespace Constraints {
 				TaskAssignment assignment = assignments[i];
 				TaskAssignment[] value;
 				// A duplicate task id appends to the existing array instead of replacing it.
-				if (tasks.TryGetValue(assignment.Task.Id, out value)) {
+				if (tasks.TryGetValue(assignment.Task.Index, out value)) {
 					ArrayHelper.Append<TaskAssignment>(ref value, assignment);
-					tasks[assignment.Task.Id] = value;
+					tasks[assignment.Task.Index] = value;
 					continue;
 				}
-				tasks.Add(assignment.Task.Id, new TaskAssignment[]
+				tasks.Add(assignment.Task.Index, new TaskAssignment[]
 				{
 					assignment
 				});
@@ -58,7 +58,7 @@ namespace Constraints {
 						double length = 0;
 						// A day with no sequence reports a length of 0 for every task.
 						if (sequence != null) {
-							length = sequence.TotalFor(assignment.Task.Id) * slotMinutes;
+							length = sequence.TotalFor(assignment.Task.Index) * slotMinutes;
 						}
 						stringBuilder.Append("<tr>");
 						bool exceeded = false;
@@ -74,7 +74,7 @@ namespace Constraints {
 							stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstTick\"></span></td>");
 						}
 						stringBuilder.Append("<td class=\"ptrnTblCell\">");
-						stringBuilder.Append("<i>Valid Task : " + assignment.Task.Title + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i>");
+						stringBuilder.Append("<i>Valid Task : " + assignment.Task.Name + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i>");
 						stringBuilder.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(assignment.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(assignment.Kind) + "].");
 						stringBuilder.Append("</td>");
 						stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Scheduling.Schedule.FormatNumber(length) + " [" + DurationFormatter.Format(length) + "]</td>");
@@ -104,7 +104,7 @@ namespace Constraints {
 					foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
 						TaskAssignment[] value = current.Value;
 						foreach (TaskAssignment assignment in value) {
-							double length = sequence.TotalFor(assignment.Task.Id) * slotMinutes;
+							double length = sequence.TotalFor(assignment.Task.Index) * slotMinutes;
 							if (!Scheduling.Tolerance.IsLessOrEqual(length, 0)) {
 								double penalty = assignment.ApplyWeight(length);
 								Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();

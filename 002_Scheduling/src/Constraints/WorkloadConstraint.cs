@@ -33,10 +33,10 @@ namespace Constraints {
 		}
 
 		/// <summary>
-		/// Only linear, quadratic and cubic rules pass their weight to UpdateMinMaxHours.
+		/// Only linear, quadratic and constant rules pass their weight to UpdateMinMaxHours.
 		/// </summary>
 		internal void AddRule(WorkloadRule rule) {
-			if (rule.Kind == Scheduling.PenaltyFunction.Linear || rule.Kind == Scheduling.PenaltyFunction.Quadratic || rule.Kind == Scheduling.PenaltyFunction.Cubic) {
+			if (rule.Kind == Scheduling.PenaltyFunction.Linear || rule.Kind == Scheduling.PenaltyFunction.Quadratic || rule.Kind == Scheduling.PenaltyFunction.Constant) {
 				this.schedule.UpdateMinMaxHours(rule.Weight);
 			}
 			// The array grows by one on every add, so adding n rules costs O(n²) copies.

@@ -67,11 +67,11 @@ namespace Scheduling
                     }
                     else
                     {
-                        ss = System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[0]).Yi);
+                        ss = System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[0]).Label);
 
                         for (int u = 1; u < ft.AllowedIds.Length; u++)
                         {
-                            ss = ss + "," + System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[u]).Yi);
+                            ss = ss + "," + System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[u]).Label);
                         }
                     }
 
@@ -138,7 +138,7 @@ namespace Scheduling
 
                 this.hasDateSpecific = true;
                 // Several patterns for the same day are collected into that day's array.
-                ConstraintModel.ArrayHelper.A<ConstraintModel.ShiftPattern>(this.patternsByDay, i, ft);
+                ConstraintModel.ArrayHelper.Add<ConstraintModel.ShiftPattern>(this.patternsByDay, i, ft);
             }
 
             this.defaultPatterns = ks.ToArray();

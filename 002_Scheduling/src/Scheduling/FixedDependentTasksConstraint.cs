@@ -33,7 +33,7 @@ namespace Scheduling
             for (int i = 0; i < xs.Count; i++)
             {
                 ConstraintModel.FixedDependency n = xs[i];
-                int id = n.FirstTask.vu;
+                int id = n.FirstTask.Index;
                 // A later link for the same first task overwrites the second task, duration and
                 // minimum.
                 if (FixedLinks.ContainsKey(id))
@@ -60,7 +60,7 @@ namespace Scheduling
 
             foreach (KeyValuePair<int, ConstraintModel.FixedDependency> e in FixedLinks)
             {
-                sb.Append(System.Net.WebUtility.HtmlEncode(x.GetTask(e.Key).vs) + " must be followed by " + System.Net.WebUtility.HtmlEncode(e.Value.SecondTask.vs) + " for " + e.Value.Duration.ToString() + " minutes<br/>");
+                sb.Append(System.Net.WebUtility.HtmlEncode(x.GetTask(e.Key).Name) + " must be followed by " + System.Net.WebUtility.HtmlEncode(e.Value.SecondTask.Name) + " for " + e.Value.Duration.ToString() + " minutes<br/>");
             }
 
             sb.Append("</p>");
@@ -92,7 +92,7 @@ namespace Scheduling
                         {
                             // Only the next active assignment counts; inactive ones (WK of 0 or
                             // less) are skipped.
-                            if (e.Wj != ak.SecondTask.vu || e.WK < ak.MinMinutes)
+                            if (e.Wj != ak.SecondTask.Index || e.WK < ak.MinMinutes)
                             {
                                 return false;
                             }

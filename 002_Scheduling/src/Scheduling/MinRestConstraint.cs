@@ -31,8 +31,8 @@ namespace Scheduling
             this.MinRest = j;
             this.Weight = h;
             this.Label = i;
-            // The default Kind uy gives zero cost in ApplyWeight unless it is changed afterwards.
-            this.Kind = PenaltyFunction.uy;
+            // The default Kind is Linear.
+            this.Kind = PenaltyFunction.Linear;
             this.PerTask = k;
             this.IsHardConstraint = l;
         }

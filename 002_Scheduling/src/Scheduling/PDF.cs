@@ -319,7 +319,7 @@ namespace Scheduling
 
         public string ScheduleName()
         {
-            return this.context.Employee.Name();
+            return this.context.Employee.Name;
         }
 
         public double TotalWeight()
@@ -331,7 +331,7 @@ namespace Scheduling
         public string ProblemNote()
         {
             if (this.context.Employee.Problem != null) {
-                return this.context.Employee.Problem.Text;
+                return this.context.Employee.Problem.Description;
             } else {
                 return "";
             }
@@ -876,14 +876,14 @@ namespace Constraints
         internal bool IsSatisfied(Scheduling.Employee employee)
         {
             if ((this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift)) {
-                return (employee.HasPrimarySkill(this.Target) || employee.HasSecondarySkill(this.Target));
+                return (employee.CanDoTask(this.Target) || employee.HasFixedTask(this.Target));
             } else {
                 Scheduling.SkillSet skillSet = employee.Schedule.GetTaskGroup(this.Target);
 
-                for (int i = 0; (i < skillSet.Members.Length); i++) {
-                    int taskId = skillSet.Members[i].Id;
+                for (int i = 0; (i < skillSet.Tasks.Length); i++) {
+                    int taskId = skillSet.Tasks[i].Index;
 
-                    if ((employee.HasPrimarySkill(taskId) || employee.HasSecondarySkill(taskId))) {
+                    if ((employee.CanDoTask(taskId) || employee.HasFixedTask(taskId))) {
                         return true;
                     }
                 }
@@ -1078,10 +1078,10 @@ namespace Scheduling
         internal static string ObjectiveName(LimitKind goal)
         {
             switch (goal) {
-                case Scheduling.LimitKind.Minimum:
+                case Scheduling.LimitKind.Min:
                     return "Minimum";
 
-                case Scheduling.LimitKind.Maximum:
+                case Scheduling.LimitKind.Max:
                     return "Maximum";
 
                 default:
@@ -1142,7 +1142,7 @@ namespace Scheduling
 
                 foreach (Scheduling.ConstraintInput j in i.Inputs) {
                     Scheduling.PatternGroup df = GetOrCreatePattern(j, clvContextNrDict);
-                    WeightedCost objectiveID = new WeightedCost(j.Value, j.Kind, j.Weight, j.Objective, j.Label);
+                    WeightedCost objectiveID = new WeightedCost(j.Value, j.Kind, j.Weight, j.Limit, j.Label);
                     WeightedCost objectiveID2;
 
                     // Reuses an equal existing cost instead of the new one. Because the hash
@@ -1195,25 +1195,25 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// Shift inputs use the task Id and Day inputs the task-group Index as their id; any other
+        /// Shift inputs use the task Index and Day inputs the task-group Index as their id; any other
         /// group kind uses 0. A pattern is reused when id, kind, scope, key and filter all match.
         /// </summary>
         private PatternGroup GetOrCreatePattern(ConstraintInput input, PatternIndex index)
         {
             int id = 0;
-            if ((input.Group == PatternGroup.GroupKind.Shift)) {
-                id = this.schedule.FindTask(input.TargetName).Id;
-            } else if ((input.Group == PatternGroup.GroupKind.Day)) {
-                id = this.schedule.FindTaskGroup(input.TargetName).Index;
+            if ((input.TaskKind == PatternGroup.GroupKind.Shift)) {
+                id = this.schedule.FindTask(input.TaskId).Index;
+            } else if ((input.TaskKind == PatternGroup.GroupKind.Day)) {
+                id = this.schedule.FindTaskGroup(input.TaskId).Index;
             }
             PatternGroup existing = index.Find(input, id);
             if ((existing != null)) {
                 return existing;
             }
-            PatternGroup created = new PatternGroup(this.schedule, input.Group, id, input.Filter);
-            created.Key = input.Key;
-            created.Scope = input.Scope;
-            ConstraintModel.ArrayHelper.Add<PatternGroup>(ref this.Patterns, created);
+            PatternGroup created = new PatternGroup(this.schedule, input.TaskKind, id, input.Id);
+            created.Key = input.Skill;
+            created.Scope = input.SkillScope;
+            ConstraintModel.ArrayHelper.Append<PatternGroup>(ref this.Patterns, created);
             index.Add(created, id);
             return created;
         }
@@ -1231,7 +1231,7 @@ namespace Scheduling
                     return null;
                 }
                 System.Collections.Generic.List<Scheduling.PatternGroup> list;
-                df.TryGetValue(input.Group, out list);
+                df.TryGetValue(input.TaskKind, out list);
                 if ((list == null)) {
                     return null;
                 }
@@ -1239,7 +1239,7 @@ namespace Scheduling
                     Scheduling.PatternGroup df2 = list[i];
                     // Key is compared with ordinal string equality here, while CompareTo orders
                     // keys culture-sensitively.
-                    if (((df2.Scope == input.Scope) && ((df2.Key == input.Key) && df2.MatchesFilter(input.Filter)))) {
+                    if (((df2.Scope == input.SkillScope) && ((df2.Key == input.Skill) && df2.MatchesFilter(input.Id)))) {
                         return df2;
                     }
                 }
@@ -1363,7 +1363,7 @@ namespace Scheduling
             }
             foreach (System.ValueTuple<WeightedCost, double> tupleDEP in this.savedWeights) {
                 Scheduling.WeightedCost item = tupleDEP.Item1;
-                if ((item.Objective == Scheduling.LimitKind.Minimum)) {
+                if ((item.Objective == Scheduling.LimitKind.Min)) {
                     if ((changeMinObj == true)) {
                         // Changing Weight after construction leaves the stored hash stale, so the
                         // costs dictionary cannot reliably find these entries until the weights
@@ -1478,12 +1478,10 @@ namespace Scheduling
 
         internal double Weight = 1000d;
 
-        /// <summary>
-        /// The name argument is never stored; Name remains null.
-        /// </summary>
         internal WeightedCost(double value, PenaltyFunction function, double weight, Scheduling.LimitKind objective, string name)
         {
             Value = value;
+            Name = name;
             Function = function;
             Weight = weight;
             Objective = objective;

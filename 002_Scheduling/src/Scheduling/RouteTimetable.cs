@@ -38,7 +38,7 @@ namespace Scheduling
         public string RouteName()
         {
             // Route name of the forward context. The return context is not used here.
-            return context.Vy.A();
+            return context.Vy.Id;
         }
 
         // 発時刻
@@ -97,7 +97,7 @@ namespace Scheduling
                     }
                     // Minutes are slot counts times SlotMinutes. For example, WK 2 with 15-minute
                     // slots prints "30m".
-                    builder.Append(time + "," + schedule.GetTask(assignment.Wj).vt + "," + (assignment.WK * schedule.SlotMinutes).ToString() + "m");
+                    builder.Append(time + "," + schedule.GetTask(assignment.Wj).Id + "," + (assignment.WK * schedule.SlotMinutes).ToString() + "m");
                     // For example, a block at slot 4 with WK 2 puts the next assignment at slot 6.
                     slot += assignment.WK;
                 }

@@ -214,7 +214,7 @@ namespace Scheduling
     /// </summary>
     internal bool AddEmployee(Employee employee)
     {
-      string id = employee.Id();
+      string id = employee.Id;
       if (this.employeesById.ContainsKey(id))
       {
         ErrorLogger.WriteError("Warning: Unable to add Employee : " + id + " because employeeDescription with same ID already exists.");
@@ -891,7 +891,7 @@ namespace Scheduling
     /// builds the per-employee rule flags, the task group maps, task patterns, fixed and semi-fixed
     /// shifts, blocked slots and shift group usage, in that order.
     /// </summary>
-    internal void PrepareSchedule(List<ConstraintModel.Shift> shifts, List<ForcedDayRange> blockedRanges)
+    internal void PrepareSchedule(List<ConstraintModel.Shift> shifts, List<NoShiftConstraint> blockedRanges)
     {
       Random random = new Random(1);
       Schedule.RandomSeeds = new int[ShiftTypeCount()];
@@ -945,7 +945,7 @@ namespace Scheduling
         for (int p = 0; p < this.Constraints.Patterns.Length; p++)
         {
           PatternGroup pattern = this.Constraints.Patterns[p];
-          if (pattern.Scope == PatternGroup.ScopeMode.All)
+          if (pattern.Scope == PatternGroup.ScopeMode.Any)
           {
             this.TaskRequirements[employee.Index][pattern.Index] = true;
           }
@@ -975,7 +975,7 @@ namespace Scheduling
         for (int r = 0; r < this.ShiftAssignmentRules.Length; r++)
         {
           IndexSpanConstraint rule = this.ShiftAssignmentRules[r];
-          if (rule.SkillScope == PatternGroup.ScopeMode.All)
+          if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
             this.GroupRequirements[employee.Index][r] = true;
           }
@@ -1003,7 +1003,7 @@ namespace Scheduling
         for (int r = 0; r < this.ShiftDependencyRules.Length; r++)
         {
           DaySpanConstraint rule = this.ShiftDependencyRules[r];
-          if (rule.SkillScope == PatternGroup.ScopeMode.All)
+          if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
             this.ShiftTypeRequirements[employee.Index][r] = true;
             continue;
@@ -1035,7 +1035,7 @@ namespace Scheduling
         for (int r = 0; r < this.ShiftDayRules.Length; r++)
         {
           ConsecutiveTasksConstraint rule = this.ShiftDayRules[r];
-          if (rule.SkillScope == PatternGroup.ScopeMode.All)
+          if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
             this.ShiftGroupRequirements[employee.Index][r] = true;
             continue;
@@ -1135,9 +1135,9 @@ namespace Scheduling
       for (int p = 0; p < patternCount; p++)
       {
         PatternGroup pattern = this.Constraints.Patterns[p];
-        if (pattern.Kind == PatternGroup.GroupKind.Task)
+        if (pattern.Kind == PatternGroup.GroupKind.Shift)
         {
-          // For a Task pattern, Id is a task index. For a Day pattern, Id is a task group index,
+          // For a Shift pattern, Id is a task index. For a Day pattern, Id is a task group index,
           // and the pattern applies to every task in that group.
           patternsByTask[pattern.Id].Add(pattern);
         }
@@ -1272,7 +1272,7 @@ namespace Scheduling
           ErrorLogger.WriteError("Warning: Unexpected ShiftStatus for fixed assignment @ParsingFinished.");
         }
       }
-      foreach (ForcedDayRange range in blockedRanges)
+      foreach (NoShiftConstraint range in blockedRanges)
       {
         if (range.Employee.BlockedSlots == null)
         {
@@ -1320,12 +1320,12 @@ namespace Scheduling
       for (int i = 0; i < (this.shiftPatterns.Length - 1); i++)
       {
         CoveredShift pattern = this.shiftPatterns[i];
-        if (pattern.Bounds != null && pattern.Bounds.Contains(start, end, length, day))
+        if (pattern.Bounds != null && pattern.Bounds.Fits(start, end, length, day))
         {
-          return new DaySlot(pattern.Id());
+          return new DaySlot(pattern.Value());
         }
       }
-      return new DaySlot(this.GetLastShiftPattern().Id());
+      return new DaySlot(this.GetLastShiftPattern().Value());
     }
     internal CoveredShift GetLastShiftPattern()
     {
@@ -1336,7 +1336,7 @@ namespace Scheduling
       return this.shiftPatternsById[id];
     }
     /// <summary>
-    /// Each pattern's Id() must be in 0..count-1; an Id outside that range throws and a repeated Id
+    /// Each pattern's Value() must be in 0..count-1; a Value outside that range throws and a repeated Value
     /// leaves a null slot in shiftPatternsById.
     /// </summary>
     internal void IndexShiftPatterns()
@@ -1345,7 +1345,7 @@ namespace Scheduling
       for (int i = 0; i < this.shiftPatterns.Length; i++)
       {
         CoveredShift pattern = this.shiftPatterns[i];
-        this.shiftPatternsById[pattern.Id()] = pattern;
+        this.shiftPatternsById[pattern.Value()] = pattern;
       }
     }
     /// <summary>
@@ -1548,7 +1548,7 @@ namespace Scheduling
       {
         foreach (Block current in blocks)
         {
-          if (!employee.FixedDependencies().IsSatisfied(current))
+          if (!employee.FixedDependencies().CheckOrder(current))
           {
             if (logWarnings)
             {
@@ -1651,7 +1651,7 @@ namespace Scheduling
             continue;
           }
           FixedDependency dependency;
-          if (!employee.FixedDependencies().Dependencies.TryGetValue(current.TaskIndex, out dependency))
+          if (!employee.FixedDependencies().FixedLinks.TryGetValue(current.TaskIndex, out dependency))
           {
             continue;
           }
@@ -1804,12 +1804,12 @@ namespace Scheduling
       return this.Days[day].Trail;
     }
     /// <summary>
-    /// Empty for All scope or a null key. An unknown key is shown as it is (Primary) or with a
+    /// Empty for Any scope or a null key. An unknown key is shown as it is (Primary) or with a
     /// "SkillGroup: " prefix (Secondary).
     /// </summary>
     internal string GetRequirementName(PatternGroup.ScopeMode scope, string key)
     {
-      if (scope == PatternGroup.ScopeMode.All)
+      if (scope == PatternGroup.ScopeMode.Any)
       {
         return "";
       }
@@ -1843,7 +1843,7 @@ namespace Scheduling
     }
     internal string GetRequirementTargetName(PatternGroup.GroupKind kind, int id)
     {
-      if (kind == PatternGroup.GroupKind.Task)
+      if (kind == PatternGroup.GroupKind.Shift)
       {
         Task2 task = this.GetTask(id);
         if (task != null)

@@ -91,18 +91,18 @@ namespace Scheduling
                 EvaluationContext context = new EvaluationContext(this, employee);
                 // Dictionary.Add throws on a duplicate id, so employee ids must be unique within
                 // the problem.
-                employeesById.Add(employee.GetId(), context);
+                employeesById.Add(employee.Id, context);
                 Employees[i] = context;
                 context.Index = i;
             }
-            int groupCount = schedule.Constraints.PatternGroups.Length;
+            int groupCount = schedule.Constraints.Patterns.Length;
             DemandRows = new Results[groupCount];
             // Starts empty and grows in GetOrCreateDayState. Each ledger's index equals its
             // position in this array.
             SharedLedgers = new DayState[0];
             for (int j = 0; j < groupCount; j++)
             {
-                PatternGroup group = schedule.Constraints.PatternGroups[j];
+                PatternGroup group = schedule.Constraints.Patterns[j];
                 DemandRows[j] = new Results(group);
                 DayState state = GetOrCreateDayState(group);
                 DemandRows[j].State = state;
@@ -116,7 +116,7 @@ namespace Scheduling
                 context.DayStates = new DayState[taskCount][];
                 for (int task = 0; task < taskCount; task++)
                 {
-                    PatternGroup[] groups = employee.TaskGroups[task];
+                    PatternGroup[] groups = employee.TaskPatterns[task];
                     if (groups != null)
                     {
                         List<DayState> states = new List<DayState>(groups.Length);
@@ -166,7 +166,7 @@ namespace Scheduling
                     Evaluation[][][] byTask = new Evaluation[schedule.TaskCount()][][];
                     for (int task = 0; task < schedule.TaskCount(); task++)
                     {
-                        if (context.Employee.CanPerformTask(task) || context.Employee.HasFixedTask(task))
+                        if (context.Employee.CanDoTask(task) || context.Employee.HasFixedTask(task))
                         {
                             byTask[task] = new Evaluation[schedule.SlotCount][];
                             for (int r = 0; r < schedule.ShiftAssignmentRules.Length; r++)
@@ -174,7 +174,7 @@ namespace Scheduling
                                 IndexSpanConstraint rule = schedule.ShiftAssignmentRules[r];
                                 if (applies[r])
                                 {
-                                    if (rule.Kind3 == PatternGroup.GroupKind.Task)
+                                    if (rule.Kind3 == PatternGroup.GroupKind.Shift)
                                     {
                                         if (rule.Target != task)
                                         {
@@ -219,7 +219,7 @@ namespace Scheduling
                     bool spansShiftEnd = false;
                     for (int task = 0; task < schedule.TaskCount(); task++)
                     {
-                        if (!context.Employee.CanPerformTask(task) && !context.Employee.HasFixedTask(task))
+                        if (!context.Employee.CanDoTask(task) && !context.Employee.HasFixedTask(task))
                         {
                             continue;
                         }
@@ -229,7 +229,7 @@ namespace Scheduling
                             DaySpanConstraint rule = schedule.ShiftDependencyRules[r];
                             if (applies[r])
                             {
-                                if (rule.Kind2 == PatternGroup.GroupKind.Task)
+                                if (rule.Kind2 == PatternGroup.GroupKind.Shift)
                                 {
                                     if (rule.Target != task)
                                     {
@@ -287,7 +287,7 @@ namespace Scheduling
                 bool[] applies = schedule.ShiftGroupRequirements[e];
                 for (int task = 0; task < schedule.TaskCount(); task++)
                 {
-                    if (!context.Employee.CanPerformTask(task) && !context.Employee.HasFixedTask(task))
+                    if (!context.Employee.CanDoTask(task) && !context.Employee.HasFixedTask(task))
                     {
                         continue;
                     }
@@ -297,7 +297,7 @@ namespace Scheduling
                         ConsecutiveTasksConstraint rule = schedule.ShiftDayRules[r];
                         if (applies[r])
                         {
-                            if (rule.Kind4 == PatternGroup.GroupKind.Task)
+                            if (rule.Kind4 == PatternGroup.GroupKind.Shift)
                             {
                                 if (rule.Target != task)
                                 {
@@ -337,7 +337,7 @@ namespace Scheduling
                 }
             }
             DayState created = new DayState(GetProblem(), group, SharedLedgers.Length);
-            ArrayHelper.Add<DayState>(ref SharedLedgers, created);
+            ArrayHelper.Append<DayState>(ref SharedLedgers, created);
             return created;
         }
 
@@ -525,7 +525,7 @@ namespace Scheduling
             {
                 return 0.0;
             }
-            PatternGroup[] groups = context.Employee.TaskGroups[task];
+            PatternGroup[] groups = context.Employee.TaskPatterns[task];
             if (groups == null)
             {
                 return 0.0;
@@ -549,7 +549,7 @@ namespace Scheduling
                     {
                         WeightedCost cost = costs[k];
                         double penalty = 0.0;
-                        if (cost.Objective == LimitKind.Minimum)
+                        if (cost.Objective == LimitKind.Min)
                         {
                             // Minimum target: the penalty applies only to the shortfall. For
                             // example, a target of 3 with 2 hours costs Cost(1).
@@ -619,11 +619,11 @@ namespace Scheduling
                     IndexSpanConstraint rule = evaluation.Source;
                     double penalty = 0.0;
                     double measured = evaluation.Penalty;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         if (Tolerance.IsGreater(rule.Weight3, measured))
                         {
-                            penalty = rule.Cost(rule.Weight3 - measured);
+                            penalty = rule.ApplyWeight(rule.Weight3 - measured);
                         }
                     }
                     else
@@ -631,7 +631,7 @@ namespace Scheduling
                         double limit = rule.Weight3;
                         if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
                         {
-                            penalty = rule.Cost(measured - limit);
+                            penalty = rule.ApplyWeight(measured - limit);
                         }
                     }
                     total += penalty - evaluation.Cost;
@@ -685,11 +685,11 @@ namespace Scheduling
                     DaySpanConstraint rule = entry.Constraint;
                     double penalty = 0.0;
                     double measured = entry.Limit;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         if (Tolerance.IsGreater(rule.Weight2, measured))
                         {
-                            penalty = rule.Cost(rule.Weight2 - measured);
+                            penalty = rule.ApplyWeight(rule.Weight2 - measured);
                         }
                     }
                     else
@@ -697,7 +697,7 @@ namespace Scheduling
                         double limit = rule.Weight2;
                         if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
                         {
-                            penalty = rule.Cost(measured - limit);
+                            penalty = rule.ApplyWeight(measured - limit);
                         }
                     }
                     total += penalty - entry.Penalty;
@@ -744,7 +744,7 @@ namespace Scheduling
                     tally.Total = evaluationStamp;
                     ConsecutiveTasksConstraint rule = tally.Constraint;
                     double penalty = 0.0;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         int longest = 0;
                         bool reached = false;
@@ -777,7 +777,7 @@ namespace Scheduling
                             // entry is skipped and a freshly computed run is used instead.
                             foreach (AssignmentTally.TallyEntry entry in tally.Entries)
                             {
-                                if (entry.Roster.Employee.Key != context.Employee.Key)
+                                if (entry.Roster.Employee.Id != context.Employee.Id)
                                 {
                                     if (Tolerance.IsGreaterOrEqual(entry.Count, rule.Weight4))
                                     {
@@ -807,7 +807,7 @@ namespace Scheduling
                         {
                             // Charges only the shortfall of the best run across employees. For
                             // example, a target of 5 with a best run of 3 costs Cost(2).
-                            penalty = rule.Cost(rule.Weight4 - longest);
+                            penalty = rule.ApplyWeight(rule.Weight4 - longest);
                         }
                     }
                     else
@@ -827,7 +827,7 @@ namespace Scheduling
                         }
                         foreach (AssignmentTally.TallyEntry entry in tally.Entries)
                         {
-                            if (entry.Roster.Employee.Key != context.Employee.Key && entry.Count > longest)
+                            if (entry.Roster.Employee.Id != context.Employee.Id && entry.Count > longest)
                             {
                                 longest = entry.Count;
                             }
@@ -835,7 +835,7 @@ namespace Scheduling
                         // For example, a cap of 4 with a longest run of 6 costs Cost(2).
                         if (Tolerance.IsGreater(longest, rule.Weight4))
                         {
-                            penalty = rule.Cost(longest - rule.Weight4);
+                            penalty = rule.ApplyWeight(longest - rule.Weight4);
                         }
                     }
                     total += penalty - tally.TotalWeight;
@@ -863,7 +863,7 @@ namespace Scheduling
             for (int i = 0; i < tasks.Length; i++)
             {
                 int task = tasks[i].Index;
-                PatternGroup[] groups = context.Employee.TaskGroups[task];
+                PatternGroup[] groups = context.Employee.TaskPatterns[task];
                 if (groups != null)
                 {
                     for (int j = 0; j < groups.Length; j++)
@@ -999,13 +999,13 @@ namespace Scheduling
                     {
                         // Entries must point at this roster's contexts, because the span
                         // evaluators compare an entry's employee with the context being scored.
-                        AssignmentTally.TallyEntry copy = new AssignmentTally.TallyEntry(FindEmployee(entry.Roster.Employee.GetId()), entry.Count);
+                        AssignmentTally.TallyEntry copy = new AssignmentTally.TallyEntry(FindEmployee(entry.Roster.Employee.Id), entry.Count);
                         target.Entries.Add(copy);
                     }
                     target.TotalWeight = source.TotalWeight;
                 }
             }
-            for (int m = 0; m < GetProblem().Constraints.PatternGroups.Length; m++)
+            for (int m = 0; m < GetProblem().Constraints.Patterns.Length; m++)
             {
                 Results target = DemandRows[m];
                 Results source = other.DemandRows[m];
@@ -1043,12 +1043,12 @@ namespace Scheduling
                     Evaluation evaluation = ShiftTerms[i];
                     IndexSpanConstraint rule = evaluation.Source;
                     double penalty;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
                         if (Tolerance.IsGreater(rule.Weight3, evaluation.Penalty))
                         {
-                            penalty = rule.Cost(rule.Weight3 - evaluation.Penalty);
+                            penalty = rule.ApplyWeight(rule.Weight3 - evaluation.Penalty);
                             total += penalty;
                         }
                         evaluation.Cost = penalty;
@@ -1060,7 +1060,7 @@ namespace Scheduling
                     // tolerance.
                     if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, evaluation.Penalty))
                     {
-                        penalty = rule.Cost(evaluation.Penalty - limit);
+                        penalty = rule.ApplyWeight(evaluation.Penalty - limit);
                         total += penalty;
                     }
                     evaluation.Cost = penalty;
@@ -1073,12 +1073,12 @@ namespace Scheduling
                     ConstraintPenalty entry = BreakTerms[j];
                     DaySpanConstraint rule = entry.Constraint;
                     double penalty;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
                         if (Tolerance.IsGreater(rule.Weight2, entry.Limit))
                         {
-                            penalty = rule.Cost(rule.Weight2 - entry.Limit);
+                            penalty = rule.ApplyWeight(rule.Weight2 - entry.Limit);
                             total += penalty;
                         }
                         entry.Penalty = penalty;
@@ -1088,7 +1088,7 @@ namespace Scheduling
                     double limit = rule.Weight2;
                     if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, entry.Limit))
                     {
-                        penalty = rule.Cost(entry.Limit - limit);
+                        penalty = rule.ApplyWeight(entry.Limit - limit);
                         total += penalty;
                     }
                     entry.Penalty = penalty;
@@ -1105,7 +1105,7 @@ namespace Scheduling
                     // get one.
                     tally.Entries.Clear();
                     double penalty = 0.0;
-                    if (rule.Objective == LimitKind.Minimum)
+                    if (rule.Objective == LimitKind.Min)
                     {
                         int longest = 0;
                         for (int e = 0; e < Employees.Length; e++)
@@ -1125,7 +1125,7 @@ namespace Scheduling
                         }
                         if (Tolerance.IsLess(longest, rule.Weight4))
                         {
-                            penalty = rule.Cost(rule.Weight4 - longest);
+                            penalty = rule.ApplyWeight(rule.Weight4 - longest);
                         }
                     }
                     else
@@ -1146,16 +1146,16 @@ namespace Scheduling
                         }
                         if (Tolerance.IsGreater(longest, rule.Weight4))
                         {
-                            penalty = rule.Cost(longest - rule.Weight4);
+                            penalty = rule.ApplyWeight(longest - rule.Weight4);
                         }
                     }
                     tally.TotalWeight = penalty;
                     total += penalty;
                 }
             }
-            for (int n = 0; n < GetProblem().Constraints.PatternGroups.Length; n++)
+            for (int n = 0; n < GetProblem().Constraints.Patterns.Length; n++)
             {
-                PatternGroup group = GetProblem().Constraints.PatternGroups[n];
+                PatternGroup group = GetProblem().Constraints.Patterns[n];
                 Results results = DemandRows[n];
                 double[] hours = results.State.Hours;
                 for (int slot = 0; slot < hours.Length; slot++)
@@ -1170,7 +1170,7 @@ namespace Scheduling
                         WeightedCost cost = costs[c];
                         double actual = hours[slot];
                         double value = cost.Value;
-                        if (cost.Objective == LimitKind.Minimum)
+                        if (cost.Objective == LimitKind.Min)
                         {
                             double shortfall = 0.0;
                             if (Tolerance.IsGreater(value, actual))
@@ -1210,7 +1210,7 @@ namespace Scheduling
                 for (int i = 0; i < ShiftTerms.Length; i++)
                 {
                     Evaluation evaluation = ShiftTerms[i];
-                    if (evaluation.Source.Objective == LimitKind.Minimum)
+                    if (evaluation.Source.Objective == LimitKind.Min)
                     {
                         minimumTotal += evaluation.Cost;
                     }
@@ -1225,7 +1225,7 @@ namespace Scheduling
                 for (int j = 0; j < BreakTerms.Length; j++)
                 {
                     ConstraintPenalty entry = BreakTerms[j];
-                    if (entry.Constraint.Objective == LimitKind.Minimum)
+                    if (entry.Constraint.Objective == LimitKind.Min)
                     {
                         minimumTotal += entry.Penalty;
                     }
@@ -1240,7 +1240,7 @@ namespace Scheduling
                 for (int k = 0; k < SpanTerms.Length; k++)
                 {
                     AssignmentTally tally = SpanTerms[k];
-                    if (tally.Constraint.Objective == LimitKind.Minimum)
+                    if (tally.Constraint.Objective == LimitKind.Min)
                     {
                         minimumTotal += tally.TotalWeight;
                     }
@@ -1250,9 +1250,9 @@ namespace Scheduling
                     }
                 }
             }
-            for (int n = 0; n < GetProblem().Constraints.PatternGroups.Length; n++)
+            for (int n = 0; n < GetProblem().Constraints.Patterns.Length; n++)
             {
-                PatternGroup group = GetProblem().Constraints.PatternGroups[n];
+                PatternGroup group = GetProblem().Constraints.Patterns[n];
                 Results results = DemandRows[n];
                 double[] hours = results.State.Hours;
                 for (int slot = 0; slot < hours.Length; slot++)
@@ -1264,7 +1264,7 @@ namespace Scheduling
                     }
                     for (int c = 0; c < costs.Length; c++)
                     {
-                        if (costs[c].Objective == LimitKind.Minimum)
+                        if (costs[c].Objective == LimitKind.Min)
                         {
                             minimumTotal += results.Values[slot][c];
                         }
@@ -1289,7 +1289,7 @@ namespace Scheduling
             EvaluationContext[] employees = Employees;
             foreach (EvaluationContext context in employees)
             {
-                writer.Write("<Employee ID=\"" + context.Employee.GetId() + "\">");
+                writer.Write("<Employee ID=\"" + context.Employee.Id + "\">");
                 for (int day = 0; day < GetProblem().DayCount; day++)
                 {
                     Sequence shift = context.Shifts[day];
@@ -1346,18 +1346,18 @@ namespace Scheduling
                             // Pre-dependent tasks are written only on a segment's first
                             // assignment, and post-dependent tasks only on its last. Both apply
                             // only in Default mode and only when the link's cost is positive.
-                            if (context.Employee.TaskLinks != null && shift.Mode == SequenceMode.Default && n == 0)
+                            if (context.Employee.DependentTasks != null && shift.Mode == CoverMode.Normal && n == 0)
                             {
-                                TaskLink link = context.Employee.TaskLinks.Find(assignment.TaskIndex);
+                                TaskLink link = context.Employee.DependentTasks.FindTask(assignment.TaskIndex);
                                 if (link != null && link.StartCost > 0.0)
                                 {
                                     preTaskId = link.StartNote;
                                     preTaskLength = link.StartCost;
                                 }
                             }
-                            if (context.Employee.TaskLinks != null && shift.Mode == SequenceMode.Default && n == block.Assignments.Count - 1)
+                            if (context.Employee.DependentTasks != null && shift.Mode == CoverMode.Normal && n == block.Assignments.Count - 1)
                             {
-                                TaskLink link = context.Employee.TaskLinks.Find(assignment.TaskIndex);
+                                TaskLink link = context.Employee.DependentTasks.FindTask(assignment.TaskIndex);
                                 if (link != null && link.EndCost > 0.0)
                                 {
                                     postTaskId = link.EndNote;
@@ -1505,7 +1505,7 @@ namespace Scheduling
             for (int i = 0; i < source.Employees.Length; i++)
             {
                 EvaluationContext original = source.Employees[i];
-                EvaluationContext target = FindEmployee(original.Employee.GetId());
+                EvaluationContext target = FindEmployee(original.Employee.Id);
                 if (target == null)
                 {
                     continue;
@@ -1571,7 +1571,7 @@ namespace Scheduling
             for (int i = 0; i < source.Employees.Length; i++)
             {
                 EvaluationContext original = source.Employees[i];
-                EvaluationContext target = FindEmployee(original.Employee.GetId());
+                EvaluationContext target = FindEmployee(original.Employee.Id);
                 if (target == null)
                 {
                     continue;
@@ -1726,7 +1726,7 @@ namespace Scheduling
                     {
                         continue;
                     }
-                    Sequence shift = ((context.Employee.FixedShifts[day] != null) ? context.Employee.FixedShifts[day] : context.Employee.DefaultShifts[day]);
+                    Sequence shift = ((context.Employee.FixedShifts[day] != null) ? context.Employee.FixedShifts[day] : context.Employee.SemiFixedShifts[day]);
                     if (shift == null)
                     {
                         continue;
@@ -1741,7 +1741,7 @@ namespace Scheduling
                     // and the shift types are still added.
                     if (!context.AssignShiftType(day, days))
                     {
-                        ErrorLogger.WriteError("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.GetId() + "'");
+                        ErrorLogger.WriteError("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.Id + "'");
                     }
                     context.GetSolution().AddAssignments(context, new DaySlot[1] { days }, day);
                 }

@@ -168,12 +168,12 @@ namespace Scheduling
             }
             // Slot costs are counted for every slot of each matching group, whatever the
             // shortfall.
-            for (int r = 0; r < this.Solution().GetProblem().Constraints.tU.Length; r++)
+            for (int r = 0; r < this.Solution().GetProblem().Constraints.Patterns.Length; r++)
             {
-                PatternGroup group = this.Solution().GetProblem().Constraints.tU[r];
+                PatternGroup group = this.Solution().GetProblem().Constraints.Patterns[r];
                 if (group.MatchesFilter(name))
                 {
-                    double[] demand = this.Solution().DemandRows[r].State.td;
+                    double[] demand = this.Solution().DemandRows[r].State.Hours;
                     for (int slot = 0; slot < demand.Length; slot++)
                     {
                         WeightedCost[] costs = group.Slots[slot];
@@ -251,13 +251,13 @@ namespace Scheduling
                     }
                 }
             }
-            for (int r = 0; r < this.Solution().GetProblem().Constraints.tU.Length; r++)
+            for (int r = 0; r < this.Solution().GetProblem().Constraints.Patterns.Length; r++)
             {
-                PatternGroup group = this.Solution().GetProblem().Constraints.tU[r];
+                PatternGroup group = this.Solution().GetProblem().Constraints.Patterns[r];
                 if (group.MatchesFilter(name))
                 {
                     Results results = this.Solution().DemandRows[r];
-                    double[] demand = results.State.td;
+                    double[] demand = results.State.Hours;
                     for (int slot = 0; slot < demand.Length; slot++)
                     {
                         WeightedCost[] costs = group.Slots[slot];
@@ -307,7 +307,7 @@ namespace Scheduling
             string[] labels = new string[this.Solution().Employees.Length];
             for (int i = 0; i < labels.Length; i++)
             {
-                labels[i] = this.Solution().Employees[i].Vy.A();
+                labels[i] = this.Solution().Employees[i].Vy.Id;
             }
             return labels;
         }
@@ -341,11 +341,11 @@ namespace Scheduling
             }
             List<ScheduleEntry> rows = new List<ScheduleEntry>();
             Schedule problem = this.Solution().GetProblem();
-            for (int i = 0; i < problem.Constraints.tU.Length; i++)
+            for (int i = 0; i < problem.Constraints.Patterns.Length; i++)
             {
-                PatternGroup group = problem.Constraints.tU[i];
+                PatternGroup group = problem.Constraints.Patterns[i];
                 Results results = this.Solution().DemandRows[i];
-                double[] demand = results.State.td;
+                double[] demand = results.State.Hours;
                 for (int slot = 0; slot < demand.Length; slot++)
                 {
                     WeightedCost[] costs = group.Slots[slot];

@@ -80,7 +80,7 @@ namespace Scheduling
         /// </summary>
         internal static Sequence Create(List<Block> segments, int offset, Schedule schedule)
         {
-            Sequence sequence = new Sequence(offset, 0.0, DaySlot.Empty, segments.Count, CoverMode.Vd, true);
+            Sequence sequence = new Sequence(offset, 0.0, DaySlot.Empty, segments.Count, CoverMode.Normal, true);
             sequence.SetSegments(segments);
             sequence.Days = schedule.GetShiftBounds(sequence.Start(), sequence.Length(), offset);
             return sequence;
@@ -210,7 +210,7 @@ namespace Scheduling
             }
             // Start and end costs of the linked tasks are added only for flat-rate sequences whose
             // employee has a link table.
-            if (employee.vo != null && this.Mode == CoverMode.FlatRate)
+            if (employee.DependentTasks != null && this.Mode == CoverMode.Normal)
             {
                 foreach (Block segment in this.Segments)
                 {
@@ -219,12 +219,12 @@ namespace Scheduling
                         List<Assignment> tasks = segment.WH;
                         if (tasks.Count > 0)
                         {
-                            TaskLink link = employee.vo.A(Block.a(tasks));
+                            TaskLink link = employee.DependentTasks.FindTask(Block.a(tasks));
                             if (link != null)
                             {
                                 value += link.StartCost;
                             }
-                            link = employee.vo.A(Block.B(tasks));
+                            link = employee.DependentTasks.FindTask(Block.B(tasks));
                             if (link != null)
                             {
                                 value += link.EndCost;

@@ -33,7 +33,7 @@ namespace Scheduling
             }
             else
             {
-                ArrayHelper.A(ref Skills, skill);
+                ArrayHelper.Append(ref Skills, skill);
                 UpdateJoinedNames();
             }
         }

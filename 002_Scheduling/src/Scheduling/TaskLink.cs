@@ -23,7 +23,7 @@ namespace Scheduling
         /// </summary>
         internal TaskLink(Task2 x, string s, string p, double t, double r, double o, string q, int n, int l)
         {
-            this.Kind = PenaltyFunction.uz;
+            this.Kind = PenaltyFunction.Constant;
 
             this.Task = x;
             this.Weight = t;

@@ -1,7 +1,6 @@
 using System;
-using A = NORRELIX.FileOps;
-using a = NORRELIX.ShiftSolver.Buildup;
-using NORRELIX.ShiftSolver.Core;
+using ConstraintModel;
+using Scheduling;
 
 
 namespace NORRELIX.ShiftSolver.Tools
@@ -14,14 +13,14 @@ namespace NORRELIX.ShiftSolver.Tools
         /// <param name="problemFile">Path of the problem file</param>
         /// <param name="solutionFile">Path of the solution file</param>
         /// <returns>The solution, or null on error</returns>
-        public Solution LoadSolution ( String problemFile, String solutionFile )
+        public ScheduleAnalyzer LoadSolution ( String problemFile, String solutionFile )
         {
-            a.Instance instance = null;
+            Schedule2 instance = null;
             try
             {
                 // Load the problem file.
-                A.ProblemParser parser = new A.ProblemParser ();
-                A.ProblemFile problem = parser.Read ( problemFile );
+                ScheduleXmlLoader parser = new ScheduleXmlLoader ();
+                Schedule problem = parser.LoadFromFile ( problemFile );
                 if (problem == null)
                 {
                     // Any parse failure ends the load with null rather than an exception, so
@@ -31,8 +30,8 @@ namespace NORRELIX.ShiftSolver.Tools
                 }
 
                 // Load the solution XML file.
-                A.SolutionParserXML xmlParser = new A.SolutionParserXML ();
-                A.Solution soln = xmlParser.Read ( solutionFile );
+                RosterLoader xmlParser = new RosterLoader ();
+                SolutionLoader soln = xmlParser.LoadFromFile ( solutionFile );
                 if (soln == null)
                 {
                     // The message reuses the problem-parsing wording but names the solution file,
@@ -42,12 +41,12 @@ namespace NORRELIX.ShiftSolver.Tools
                 }
 
                 // Create the problem and solution.
-                instance = new a.Instance ( problem );
-                // The saved schedule is applied before manning levels and static data are set up,
-                // since both work on the populated instance.
-                soln.PopulateInstance ( instance );
-                instance.AssignManningLevelsForCoverTasks ();
-                instance.setupStaticData ();
+                instance = new Schedule2 ( problem );
+                instance.AssignFixedShifts ();
+                // The saved schedule is applied before the roster is scored again, since scoring
+                // works on the populated instance.
+                soln.ApplySolution ( instance );
+                instance.EvaluateFull ();
             }
             catch (Exception e)
             {
@@ -58,7 +57,7 @@ namespace NORRELIX.ShiftSolver.Tools
             }
 
             // Reached only when every step succeeded, so the instance passed on is never null.
-            return new Solution ( instance );
+            return new ScheduleAnalyzer ( instance );
         }
     }
 }

@@ -1,0 +1,6 @@
+namespace Scheduling
+{
+    internal class Assignment
+    {
+    }
+}
