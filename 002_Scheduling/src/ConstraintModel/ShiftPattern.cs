@@ -162,25 +162,25 @@ namespace ConstraintModel {
 				before = context.Employee.PaddingBefore(block, exact);
 				after = context.Employee.PaddingAfter(block, exact);
 			}
-			int start = block.StartSlot - before;
-			int length = block.SlotCount + before + after;
+			int start = block.Start - before;
+			int length = block.Length + before + after;
 			int end = start + length - 1;
 			bool matched = false;
 			List<ShiftAssignment> list = new List<ShiftAssignment>(4);
 			int slot = start;
 			int gap = before;
 			foreach (Scheduling.Assignment assignment in block.Assignments) {
-				if (assignment.TaskId == task) {
-					list.Add(new ShiftAssignment(slot, assignment.SlotCount, gap));
+				if (assignment.TaskIndex == task) {
+					list.Add(new ShiftAssignment(slot, assignment.Length, gap));
 					gap = 0;
 				}
 				else {
-					gap += assignment.SlotCount;
+					gap += assignment.Length;
 				}
-				slot += assignment.SlotCount;
+				slot += assignment.Length;
 			}
 			gap += after;
-			Scheduling.DaySlot daySlot = context.GetProblem().GetSchedule().GetShiftBounds(start, length, day);
+			Scheduling.DaySlot daySlot = context.GetSolution().GetProblem().GetShiftBounds(start, length, day);
 			for (int i = 0; i < patterns.Length; i++) {
 				ShiftPattern pattern = patterns[i];
 				if (pattern.Fits(start, end, length, day, daySlot)) {

@@ -64,16 +64,16 @@ namespace ConstraintModel
 				{
 					Scheduling.Block segment = shift.Segments[segmentIndex];
 					int slot = segment.Start;
-					for (int taskIndex = 0; taskIndex < segment.Tasks.Count; taskIndex++)
+					for (int taskIndex = 0; taskIndex < segment.Assignments.Count; taskIndex++)
 					{
-						Scheduling.Assignment assignment = segment.Tasks[taskIndex];
+						Scheduling.Assignment assignment = segment.Assignments[taskIndex];
 						// A task is rejected only when it is not the break task, the employee
 						// lacks it and the schedule's own check also refuses it at this slot.
-						if (assignment.TaskId != breakTaskId && !context.Employee.CanDoTask(assignment.TaskId) && !Scheduling.Schedule.CanAssignTask(assignment, shift, context.Employee, segmentIndex, slot))
+						if (assignment.TaskIndex != breakTaskId && !context.Employee.CanDoTask(assignment.TaskIndex) && !Scheduling.Schedule.CanAssignTask(assignment, shift, context.Employee, segmentIndex, slot))
 						{
 							if (reportErrors)
 							{
-								ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Employee cannot do Task: " + assignment.TaskId.ToString() + ".");
+								ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Employee cannot do Task: " + assignment.TaskIndex.ToString() + ".");
 							}
 							return false;
 						}
@@ -174,13 +174,13 @@ namespace ConstraintModel
 			{
 				ErrorLogger.WriteError("Warning: Unable to assign shift type to employee '" + employeeName + "'.");
 			}
-			context.GetSchedule().AddAssignments(context, new Scheduling.DaySlot[]
+			context.GetSolution().AddAssignments(context, new Scheduling.DaySlot[]
 			{
 				dayShift
 			}, day);
 			foreach (Scheduling.Block segment in shift.Segments)
 			{
-				context.AssignTasks(segment.Tasks, segment.Start, day);
+				context.AssignTasks(segment.Assignments, segment.Start, day);
 			}
 			// Marks the day as taken; any later request for the same day is refused at the
 			// occupancy check near the start.
@@ -267,7 +267,7 @@ namespace ConstraintModel
 							// the day, even if it differs from the semi-fixed shift's type (that
 							// case is only logged).
 							if (current.IsSet > 0) {
-								context.GetSchedule().RemoveAssignments(context, day, new Scheduling.DaySlot[]
+								context.GetSolution().RemoveAssignments(context, day, new Scheduling.DaySlot[]
 								{
 									current
 								});

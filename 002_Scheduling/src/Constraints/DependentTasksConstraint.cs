@@ -92,11 +92,11 @@ namespace Constraints
 
             List<ConstraintRule> hs = new List<ConstraintRule>();
 
-            int i = r.Vy.Schedule.DayCount;
+            int i = r.Employee.Schedule.DayCount;
 
             for (int v = 0; v < i; v++)
             {
-                Sequence s = r.Vu[v];
+                Sequence s = r.Shifts[v];
 
                 if (s == null || s.Mode != CoverMode.Normal)
                 {
@@ -106,11 +106,11 @@ namespace Constraints
                 for (int u = 0; u < s.Segments.Count; u++)
                 {
                     TaskLink j;
-                    List<Assignment> ds = s.Segments[u].WH;
+                    List<Assignment> ds = s.Segments[u].Assignments;
                     if (ds.Count > 0)
                     {
                         // Block.a and Block.B give the task ids used for the start and end checks.
-                        j = FindTask(Block.a(ds));
+                        j = FindTask(Block.FirstTask(ds));
                         // This also requires a positive weight, which the cost loop does not, so
                         // the listed rules can differ from the computed cost.
                         if ((j != null) && Tolerance.IsGreater(j.StartCost, 0) && ( j.Weight > 0f ))
@@ -129,7 +129,7 @@ namespace Constraints
                             hs.Add(rule);
                         }
 
-                        j = FindTask(Block.B(ds));
+                        j = FindTask(Block.LastTask(ds));
                         if ((j != null) && Tolerance.IsGreater(j.EndCost, 0) && ( j.Weight > 0f ))
                         {
                             ConstraintRule rule = new ConstraintRule();
@@ -169,7 +169,7 @@ namespace Constraints
         internal override double ComputeCost(EvaluationContext r)
         {
             // Covers every day and writes the per-day results into the cache.
-            return this.ComputeCostRange(r, 0, r.A().A().DayCount - 1, true);
+            return this.ComputeCostRange(r, 0, r.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext r, int tb, int tf, bool tn)
@@ -186,30 +186,30 @@ namespace Constraints
         /// <param name="tn">true if the cost should be cached</param>
         internal override double ComputeCostRangeLimited(EvaluationContext r, int tb, int tf, bool tn, bool tm, double tx)
         {
-            CostTable m = r.vE;
+            ConstraintModel.CostState m = r.DependentTaskCosts;
             // Starts from the cached total and replaces each day's cached cost in the range, so
             // days outside the range keep their cached values. Example: a total of 30 with day 2
             // cached at 10 and now 0 gives 20.
-            double d = m.vh;
+            double d = m.TotalCost;
 
             for (int i = tb, j = tf; i <= j; i++)
             {
                 double h = 0;
-                Sequence k = r.Vu[i];
+                Sequence k = r.Shifts[i];
                 if (k != null && k.Mode == CoverMode.Normal)
                 {
                     for (int ds = 0; ds < k.Segments.Count; ds++)
                     {
-                        List<Assignment> ts = k.Segments[ds].WH;
+                        List<Assignment> ts = k.Segments[ds].Assignments;
                         if (ts.Count > 0)
                         {
                             TaskLink s;
-                            s = this.FindTask(Block.a(ts));
+                            s = this.FindTask(Block.FirstTask(ts));
                             if ((s != null) && Tolerance.IsGreater(s.StartCost, 0))
                             {
                                 h += s.Weight;
                             }
-                            s = this.FindTask(Block.B(ts));
+                            s = this.FindTask(Block.LastTask(ts));
                             if ((s != null) && Tolerance.IsGreater(s.EndCost, 0))
                             {
                                 h += s.Weight;
@@ -217,17 +217,17 @@ namespace Constraints
                         }
                     }
                 }
-                d = d - m.vH[i] + h;
+                d = d - m.DayCosts[i] + h;
                 // With tn false the cache is left unchanged and the result is only a trial value.
                 if (tn)
                 {
-                    m.vH[i] = h;
+                    m.DayCosts[i] = h;
                 }
             }
 
             if (tn)
             {
-                m.vh = d;
+                m.TotalCost = d;
             }
 
             return d;

@@ -68,7 +68,7 @@ namespace Constraints
                         "</tr>");
 
             // Relies on penalties having the same length as constraints.
-            for (int i = 0; i < r.va.penalties.Length; i++)
+            for (int i = 0; i < r.MinRestState.penalties.Length; i++)
             {
                 MinRestConstraint m = this.constraints[i];
 
@@ -76,7 +76,7 @@ namespace Constraints
 
                 // restTicks holds MinRest itself when the rule was met, so the comparison splits
                 // met rules from violated ones.
-                Int64 l = r.va.restTicks[i];
+                Int64 l = r.MinRestState.restTicks[i];
 
                 if (l < m.MinRest.Ticks)
                 {
@@ -125,7 +125,7 @@ namespace Constraints
             List<ConstraintRule> hs = new List<ConstraintRule>();
 
             MinRestConstraint[] ws = this.constraints;
-            ConstraintModel.EvaluationState r = x.va;
+            ConstraintModel.EvaluationState r = x.MinRestState;
 
             for (int i = 0; i < ws.Length; i++)
             {
@@ -160,7 +160,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext td)
         {
-            return this.ComputeCostRange(td, 0, td.A().A().DayCount - 1, true);
+            return this.ComputeCostRange(td, 0, td.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext r, int tb, int tf, bool tn)
@@ -176,7 +176,7 @@ namespace Constraints
         internal override double ComputeCostRangeLimited(EvaluationContext r, int tb, int tf, bool tn, bool tm, double tx)
         {
             MinRestConstraint[] cc = this.constraints;
-            ConstraintModel.EvaluationState d = r.va;
+            ConstraintModel.EvaluationState d = r.MinRestState;
 
             double w = 0;
 
@@ -193,10 +193,10 @@ namespace Constraints
                     double y = 0;
 
                     // The rest is measured from the later of the period start and the time given
-                    // by r.C for the start shift.
+                    // by r.LastWorkEndTicks for the start shift.
                     Int64 tc = k.PeriodStart.Ticks;
 
-                    Int64 ti = r.C(k.StartShift);
+                    Int64 ti = r.LastWorkEndTicks(k.StartShift);
                     if (ti > tc)
                     {
                         tc = ti;
@@ -212,7 +212,7 @@ namespace Constraints
                     th = (k.EndShift < this.schedule.DayCount) ? k.EndShift : this.schedule.DayCount;
                     for (int y0 = ts; y0 < th; y0++)
                     {
-                        Sequence ag = r.Vu[y0];
+                        Sequence ag = r.Shifts[y0];
 
                         if (ag == null)
                         {
@@ -223,7 +223,7 @@ namespace Constraints
                         // between segments can count as rest.
                         if (!b)
                         {
-                            Int64 ah = r.Vy.StartTicks(ag) - tc;
+                            Int64 ah = r.Employee.StartTicks(ag) - tc;
 
                             if (ah >= k.MinRest.Ticks)
                             {
@@ -235,14 +235,14 @@ namespace Constraints
                             {
                                 j = ah;
                             }
-                            tc = r.Vy.EndTicks(ag);
+                            tc = r.Employee.EndTicks(ag);
                             continue;
                         }
 
                         bool ai = (ag.Mode != CoverMode.Normal);
                         for (int y1 = 0; y1 < ag.Segments.Count; y1++)
                         {
-                            Int64 ah = r.Vy.StartTicks(ag.Segments[y1], ai) - tc;
+                            Int64 ah = r.Employee.StartTicks(ag.Segments[y1], ai) - tc;
 
                             if (ah >= k.MinRest.Ticks)
                             {
@@ -254,7 +254,7 @@ namespace Constraints
                             {
                                 j = ah;
                             }
-                            tc = r.Vy.EndTicks(ag.Segments[y1], ai);
+                            tc = r.Employee.EndTicks(ag.Segments[y1], ai);
                         }
 
                         if (l)
@@ -264,12 +264,12 @@ namespace Constraints
                     }
 
                     // take care of the last shift
-                    if (!l && (k.EndShift < this.schedule.DayCount) && r.Vu[k.EndShift] != null)
+                    if (!l && (k.EndShift < this.schedule.DayCount) && r.Shifts[k.EndShift] != null)
                     {
-                        Sequence ag = r.Vu[k.EndShift];
+                        Sequence ag = r.Shifts[k.EndShift];
                         if (!b)
                         {
-                            Int64 ah = r.Vy.StartTicks(ag);
+                            Int64 ah = r.Employee.StartTicks(ag);
                             if (ah < k.PeriodEnd.Ticks)
                             {
                                 u = ah - tc;
@@ -283,7 +283,7 @@ namespace Constraints
                                     {
                                         j = u;
                                     }
-                                    tc = r.Vy.EndTicks(ag);
+                                    tc = r.Employee.EndTicks(ag);
                                 }
                             }
                         }
@@ -292,7 +292,7 @@ namespace Constraints
                             bool ai = (ag.Mode != CoverMode.Normal);
                             for (int y1 = 0; y1 < ag.Segments.Count; y1++)
                             {
-                                Int64 ah = r.Vy.StartTicks(ag.Segments[y1], ai);
+                                Int64 ah = r.Employee.StartTicks(ag.Segments[y1], ai);
                                 if (ah >= k.PeriodEnd.Ticks)
                                 {
                                     break;
@@ -310,7 +310,7 @@ namespace Constraints
                                 {
                                     j = u;
                                 }
-                                tc = r.Vy.EndTicks(ag.Segments[y1], ai);
+                                tc = r.Employee.EndTicks(ag.Segments[y1], ai);
                             }
                         }
                     }

@@ -15,6 +15,12 @@ namespace Constraints
             /// the buffer sits inside a struct, assigning the struct copies all counts.
             /// </summary>
             internal fixed int Storage[256];
+
+            internal int this[int index]
+            {
+                get { return Storage[index]; }
+                set { Storage[index] = value; }
+            }
         }
 
         /// <summary>
@@ -235,7 +241,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.Vy.Schedule.DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.Employee.Schedule.DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit)
@@ -250,8 +256,8 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool commit, bool limited, double limit)
         {
-            Schedule schedule = context.A().A();
-            SequenceLayer[] layers = context.vg.Layers;
+            Schedule schedule = context.GetSolution().GetProblem();
+            SequenceLayer[] layers = context.SequenceLayers.Layers;
             SequenceLayer current = layers[firstDay];
             for (int day = firstDay; day < layers.Length - 1; day++)
             {
@@ -287,7 +293,7 @@ namespace Constraints
                         current.DenseCounts[k] = previous.DenseCounts[k];
                     }
                 }
-                List<int> assigned = context.vF[day];
+                List<int> assigned = context.ShiftTypes[day];
                 bool dayOff = assigned.Count == 0;
                 SequenceNode[] starting = nodesByDay[day];
                 int nodeTotal = previous.NodeCount + starting.Length;
@@ -437,7 +443,7 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            SequenceLayer[] layers = context.vg.Layers;
+            SequenceLayer[] layers = context.SequenceLayers.Layers;
             SequenceLayer last = layers[layers.Length - 1];
             for (int i = 0; i < SequenceCount; i++)
             {
@@ -491,7 +497,7 @@ namespace Constraints
                 }
             }
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" class=\"cnstTbl\" border=\"0\"><tr class=\"cnstHdr\"> <td class=\"cnstHdrCell\">Satisfied</td> <td class=\"cnstHdrCell\">Sequence constraints</td> <td style=\"border-width: 1px 0px 0px 1px;\" class=\"cnstHdrCell\">First day</td> <td style=\"border-width: 0px 0px 1px 1px;\" class=\"cnstHdrCell\" colspan=\"" + maxLength.ToString() + "\">Sequences</td> <td class=\"cnstHdrCell\">Matches</td></tr>");
-            SequenceLayer[] layers = context.vg.Layers;
+            SequenceLayer[] layers = context.SequenceLayers.Layers;
             SequenceLayer last = layers[layers.Length - 1];
             for (int k = 0; k < SequenceCount; k++)
             {

@@ -46,7 +46,7 @@ namespace Constraints {
         }
 
         internal override string RenderHtml(EvaluationContext context) {
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -58,7 +58,7 @@ namespace Constraints {
             for (int i = 0; i < dayCount; i++) {
                 StartTimeConstraint[] rules = endTimesByDay[i];
                 if (rules != null) {
-                    Sequence sequence = context.Vu[i];
+                    Sequence sequence = context.Shifts[i];
                     for (int j = 0; j < rules.Length; j++) {
                         StartTimeConstraint rule = rules[j];
                         stringBuilder.Append("<tr>");
@@ -88,8 +88,8 @@ namespace Constraints {
                         if (sequence != null) {
                             // Start + Length is the exclusive end slot, so the displayed end slot
                             // is that value minus one.
-                            int endIndex = sequence.Start + sequence.Length;
-                            DateTime endTime = new DateTime(context.Vy.EndTicks(sequence));
+                            int endIndex = sequence.Start() + sequence.Length();
+                            DateTime endTime = new DateTime(context.Employee.EndTicks(sequence));
                             stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
                             stringBuilder.Append((endIndex-1).ToString() + " (" + endTime.ToString("HH:mm") + ")");
                             stringBuilder.Append("</td>");
@@ -115,12 +115,12 @@ namespace Constraints {
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             int dayCount = schedule.DayCount;
             for (int i = 0; i < dayCount; i++) {
                 StartTimeConstraint[] rules = endTimesByDay[i];
                 if (rules != null) {
-                    Sequence sequence = context.Vu[i];
+                    Sequence sequence = context.Shifts[i];
                     if (sequence != null) {
                         for (int j = 0; j < rules.Length; j++) {
                             StartTimeConstraint rule = rules[j];
@@ -135,7 +135,7 @@ namespace Constraints {
                                 constraintRule.SetDescription(rule.Label == null ? "" : rule.Label);
                                 constraintRule.SetSkills(Schedule.GetObjectiveName(rule.Limit));
                                 constraintRule.SetScope(rule.StartTime.ToString("HH:mm:ss"));
-                                constraintRule.SetTarget(new DateTime(context.Vy.EndTicks(sequence)).ToString("HH:mm:ss"));
+                                constraintRule.SetTarget(new DateTime(context.Employee.EndTicks(sequence)).ToString("HH:mm:ss"));
                                 constraintRule.SetLabel(""); 
                                 constraintRule.SetThreshold(evaluation.Penalty);
                                 list.Add(constraintRule);
@@ -153,7 +153,7 @@ namespace Constraints {
         internal override double ComputeCost(EvaluationContext context) {
             // Covers every day and commits, so the cached per-day costs and the total are
             // refreshed.
-            return ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+            return ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit) {
@@ -167,10 +167,10 @@ namespace Constraints {
         /// changes. limited and limit are not read here.
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool commit, bool limited, double limit) {
-            CostTable costs = context.vb;
-            double total = costs.vh;
+            CostState costs = context.EndTimeCosts;
+            double total = costs.TotalCost;
             for (int i = firstDay; i <= lastDay; i++) {
-                Sequence sequence = context.Vu[i];
+                Sequence sequence = context.Shifts[i];
                 double dayCost = 0;
                 if (sequence != null) {
                     StartTimeConstraint[] rules = endTimesByDay[i];
@@ -186,13 +186,13 @@ namespace Constraints {
                         }
                     }
                 }
-                total -= (costs.vH[i] - dayCost);
+                total -= (costs.DayCosts[i] - dayCost);
                 if (commit) {
-                    costs.vH[i] = dayCost;
+                    costs.DayCosts[i] = dayCost;
                 }
             }
             if (commit) {
-                costs.vh = total;
+                costs.TotalCost = total;
             }
             return total;
         }
@@ -203,8 +203,8 @@ namespace Constraints {
             double minutes = 0;
             // Tick-based end times are used only when vo is set and the sequence mode is Normal.
             // Otherwise the slot indices are used.
-            if (context.Vy.DependentTasks != null && sequence.Mode == CoverMode.Normal) {
-                long endTicks = context.Vy.EndTicks(sequence);
+            if (context.Employee.DependentTasks != null && sequence.Mode == CoverMode.Normal) {
+                long endTicks = context.Employee.EndTicks(sequence);
                 if (rule.Limit == LimitKind.Max) {
                     if (endTicks > rule.StartTime.Ticks) {
                         // 600,000,000 ticks make one minute, and integer division drops partial
@@ -221,18 +221,18 @@ namespace Constraints {
                 }
             }
             else {
-                int endIndex = sequence.Start + sequence.Length;
+                int endIndex = sequence.Start() + sequence.Length();
                 if (rule.Limit == LimitKind.Max) {
                     // An exclusive end index above the bound means the shift ended late. Ending at
                     // 12 against a bound of 10 is 2 slots times SlotMinutes.
                     if (endIndex > rule.StartIndex) {
-                        minutes = (double)((endIndex - rule.StartIndex) * (long)context.Vy.Schedule.SlotMinutes);
+                        minutes = (double)((endIndex - rule.StartIndex) * (long)context.Employee.Schedule.SlotMinutes);
                         penalty = rule.ApplyWeight(minutes);
                         violated = true;
                     }
                 }
                 else if (endIndex <= rule.StartIndex) {
-                    minutes = (double)((rule.StartIndex - endIndex + 1) * (long)context.Vy.Schedule.SlotMinutes);
+                    minutes = (double)((rule.StartIndex - endIndex + 1) * (long)context.Employee.Schedule.SlotMinutes);
                     penalty = rule.ApplyWeight(minutes);
                     violated = true;
                 }

@@ -39,14 +39,14 @@ namespace Constraints {
             for (int i = 0; i < dayCount; i++) {
                 ShiftLengthRule[] rules = rulesByDay[i];
                 if (rules != null) {
-                    Sequence sequence = context.Vu[i];
+                    Sequence sequence = context.Shifts[i];
                     for (int j = 0; j < rules.Length; j++) {
                         ShiftLengthRule rule = rules[j];
                         double shiftLength = 0;
                         if (sequence != null) {
                             // Without a shift the length is 0. Such a day still shows a row,
                             // marked with a tick and a length of 0.
-                            shiftLength = (double)(sequence.Length * slotMinutes);
+                            shiftLength = (double)(sequence.Length() * slotMinutes);
                         }
                         stringBuilder.Append("<tr>");
                         bool violated = false;
@@ -99,10 +99,10 @@ namespace Constraints {
             for (int i = 0; i < dayCount; i++) {
                 ShiftLengthRule[] rules = rulesByDay[i];
                 if (rules != null) {
-                    Sequence sequence = context.Vu[i];
+                    Sequence sequence = context.Shifts[i];
                     if (sequence != null) {
                         // 8 slots of 30 minutes gives a length of 240.
-                        double shiftLength = (double)(sequence.Length * slotMinutes);
+                        double shiftLength = (double)(sequence.Length() * slotMinutes);
                         for (int j = 0; j < rules.Length; j++) {
                             ShiftLengthRule rule = rules[j];
                             bool violated = false;
@@ -147,7 +147,7 @@ namespace Constraints {
         }
 
         internal override double ComputeCost(EvaluationContext context) {
-            return ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+            return ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit) {
@@ -159,11 +159,11 @@ namespace Constraints {
         /// recomputes to 0 and replaces its cached cost.
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool commit, bool limited, double limit) {
-            CostTable costs = context.vC;
-            double total = costs.vh;
-            int slotMinutes = context.A().A().SlotMinutes;
+            CostState costs = context.ShiftLengthCosts;
+            double total = costs.TotalCost;
+            int slotMinutes = context.GetSolution().GetProblem().SlotMinutes;
             for (int i = firstDay; i <= lastDay; i++) {
-                Sequence sequence = context.Vu[i];
+                Sequence sequence = context.Shifts[i];
                 double dayCost = 0;
                 if (sequence != null) {
                     ShiftLengthRule[] rules = rulesByDay[i];
@@ -172,7 +172,7 @@ namespace Constraints {
                     }
                     // This must match the length computed in GetResult and RenderHtml, so that the
                     // reported penalties agree with the cost.
-                    double shiftLength = (double)(sequence.Length * slotMinutes);
+                    double shiftLength = (double)(sequence.Length() * slotMinutes);
                     for (int j = 0; j < rules.Length; j++) {
                         ShiftLengthRule rule = rules[j];
                         if (rule.kind == LimitKind.Max) {
@@ -185,13 +185,13 @@ namespace Constraints {
                         }
                     }
                 }
-                total -= (costs.vH[i] - dayCost);
+                total -= (costs.DayCosts[i] - dayCost);
                 if (commit) {
-                    costs.vH[i] = dayCost;
+                    costs.DayCosts[i] = dayCost;
                 }
             }
             if (commit) {
-                costs.vh = total;
+                costs.TotalCost = total;
             }
             return total;
         }

@@ -216,7 +216,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.Vy.Schedule.DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.Employee.Schedule.DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool commit)
@@ -231,11 +231,11 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool commit, bool limited, double limit)
         {
-            CostState state = context.vG;
+            CostState state = context.RequestCosts;
             double total = state.TotalCost;
             for (int day = firstDay; day <= lastDay; day++)
             {
-                int assignedCount = context.c(day);
+                int assignedCount = context.ShiftTypeCount(day);
                 double cost = 0.0;
                 // Zero or one shift is the common case and uses the tables built by Prepare.
                 if (assignedCount == 0)
@@ -244,15 +244,15 @@ namespace Constraints
                 }
                 else if (assignedCount == 1)
                 {
-                    int shift = context.vF[day][0];
+                    int shift = context.ShiftTypes[day][0];
                     cost = this.Costs[day][shift];
                 }
                 else
                 {
                     // With several shifts on one day the penalty is worked out directly. The day
                     // counts as worked, so day-on requests add nothing here.
-                    int shiftCount = context.A().A().ShiftTypeCount();
-                    List<int> assigned = context.vF[day];
+                    int shiftCount = context.GetSolution().GetProblem().ShiftTypeCount();
+                    List<int> assigned = context.ShiftTypes[day];
                     if (this.DayOffRequests != null && Tolerance.AreNotEqual(this.DayOffRequests[day], 0.0))
                     {
                         cost += this.DayOffRequests[day];
@@ -354,11 +354,11 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            int shiftCount = context.A().A().ShiftTypeCount();
-            int dayCount = context.Vy.Schedule.DayCount;
+            int shiftCount = context.GetSolution().GetProblem().ShiftTypeCount();
+            int dayCount = context.Employee.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
-                List<int> assigned = context.vF[day];
+                List<int> assigned = context.ShiftTypes[day];
                 // A day-off request is unmet as soon as any shift is assigned that day.
                 if (this.DayOffRequests != null && Tolerance.AreNotEqual(this.DayOffRequests[day], 0.0) && assigned.Count > 0)
                 {
@@ -400,7 +400,7 @@ namespace Constraints
                     int day = this.GroupRequests[g].DayIndex;
                     // Group requests are checked from the flat list, so duplicates are reported
                     // once per copy.
-                    List<int> assigned = context.vF[day];
+                    List<int> assigned = context.ShiftTypes[day];
                     bool satisfied = false;
                     if (assigned.Count > 0)
                     {

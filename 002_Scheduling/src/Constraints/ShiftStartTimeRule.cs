@@ -76,7 +76,7 @@ namespace Constraints
         /// </summary>
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -86,13 +86,13 @@ namespace Constraints
             stringBuilder.Append("</tr>");
             // Iterates the evaluation state's per-day constraints rather than
             // StartTimeConstraints, because the state holds its own clones.
-            int dayCount = context.vB.Constraints.Length;
+            int dayCount = context.StartTimeState.Constraints.Length;
             for (int day = 0; day < dayCount; day++)
             {
-                StartTimeConstraint[] constraints = context.vB.Constraints[day];
+                StartTimeConstraint[] constraints = context.StartTimeState.Constraints[day];
                 if (constraints != null)
                 {
-                    Sequence sequence = context.Vu[day];
+                    Sequence sequence = context.Shifts[day];
                     for (int index = 0; index < constraints.Length; index++)
                     {
                         StartTimeConstraint constraint = constraints[index];
@@ -128,7 +128,7 @@ namespace Constraints
                         // Days with no sequence show "-" in the Start column.
                         if (sequence != null)
                         {
-                            DateTime dateTime = new DateTime(context.Vy.StartTicks(sequence));
+                            DateTime dateTime = new DateTime(context.Employee.StartTicks(sequence));
                             stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
                             stringBuilder.Append(sequence.Start().ToString() + " (" + dateTime.ToString("HH:mm") + ")");
                             stringBuilder.Append("</td>");
@@ -159,14 +159,14 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            context.A().A();
-            int dayCount = context.Vy.Schedule.DayCount;
+            context.GetSolution().GetProblem();
+            int dayCount = context.Employee.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
-                StartTimeConstraint[] constraints = context.vB.Constraints[day];
+                StartTimeConstraint[] constraints = context.StartTimeState.Constraints[day];
                 if (constraints != null)
                 {
-                    Sequence sequence = context.Vu[day];
+                    Sequence sequence = context.Shifts[day];
                     if (sequence != null)
                     {
                         for (int index = 0; index < constraints.Length; index++)
@@ -187,7 +187,7 @@ namespace Constraints
                                 rule.SetScope(constraint.StartTime.ToString("HH:mm:ss"));
                                 // The actual start is turned from ticks into a time of day so it
                                 // can be compared with the requested StartTime in Scope.
-                                rule.SetTarget(new DateTime(context.Vy.StartTicks(sequence)).ToString("HH:mm:ss"));
+                                rule.SetTarget(new DateTime(context.Employee.StartTicks(sequence)).ToString("HH:mm:ss"));
                                 rule.SetLabel("");
                                 rule.SetThreshold(evaluation.Penalty);
                                 list.Add(rule);
@@ -208,7 +208,7 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
@@ -222,11 +222,11 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
         {
-            ShiftStartTimeState state = context.vB;
+            ShiftStartTimeState state = context.StartTimeState;
             double total = state.TotalPenalty;
             for (int day = firstDay; day <= lastDay; day++)
             {
-                Sequence sequence = context.Vu[day];
+                Sequence sequence = context.Shifts[day];
                 double dayPenalty = 0.0;
                 if (sequence != null)
                 {
@@ -276,9 +276,9 @@ namespace Constraints
             double offset = 0.0;
             // In the exact-time mode, start times come from ticks. Otherwise they come from slot
             // indices multiplied by SlotMinutes.
-            if (context.Vy.DependentTasks != null && sequence.Mode == CoverMode.Normal)
+            if (context.Employee.DependentTasks != null && sequence.Mode == CoverMode.Normal)
             {
-                long startTicks = context.Vy.StartTicks(sequence);
+                long startTicks = context.Employee.StartTicks(sequence);
                 if (constraint.Limit == LimitKind.Max)
                 {
                     if (constraint.StartTime.Ticks < startTicks)
@@ -303,14 +303,14 @@ namespace Constraints
                 {
                     // A slot distance converts to minutes. For example, 3 slots at 15 minutes each
                     // gives 45.
-                    offset = (double)((sequence.Start() - constraint.StartIndex) * context.Vy.Schedule.SlotMinutes);
+                    offset = (double)((sequence.Start() - constraint.StartIndex) * context.Employee.Schedule.SlotMinutes);
                     penalty = constraint.ApplyWeight(offset);
                     violated = true;
                 }
             }
             else if (constraint.StartIndex > sequence.Start())
             {
-                offset = (double)((constraint.StartIndex - sequence.Start()) * context.Vy.Schedule.SlotMinutes);
+                offset = (double)((constraint.StartIndex - sequence.Start()) * context.Employee.Schedule.SlotMinutes);
                 penalty = constraint.ApplyWeight(offset);
                 violated = true;
             }

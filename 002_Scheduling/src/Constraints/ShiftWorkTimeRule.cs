@@ -75,7 +75,7 @@ namespace Constraints
 
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -83,14 +83,14 @@ namespace Constraints
             stringBuilder.Append("<td class=\"cnstHdrCell\">Constraint</td>");
             stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
             stringBuilder.Append("</tr>");
-            int slotMinutes = context.A().A().SlotMinutes;
-            int dayCount = context.vc.Constraints.Length;
+            int slotMinutes = context.GetSolution().GetProblem().SlotMinutes;
+            int dayCount = context.WorkTimeState.Constraints.Length;
             for (int day = 0; day < dayCount; day++)
             {
-                WorkTimeConstraint[] constraints = context.vc.Constraints[day];
+                WorkTimeConstraint[] constraints = context.WorkTimeState.Constraints[day];
                 if (constraints != null)
                 {
-                    Sequence sequence = context.Vu[day];
+                    Sequence sequence = context.Shifts[day];
                     for (int index = 0; index < constraints.Length; index++)
                     {
                         WorkTimeConstraint constraint = constraints[index];
@@ -98,7 +98,7 @@ namespace Constraints
                         double num = 0.0;
                         if (sequence != null)
                         {
-                            num = sequence.ComputeValue(slotMinutes, context.Vy);
+                            num = sequence.ComputeValue(slotMinutes, context.Employee);
                         }
                         stringBuilder.Append("<tr>");
                         bool flag = false;
@@ -164,19 +164,19 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            int dayCount = context.Vy.Schedule.DayCount;
-            int slotMinutes = context.Vy.Schedule.SlotMinutes;
+            int dayCount = context.Employee.Schedule.DayCount;
+            int slotMinutes = context.Employee.Schedule.SlotMinutes;
             for (int day = 0; day < dayCount; day++)
             {
-                WorkTimeConstraint[] constraints = context.vc.Constraints[day];
+                WorkTimeConstraint[] constraints = context.WorkTimeState.Constraints[day];
                 if (constraints != null)
                 {
-                    Sequence sequence = context.Vu[day];
+                    Sequence sequence = context.Shifts[day];
                     if (sequence != null)
                     {
                         // Work time is computed once per day and shared across all of that day's
                         // constraints.
-                        double workTime = sequence.ComputeValue(slotMinutes, context.Vy);
+                        double workTime = sequence.ComputeValue(slotMinutes, context.Employee);
                         for (int index = 0; index < constraints.Length; index++)
                         {
                             WorkTimeConstraint constraint = constraints[index];
@@ -225,7 +225,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
@@ -239,12 +239,12 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
         {
-            int slotMinutes = context.A().A().SlotMinutes;
-            ShiftWorkTimeState state = context.vc;
+            int slotMinutes = context.GetSolution().GetProblem().SlotMinutes;
+            ShiftWorkTimeState state = context.WorkTimeState;
             double total = state.TotalPenalty;
             for (int day = firstDay; day <= lastDay; day++)
             {
-                Sequence sequence = context.Vu[day];
+                Sequence sequence = context.Shifts[day];
                 double dayPenalty = 0.0;
                 if (sequence != null)
                 {
@@ -255,7 +255,7 @@ namespace Constraints
                     {
                         continue;
                     }
-                    double workTime = sequence.ComputeValue(slotMinutes, context.Vy);
+                    double workTime = sequence.ComputeValue(slotMinutes, context.Employee);
                     for (int index = 0; index < constraints.Length; index++)
                     {
                         WorkTimeConstraint constraint = constraints[index];

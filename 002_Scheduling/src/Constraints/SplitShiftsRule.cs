@@ -89,14 +89,14 @@ namespace Constraints
         internal bool IsValidSplit(Block first, Block second, EvaluationContext context, bool flag)
         {
             long gap;
-            if (context.Vy.UsesExactTimes())
+            if (context.Employee.UsesExactTimes())
             {
-                gap = context.Vy.StartTicks(second, flag) - context.Vy.EndTicks(first, flag);
+                gap = context.Employee.StartTicks(second, flag) - context.Employee.EndTicks(first, flag);
                 return gap <= maxSplitTicks && !(gap < minSplitTicks);
             }
             // The gap in slots is the second start minus the first start plus its length. A
             // negative gap (overlap) is rejected.
-            int gapSlots = second.WI - (first.WI + first.Wi);
+            int gapSlots = second.Start - (first.Start + first.Length);
             if (gapSlots < 0 || gapSlots < MinSplitSlots || gapSlots > MaxSplitSlots)
             {
                 return false;

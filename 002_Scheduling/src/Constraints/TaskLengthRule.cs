@@ -43,7 +43,7 @@ namespace Constraints
 
         internal override string RenderHtml(EvaluationContext context)
         {
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
             stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -52,7 +52,7 @@ namespace Constraints
             stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
             stringBuilder.Append("</tr>");
             int taskCount = schedule.TaskCount();
-            int dayCount = context.Vy.Schedule.DayCount;
+            int dayCount = context.Employee.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
                 for (int taskIndex = 0; taskIndex < taskCount; taskIndex++)
@@ -81,9 +81,9 @@ namespace Constraints
         /// </summary>
         private void AppendRows(TaskLengthConstraint[] array, StringBuilder stringBuilder, int day, EvaluationContext context)
         {
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             double slotMinutes = schedule.SlotMinutes;
-            Sequence sequence = context.Vu[day];
+            Sequence sequence = context.Shifts[day];
             for (int index = 0; index < array.Length; index++)
             {
                 TaskLengthConstraint constraint = array[index];
@@ -93,13 +93,13 @@ namespace Constraints
                 {
                     foreach (Block block in sequence.Segments)
                     {
-                        foreach (Assignment assignment in block.WH)
+                        foreach (Assignment assignment in block.Assignments)
                         {
-                            if (assignment.Wj == constraint.Task.Index)
+                            if (assignment.TaskIndex == constraint.Task.Index)
                             {
                                 // Assignment length in slots is converted to minutes. Zero-length
                                 // assignments are ignored.
-                                double num = assignment.WK * slotMinutes;
+                                double num = assignment.Length * slotMinutes;
                                 if (Tolerance.IsGreater(num, 0.0))
                                 {
                                     if (constraint.Limit == LimitKind.Max)
@@ -151,16 +151,16 @@ namespace Constraints
                 {
                     foreach (Block block in sequence.Segments)
                     {
-                        for (int position = 0; position < block.WH.Count; position++)
+                        for (int position = 0; position < block.Assignments.Count; position++)
                         {
-                            Assignment assignment = block.WH[position];
-                            if (assignment.Wj == constraint.Task.Index)
+                            Assignment assignment = block.Assignments[position];
+                            if (assignment.TaskIndex == constraint.Task.Index)
                             {
-                                double num2 = assignment.WK * slotMinutes;
+                                double num2 = assignment.Length * slotMinutes;
                                 stringBuilder.Append(Schedule.FormatNumber(num2) + " [" + DurationFormatter.Format(num2) + "]");
                                 // The separator is written before the next assignment in the
                                 // block, whether or not that assignment is for this task.
-                                if (position + 1 < block.WH.Count)
+                                if (position + 1 < block.Assignments.Count)
                                 {
                                     stringBuilder.Append("<br/>");
                                 }
@@ -181,7 +181,7 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             int dayCount = schedule.DayCount;
             int taskCount = schedule.TaskCount();
             for (int day = 0; day < dayCount; day++)
@@ -215,23 +215,23 @@ namespace Constraints
         /// </summary>
         private void AddViolations(TaskLengthConstraint[] array, List<ConstraintRule> list, EvaluationContext context, int day)
         {
-            Sequence sequence = context.Vu[day];
+            Sequence sequence = context.Shifts[day];
             if (sequence == null)
             {
                 return;
             }
-            Schedule schedule = context.Vy.Schedule;
+            Schedule schedule = context.Employee.Schedule;
             double slotMinutes = schedule.SlotMinutes;
             for (int index = 0; index < array.Length; index++)
             {
                 TaskLengthConstraint constraint = array[index];
                 foreach (Block block in sequence.Segments)
                 {
-                    foreach (Assignment assignment in block.WH)
+                    foreach (Assignment assignment in block.Assignments)
                     {
-                        if (assignment.Wj == constraint.Task.Index && assignment.WK > 0)
+                        if (assignment.TaskIndex == constraint.Task.Index && assignment.Length > 0)
                         {
-                            double num = assignment.WK * slotMinutes;
+                            double num = assignment.Length * slotMinutes;
                             double penalty = 0.0;
                             bool flag = false;
                             if (constraint.Limit == LimitKind.Max)
@@ -260,7 +260,7 @@ namespace Constraints
                                 rule.SetTarget(Schedule.FormatNumber(num));
                                 // The label takes the task of the assignment, looked up by its
                                 // key.
-                                rule.SetLabel(schedule.GetTask(assignment.Wj).Name);
+                                rule.SetLabel(schedule.GetTask(assignment.TaskIndex).Name);
                                 rule.SetThreshold(penalty);
                                 list.Add(rule);
                             }
@@ -272,7 +272,7 @@ namespace Constraints
 
         internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(context, 0, context.A().A().DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
         internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
@@ -286,28 +286,28 @@ namespace Constraints
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
         {
-            CostTable table = context.vD;
-            double total = table.vh;
-            double slotMinutes = context.Vy.Schedule.SlotMinutes;
+            ConstraintModel.CostState table = context.TaskLengthCosts;
+            double total = table.TotalCost;
+            double slotMinutes = context.Employee.Schedule.SlotMinutes;
             for (int day = firstDay; day <= lastDay; day++)
             {
                 double dayPenalty = 0.0;
                 Dictionary<int, TaskLengthConstraint[]> dictionary = this.dayConstraints[day];
-                Sequence sequence = context.Vu[day];
+                Sequence sequence = context.Shifts[day];
                 if (sequence != null)
                 {
                     foreach (Block block in sequence.Segments)
                     {
-                        foreach (Assignment assignment in block.WH)
+                        foreach (Assignment assignment in block.Assignments)
                         {
-                            if (assignment.WK > 0)
+                            if (assignment.Length > 0)
                             {
                                 TaskLengthConstraint[] array;
                                 // The day-specific constraints for a task, when present, fully
                                 // replace that task's defaults.
-                                if (dictionary != null && dictionary.TryGetValue(assignment.Wj, out array))
+                                if (dictionary != null && dictionary.TryGetValue(assignment.TaskIndex, out array))
                                 {
-                                    double num3 = assignment.WK * slotMinutes;
+                                    double num3 = assignment.Length * slotMinutes;
                                     for (int index = 0; index < array.Length; index++)
                                     {
                                         TaskLengthConstraint constraint = array[index];
@@ -333,9 +333,9 @@ namespace Constraints
                                         }
                                     }
                                 }
-                                else if (this.defaultConstraints.TryGetValue(assignment.Wj, out array))
+                                else if (this.defaultConstraints.TryGetValue(assignment.TaskIndex, out array))
                                 {
-                                    double num5 = assignment.WK * slotMinutes;
+                                    double num5 = assignment.Length * slotMinutes;
                                     for (int index = 0; index < array.Length; index++)
                                     {
                                         TaskLengthConstraint constraint2 = array[index];
@@ -366,15 +366,15 @@ namespace Constraints
                 }
                 // Replaces the day's old penalty in the total. For example, total 50 with old 20
                 // and new 5 gives 35.
-                total -= table.vH[day] - dayPenalty;
+                total -= table.DayCosts[day] - dayPenalty;
                 if (update)
                 {
-                    table.vH[day] = dayPenalty;
+                    table.DayCosts[day] = dayPenalty;
                 }
             }
             if (update)
             {
-                table.vh = total;
+                table.TotalCost = total;
             }
             return total;
         }

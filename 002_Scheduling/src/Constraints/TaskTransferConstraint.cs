@@ -85,9 +85,9 @@ namespace Constraints {
 		/// </summary>
 		internal bool IsChainValid(Scheduling.Employee employee, Scheduling.Block block, int ignoredTask) {
 			for (int num = 1; num < block.Assignments.Count; num++) {
-				int current = block.Assignments[num].TaskId;
+				int current = block.Assignments[num].TaskIndex;
 				if (current != ignoredTask) {
-					int previous = block.Assignments[num - 1].TaskId;
+					int previous = block.Assignments[num - 1].TaskIndex;
 					if (previous != ignoredTask) {
 						// This uses the employee's TaskTransfers, not this instance.
 						if (!employee.TaskTransfers.AreLinked(previous, current)) {

@@ -53,7 +53,7 @@ namespace Constraints {
 		/// The cost range covers every day of the schedule, from day 0 to DayCount - 1.
 		/// </summary>
 		internal override double ComputeCost(Scheduling.EvaluationContext context) {
-			return ComputeCostRange(context, 0, context.GetProblem().GetSchedule().DayCount - 1, true);
+			return ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
 		}
 
 		internal override double ComputeCostRange(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update) {

@@ -51,7 +51,7 @@ namespace Constraints {
 			stringBuilder.Append("</tr>");
 			double slotMinutes = context.Employee.Schedule.SlotMinutes;
 			for (int dayCount = context.Employee.Schedule.DayCount, i = 0; i < dayCount; i++) {
-				Scheduling.Sequence sequence = context.Sequences[i];
+				Scheduling.Sequence sequence = context.Shifts[i];
 				foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
 					TaskAssignment[] value = current.Value;
 					foreach (TaskAssignment assignment in value) {
@@ -99,7 +99,7 @@ namespace Constraints {
 			Scheduling.Schedule schedule = context.Employee.Schedule;
 			double slotMinutes = schedule.SlotMinutes;
 			for (int dayCount = schedule.DayCount, i = 0; i < dayCount; i++) {
-				Scheduling.Sequence sequence = context.Sequences[i];
+				Scheduling.Sequence sequence = context.Shifts[i];
 				if (sequence != null) {
 					foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
 						TaskAssignment[] value = current.Value;
@@ -133,7 +133,7 @@ namespace Constraints {
 		}
 
 		internal override double ComputeCost(Scheduling.EvaluationContext context) {
-			return this.ComputeCostRange(context, 0, context.GetProblem().GetSchedule().DayCount - 1, true);
+			return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
 		}
 
 		internal override double ComputeCostRange(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update) {
@@ -146,25 +146,25 @@ namespace Constraints {
 		/// </summary>
 		internal override double ComputeCostRangeLimited(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit) {
 			double slotMinutes = context.Employee.Schedule.SlotMinutes;
-			Scheduling.CostTable costs = context.Costs;
-			double total = costs.Total;
+			CostState costs = context.Costs;
+			double total = costs.TotalCost;
 			// One dictionary is reused across days and cleared after each day that has a sequence.
 			// A day without a sequence leaves it empty, so it gets a cost of 0.
 			Dictionary<int, int> dictionary = new Dictionary<int, int>();
 			for (int day = firstDay; day <= lastDay; day++) {
 				double dayCost = 0;
-				Scheduling.Sequence sequence = context.Sequences[day];
+				Scheduling.Sequence sequence = context.Shifts[day];
 				if (sequence != null) {
 					for (int k = 0; k < sequence.Segments.Count; k++) {
 						Scheduling.Block block = sequence.Segments[k];
 						for (int l = 0; l < block.Assignments.Count; l++) {
 							Scheduling.Assignment assignment = block.Assignments[l];
-							if (assignment.SlotCount > 0) {
-								if (dictionary.TryGetValue(assignment.TaskId, out int slots)) {
-									dictionary[assignment.TaskId] = slots + assignment.SlotCount;
+							if (assignment.Length > 0) {
+								if (dictionary.TryGetValue(assignment.TaskIndex, out int slots)) {
+									dictionary[assignment.TaskIndex] = slots + assignment.Length;
 								}
 								else {
-									dictionary.Add(assignment.TaskId, assignment.SlotCount);
+									dictionary.Add(assignment.TaskIndex, assignment.Length);
 								}
 							}
 						}
@@ -181,14 +181,14 @@ namespace Constraints {
 				}
 				// Swaps the cached day cost for the new one, so the total stays consistent without
 				// rescanning other days. DayTotals is written only when update is set.
-				total -= costs.DayTotals[day] - dayCost;
+				total -= costs.DayCosts[day] - dayCost;
 				if (update) {
-					costs.DayTotals[day] = dayCost;
+					costs.DayCosts[day] = dayCost;
 				}
 			}
 			// Without update the cache is left untouched, so the result is a trial cost.
 			if (update) {
-				costs.Total = total;
+				costs.TotalCost = total;
 			}
 			return total;
 		}

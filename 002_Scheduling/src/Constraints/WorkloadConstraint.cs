@@ -151,7 +151,7 @@ namespace Constraints {
 		}
 
 		internal override double ComputeCost(Scheduling.EvaluationContext context) {
-			return this.ComputeCostRange(context, 0, context.GetProblem().GetSchedule().DayCount - 1, true);
+			return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
 		}
 
 		internal override double ComputeCostRange(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update) {
@@ -164,7 +164,7 @@ namespace Constraints {
 		/// </summary>
 		internal override double ComputeCostRangeLimited(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit) {
 			double cost = 0;
-			int slotMinutes = context.GetProblem().GetSchedule().SlotMinutes;
+			int slotMinutes = context.GetSolution().GetProblem().SlotMinutes;
 			WorkloadTracker tracker = context.Workload;
 			for (int j = 0; j < tracker.Periods.Length; j++) {
 				WorkloadPeriod period = tracker.Periods[j];
@@ -172,7 +172,7 @@ namespace Constraints {
 				// A rolling period also rechecks the next day, because a shift from the last
 				// changed day can end there. This stays within DayCount.
 				if (period.IsRolling) {
-					if (last + 1 < context.GetProblem().GetSchedule().DayCount) {
+					if (last + 1 < context.GetSolution().GetProblem().DayCount) {
 						last++;
 					}
 				}
@@ -254,8 +254,8 @@ namespace Constraints {
 			double value = 0;
 			if (period.IsRolling) {
 				if (day > 0) {
-					Scheduling.Sequence previous = context.Sequences[day - 1];
-					if (previous != null && context.GetProblem().GetSchedule().DayOfSlot(previous.End()) == day) {
+					Scheduling.Sequence previous = context.Shifts[day - 1];
+					if (previous != null && context.GetSolution().GetProblem().DayOfSlot(previous.End()) == day) {
 						if (period.Unit == WorkloadRule.WorkloadUnit.WorkTime) {
 							value = previous.ComputeValue(slotMinutes, context.Employee);
 						}
@@ -264,8 +264,8 @@ namespace Constraints {
 						}
 					}
 				}
-				Scheduling.Sequence current = context.Sequences[day];
-				if (current != null && context.GetProblem().GetSchedule().DayOfSlot(current.End()) == day) {
+				Scheduling.Sequence current = context.Shifts[day];
+				if (current != null && context.GetSolution().GetProblem().DayOfSlot(current.End()) == day) {
 					if (period.Unit == WorkloadRule.WorkloadUnit.WorkTime) {
 						value += current.ComputeValue(slotMinutes, context.Employee);
 					}
@@ -275,7 +275,7 @@ namespace Constraints {
 				}
 				return value;
 			}
-			Scheduling.Sequence sequence = context.Sequences[day];
+			Scheduling.Sequence sequence = context.Shifts[day];
 			if (sequence != null) {
 				if (period.Unit == WorkloadRule.WorkloadUnit.WorkTime) {
 					value = sequence.ComputeValue(slotMinutes, context.Employee);

@@ -56,7 +56,7 @@ namespace Scheduling
 
             sb.Append("<p style=\"padding-top:2px;\">Dependent tasks:<br/>");
 
-            Schedule x = r.A().A();
+            Schedule x = r.GetSolution().GetProblem();
 
             foreach (KeyValuePair<int, ConstraintModel.FixedDependency> e in FixedLinks)
             {
@@ -74,25 +74,25 @@ namespace Scheduling
         /// </summary>
         internal bool CheckOrder(Block r)
         {
-            List<Assignment> ds = r.WH;
+            List<Assignment> ds = r.Assignments;
             for (int ic = 0; ic < ds.Count; ic++)
             {
                 Assignment t = ds[ic];
                 ConstraintModel.FixedDependency ak;
 
                 // only look for tasks that are active
-                if (t.WK > 0 && FixedLinks.TryGetValue(t.Wj, out ak))
+                if (t.Length > 0 && FixedLinks.TryGetValue(t.TaskIndex, out ak))
                 {
                     bool followed = false;
 
-                    for (int i = ic + 1; i < r.WH.Count; i++)
+                    for (int i = ic + 1; i < r.Assignments.Count; i++)
                     {
                         Assignment e = ds[i];
-                        if (e.WK > 0)
+                        if (e.Length > 0)
                         {
                             // Only the next active assignment counts; inactive ones (WK of 0 or
                             // less) are skipped.
-                            if (e.Wj != ak.SecondTask.Index || e.WK < ak.MinMinutes)
+                            if (e.TaskIndex != ak.SecondTask.Index || e.Length < ak.MinMinutes)
                             {
                                 return false;
                             }

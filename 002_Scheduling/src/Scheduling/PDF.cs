@@ -908,7 +908,7 @@ namespace Constraints
                 int run = 0;
 
                 for (; (index <= this.EndIndex); index++) {
-                    if ((context.TaskSlots[index] == this.Target)) {
+                    if ((context.Slots[index] == this.Target)) {
                         run++;
                     } else {
                         if ((run > 0)) {
@@ -934,10 +934,10 @@ namespace Constraints
                 int run = 0;
 
                 for (; (index <= this.EndIndex); index++) {
-                    int task = context.TaskSlots[index];
+                    int task = context.Slots[index];
 
                     // Idle slots always break a run, even if the idle task belongs to the group.
-                    if ((task != context.GetSchedule().IdleTaskId && skillSet.Contains(task))) {
+                    if ((task != context.GetSolution().NoneIndex && skillSet.Contains(task))) {
                         run++;
                     } else {
                         if ((run > 0)) {

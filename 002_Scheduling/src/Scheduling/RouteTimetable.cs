@@ -38,14 +38,14 @@ namespace Scheduling
         public string RouteName()
         {
             // Route name of the forward context. The return context is not used here.
-            return context.Vy.Id;
+            return context.Employee.Id;
         }
 
         // 発時刻
         public DateTime ServiceDate()
         {
             // The date is looked up by the day offset this timetable was built with.
-            return context.A().A().GetDayDate(offset);
+            return context.GetSolution().GetProblem().GetDayDate(offset);
         }
 
         // 旅行idx
@@ -75,7 +75,7 @@ namespace Scheduling
             }
             // Both the slot times and the slot length come from this one schedule, so the printed
             // times and minutes use the same slot grid.
-            Schedule schedule = context.A().A();
+            Schedule schedule = context.GetSolution().GetProblem();
             StringBuilder builder = new StringBuilder();
             for (int segmentIndex = 0; segmentIndex < sequence.Segments.Count; segmentIndex++)
             {
@@ -86,10 +86,10 @@ namespace Scheduling
                 }
                 // The time runs on from the block's start slot. Each assignment starts where the
                 // previous one ended.
-                int slot = block.WI;
-                for (int assignmentIndex = 0; assignmentIndex < block.WH.Count; assignmentIndex++)
+                int slot = block.Start;
+                for (int assignmentIndex = 0; assignmentIndex < block.Assignments.Count; assignmentIndex++)
                 {
-                    Assignment assignment = block.WH[assignmentIndex];
+                    Assignment assignment = block.Assignments[assignmentIndex];
                     string time = schedule.GetSlotTime(slot).ToString("HH:mm");
                     if (assignmentIndex > 0)
                     {
@@ -97,9 +97,9 @@ namespace Scheduling
                     }
                     // Minutes are slot counts times SlotMinutes. For example, WK 2 with 15-minute
                     // slots prints "30m".
-                    builder.Append(time + "," + schedule.GetTask(assignment.Wj).Id + "," + (assignment.WK * schedule.SlotMinutes).ToString() + "m");
+                    builder.Append(time + "," + schedule.GetTask(assignment.TaskIndex).Id + "," + (assignment.Length * schedule.SlotMinutes).ToString() + "m");
                     // For example, a block at slot 4 with WK 2 puts the next assignment at slot 6.
-                    slot += assignment.WK;
+                    slot += assignment.Length;
                 }
             }
             return builder.ToString();

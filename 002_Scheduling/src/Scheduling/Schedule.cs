@@ -1772,7 +1772,7 @@ namespace Scheduling
     /// </summary>
     internal static ScheduleEntry2 EvaluateShift(Sequence sequence, int day, EvaluationContext context, int start)
     {
-      Schedule schedule = context.Owner.Schedule;
+      Schedule schedule = context.GetSolution().GetProblem();
       List<Block> blocks = new List<Block>(sequence.Segments.Count);
       foreach (Block block in sequence.Segments)
       {

@@ -1311,12 +1311,12 @@ namespace Scheduling
                     for (int k = 0; k < shift.Segments.Count; k++)
                     {
                         Block block = shift.Segments[k];
-                        // Binds the segment's break tasks to a break definition before it is read
-                        // here and in WriteTask.
-                        block.MatchBreaks(context.Slots, block.Start, block.Start + block.Length, breakIndex);
-                        if (block.BreakDefinition != null && block.BreakDefinition.Id != null)
+                        // Rebuilds the segment's assignments from the roster's slots before they are
+                        // written here and in WriteTask.
+                        block.Fill(context.Slots, block.Start, block.Start + block.Length, breakIndex);
+                        if (block.Pattern != null && block.Pattern.Label != null)
                         {
-                            sb.Append(block.BreakDefinition.Id);
+                            sb.Append(block.Pattern.Label);
                             hasBreakDefinition = true;
                         }
                         if (k + 1 < shift.Segments.Count)
@@ -1399,9 +1399,9 @@ namespace Scheduling
             }
             else if (task == breakIndex)
             {
-                if (block.BreakDefinition != null && breakNumber < block.BreakDefinition.Breaks.Length)
+                if (block.Pattern != null && breakNumber < block.Pattern.Segments.Length)
                 {
-                    workLength = Schedule.FormatNumber(block.BreakDefinition.Breaks[breakNumber].WorkLength);
+                    workLength = Schedule.FormatNumber(block.Pattern.Segments[breakNumber].Work);
                 }
                 else
                 {
@@ -1733,13 +1733,13 @@ namespace Scheduling
                     }
                     foreach (Block segment in shift.Segments)
                     {
-                        context.Assign(segment.Assignments, segment.Start, shift.Offset);
+                        context.AssignTasks(segment.Assignments, segment.Start, shift.Offset);
                     }
                     context.Shifts[day] = shift;
                     DaySlot days = shift.Days;
                     // A failed shift-type assignment only logs a warning. The shift stays placed
                     // and the shift types are still added.
-                    if (!context.AssignShiftType(day, days))
+                    if (!context.CanAssignShiftType(day, days))
                     {
                         ErrorLogger.WriteError("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.Id + "'");
                     }

@@ -293,10 +293,10 @@ namespace Scheduling
                 EvaluationContext employee = this.Solution().Employees[i];
                 for (int day = 0; day < this.Solution().GetProblem().DayCount; day++)
                 {
-                    Sequence sequence = employee.Vu[day];
+                    Sequence sequence = employee.Shifts[day];
                     if (sequence != null)
                     {
-                        total += sequence.ComputeValue(slotMinutes, employee.Vy);
+                        total += sequence.ComputeValue(slotMinutes, employee.Employee);
                     }
                 }
             }
@@ -307,7 +307,7 @@ namespace Scheduling
             string[] labels = new string[this.Solution().Employees.Length];
             for (int i = 0; i < labels.Length; i++)
             {
-                labels[i] = this.Solution().Employees[i].Vy.Id;
+                labels[i] = this.Solution().Employees[i].Employee.Id;
             }
             return labels;
         }

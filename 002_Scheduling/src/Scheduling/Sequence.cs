@@ -19,7 +19,7 @@ namespace Scheduling
 
         internal int Start()
         {
-            return this.Segments[0].WI;
+            return this.Segments[0].Start;
         }
         /// <summary>
         /// For several blocks the length runs from the start of the first to the end of the last,
@@ -29,12 +29,12 @@ namespace Scheduling
         {
             if (this.Segments.Count == 1)
             {
-                return this.Segments[0].Wi;
+                return this.Segments[0].Length;
             }
             else
             {
                 Block last = this.Segments[this.Segments.Count - 1];
-                return last.WI + last.Wi - this.Segments[0].WI;
+                return last.Start + last.Length - this.Segments[0].Start;
             }
         }
         internal bool HasMultipleSegments()
@@ -47,7 +47,7 @@ namespace Scheduling
         internal int End()
         {
             Block last = this.Segments[this.Segments.Count - 1];
-            return last.WI + last.Wi - 1;
+            return last.Start + last.Length - 1;
         }
         internal Sequence(int offset, double weight, DaySlot days, int capacity, CoverMode mode, bool isLocked, string label = null)
         {
@@ -60,7 +60,7 @@ namespace Scheduling
             this.Segments = new List<Block>(capacity);
         }
         /// <summary>
-        /// Deep copy: each block is copied through A(), so editing the clone's segments leaves this
+        /// Deep copy: each block is copied through Clone(), so editing the clone's segments leaves this
         /// sequence untouched.
         /// </summary>
         internal Sequence Clone()
@@ -69,7 +69,7 @@ namespace Scheduling
             List<Block> segments = new List<Block>(this.Segments.Count);
             foreach (Block segment in this.Segments)
             {
-                segments.Add(segment.A());
+                segments.Add(segment.Clone());
             }
             copy.SetSegments(segments);
             return copy;
@@ -132,7 +132,7 @@ namespace Scheduling
             {
                 Block mine = this.Segments[i];
                 Block theirs = other.Segments[i];
-                if (!this.AssignmentsEqual(mine.WH, theirs.WH))
+                if (!this.AssignmentsEqual(mine.Assignments, theirs.Assignments))
                 {
                     return false;
                 }
@@ -158,7 +158,7 @@ namespace Scheduling
             }
             for (int i = 0; i < first.Count; i++)
             {
-                if (first[i].WK != second[i].WK || first[i].Wj != second[i].Wj)
+                if (first[i].Length != second[i].Length || first[i].TaskIndex != second[i].TaskIndex)
                 {
                     return false;
                 }
@@ -171,7 +171,7 @@ namespace Scheduling
             int total = 0;
             for (int i = 0; i < this.Segments.Count; i++)
             {
-                total += this.Segments[i].a(value);
+                total += this.Segments[i].SlotsOfTask(value);
             }
             return total;
         }
@@ -186,7 +186,7 @@ namespace Scheduling
 
         /// <summary>
         /// The value is the block length in minutes plus each block's own extra amount. A 4-slot
-        /// block at 15 minutes gives 60 + a().
+        /// block at 15 minutes gives 60 + Adjustment.
         /// </summary>
         internal double ComputeValue(int slotMinutes, Employee employee)
         {
@@ -194,7 +194,7 @@ namespace Scheduling
             if (this.Segments.Count == 1)
             {
                 Block block = this.Segments[0];
-                value = block.Wi * slotMinutes + block.a();
+                value = block.Length * slotMinutes + block.Adjustment;
             }
             else
             {
@@ -204,7 +204,7 @@ namespace Scheduling
                 {
                     if (segment != null)
                     {
-                        value += segment.Wi * slotMinutes + segment.a();
+                        value += segment.Length * slotMinutes + segment.Adjustment;
                     }
                 }
             }
@@ -216,15 +216,15 @@ namespace Scheduling
                 {
                     if (segment != null)
                     {
-                        List<Assignment> tasks = segment.WH;
+                        List<Assignment> tasks = segment.Assignments;
                         if (tasks.Count > 0)
                         {
-                            TaskLink link = employee.DependentTasks.FindTask(Block.a(tasks));
+                            TaskLink link = employee.DependentTasks.FindTask(Block.FirstTask(tasks));
                             if (link != null)
                             {
                                 value += link.StartCost;
                             }
-                            link = employee.DependentTasks.FindTask(Block.B(tasks));
+                            link = employee.DependentTasks.FindTask(Block.LastTask(tasks));
                             if (link != null)
                             {
                                 value += link.EndCost;
