@@ -119,14 +119,6 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// The contract labels, joined.
-        /// </summary>
-        internal string ProblemDescription
-        {
-            get { return this.Problem.Description; }
-        }
-
-        /// <summary>
         /// The rules that are reported after Constraints but add no cost of their own (UseIfNeeded).
         /// </summary>
         internal IEnumerable<ConstraintCostBase> ExtraConstraints()

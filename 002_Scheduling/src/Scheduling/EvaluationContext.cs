@@ -457,20 +457,6 @@ namespace Scheduling
                     if (block != null)
                     {
                         ClearTasks(block.Start, block.Length, day);
-                    }
-                }
-            }
-            for (int day = 0; day < this.Shifts.Length; day++)
-            {
-                Sequence shift = this.Shifts[day];
-                if (shift == null)
-                {
-                    continue;
-                }
-                foreach (Block block in shift.Segments)
-                {
-                    if (block != null)
-                    {
                         AssignTasks(block.Assignments, block.Start, day);
                     }
                 }

@@ -339,7 +339,7 @@ namespace Scheduling
 
         public string ProblemDescription()
         {
-            return this.context.Employee.ProblemDescription;
+            return this.context.Employee.Problem.Description;
         }
 
         public string ProblemCode()
