@@ -55,7 +55,7 @@ namespace ConstraintModel
                 global::Scheduling.Schedule schedule = LoadFromReader(textReader);
                 // The file path becomes the schedule title; text loaded from memory gets a null
                 // title instead.
-                schedule.Title = path;
+                if (schedule != null) { schedule.Title = path; }
                 if (stream != null) { stream.Dispose(); }
                 return schedule;
             }
@@ -78,7 +78,7 @@ namespace ConstraintModel
             {
                 textReader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(text)));
                 global::Scheduling.Schedule schedule = LoadFromReader(textReader);
-                schedule.Title = null;
+                if (schedule != null) { schedule.Title = null; }
                 if (textReader != null) { textReader.Dispose(); }
                 return schedule;
             }
