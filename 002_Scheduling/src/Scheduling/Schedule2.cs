@@ -1113,7 +1113,7 @@ namespace Scheduling
                             EvaluationContext context = Employees[e];
                             // Employees the rule does not apply to count as a run of 0 and are not
                             // recorded.
-                            int run = (rule.IsSatisfied(context.Employee) ? rule.LongestRun(context, true, rule.Weight4) : 0);
+                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ShiftGroupRequirements[context.Employee.Index][k] ? rule.LongestRun(context, true, rule.Weight4) : 0);
                             if (run > 0)
                             {
                                 tally.Entries.Add(new AssignmentTally.TallyEntry(context, run));
@@ -1134,7 +1134,7 @@ namespace Scheduling
                         for (int e = 0; e < Employees.Length; e++)
                         {
                             EvaluationContext context = Employees[e];
-                            int run = (rule.IsSatisfied(context.Employee) ? rule.LongestRun(context, false, 0.0) : 0);
+                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ShiftGroupRequirements[context.Employee.Index][k] ? rule.LongestRun(context, false, 0.0) : 0);
                             if (run > longest)
                             {
                                 longest = run;
