@@ -284,6 +284,11 @@ namespace Scheduling
             AddConstraint(list, this.Problem.TaskLength);
             AddConstraint(list, this.WeightedValidTasks);
             AddConstraint(list, this.DependentTasks);
+            if (this.Requests != null)
+            {
+                // Builds the request cost tables, now that every request has been read.
+                this.Requests.Prepare(this.Schedule);
+            }
             AddConstraint(list, this.Requests);
             this.constraints = list.ToArray();
             list = new List<ConstraintCostBase>();
