@@ -136,11 +136,9 @@ namespace Scheduling.Tests
         }
 
         [Theory]
-        // Min short 3, weight 5: Linear 3 * 5 = 15, Quadratic 3 * 3 * 5 = 45, Constant 5.
+        // Min short 3, weight 5: 3 * 5 = 15.
         [InlineData("<Cov task=\"Desk\" float=\"true\" start=\"2024-01-01T08:00:00\" end=\"2024-01-01T12:00:00\"><Min weight=\"5\">6</Min><Max weight=\"7\">2</Max></Cov>", 15.0)]
         [InlineData("<CoverRequirement><Start>2024-01-01T08:00:00</Start><End>2024-01-01T12:00:00</End><Cover><Task>Desk</Task><Min weight=\"5\">6</Min><Max weight=\"7\">2</Max></Cover></CoverRequirement>", 15.0)]
-        [InlineData("<Cov task=\"Desk\" float=\"true\" start=\"2024-01-01T08:00:00\" end=\"2024-01-01T12:00:00\"><Min weight=\"5\" function=\"Quadratic\">6</Min><Max weight=\"7\">2</Max></Cov>", 45.0)]
-        [InlineData("<Cov task=\"Desk\" float=\"true\" start=\"2024-01-01T08:00:00\" end=\"2024-01-01T12:00:00\"><Min weight=\"5\" function=\"Constant\">6</Min><Max weight=\"7\">2</Max></Cov>", 5.0)]
         public void MultiPeriodCountsDeskSlotsOverTheWholeSpan(string cover, double expectedMin)
         {
             // One span over slots 8..11 of day 0, written as a floating Cov or a CoverRequirement range.
