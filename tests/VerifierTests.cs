@@ -84,9 +84,9 @@ namespace Scheduling.Tests
             // Cover rows: Sunday 2024-01-07 08:00-09:00, one row per 15-minute slot, 1 missing x 10.
             int other = lines.IndexOf("Other constraints");
             Assert.True(other > ben);
-            Assert.Equal("Cover 2024-01-07T08:00:00 to 2024-01-07T08:15:00, task Front desk, Pen 10. Min 1 (0 solution), weight 10, function Linear. []", lines[other + 2]);
+            Assert.Equal("Cover 2024-01-07T08:00:00 to 2024-01-07T08:15:00, task Front desk, Pen 10. Min 1 (0 solution), weight 10, function Linear. [Desk Sunday]", lines[other + 2]);
             Assert.Equal(4, lines.FindAll(line => line.StartsWith("Cover ", StringComparison.Ordinal)).Count);
-            Assert.Equal("Cover 2024-01-07T08:45:00 to 2024-01-07T09:00:00, task Front desk, Pen 10. Min 1 (0 solution), weight 10, function Linear. []", lines[lines.Count - 1]);
+            Assert.Equal("Cover 2024-01-07T08:45:00 to 2024-01-07T09:00:00, task Front desk, Pen 10. Min 1 (0 solution), weight 10, function Linear. [Desk Sunday]", lines[lines.Count - 1]);
         }
 
         // Arguments are one string with {p}/{s} standing for the example files.

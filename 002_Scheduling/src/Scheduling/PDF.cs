@@ -1488,10 +1488,11 @@ namespace Scheduling
             hash = 17;
             this.hash = ((this.hash * 23) + Value.GetHashCode());
             this.hash = ((this.hash * 23) + Objective.GetHashCode());
-            // The hash includes Weight and Value but not Name, matching SameAs, so costs that
-            // differ only in Name count as the same cost.
+            // The hash includes Weight, Value and Name, matching SameAs, so costs that differ
+            // only in Name count as different costs.
             this.hash = ((this.hash * 23) + Weight.GetHashCode());
             this.hash = ((this.hash * 23) + Function.GetHashCode());
+            this.hash = ((this.hash * 23) + (Name == null ? 0 : Name.GetHashCode()));
         }
 
         internal Scheduling.PenaltyFunction Function;
@@ -1537,6 +1538,10 @@ namespace Scheduling
             }
 
             if ((this.Objective != other.Objective)) {
+                return false;
+            }
+
+            if ((this.Name != other.Name)) {
                 return false;
             }
 
