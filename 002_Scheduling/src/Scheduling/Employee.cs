@@ -11,11 +11,6 @@ namespace Scheduling
     /// </summary>
     internal class Employee
     {
-        /// <summary>
-        /// 600,000,000 ticks make one minute.
-        /// </summary>
-        private const long TicksPerMinute = 600000000L;
-
         internal readonly string Id;
 
         /// <summary>
@@ -385,10 +380,10 @@ namespace Scheduling
             long ticks = this.Schedule.GetSlotTime(block.Start).Ticks;
             if (!exact && this.DependentTasks != null && block.Assignments.Count > 0)
             {
-                TaskLink link = this.DependentTasks.FindTask(block.Assignments[0].TaskIndex);
+                TaskLink link = this.DependentTasks.FindTask(Block.FirstTask(block.Assignments));
                 if (link != null)
                 {
-                    ticks -= (long)(link.StartCost * TicksPerMinute);
+                    ticks -= (long)(link.StartCost * TimeSpan.TicksPerMinute);
                 }
             }
             return ticks;
@@ -403,10 +398,10 @@ namespace Scheduling
             long ticks = this.Schedule.GetSlotTime(block.Start + block.Length - 1).AddMinutes(this.Schedule.SlotMinutes).Ticks;
             if (!exact && this.DependentTasks != null && block.Assignments.Count > 0)
             {
-                TaskLink link = this.DependentTasks.FindTask(block.Assignments[block.Assignments.Count - 1].TaskIndex);
+                TaskLink link = this.DependentTasks.FindTask(Block.LastTask(block.Assignments));
                 if (link != null)
                 {
-                    ticks += (long)(link.EndCost * TicksPerMinute);
+                    ticks += (long)(link.EndCost * TimeSpan.TicksPerMinute);
                 }
             }
             return ticks;
@@ -430,7 +425,7 @@ namespace Scheduling
             {
                 return 0;
             }
-            TaskLink link = this.DependentTasks.FindTask(block.Assignments[0].TaskIndex);
+            TaskLink link = this.DependentTasks.FindTask(Block.FirstTask(block.Assignments));
             return link != null ? link.StartOffset : 0;
         }
 
@@ -444,7 +439,7 @@ namespace Scheduling
             {
                 return 0;
             }
-            TaskLink link = this.DependentTasks.FindTask(block.Assignments[block.Assignments.Count - 1].TaskIndex);
+            TaskLink link = this.DependentTasks.FindTask(Block.LastTask(block.Assignments));
             return link != null ? link.EndOffset : 0;
         }
     }
