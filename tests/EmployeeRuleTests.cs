@@ -173,6 +173,22 @@ REQUESTS
         }
 
         [Fact]
+        public void FixedShiftTask_PlacesShiftsWhoseTaskReachesTheShiftEdge()
+        {
+            string rules = @"<ShiftLengths><Max><Length units=""ShiftLength"">180</Length><Weight>1</Weight></Max></ShiftLengths>";
+            // Day 0: Phone starts 180 minutes into the shift and runs to its end. Day 1: Phone
+            // starts 240 minutes before the end of the 240-minute shift, so at its start.
+            string fixedTasks = @"<FixedShiftTasks>
+  <FixedTask><Employee>A</Employee><Day>0</Day><Task><ID>Phone</ID><Start>180</Start><Length>60</Length></Task></FixedTask>
+  <FixedTask><Employee>A</Employee><Day>1</Day><Task><ID>Phone</ID><StartFromEnd>240</StartFromEnd><Length>60</Length></Task></FixedTask>
+</FixedShiftTasks>";
+            string shifts = Shift(0, "08:00:00", "Desk", "180", "Phone", "60") + Shift(1, "08:00:00", "Phone", "60", "Desk", "180");
+            ScheduleAnalyzer analyzer = Score(rules, shifts, fixedTasks);
+            // Both shifts hold Phone where it is fixed and are placed, each 240 - 180 = 60 over.
+            Assert.Equal(120, Roster.CostOf(analyzer, "A", "ShiftLength"));
+        }
+
+        [Fact]
         public void Sequences_CountRunsTotalsAndPatterns()
         {
             string rules = @"<MaxSeq value=""3"" shift=""$"" weight=""10""/>

@@ -175,6 +175,41 @@ namespace Scheduling.Tests
         }
 
         [Fact]
+        public void ProblemWithoutDeclaration_IsReadFromItsFirstByte()
+        {
+            // No XML declaration and no byte-order mark: the text starts with the root element.
+            Schedule schedule = new ScheduleXmlLoader().LoadFromText("<SchedulingHorizon ID=\"bare\"><StartDate>2024-01-01</StartDate><EndDate>2024-01-02</EndDate></SchedulingHorizon>");
+
+            Assert.NotNull(schedule);
+            Assert.Equal(2, schedule.DayCount);
+        }
+
+        private static string Document(string tasks, string label, string lengthTask, string covers)
+        {
+            return "<?xml version=\"1.0\"?><SchedulingHorizon><StartDate>2024-01-01</StartDate><EndDate>2024-01-02</EndDate><Tasks>" + tasks +
+                "</Tasks><Contracts><Contract ID=\"C\"><Label>" + label + "</Label><TaskLengths><Min><Task>" + lengthTask +
+                "</Task><Length>60</Length><Weight>1</Weight></Min></TaskLengths></Contract></Contracts>" +
+                "<Employees><Employee ID=\"E\"><ContractID>C</ContractID></Employee></Employees>" + covers + "</SchedulingHorizon>";
+        }
+
+        [Fact]
+        public void ReusedLoader_KeepsNothingFromAnEarlierDocument()
+        {
+            ScheduleXmlLoader loader = new ScheduleXmlLoader();
+            // The first load fails at its cover requirement (float="maybe"), after its task length
+            // rule and its employee's contracts were read.
+            Assert.Null(loader.LoadFromText(Document("<Task ID=\"X\"/>", "Old", "X", "<CoverRequirements><Cov task=\"X\" float=\"maybe\"/></CoverRequirements>")));
+
+            // The second has more tasks ($b 0, X 1, Y 2, Z 3), a rule on the last one and another
+            // label under the same contract ID.
+            Schedule schedule = loader.LoadFromText(Document("<Task ID=\"X\"/><Task ID=\"Y\"/><Task ID=\"Z\"/>", "New", "Z", ""));
+
+            Assert.NotNull(schedule);
+            Assert.Equal("New", schedule.FindEmployee("E").Problem.Description);
+            Assert.NotNull(schedule.FindEmployee("E").Problem.TaskLength);
+        }
+
+        [Fact]
         public void EndDateBeforeStartDate_IsRefused()
         {
             Schedule schedule = new ScheduleXmlLoader().LoadFromFile(Path.Combine(AppContext.BaseDirectory, "data", "bad-dates.xml"));

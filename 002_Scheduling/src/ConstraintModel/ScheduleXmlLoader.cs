@@ -106,6 +106,8 @@ namespace ConstraintModel
                 spanCache.Clear();
                 dateCache.Clear();
                 contracts.Clear();
+                problemDataCache.Clear();
+                taskLengthCache = null;
                 // The first pass only records which top-level sections exist. The reader is then
                 // recreated, because that pass consumed the whole stream.
                 CreateReader(ref reader, textReader);
@@ -255,15 +257,18 @@ namespace ConstraintModel
         }
         
         /// <summary>
-        /// Rewinds the underlying stream to just past the byte-order mark and drops the text
-        /// reader's buffer, so that the new XmlReader starts at the first character. Without
-        /// DiscardBufferedData, text that was already buffered would be read again from the wrong
-        /// place.
+        /// Rewinds the underlying stream to just past the byte-order mark, where the stream starts
+        /// with one, and drops the text reader's buffer, so that the new XmlReader starts at the
+        /// first character. Without DiscardBufferedData, text that was already buffered would be
+        /// read again from the wrong place.
         /// </summary>
         private void CreateReader(ref XmlReader reader, StreamReader textReader)
         {
             Byte[] preamble = textReader.CurrentEncoding.GetPreamble();
-            textReader.BaseStream.Seek((preamble == null ? 0 : preamble.Length), System.IO.SeekOrigin.Begin);
+            Byte[] head = new Byte[(preamble == null ? 0 : preamble.Length)];
+            textReader.BaseStream.Seek(0, System.IO.SeekOrigin.Begin);
+            int count = textReader.BaseStream.Read(head, 0, head.Length);
+            textReader.BaseStream.Seek((count == head.Length && head.AsSpan().SequenceEqual(preamble) ? head.Length : 0), System.IO.SeekOrigin.Begin);
             textReader.DiscardBufferedData();
             XmlReaderSettings settings = new XmlReaderSettings();
             // Fragment conformance is used so that the document is accepted whether or not it has

@@ -259,7 +259,7 @@ namespace Constraints
                                 rule.SetScope(Schedule.FormatNumber(constraint.Length));
                                 rule.SetTarget(Schedule.FormatNumber(num));
                                 // The label takes the task of the assignment, looked up by its
-                                // key.
+                                // index.
                                 rule.SetLabel(schedule.GetTask(assignment.TaskIndex).Name);
                                 rule.SetThreshold(penalty);
                                 list.Add(rule);

@@ -53,7 +53,7 @@ namespace Constraints {
 		/// appear in one group.
 		/// </summary>
 		internal bool AreLinked(int first, int second) {
-			if (Transfers == null || first == second) {
+			if (Transfers == null || Transfers.Length == 0 || first == second) {
 				return true;
 			}
 			bool result;

@@ -201,13 +201,13 @@ namespace Constraints {
 						// from 0 to LastSlot - FirstSlot.
 						total -= tracker.Contributions[j][k - period.FirstSlot];
 						double value = this.SlotWorkload(context, slotMinutes, period, k);
-						// Negative values are not added, but they are still stored as the
-						// contribution and subtracted on the next pass.
+						// Negative values are not added, so they are stored as a contribution of
+						// 0 and the next pass subtracts only what was added.
 						if (value > 0) {
 							total += value;
 						}
 						if (update) {
-							tracker.Contributions[j][k - period.FirstSlot] = value;
+							tracker.Contributions[j][k - period.FirstSlot] = value > 0 ? value : 0;
 						}
 						k++;
 					}

@@ -316,6 +316,7 @@ namespace Scheduling
 								bestStart = start;
 								bestTask = taskId;
 								bestExtra = startPenalty + fixedPenalty;
+								bestTieBreak = -1;
 							}
 							else
 							{

@@ -743,7 +743,7 @@ namespace Scheduling
 					}
 				}
 			}
-			if (atEdge)
+			if (!atEdge)
 			{
 				distinct = 0;
 				lastTask = -1;
@@ -759,9 +759,9 @@ namespace Scheduling
 						}
 						if (assignment.TaskId == chosen)
 						{
-							if (distinct > 2)
+							if (distinct <= 2)
 							{
-								atEdge = false;
+								atEdge = true;
 							}
 							break;
 						}

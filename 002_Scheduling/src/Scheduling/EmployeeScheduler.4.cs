@@ -749,9 +749,9 @@ namespace Scheduling
                 bool removedOne = this.TryRemoveLeft(employee, block, schedule, sequence, penalty, limits, segment);
                 if (!employee.Vy.A(block.WI, sequence.Offset))
                 {
-                    // A plain removal counts as success only if the length stays above bounds.YT
-                    // and the employee accepts the block.
-                    if (removedOne && block.Wi > bounds.YT && employee.Vy.A(sequence.Offset, block, sequence))
+                    // A plain removal counts as success only if the length stays at or above
+                    // bounds.YT and the employee accepts the block.
+                    if (removedOne && block.Wi >= bounds.YT && employee.Vy.A(sequence.Offset, block, sequence))
                     {
                         this.RecordSnapshot(schedule, employee, sequence, segment, block);
                         return true;

@@ -1068,7 +1068,7 @@ namespace Scheduling
                 // Scores equal within Tolerance are all kept. A strictly lower score clears
                 // earlier options, and the final pick is random among those left.
                 if (options.Count == 0 || Tolerance.IsLessOrEqual(score, bestScore)) {
-                    if (score < bestScore) {
+                    if (options.Count == 0 || score < bestScore) {
                         options.Clear();
                         bestScore = score;
                     }

@@ -95,8 +95,9 @@ namespace Scheduling
             if (PrecedingIndex >= 0)
             {
                 // The preceding index is relative to the window. For example, index 2 with
-                // duration 3 fits in length 6 and gives origin + 2.
-                if (PrecedingIndex + Duration < length)
+                // duration 3 fits in length 6 and gives origin + 2. Index 3 still fits: it ends
+                // at the window end.
+                if (PrecedingIndex + Duration <= length)
                 {
                     return PrecedingIndex + origin;
                 }
@@ -105,9 +106,9 @@ namespace Scheduling
             if (FollowingIndex >= 0)
             {
                 // The index counts back from the window end. For example, length 10 with index 3
-                // gives origin + 6.
+                // gives origin + 6, and index 9 gives origin.
                 int remaining = length - (FollowingIndex + 1);
-                if (remaining > 0)
+                if (remaining >= 0)
                 {
                     return remaining + origin;
                 }
