@@ -177,9 +177,8 @@ namespace Scheduling.Tests
         }
 
         [Theory]
-        // Min 4, weight 10: best run 3 -> short 1 -> 10; for a minimum rule the row shows the
-        // shortest recorded run (ScheduleAnalyzer.BuildCoverRows), Anna's 2.
-        [InlineData("<Min weight=\"10\">4</Min>", "Min", 10.0, "2")]
+        // Min 4, weight 10: best run 3 -> short 1 -> 10; the solution value is that run, 3.
+        [InlineData("<Min weight=\"10\">4</Min>", "Min", 10.0, "3")]
         // Max 1, weight 6: longest run 3 -> over by 2 -> 12; the solution value is the longest run, 3.
         [InlineData("<Max weight=\"6\">1</Max>", "Max", 12.0, "3")]
         public void ConsecutiveTakesTheLongestRunOfAnyEmployee(string limit, string objective, double expected, string solutionValue)

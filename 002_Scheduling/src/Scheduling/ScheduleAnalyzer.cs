@@ -431,8 +431,8 @@ namespace Scheduling
                 Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
                 if (Tolerance.IsGreater(tally.TotalWeight, 0.0))
                 {
-                    // For consecutive rules, the row shows the longest run when Objective is 0 and
-                    // the shortest otherwise.
+                    // For consecutive rules, the row shows the longest run, which prices both a
+                    // maximum and a minimum rule.
                     int lowest = tally.Entries.Count > 0 ? tally.Entries[0].Count : 0;
                     int highest = lowest;
                     // The else-if is enough, because a count below lowest can never also be above
@@ -453,7 +453,7 @@ namespace Scheduling
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetTitle("CoverMultiPeriodConsecutive");
                     row.SetCapacity(tally.TotalWeight);
-                    row.SetDepartment((constraint.Objective == 0 ? highest : lowest).ToString());
+                    row.SetDepartment(highest.ToString());
                     row.SetOwner(Schedule.FormatNumber(constraint.Weight4));
                     row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
