@@ -103,11 +103,8 @@ namespace ConstraintModel
                 // The caches are keyed by dates and IDs from one document, so they are cleared
                 // before each load to keep a reused loader from returning entries from an earlier
                 // file.
-                spanCache.Clear();
-                dateCache.Clear();
+                ResetCaches();
                 contracts.Clear();
-                problemDataCache.Clear();
-                taskLengthCache = null;
                 // The first pass only records which top-level sections exist. The reader is then
                 // recreated, because that pass consumed the whole stream.
                 CreateReader(ref reader, textReader);
@@ -253,6 +250,7 @@ namespace ConstraintModel
         {
             spanCache.Clear();
             dateCache.Clear();
+            problemDataCache.Clear();
             taskLengthCache = null;
         }
         

@@ -433,18 +433,11 @@ namespace Scheduling
                 {
                     // For consecutive rules, the row shows the longest run, which prices both a
                     // maximum and a minimum rule.
-                    int lowest = tally.Entries.Count > 0 ? tally.Entries[0].Count : 0;
-                    int highest = lowest;
-                    // The else-if is enough, because a count below lowest can never also be above
-                    // highest.
+                    int highest = tally.Entries.Count > 0 ? tally.Entries[0].Count : 0;
                     for (int j = 1; j < tally.Entries.Count; j++)
                     {
                         int count = tally.Entries[j].Count;
-                        if (count < lowest)
-                        {
-                            lowest = count;
-                        }
-                        else if (count > highest)
+                        if (count > highest)
                         {
                             highest = count;
                         }
