@@ -65,7 +65,7 @@ namespace Scheduling.Tests
             List<ScheduleEntry> rows = new List<ScheduleEntry>();
             foreach (ScheduleEntry row in analyzer.BuildCoverRows())
             {
-                if (row.Title() == title)
+                if (row.ConstraintName() == title)
                 {
                     rows.Add(row);
                 }
@@ -75,9 +75,9 @@ namespace Scheduling.Tests
 
         private static void AssertRow(ScheduleEntry row, string objective, double penalty, string solutionValue)
         {
-            Assert.Equal(objective, row.Comment());
-            Assert.Equal(penalty, row.Capacity(), 6);
-            Assert.Equal(solutionValue, row.Department());
+            Assert.Equal(objective, row.MinMax());
+            Assert.Equal(penalty, row.Penalty(), 6);
+            Assert.Equal(solutionValue, row.SolutionValue());
         }
 
         [Fact]
@@ -94,8 +94,8 @@ namespace Scheduling.Tests
             Assert.Equal(13.0, analyzer.TotalCost(), 6);
             List<ScheduleEntry> rows = Rows(analyzer, "Cover");
             Assert.Equal(2, rows.Count);
-            ScheduleEntry min = rows.Find(r => r.Comment() == "Min");
-            ScheduleEntry max = rows.Find(r => r.Comment() == "Max");
+            ScheduleEntry min = rows.Find(r => r.MinMax() == "Min");
+            ScheduleEntry max = rows.Find(r => r.MinMax() == "Max");
             AssertRow(min, "Min", 10.0, "0");
             Assert.Equal(8, min.StartDate().Hour);
             AssertRow(max, "Max", 3.0, "2");
@@ -152,8 +152,8 @@ namespace Scheduling.Tests
             Assert.Equal(expectedMin + 7.0, analyzer.TotalCost(), 6);
             List<ScheduleEntry> rows = Rows(analyzer, "CoverMultiPeriod");
             Assert.Equal(2, rows.Count);
-            AssertRow(rows.Find(r => r.Comment() == "Min"), "Min", expectedMin, "3");
-            AssertRow(rows.Find(r => r.Comment() == "Max"), "Max", 7.0, "3");
+            AssertRow(rows.Find(r => r.MinMax() == "Min"), "Min", expectedMin, "3");
+            AssertRow(rows.Find(r => r.MinMax() == "Max"), "Max", 7.0, "3");
         }
 
         [Fact]
@@ -172,8 +172,8 @@ namespace Scheduling.Tests
             Assert.Equal(18.0, analyzer.TotalCost(), 6);
             List<ScheduleEntry> rows = Rows(analyzer, "CoverMultiPeriodByDay");
             Assert.Equal(2, rows.Count);
-            AssertRow(rows.Find(r => r.Comment() == "Min"), "Min", 12.0, "4");
-            AssertRow(rows.Find(r => r.Comment() == "Max"), "Max", 6.0, "12");
+            AssertRow(rows.Find(r => r.MinMax() == "Min"), "Min", 12.0, "4");
+            AssertRow(rows.Find(r => r.MinMax() == "Max"), "Max", 6.0, "12");
         }
 
         [Theory]
@@ -216,7 +216,7 @@ namespace Scheduling.Tests
             List<ScheduleEntry> rows = Rows(analyzer, title);
             Assert.Single(rows);
             AssertRow(rows[0], "Min", expected, solutionValue);
-            Assert.Equal("Senior", rows[0].Location());
+            Assert.Equal("Senior", rows[0].Skill());
         }
     }
 }

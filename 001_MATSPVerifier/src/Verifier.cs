@@ -125,18 +125,18 @@ namespace MATSP_Verifier
                             Console.Write("    ");
                             // A violation covering a single day prints "Day 3"; one spanning
                             // several days prints "Days 3-5".
-                            if (scheduleViolation.Priority() == scheduleViolation.MaxCount())
-                                Console.Write("Day " + scheduleViolation.Priority().ToString());
+                            if (scheduleViolation.FirstDay() == scheduleViolation.LastDay())
+                                Console.Write("Day " + scheduleViolation.FirstDay().ToString());
                             else
-                                Console.Write("Days " + scheduleViolation.Priority().ToString() + "-" + scheduleViolation.MaxCount().ToString());
+                                Console.Write("Days " + scheduleViolation.FirstDay().ToString() + "-" + scheduleViolation.LastDay().ToString());
 
-                            Console.Write(", Pen " + scheduleViolation.Threshold().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
-                            Console.Write(scheduleViolation.Skills() + " " + scheduleViolation.Scope() + " (" + scheduleViolation.Target() + " solution),");
+                            Console.Write(", Pen " + scheduleViolation.Penalty().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
+                            Console.Write(scheduleViolation.MinMax() + " " + scheduleViolation.TargetValue() + " (" + scheduleViolation.SolutionValue() + " solution),");
                             // The unit is printed only when present, so unitless targets omit the
                             // ", unit" part.
-                            if (!String.IsNullOrEmpty(scheduleViolation.Label()))
-                                Console.Write(" unit " + scheduleViolation.Label() + ",");
-                            Console.WriteLine(" weight " + scheduleViolation.Weight().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + scheduleViolation.Name() + ". [" + scheduleViolation.Description() + "]");
+                            if (!String.IsNullOrEmpty(scheduleViolation.TargetUnit()))
+                                Console.Write(" unit " + scheduleViolation.TargetUnit() + ",");
+                            Console.WriteLine(" weight " + scheduleViolation.Weight().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + scheduleViolation.WeightFunction() + ". [" + scheduleViolation.Label() + "]");
                         }
                     }
                 }
@@ -153,24 +153,24 @@ namespace MATSP_Verifier
                 // Seeding with the first name means no blank line is printed before the first
                 // group; afterwards, a blank line separates each change of constraint name.
                 // Grouping only works if entries with the same name arrive next to each other.
-                string lastViolationName = otherViolations[0].Title();
+                string lastViolationName = otherViolations[0].ConstraintName();
                 foreach (Scheduling.ScheduleEntry violation in otherViolations)
                 {
-                    if (!violation.Title().Equals(lastViolationName, StringComparison.InvariantCulture))
+                    if (!violation.ConstraintName().Equals(lastViolationName, StringComparison.InvariantCulture))
                     {
-                        lastViolationName = violation.Title();
+                        lastViolationName = violation.ConstraintName();
                         Console.WriteLine("");
                     }
                     // Times are printed in a fixed sortable pattern, for example
                     // 2024-03-01T06:00:00, regardless of the machine's culture settings.
-                    Console.Write(violation.Title() + " " + violation.StartDate().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.EndDate().ToString("yyyy-MM-dd'T'HH:mm:ss"));
-                    if (!String.IsNullOrEmpty(violation.Category()))
-                        Console.Write(", task " + violation.Category());
-                    if (!String.IsNullOrEmpty(violation.Location()))
-                        Console.Write(", skill " + violation.Location());
-                    Console.Write(", Pen " + violation.Capacity().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
-                    Console.Write(violation.Comment() + " " + violation.Owner() + " (" + violation.Department() + " solution),");
-                    Console.WriteLine(" weight " + violation.MinHours().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + violation.Notes() + ". [" + violation.Description() + "]");
+                    Console.Write(violation.ConstraintName() + " " + violation.StartDate().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.EndDate().ToString("yyyy-MM-dd'T'HH:mm:ss"));
+                    if (!String.IsNullOrEmpty(violation.Task()))
+                        Console.Write(", task " + violation.Task());
+                    if (!String.IsNullOrEmpty(violation.Skill()))
+                        Console.Write(", skill " + violation.Skill());
+                    Console.Write(", Pen " + violation.Penalty().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ". ");
+                    Console.Write(violation.MinMax() + " " + violation.TargetValue() + " (" + violation.SolutionValue() + " solution),");
+                    Console.WriteLine(" weight " + violation.Weight().ToString("G", System.Globalization.CultureInfo.InvariantCulture) + ", function " + violation.WeightFunction() + ". [" + violation.Label() + "]");
                 }
             }
         }

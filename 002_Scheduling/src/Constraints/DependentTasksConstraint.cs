@@ -70,7 +70,7 @@ namespace Constraints
             {
                 foreach (ConstraintRule x in f.GetRules())
                 {
-                    sb.Append("Day = " + x.Priority().ToString() + ", Task = " + System.Net.WebUtility.HtmlEncode(x.Label()) + ", Weight=" + x.Weight().ToString() + "<br/>");
+                    sb.Append("Day = " + x.FirstDay().ToString() + ", Task = " + System.Net.WebUtility.HtmlEncode(x.TargetUnit()) + ", Weight=" + x.Weight().ToString() + "<br/>");
                 }
             }
             else
@@ -116,16 +116,16 @@ namespace Constraints
                         if ((j != null) && Tolerance.IsGreater(j.StartCost, 0) && ( j.Weight > 0f ))
                         {
                             ConstraintRule rule = new ConstraintRule();
-                            rule.SetPriority(v);
-                            rule.SetMaxCount(v);
+                            rule.SetFirstDay(v);
+                            rule.SetLastDay(v);
                             rule.SetWeight(j.Weight);
-                            rule.SetName(Schedule.GetCostKindName(j.Kind));
-                            rule.SetDescription(j.Label ?? "");
-                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Max));
-                            rule.SetScope(Schedule.FormatNumber(0d));
-                            rule.SetTarget(Schedule.FormatNumber(j.StartCost));
-                            rule.SetLabel(j.Task.Name);
-                            rule.SetThreshold(j.Weight);
+                            rule.SetWeightFunction(Schedule.GetCostKindName(j.Kind));
+                            rule.SetLabel(j.Label ?? "");
+                            rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
+                            rule.SetTargetValue(Schedule.FormatNumber(0d));
+                            rule.SetSolutionValue(Schedule.FormatNumber(j.StartCost));
+                            rule.SetTargetUnit(j.Task.Name);
+                            rule.SetPenalty(j.Weight);
                             hs.Add(rule);
                         }
 
@@ -133,16 +133,16 @@ namespace Constraints
                         if ((j != null) && Tolerance.IsGreater(j.EndCost, 0) && ( j.Weight > 0f ))
                         {
                             ConstraintRule rule = new ConstraintRule();
-                            rule.SetPriority(v);
-                            rule.SetMaxCount(v);
+                            rule.SetFirstDay(v);
+                            rule.SetLastDay(v);
                             rule.SetWeight(j.Weight);
-                            rule.SetName(Schedule.GetCostKindName(j.Kind));
-                            rule.SetDescription(j.Label ?? "");
-                            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Max));
-                            rule.SetScope(Schedule.FormatNumber(0d));
-                            rule.SetTarget(Schedule.FormatNumber(j.EndCost));
-                            rule.SetLabel(j.Task.Name);
-                            rule.SetThreshold(j.Weight);
+                            rule.SetWeightFunction(Schedule.GetCostKindName(j.Kind));
+                            rule.SetLabel(j.Label ?? "");
+                            rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
+                            rule.SetTargetValue(Schedule.FormatNumber(0d));
+                            rule.SetSolutionValue(Schedule.FormatNumber(j.EndCost));
+                            rule.SetTargetUnit(j.Task.Name);
+                            rule.SetPenalty(j.Weight);
                             hs.Add(rule);
                         }
                     }

@@ -136,17 +136,17 @@ namespace Constraints
                 if (tc < p.MinRest.Ticks) // violation.
                 {
                     ConstraintRule rule = new ConstraintRule();
-                    rule.SetPriority(p.StartShift);
-                    rule.SetMaxCount(p.EndShift);
+                    rule.SetFirstDay(p.StartShift);
+                    rule.SetLastDay(p.EndShift);
                     rule.SetWeight(p.Weight);
-                    rule.SetName(Schedule.GetCostKindName(p.Kind));
-                    rule.SetDescription(p.Label ?? "");
-                    rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Min));
-                    rule.SetScope(Schedule.FormatNumber(p.MinRest.TotalMinutes));
-                    rule.SetTarget(Schedule.FormatNumber(tc / (Double)TimeSpan.TicksPerMinute));
-                    rule.SetLabel("");
-                    rule.SetThreshold(r.penalties[i]);
-                    rule.SetNote(this.Name);
+                    rule.SetWeightFunction(Schedule.GetCostKindName(p.Kind));
+                    rule.SetLabel(p.Label ?? "");
+                    rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Min));
+                    rule.SetTargetValue(Schedule.FormatNumber(p.MinRest.TotalMinutes));
+                    rule.SetSolutionValue(Schedule.FormatNumber(tc / (Double)TimeSpan.TicksPerMinute));
+                    rule.SetTargetUnit("");
+                    rule.SetPenalty(r.penalties[i]);
+                    rule.SetId(this.Name);
                     hs.Add(rule);
                 }
             }

@@ -453,16 +453,16 @@ namespace Constraints
                 {
                     double penalty = constraint.Penalty(count);
                     ConstraintRule item = new ConstraintRule();
-                    item.SetPriority(constraint.WindowStart);
-                    item.SetMaxCount(constraint.WindowEnd);
+                    item.SetFirstDay(constraint.WindowStart);
+                    item.SetLastDay(constraint.WindowEnd);
                     item.SetWeight(constraint.Weight);
-                    item.SetName(Schedule.GetCostKindName(constraint.CostFunction));
-                    item.SetDescription(constraint.Description == null ? "" : constraint.Description);
-                    item.SetSkills(Schedule.GetObjectiveName(constraint.Direction));
-                    item.SetScope(constraint.Limit.ToString());
-                    item.SetTarget(count.ToString());
-                    item.SetLabel("");
-                    item.SetThreshold(penalty);
+                    item.SetWeightFunction(Schedule.GetCostKindName(constraint.CostFunction));
+                    item.SetLabel(constraint.Description == null ? "" : constraint.Description);
+                    item.SetMinMax(Schedule.GetObjectiveName(constraint.Direction));
+                    item.SetTargetValue(constraint.Limit.ToString());
+                    item.SetSolutionValue(count.ToString());
+                    item.SetTargetUnit("");
+                    item.SetPenalty(penalty);
                     list.Add(item);
                 }
             }

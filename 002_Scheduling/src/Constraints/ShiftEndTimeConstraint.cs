@@ -128,16 +128,16 @@ namespace Constraints {
                             if (evaluation.Satisfied) {
                                 ConstraintRule constraintRule = new ConstraintRule();
                                 // The day index is stored as both priority and max count.
-                                constraintRule.SetPriority(i);
-                                constraintRule.SetMaxCount(i);
+                                constraintRule.SetFirstDay(i);
+                                constraintRule.SetLastDay(i);
                                 constraintRule.SetWeight(rule.Weight);
-                                constraintRule.SetName(Schedule.GetCostKindName(rule.Kind));
-                                constraintRule.SetDescription(rule.Label == null ? "" : rule.Label);
-                                constraintRule.SetSkills(Schedule.GetObjectiveName(rule.Limit));
-                                constraintRule.SetScope(rule.StartTime.ToString("HH:mm:ss"));
-                                constraintRule.SetTarget(new DateTime(context.Employee.EndTicks(sequence)).ToString("HH:mm:ss"));
-                                constraintRule.SetLabel(""); 
-                                constraintRule.SetThreshold(evaluation.Penalty);
+                                constraintRule.SetWeightFunction(Schedule.GetCostKindName(rule.Kind));
+                                constraintRule.SetLabel(rule.Label == null ? "" : rule.Label);
+                                constraintRule.SetMinMax(Schedule.GetObjectiveName(rule.Limit));
+                                constraintRule.SetTargetValue(rule.StartTime.ToString("HH:mm:ss"));
+                                constraintRule.SetSolutionValue(new DateTime(context.Employee.EndTicks(sequence)).ToString("HH:mm:ss"));
+                                constraintRule.SetTargetUnit(""); 
+                                constraintRule.SetPenalty(evaluation.Penalty);
                                 list.Add(constraintRule);
                             }
                         }

@@ -121,19 +121,19 @@ namespace Constraints {
                             }
                             if (violated) {
                                 ConstraintRule constraintRule = new ConstraintRule();
-                                constraintRule.SetPriority(i);
-                                constraintRule.SetMaxCount(i);
+                                constraintRule.SetFirstDay(i);
+                                constraintRule.SetLastDay(i);
                                 // The fields filled here match the ones filled by
                                 // ShiftEndTimeConstraint, with the limit length as scope and the
                                 // actual length as target.
                                 constraintRule.SetWeight(rule.Weight);
-                                constraintRule.SetName(Schedule.GetCostKindName(rule.Kind));
-                                constraintRule.SetDescription(rule.Label == null ? "" : rule.Label);
-                                constraintRule.SetSkills(Schedule.GetObjectiveName(rule.kind));
-                                constraintRule.SetScope(Schedule.FormatNumber(rule.length));
-                                constraintRule.SetTarget(Schedule.FormatNumber(shiftLength));
-                                constraintRule.SetLabel("");
-                                constraintRule.SetThreshold(penalty);
+                                constraintRule.SetWeightFunction(Schedule.GetCostKindName(rule.Kind));
+                                constraintRule.SetLabel(rule.Label == null ? "" : rule.Label);
+                                constraintRule.SetMinMax(Schedule.GetObjectiveName(rule.kind));
+                                constraintRule.SetTargetValue(Schedule.FormatNumber(rule.length));
+                                constraintRule.SetSolutionValue(Schedule.FormatNumber(shiftLength));
+                                constraintRule.SetTargetUnit("");
+                                constraintRule.SetPenalty(penalty);
                                 list.Add(constraintRule);
                             }
                         }

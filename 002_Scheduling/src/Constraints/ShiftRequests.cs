@@ -329,16 +329,16 @@ namespace Constraints
         private static ConstraintRule CreateRule(int day, double weight, string description)
         {
             ConstraintRule rule = new ConstraintRule();
-            rule.SetPriority(day);
-            rule.SetMaxCount(day);
+            rule.SetFirstDay(day);
+            rule.SetLastDay(day);
             rule.SetWeight(weight);
-            rule.SetName(Schedule.GetCostKindName(PenaltyFunction.Constant));
-            rule.SetDescription(description);
-            rule.SetSkills(Schedule.GetObjectiveName(LimitKind.Min));
-            rule.SetScope("0");
-            rule.SetTarget("0");
-            rule.SetLabel("");
-            rule.SetThreshold(weight);
+            rule.SetWeightFunction(Schedule.GetCostKindName(PenaltyFunction.Constant));
+            rule.SetLabel(description);
+            rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Min));
+            rule.SetTargetValue("0");
+            rule.SetSolutionValue("0");
+            rule.SetTargetUnit("");
+            rule.SetPenalty(weight);
             return rule;
         }
 

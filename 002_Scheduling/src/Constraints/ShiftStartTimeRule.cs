@@ -178,18 +178,18 @@ namespace Constraints
                                 ConstraintRule rule = new ConstraintRule();
                                 // The day index is stored through both SetPriority and
                                 // SetMaxCount.
-                                rule.SetPriority(day);
-                                rule.SetMaxCount(day);
+                                rule.SetFirstDay(day);
+                                rule.SetLastDay(day);
                                 rule.SetWeight(constraint.Weight);
-                                rule.SetName(Schedule.GetCostKindName(constraint.Kind));
-                                rule.SetDescription((constraint.Label == null) ? "" : constraint.Label);
-                                rule.SetSkills(Schedule.GetObjectiveName(constraint.Limit));
-                                rule.SetScope(constraint.StartTime.ToString("HH:mm:ss"));
+                                rule.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
+                                rule.SetLabel((constraint.Label == null) ? "" : constraint.Label);
+                                rule.SetMinMax(Schedule.GetObjectiveName(constraint.Limit));
+                                rule.SetTargetValue(constraint.StartTime.ToString("HH:mm:ss"));
                                 // The actual start is turned from ticks into a time of day so it
                                 // can be compared with the requested StartTime in Scope.
-                                rule.SetTarget(new DateTime(context.Employee.StartTicks(sequence)).ToString("HH:mm:ss"));
-                                rule.SetLabel("");
-                                rule.SetThreshold(evaluation.Penalty);
+                                rule.SetSolutionValue(new DateTime(context.Employee.StartTicks(sequence)).ToString("HH:mm:ss"));
+                                rule.SetTargetUnit("");
+                                rule.SetPenalty(evaluation.Penalty);
                                 list.Add(rule);
                             }
                         }

@@ -200,16 +200,16 @@ namespace Constraints
                             if (flag)
                             {
                                 ConstraintRule rule = new ConstraintRule();
-                                rule.SetPriority(day);
-                                rule.SetMaxCount(day);
+                                rule.SetFirstDay(day);
+                                rule.SetLastDay(day);
                                 rule.SetWeight(constraint.Weight);
-                                rule.SetName(Schedule.GetCostKindName(constraint.Kind));
-                                rule.SetDescription((constraint.Label == null) ? "" : constraint.Label);
-                                rule.SetSkills(Schedule.GetObjectiveName(constraint.Limit));
-                                rule.SetScope(Schedule.FormatNumber(constraint.Length));
-                                rule.SetTarget(Schedule.FormatNumber(workTime));
-                                rule.SetLabel("");
-                                rule.SetThreshold(penalty);
+                                rule.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
+                                rule.SetLabel((constraint.Label == null) ? "" : constraint.Label);
+                                rule.SetMinMax(Schedule.GetObjectiveName(constraint.Limit));
+                                rule.SetTargetValue(Schedule.FormatNumber(constraint.Length));
+                                rule.SetSolutionValue(Schedule.FormatNumber(workTime));
+                                rule.SetTargetUnit("");
+                                rule.SetPenalty(penalty);
                                 list.Add(rule);
                             }
                         }

@@ -250,18 +250,18 @@ namespace Constraints
                             if (flag)
                             {
                                 ConstraintRule rule = new ConstraintRule();
-                                rule.SetPriority(day);
-                                rule.SetMaxCount(day);
+                                rule.SetFirstDay(day);
+                                rule.SetLastDay(day);
                                 rule.SetWeight(constraint.Weight);
-                                rule.SetName(Schedule.GetCostKindName(constraint.Function));
-                                rule.SetDescription((constraint.Label == null) ? "" : constraint.Label);
-                                rule.SetSkills(Schedule.GetObjectiveName(constraint.Limit));
-                                rule.SetScope(Schedule.FormatNumber(constraint.Length));
-                                rule.SetTarget(Schedule.FormatNumber(num));
+                                rule.SetWeightFunction(Schedule.GetCostKindName(constraint.Function));
+                                rule.SetLabel((constraint.Label == null) ? "" : constraint.Label);
+                                rule.SetMinMax(Schedule.GetObjectiveName(constraint.Limit));
+                                rule.SetTargetValue(Schedule.FormatNumber(constraint.Length));
+                                rule.SetSolutionValue(Schedule.FormatNumber(num));
                                 // The label takes the task of the assignment, looked up by its
                                 // index.
-                                rule.SetLabel(schedule.GetTask(assignment.TaskIndex).Name);
-                                rule.SetThreshold(penalty);
+                                rule.SetTargetUnit(schedule.GetTask(assignment.TaskIndex).Name);
+                                rule.SetPenalty(penalty);
                                 list.Add(rule);
                             }
                         }

@@ -110,16 +110,16 @@ namespace Constraints {
 								Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();
 								// The day index is stored in both the priority and max-count slots
 								// of the row.
-								item.SetPriority(i);
-								item.SetMaxCount(i);
+								item.SetFirstDay(i);
+								item.SetLastDay(i);
 								item.SetWeight(assignment.Weight);
-								item.SetName(Scheduling.Schedule.GetCostKindName(assignment.Kind));
-								item.SetDescription((assignment.Label == null) ? "" : assignment.Label);
-								item.SetSkills(Scheduling.Schedule.GetObjectiveName(Scheduling.LimitKind.Max));
-								item.SetScope(Scheduling.Schedule.FormatNumber(0.0));
-								item.SetTarget(Scheduling.Schedule.FormatNumber(length));
-								item.SetLabel(assignment.Task.Name);
-								item.SetThreshold(penalty);
+								item.SetWeightFunction(Scheduling.Schedule.GetCostKindName(assignment.Kind));
+								item.SetLabel((assignment.Label == null) ? "" : assignment.Label);
+								item.SetMinMax(Scheduling.Schedule.GetObjectiveName(Scheduling.LimitKind.Max));
+								item.SetTargetValue(Scheduling.Schedule.FormatNumber(0.0));
+								item.SetSolutionValue(Scheduling.Schedule.FormatNumber(length));
+								item.SetTargetUnit(assignment.Task.Name);
+								item.SetPenalty(penalty);
 								list.Add(item);
 							}
 						}

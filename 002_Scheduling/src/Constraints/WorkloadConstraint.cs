@@ -129,17 +129,17 @@ namespace Constraints {
 					}
 					if (violated) {
 						Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();
-						item.SetPriority(rule.StartDay);
-						item.SetMaxCount(rule.EndDay);
+						item.SetFirstDay(rule.StartDay);
+						item.SetLastDay(rule.EndDay);
 						item.SetWeight(rule.Weight);
-						item.SetName(Scheduling.Schedule.GetCostKindName(rule.Kind));
-						item.SetDescription((rule.Label == null) ? "" : rule.Label);
-						item.SetSkills(Scheduling.Schedule.GetObjectiveName(rule.Comparison));
-						item.SetScope(Scheduling.Schedule.FormatNumber(rule.Limit));
-						item.SetTarget(Scheduling.Schedule.FormatNumber(total));
-						item.SetLabel(WorkloadRule.GetUnitName(rule.Unit));
-						item.SetThreshold(penalty);
-						item.SetNote(rule.Note);
+						item.SetWeightFunction(Scheduling.Schedule.GetCostKindName(rule.Kind));
+						item.SetLabel((rule.Label == null) ? "" : rule.Label);
+						item.SetMinMax(Scheduling.Schedule.GetObjectiveName(rule.Comparison));
+						item.SetTargetValue(Scheduling.Schedule.FormatNumber(rule.Limit));
+						item.SetSolutionValue(Scheduling.Schedule.FormatNumber(total));
+						item.SetTargetUnit(WorkloadRule.GetUnitName(rule.Unit));
+						item.SetPenalty(penalty);
+						item.SetId(rule.Note);
 						list.Add(item);
 					}
 				}

@@ -102,46 +102,46 @@ namespace Scheduling
     {
         internal ConstraintRule()
         {
-            this.SetNote((string)null);
+            this.SetId((string)null);
         }
 
-        private int priority;
+        private int firstDay;
 
-        public int Priority()
+        public int FirstDay()
         {
-            return this.priority;
+            return this.firstDay;
         }
 
-        internal void SetPriority(int value)
+        internal void SetFirstDay(int value)
         {
-            this.priority = value;
+            this.firstDay = value;
         }
 
-        private int maxCount;
+        private int lastDay;
 
-        public int MaxCount()
+        public int LastDay()
         {
-            return this.maxCount;
+            return this.lastDay;
         }
 
-        internal void SetMaxCount(int value)
+        internal void SetLastDay(int value)
         {
-            this.maxCount = value;
+            this.lastDay = value;
         }
 
-        private string name;
+        private string weightFunction;
 
         /// <summary>
-        /// Gets the name of the constraint that generated this objective (score component).
+        /// Gets the name of the weight function that priced this objective (score component).
         /// </summary>
-        public string Name()
+        public string WeightFunction()
         {
-            return this.name;
+            return this.weightFunction;
         }
 
-        internal void SetName(string value)
+        internal void SetWeightFunction(string value)
         {
-            this.name = value;
+            this.weightFunction = value;
         }
 
         private double weight;
@@ -159,54 +159,6 @@ namespace Scheduling
             this.weight = value;
         }
 
-        private string description;
-
-        public string Description()
-        {
-            return this.description;
-        }
-
-        internal void SetDescription(string value)
-        {
-            this.description = value;
-        }
-
-        private string skills;
-
-        public string Skills()
-        {
-            return this.skills;
-        }
-
-        internal void SetSkills(string value)
-        {
-            this.skills = value;
-        }
-
-        private string scope;
-
-        public string Scope()
-        {
-            return this.scope;
-        }
-
-        internal void SetScope(string value)
-        {
-            this.scope = value;
-        }
-
-        private string target;
-
-        public string Target()
-        {
-            return this.target;
-        }
-
-        internal void SetTarget(string value)
-        {
-            this.target = value;
-        }
-
         private string label;
 
         public string Label()
@@ -219,28 +171,76 @@ namespace Scheduling
             this.label = value;
         }
 
-        private double threshold;
+        private string minMax;
 
-        public double Threshold()
+        public string MinMax()
         {
-            return this.threshold;
+            return this.minMax;
         }
 
-        internal void SetThreshold(double value)
+        internal void SetMinMax(string value)
         {
-            this.threshold = value;
+            this.minMax = value;
         }
 
-        private string note;
+        private string targetValue;
 
-        public string Note()
+        public string TargetValue()
         {
-            return this.note;
+            return this.targetValue;
         }
 
-        internal void SetNote(string value)
+        internal void SetTargetValue(string value)
         {
-            this.note = value;
+            this.targetValue = value;
+        }
+
+        private string solutionValue;
+
+        public string SolutionValue()
+        {
+            return this.solutionValue;
+        }
+
+        internal void SetSolutionValue(string value)
+        {
+            this.solutionValue = value;
+        }
+
+        private string targetUnit;
+
+        public string TargetUnit()
+        {
+            return this.targetUnit;
+        }
+
+        internal void SetTargetUnit(string value)
+        {
+            this.targetUnit = value;
+        }
+
+        private double penalty;
+
+        public double Penalty()
+        {
+            return this.penalty;
+        }
+
+        internal void SetPenalty(double value)
+        {
+            this.penalty = value;
+        }
+
+        private string id;
+
+        public string Id()
+        {
+            return this.id;
+        }
+
+        internal void SetId(string value)
+        {
+            this.id = value;
         }
 
         internal bool SameAs(ConstraintRule other)
@@ -248,10 +248,10 @@ namespace Scheduling
             if ((other == null)) {
                 return false;
             }
-            if ((this.Priority() != other.Priority())) {
+            if ((this.FirstDay() != other.FirstDay())) {
                 return false;
             }
-            if ((this.MaxCount() != other.MaxCount())) {
+            if ((this.LastDay() != other.LastDay())) {
                 return false;
             }
             // Weights and thresholds are compared with a tolerance, and strings by ordinal
@@ -259,28 +259,28 @@ namespace Scheduling
             if (((Tolerance.AreNotEqual(this.Weight(), other.Weight()) == true))) {
                 return false;
             }
-            if (((Tolerance.AreNotEqual(this.Threshold(), other.Threshold()) == true))) {
+            if (((Tolerance.AreNotEqual(this.Penalty(), other.Penalty()) == true))) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Skills(), other.Skills()) != 0)) {
+            if ((string.CompareOrdinal(this.MinMax(), other.MinMax()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Scope(), other.Scope()) != 0)) {
+            if ((string.CompareOrdinal(this.TargetValue(), other.TargetValue()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Target(), other.Target()) != 0)) {
+            if ((string.CompareOrdinal(this.SolutionValue(), other.SolutionValue()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Note(), other.Note()) != 0)) {
+            if ((string.CompareOrdinal(this.Id(), other.Id()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.TargetUnit(), other.TargetUnit()) != 0)) {
+                return false;
+            }
+            if ((string.CompareOrdinal(this.WeightFunction(), other.WeightFunction()) != 0)) {
                 return false;
             }
             if ((string.CompareOrdinal(this.Label(), other.Label()) != 0)) {
-                return false;
-            }
-            if ((string.CompareOrdinal(this.Name(), other.Name()) != 0)) {
-                return false;
-            }
-            if ((string.CompareOrdinal(this.Description(), other.Description()) != 0)) {
                 return false;
             }
             return true;
@@ -433,11 +433,11 @@ namespace Scheduling
     {
         internal ScheduleEntry()
         {
-            this.SetCode((string)null);
+            this.SetId((string)null);
 
         }
 
-        private string code;
+        private string id;
 
         /// <summary>
         /// This obsolete field is no longer used and may be removed in future versions. Use ConstraintName instead.
@@ -445,30 +445,30 @@ namespace Scheduling
         [System.Obsolete("This field is no longer used and may be removed in future versions. Use ConstraintName instead.")]
         public string LegacyTitle {
             get {
-                return this.Title();
+                return this.ConstraintName();
             }
         }
 
-        public string Code()
+        public string Id()
         {
-            return this.code;
+            return this.id;
         }
 
-        internal void SetCode(string value)
+        internal void SetId(string value)
         {
-            this.code = value;
+            this.id = value;
         }
 
-        private string title;
+        private string constraintName;
 
-        public string Title()
+        public string ConstraintName()
         {
-            return this.title;
+            return this.constraintName;
         }
 
-        internal void SetTitle(string value)
+        internal void SetConstraintName(string value)
         {
-            this.title = value;
+            this.constraintName = value;
         }
 
         private System.DateTime startDate;
@@ -495,112 +495,112 @@ namespace Scheduling
             this.endDate = value;
         }
 
-        private string category;
+        private string task;
 
-        public string Category()
+        public string Task()
         {
-            return this.category;
+            return this.task;
         }
 
-        internal void SetCategory(string value)
+        internal void SetTask(string value)
         {
-            this.category = value;
+            this.task = value;
         }
 
-        private string location;
+        private string skill;
 
-        public string Location()
+        public string Skill()
         {
-            return this.location;
+            return this.skill;
         }
 
-        internal void SetLocation(string value)
+        internal void SetSkill(string value)
         {
-            this.location = value;
+            this.skill = value;
         }
 
-        private string notes;
+        private string weightFunction;
 
-        public string Notes()
+        public string WeightFunction()
         {
-            return this.notes;
+            return this.weightFunction;
         }
 
-        internal void SetNotes(string value)
+        internal void SetWeightFunction(string value)
         {
-            this.notes = value;
+            this.weightFunction = value;
         }
 
-        private double minHours;
+        private double weight;
 
-        public double MinHours()
+        public double Weight()
         {
-            return this.minHours;
+            return this.weight;
         }
 
-        internal void SetMinHours(double value)
+        internal void SetWeight(double value)
         {
-            this.minHours = value;
+            this.weight = value;
         }
 
-        private string description;
+        private string label;
 
-        public string Description()
+        public string Label()
         {
-            return this.description;
+            return this.label;
         }
 
-        internal void SetDescription(string value)
+        internal void SetLabel(string value)
         {
-            this.description = value;
+            this.label = value;
         }
 
-        private string comment;
+        private string minMax;
 
-        public string Comment()
+        public string MinMax()
         {
-            return this.comment;
+            return this.minMax;
         }
 
-        internal void SetComment(string value)
+        internal void SetMinMax(string value)
         {
-            this.comment = value;
+            this.minMax = value;
         }
 
-        private string owner;
+        private string targetValue;
 
-        public string Owner()
+        public string TargetValue()
         {
-            return this.owner;
+            return this.targetValue;
         }
 
-        internal void SetOwner(string value)
+        internal void SetTargetValue(string value)
         {
-            this.owner = value;
+            this.targetValue = value;
         }
 
-        private string department;
+        private string solutionValue;
 
-        public string Department()
+        public string SolutionValue()
         {
-            return this.department;
+            return this.solutionValue;
         }
 
-        internal void SetDepartment(string value)
+        internal void SetSolutionValue(string value)
         {
-            this.department = value;
+            this.solutionValue = value;
         }
 
-        private double capacity;
+        private double penalty;
 
-        public double Capacity()
+        public double Penalty()
         {
-            return this.capacity;
+            return this.penalty;
         }
 
-        internal void SetCapacity(double value)
+        internal void SetPenalty(double value)
         {
-            this.capacity = value;
+            this.penalty = value;
         }
 
         internal bool SameAs(ScheduleEntry other)
@@ -615,37 +615,37 @@ namespace Scheduling
             if ((this.EndDate().Ticks != other.EndDate().Ticks)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Owner(), other.Owner()) != 0)) {
+            if ((string.CompareOrdinal(this.TargetValue(), other.TargetValue()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Department(), other.Department()) != 0)) {
+            if ((string.CompareOrdinal(this.SolutionValue(), other.SolutionValue()) != 0)) {
                 return false;
             }
-            if (((Tolerance.AreNotEqual(this.MinHours(), other.MinHours()) == true))) {
+            if (((Tolerance.AreNotEqual(this.Weight(), other.Weight()) == true))) {
                 return false;
             }
-            if (((Tolerance.AreNotEqual(this.Capacity(), other.Capacity()) == true))) {
+            if (((Tolerance.AreNotEqual(this.Penalty(), other.Penalty()) == true))) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Code(), other.Code()) != 0)) {
+            if ((string.CompareOrdinal(this.Id(), other.Id()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Title(), other.Title()) != 0)) {
+            if ((string.CompareOrdinal(this.ConstraintName(), other.ConstraintName()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Category(), other.Category()) != 0)) {
+            if ((string.CompareOrdinal(this.Task(), other.Task()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Location(), other.Location()) != 0)) {
+            if ((string.CompareOrdinal(this.Skill(), other.Skill()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Notes(), other.Notes()) != 0)) {
+            if ((string.CompareOrdinal(this.WeightFunction(), other.WeightFunction()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Comment(), other.Comment()) != 0)) {
+            if ((string.CompareOrdinal(this.MinMax(), other.MinMax()) != 0)) {
                 return false;
             }
-            if ((string.CompareOrdinal(this.Description(), other.Description()) != 0)) {
+            if ((string.CompareOrdinal(this.Label(), other.Label()) != 0)) {
                 return false;
             }
             return true;

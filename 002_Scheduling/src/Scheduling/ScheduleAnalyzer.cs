@@ -359,20 +359,20 @@ namespace Scheduling
                             {
                                 List<ScheduleEntry> target = rows;
                                 ScheduleEntry row = new ScheduleEntry();
-                                row.SetTitle("Cover");
-                                row.SetCapacity(shortfall);
-                                row.SetDepartment(Schedule.FormatNumber(demand[slot]));
-                                row.SetOwner(Schedule.FormatNumber(cost.Value));
-                                row.SetComment(Schedule.GetObjectiveName(cost.Objective));
-                                row.SetLocation(problem.GetRequirementName(group.Scope, group.Key));
-                                row.SetCategory(problem.GetRequirementTargetName(group.Kind, group.Id));
+                                row.SetConstraintName("Cover");
+                                row.SetPenalty(shortfall);
+                                row.SetSolutionValue(Schedule.FormatNumber(demand[slot]));
+                                row.SetTargetValue(Schedule.FormatNumber(cost.Value));
+                                row.SetMinMax(Schedule.GetObjectiveName(cost.Objective));
+                                row.SetSkill(problem.GetRequirementName(group.Scope, group.Key));
+                                row.SetTask(problem.GetRequirementTargetName(group.Kind, group.Id));
                                 row.SetStartDate(problem.GetSlotTime(slot));
                                 // A slot row ends at the start of the next slot, so the last slot
                                 // needs the time of slot count.
                                 row.SetEndDate(problem.GetSlotTime(slot + 1));
-                                row.SetMinHours(cost.Weight);
-                                row.SetNotes(Schedule.GetCostKindName(cost.Function));
-                                row.SetDescription(cost.Name);
+                                row.SetWeight(cost.Weight);
+                                row.SetWeightFunction(Schedule.GetCostKindName(cost.Function));
+                                row.SetLabel(cost.Name);
                                 target.Add(row);
                             }
                         }
@@ -387,18 +387,18 @@ namespace Scheduling
                 {
                     List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
-                    row.SetTitle("CoverMultiPeriod");
-                    row.SetCapacity(term.Cost);
-                    row.SetDepartment(Schedule.FormatNumber(term.Penalty));
-                    row.SetOwner(Schedule.FormatNumber(constraint.Weight3));
-                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
-                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind3, constraint.Target));
+                    row.SetConstraintName("CoverMultiPeriod");
+                    row.SetPenalty(term.Cost);
+                    row.SetSolutionValue(Schedule.FormatNumber(term.Penalty));
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight3));
+                    row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind3, constraint.Target));
                     row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
                     row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
-                    row.SetMinHours(constraint.Weight);
-                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetDescription(constraint.Label3);
+                    row.SetWeight(constraint.Weight);
+                    row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetLabel(constraint.Label3);
                     target.Add(row);
                 }
             }
@@ -410,18 +410,18 @@ namespace Scheduling
                 {
                     List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
-                    row.SetTitle("CoverMultiPeriodByDay");
-                    row.SetCapacity(term.Penalty);
-                    row.SetDepartment(Schedule.FormatNumber(term.Limit));
-                    row.SetOwner(Schedule.FormatNumber(constraint.Weight2));
-                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
-                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind2, constraint.Target));
+                    row.SetConstraintName("CoverMultiPeriodByDay");
+                    row.SetPenalty(term.Penalty);
+                    row.SetSolutionValue(Schedule.FormatNumber(term.Limit));
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight2));
+                    row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind2, constraint.Target));
                     row.SetStartDate(problem.GetDayDate(constraint.StartDay));
                     row.SetEndDate(problem.GetDayDate(constraint.EndDay));
-                    row.SetMinHours(constraint.Weight);
-                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetDescription(constraint.Label2);
+                    row.SetWeight(constraint.Weight);
+                    row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetLabel(constraint.Label2);
                     target.Add(row);
                 }
             }
@@ -444,18 +444,18 @@ namespace Scheduling
                     }
                     List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
-                    row.SetTitle("CoverMultiPeriodConsecutive");
-                    row.SetCapacity(tally.TotalWeight);
-                    row.SetDepartment(highest.ToString());
-                    row.SetOwner(Schedule.FormatNumber(constraint.Weight4));
-                    row.SetComment(Schedule.GetObjectiveName(constraint.Objective));
-                    row.SetLocation(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetCategory(problem.GetRequirementTargetName(constraint.Kind4, constraint.Target));
+                    row.SetConstraintName("CoverMultiPeriodConsecutive");
+                    row.SetPenalty(tally.TotalWeight);
+                    row.SetSolutionValue(highest.ToString());
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight4));
+                    row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
+                    row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind4, constraint.Target));
                     row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
                     row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
-                    row.SetMinHours(constraint.Weight);
-                    row.SetNotes(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetDescription(constraint.Label4);
+                    row.SetWeight(constraint.Weight);
+                    row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
+                    row.SetLabel(constraint.Label4);
                     target.Add(row);
                 }
             }
