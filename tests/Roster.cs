@@ -26,11 +26,11 @@ namespace Scheduling.Tests
         /// </summary>
         internal static double CostOf(ScheduleAnalyzer analyzer, string employeeId, string constraintName)
         {
-            foreach (ConstraintSummary summary in analyzer.GetRosterView(employeeId).GetSummaries())
+            foreach (ConstraintSummary summary in analyzer.GetViolationsForEmployee(employeeId).GetSummaries())
             {
                 if (summary.ConstraintName() == constraintName)
                 {
-                    return summary.GetWeight();
+                    return summary.GetPenalty();
                 }
             }
             return 0.0;

@@ -94,19 +94,19 @@ namespace MATSP_Verifier
         {
             // All employee violations are collected first and printed afterwards, so the output
             // follows the order of GetEmployees.
-            string[] employees = solution.PeriodLabels();
+            string[] employees = solution.GetEmployees();
             Scheduling.ConstraintReport[] violations = new Scheduling.ConstraintReport[employees.Length];
 
             for (int i = 0; i < employees.Length; i++)
             {
-                violations[i] = solution.GetRosterView(employees[i]);
+                violations[i] = solution.GetViolationsForEmployee(employees[i]);
             }
 
             for (int i = 0; i < violations.Length; i++)
             {
                 Scheduling.ConstraintReport violation = violations[i];
                 Console.WriteLine("------------------");
-                Console.WriteLine(violation.ScheduleName());
+                Console.WriteLine(violation.EmployeeName());
                 Console.WriteLine("------------------");
                 // An employee with no violations still gets a header block, so every employee
                 // appears in the listing.
@@ -117,7 +117,7 @@ namespace MATSP_Verifier
                     for (int j = 0; j < violation.GetSummaries().Length; j++)
                     {
                         Scheduling.ConstraintSummary constraint = violation.GetSummaries()[j];
-                        Console.WriteLine(constraint.ConstraintName() + " " + constraint.GetWeight().ToString("G", System.Globalization.CultureInfo.InvariantCulture));
+                        Console.WriteLine(constraint.ConstraintName() + " " + constraint.GetPenalty().ToString("G", System.Globalization.CultureInfo.InvariantCulture));
 
                         for (int k = 0; k < constraint.GetRules().Length; k++)
                         {

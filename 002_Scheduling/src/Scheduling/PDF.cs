@@ -317,12 +317,12 @@ namespace Scheduling
             this.summaries = list.ToArray();
         }
 
-        public string ScheduleName()
+        public string EmployeeName()
         {
             return this.context.Employee.Name;
         }
 
-        public double TotalWeight()
+        public double TotalCost()
         {
             // Total cost is the regular cost plus the extra cost.
             return (this.context.Cost + this.context.ExtraCost);
@@ -391,19 +391,19 @@ namespace Scheduling
             this.constraintName = value;
         }
 
-        private double weight;
+        private double penalty;
 
         /// <summary>
         /// Gets the total penalty resulting from the soft constraint that this object represents.
         /// </summary>
-        public double GetWeight()
+        public double GetPenalty()
         {
-            return this.weight;
+            return this.penalty;
         }
 
-        internal void SetWeight(double value)
+        internal void SetPenalty(double value)
         {
-            this.weight = value;
+            this.penalty = value;
         }
 
         private Scheduling.ConstraintRule[] rules;
@@ -421,10 +421,10 @@ namespace Scheduling
             this.rules = value;
         }
 
-        internal ConstraintSummary(string name, double weight, ConstraintRule[] rules)
+        internal ConstraintSummary(string name, double penalty, ConstraintRule[] rules)
         {
             SetConstraintName(name);
-            SetWeight(weight);
+            SetPenalty(penalty);
             SetRules(rules);
 
         }

@@ -302,7 +302,7 @@ namespace Scheduling
             }
             return total;
         }
-        public string[] PeriodLabels()
+        public string[] GetEmployees()
         {
             string[] labels = new string[this.Solution().Employees.Length];
             for (int i = 0; i < labels.Length; i++)
@@ -315,7 +315,7 @@ namespace Scheduling
         /// Returns null for an unknown employee. Summaries are collected only when covers are
         /// enabled.
         /// </summary>
-        public ConstraintReport GetRosterView(string name)
+        public ConstraintReport GetViolationsForEmployee(string name)
         {
             EvaluationContext employee = this.Solution().FindEmployee(name);
             if (employee == null)
