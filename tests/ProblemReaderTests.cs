@@ -128,21 +128,21 @@ namespace Scheduling.Tests
             Assert.Single(patterns[1].Slots[40]);
             // Span covers: the floating Thursday cover (day 3: slots 96..127, Min 16) and the
             // Wednesday 10:00-14:00 requirement (64 + 8 = 72 .. 64 + 16 - 1 = 79, Min and Max).
-            Assert.Equal(3, schedule.ShiftAssignmentRules.Length);
-            Assert.Equal(96, schedule.ShiftAssignmentRules[0].StartIndex);
-            Assert.Equal(127, schedule.ShiftAssignmentRules[0].EndIndex);
-            Assert.Equal(16, schedule.ShiftAssignmentRules[0].Weight3);
-            Assert.Equal(50, schedule.ShiftAssignmentRules[0].Weight);
-            Assert.Equal(72, schedule.ShiftAssignmentRules[1].StartIndex);
-            Assert.Equal(79, schedule.ShiftAssignmentRules[1].EndIndex);
+            Assert.Equal(3, schedule.IndexSpanRules.Length);
+            Assert.Equal(96, schedule.IndexSpanRules[0].StartIndex);
+            Assert.Equal(127, schedule.IndexSpanRules[0].EndIndex);
+            Assert.Equal(16, schedule.IndexSpanRules[0].Weight3);
+            Assert.Equal(50, schedule.IndexSpanRules[0].Weight);
+            Assert.Equal(72, schedule.IndexSpanRules[1].StartIndex);
+            Assert.Equal(79, schedule.IndexSpanRules[1].EndIndex);
             // Skill scope: SG-Front applies to everyone with SK-Cash or SK-Info; SK-Cash not to Bob.
-            Assert.True(schedule.GroupRequirements[bob.Index][0]);
-            Assert.True(schedule.GroupRequirements[alice.Index][1]);
-            Assert.False(schedule.GroupRequirements[bob.Index][1]);
+            Assert.True(schedule.IndexSpanRuleApplies[bob.Index][0]);
+            Assert.True(schedule.IndexSpanRuleApplies[alice.Index][1]);
+            Assert.False(schedule.IndexSpanRuleApplies[bob.Index][1]);
             // By-date cover: 2024-03-08 .. 2024-03-09 = days 4..5.
-            Assert.Single(schedule.ShiftDependencyRules);
-            Assert.Equal(4, schedule.ShiftDependencyRules[0].StartDay);
-            Assert.Equal(5, schedule.ShiftDependencyRules[0].EndDay);
+            Assert.Single(schedule.DaySpanRules);
+            Assert.Equal(4, schedule.DaySpanRules[0].StartDay);
+            Assert.Equal(5, schedule.DaySpanRules[0].EndDay);
 
             // Requests; shift requests are indexed day x 2 + shift (EARLY 0, LATE 1).
             Assert.Equal(3, alice.Requests.DayOffRequests[2]);

@@ -1746,7 +1746,7 @@ namespace ConstraintModel
                     consecutiveRule.Label4 = input.Label;
                     consecutiveRule.Kind = input.Kind;
                     consecutiveRule.Weight = input.Weight;
-                    schedule.AddShiftDayRule(consecutiveRule);
+                    schedule.AddConsecutiveRule(consecutiveRule);
                 }
                 else if (input.ByDate || input.ByShiftEnd)
                 {
@@ -1757,7 +1757,7 @@ namespace ConstraintModel
                     daySpanRule.Label2 = input.Label;
                     daySpanRule.Kind = input.Kind;
                     daySpanRule.Weight = input.Weight;
-                    schedule.AddShiftDependencyRule(daySpanRule);
+                    schedule.AddDaySpanRule(daySpanRule);
                 }
                 else
                 {
@@ -1768,7 +1768,7 @@ namespace ConstraintModel
                     indexSpanRule.Label3 = input.Label;
                     indexSpanRule.Kind = input.Kind;
                     indexSpanRule.Weight = input.Weight;
-                    schedule.AddShiftAssignmentRule(indexSpanRule);
+                    schedule.AddIndexSpanRule(indexSpanRule);
                 }
             }
         }

@@ -1281,7 +1281,7 @@ namespace Scheduling
 					}
 				}
 			}
-			foreach (Constraints.IndexSpanConstraint rule in solution.GetProblem().ShiftAssignmentRules)
+			foreach (Constraints.IndexSpanConstraint rule in solution.GetProblem().IndexSpanRules)
 			{
 				if (rule.Kind3 == PatternGroup.GroupKind.Group)
 				{
@@ -1301,7 +1301,7 @@ namespace Scheduling
 					}
 				}
 			}
-			foreach (Constraints.DaySpanConstraint rule in solution.GetProblem().ShiftDependencyRules)
+			foreach (Constraints.DaySpanConstraint rule in solution.GetProblem().DaySpanRules)
 			{
 				if (rule.Kind2 == PatternGroup.GroupKind.Group)
 				{
@@ -1321,7 +1321,7 @@ namespace Scheduling
 					}
 				}
 			}
-			foreach (Constraints.ConsecutiveTasksConstraint rule in solution.GetProblem().ShiftDayRules)
+			foreach (Constraints.ConsecutiveTasksConstraint rule in solution.GetProblem().ConsecutiveRules)
 			{
 				if (rule.Kind4 == PatternGroup.GroupKind.Group)
 				{

@@ -1217,10 +1217,10 @@ namespace Scheduling
 			problem.Constraints.OverrideWeights(scaleFirst, firstWeight, scaleSecond, secondWeight);
 			// The three rule arrays are saved by index before being overwritten, so the restore
 			// loops after the search step must cover the same arrays in the same order.
-			double[] assignmentWeights = new double[problem.ShiftAssignmentRules.Length];
-			for (int i = 0; i < problem.ShiftAssignmentRules.Length; i++)
+			double[] assignmentWeights = new double[problem.IndexSpanRules.Length];
+			for (int i = 0; i < problem.IndexSpanRules.Length; i++)
 			{
-				IndexSpanConstraint rule = problem.ShiftAssignmentRules[i];
+				IndexSpanConstraint rule = problem.IndexSpanRules[i];
 				assignmentWeights[i] = rule.Weight;
 				if (rule.Objective == LimitKind.Minimum)
 				{
@@ -1234,10 +1234,10 @@ namespace Scheduling
 					rule.Weight = secondWeight;
 				}
 			}
-			double[] dependencyWeights = new double[problem.ShiftDependencyRules.Length];
-			for (int j = 0; j < problem.ShiftDependencyRules.Length; j++)
+			double[] dependencyWeights = new double[problem.DaySpanRules.Length];
+			for (int j = 0; j < problem.DaySpanRules.Length; j++)
 			{
-				DaySpanConstraint rule = problem.ShiftDependencyRules[j];
+				DaySpanConstraint rule = problem.DaySpanRules[j];
 				dependencyWeights[j] = rule.Weight;
 				if (rule.Objective == LimitKind.Minimum)
 				{
@@ -1251,10 +1251,10 @@ namespace Scheduling
 					rule.Weight = secondWeight;
 				}
 			}
-			double[] dayWeights = new double[problem.ShiftDayRules.Length];
-			for (int k = 0; k < problem.ShiftDayRules.Length; k++)
+			double[] dayWeights = new double[problem.ConsecutiveRules.Length];
+			for (int k = 0; k < problem.ConsecutiveRules.Length; k++)
 			{
-				ConsecutiveTasksConstraint rule = problem.ShiftDayRules[k];
+				ConsecutiveTasksConstraint rule = problem.ConsecutiveRules[k];
 				dayWeights[k] = rule.Weight;
 				if (rule.Objective == LimitKind.Minimum)
 				{
@@ -1273,17 +1273,17 @@ namespace Scheduling
 			// Constraints.OverrideWeights is undone here before the per-rule weights are restored;
 			// ComputeCosts afterwards brings totals back under the real weights.
 			problem.Constraints.RestoreWeights();
-			for (int n = 0; n < problem.ShiftAssignmentRules.Length; n++)
+			for (int n = 0; n < problem.IndexSpanRules.Length; n++)
 			{
-				problem.ShiftAssignmentRules[n].Weight = assignmentWeights[n];
+				problem.IndexSpanRules[n].Weight = assignmentWeights[n];
 			}
-			for (int p = 0; p < problem.ShiftDependencyRules.Length; p++)
+			for (int p = 0; p < problem.DaySpanRules.Length; p++)
 			{
-				problem.ShiftDependencyRules[p].Weight = dependencyWeights[p];
+				problem.DaySpanRules[p].Weight = dependencyWeights[p];
 			}
-			for (int q = 0; q < problem.ShiftDayRules.Length; q++)
+			for (int q = 0; q < problem.ConsecutiveRules.Length; q++)
 			{
-				problem.ShiftDayRules[q].Weight = dayWeights[q];
+				problem.ConsecutiveRules[q].Weight = dayWeights[q];
 			}
 			solution.ComputeCosts();
 		}

@@ -34,17 +34,17 @@ namespace Scheduling
     /// conversion in this class depends on it.
     /// </summary>
     internal readonly int SlotMinutes = 15;
-    internal IndexSpanConstraint[] ShiftAssignmentRules = new IndexSpanConstraint[0];
+    internal IndexSpanConstraint[] IndexSpanRules = new IndexSpanConstraint[0];
     internal string Name;
     internal PeriodWindow[] Days;
     internal int SlotCount;
     internal PatternBuilder Constraints;
-    internal DaySpanConstraint[] ShiftDependencyRules = new DaySpanConstraint[0];
-    internal bool[][] TaskRequirements;
-    internal bool[][] GroupRequirements;
-    internal bool[][] ShiftTypeRequirements;
-    internal ConsecutiveTasksConstraint[] ShiftDayRules = new ConsecutiveTasksConstraint[0];
-    internal bool[][] ShiftGroupRequirements;
+    internal DaySpanConstraint[] DaySpanRules = new DaySpanConstraint[0];
+    internal bool[][] PatternApplies;
+    internal bool[][] IndexSpanRuleApplies;
+    internal bool[][] DaySpanRuleApplies;
+    internal ConsecutiveTasksConstraint[] ConsecutiveRules = new ConsecutiveTasksConstraint[0];
+    internal bool[][] ConsecutiveRuleApplies;
     private int[][] taskGroupIndexes;
     internal bool[][] TaskGroupMembership;
     private DateTime[] slotTimes;
@@ -906,34 +906,34 @@ namespace Scheduling
       {
         // Each requirement table is allocated only when it has rules. With zero rules the matching
         // loops below never index it.
-        this.TaskRequirements = new bool[this.EmployeeCount()][];
+        this.PatternApplies = new bool[this.EmployeeCount()][];
         for (int e = 0; e < this.EmployeeCount(); e++)
         {
-          this.TaskRequirements[e] = new bool[this.Constraints.Patterns.Length];
+          this.PatternApplies[e] = new bool[this.Constraints.Patterns.Length];
         }
       }
-      if (this.ShiftAssignmentRules.Length != 0)
+      if (this.IndexSpanRules.Length != 0)
       {
-        this.GroupRequirements = new bool[this.EmployeeCount()][];
+        this.IndexSpanRuleApplies = new bool[this.EmployeeCount()][];
         for (int e = 0; e < this.EmployeeCount(); e++)
         {
-          this.GroupRequirements[e] = new bool[this.ShiftAssignmentRules.Length];
+          this.IndexSpanRuleApplies[e] = new bool[this.IndexSpanRules.Length];
         }
       }
-      if (this.ShiftDependencyRules.Length != 0)
+      if (this.DaySpanRules.Length != 0)
       {
-        this.ShiftTypeRequirements = new bool[this.EmployeeCount()][];
+        this.DaySpanRuleApplies = new bool[this.EmployeeCount()][];
         for (int e = 0; e < this.EmployeeCount(); e++)
         {
-          this.ShiftTypeRequirements[e] = new bool[this.ShiftDependencyRules.Length];
+          this.DaySpanRuleApplies[e] = new bool[this.DaySpanRules.Length];
         }
       }
-      if (this.ShiftDayRules.Length != 0)
+      if (this.ConsecutiveRules.Length != 0)
       {
-        this.ShiftGroupRequirements = new bool[this.EmployeeCount()][];
+        this.ConsecutiveRuleApplies = new bool[this.EmployeeCount()][];
         for (int e = 0; e < this.EmployeeCount(); e++)
         {
-          this.ShiftGroupRequirements[e] = new bool[this.ShiftDayRules.Length];
+          this.ConsecutiveRuleApplies[e] = new bool[this.ConsecutiveRules.Length];
         }
       }
       // Rule scope decides which employees a rule applies to. All means everyone. Primary means
@@ -947,13 +947,13 @@ namespace Scheduling
           PatternGroup pattern = this.Constraints.Patterns[p];
           if (pattern.Scope == PatternGroup.ScopeMode.Any)
           {
-            this.TaskRequirements[employee.Index][pattern.Index] = true;
+            this.PatternApplies[employee.Index][pattern.Index] = true;
           }
           else if (pattern.Scope == PatternGroup.ScopeMode.Primary)
           {
             if (employee.HasSkill(pattern.Key))
             {
-              this.TaskRequirements[employee.Index][pattern.Index] = true;
+              this.PatternApplies[employee.Index][pattern.Index] = true;
             }
           }
           else if (pattern.Scope == PatternGroup.ScopeMode.Secondary)
@@ -966,24 +966,24 @@ namespace Scheduling
               string code = group.Skills[s].Code;
               if (employee.HasSkill(code))
               {
-                this.TaskRequirements[employee.Index][pattern.Index] = true;
+                this.PatternApplies[employee.Index][pattern.Index] = true;
                 break;
               }
             }
           }
         }
-        for (int r = 0; r < this.ShiftAssignmentRules.Length; r++)
+        for (int r = 0; r < this.IndexSpanRules.Length; r++)
         {
-          IndexSpanConstraint rule = this.ShiftAssignmentRules[r];
+          IndexSpanConstraint rule = this.IndexSpanRules[r];
           if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
-            this.GroupRequirements[employee.Index][r] = true;
+            this.IndexSpanRuleApplies[employee.Index][r] = true;
           }
           else if (rule.SkillScope == PatternGroup.ScopeMode.Primary)
           {
             if (employee.HasSkill(rule.Skills))
             {
-              this.GroupRequirements[employee.Index][r] = true;
+              this.IndexSpanRuleApplies[employee.Index][r] = true;
             }
           }
           else if (rule.SkillScope == PatternGroup.ScopeMode.Secondary)
@@ -994,25 +994,25 @@ namespace Scheduling
               string code = group.Skills[s].Code;
               if (employee.HasSkill(code))
               {
-                this.GroupRequirements[employee.Index][r] = true;
+                this.IndexSpanRuleApplies[employee.Index][r] = true;
                 break;
               }
             }
           }
         }
-        for (int r = 0; r < this.ShiftDependencyRules.Length; r++)
+        for (int r = 0; r < this.DaySpanRules.Length; r++)
         {
-          DaySpanConstraint rule = this.ShiftDependencyRules[r];
+          DaySpanConstraint rule = this.DaySpanRules[r];
           if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
-            this.ShiftTypeRequirements[employee.Index][r] = true;
+            this.DaySpanRuleApplies[employee.Index][r] = true;
             continue;
           }
           if (rule.SkillScope == PatternGroup.ScopeMode.Primary)
           {
             if (employee.HasSkill(rule.Skills))
             {
-              this.ShiftTypeRequirements[employee.Index][r] = true;
+              this.DaySpanRuleApplies[employee.Index][r] = true;
             }
             continue;
           }
@@ -1028,23 +1028,23 @@ namespace Scheduling
             {
               continue;
             }
-            this.ShiftTypeRequirements[employee.Index][r] = true;
+            this.DaySpanRuleApplies[employee.Index][r] = true;
             break;
           }
         }
-        for (int r = 0; r < this.ShiftDayRules.Length; r++)
+        for (int r = 0; r < this.ConsecutiveRules.Length; r++)
         {
-          ConsecutiveTasksConstraint rule = this.ShiftDayRules[r];
+          ConsecutiveTasksConstraint rule = this.ConsecutiveRules[r];
           if (rule.SkillScope == PatternGroup.ScopeMode.Any)
           {
-            this.ShiftGroupRequirements[employee.Index][r] = true;
+            this.ConsecutiveRuleApplies[employee.Index][r] = true;
             continue;
           }
           if (rule.SkillScope == PatternGroup.ScopeMode.Primary)
           {
             if (employee.HasSkill(rule.Skills))
             {
-              this.ShiftGroupRequirements[employee.Index][r] = true;
+              this.ConsecutiveRuleApplies[employee.Index][r] = true;
             }
             continue;
           }
@@ -1060,7 +1060,7 @@ namespace Scheduling
             {
               continue;
             }
-            this.ShiftGroupRequirements[employee.Index][r] = true;
+            this.ConsecutiveRuleApplies[employee.Index][r] = true;
             break;
           }
         }
@@ -1156,9 +1156,9 @@ namespace Scheduling
         Employee employee = this.GetEmployee(e);
         employee.TaskPatterns = new PatternGroup[TaskCount()][];
         bool[] requirements = null;
-        if (this.TaskRequirements != null)
+        if (this.PatternApplies != null)
         {
-          requirements = this.TaskRequirements[e];
+          requirements = this.PatternApplies[e];
         }
         for (int t = 0; t < TaskCount(); t++)
         {
@@ -1351,22 +1351,22 @@ namespace Scheduling
     /// <summary>
     /// Each rule's Weight also widens the min and max hours range.
     /// </summary>
-    internal void AddShiftAssignmentRule(IndexSpanConstraint rule)
+    internal void AddIndexSpanRule(IndexSpanConstraint rule)
     {
-      Array.Resize(ref this.ShiftAssignmentRules, (this.ShiftAssignmentRules.Length + 1));
-      this.ShiftAssignmentRules[this.ShiftAssignmentRules.Length - 1] = rule;
+      Array.Resize(ref this.IndexSpanRules, (this.IndexSpanRules.Length + 1));
+      this.IndexSpanRules[this.IndexSpanRules.Length - 1] = rule;
       this.UpdateMinMaxHours(rule.Weight);
     }
-    internal void AddShiftDependencyRule(DaySpanConstraint rule)
+    internal void AddDaySpanRule(DaySpanConstraint rule)
     {
-      Array.Resize(ref this.ShiftDependencyRules, (this.ShiftDependencyRules.Length + 1));
-      this.ShiftDependencyRules[this.ShiftDependencyRules.Length - 1] = rule;
+      Array.Resize(ref this.DaySpanRules, (this.DaySpanRules.Length + 1));
+      this.DaySpanRules[this.DaySpanRules.Length - 1] = rule;
       this.UpdateMinMaxHours(rule.Weight);
     }
-    internal void AddShiftDayRule(ConsecutiveTasksConstraint rule)
+    internal void AddConsecutiveRule(ConsecutiveTasksConstraint rule)
     {
-      Array.Resize(ref this.ShiftDayRules, (this.ShiftDayRules.Length + 1));
-      this.ShiftDayRules[this.ShiftDayRules.Length - 1] = rule;
+      Array.Resize(ref this.ConsecutiveRules, (this.ConsecutiveRules.Length + 1));
+      this.ConsecutiveRules[this.ConsecutiveRules.Length - 1] = rule;
       this.UpdateMinMaxHours(rule.Weight);
     }
     /// <summary>

@@ -150,28 +150,28 @@ namespace Scheduling
         /// </summary>
         private void BuildConstraintIndex(Schedule schedule)
         {
-            ShiftTerms = new Evaluation[schedule.ShiftAssignmentRules.Length];
+            ShiftTerms = new Evaluation[schedule.IndexSpanRules.Length];
             for (int i = 0; i < ShiftTerms.Length; i++)
             {
-                ShiftTerms[i] = new Evaluation(schedule.ShiftAssignmentRules[i]);
+                ShiftTerms[i] = new Evaluation(schedule.IndexSpanRules[i]);
             }
             // With no rules of this kind, ShiftEvaluations stays null for every employee and
             // EvaluateShiftCore skips the whole family.
-            if (schedule.ShiftAssignmentRules.Length != 0)
+            if (schedule.IndexSpanRules.Length != 0)
             {
                 for (int e = 0; e < Employees.Length; e++)
                 {
                     EvaluationContext context = Employees[e];
-                    bool[] applies = schedule.GroupRequirements[e];
+                    bool[] applies = schedule.IndexSpanRuleApplies[e];
                     Evaluation[][][] byTask = new Evaluation[schedule.TaskCount()][][];
                     for (int task = 0; task < schedule.TaskCount(); task++)
                     {
                         if (context.Employee.CanDoTask(task) || context.Employee.HasFixedTask(task))
                         {
                             byTask[task] = new Evaluation[schedule.SlotCount][];
-                            for (int r = 0; r < schedule.ShiftAssignmentRules.Length; r++)
+                            for (int r = 0; r < schedule.IndexSpanRules.Length; r++)
                             {
-                                IndexSpanConstraint rule = schedule.ShiftAssignmentRules[r];
+                                IndexSpanConstraint rule = schedule.IndexSpanRules[r];
                                 if (applies[r])
                                 {
                                     if (rule.Kind3 == PatternGroup.GroupKind.Shift)
@@ -204,17 +204,17 @@ namespace Scheduling
                     context.ShiftEvaluations = byTask;
                 }
             }
-            BreakTerms = new ConstraintPenalty[schedule.ShiftDependencyRules.Length];
+            BreakTerms = new ConstraintPenalty[schedule.DaySpanRules.Length];
             for (int i = 0; i < BreakTerms.Length; i++)
             {
-                BreakTerms[i] = new ConstraintPenalty(schedule.ShiftDependencyRules[i]);
+                BreakTerms[i] = new ConstraintPenalty(schedule.DaySpanRules[i]);
             }
-            if (schedule.ShiftDependencyRules.Length != 0)
+            if (schedule.DaySpanRules.Length != 0)
             {
                 for (int e = 0; e < Employees.Length; e++)
                 {
                     EvaluationContext context = Employees[e];
-                    bool[] applies = schedule.ShiftTypeRequirements[e];
+                    bool[] applies = schedule.DaySpanRuleApplies[e];
                     ConstraintPenalty[][][] byTask = new ConstraintPenalty[schedule.TaskCount()][][];
                     bool spansShiftEnd = false;
                     for (int task = 0; task < schedule.TaskCount(); task++)
@@ -224,9 +224,9 @@ namespace Scheduling
                             continue;
                         }
                         byTask[task] = new ConstraintPenalty[schedule.DayCount][];
-                        for (int r = 0; r < schedule.ShiftDependencyRules.Length; r++)
+                        for (int r = 0; r < schedule.DaySpanRules.Length; r++)
                         {
-                            DaySpanConstraint rule = schedule.ShiftDependencyRules[r];
+                            DaySpanConstraint rule = schedule.DaySpanRules[r];
                             if (applies[r])
                             {
                                 if (rule.Kind2 == PatternGroup.GroupKind.Shift)
@@ -270,13 +270,13 @@ namespace Scheduling
                     }
                 }
             }
-            SpanTerms = new AssignmentTally[schedule.ShiftDayRules.Length];
+            SpanTerms = new AssignmentTally[schedule.ConsecutiveRules.Length];
             for (int i = 0; i < SpanTerms.Length; i++)
             {
-                SpanTerms[i] = new AssignmentTally(schedule.ShiftDayRules[i]);
+                SpanTerms[i] = new AssignmentTally(schedule.ConsecutiveRules[i]);
             }
             // With no span rules, SpanTallies stays null for every employee.
-            if (schedule.ShiftDayRules.Length == 0)
+            if (schedule.ConsecutiveRules.Length == 0)
             {
                 return;
             }
@@ -284,7 +284,7 @@ namespace Scheduling
             {
                 EvaluationContext context = Employees[e];
                 AssignmentTally[][][] byTask = new AssignmentTally[schedule.TaskCount()][][];
-                bool[] applies = schedule.ShiftGroupRequirements[e];
+                bool[] applies = schedule.ConsecutiveRuleApplies[e];
                 for (int task = 0; task < schedule.TaskCount(); task++)
                 {
                     if (!context.Employee.CanDoTask(task) && !context.Employee.HasFixedTask(task))
@@ -292,9 +292,9 @@ namespace Scheduling
                         continue;
                     }
                     byTask[task] = new AssignmentTally[schedule.SlotCount][];
-                    for (int r = 0; r < schedule.ShiftDayRules.Length; r++)
+                    for (int r = 0; r < schedule.ConsecutiveRules.Length; r++)
                     {
-                        ConsecutiveTasksConstraint rule = schedule.ShiftDayRules[r];
+                        ConsecutiveTasksConstraint rule = schedule.ConsecutiveRules[r];
                         if (applies[r])
                         {
                             if (rule.Kind4 == PatternGroup.GroupKind.Shift)
@@ -1113,7 +1113,7 @@ namespace Scheduling
                             EvaluationContext context = Employees[e];
                             // Employees the rule does not apply to count as a run of 0 and are not
                             // recorded.
-                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ShiftGroupRequirements[context.Employee.Index][k] ? rule.LongestRun(context, true, rule.Weight4) : 0);
+                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ConsecutiveRuleApplies[context.Employee.Index][k] ? rule.LongestRun(context, true, rule.Weight4) : 0);
                             if (run > 0)
                             {
                                 tally.Entries.Add(new AssignmentTally.TallyEntry(context, run));
@@ -1134,7 +1134,7 @@ namespace Scheduling
                         for (int e = 0; e < Employees.Length; e++)
                         {
                             EvaluationContext context = Employees[e];
-                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ShiftGroupRequirements[context.Employee.Index][k] ? rule.LongestRun(context, false, 0.0) : 0);
+                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ConsecutiveRuleApplies[context.Employee.Index][k] ? rule.LongestRun(context, false, 0.0) : 0);
                             if (run > longest)
                             {
                                 longest = run;
