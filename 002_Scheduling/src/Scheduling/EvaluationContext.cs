@@ -43,7 +43,7 @@ namespace Scheduling
         /// <summary>
         /// Per task and slot, the slot-range rule terms (null when the employee has none).
         /// </summary>
-        internal Evaluation[][][] ShiftEvaluations;
+        internal Evaluation[][][] IndexSpanEvaluations;
         /// <summary>
         /// Per task and day, the day-range rule terms (null when the employee has none).
         /// </summary>
@@ -51,7 +51,7 @@ namespace Scheduling
         /// <summary>
         /// Per task and slot, the consecutive-run rule terms (null when the employee has none).
         /// </summary>
-        internal AssignmentTally[][][] SpanTallies;
+        internal AssignmentTally[][][] ConsecutiveTallies;
         internal double Cost;
         /// <summary>
         /// Cost that ConstraintReport adds to Cost. Nothing in the library sets it, so it is 0.
@@ -292,9 +292,9 @@ namespace Scheduling
                     state.Hours[slot] += amount;
                 }
             }
-            if (this.ShiftEvaluations != null && this.ShiftEvaluations[task] != null)
+            if (this.IndexSpanEvaluations != null && this.IndexSpanEvaluations[task] != null)
             {
-                Evaluation[] row = this.ShiftEvaluations[task][slot];
+                Evaluation[] row = this.IndexSpanEvaluations[task][slot];
                 if (row != null)
                 {
                     foreach (Evaluation evaluation in row)

@@ -10,7 +10,7 @@ namespace Scheduling
 {
     /// <summary>
     /// Holds one working roster over a shared Schedule problem. Per-employee state lives in
-    /// EvaluationContext, and per-rule penalty state lives in ShiftTerms, BreakTerms, SpanTerms and
+    /// EvaluationContext, and per-rule penalty state lives in IndexSpanTerms, DaySpanTerms, ConsecutiveTerms and
     /// DemandRows. The Evaluate* methods return the change in penalty that a shift would cause.
     /// They store the new values only when commit is true.
     /// </summary>
@@ -31,13 +31,13 @@ namespace Scheduling
         /// than once per slot.
         /// </summary>
         private int evaluationStamp;
-        internal bool HasShiftCoverage;
-        internal bool HasBreakCoverage;
-        internal bool HasSpanCoverage;
+        internal bool HasIndexSpanTerms;
+        internal bool HasDaySpanTerms;
+        internal bool HasConsecutiveTerms;
         internal Results[] DemandRows;
-        internal Evaluation[] ShiftTerms;
-        internal ConstraintPenalty[] BreakTerms;
-        internal AssignmentTally[] SpanTerms;
+        internal Evaluation[] IndexSpanTerms;
+        internal ConstraintPenalty[] DaySpanTerms;
+        internal AssignmentTally[] ConsecutiveTerms;
         /// <summary>
         /// Ledgers are shared by every pattern group with matching kind, id, scope and key, so
         /// those groups see the same hour totals. RestoreFrom copies them by position, which
@@ -150,12 +150,12 @@ namespace Scheduling
         /// </summary>
         private void BuildConstraintIndex(Schedule schedule)
         {
-            ShiftTerms = new Evaluation[schedule.IndexSpanRules.Length];
-            for (int i = 0; i < ShiftTerms.Length; i++)
+            IndexSpanTerms = new Evaluation[schedule.IndexSpanRules.Length];
+            for (int i = 0; i < IndexSpanTerms.Length; i++)
             {
-                ShiftTerms[i] = new Evaluation(schedule.IndexSpanRules[i]);
+                IndexSpanTerms[i] = new Evaluation(schedule.IndexSpanRules[i]);
             }
-            // With no rules of this kind, ShiftEvaluations stays null for every employee and
+            // With no rules of this kind, IndexSpanEvaluations stays null for every employee and
             // EvaluateShiftCore skips the whole family.
             if (schedule.IndexSpanRules.Length != 0)
             {
@@ -185,7 +185,7 @@ namespace Scheduling
                                     {
                                         continue;
                                     }
-                                    Evaluation evaluation = ShiftTerms[r];
+                                    Evaluation evaluation = IndexSpanTerms[r];
                                     // The slot range is inclusive at both ends. A rule covering
                                     // slots 4..6 is added to three slot lists, all pointing at the
                                     // same shared term.
@@ -195,19 +195,19 @@ namespace Scheduling
                                         // Set only when at least one slot is actually indexed.
                                         // NextStamp, CopyStateFrom and ComputeCosts skip this
                                         // family while it is false.
-                                        HasShiftCoverage = true;
+                                        HasIndexSpanTerms = true;
                                     }
                                 }
                             }
                         }
                     }
-                    context.ShiftEvaluations = byTask;
+                    context.IndexSpanEvaluations = byTask;
                 }
             }
-            BreakTerms = new ConstraintPenalty[schedule.DaySpanRules.Length];
-            for (int i = 0; i < BreakTerms.Length; i++)
+            DaySpanTerms = new ConstraintPenalty[schedule.DaySpanRules.Length];
+            for (int i = 0; i < DaySpanTerms.Length; i++)
             {
-                BreakTerms[i] = new ConstraintPenalty(schedule.DaySpanRules[i]);
+                DaySpanTerms[i] = new ConstraintPenalty(schedule.DaySpanRules[i]);
             }
             if (schedule.DaySpanRules.Length != 0)
             {
@@ -240,12 +240,12 @@ namespace Scheduling
                                 {
                                     continue;
                                 }
-                                ConstraintPenalty penalty = BreakTerms[r];
+                                ConstraintPenalty penalty = DaySpanTerms[r];
                                 // The day range is inclusive, as with the slot rules.
                                 for (int day = rule.StartDay; day <= rule.EndDay; day++)
                                 {
                                     ArrayHelper.Add<ConstraintPenalty>(byTask[task], day, penalty);
-                                    HasBreakCoverage = true;
+                                    HasDaySpanTerms = true;
                                 }
                                 if (rule.ByShiftEnd)
                                 {
@@ -270,12 +270,12 @@ namespace Scheduling
                     }
                 }
             }
-            SpanTerms = new AssignmentTally[schedule.ConsecutiveRules.Length];
-            for (int i = 0; i < SpanTerms.Length; i++)
+            ConsecutiveTerms = new AssignmentTally[schedule.ConsecutiveRules.Length];
+            for (int i = 0; i < ConsecutiveTerms.Length; i++)
             {
-                SpanTerms[i] = new AssignmentTally(schedule.ConsecutiveRules[i]);
+                ConsecutiveTerms[i] = new AssignmentTally(schedule.ConsecutiveRules[i]);
             }
-            // With no span rules, SpanTallies stays null for every employee.
+            // With no consecutive rules, ConsecutiveTallies stays null for every employee.
             if (schedule.ConsecutiveRules.Length == 0)
             {
                 return;
@@ -308,16 +308,16 @@ namespace Scheduling
                             {
                                 continue;
                             }
-                            AssignmentTally tally = SpanTerms[r];
+                            AssignmentTally tally = ConsecutiveTerms[r];
                             for (int slot = rule.StartIndex; slot <= rule.EndIndex; slot++)
                             {
                                 ArrayHelper.Add<AssignmentTally>(byTask[task], slot, tally);
-                                HasSpanCoverage = true;
+                                HasConsecutiveTerms = true;
                             }
                         }
                     }
                 }
-                context.SpanTallies = byTask;
+                context.ConsecutiveTallies = byTask;
             }
         }
 
@@ -388,7 +388,7 @@ namespace Scheduling
         /// Same as EvaluateCosts but uses ComputeAvailableCost for the per-employee part. The rule
         /// part is still fully recomputed.
         /// </summary>
-        internal double EvaluateAlternate()
+        internal double EvaluateAvailableCosts()
         {
             double total = 0.0;
             for (int i = 0; i < Employees.Length; i++)
@@ -466,17 +466,17 @@ namespace Scheduling
         {
             double total = 0.0;
             total += EvaluateDemand(task, length, start, context, commit);
-            if (context.ShiftEvaluations != null)
+            if (context.IndexSpanEvaluations != null)
             {
-                total += EvaluateShiftRules(task, length, start, context, commit);
+                total += EvaluateIndexSpanRules(task, length, start, context, commit);
             }
             if (context.DayPenalties != null)
             {
                 total += EvaluateDayRules(task, day, context, commit);
             }
-            if (context.SpanTallies != null)
+            if (context.ConsecutiveTallies != null)
             {
-                total += EvaluateSpanRules(task, length, start, context, commit);
+                total += EvaluateConsecutiveRules(task, length, start, context, commit);
             }
             return total;
         }
@@ -488,22 +488,22 @@ namespace Scheduling
         /// </summary>
         private void NextStamp()
         {
-            if (HasShiftCoverage || HasBreakCoverage || HasSpanCoverage)
+            if (HasIndexSpanTerms || HasDaySpanTerms || HasConsecutiveTerms)
             {
                 if (evaluationStamp == int.MaxValue)
                 {
-                    for (int i = 0; i < ShiftTerms.Length; i++)
+                    for (int i = 0; i < IndexSpanTerms.Length; i++)
                     {
-                        ShiftTerms[i].Count = 0;
+                        IndexSpanTerms[i].Count = 0;
                     }
-                    for (int j = 0; j < BreakTerms.Length; j++)
+                    for (int j = 0; j < DaySpanTerms.Length; j++)
                     {
-                        BreakTerms[j].Count = 0;
+                        DaySpanTerms[j].Count = 0;
                     }
-                    for (int k = 0; k < SpanTerms.Length; k++)
+                    for (int k = 0; k < ConsecutiveTerms.Length; k++)
                     {
                         // For span terms, Total doubles as the stamp field.
-                        SpanTerms[k].Total = 0;
+                        ConsecutiveTerms[k].Total = 0;
                     }
                     evaluationStamp = 1;
                 }
@@ -586,13 +586,13 @@ namespace Scheduling
         /// Delta scoring for slot-indexed rules. The measured amount is read from the term's
         /// Penalty field, and the stored result lives in its Cost field.
         /// </summary>
-        private double EvaluateShiftRules(int task, int length, int start, EvaluationContext context, bool commit)
+        private double EvaluateIndexSpanRules(int task, int length, int start, EvaluationContext context, bool commit)
         {
             if (task == NoneIndex)
             {
                 return 0.0;
             }
-            Evaluation[][] evaluations = context.ShiftEvaluations[task];
+            Evaluation[][] evaluations = context.IndexSpanEvaluations[task];
             if (evaluations == null)
             {
                 return 0.0;
@@ -714,13 +714,13 @@ namespace Scheduling
         /// Delta scoring for consecutive-run rules. The tally keeps one entry per employee run, so
         /// the rule penalty depends on the best run across all employees, not only this one.
         /// </summary>
-        private double EvaluateSpanRules(int task, int length, int start, EvaluationContext context, bool commit)
+        private double EvaluateConsecutiveRules(int task, int length, int start, EvaluationContext context, bool commit)
         {
             if (task == NoneIndex)
             {
                 return 0.0;
             }
-            AssignmentTally[][] tallies = context.SpanTallies[task];
+            AssignmentTally[][] tallies = context.ConsecutiveTallies[task];
             if (tallies == null)
             {
                 return 0.0;
@@ -885,9 +885,9 @@ namespace Scheduling
                         }
                     }
                 }
-                if (context.ShiftEvaluations != null)
+                if (context.IndexSpanEvaluations != null)
                 {
-                    Evaluation[][] evaluations = context.ShiftEvaluations[task];
+                    Evaluation[][] evaluations = context.IndexSpanEvaluations[task];
                     if (evaluations != null)
                     {
                         for (int slot = startSlot; slot <= endSlot; slot++)
@@ -933,11 +933,11 @@ namespace Scheduling
                         }
                     }
                 }
-                if (context.SpanTallies == null)
+                if (context.ConsecutiveTallies == null)
                 {
                     continue;
                 }
-                AssignmentTally[][] tallies = context.SpanTallies[task];
+                AssignmentTally[][] tallies = context.ConsecutiveTallies[task];
                 if (tallies == null)
                 {
                     continue;
@@ -970,30 +970,30 @@ namespace Scheduling
         /// </summary>
         internal void CopyStateFrom(Schedule2 other)
         {
-            if (HasShiftCoverage)
+            if (HasIndexSpanTerms)
             {
-                for (int i = 0; i < ShiftTerms.Length; i++)
+                for (int i = 0; i < IndexSpanTerms.Length; i++)
                 {
-                    Evaluation target = ShiftTerms[i];
-                    Evaluation source = other.ShiftTerms[i];
+                    Evaluation target = IndexSpanTerms[i];
+                    Evaluation source = other.IndexSpanTerms[i];
                     target.Cost = source.Cost;
                 }
             }
-            if (HasBreakCoverage)
+            if (HasDaySpanTerms)
             {
-                for (int j = 0; j < BreakTerms.Length; j++)
+                for (int j = 0; j < DaySpanTerms.Length; j++)
                 {
-                    ConstraintPenalty target = BreakTerms[j];
-                    ConstraintPenalty source = other.BreakTerms[j];
+                    ConstraintPenalty target = DaySpanTerms[j];
+                    ConstraintPenalty source = other.DaySpanTerms[j];
                     target.Penalty = source.Penalty;
                 }
             }
-            if (HasSpanCoverage)
+            if (HasConsecutiveTerms)
             {
-                for (int k = 0; k < SpanTerms.Length; k++)
+                for (int k = 0; k < ConsecutiveTerms.Length; k++)
                 {
-                    AssignmentTally target = SpanTerms[k];
-                    AssignmentTally source = other.SpanTerms[k];
+                    AssignmentTally target = ConsecutiveTerms[k];
+                    AssignmentTally source = other.ConsecutiveTerms[k];
                     target.Entries = new List<AssignmentTally.TallyEntry>(source.Entries.Count);
                     foreach (AssignmentTally.TallyEntry entry in source.Entries)
                     {
@@ -1036,11 +1036,11 @@ namespace Scheduling
         internal void ComputeCosts()
         {
             double total = 0.0;
-            if (HasShiftCoverage)
+            if (HasIndexSpanTerms)
             {
-                for (int i = 0; i < ShiftTerms.Length; i++)
+                for (int i = 0; i < IndexSpanTerms.Length; i++)
                 {
-                    Evaluation evaluation = ShiftTerms[i];
+                    Evaluation evaluation = IndexSpanTerms[i];
                     IndexSpanConstraint rule = evaluation.Source;
                     double penalty;
                     if (rule.Objective == LimitKind.Min)
@@ -1066,11 +1066,11 @@ namespace Scheduling
                     evaluation.Cost = penalty;
                 }
             }
-            if (HasBreakCoverage)
+            if (HasDaySpanTerms)
             {
-                for (int j = 0; j < BreakTerms.Length; j++)
+                for (int j = 0; j < DaySpanTerms.Length; j++)
                 {
-                    ConstraintPenalty entry = BreakTerms[j];
+                    ConstraintPenalty entry = DaySpanTerms[j];
                     DaySpanConstraint rule = entry.Constraint;
                     double penalty;
                     if (rule.Objective == LimitKind.Min)
@@ -1094,11 +1094,11 @@ namespace Scheduling
                     entry.Penalty = penalty;
                 }
             }
-            if (HasSpanCoverage)
+            if (HasConsecutiveTerms)
             {
-                for (int k = 0; k < SpanTerms.Length; k++)
+                for (int k = 0; k < ConsecutiveTerms.Length; k++)
                 {
-                    AssignmentTally tally = SpanTerms[k];
+                    AssignmentTally tally = ConsecutiveTerms[k];
                     ConsecutiveTasksConstraint rule = tally.Constraint;
                     // The tally is rebuilt from scratch. For a minimum rule every employee with a
                     // positive run gets an entry. For a maximum rule only employees over the cap
@@ -1205,11 +1205,11 @@ namespace Scheduling
         {
             double minimumTotal = 0.0;
             double maximumTotal = 0.0;
-            if (HasShiftCoverage)
+            if (HasIndexSpanTerms)
             {
-                for (int i = 0; i < ShiftTerms.Length; i++)
+                for (int i = 0; i < IndexSpanTerms.Length; i++)
                 {
-                    Evaluation evaluation = ShiftTerms[i];
+                    Evaluation evaluation = IndexSpanTerms[i];
                     if (evaluation.Source.Objective == LimitKind.Min)
                     {
                         minimumTotal += evaluation.Cost;
@@ -1220,11 +1220,11 @@ namespace Scheduling
                     }
                 }
             }
-            if (HasBreakCoverage)
+            if (HasDaySpanTerms)
             {
-                for (int j = 0; j < BreakTerms.Length; j++)
+                for (int j = 0; j < DaySpanTerms.Length; j++)
                 {
-                    ConstraintPenalty entry = BreakTerms[j];
+                    ConstraintPenalty entry = DaySpanTerms[j];
                     if (entry.Constraint.Objective == LimitKind.Min)
                     {
                         minimumTotal += entry.Penalty;
@@ -1235,11 +1235,11 @@ namespace Scheduling
                     }
                 }
             }
-            if (HasSpanCoverage)
+            if (HasConsecutiveTerms)
             {
-                for (int k = 0; k < SpanTerms.Length; k++)
+                for (int k = 0; k < ConsecutiveTerms.Length; k++)
                 {
-                    AssignmentTally tally = SpanTerms[k];
+                    AssignmentTally tally = ConsecutiveTerms[k];
                     if (tally.Constraint.Objective == LimitKind.Min)
                     {
                         minimumTotal += tally.TotalWeight;
@@ -1551,18 +1551,18 @@ namespace Scheduling
                     }
                 }
             }
-            if (HasShiftCoverage)
+            if (HasIndexSpanTerms)
             {
-                for (int n = 0; n < ShiftTerms.Length; n++)
+                for (int n = 0; n < IndexSpanTerms.Length; n++)
                 {
-                    ShiftTerms[n].Penalty = source.ShiftTerms[n].Penalty;
+                    IndexSpanTerms[n].Penalty = source.IndexSpanTerms[n].Penalty;
                 }
             }
-            if (HasBreakCoverage)
+            if (HasDaySpanTerms)
             {
-                for (int n = 0; n < BreakTerms.Length; n++)
+                for (int n = 0; n < DaySpanTerms.Length; n++)
                 {
-                    BreakTerms[n].Limit = source.BreakTerms[n].Limit;
+                    DaySpanTerms[n].Limit = source.DaySpanTerms[n].Limit;
                 }
             }
             // Clears this roster's shift types before re-adding the source's, so every shift type
@@ -1702,7 +1702,7 @@ namespace Scheduling
 
         internal void EvaluateAvailable()
         {
-            EvaluateAlternate();
+            EvaluateAvailableCosts();
             EvaluateAllPenalties();
         }
 

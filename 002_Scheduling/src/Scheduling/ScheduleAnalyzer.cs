@@ -24,9 +24,9 @@ namespace Scheduling
             this.solution = value;
         }
 
-        private Dictionary<string, Evaluation[]> shiftTermCache = new Dictionary<string, Evaluation[]>();
-        private Dictionary<string, ConstraintPenalty[]> breakTermCache = new Dictionary<string, ConstraintPenalty[]>();
-        private Dictionary<string, AssignmentTally[]> spanTermCache = new Dictionary<string, AssignmentTally[]>();
+        private Dictionary<string, Evaluation[]> indexSpanTermCache = new Dictionary<string, Evaluation[]>();
+        private Dictionary<string, ConstraintPenalty[]> daySpanTermCache = new Dictionary<string, ConstraintPenalty[]>();
+        private Dictionary<string, AssignmentTally[]> consecutiveTermCache = new Dictionary<string, AssignmentTally[]>();
         internal bool CoversEnabled = true;
 
         internal ScheduleAnalyzer(Schedule2 value)
@@ -38,20 +38,20 @@ namespace Scheduling
             return this.Solution().IsLocked();
         }
         /// <summary>
-        /// Finds the shift terms whose constraint name matches exactly, using an ordinal
+        /// Finds the index span terms whose constraint name matches exactly, using an ordinal
         /// comparison. An empty result is cached as an empty array, so the search runs only once
         /// per name.
         /// </summary>
-        private Evaluation[] GetShiftTerms(string name)
+        private Evaluation[] GetIndexSpanTerms(string name)
         {
             Evaluation[] terms = null;
-            this.shiftTermCache.TryGetValue(name, out terms);
+            this.indexSpanTermCache.TryGetValue(name, out terms);
             if (terms == null)
             {
                 List<Evaluation> matches = new List<Evaluation>();
-                for (int i = 0; i < this.Solution().ShiftTerms.Length; i++)
+                for (int i = 0; i < this.Solution().IndexSpanTerms.Length; i++)
                 {
-                    Evaluation term = this.Solution().ShiftTerms[i];
+                    Evaluation term = this.Solution().IndexSpanTerms[i];
                     Constraints.IndexSpanConstraint constraint = term.Source;
                     if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
                     {
@@ -59,23 +59,23 @@ namespace Scheduling
                     }
                 }
                 terms = matches.ToArray();
-                this.shiftTermCache.Add(name, terms);
+                this.indexSpanTermCache.Add(name, terms);
             }
             return terms;
         }
         /// <summary>
-        /// Same caching as the shift terms, applied to break terms.
+        /// Same caching as the index span terms, applied to day span terms.
         /// </summary>
-        private ConstraintPenalty[] GetBreakTerms(string name)
+        private ConstraintPenalty[] GetDaySpanTerms(string name)
         {
             ConstraintPenalty[] terms = null;
-            this.breakTermCache.TryGetValue(name, out terms);
+            this.daySpanTermCache.TryGetValue(name, out terms);
             if (terms == null)
             {
                 List<ConstraintPenalty> matches = new List<ConstraintPenalty>();
-                for (int i = 0; i < this.Solution().BreakTerms.Length; i++)
+                for (int i = 0; i < this.Solution().DaySpanTerms.Length; i++)
                 {
-                    ConstraintPenalty term = this.Solution().BreakTerms[i];
+                    ConstraintPenalty term = this.Solution().DaySpanTerms[i];
                     Constraints.DaySpanConstraint constraint = term.Constraint;
                     if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
                     {
@@ -83,23 +83,23 @@ namespace Scheduling
                     }
                 }
                 terms = matches.ToArray();
-                this.breakTermCache.Add(name, terms);
+                this.daySpanTermCache.Add(name, terms);
             }
             return terms;
         }
         /// <summary>
-        /// Same caching as the shift terms, applied to span terms.
+        /// Same caching as the index span terms, applied to consecutive terms.
         /// </summary>
-        private AssignmentTally[] GetSpanTerms(string name)
+        private AssignmentTally[] GetConsecutiveTerms(string name)
         {
             AssignmentTally[] terms = null;
-            this.spanTermCache.TryGetValue(name, out terms);
+            this.consecutiveTermCache.TryGetValue(name, out terms);
             if (terms == null)
             {
                 List<AssignmentTally> matches = new List<AssignmentTally>();
-                for (int i = 0; i < this.Solution().SpanTerms.Length; i++)
+                for (int i = 0; i < this.Solution().ConsecutiveTerms.Length; i++)
                 {
-                    AssignmentTally term = this.Solution().SpanTerms[i];
+                    AssignmentTally term = this.Solution().ConsecutiveTerms[i];
                     Constraints.ConsecutiveTasksConstraint constraint = term.Constraint;
                     if (constraint.Name != null && name.Equals(constraint.Name, StringComparison.Ordinal))
                     {
@@ -107,7 +107,7 @@ namespace Scheduling
                     }
                 }
                 terms = matches.ToArray();
-                this.spanTermCache.Add(name, terms);
+                this.consecutiveTermCache.Add(name, terms);
             }
             return terms;
         }
@@ -142,25 +142,25 @@ namespace Scheduling
                 return 0.0;
             }
             double total = 0.0;
-            if (this.Solution().HasShiftCoverage)
+            if (this.Solution().HasIndexSpanTerms)
             {
-                foreach (Evaluation term in this.GetShiftTerms(name))
+                foreach (Evaluation term in this.GetIndexSpanTerms(name))
                 {
                     Constraints.IndexSpanConstraint constraint = term.Source;
                     total += constraint.Weight3;
                 }
             }
-            if (this.Solution().HasBreakCoverage)
+            if (this.Solution().HasDaySpanTerms)
             {
-                foreach (ConstraintPenalty term in this.GetBreakTerms(name))
+                foreach (ConstraintPenalty term in this.GetDaySpanTerms(name))
                 {
                     Constraints.DaySpanConstraint constraint = term.Constraint;
                     total += constraint.Weight2;
                 }
             }
-            if (this.Solution().HasSpanCoverage)
+            if (this.Solution().HasConsecutiveTerms)
             {
-                foreach (AssignmentTally tally in this.GetSpanTerms(name))
+                foreach (AssignmentTally tally in this.GetConsecutiveTerms(name))
                 {
                     Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
                     total += constraint.Weight4;
@@ -202,9 +202,9 @@ namespace Scheduling
                 return 0.0;
             }
             double total = 0.0;
-            if (this.Solution().HasShiftCoverage)
+            if (this.Solution().HasIndexSpanTerms)
             {
-                foreach (Evaluation term in this.GetShiftTerms(name))
+                foreach (Evaluation term in this.GetIndexSpanTerms(name))
                 {
                     Constraints.IndexSpanConstraint constraint = term.Source;
                     if (Tolerance.IsGreater(term.Cost, 0.0))
@@ -215,9 +215,9 @@ namespace Scheduling
                     }
                 }
             }
-            if (this.Solution().HasBreakCoverage)
+            if (this.Solution().HasDaySpanTerms)
             {
-                foreach (ConstraintPenalty term in this.GetBreakTerms(name))
+                foreach (ConstraintPenalty term in this.GetDaySpanTerms(name))
                 {
                     Constraints.DaySpanConstraint constraint = term.Constraint;
                     if (Tolerance.IsGreater(term.Penalty, 0.0))
@@ -228,9 +228,9 @@ namespace Scheduling
                     }
                 }
             }
-            if (this.Solution().HasSpanCoverage)
+            if (this.Solution().HasConsecutiveTerms)
             {
-                foreach (AssignmentTally tally in this.GetSpanTerms(name))
+                foreach (AssignmentTally tally in this.GetConsecutiveTerms(name))
                 {
                     Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
                     if (Tolerance.IsGreater(tally.TotalWeight, 0.0))
@@ -379,9 +379,9 @@ namespace Scheduling
                     }
                 }
             }
-            for (int i = 0; i < this.Solution().ShiftTerms.Length; i++)
+            for (int i = 0; i < this.Solution().IndexSpanTerms.Length; i++)
             {
-                Evaluation term = this.Solution().ShiftTerms[i];
+                Evaluation term = this.Solution().IndexSpanTerms[i];
                 Constraints.IndexSpanConstraint constraint = term.Source;
                 if (Tolerance.IsGreater(term.Cost, 0.0))
                 {
@@ -402,9 +402,9 @@ namespace Scheduling
                     target.Add(row);
                 }
             }
-            for (int i = 0; i < this.Solution().BreakTerms.Length; i++)
+            for (int i = 0; i < this.Solution().DaySpanTerms.Length; i++)
             {
-                ConstraintPenalty term = this.Solution().BreakTerms[i];
+                ConstraintPenalty term = this.Solution().DaySpanTerms[i];
                 Constraints.DaySpanConstraint constraint = term.Constraint;
                 if (Tolerance.IsGreater(term.Penalty, 0.0))
                 {
@@ -425,9 +425,9 @@ namespace Scheduling
                     target.Add(row);
                 }
             }
-            for (int i = 0; i < this.Solution().SpanTerms.Length; i++)
+            for (int i = 0; i < this.Solution().ConsecutiveTerms.Length; i++)
             {
-                AssignmentTally tally = this.Solution().SpanTerms[i];
+                AssignmentTally tally = this.Solution().ConsecutiveTerms[i];
                 Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
                 if (Tolerance.IsGreater(tally.TotalWeight, 0.0))
                 {
