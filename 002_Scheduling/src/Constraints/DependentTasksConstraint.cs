@@ -24,53 +24,53 @@ namespace Constraints
             get { return "DependentTasks"; }
         }
 
-        internal DependentTasksConstraint(TaskLink[] bs, Schedule x)
+        internal DependentTasksConstraint(TaskLink[] links, Schedule schedule)
         {
             // Slot times are cached up front so that cost evaluation can use them.
-            x.CacheSlotTimes();
+            schedule.CacheSlotTimes();
 
-            TasksById = new Dictionary<Int32, TaskLink>(bs.Length);
+            TasksById = new Dictionary<Int32, TaskLink>(links.Length);
 
-            for (int i = 0; i < bs.Length; i++)
+            for (int i = 0; i < links.Length; i++)
             {
-                TaskLink n = bs[i];
-                int id = n.Task.Index;
+                TaskLink link = links[i];
+                int id = link.Task.Index;
                 // Links for the same task are merged into the first one: its start fields are
                 // replaced only when the later link has a start note, and the same for the end
                 // fields.
                 if (TasksById.ContainsKey(id))
                 {
-                    TaskLink j = TasksById[id];
-                    if (!string.IsNullOrEmpty(n.StartNote))
+                    TaskLink existing = TasksById[id];
+                    if (!string.IsNullOrEmpty(link.StartNote))
                     {
-                        j.StartNote = n.StartNote;
-                        j.StartCost = n.StartCost;
-                        j.StartOffset = n.StartOffset;
+                        existing.StartNote = link.StartNote;
+                        existing.StartCost = link.StartCost;
+                        existing.StartOffset = link.StartOffset;
                     }
-                    if (!string.IsNullOrEmpty(n.EndNote))
+                    if (!string.IsNullOrEmpty(link.EndNote))
                     {
-                        j.EndNote = n.EndNote;
-                        j.EndCost = n.EndCost;
-                        j.EndOffset = n.EndOffset;
+                        existing.EndNote = link.EndNote;
+                        existing.EndCost = link.EndCost;
+                        existing.EndOffset = link.EndOffset;
                     }
                 }
                 else
                 {
-                    TasksById.Add(id, n);
+                    TasksById.Add(id, link);
                 }
             }
         }
 
-        internal override string RenderHtml(EvaluationContext r)
+        internal override string RenderHtml(EvaluationContext context)
         {
             StringBuilder sb = new StringBuilder("<p style=\"padding-top:2px;\">");
-            ConstraintSummary f = GetResult(r, false);
+            ConstraintSummary summary = GetResult(context, false);
 
-            if (f != null)
+            if (summary != null)
             {
-                foreach (ConstraintRule x in f.GetRules())
+                foreach (ConstraintRule rule in summary.GetRules())
                 {
-                    sb.Append("Day = " + x.FirstDay().ToString() + ", Task = " + System.Net.WebUtility.HtmlEncode(x.TargetUnit()) + ", Weight=" + x.Weight().ToString() + "<br/>");
+                    sb.Append("Day = " + rule.FirstDay().ToString() + ", Task = " + System.Net.WebUtility.HtmlEncode(rule.TargetUnit()) + ", Weight=" + rule.Weight().ToString() + "<br/>");
                 }
             }
             else
@@ -81,77 +81,77 @@ namespace Constraints
             return sb.ToString() + "</p>";
         }
 
-        internal override ConstraintSummary GetResult(EvaluationContext r, bool f)
+        internal override ConstraintSummary GetResult(EvaluationContext context, bool includeAll)
         {
-            double d = ComputeCost(r);
-            // With f false, a zero cost yields null so that no empty summary is built.
-            if (!f && Tolerance.AreEqual(d, 0))
+            double cost = ComputeCost(context);
+            // With includeAll false, a zero cost yields null so that no empty summary is built.
+            if (!includeAll && Tolerance.AreEqual(cost, 0))
             {
                 return null;
             }
 
-            List<ConstraintRule> hs = new List<ConstraintRule>();
+            List<ConstraintRule> list = new List<ConstraintRule>();
 
-            int i = r.Employee.Schedule.DayCount;
+            int dayCount = context.Employee.Schedule.DayCount;
 
-            for (int v = 0; v < i; v++)
+            for (int day = 0; day < dayCount; day++)
             {
-                Sequence s = r.Shifts[v];
+                Sequence sequence = context.Shifts[day];
 
-                if (s == null || s.Mode != CoverMode.Normal)
+                if (sequence == null || sequence.Mode != CoverMode.Normal)
                 {
                     continue;
                 }
 
-                for (int u = 0; u < s.Segments.Count; u++)
+                for (int blockIndex = 0; blockIndex < sequence.Segments.Count; blockIndex++)
                 {
-                    TaskLink j;
-                    List<Assignment> ds = s.Segments[u].Assignments;
-                    if (ds.Count > 0)
+                    TaskLink link;
+                    List<Assignment> assignments = sequence.Segments[blockIndex].Assignments;
+                    if (assignments.Count > 0)
                     {
-                        // Block.a and Block.B give the task ids used for the start and end checks.
-                        j = FindTask(Block.FirstTask(ds));
+                        // Block.FirstTask and Block.LastTask give the task ids used for the start and end checks.
+                        link = FindTask(Block.FirstTask(assignments));
                         // This also requires a positive weight, which the cost loop does not, so
                         // the listed rules can differ from the computed cost.
-                        if ((j != null) && Tolerance.IsGreater(j.StartCost, 0) && ( j.Weight > 0f ))
+                        if ((link != null) && Tolerance.IsGreater(link.StartCost, 0) && ( link.Weight > 0 ))
                         {
                             ConstraintRule rule = new ConstraintRule();
-                            rule.SetFirstDay(v);
-                            rule.SetLastDay(v);
-                            rule.SetWeight(j.Weight);
-                            rule.SetWeightFunction(Schedule.GetCostKindName(j.Kind));
-                            rule.SetLabel(j.Label ?? "");
+                            rule.SetFirstDay(day);
+                            rule.SetLastDay(day);
+                            rule.SetWeight(link.Weight);
+                            rule.SetWeightFunction(Schedule.GetCostKindName(link.Kind));
+                            rule.SetLabel(link.Label ?? "");
                             rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetTargetValue(Schedule.FormatNumber(0d));
-                            rule.SetSolutionValue(Schedule.FormatNumber(j.StartCost));
-                            rule.SetTargetUnit(j.Task.Name);
-                            rule.SetPenalty(j.Weight);
-                            hs.Add(rule);
+                            rule.SetSolutionValue(Schedule.FormatNumber(link.StartCost));
+                            rule.SetTargetUnit(link.Task.Name);
+                            rule.SetPenalty(link.Weight);
+                            list.Add(rule);
                         }
 
-                        j = FindTask(Block.LastTask(ds));
-                        if ((j != null) && Tolerance.IsGreater(j.EndCost, 0) && ( j.Weight > 0f ))
+                        link = FindTask(Block.LastTask(assignments));
+                        if ((link != null) && Tolerance.IsGreater(link.EndCost, 0) && ( link.Weight > 0 ))
                         {
                             ConstraintRule rule = new ConstraintRule();
-                            rule.SetFirstDay(v);
-                            rule.SetLastDay(v);
-                            rule.SetWeight(j.Weight);
-                            rule.SetWeightFunction(Schedule.GetCostKindName(j.Kind));
-                            rule.SetLabel(j.Label ?? "");
+                            rule.SetFirstDay(day);
+                            rule.SetLastDay(day);
+                            rule.SetWeight(link.Weight);
+                            rule.SetWeightFunction(Schedule.GetCostKindName(link.Kind));
+                            rule.SetLabel(link.Label ?? "");
                             rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetTargetValue(Schedule.FormatNumber(0d));
-                            rule.SetSolutionValue(Schedule.FormatNumber(j.EndCost));
-                            rule.SetTargetUnit(j.Task.Name);
-                            rule.SetPenalty(j.Weight);
-                            hs.Add(rule);
+                            rule.SetSolutionValue(Schedule.FormatNumber(link.EndCost));
+                            rule.SetTargetUnit(link.Task.Name);
+                            rule.SetPenalty(link.Weight);
+                            list.Add(rule);
                         }
                     }
                 }
             }
 
-            if (hs.Count != 0)
+            if (list.Count != 0)
             {
-                return new ConstraintSummary(this.Name, d, hs.ToArray());
+                return new ConstraintSummary(this.Name, cost, list.ToArray());
             }
             return null;
         }
@@ -159,78 +159,78 @@ namespace Constraints
         /// <summary>
         /// Returns null for a task without a link.
         /// </summary>
-        internal TaskLink FindTask(int x)
+        internal TaskLink FindTask(int taskIndex)
         {
-            TaskLink j;
-            this.TasksById.TryGetValue(x, out j);
-            return j;
+            TaskLink link;
+            this.TasksById.TryGetValue(taskIndex, out link);
+            return link;
         }
 
-        internal override double ComputeCost(EvaluationContext r)
+        internal override double ComputeCost(EvaluationContext context)
         {
             // Covers every day and writes the per-day results into the cache.
-            return this.ComputeCostRange(r, 0, r.GetSolution().GetProblem().DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
-        internal override double ComputeCostRange(EvaluationContext r, int tb, int tf, bool tn)
+        internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
         {
-            return this.ComputeCostRangeLimited(r, tb, tf, tn, false, 0);
+            return this.ComputeCostRangeLimited(context, firstDay, lastDay, update, false, 0);
         }
 
         /// <summary>
-        /// Returns the cost of the days from tb to tf.
+        /// Returns the cost of the days from firstDay to lastDay.
         /// </summary>
-        /// <param name="r">the evaluation context</param>
-        /// <param name="tb">first day</param>
-        /// <param name="tf">last day</param>
-        /// <param name="tn">true if the cost should be cached</param>
-        internal override double ComputeCostRangeLimited(EvaluationContext r, int tb, int tf, bool tn, bool tm, double tx)
+        /// <param name="context">the evaluation context</param>
+        /// <param name="firstDay">first day</param>
+        /// <param name="lastDay">last day</param>
+        /// <param name="update">true if the cost should be cached</param>
+        internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
         {
-            ConstraintModel.CostState m = r.DependentTaskCosts;
+            ConstraintModel.CostState costs = context.DependentTaskCosts;
             // Starts from the cached total and replaces each day's cached cost in the range, so
             // days outside the range keep their cached values. Example: a total of 30 with day 2
             // cached at 10 and now 0 gives 20.
-            double d = m.TotalCost;
+            double total = costs.TotalCost;
 
-            for (int i = tb, j = tf; i <= j; i++)
+            for (int day = firstDay; day <= lastDay; day++)
             {
-                double h = 0;
-                Sequence k = r.Shifts[i];
-                if (k != null && k.Mode == CoverMode.Normal)
+                double dayCost = 0;
+                Sequence sequence = context.Shifts[day];
+                if (sequence != null && sequence.Mode == CoverMode.Normal)
                 {
-                    for (int ds = 0; ds < k.Segments.Count; ds++)
+                    for (int blockIndex = 0; blockIndex < sequence.Segments.Count; blockIndex++)
                     {
-                        List<Assignment> ts = k.Segments[ds].Assignments;
-                        if (ts.Count > 0)
+                        List<Assignment> assignments = sequence.Segments[blockIndex].Assignments;
+                        if (assignments.Count > 0)
                         {
-                            TaskLink s;
-                            s = this.FindTask(Block.FirstTask(ts));
-                            if ((s != null) && Tolerance.IsGreater(s.StartCost, 0))
+                            TaskLink link;
+                            link = this.FindTask(Block.FirstTask(assignments));
+                            if ((link != null) && Tolerance.IsGreater(link.StartCost, 0))
                             {
-                                h += s.Weight;
+                                dayCost += link.Weight;
                             }
-                            s = this.FindTask(Block.LastTask(ts));
-                            if ((s != null) && Tolerance.IsGreater(s.EndCost, 0))
+                            link = this.FindTask(Block.LastTask(assignments));
+                            if ((link != null) && Tolerance.IsGreater(link.EndCost, 0))
                             {
-                                h += s.Weight;
+                                dayCost += link.Weight;
                             }
                         }
                     }
                 }
-                d = d - m.DayCosts[i] + h;
-                // With tn false the cache is left unchanged and the result is only a trial value.
-                if (tn)
+                total = total - costs.DayCosts[day] + dayCost;
+                // With update false the cache is left unchanged and the result is only a trial value.
+                if (update)
                 {
-                    m.DayCosts[i] = h;
+                    costs.DayCosts[day] = dayCost;
                 }
             }
 
-            if (tn)
+            if (update)
             {
-                m.TotalCost = d;
+                costs.TotalCost = total;
             }
 
-            return d;
+            return total;
         }
     }
 }

@@ -26,32 +26,32 @@ namespace Constraints
             get { return "MinRestInPeriod"; }
         }
 
-        internal MinRestInPeriodConstraint(Schedule x)
+        internal MinRestInPeriodConstraint(Schedule schedule)
         {
-            this.schedule = x;
+            this.schedule = schedule;
 
-            x.CacheSlotTimes();
+            schedule.CacheSlotTimes();
         }
 
         internal void Reset()
         {
         }
 
-        internal void AddConstraint(MinRestConstraint x)
+        internal void AddConstraint(MinRestConstraint constraint)
         {
             // Only rules with a cost-bearing Kind update the schedule's min/max.
-            if ((x.Kind == PenaltyFunction.Linear) || (x.Kind == PenaltyFunction.Quadratic) || (x.Kind == PenaltyFunction.Constant))
+            if ((constraint.Kind == PenaltyFunction.Linear) || (constraint.Kind == PenaltyFunction.Quadratic) || (constraint.Kind == PenaltyFunction.Constant))
             {
-                this.schedule.UpdateMinMaxHours(x.Weight);
+                this.schedule.UpdateMinMaxHours(constraint.Weight);
             }
 
             // The array grows by one on each add. EvaluationState arrays must be sized from the
             // final array.
             Array.Resize<MinRestConstraint>(ref this.constraints, this.constraints.Length + 1);
-            this.constraints[this.constraints.Length - 1] = x;
+            this.constraints[this.constraints.Length - 1] = constraint;
         }
 
-        internal override string RenderHtml(EvaluationContext r)
+        internal override string RenderHtml(EvaluationContext context)
         {
             if (this.constraints.Length == 0)
             {
@@ -68,17 +68,17 @@ namespace Constraints
                         "</tr>");
 
             // Relies on penalties having the same length as constraints.
-            for (int i = 0; i < r.MinRestState.penalties.Length; i++)
+            for (int i = 0; i < context.MinRestState.penalties.Length; i++)
             {
-                MinRestConstraint m = this.constraints[i];
+                MinRestConstraint rule = this.constraints[i];
 
                 sb.Append("<tr>");
 
                 // restTicks holds MinRest itself when the rule was met, so the comparison splits
                 // met rules from violated ones.
-                Int64 l = r.MinRestState.restTicks[i];
+                Int64 restTicks = context.MinRestState.restTicks[i];
 
-                if (l < m.MinRest.Ticks)
+                if (restTicks < rule.MinRest.Ticks)
                 {
                     sb.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
                 }
@@ -88,21 +88,21 @@ namespace Constraints
                 }
 
                 sb.Append("<td class=\"ptrnTblCell\">");
-                sb.Append(System.Net.WebUtility.HtmlEncode(m.Describe()));
-                if (!string.IsNullOrEmpty(m.Label))
+                sb.Append(System.Net.WebUtility.HtmlEncode(rule.Describe()));
+                if (!string.IsNullOrEmpty(rule.Label))
                 {
-                    sb.Append("<br/><i>" + System.Net.WebUtility.HtmlEncode(m.Label) + "</i>");
+                    sb.Append("<br/><i>" + System.Net.WebUtility.HtmlEncode(rule.Label) + "</i>");
                 }
                 sb.Append("</td>");
 
                 sb.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">");
-                if (l < m.MinRest.Ticks)
+                if (restTicks < rule.MinRest.Ticks)
                 {
-                    sb.Append(Schedule.FormatNumber(l / (Double)TimeSpan.TicksPerMinute) + "</td>");
+                    sb.Append(Schedule.FormatNumber(restTicks / (Double)TimeSpan.TicksPerMinute) + "</td>");
                 }
                 else
                 {
-                    sb.Append("&gt;= " + Schedule.FormatNumber(m.MinRest.Ticks / (Double)TimeSpan.TicksPerMinute) + "</td>");
+                    sb.Append("&gt;= " + Schedule.FormatNumber(rule.MinRest.Ticks / (Double)TimeSpan.TicksPerMinute) + "</td>");
                 }
 
                 sb.Append("</tr>");
@@ -114,26 +114,26 @@ namespace Constraints
             return sb.ToString();
         }
 
-        internal override ConstraintSummary GetResult(EvaluationContext x, bool bc)
+        internal override ConstraintSummary GetResult(EvaluationContext context, bool includeAll)
         {
-            double cost = this.ComputeCost(x);
-            if (!bc && Tolerance.AreEqual(cost, 0))
+            double cost = this.ComputeCost(context);
+            if (!includeAll && Tolerance.AreEqual(cost, 0))
             {
                 return null;
             }
 
-            List<ConstraintRule> hs = new List<ConstraintRule>();
+            List<ConstraintRule> list = new List<ConstraintRule>();
 
-            MinRestConstraint[] ws = this.constraints;
-            ConstraintModel.EvaluationState r = x.MinRestState;
+            MinRestConstraint[] rules = this.constraints;
+            ConstraintModel.EvaluationState state = context.MinRestState;
 
-            for (int i = 0; i < ws.Length; i++)
+            for (int i = 0; i < rules.Length; i++)
             {
-                MinRestConstraint p = ws[i];
+                MinRestConstraint p = rules[i];
 
-                Int64 tc = r.restTicks[i];
+                Int64 restTicks = state.restTicks[i];
 
-                if (tc < p.MinRest.Ticks) // violation.
+                if (restTicks < p.MinRest.Ticks) // violation.
                 {
                     ConstraintRule rule = new ConstraintRule();
                     rule.SetFirstDay(p.StartShift);
@@ -143,221 +143,221 @@ namespace Constraints
                     rule.SetLabel(p.Label ?? "");
                     rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Min));
                     rule.SetTargetValue(Schedule.FormatNumber(p.MinRest.TotalMinutes));
-                    rule.SetSolutionValue(Schedule.FormatNumber(tc / (Double)TimeSpan.TicksPerMinute));
+                    rule.SetSolutionValue(Schedule.FormatNumber(restTicks / (Double)TimeSpan.TicksPerMinute));
                     rule.SetTargetUnit("");
-                    rule.SetPenalty(r.penalties[i]);
+                    rule.SetPenalty(state.penalties[i]);
                     rule.SetId(this.Name);
-                    hs.Add(rule);
+                    list.Add(rule);
                 }
             }
 
-            if (hs.Count != 0)
+            if (list.Count != 0)
             {
-                return new ConstraintSummary(this.Name, cost, hs.ToArray());
+                return new ConstraintSummary(this.Name, cost, list.ToArray());
             }
             return null;
         }
 
-        internal override double ComputeCost(EvaluationContext td)
+        internal override double ComputeCost(EvaluationContext context)
         {
-            return this.ComputeCostRange(td, 0, td.GetSolution().GetProblem().DayCount - 1, true);
+            return this.ComputeCostRange(context, 0, context.GetSolution().GetProblem().DayCount - 1, true);
         }
 
-        internal override double ComputeCostRange(EvaluationContext r, int tb, int tf, bool tn)
+        internal override double ComputeCostRange(EvaluationContext context, int firstDay, int lastDay, bool update)
         {
-            return this.ComputeCostRangeLimited(r, tb, tf, tn, false, 0);
+            return this.ComputeCostRangeLimited(context, firstDay, lastDay, update, false, 0);
         }
 
         /// <summary>
         /// Each rule's cost is the weighted shortfall of its longest rest, in minutes. Rules ending
-        /// before tb reuse their stored penalty; tm and tx stop the loop early once the total
-        /// reaches tx.
+        /// before firstDay reuse their stored penalty; limited and limit stop the loop early once the
+        /// total reaches limit.
         /// </summary>
-        internal override double ComputeCostRangeLimited(EvaluationContext r, int tb, int tf, bool tn, bool tm, double tx)
+        internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit)
         {
-            MinRestConstraint[] cc = this.constraints;
-            ConstraintModel.EvaluationState d = r.MinRestState;
+            MinRestConstraint[] rules = this.constraints;
+            ConstraintModel.EvaluationState state = context.MinRestState;
 
-            double w = 0;
+            double total = 0;
 
-            for (int i = 0; i < cc.Length; i++)
+            for (int i = 0; i < rules.Length; i++)
             {
-                MinRestConstraint k = cc[i];
+                MinRestConstraint rule = rules[i];
 
-                bool b = k.PerTask;
+                bool perTask = rule.PerTask;
 
-                if (tb <= k.EndShift)
+                if (firstDay <= rule.EndShift)
                 {
-                    Int64 j = 0;
-                    bool l = false;
-                    double y = 0;
+                    Int64 longestRest = 0;
+                    bool restFound = false;
+                    double penalty = 0;
 
                     // The rest is measured from the later of the period start and the time given
-                    // by r.LastWorkEndTicks for the start shift.
-                    Int64 tc = k.PeriodStart.Ticks;
+                    // by context.LastWorkEndTicks for the start shift.
+                    Int64 restStart = rule.PeriodStart.Ticks;
 
-                    Int64 ti = r.LastWorkEndTicks(k.StartShift);
-                    if (ti > tc)
+                    Int64 lastWorkEnd = context.LastWorkEndTicks(rule.StartShift);
+                    if (lastWorkEnd > restStart)
                     {
-                        tc = ti;
+                        restStart = lastWorkEnd;
                     }
 
                     // A negative start shift is clamped to day 0.
-                    int ts = (k.StartShift >= 0) ? k.StartShift : 0;
-                    int th = 0;
-                    Int64 u = 0;
+                    int startDay = (rule.StartShift >= 0) ? rule.StartShift : 0;
+                    int endDay = 0;
+                    Int64 finalGap = 0;
 
                     // Loop day-by-day through the constraint window; if a rest
                     // period reaches the limit the constraint is satisfied.
-                    th = (k.EndShift < this.schedule.DayCount) ? k.EndShift : this.schedule.DayCount;
-                    for (int y0 = ts; y0 < th; y0++)
+                    endDay = (rule.EndShift < this.schedule.DayCount) ? rule.EndShift : this.schedule.DayCount;
+                    for (int day = startDay; day < endDay; day++)
                     {
-                        Sequence ag = r.Shifts[y0];
+                        Sequence sequence = context.Shifts[day];
 
-                        if (ag == null)
+                        if (sequence == null)
                         {
                             continue;
                         }
 
                         // Without PerTask a whole day counts as work; with it, only the gaps
                         // between segments can count as rest.
-                        if (!b)
+                        if (!perTask)
                         {
-                            Int64 ah = r.Employee.StartTicks(ag) - tc;
+                            Int64 gap = context.Employee.StartTicks(sequence) - restStart;
 
-                            if (ah >= k.MinRest.Ticks)
+                            if (gap >= rule.MinRest.Ticks)
                             {
-                                l = true;
+                                restFound = true;
                                 break;
                             }
 
-                            if (ah > j)
+                            if (gap > longestRest)
                             {
-                                j = ah;
+                                longestRest = gap;
                             }
-                            tc = r.Employee.EndTicks(ag);
+                            restStart = context.Employee.EndTicks(sequence);
                             continue;
                         }
 
-                        bool ai = (ag.Mode != CoverMode.Normal);
-                        for (int y1 = 0; y1 < ag.Segments.Count; y1++)
+                        bool exact = (sequence.Mode != CoverMode.Normal);
+                        for (int blockIndex = 0; blockIndex < sequence.Segments.Count; blockIndex++)
                         {
-                            Int64 ah = r.Employee.StartTicks(ag.Segments[y1], ai) - tc;
+                            Int64 gap = context.Employee.StartTicks(sequence.Segments[blockIndex], exact) - restStart;
 
-                            if (ah >= k.MinRest.Ticks)
+                            if (gap >= rule.MinRest.Ticks)
                             {
-                                l = true;
+                                restFound = true;
                                 break;
                             }
 
-                            if (ah > j)
+                            if (gap > longestRest)
                             {
-                                j = ah;
+                                longestRest = gap;
                             }
-                            tc = r.Employee.EndTicks(ag.Segments[y1], ai);
+                            restStart = context.Employee.EndTicks(sequence.Segments[blockIndex], exact);
                         }
 
-                        if (l)
+                        if (restFound)
                         {
                             break;
                         }
                     }
 
                     // take care of the last shift
-                    if (!l && (k.EndShift < this.schedule.DayCount) && r.Shifts[k.EndShift] != null)
+                    if (!restFound && (rule.EndShift < this.schedule.DayCount) && context.Shifts[rule.EndShift] != null)
                     {
-                        Sequence ag = r.Shifts[k.EndShift];
-                        if (!b)
+                        Sequence sequence = context.Shifts[rule.EndShift];
+                        if (!perTask)
                         {
-                            Int64 ah = r.Employee.StartTicks(ag);
-                            if (ah < k.PeriodEnd.Ticks)
+                            Int64 startTicks = context.Employee.StartTicks(sequence);
+                            if (startTicks < rule.PeriodEnd.Ticks)
                             {
-                                u = ah - tc;
-                                if (u >= k.MinRest.Ticks)
+                                finalGap = startTicks - restStart;
+                                if (finalGap >= rule.MinRest.Ticks)
                                 {
-                                    l = true;
+                                    restFound = true;
                                 }
                                 else
                                 {
-                                    if (u > j)
+                                    if (finalGap > longestRest)
                                     {
-                                        j = u;
+                                        longestRest = finalGap;
                                     }
-                                    tc = r.Employee.EndTicks(ag);
+                                    restStart = context.Employee.EndTicks(sequence);
                                 }
                             }
                         }
                         else
                         {
-                            bool ai = (ag.Mode != CoverMode.Normal);
-                            for (int y1 = 0; y1 < ag.Segments.Count; y1++)
+                            bool exact = (sequence.Mode != CoverMode.Normal);
+                            for (int blockIndex = 0; blockIndex < sequence.Segments.Count; blockIndex++)
                             {
-                                Int64 ah = r.Employee.StartTicks(ag.Segments[y1], ai);
-                                if (ah >= k.PeriodEnd.Ticks)
+                                Int64 startTicks = context.Employee.StartTicks(sequence.Segments[blockIndex], exact);
+                                if (startTicks >= rule.PeriodEnd.Ticks)
                                 {
                                     break;
                                 }
 
-                                u = ah - tc;
+                                finalGap = startTicks - restStart;
 
-                                if (u >= k.MinRest.Ticks)
+                                if (finalGap >= rule.MinRest.Ticks)
                                 {
-                                    l = true;
+                                    restFound = true;
                                     break;
                                 }
 
-                                if (u > j)
+                                if (finalGap > longestRest)
                                 {
-                                    j = u;
+                                    longestRest = finalGap;
                                 }
-                                tc = r.Employee.EndTicks(ag.Segments[y1], ai);
+                                restStart = context.Employee.EndTicks(sequence.Segments[blockIndex], exact);
                             }
                         }
                     }
 
                     // The gap from the last work to the period end is checked last. Example: a
                     // 660-minute minimum with a 600-minute longest rest gives ApplyWeight(60).
-                    if (!l)
+                    if (!restFound)
                     {
-                        u = k.PeriodEnd.Ticks - tc;
+                        finalGap = rule.PeriodEnd.Ticks - restStart;
 
-                        if (u >= k.MinRest.Ticks)
+                        if (finalGap >= rule.MinRest.Ticks)
                         {
-                            l = true;
+                            restFound = true;
                         }
                         else
                         {
-                            if (u > j)
+                            if (finalGap > longestRest)
                             {
-                                j = u;
+                                longestRest = finalGap;
                             }
 
-                            y = k.ApplyWeight((k.MinRest.Ticks - j) / (Double)TimeSpan.TicksPerMinute);
-                            w = w + y;
+                            penalty = rule.ApplyWeight((rule.MinRest.Ticks - longestRest) / (Double)TimeSpan.TicksPerMinute);
+                            total = total + penalty;
                         }
                     }
 
                     // store the violation and the longest rest
-                    if (tn)
+                    if (update)
                     {
-                        d.penalties[i] = y; // violation value
-                        // A satisfied rule stores MinRest, so a later check of l < MinRest shows
+                        state.penalties[i] = penalty; // violation value
+                        // A satisfied rule stores MinRest, so a later check of restTicks < MinRest shows
                         // no violation.
-                        d.restTicks[i] = ( l ) ? k.MinRest.Ticks : j;
+                        state.restTicks[i] = ( restFound ) ? rule.MinRest.Ticks : longestRest;
                     }
                 }
                 else
                 {
-                    w += d.penalties[i];
+                    total += state.penalties[i];
                 }
 
-                if (tm && (w >= tx))
+                if (limited && (total >= limit))
                 {
-                    return w;
+                    return total;
                 }
             }
 
-            return w;
+            return total;
         }
     }
 }
