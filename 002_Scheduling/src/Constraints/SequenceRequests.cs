@@ -14,7 +14,7 @@ namespace Constraints
             /// Match counters kept inline when there are at most 256 sequence constraints. Because
             /// the buffer sits inside a struct, assigning the struct copies all counts.
             /// </summary>
-            internal fixed int Storage[256];
+            internal fixed int Storage[SequenceLayer.DenseThreshold];
 
             internal int this[int index]
             {
@@ -396,8 +396,7 @@ namespace Constraints
                                 {
                                     ref CountTable counts = ref current.SparseCounts;
                                     int index = indices[m];
-                                    int value = counts[index] + 1;
-                                    counts[index] = value;
+                                    counts[index] = counts[index] + 1;
                                 }
                             }
                             else
@@ -502,22 +501,22 @@ namespace Constraints
             for (int k = 0; k < SequenceCount; k++)
             {
                 SequenceConstraint constraint = sequences[k];
-                int count = constraint.Patterns.Count;
+                int patternCount = constraint.Patterns.Count;
                 int matches = last.GetCount(k);
                 bool violated = constraint.IsViolated(matches);
-                string str = " rowspan=\"" + count.ToString() + "\" ";
+                string rowSpan = " rowspan=\"" + patternCount.ToString() + "\" ";
                 stringBuilder.Append("<tr>");
                 // The default LimitKind is treated as a maximum, matching IsViolated.
-                string str2 = (constraint.Direction == default(LimitKind)) ? "Max" : "Min";
-                StringBuilder stringBuilder2 = new StringBuilder("");
+                string limitName = (constraint.Direction == default(LimitKind)) ? "Max" : "Min";
+                StringBuilder constraintText = new StringBuilder("");
                 if (constraint.Description != null && constraint.Description != "")
                 {
-                    stringBuilder2.Append("<i>" + constraint.Description + "</i><br/>");
+                    constraintText.Append("<i>" + constraint.Description + "</i><br/>");
                 }
-                stringBuilder2.Append(str2 + " <span>" + constraint.Limit.ToString() + "</span> between days <span>");
-                stringBuilder2.Append(constraint.WindowStart.ToString() + "</span>-<span>" + constraint.WindowEnd.ToString() + "</span> <br/>");
-                stringBuilder2.Append("Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", func.=" + Schedule.GetCostKindName(constraint.CostFunction));
-                stringBuilder.Append("<td style=\"text-align:center;\" class=\"ptrnTblCell\" " + str + ">");
+                constraintText.Append(limitName + " <span>" + constraint.Limit.ToString() + "</span> between days <span>");
+                constraintText.Append(constraint.WindowStart.ToString() + "</span>-<span>" + constraint.WindowEnd.ToString() + "</span> <br/>");
+                constraintText.Append("Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", func.=" + Schedule.GetCostKindName(constraint.CostFunction));
+                stringBuilder.Append("<td style=\"text-align:center;\" class=\"ptrnTblCell\" " + rowSpan + ">");
                 if (violated)
                 {
                     stringBuilder.Append("<span class=\"cnstCross\"></span>");
@@ -526,10 +525,9 @@ namespace Constraints
                 {
                     stringBuilder.Append("<span class=\"cnstTick\"></span>");
                 }
-                stringBuilder.Append("</td><td class=\"ptrnTblCell\" " + str + ">" + stringBuilder2.ToString() + "</td>");
+                stringBuilder.Append("</td><td class=\"ptrnTblCell\" " + rowSpan + ">" + constraintText.ToString() + "</td>");
                 stringBuilder.Append(constraint.Patterns[0].ToHtmlRow(maxLength));
-                string value = matches.ToString();
-                stringBuilder.Append("<td style=\"text-align:center;\" class=\"ptrnTblCell\" " + str + ">" + value + "</td>");
+                stringBuilder.Append("<td style=\"text-align:center;\" class=\"ptrnTblCell\" " + rowSpan + ">" + matches.ToString() + "</td>");
                 stringBuilder.Append("</tr>");
                 for (int m = 1; m < constraint.Patterns.Count; m++)
                 {

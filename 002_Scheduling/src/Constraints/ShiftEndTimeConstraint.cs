@@ -127,7 +127,7 @@ namespace Constraints {
                             ConstraintEvaluation evaluation = Evaluate(sequence, rule, context);
                             if (evaluation.Satisfied) {
                                 ConstraintRule constraintRule = new ConstraintRule();
-                                // The day index is stored as both priority and max count.
+                                // The day index is stored as both first and last day.
                                 constraintRule.SetFirstDay(i);
                                 constraintRule.SetLastDay(i);
                                 constraintRule.SetWeight(rule.Weight);
@@ -201,21 +201,21 @@ namespace Constraints {
             bool violated = false;
             double penalty = 0;
             double minutes = 0;
-            // Tick-based end times are used only when vo is set and the sequence mode is Normal.
-            // Otherwise the slot indices are used.
+            // Tick-based end times are used only when the employee's DependentTasks is set and the
+            // sequence mode is Normal. Otherwise the slot indices are used.
             if (context.Employee.DependentTasks != null && sequence.Mode == CoverMode.Normal) {
                 long endTicks = context.Employee.EndTicks(sequence);
                 if (rule.Limit == LimitKind.Max) {
                     if (endTicks > rule.StartTime.Ticks) {
                         // 600,000,000 ticks make one minute, and integer division drops partial
                         // minutes. 90 seconds late counts as 1 minute.
-                        minutes = (double)((endTicks - rule.StartTime.Ticks) / 600000000L);
+                        minutes = (endTicks - rule.StartTime.Ticks) / TimeSpan.TicksPerMinute;
                         penalty = rule.ApplyWeight(minutes);
                         violated = true;
                     }
                 }
                 else if (endTicks < rule.StartTime.Ticks) {
-                    minutes = (double)((rule.StartTime.Ticks - endTicks) / 600000000L);
+                    minutes = (rule.StartTime.Ticks - endTicks) / TimeSpan.TicksPerMinute;
                     penalty = rule.ApplyWeight(minutes);
                     violated = true;
                 }
@@ -226,13 +226,13 @@ namespace Constraints {
                     // An exclusive end index above the bound means the shift ended late. Ending at
                     // 12 against a bound of 10 is 2 slots times SlotMinutes.
                     if (endIndex > rule.StartIndex) {
-                        minutes = (double)((endIndex - rule.StartIndex) * (long)context.Employee.Schedule.SlotMinutes);
+                        minutes = (endIndex - rule.StartIndex) * (long)context.Employee.Schedule.SlotMinutes;
                         penalty = rule.ApplyWeight(minutes);
                         violated = true;
                     }
                 }
                 else if (endIndex <= rule.StartIndex) {
-                    minutes = (double)((rule.StartIndex - endIndex + 1) * (long)context.Employee.Schedule.SlotMinutes);
+                    minutes = (rule.StartIndex - endIndex + 1) * (long)context.Employee.Schedule.SlotMinutes;
                     penalty = rule.ApplyWeight(minutes);
                     violated = true;
                 }

@@ -46,7 +46,7 @@ namespace Constraints {
                         if (sequence != null) {
                             // Without a shift the length is 0. Such a day still shows a row,
                             // marked with a tick and a length of 0.
-                            shiftLength = (double)(sequence.Length() * slotMinutes);
+                            shiftLength = sequence.Length() * slotMinutes;
                         }
                         stringBuilder.Append("<tr>");
                         bool violated = false;
@@ -102,7 +102,7 @@ namespace Constraints {
                     Sequence sequence = context.Shifts[i];
                     if (sequence != null) {
                         // 8 slots of 30 minutes gives a length of 240.
-                        double shiftLength = (double)(sequence.Length() * slotMinutes);
+                        double shiftLength = sequence.Length() * slotMinutes;
                         for (int j = 0; j < rules.Length; j++) {
                             ShiftLengthRule rule = rules[j];
                             bool violated = false;
@@ -124,8 +124,8 @@ namespace Constraints {
                                 constraintRule.SetFirstDay(i);
                                 constraintRule.SetLastDay(i);
                                 // The fields filled here match the ones filled by
-                                // ShiftEndTimeConstraint, with the limit length as scope and the
-                                // actual length as target.
+                                // ShiftEndTimeConstraint, with the limit length as target value and
+                                // the actual length as solution value.
                                 constraintRule.SetWeight(rule.Weight);
                                 constraintRule.SetWeightFunction(Schedule.GetCostKindName(rule.Kind));
                                 constraintRule.SetLabel(rule.Label == null ? "" : rule.Label);
@@ -155,8 +155,8 @@ namespace Constraints {
         }
 
         /// <summary>
-        /// Same cached swap as the end-time rule, but on the vC table. A day with no shift
-        /// recomputes to 0 and replaces its cached cost.
+        /// Same cached swap as the end-time rule, but on the ShiftLengthCosts table. A day with no
+        /// shift recomputes to 0 and replaces its cached cost.
         /// </summary>
         internal override double ComputeCostRangeLimited(EvaluationContext context, int firstDay, int lastDay, bool commit, bool limited, double limit) {
             CostState costs = context.ShiftLengthCosts;
@@ -172,7 +172,7 @@ namespace Constraints {
                     }
                     // This must match the length computed in GetResult and RenderHtml, so that the
                     // reported penalties agree with the cost.
-                    double shiftLength = (double)(sequence.Length() * slotMinutes);
+                    double shiftLength = sequence.Length() * slotMinutes;
                     for (int j = 0; j < rules.Length; j++) {
                         ShiftLengthRule rule = rules[j];
                         if (rule.kind == LimitKind.Max) {

@@ -96,11 +96,11 @@ namespace Constraints {
             bool[] dayHasBounds = new bool[schedule.DayCount];
             foreach (ShiftStartEndTimesSpec spec in specs) {
                 if (spec.firstDay >= 0 || spec.lastDay >= 0) {
-                    int i = (spec.firstDay >= 0)?spec.firstDay:0;
+                    int firstDay = (spec.firstDay >= 0)?spec.firstDay:0;
                     int lastDay = (spec.lastDay >= 0 && spec.lastDay < schedule.DayCount) ? spec.lastDay : schedule.DayCount - 1;
-                    for (int j = i; j <= lastDay; j++) {
-                        if (AddBounds(schedule, j, spec, boundsByDay)) {
-                            dayHasBounds[j] = true;
+                    for (int day = firstDay; day <= lastDay; day++) {
+                        if (AddBounds(schedule, day, spec, boundsByDay)) {
+                            dayHasBounds[day] = true;
                         }
                     }
                 }

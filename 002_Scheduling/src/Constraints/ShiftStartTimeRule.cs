@@ -159,7 +159,6 @@ namespace Constraints
                 return null;
             }
             List<ConstraintRule> list = new List<ConstraintRule>();
-            context.GetSolution().GetProblem();
             int dayCount = context.Employee.Schedule.DayCount;
             for (int day = 0; day < dayCount; day++)
             {
@@ -176,8 +175,8 @@ namespace Constraints
                             if (evaluation.Satisfied)
                             {
                                 ConstraintRule rule = new ConstraintRule();
-                                // The day index is stored through both SetPriority and
-                                // SetMaxCount.
+                                // The day index is stored through both SetFirstDay and
+                                // SetLastDay.
                                 rule.SetFirstDay(day);
                                 rule.SetLastDay(day);
                                 rule.SetWeight(constraint.Weight);
@@ -186,7 +185,7 @@ namespace Constraints
                                 rule.SetMinMax(Schedule.GetObjectiveName(constraint.Limit));
                                 rule.SetTargetValue(constraint.StartTime.ToString("HH:mm:ss"));
                                 // The actual start is turned from ticks into a time of day so it
-                                // can be compared with the requested StartTime in Scope.
+                                // can be compared with the requested StartTime in TargetValue.
                                 rule.SetSolutionValue(new DateTime(context.Employee.StartTicks(sequence)).ToString("HH:mm:ss"));
                                 rule.SetTargetUnit("");
                                 rule.SetPenalty(evaluation.Penalty);
@@ -285,14 +284,14 @@ namespace Constraints
                     {
                         // There are 600,000,000 ticks per minute, and the long division truncates.
                         // For example, a start 30.5 minutes late gives an offset of 30.
-                        offset = (double)((startTicks - constraint.StartTime.Ticks) / 600000000L);
+                        offset = (startTicks - constraint.StartTime.Ticks) / TimeSpan.TicksPerMinute;
                         penalty = constraint.ApplyWeight(offset);
                         violated = true;
                     }
                 }
                 else if (constraint.StartTime.Ticks > startTicks)
                 {
-                    offset = (double)((constraint.StartTime.Ticks - startTicks) / 600000000L);
+                    offset = (constraint.StartTime.Ticks - startTicks) / TimeSpan.TicksPerMinute;
                     penalty = constraint.ApplyWeight(offset);
                     violated = true;
                 }
@@ -303,14 +302,14 @@ namespace Constraints
                 {
                     // A slot distance converts to minutes. For example, 3 slots at 15 minutes each
                     // gives 45.
-                    offset = (double)((sequence.Start() - constraint.StartIndex) * context.Employee.Schedule.SlotMinutes);
+                    offset = (sequence.Start() - constraint.StartIndex) * context.Employee.Schedule.SlotMinutes;
                     penalty = constraint.ApplyWeight(offset);
                     violated = true;
                 }
             }
             else if (constraint.StartIndex > sequence.Start())
             {
-                offset = (double)((constraint.StartIndex - sequence.Start()) * context.Employee.Schedule.SlotMinutes);
+                offset = (constraint.StartIndex - sequence.Start()) * context.Employee.Schedule.SlotMinutes;
                 penalty = constraint.ApplyWeight(offset);
                 violated = true;
             }

@@ -54,18 +54,18 @@ namespace Constraints
                 WorkTimeConstraint generalConstraint = constraints[i];
                 if (generalConstraint.Day < 0)
                 {
-                    bool flag = false;
+                    bool added = false;
                     for (int day = 0; day < schedule.DayCount; day++)
                     {
                         if (!hasDayConstraint[day])
                         {
-                            flag = true;
+                            added = true;
                             ArrayHelper.Add(WorkTimeConstraints, day, generalConstraint);
                         }
                     }
                     // A general constraint updates the min/max only once, and only when it was
                     // placed on at least one day.
-                    if (flag)
+                    if (added)
                     {
                         schedule.UpdateMinMaxHours(generalConstraint.Weight);
                     }
@@ -95,30 +95,30 @@ namespace Constraints
                     {
                         WorkTimeConstraint constraint = constraints[index];
                         // Work time is 0 when the day has no sequence.
-                        double num = 0.0;
+                        double workTime = 0.0;
                         if (sequence != null)
                         {
-                            num = sequence.ComputeValue(slotMinutes, context.Employee);
+                            workTime = sequence.ComputeValue(slotMinutes, context.Employee);
                         }
                         stringBuilder.Append("<tr>");
-                        bool flag = false;
+                        bool violated = false;
                         if (sequence != null)
                         {
                             // Only Max and Min are checked here. Any other limit never marks the
                             // row.
                             if (constraint.Limit == LimitKind.Max)
                             {
-                                if (Tolerance.IsGreater(num, constraint.Length))
+                                if (Tolerance.IsGreater(workTime, constraint.Length))
                                 {
-                                    flag = true;
+                                    violated = true;
                                 }
                             }
-                            else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(num, constraint.Length))
+                            else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(workTime, constraint.Length))
                             {
-                                flag = true;
+                                violated = true;
                             }
                         }
-                        if (flag)
+                        if (violated)
                         {
                             stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
                         }
@@ -143,7 +143,7 @@ namespace Constraints
                         stringBuilder.Append("<br/>[Soft constraint, weight=" + Schedule.FormatNumber(constraint.Weight) + ", function=" + Schedule.GetCostKindName(constraint.Kind) + "].");
                         stringBuilder.Append("</td>");
                         // Shows the work time both as a number and as a formatted duration.
-                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(num) + " [" + DurationFormatter.Format(num) + "]</td>");
+                        stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Schedule.FormatNumber(workTime) + " [" + DurationFormatter.Format(workTime) + "]</td>");
                         stringBuilder.Append("</tr>");
                     }
                 }
@@ -180,7 +180,7 @@ namespace Constraints
                         for (int index = 0; index < constraints.Length; index++)
                         {
                             WorkTimeConstraint constraint = constraints[index];
-                            bool flag = false;
+                            bool violated = false;
                             double penalty = 0.0;
                             if (constraint.Limit == LimitKind.Max)
                             {
@@ -189,15 +189,15 @@ namespace Constraints
                                     // The penalty is weighted from the excess. For example, 540
                                     // worked against a maximum of 480 weights 60.
                                     penalty = constraint.ApplyWeight(workTime - constraint.Length);
-                                    flag = true;
+                                    violated = true;
                                 }
                             }
                             else if (Tolerance.IsLess(workTime, constraint.Length))
                             {
                                 penalty = constraint.ApplyWeight(constraint.Length - workTime);
-                                flag = true;
+                                violated = true;
                             }
-                            if (flag)
+                            if (violated)
                             {
                                 ConstraintRule rule = new ConstraintRule();
                                 rule.SetFirstDay(day);

@@ -55,8 +55,8 @@ namespace Constraints
             MaxSplitSlots = (int)(maxSplitLength / slotMinutes);
             // The gap limits are also kept in ticks, at 600,000,000 per minute, for the tick-based
             // check.
-            minSplitTicks = (long)(minSplit * 600000000.0);
-            maxSplitTicks = (long)(maxSplit * 600000000.0);
+            minSplitTicks = (long)(minSplit * TimeSpan.TicksPerMinute);
+            maxSplitTicks = (long)(maxSplit * TimeSpan.TicksPerMinute);
         }
 
         /// <summary>
@@ -86,12 +86,12 @@ namespace Constraints
         /// The gap runs from the end of the first block to the start of the second, and must lie
         /// within the split limits, inclusive.
         /// </summary>
-        internal bool IsValidSplit(Block first, Block second, EvaluationContext context, bool flag)
+        internal bool IsValidSplit(Block first, Block second, EvaluationContext context, bool exact)
         {
             long gap;
             if (context.Employee.UsesExactTimes())
             {
-                gap = context.Employee.StartTicks(second, flag) - context.Employee.EndTicks(first, flag);
+                gap = context.Employee.StartTicks(second, exact) - context.Employee.EndTicks(first, exact);
                 return gap <= maxSplitTicks && !(gap < minSplitTicks);
             }
             // The gap in slots is the second start minus the first start plus its length. A

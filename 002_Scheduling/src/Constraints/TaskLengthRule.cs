@@ -58,16 +58,16 @@ namespace Constraints
                 for (int taskIndex = 0; taskIndex < taskCount; taskIndex++)
                 {
                     Task2 task = schedule.GetTask(taskIndex);
-                    TaskLengthConstraint[] array;
+                    TaskLengthConstraint[] constraints;
                     // The day-specific lookup wins. Defaults are shown only when the day has no
                     // entry for this task.
-                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out array))
+                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out constraints))
                     {
-                        this.AppendRows(array, stringBuilder, day, context);
+                        this.AppendRows(constraints, stringBuilder, day, context);
                     }
-                    else if (this.defaultConstraints.TryGetValue(task.Index, out array))
+                    else if (this.defaultConstraints.TryGetValue(task.Index, out constraints))
                     {
-                        this.AppendRows(array, stringBuilder, day, context);
+                        this.AppendRows(constraints, stringBuilder, day, context);
                     }
                 }
             }
@@ -79,16 +79,16 @@ namespace Constraints
         /// Writes one row per constraint. Every assignment of the task that day is checked, and any
         /// breach marks the row.
         /// </summary>
-        private void AppendRows(TaskLengthConstraint[] array, StringBuilder stringBuilder, int day, EvaluationContext context)
+        private void AppendRows(TaskLengthConstraint[] constraints, StringBuilder stringBuilder, int day, EvaluationContext context)
         {
             Schedule schedule = context.Employee.Schedule;
             double slotMinutes = schedule.SlotMinutes;
             Sequence sequence = context.Shifts[day];
-            for (int index = 0; index < array.Length; index++)
+            for (int index = 0; index < constraints.Length; index++)
             {
-                TaskLengthConstraint constraint = array[index];
+                TaskLengthConstraint constraint = constraints[index];
                 stringBuilder.Append("<tr>");
-                bool flag = false;
+                bool violated = false;
                 if (sequence != null)
                 {
                     foreach (Block block in sequence.Segments)
@@ -99,26 +99,26 @@ namespace Constraints
                             {
                                 // Assignment length in slots is converted to minutes. Zero-length
                                 // assignments are ignored.
-                                double num = assignment.Length * slotMinutes;
-                                if (Tolerance.IsGreater(num, 0.0))
+                                double length = assignment.Length * slotMinutes;
+                                if (Tolerance.IsGreater(length, 0.0))
                                 {
                                     if (constraint.Limit == LimitKind.Max)
                                     {
-                                        if (Tolerance.IsGreater(num, constraint.Length))
+                                        if (Tolerance.IsGreater(length, constraint.Length))
                                         {
-                                            flag = true;
+                                            violated = true;
                                         }
                                     }
-                                    else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(num, constraint.Length))
+                                    else if (constraint.Limit == LimitKind.Min && Tolerance.IsLess(length, constraint.Length))
                                     {
-                                        flag = true;
+                                        violated = true;
                                     }
                                 }
                             }
                         }
                     }
                 }
-                if (flag)
+                if (violated)
                 {
                     stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
                 }
@@ -156,8 +156,8 @@ namespace Constraints
                             Assignment assignment = block.Assignments[position];
                             if (assignment.TaskIndex == constraint.Task.Index)
                             {
-                                double num2 = assignment.Length * slotMinutes;
-                                stringBuilder.Append(Schedule.FormatNumber(num2) + " [" + DurationFormatter.Format(num2) + "]");
+                                double length = assignment.Length * slotMinutes;
+                                stringBuilder.Append(Schedule.FormatNumber(length) + " [" + DurationFormatter.Format(length) + "]");
                                 // The separator is written before the next assignment in the
                                 // block, whether or not that assignment is for this task.
                                 if (position + 1 < block.Assignments.Count)
@@ -189,16 +189,16 @@ namespace Constraints
                 for (int taskIndex = 0; taskIndex < taskCount; taskIndex++)
                 {
                     Task2 task = schedule.GetTask(taskIndex);
-                    TaskLengthConstraint[] array;
+                    TaskLengthConstraint[] constraints;
                     // Uses the same precedence as rendering: the day's own constraints replace the
                     // defaults for that task.
-                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out array))
+                    if (this.dayConstraints[day] != null && this.dayConstraints[day].TryGetValue(task.Index, out constraints))
                     {
-                        this.AddViolations(array, list, context, day);
+                        this.AddViolations(constraints, list, context, day);
                     }
-                    else if (this.defaultConstraints.TryGetValue(task.Index, out array))
+                    else if (this.defaultConstraints.TryGetValue(task.Index, out constraints))
                     {
-                        this.AddViolations(array, list, context, day);
+                        this.AddViolations(constraints, list, context, day);
                     }
                 }
             }
@@ -213,7 +213,7 @@ namespace Constraints
         /// Adds one rule entry per violating assignment, so a task assigned twice in a day can
         /// produce two entries.
         /// </summary>
-        private void AddViolations(TaskLengthConstraint[] array, List<ConstraintRule> list, EvaluationContext context, int day)
+        private void AddViolations(TaskLengthConstraint[] constraints, List<ConstraintRule> list, EvaluationContext context, int day)
         {
             Sequence sequence = context.Shifts[day];
             if (sequence == null)
@@ -222,32 +222,32 @@ namespace Constraints
             }
             Schedule schedule = context.Employee.Schedule;
             double slotMinutes = schedule.SlotMinutes;
-            for (int index = 0; index < array.Length; index++)
+            for (int index = 0; index < constraints.Length; index++)
             {
-                TaskLengthConstraint constraint = array[index];
+                TaskLengthConstraint constraint = constraints[index];
                 foreach (Block block in sequence.Segments)
                 {
                     foreach (Assignment assignment in block.Assignments)
                     {
                         if (assignment.TaskIndex == constraint.Task.Index && assignment.Length > 0)
                         {
-                            double num = assignment.Length * slotMinutes;
+                            double length = assignment.Length * slotMinutes;
                             double penalty = 0.0;
-                            bool flag = false;
+                            bool violated = false;
                             if (constraint.Limit == LimitKind.Max)
                             {
-                                if (Tolerance.IsGreater(num, constraint.Length))
+                                if (Tolerance.IsGreater(length, constraint.Length))
                                 {
-                                    penalty = constraint.CalculatePenalty(num - constraint.Length);
-                                    flag = true;
+                                    penalty = constraint.CalculatePenalty(length - constraint.Length);
+                                    violated = true;
                                 }
                             }
-                            else if (Tolerance.IsLess(num, constraint.Length))
+                            else if (Tolerance.IsLess(length, constraint.Length))
                             {
-                                penalty = constraint.CalculatePenalty(constraint.Length - num);
-                                flag = true;
+                                penalty = constraint.CalculatePenalty(constraint.Length - length);
+                                violated = true;
                             }
-                            if (flag)
+                            if (violated)
                             {
                                 ConstraintRule rule = new ConstraintRule();
                                 rule.SetFirstDay(day);
@@ -257,7 +257,7 @@ namespace Constraints
                                 rule.SetLabel((constraint.Label == null) ? "" : constraint.Label);
                                 rule.SetMinMax(Schedule.GetObjectiveName(constraint.Limit));
                                 rule.SetTargetValue(Schedule.FormatNumber(constraint.Length));
-                                rule.SetSolutionValue(Schedule.FormatNumber(num));
+                                rule.SetSolutionValue(Schedule.FormatNumber(length));
                                 // The label takes the task of the assignment, looked up by its
                                 // index.
                                 rule.SetTargetUnit(schedule.GetTask(assignment.TaskIndex).Name);
@@ -292,7 +292,7 @@ namespace Constraints
             for (int day = firstDay; day <= lastDay; day++)
             {
                 double dayPenalty = 0.0;
-                Dictionary<int, TaskLengthConstraint[]> dictionary = this.dayConstraints[day];
+                Dictionary<int, TaskLengthConstraint[]> dayTaskConstraints = this.dayConstraints[day];
                 Sequence sequence = context.Shifts[day];
                 if (sequence != null)
                 {
@@ -302,61 +302,61 @@ namespace Constraints
                         {
                             if (assignment.Length > 0)
                             {
-                                TaskLengthConstraint[] array;
+                                TaskLengthConstraint[] constraints;
                                 // The day-specific constraints for a task, when present, fully
                                 // replace that task's defaults.
-                                if (dictionary != null && dictionary.TryGetValue(assignment.TaskIndex, out array))
+                                if (dayTaskConstraints != null && dayTaskConstraints.TryGetValue(assignment.TaskIndex, out constraints))
                                 {
-                                    double num3 = assignment.Length * slotMinutes;
-                                    for (int index = 0; index < array.Length; index++)
+                                    double length = assignment.Length * slotMinutes;
+                                    for (int index = 0; index < constraints.Length; index++)
                                     {
-                                        TaskLengthConstraint constraint = array[index];
-                                        double num4 = 0.0;
-                                        bool flag = false;
+                                        TaskLengthConstraint constraint = constraints[index];
+                                        double penalty = 0.0;
+                                        bool violated = false;
                                         if (constraint.Limit == LimitKind.Max)
                                         {
-                                            if (Tolerance.IsGreater(num3, constraint.Length))
+                                            if (Tolerance.IsGreater(length, constraint.Length))
                                             {
-                                                num4 = constraint.CalculatePenalty(num3 - constraint.Length);
-                                                flag = true;
+                                                penalty = constraint.CalculatePenalty(length - constraint.Length);
+                                                violated = true;
                                             }
                                         }
-                                        else if (Tolerance.IsLess(num3, constraint.Length))
+                                        else if (Tolerance.IsLess(length, constraint.Length))
                                         {
-                                            num4 = constraint.CalculatePenalty(constraint.Length - num3);
-                                            flag = true;
+                                            penalty = constraint.CalculatePenalty(constraint.Length - length);
+                                            violated = true;
                                         }
                                         // Only positive penalties count toward the day.
-                                        if (flag && Tolerance.IsGreater(num4, 0.0))
+                                        if (violated && Tolerance.IsGreater(penalty, 0.0))
                                         {
-                                            dayPenalty += num4;
+                                            dayPenalty += penalty;
                                         }
                                     }
                                 }
-                                else if (this.defaultConstraints.TryGetValue(assignment.TaskIndex, out array))
+                                else if (this.defaultConstraints.TryGetValue(assignment.TaskIndex, out constraints))
                                 {
-                                    double num5 = assignment.Length * slotMinutes;
-                                    for (int index = 0; index < array.Length; index++)
+                                    double length = assignment.Length * slotMinutes;
+                                    for (int index = 0; index < constraints.Length; index++)
                                     {
-                                        TaskLengthConstraint constraint2 = array[index];
-                                        double num6 = 0.0;
-                                        bool flag2 = false;
-                                        if (constraint2.Limit == LimitKind.Max)
+                                        TaskLengthConstraint constraint = constraints[index];
+                                        double penalty = 0.0;
+                                        bool violated = false;
+                                        if (constraint.Limit == LimitKind.Max)
                                         {
-                                            if (Tolerance.IsGreater(num5, constraint2.Length))
+                                            if (Tolerance.IsGreater(length, constraint.Length))
                                             {
-                                                num6 = constraint2.CalculatePenalty(num5 - constraint2.Length);
-                                                flag2 = true;
+                                                penalty = constraint.CalculatePenalty(length - constraint.Length);
+                                                violated = true;
                                             }
                                         }
-                                        else if (Tolerance.IsLess(num5, constraint2.Length))
+                                        else if (Tolerance.IsLess(length, constraint.Length))
                                         {
-                                            num6 = constraint2.CalculatePenalty(constraint2.Length - num5);
-                                            flag2 = true;
+                                            penalty = constraint.CalculatePenalty(constraint.Length - length);
+                                            violated = true;
                                         }
-                                        if (flag2 && Tolerance.IsGreater(num6, 0.0))
+                                        if (violated && Tolerance.IsGreater(penalty, 0.0))
                                         {
-                                            dayPenalty += num6;
+                                            dayPenalty += penalty;
                                         }
                                     }
                                 }
@@ -392,29 +392,29 @@ namespace Constraints
                 int day = constraint.Day;
                 if (day >= 0)
                 {
-                    Dictionary<int, TaskLengthConstraint[]> dictionary = this.dayConstraints[day];
-                    if (dictionary == null)
+                    Dictionary<int, TaskLengthConstraint[]> taskConstraints = this.dayConstraints[day];
+                    if (taskConstraints == null)
                     {
-                        dictionary = new Dictionary<int, TaskLengthConstraint[]>();
-                        dictionary.Add(constraint.Task.Index, new TaskLengthConstraint[]
+                        taskConstraints = new Dictionary<int, TaskLengthConstraint[]>();
+                        taskConstraints.Add(constraint.Task.Index, new TaskLengthConstraint[]
                         {
                             constraint
                         });
-                        this.dayConstraints[day] = dictionary;
+                        this.dayConstraints[day] = taskConstraints;
                     }
                     else
                     {
-                        TaskLengthConstraint[] array;
-                        if (dictionary.TryGetValue(constraint.Task.Index, out array))
+                        TaskLengthConstraint[] existing;
+                        if (taskConstraints.TryGetValue(constraint.Task.Index, out existing))
                         {
                             // Appends to the array by reference, and the result is stored back
                             // because the array may be a new instance.
-                            ArrayHelper.Append(ref array, constraint);
-                            dictionary[constraint.Task.Index] = array;
+                            ArrayHelper.Append(ref existing, constraint);
+                            taskConstraints[constraint.Task.Index] = existing;
                         }
                         else
                         {
-                            dictionary.Add(constraint.Task.Index, new TaskLengthConstraint[]
+                            taskConstraints.Add(constraint.Task.Index, new TaskLengthConstraint[]
                             {
                                 constraint
                             });
@@ -427,25 +427,25 @@ namespace Constraints
             // lacking a day-specific entry for the task.
             for (int i = 0; i < constraints.Count; i++)
             {
-                TaskLengthConstraint constraint2 = constraints[i];
-                if (constraint2.Day < 0)
+                TaskLengthConstraint constraint = constraints[i];
+                if (constraint.Day < 0)
                 {
-                    TaskLengthConstraint[] array2;
-                    if (this.defaultConstraints.TryGetValue(constraint2.Task.Index, out array2))
+                    TaskLengthConstraint[] existing;
+                    if (this.defaultConstraints.TryGetValue(constraint.Task.Index, out existing))
                     {
-                        ArrayHelper.Append(ref array2, constraint2);
-                        this.defaultConstraints[constraint2.Task.Index] = array2;
+                        ArrayHelper.Append(ref existing, constraint);
+                        this.defaultConstraints[constraint.Task.Index] = existing;
                     }
                     else
                     {
-                        this.defaultConstraints.Add(constraint2.Task.Index, new TaskLengthConstraint[]
+                        this.defaultConstraints.Add(constraint.Task.Index, new TaskLengthConstraint[]
                         {
-                            constraint2
+                            constraint
                         });
                     }
                     // UpdateMinMaxHours is called once per constraint, whether it is day-specific
                     // or general.
-                    schedule.UpdateMinMaxHours(constraint2.Weight);
+                    schedule.UpdateMinMaxHours(constraint.Weight);
                 }
             }
         }

@@ -56,11 +56,10 @@ namespace Constraints {
 			if (Transfers == null || Transfers.Length == 0 || first == second) {
 				return true;
 			}
-			bool result;
-			for (int num = 0; num < Transfers.Length; num++) {
+			for (int groupIndex = 0; groupIndex < Transfers.Length; groupIndex++) {
 				bool hasFirst = false;
 				bool hasSecond = false;
-				Scheduling.Task2[] array = Transfers[num];
+				Scheduling.Task2[] array = Transfers[groupIndex];
 				foreach (Scheduling.Task2 task in array) {
 					int id = task.Index;
 					if (id == first) {
@@ -71,12 +70,10 @@ namespace Constraints {
 					}
 				}
 				if (hasFirst && hasSecond) {
-					result = true;
-					return result;
+					return true;
 				}
 			}
-			result = false;
-			return result;
+			return false;
 		}
 
 		/// <summary>
@@ -84,10 +81,10 @@ namespace Constraints {
 		/// is skipped, so it never breaks the chain.
 		/// </summary>
 		internal bool IsChainValid(Scheduling.Employee employee, Scheduling.Block block, int ignoredTask) {
-			for (int num = 1; num < block.Assignments.Count; num++) {
-				int current = block.Assignments[num].TaskIndex;
+			for (int position = 1; position < block.Assignments.Count; position++) {
+				int current = block.Assignments[position].TaskIndex;
 				if (current != ignoredTask) {
-					int previous = block.Assignments[num - 1].TaskIndex;
+					int previous = block.Assignments[position - 1].TaskIndex;
 					if (previous != ignoredTask) {
 						// This uses the employee's TaskTransfers, not this instance.
 						if (!employee.TaskTransfers.AreLinked(previous, current)) {

@@ -33,13 +33,13 @@ namespace Constraints
             sb.Append("<p style=\"padding-top:2px;\">Tasks which can be assigned to this employee:<br/>");
             for (int i = 0; i < ValidTasks.Length; i++)
             {
-                TaskAssignment vt = ValidTasks[i];
-                sb.Append(vt.Task.Name);
+                TaskAssignment validTask = ValidTasks[i];
+                sb.Append(validTask.Task.Name);
                 // A weight and function are shown only when the weight is above zero within
                 // tolerance.
-                if (Scheduling.Tolerance.IsGreater(vt.Weight, 0.0))
+                if (Scheduling.Tolerance.IsGreater(validTask.Weight, 0.0))
                 {
-                    sb.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(vt.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(vt.Kind) + "].");
+                    sb.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(validTask.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(validTask.Kind) + "].");
                 }
                 // A line break goes only between entries, never after the last one.
                 if ((i + 1) < ValidTasks.Length)

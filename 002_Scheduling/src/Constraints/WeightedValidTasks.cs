@@ -26,11 +26,11 @@ namespace Constraints {
 			tasks = new Dictionary<int, TaskAssignment[]>();
 			for (int i = 0; i < assignments.Length; i++) {
 				TaskAssignment assignment = assignments[i];
-				TaskAssignment[] value;
+				TaskAssignment[] existing;
 				// A duplicate task id appends to the existing array instead of replacing it.
-				if (tasks.TryGetValue(assignment.Task.Index, out value)) {
-					ArrayHelper.Append<TaskAssignment>(ref value, assignment);
-					tasks[assignment.Task.Index] = value;
+				if (tasks.TryGetValue(assignment.Task.Index, out existing)) {
+					ArrayHelper.Append<TaskAssignment>(ref existing, assignment);
+					tasks[assignment.Task.Index] = existing;
 					continue;
 				}
 				tasks.Add(assignment.Task.Index, new TaskAssignment[]
@@ -50,11 +50,10 @@ namespace Constraints {
 			stringBuilder.Append("<td class=\"cnstHdrCell\">Length</td>");
 			stringBuilder.Append("</tr>");
 			double slotMinutes = context.Employee.Schedule.SlotMinutes;
-			for (int dayCount = context.Employee.Schedule.DayCount, i = 0; i < dayCount; i++) {
-				Scheduling.Sequence sequence = context.Shifts[i];
+			for (int dayCount = context.Employee.Schedule.DayCount, day = 0; day < dayCount; day++) {
+				Scheduling.Sequence sequence = context.Shifts[day];
 				foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
-					TaskAssignment[] value = current.Value;
-					foreach (TaskAssignment assignment in value) {
+					foreach (TaskAssignment assignment in current.Value) {
 						double length = 0;
 						// A day with no sequence reports a length of 0 for every task.
 						if (sequence != null) {
@@ -74,7 +73,7 @@ namespace Constraints {
 							stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstTick\"></span></td>");
 						}
 						stringBuilder.Append("<td class=\"ptrnTblCell\">");
-						stringBuilder.Append("<i>Valid Task : " + assignment.Task.Name + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i>");
+						stringBuilder.Append("<i>Valid Task : " + assignment.Task.Name + " (Date=" + schedule.GetDayDate(day).ToString("yyyy-MM-dd") + ")</i>");
 						stringBuilder.Append(" [Weight=" + Scheduling.Schedule.FormatNumber(assignment.Weight) + ", function=" + Scheduling.Schedule.GetCostKindName(assignment.Kind) + "].");
 						stringBuilder.Append("</td>");
 						stringBuilder.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Scheduling.Schedule.FormatNumber(length) + " [" + DurationFormatter.Format(length) + "]</td>");
@@ -98,20 +97,19 @@ namespace Constraints {
 			List<Scheduling.ConstraintRule> list = new List<Scheduling.ConstraintRule>();
 			Scheduling.Schedule schedule = context.Employee.Schedule;
 			double slotMinutes = schedule.SlotMinutes;
-			for (int dayCount = schedule.DayCount, i = 0; i < dayCount; i++) {
-				Scheduling.Sequence sequence = context.Shifts[i];
+			for (int dayCount = schedule.DayCount, day = 0; day < dayCount; day++) {
+				Scheduling.Sequence sequence = context.Shifts[day];
 				if (sequence != null) {
 					foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
-						TaskAssignment[] value = current.Value;
-						foreach (TaskAssignment assignment in value) {
+						foreach (TaskAssignment assignment in current.Value) {
 							double length = sequence.TotalFor(assignment.Task.Index) * slotMinutes;
 							if (!Scheduling.Tolerance.IsLessOrEqual(length, 0)) {
 								double penalty = assignment.ApplyWeight(length);
 								Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();
-								// The day index is stored in both the priority and max-count slots
+								// The day index is stored in both the first-day and last-day fields
 								// of the row.
-								item.SetFirstDay(i);
-								item.SetLastDay(i);
+								item.SetFirstDay(day);
+								item.SetLastDay(day);
 								item.SetWeight(assignment.Weight);
 								item.SetWeightFunction(Scheduling.Schedule.GetCostKindName(assignment.Kind));
 								item.SetLabel((assignment.Label == null) ? "" : assignment.Label);
@@ -150,7 +148,7 @@ namespace Constraints {
 			double total = costs.TotalCost;
 			// One dictionary is reused across days and cleared after each day that has a sequence.
 			// A day without a sequence leaves it empty, so it gets a cost of 0.
-			Dictionary<int, int> dictionary = new Dictionary<int, int>();
+			Dictionary<int, int> slotsByTask = new Dictionary<int, int>();
 			for (int day = firstDay; day <= lastDay; day++) {
 				double dayCost = 0;
 				Scheduling.Sequence sequence = context.Shifts[day];
@@ -160,27 +158,27 @@ namespace Constraints {
 						for (int l = 0; l < block.Assignments.Count; l++) {
 							Scheduling.Assignment assignment = block.Assignments[l];
 							if (assignment.Length > 0) {
-								if (dictionary.TryGetValue(assignment.TaskIndex, out int slots)) {
-									dictionary[assignment.TaskIndex] = slots + assignment.Length;
+								if (slotsByTask.TryGetValue(assignment.TaskIndex, out int slots)) {
+									slotsByTask[assignment.TaskIndex] = slots + assignment.Length;
 								}
 								else {
-									dictionary.Add(assignment.TaskIndex, assignment.Length);
+									slotsByTask.Add(assignment.TaskIndex, assignment.Length);
 								}
 							}
 						}
 					}
-					foreach (KeyValuePair<int, int> current in dictionary) {
+					foreach (KeyValuePair<int, int> current in slotsByTask) {
 						TaskAssignment[] array;
 						if (tasks.TryGetValue(current.Key, out array)) {
 							for (int m = 0; m < array.Length; m++) {
-								dayCost += array[m].ApplyWeight((double)current.Value * slotMinutes);
+								dayCost += array[m].ApplyWeight(current.Value * slotMinutes);
 							}
 						}
 					}
-					dictionary.Clear();
+					slotsByTask.Clear();
 				}
 				// Swaps the cached day cost for the new one, so the total stays consistent without
-				// rescanning other days. DayTotals is written only when update is set.
+				// rescanning other days. DayCosts is written only when update is set.
 				total -= costs.DayCosts[day] - dayCost;
 				if (update) {
 					costs.DayCosts[day] = dayCost;
