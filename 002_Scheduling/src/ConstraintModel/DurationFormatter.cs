@@ -16,7 +16,7 @@ namespace ConstraintModel
         {
             long total = (long)Math.Round(Math.Abs(minutes), MidpointRounding.AwayFromZero);
             string sign = (minutes < 0 && total > 0) ? "-" : "";
-            return sign + (total / 60).ToString() + ":" + (total % 60).ToString("00");
+            return sign + (total / TimeSpan.MinutesPerHour).ToString() + ":" + (total % TimeSpan.MinutesPerHour).ToString("00");
         }
 
         /// <summary>

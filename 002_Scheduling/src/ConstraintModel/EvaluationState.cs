@@ -21,12 +21,12 @@ namespace ConstraintModel
         /// <summary>
         /// Constructor.
         /// </summary>
-        /// <param name="ws"></param>
-        internal EvaluationState(MinRestConstraint[] ws)
+        /// <param name="rules"></param>
+        internal EvaluationState(MinRestConstraint[] rules)
         {
-            this.penalties = new double[ws.Length];
-            this.counts = new int[ws.Length];
-            this.restTicks = new long[ws.Length];
+            this.penalties = new double[rules.Length];
+            this.counts = new int[rules.Length];
+            this.restTicks = new long[rules.Length];
         }
 
         /// <summary>

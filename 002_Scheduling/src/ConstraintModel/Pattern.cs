@@ -116,18 +116,18 @@ namespace ConstraintModel
                 }
                 else if (state == PatternState.Include)
                 {
-                    Constraints.Shift shift = (Constraints.Shift)(object)Items[j];
+                    Constraints.Shift shift = (Constraints.Shift)Items[j];
                     stringBuilder.Append(shift.Label);
                 }
                 else if (state == PatternState.Exclude)
                 {
-                    Constraints.Shift shift2 = (Constraints.Shift)(object)Items[j];
-                    stringBuilder.Append("<nobr>Not " + shift2.Label + "</nobr>");
+                    Constraints.Shift shift = (Constraints.Shift)Items[j];
+                    stringBuilder.Append("<nobr>Not " + shift.Label + "</nobr>");
                 }
                 else if (state == PatternState.AnyOf)
                 {
                     // An any-of or none-of position must hold a ShiftSet with at least one shift.
-                    ShiftSet set = (ShiftSet)(object)Items[j];
+                    ShiftSet set = (ShiftSet)Items[j];
                     stringBuilder.Append(set.Shifts[0].Label);
                     for (int k = 1; k < set.Shifts.Length; k++)
                     {
@@ -136,11 +136,11 @@ namespace ConstraintModel
                 }
                 else if (state == PatternState.NoneOf)
                 {
-                    ShiftSet set2 = (ShiftSet)(object)Items[j];
-                    stringBuilder.Append("Not " + set2.Shifts[0].Label);
-                    for (int l = 1; l < set2.Shifts.Length; l++)
+                    ShiftSet set = (ShiftSet)Items[j];
+                    stringBuilder.Append("Not " + set.Shifts[0].Label);
+                    for (int l = 1; l < set.Shifts.Length; l++)
                     {
-                        stringBuilder.Append(" or<br/>" + set2.Shifts[l].Label);
+                        stringBuilder.Append(" or<br/>" + set.Shifts[l].Label);
                     }
                 }
                 stringBuilder.Append("</td>");
@@ -169,7 +169,7 @@ namespace ConstraintModel
                 {
                     return false;
                 }
-                if (Items[i] != null && (object)Items[i] != (object)other.Items[i])
+                if (Items[i] != null && Items[i] != other.Items[i])
                 {
                     return false;
                 }

@@ -30,23 +30,23 @@ namespace ConstraintModel
         {
         }
 
-        internal SolutionLoader LoadFromFile(string x)
+        internal SolutionLoader LoadFromFile(string path)
         {
-            XmlReaderSettings x1 = new XmlReaderSettings();
+            XmlReaderSettings settings = new XmlReaderSettings();
             // Fragment conformance lets the reader accept input without a single document root or
             // XML declaration.
-            x1.ConformanceLevel = ConformanceLevel.Fragment;
-            x1.IgnoreWhitespace = true;
-            x1.IgnoreComments = true;
+            settings.ConformanceLevel = ConformanceLevel.Fragment;
+            settings.IgnoreWhitespace = true;
+            settings.IgnoreComments = true;
 
-            XmlReader t;
+            XmlReader reader;
 
             FileStream fs = null;
             try
             {
                 // FileShare.Read lets other readers keep the file open while it is parsed.
-                fs = new FileStream(x, FileMode.Open, FileAccess.Read, FileShare.Read);
-                t = XmlReader.Create(fs, x1);
+                fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                reader = XmlReader.Create(fs, settings);
             }
             catch (Exception ex)
             {
@@ -57,24 +57,24 @@ namespace ConstraintModel
 
             // Parse errors are caught inside LoadFromXmlReader, so the stream is always disposed
             // here.
-            SolutionLoader m = LoadFromXmlReader(t);
+            SolutionLoader result = LoadFromXmlReader(reader);
 
             fs?.Dispose();
 
-            return m;
+            return result;
         }
 
-        internal SolutionLoader LoadFromReader(StreamReader r)
+        internal SolutionLoader LoadFromReader(StreamReader reader)
         {
             try
             {
-                XmlReaderSettings x = new XmlReaderSettings();
-                x.ConformanceLevel = ConformanceLevel.Fragment;
-                x.IgnoreWhitespace = true;
-                x.IgnoreComments = true;
-                XmlReader t = XmlReader.Create(r, x);
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.ConformanceLevel = ConformanceLevel.Fragment;
+                settings.IgnoreWhitespace = true;
+                settings.IgnoreComments = true;
+                XmlReader xmlReader = XmlReader.Create(reader, settings);
 
-                return Parse(t);
+                return Parse(xmlReader);
             }
             catch (Exception ex)
             {
@@ -83,11 +83,11 @@ namespace ConstraintModel
             }
         }
 
-        internal SolutionLoader LoadFromXmlReader(XmlReader r)
+        internal SolutionLoader LoadFromXmlReader(XmlReader reader)
         {
             try
             {
-                return Parse(r);
+                return Parse(reader);
             }
             catch (Exception ex)
             {
@@ -100,109 +100,105 @@ namespace ConstraintModel
         /// Header children are optional but must appear in this exact order; a child that is out of
         /// order is not consumed and is then taken as an Employee element.
         /// </summary>
-        private SolutionLoader Parse(XmlReader x)
+        private SolutionLoader Parse(XmlReader reader)
         {
-            string s = null;
+            string problemFile = null;
 
-            x.MoveToContent();
-            x.ReadStartElement(SolutionElementName);
+            reader.MoveToContent();
+            reader.ReadStartElement(SolutionElementName);
 
-            if (x.Name.Equals("ProblemFile", StringComparison.Ordinal))
+            if (reader.Name.Equals("ProblemFile", StringComparison.Ordinal))
             {
-                s = x.ReadElementContentAsString();
+                problemFile = reader.ReadElementContentAsString();
             }
 
-            if (x.Name.Equals("Penalty", StringComparison.Ordinal))
+            if (reader.Name.Equals("Penalty", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
-            if (x.Name.Equals("TimeStamp", StringComparison.Ordinal))
+            if (reader.Name.Equals("TimeStamp", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
-            if (x.Name.Equals("Author", StringComparison.Ordinal))
+            if (reader.Name.Equals("Author", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
-            if (x.Name.Equals("Reference", StringComparison.Ordinal))
+            if (reader.Name.Equals("Reference", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
-            if (x.Name.Equals("Machine", StringComparison.Ordinal))
+            if (reader.Name.Equals("Machine", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
-            if (x.Name.Equals("SolveTime", StringComparison.Ordinal))
+            if (reader.Name.Equals("SolveTime", StringComparison.Ordinal))
             {
-                x.ReadElementContentAsString(); // ignore.
+                reader.ReadElementContentAsString(); // ignore.
             }
 
             // The problem file name is null when the ProblemFile element is absent.
-            this.solution = new SolutionLoader(s);
+            this.solution = new SolutionLoader(problemFile);
 
-            while ((!x.EOF) && (!x.Name.Equals(SolutionElementName, StringComparison.Ordinal)))
+            while ((!reader.EOF) && (!reader.Name.Equals(SolutionElementName, StringComparison.Ordinal)))
             {
                 // The employee ID is read before ReadStartElement moves the reader past the
                 // attributes.
-                string id = x.GetAttribute("ID");
+                string employeeId = reader.GetAttribute("ID");
 
                 // An empty Employee element has no shifts and is skipped.
-                if (x.IsEmptyElement)
+                if (reader.IsEmptyElement)
                 {
-                    x.Read(); // Move to next element.
+                    reader.Read(); // Move to next element.
                     continue;
                 }
 
-                x.ReadStartElement("Employee");
+                reader.ReadStartElement("Employee");
 
                 // Loops until the Employee end tag; every child must be a Shift element, or
                 // ReadStartElement throws and the whole load returns null.
-                while (!x.Name.Equals("Employee", StringComparison.Ordinal))
+                while (!reader.Name.Equals("Employee", StringComparison.Ordinal))
                 {
                     string externalID = null;
 
-                    if (x.Name.Equals("Shift", StringComparison.Ordinal))
+                    if (reader.Name.Equals("Shift", StringComparison.Ordinal))
                     {
-                        externalID = x.GetAttribute("ExternalID");
+                        externalID = reader.GetAttribute("ExternalID");
                     }
 
-                    x.ReadStartElement("Shift");
+                    reader.ReadStartElement("Shift");
 
                     // Day, Start and each Task's ID and Length must appear in this order inside a
                     // Shift.
-                    int day = int.Parse(x.ReadElementContentAsString("Day", ""), ScheduleXmlLoader.Culture);
+                    int day = int.Parse(reader.ReadElementContentAsString("Day", ""), ScheduleXmlLoader.Culture);
 
                     // Start is parsed with the current culture, not ScheduleXmlLoader.Culture.
-                    TimeSpan start = TimeSpan.Parse(x.ReadElementContentAsString("Start", "")); // permited to be negative.
+                    TimeSpan start = TimeSpan.Parse(reader.ReadElementContentAsString("Start", "")); // permited to be negative.
 
-                    List<ShiftSegmentRequest> tsks = new List<ShiftSegmentRequest>(8);
+                    List<ShiftSegmentRequest> segments = new List<ShiftSegmentRequest>(8);
 
-                    Shift sh;
-
-                    while (x.Name.Equals("Task", StringComparison.Ordinal))
+                    while (reader.Name.Equals("Task", StringComparison.Ordinal))
                     {
-                        x.ReadStartElement("Task");
-                        string sid = x.ReadElementContentAsString("ID", "");
-                        double l = double.Parse(x.ReadElementContentAsString("Length", ""), ScheduleXmlLoader.Culture);
+                        reader.ReadStartElement("Task");
+                        string taskId = reader.ReadElementContentAsString("ID", "");
+                        double length = double.Parse(reader.ReadElementContentAsString("Length", ""), ScheduleXmlLoader.Culture);
                         // Length is used as both values of the segment request, so each task gets
                         // a fixed length.
-                        tsks.Add(new ShiftSegmentRequest(sid, l, l));
-                        x.ReadEndElement();
+                        segments.Add(new ShiftSegmentRequest(taskId, length, length));
+                        reader.ReadEndElement();
                     }
 
-                    x.ReadEndElement();
+                    reader.ReadEndElement();
 
-                    sh = new Shift(id, day, start, tsks, Scheduling.CoverMode.Normal, true, externalID);
-
-                    this.solution.AddRequest(sh);
+                    this.solution.AddRequest(new Shift(employeeId, day, start, segments, Scheduling.CoverMode.Normal, true, externalID));
                 }
 
-                x.ReadEndElement();
+                reader.ReadEndElement();
             }
 
             return this.solution;

@@ -54,7 +54,7 @@ namespace ConstraintModel
             if (excess > 0)
             {
                 double penalty;
-                if (CostFunction == default(PenaltyFunction))
+                if (CostFunction == PenaltyFunction.Linear)
                 {
                     penalty = Weight * excess;
                 }
@@ -77,7 +77,7 @@ namespace ConstraintModel
         /// </summary>
         internal int CountOccurrences()
         {
-            int num = 0;
+            int count = 0;
             for (int i = 0; i < Patterns.Count; i++)
             {
                 Pattern pattern = Patterns[i];
@@ -86,7 +86,7 @@ namespace ConstraintModel
                 {
                     for (int j = WindowStart; j + length - 1 <= WindowEnd; j++)
                     {
-                        num++;
+                        count++;
                     }
                 }
                 else if (pattern.StartType == Pattern.StartDayType.Weekday)
@@ -95,7 +95,7 @@ namespace ConstraintModel
                     {
                         if (k >= WindowStart)
                         {
-                            num++;
+                            count++;
                         }
                     }
                 }
@@ -104,7 +104,7 @@ namespace ConstraintModel
                     int start = pattern.FirstDay;
                     if (start >= WindowStart && start + length - 1 <= WindowEnd)
                     {
-                        num++;
+                        count++;
                     }
                 }
                 else
@@ -112,7 +112,7 @@ namespace ConstraintModel
                     ErrorLogger.WriteError("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace ConstraintModel
         /// </summary>
         internal bool IsViolated(int count)
         {
-            if (Direction != default(LimitKind))
+            if (Direction != LimitKind.Max)
             {
                 return count < Limit;
             }
@@ -156,7 +156,7 @@ namespace ConstraintModel
             {
                 return false;
             }
-            if (constraint.Direction == default(LimitKind) && constraint.Limit >= constraint.CountOccurrences())
+            if (constraint.Direction == LimitKind.Max && constraint.Limit >= constraint.CountOccurrences())
             {
                 return false;
             }

@@ -137,24 +137,24 @@ namespace ConstraintModel {
 		}
 
 		/// <summary>
-		/// Each run of the given task becomes a part with its start, its length and the gap before
+		/// Each run of the break task becomes a part with its start, its length and the gap before
 		/// it, which includes padding. A block matches a pattern when the number of parts equals
 		/// the number of segments and every part fits its segment, and the trailing gap fits the
 		/// end bounds of the last segment.
 		/// </summary>
-		static internal bool CanAssign(Scheduling.EvaluationContext context, int day, Scheduling.Block block, int task, bool record, bool exact) {
+		static internal bool CanAssign(Scheduling.EvaluationContext context, int day, Scheduling.Block block, int breakTask, bool record, bool exact) {
 			if (record) {
 				// Clears any earlier pattern, so a failed match leaves none recorded.
 				block.Pattern = null;
 			}
 			Scheduling.BreaksConstraint breaks = context.Employee.GetBreaks();
-			// With no break rules, the task is allowed only if the block does not already hold it.
+			// With no break rules, the break task is allowed only if the block does not already hold it.
 			if (breaks == null) {
-				return !block.ContainsTask(task);
+				return !block.ContainsTask(breakTask);
 			}
 			ShiftPattern[] patterns = breaks.BreaksForDay(day);
 			if (patterns == null || patterns.Length == 0) {
-				return !block.ContainsTask(task);
+				return !block.ContainsTask(breakTask);
 			}
 			int before = 0;
 			int after = 0;
@@ -166,12 +166,12 @@ namespace ConstraintModel {
 			int length = block.Length + before + after;
 			int end = start + length - 1;
 			bool matched = false;
-			List<ShiftAssignment> list = new List<ShiftAssignment>(4);
+			List<ShiftAssignment> parts = new List<ShiftAssignment>(4);
 			int slot = start;
 			int gap = before;
 			foreach (Scheduling.Assignment assignment in block.Assignments) {
-				if (assignment.TaskIndex == task) {
-					list.Add(new ShiftAssignment(slot, assignment.Length, gap));
+				if (assignment.TaskIndex == breakTask) {
+					parts.Add(new ShiftAssignment(slot, assignment.Length, gap));
 					gap = 0;
 				}
 				else {
@@ -185,10 +185,10 @@ namespace ConstraintModel {
 				ShiftPattern pattern = patterns[i];
 				if (pattern.Fits(start, end, length, day, daySlot)) {
 					matched = true;
-					if (list.Count == pattern.Segments.Length) {
+					if (parts.Count == pattern.Segments.Length) {
 						bool segmentsMatch = true;
-						for (int j = 0; j < list.Count; j++) {
-							ShiftAssignment part = list[j];
+						for (int j = 0; j < parts.Count; j++) {
+							ShiftAssignment part = parts[j];
 							ShiftSegment segment = pattern.Segments[j];
 							if (part.SlotIndex < segment.MinStartSlot || part.SlotIndex > segment.MaxStartSlot || part.Duration != segment.Slots || part.Start < segment.EarliestStarts[day] || part.Start > segment.LatestStarts[day]) {
 								segmentsMatch = false;
@@ -212,8 +212,8 @@ namespace ConstraintModel {
 				}
 			}
 			// When no pattern fits the shift bounds, the block still passes if it has no parts of
-			// the task.
-			return !matched && list.Count <= 0;
+			// the break task.
+			return !matched && parts.Count <= 0;
 		}
 
 		internal bool Fits(int start, int end, int length, int day, Scheduling.DaySlot daySlot) {

@@ -14,21 +14,21 @@ namespace ConstraintModel
 
         internal ShiftStartTimeState(ShiftStartTimeRule rule)
         {
-            int num = rule.StartTimeConstraints.Length;
-            this.SlotPenalties = new double[num];
+            int dayCount = rule.StartTimeConstraints.Length;
+            this.SlotPenalties = new double[dayCount];
             this.TotalPenalty = 0.0;
-            this.Constraints = new StartTimeConstraint[num][];
+            this.Constraints = new StartTimeConstraint[dayCount][];
             // Days without constraints keep a null entry, and readers check for null before
             // iterating.
             for (int i = 0; i < rule.StartTimeConstraints.Length; i++)
             {
-                StartTimeConstraint[] array = rule.StartTimeConstraints[i];
-                if (array != null)
+                StartTimeConstraint[] dayConstraints = rule.StartTimeConstraints[i];
+                if (dayConstraints != null)
                 {
-                    this.Constraints[i] = new StartTimeConstraint[array.Length];
-                    for (int j = 0; j < array.Length; j++)
+                    this.Constraints[i] = new StartTimeConstraint[dayConstraints.Length];
+                    for (int j = 0; j < dayConstraints.Length; j++)
                     {
-                        this.Constraints[i][j] = array[j].Clone();
+                        this.Constraints[i][j] = dayConstraints[j].Clone();
                     }
                 }
             }

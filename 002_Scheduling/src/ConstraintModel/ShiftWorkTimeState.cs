@@ -14,23 +14,23 @@ namespace ConstraintModel
         internal int Count;
         internal WorkTimeConstraint[][] Constraints;
 
-        internal ShiftWorkTimeState(WorkTimeConstraint[][] array)
+        internal ShiftWorkTimeState(WorkTimeConstraint[][] constraintsByDay)
         {
-            int num = array.Length;
-            this.SlotPenalties = new double[num];
-            this.SlotCounts = new int[num];
+            int dayCount = constraintsByDay.Length;
+            this.SlotPenalties = new double[dayCount];
+            this.SlotCounts = new int[dayCount];
             this.TotalPenalty = 0.0;
             this.Count = 0;
-            this.Constraints = new WorkTimeConstraint[num][];
-            for (int i = 0; i < array.Length; i++)
+            this.Constraints = new WorkTimeConstraint[dayCount][];
+            for (int i = 0; i < constraintsByDay.Length; i++)
             {
-                WorkTimeConstraint[] array2 = array[i];
-                if (array2 != null)
+                WorkTimeConstraint[] dayConstraints = constraintsByDay[i];
+                if (dayConstraints != null)
                 {
-                    this.Constraints[i] = new WorkTimeConstraint[array2.Length];
-                    for (int j = 0; j < array2.Length; j++)
+                    this.Constraints[i] = new WorkTimeConstraint[dayConstraints.Length];
+                    for (int j = 0; j < dayConstraints.Length; j++)
                     {
-                        this.Constraints[i][j] = array2[j].Clone();
+                        this.Constraints[i][j] = dayConstraints[j].Clone();
                     }
                 }
             }

@@ -59,7 +59,7 @@ namespace ConstraintModel
 				// Warnings for skills, transfers, split rules and segment lengths are suppressed
 				// on days holding a fixed or semi-fixed shift, where a failed try is expected;
 				// rest-time and break failures are still logged.
-				bool reportErrors = context.Employee.FixedShifts[shift.Offset] == null && context.Employee.SemiFixedShifts[shift.Offset] == null;
+				bool reportErrors = context.Employee.FixedShifts[day] == null && context.Employee.SemiFixedShifts[day] == null;
 				for (int segmentIndex = 0; segmentIndex < shift.Segments.Count; segmentIndex++)
 				{
 					Scheduling.Block segment = shift.Segments[segmentIndex];
@@ -137,7 +137,7 @@ namespace ConstraintModel
 							// segments at 10 for 8 slots and at 24 give 24 - 18 = 6 intervals;
 							// used only in the warning text.
 							int splitLength = next.Start - (current.Start + current.Length);
-							if (!context.Employee.GetContract().IsValidSplit(current, next, context, shift.Mode != default(Scheduling.CoverMode)))
+							if (!context.Employee.GetContract().IsValidSplit(current, next, context, shift.Mode != Scheduling.CoverMode.Normal))
 							{
 								if (reportErrors)
 								{
@@ -154,7 +154,7 @@ namespace ConstraintModel
 			{
 				foreach (Scheduling.Block segment in shift.Segments)
 				{
-					if (!ShiftPattern.CanAssign(context, shift.Offset, segment, breakTaskId, true, shift.Mode != default(Scheduling.CoverMode)))
+					if (!ShiftPattern.CanAssign(context, day, segment, breakTaskId, true, shift.Mode != Scheduling.CoverMode.Normal))
 					{
 						ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. No matching break definition found.");
 						return false;

@@ -28,12 +28,12 @@ namespace ConstraintModel {
 				}
 				period.AddRule(rule);
 			}
-			int num = this.Periods.Length;
-			this.Excess = new double[num];
-			this.Counts = new int[num];
-			this.Totals = new double[num];
-			this.Contributions = new double[num][];
-			for (int j = 0; j < num; j++) {
+			int periodCount = this.Periods.Length;
+			this.Excess = new double[periodCount];
+			this.Counts = new int[periodCount];
+			this.Totals = new double[periodCount];
+			this.Contributions = new double[periodCount][];
+			for (int j = 0; j < periodCount; j++) {
 				Constraints.WorkloadConstraint.WorkloadPeriod current = this.Periods[j];
 				// Each period gets LastSlot - FirstSlot + 1 entries, for example 7 for days 0 to
 				// 6.

@@ -13,9 +13,9 @@ namespace NORRELIX.ShiftSolver.Core
         /// Held only for setting; no getter exposes it, and it starts as null.
         /// </summary>
         private String _id;
-        private String _constraint, _task, _skill;
+        private String _constraintName, _task, _skill;
         private DateTime _start, _end;
-        private String _wfunction, _label, _result, _solnvalue, _minmax;
+        private String _weightFunction, _label, _target, _solutionValue, _minmax;
         /// <summary>
         /// Weight and penalty stay 0.0 unless set; cover violations are only made when the penalty
         /// is above zero.
@@ -43,8 +43,8 @@ namespace NORRELIX.ShiftSolver.Core
         /// </summary>
         public String ConstraintName
         {
-            get { return _constraint; }
-            internal set { _constraint = value; }
+            get { return _constraintName; }
+            internal set { _constraintName = value; }
         }
 
         /// <summary>
@@ -92,8 +92,8 @@ namespace NORRELIX.ShiftSolver.Core
         /// </summary>
         public String WeightFunction
         {
-            get { return _wfunction; }
-            internal set { _wfunction = value; }
+            get { return _weightFunction; }
+            internal set { _weightFunction = value; }
         }
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace NORRELIX.ShiftSolver.Core
         {
             // Kept as text, usually formatted to two decimal places, so it prints as given without
             // conversion.
-            get { return _result; }
-            internal set { _result = value; }
+            get { return _target; }
+            internal set { _target = value; }
         }
 
         /// <summary>
@@ -141,8 +141,8 @@ namespace NORRELIX.ShiftSolver.Core
         {
             // For consecutive cover this holds a run length as an integer string rather than a
             // two-decimal value.
-            get { return _solnvalue; }
-            internal set { _solnvalue = value; }
+            get { return _solutionValue; }
+            internal set { _solutionValue = value; }
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace NORRELIX.ShiftSolver.Core
         /// Day indexes for the range the constraint was checked over; both stay 0 unless set.
         /// </summary>
         private int _firstDay, _lastDay;
-        private string _wfunction, _label, _min, _target, _result, _units, _id;
+        private string _weightFunction, _label, _minMax, _target, _solutionValue, _units, _id;
         private double _weight, _penalty;
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace NORRELIX.ShiftSolver.Core
         /// </summary>
         public string WeightFunction
         {
-            get { return _wfunction; }
-            internal set { _wfunction = value; }
+            get { return _weightFunction; }
+            internal set { _weightFunction = value; }
         }
 
         /// <summary>
@@ -81,8 +81,8 @@ namespace NORRELIX.ShiftSolver.Core
         public string MinMax
         {
             // Kept as text so the report shows the direction of the target as it stands.
-            get { return _min; }
-            internal set { _min = value; }
+            get { return _minMax; }
+            internal set { _minMax = value; }
         }
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace NORRELIX.ShiftSolver.Core
         /// </summary>
         public string SolutionValue
         {
-            get { return _result; }
-            internal set { _result = value; }
+            get { return _solutionValue; }
+            internal set { _solutionValue = value; }
         }
 
         /// <summary>

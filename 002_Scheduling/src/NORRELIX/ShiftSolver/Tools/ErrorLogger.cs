@@ -17,12 +17,12 @@ namespace NORRELIX.ShiftSolver.Tools
         /// <summary>
         /// Write an error message
         /// </summary>
-        /// <param name="pMessageText"></param>
-        internal static void WriteError ( String pMessageText )
+        /// <param name="message"></param>
+        internal static void WriteError ( String message )
         {
             if (Out != null)
             {
-                Out.WriteLine ( pMessageText );
+                Out.WriteLine ( message );
                 // Flushed at once so the message appears before a caller returns null and perhaps
                 // exits.
                 Out.Flush ();

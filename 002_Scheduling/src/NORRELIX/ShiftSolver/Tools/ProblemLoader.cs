@@ -19,8 +19,8 @@ namespace NORRELIX.ShiftSolver.Tools
             try
             {
                 // Load the problem file.
-                ScheduleXmlLoader parser = new ScheduleXmlLoader ();
-                Schedule problem = parser.LoadFromFile ( problemFile );
+                ScheduleXmlLoader problemParser = new ScheduleXmlLoader ();
+                Schedule problem = problemParser.LoadFromFile ( problemFile );
                 if (problem == null)
                 {
                     // Any parse failure ends the load with null rather than an exception, so
@@ -30,9 +30,9 @@ namespace NORRELIX.ShiftSolver.Tools
                 }
 
                 // Load the solution XML file.
-                RosterLoader xmlParser = new RosterLoader ();
-                SolutionLoader soln = xmlParser.LoadFromFile ( solutionFile );
-                if (soln == null)
+                RosterLoader solutionParser = new RosterLoader ();
+                SolutionLoader solution = solutionParser.LoadFromFile ( solutionFile );
+                if (solution == null)
                 {
                     // The message reuses the problem-parsing wording but names the solution file,
                     // which tells the two failures apart.
@@ -45,7 +45,7 @@ namespace NORRELIX.ShiftSolver.Tools
                 instance.AssignFixedShifts ();
                 // The saved schedule is applied before the roster is scored again, since scoring
                 // works on the populated instance.
-                soln.ApplySolution ( instance );
+                solution.ApplySolution ( instance );
                 instance.EvaluateFull ();
             }
             catch (Exception e)
