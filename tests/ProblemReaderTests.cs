@@ -131,7 +131,7 @@ namespace Scheduling.Tests
             Assert.Equal(3, schedule.IndexSpanRules.Length);
             Assert.Equal(96, schedule.IndexSpanRules[0].StartIndex);
             Assert.Equal(127, schedule.IndexSpanRules[0].EndIndex);
-            Assert.Equal(16, schedule.IndexSpanRules[0].Weight3);
+            Assert.Equal(16, schedule.IndexSpanRules[0].Limit);
             Assert.Equal(50, schedule.IndexSpanRules[0].Weight);
             Assert.Equal(72, schedule.IndexSpanRules[1].StartIndex);
             Assert.Equal(79, schedule.IndexSpanRules[1].EndIndex);
@@ -169,9 +169,9 @@ namespace Scheduling.Tests
 
             // Fixed shift task: Bob, day 2, T-Info at 10:00 for 60 min = 2 slots, at slot 64 + 8 = 72.
             SortableEvent fixedTask = Assert.Single(bob.TaskEvents[2]);
-            Assert.Equal("T-Info", fixedTask.Service.Id);
+            Assert.Equal("T-Info", fixedTask.Task.Id);
             Assert.Equal(2, fixedTask.Duration);
-            Assert.Equal(72, fixedTask.AssignedIndex);
+            Assert.Equal(72, fixedTask.StartSlot);
         }
 
         [Fact]

@@ -690,7 +690,7 @@ namespace ConstraintModel
                                 events.RemoveAt(i);
                                 i--;
                             }
-                            else { fixedEvent.AssignedIndex = position.Rank; }
+                            else { fixedEvent.StartSlot = position.Rank; }
                         }
                     }
                     if (events.Count > 0) { employee.AddFixedTasks(day, events); }
@@ -1742,8 +1742,8 @@ namespace ConstraintModel
                     global::Constraints.ConsecutiveTasksConstraint consecutiveRule = new global::Constraints.ConsecutiveTasksConstraint(input.TaskKind, input.Limit, span.Start, span.End, index, input.Id);
                     consecutiveRule.Skills = input.Skill;
                     consecutiveRule.SkillScope = input.SkillScope;
-                    consecutiveRule.Weight4 = input.Value;
-                    consecutiveRule.Label4 = input.Label;
+                    consecutiveRule.Limit = input.Value;
+                    consecutiveRule.CoverLabel = input.Label;
                     consecutiveRule.Kind = input.Kind;
                     consecutiveRule.Weight = input.Weight;
                     schedule.AddConsecutiveRule(consecutiveRule);
@@ -1753,8 +1753,8 @@ namespace ConstraintModel
                     global::Constraints.DaySpanConstraint daySpanRule = new global::Constraints.DaySpanConstraint(input.TaskKind, input.Limit, span.Start, span.End, index, input.Id, input.ByShiftEnd);
                     daySpanRule.Skills = input.Skill;
                     daySpanRule.SkillScope = input.SkillScope;
-                    daySpanRule.Weight2 = input.Value;
-                    daySpanRule.Label2 = input.Label;
+                    daySpanRule.Limit = input.Value;
+                    daySpanRule.CoverLabel = input.Label;
                     daySpanRule.Kind = input.Kind;
                     daySpanRule.Weight = input.Weight;
                     schedule.AddDaySpanRule(daySpanRule);
@@ -1764,8 +1764,8 @@ namespace ConstraintModel
                     global::Constraints.IndexSpanConstraint indexSpanRule = new global::Constraints.IndexSpanConstraint(input.TaskKind, input.Limit, span.Start, span.End, index, input.Id);
                     indexSpanRule.Skills = input.Skill;
                     indexSpanRule.SkillScope = input.SkillScope;
-                    indexSpanRule.Weight3 = input.Value;
-                    indexSpanRule.Label3 = input.Label;
+                    indexSpanRule.Limit = input.Value;
+                    indexSpanRule.CoverLabel = input.Label;
                     indexSpanRule.Kind = input.Kind;
                     indexSpanRule.Weight = input.Weight;
                     schedule.AddIndexSpanRule(indexSpanRule);
@@ -2332,7 +2332,7 @@ namespace ConstraintModel
                         weightedTasks.Add(assignment);
                         // Positive weights are reported to the schedule, which keeps a running
                         // minimum and maximum of them.
-                        schedule.UpdateMinMaxHours(assignment.Weight);
+                        schedule.UpdateWeightRange(assignment.Weight);
                     }
                 }
                 if (weightedTasks.Count > 0) { employee.WeightedValidTasks = new global::Constraints.WeightedValidTasks(weightedTasks.ToArray()); }
@@ -2340,7 +2340,7 @@ namespace ConstraintModel
             if (dependentTasks != null)
             {
                 employee.DependentTasks = new global::Constraints.DependentTasksConstraint(dependentTasks.ToArray(), schedule);
-                foreach (global::Scheduling.TaskLink link in dependentTasks) { if (global::Scheduling.Tolerance.IsGreater(link.Weight, 0)) { schedule.UpdateMinMaxHours(link.Weight); } }
+                foreach (global::Scheduling.TaskLink link in dependentTasks) { if (global::Scheduling.Tolerance.IsGreater(link.Weight, 0)) { schedule.UpdateWeightRange(link.Weight); } }
             }
             employee.FinishSetup();
             if (transferGroups.Count > 0) { employee.TaskTransfers = new global::Constraints.TaskTransferConstraint(transferGroups); }

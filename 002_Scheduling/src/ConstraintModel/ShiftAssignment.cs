@@ -1,18 +1,18 @@
 namespace ConstraintModel {
 	/// <summary>
-	/// SlotIndex holds the gap in slots before this part, not a position.
+	/// GapBefore holds the gap in slots before this part.
 	/// </summary>
 	internal class ShiftAssignment {
 		internal int Start;
 		internal int Duration;
-		internal int SlotIndex;
+		internal int GapBefore;
 
 
 
 		internal ShiftAssignment(int start, int duration, int slotIndex) {
 			this.Start = start;
 			this.Duration = duration;
-			this.SlotIndex = slotIndex;
+			this.GapBefore = slotIndex;
 		}
 	}
 }

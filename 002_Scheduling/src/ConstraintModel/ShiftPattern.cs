@@ -180,7 +180,7 @@ namespace ConstraintModel {
 				slot += assignment.Length;
 			}
 			gap += after;
-			Scheduling.DaySlot daySlot = context.GetSolution().GetProblem().GetShiftBounds(start, length, day);
+			Scheduling.DaySlot daySlot = context.GetSolution().GetProblem().MatchShiftPattern(start, length, day);
 			for (int i = 0; i < patterns.Length; i++) {
 				ShiftPattern pattern = patterns[i];
 				if (pattern.Fits(start, end, length, day, daySlot)) {
@@ -190,7 +190,7 @@ namespace ConstraintModel {
 						for (int j = 0; j < parts.Count; j++) {
 							ShiftAssignment part = parts[j];
 							ShiftSegment segment = pattern.Segments[j];
-							if (part.SlotIndex < segment.MinStartSlot || part.SlotIndex > segment.MaxStartSlot || part.Duration != segment.Slots || part.Start < segment.EarliestStarts[day] || part.Start > segment.LatestStarts[day]) {
+							if (part.GapBefore < segment.MinStartSlot || part.GapBefore > segment.MaxStartSlot || part.Duration != segment.Slots || part.Start < segment.EarliestStarts[day] || part.Start > segment.LatestStarts[day]) {
 								segmentsMatch = false;
 								break;
 							}

@@ -8,14 +8,14 @@ namespace ConstraintModel
     /// </summary>
     class ShiftStartTimeState
     {
-        internal double[] SlotPenalties;
+        internal double[] DayPenalties;
         internal double TotalPenalty;
         internal StartTimeConstraint[][] Constraints;
 
         internal ShiftStartTimeState(ShiftStartTimeRule rule)
         {
             int dayCount = rule.StartTimeConstraints.Length;
-            this.SlotPenalties = new double[dayCount];
+            this.DayPenalties = new double[dayCount];
             this.TotalPenalty = 0.0;
             this.Constraints = new StartTimeConstraint[dayCount][];
             // Days without constraints keep a null entry, and readers check for null before
@@ -39,9 +39,9 @@ namespace ConstraintModel
         /// </summary>
         internal void Reset()
         {
-            for (int i = 0; i < this.SlotPenalties.Length; i++)
+            for (int i = 0; i < this.DayPenalties.Length; i++)
             {
-                this.SlotPenalties[i] = 0.0;
+                this.DayPenalties[i] = 0.0;
             }
             this.TotalPenalty = 0.0;
         }

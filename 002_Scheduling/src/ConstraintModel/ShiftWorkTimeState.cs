@@ -8,8 +8,8 @@ namespace ConstraintModel
     /// </summary>
     class ShiftWorkTimeState
     {
-        internal double[] SlotPenalties;
-        internal int[] SlotCounts;
+        internal double[] DayPenalties;
+        internal int[] DayCounts;
         internal double TotalPenalty;
         internal int Count;
         internal WorkTimeConstraint[][] Constraints;
@@ -17,8 +17,8 @@ namespace ConstraintModel
         internal ShiftWorkTimeState(WorkTimeConstraint[][] constraintsByDay)
         {
             int dayCount = constraintsByDay.Length;
-            this.SlotPenalties = new double[dayCount];
-            this.SlotCounts = new int[dayCount];
+            this.DayPenalties = new double[dayCount];
+            this.DayCounts = new int[dayCount];
             this.TotalPenalty = 0.0;
             this.Count = 0;
             this.Constraints = new WorkTimeConstraint[dayCount][];
@@ -41,13 +41,13 @@ namespace ConstraintModel
         /// </summary>
         internal void Reset()
         {
-            for (int i = 0; i < this.SlotPenalties.Length; i++)
+            for (int i = 0; i < this.DayPenalties.Length; i++)
             {
-                this.SlotPenalties[i] = 0.0;
+                this.DayPenalties[i] = 0.0;
             }
-            for (int j = 0; j < this.SlotCounts.Length; j++)
+            for (int j = 0; j < this.DayCounts.Length; j++)
             {
-                this.SlotCounts[j] = 0;
+                this.DayCounts[j] = 0;
             }
             this.TotalPenalty = 0.0;
             this.Count = 0;

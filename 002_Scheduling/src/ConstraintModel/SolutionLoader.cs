@@ -103,7 +103,7 @@ namespace ConstraintModel
 				}
 				if (shift.Segments.Count > 1)
 				{
-					if (!context.Employee.GetContract().Allowed)
+					if (!context.Employee.GetSplitShifts().Allowed)
 					{
 						if (reportErrors)
 						{
@@ -114,7 +114,7 @@ namespace ConstraintModel
 					for (int segmentIndex = 0; segmentIndex < shift.Segments.Count; segmentIndex++)
 					{
 						Scheduling.Block current = shift.Segments[segmentIndex];
-						if (current.Length < context.Employee.GetContract().MinShiftSlots)
+						if (current.Length < context.Employee.GetSplitShifts().MinShiftSlots)
 						{
 							if (reportErrors)
 							{
@@ -122,7 +122,7 @@ namespace ConstraintModel
 							}
 							return false;
 						}
-						if (current.Length > context.Employee.GetContract().MaxShiftSlots)
+						if (current.Length > context.Employee.GetSplitShifts().MaxShiftSlots)
 						{
 							if (reportErrors)
 							{
@@ -137,7 +137,7 @@ namespace ConstraintModel
 							// segments at 10 for 8 slots and at 24 give 24 - 18 = 6 intervals;
 							// used only in the warning text.
 							int splitLength = next.Start - (current.Start + current.Length);
-							if (!context.Employee.GetContract().IsValidSplit(current, next, context, shift.Mode != Scheduling.CoverMode.Normal))
+							if (!context.Employee.GetSplitShifts().IsValidSplit(current, next, context, shift.Mode != Scheduling.CoverMode.Normal))
 							{
 								if (reportErrors)
 								{

@@ -35,9 +35,9 @@ namespace ConstraintModel {
 			this.Contributions = new double[periodCount][];
 			for (int j = 0; j < periodCount; j++) {
 				Constraints.WorkloadConstraint.WorkloadPeriod current = this.Periods[j];
-				// Each period gets LastSlot - FirstSlot + 1 entries, for example 7 for days 0 to
+				// Each period gets LastDay - FirstDay + 1 entries, for example 7 for days 0 to
 				// 6.
-				this.Contributions[j] = new double[current.LastSlot - current.FirstSlot + 1];
+				this.Contributions[j] = new double[current.LastDay - current.FirstDay + 1];
 			}
 		}
 
@@ -49,7 +49,7 @@ namespace ConstraintModel {
 		private Constraints.WorkloadConstraint.WorkloadPeriod FindPeriod(int firstSlot, int lastSlot, Constraints.WorkloadRule.WorkloadUnit unit, bool isRolling) {
 			for (int i = 0; i < this.Periods.Length; i++) {
 				Constraints.WorkloadConstraint.WorkloadPeriod period = this.Periods[i];
-				if (period.FirstSlot == firstSlot && period.LastSlot == lastSlot && period.Unit == unit && period.IsRolling == isRolling) {
+				if (period.FirstDay == firstSlot && period.LastDay == lastSlot && period.Unit == unit && period.IsRolling == isRolling) {
 					return period;
 				}
 			}

@@ -41,17 +41,17 @@ namespace Constraints
                 if (TasksById.ContainsKey(id))
                 {
                     TaskLink existing = TasksById[id];
-                    if (!string.IsNullOrEmpty(link.StartNote))
+                    if (!string.IsNullOrEmpty(link.TaskIdBefore))
                     {
-                        existing.StartNote = link.StartNote;
-                        existing.StartCost = link.StartCost;
-                        existing.StartOffset = link.StartOffset;
+                        existing.TaskIdBefore = link.TaskIdBefore;
+                        existing.MinutesBefore = link.MinutesBefore;
+                        existing.SlotsBefore = link.SlotsBefore;
                     }
-                    if (!string.IsNullOrEmpty(link.EndNote))
+                    if (!string.IsNullOrEmpty(link.TaskIdAfter))
                     {
-                        existing.EndNote = link.EndNote;
-                        existing.EndCost = link.EndCost;
-                        existing.EndOffset = link.EndOffset;
+                        existing.TaskIdAfter = link.TaskIdAfter;
+                        existing.MinutesAfter = link.MinutesAfter;
+                        existing.SlotsAfter = link.SlotsAfter;
                     }
                 }
                 else
@@ -113,7 +113,7 @@ namespace Constraints
                         link = FindTask(Block.FirstTask(assignments));
                         // This also requires a positive weight, which the cost loop does not, so
                         // the listed rules can differ from the computed cost.
-                        if ((link != null) && Tolerance.IsGreater(link.StartCost, 0) && ( link.Weight > 0 ))
+                        if ((link != null) && Tolerance.IsGreater(link.MinutesBefore, 0) && ( link.Weight > 0 ))
                         {
                             ConstraintRule rule = new ConstraintRule();
                             rule.SetFirstDay(day);
@@ -123,14 +123,14 @@ namespace Constraints
                             rule.SetLabel(link.Label ?? "");
                             rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetTargetValue(Schedule.FormatNumber(0d));
-                            rule.SetSolutionValue(Schedule.FormatNumber(link.StartCost));
+                            rule.SetSolutionValue(Schedule.FormatNumber(link.MinutesBefore));
                             rule.SetTargetUnit(link.Task.Name);
                             rule.SetPenalty(link.Weight);
                             list.Add(rule);
                         }
 
                         link = FindTask(Block.LastTask(assignments));
-                        if ((link != null) && Tolerance.IsGreater(link.EndCost, 0) && ( link.Weight > 0 ))
+                        if ((link != null) && Tolerance.IsGreater(link.MinutesAfter, 0) && ( link.Weight > 0 ))
                         {
                             ConstraintRule rule = new ConstraintRule();
                             rule.SetFirstDay(day);
@@ -140,7 +140,7 @@ namespace Constraints
                             rule.SetLabel(link.Label ?? "");
                             rule.SetMinMax(Schedule.GetObjectiveName(LimitKind.Max));
                             rule.SetTargetValue(Schedule.FormatNumber(0d));
-                            rule.SetSolutionValue(Schedule.FormatNumber(link.EndCost));
+                            rule.SetSolutionValue(Schedule.FormatNumber(link.MinutesAfter));
                             rule.SetTargetUnit(link.Task.Name);
                             rule.SetPenalty(link.Weight);
                             list.Add(rule);
@@ -205,12 +205,12 @@ namespace Constraints
                         {
                             TaskLink link;
                             link = this.FindTask(Block.FirstTask(assignments));
-                            if ((link != null) && Tolerance.IsGreater(link.StartCost, 0))
+                            if ((link != null) && Tolerance.IsGreater(link.MinutesBefore, 0))
                             {
                                 dayCost += link.Weight;
                             }
                             link = this.FindTask(Block.LastTask(assignments));
-                            if ((link != null) && Tolerance.IsGreater(link.EndCost, 0))
+                            if ((link != null) && Tolerance.IsGreater(link.MinutesAfter, 0))
                             {
                                 dayCost += link.Weight;
                             }

@@ -42,7 +42,7 @@ namespace Constraints
             // Only rules with a cost-bearing Kind update the schedule's min/max.
             if ((constraint.Kind == PenaltyFunction.Linear) || (constraint.Kind == PenaltyFunction.Quadratic) || (constraint.Kind == PenaltyFunction.Constant))
             {
-                this.schedule.UpdateMinMaxHours(constraint.Weight);
+                this.schedule.UpdateWeightRange(constraint.Weight);
             }
 
             // The array grows by one on each add. EvaluationState arrays must be sized from the
@@ -136,8 +136,8 @@ namespace Constraints
                 if (restTicks < p.MinRest.Ticks) // violation.
                 {
                     ConstraintRule rule = new ConstraintRule();
-                    rule.SetFirstDay(p.StartShift);
-                    rule.SetLastDay(p.EndShift);
+                    rule.SetFirstDay(p.StartDay);
+                    rule.SetLastDay(p.EndDay);
                     rule.SetWeight(p.Weight);
                     rule.SetWeightFunction(Schedule.GetCostKindName(p.Kind));
                     rule.SetLabel(p.Label ?? "");
@@ -184,9 +184,9 @@ namespace Constraints
             {
                 MinRestConstraint rule = rules[i];
 
-                bool perTask = rule.PerTask;
+                bool perTask = rule.SplitShiftRest;
 
-                if (firstDay <= rule.EndShift)
+                if (firstDay <= rule.EndDay)
                 {
                     Int64 longestRest = 0;
                     bool restFound = false;
@@ -196,20 +196,20 @@ namespace Constraints
                     // by context.LastWorkEndTicks for the start shift.
                     Int64 restStart = rule.PeriodStart.Ticks;
 
-                    Int64 lastWorkEnd = context.LastWorkEndTicks(rule.StartShift);
+                    Int64 lastWorkEnd = context.LastWorkEndTicks(rule.StartDay);
                     if (lastWorkEnd > restStart)
                     {
                         restStart = lastWorkEnd;
                     }
 
                     // A negative start shift is clamped to day 0.
-                    int startDay = (rule.StartShift >= 0) ? rule.StartShift : 0;
+                    int startDay = (rule.StartDay >= 0) ? rule.StartDay : 0;
                     int endDay = 0;
                     Int64 finalGap = 0;
 
                     // Loop day-by-day through the constraint window; if a rest
                     // period reaches the limit the constraint is satisfied.
-                    endDay = (rule.EndShift < this.schedule.DayCount) ? rule.EndShift : this.schedule.DayCount;
+                    endDay = (rule.EndDay < this.schedule.DayCount) ? rule.EndDay : this.schedule.DayCount;
                     for (int day = startDay; day < endDay; day++)
                     {
                         Sequence sequence = context.Shifts[day];
@@ -219,7 +219,7 @@ namespace Constraints
                             continue;
                         }
 
-                        // Without PerTask a whole day counts as work; with it, only the gaps
+                        // Without SplitShiftRest a whole day counts as work; with it, only the gaps
                         // between segments can count as rest.
                         if (!perTask)
                         {
@@ -264,9 +264,9 @@ namespace Constraints
                     }
 
                     // take care of the last shift
-                    if (!restFound && (rule.EndShift < this.schedule.DayCount) && context.Shifts[rule.EndShift] != null)
+                    if (!restFound && (rule.EndDay < this.schedule.DayCount) && context.Shifts[rule.EndDay] != null)
                     {
-                        Sequence sequence = context.Shifts[rule.EndShift];
+                        Sequence sequence = context.Shifts[rule.EndDay];
                         if (!perTask)
                         {
                             Int64 startTicks = context.Employee.StartTicks(sequence);

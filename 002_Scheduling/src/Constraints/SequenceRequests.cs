@@ -134,7 +134,7 @@ namespace Constraints
             foreach (SequenceConstraint item in constraints)
             {
                 ArrayHelper.Append(ref sequences, item);
-                schedule.UpdateMinMaxHours(item.Weight);
+                schedule.UpdateWeightRange(item.Weight);
             }
             BuildNodes(schedule);
         }

@@ -242,7 +242,7 @@ namespace Constraints {
 
         /// <summary>
         /// A Min limit rounds the target offset with GetLatestEndSlot and other limits use
-        /// GetEarliestEndSlot. Every added rule's weight is passed to UpdateMinMaxHours.
+        /// GetEarliestEndSlot. Every added rule's weight is passed to UpdateWeightRange.
         /// </summary>
         private bool AddEndTime(Schedule schedule, int day, StartTimeRequest request, StartTimeConstraint[][] rulesByDay) {
             int endIndex;
@@ -253,9 +253,9 @@ namespace Constraints {
                 endIndex = schedule.GetEarliestEndSlot(request.Offset, day);
             }
             DateTime date = schedule.GetDayDate(day).Add(request.Offset);
-            StartTimeConstraint rule = new StartTimeConstraint(request.Weight, request.Kind, endIndex, request.Label, request.Limit, date, request.IsEnabled);
+            StartTimeConstraint rule = new StartTimeConstraint(request.Weight, request.Kind, endIndex, request.Label, request.Limit, date, request.IsHard);
             ArrayHelper.Add<StartTimeConstraint>(rulesByDay, day, rule);
-            schedule.UpdateMinMaxHours(rule.Weight);
+            schedule.UpdateWeightRange(rule.Weight);
             return true;
         }
     }

@@ -209,7 +209,7 @@ namespace Constraints {
                 if (day >= 0) {
                     ArrayHelper.Add<ShiftLengthRule>(rulesByDay, day, rule);
                     dayHasRule[day] = true;
-                    schedule.UpdateMinMaxHours(rule.Weight);
+                    schedule.UpdateWeightRange(rule.Weight);
                 }
             }
             for (int j = 0; j < rules.Count; j++) {
@@ -222,10 +222,10 @@ namespace Constraints {
                             ArrayHelper.Add<ShiftLengthRule>(rulesByDay, k, rule);
                         }
                     }
-                    // A default rule's weight is passed to UpdateMinMaxHours only when it landed
+                    // A default rule's weight is passed to UpdateWeightRange only when it landed
                     // on at least one day.
                     if (added) {
-                        schedule.UpdateMinMaxHours(rule.Weight);
+                        schedule.UpdateWeightRange(rule.Weight);
                     }
                 }
             }

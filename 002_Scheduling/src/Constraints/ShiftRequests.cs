@@ -451,7 +451,7 @@ namespace Constraints
                     requests.DayOffRequests = new double[employee.Schedule.DayCount];
                 }
                 requests.DayOffRequests[day] = weight;
-                employee.Schedule.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateWeightRange(weight);
                 return true;
             }
             return false;
@@ -478,7 +478,7 @@ namespace Constraints
                     requests.DayOnRequests = new double[employee.Schedule.DayCount];
                 }
                 requests.DayOnRequests[day] = weight;
-                employee.Schedule.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateWeightRange(weight);
                 return true;
             }
             return false;
@@ -507,7 +507,7 @@ namespace Constraints
                     requests.ShiftOffRequests = new double[employee.Schedule.DayCount * employee.Schedule.ShiftTypeCount()];
                 }
                 requests.ShiftOffRequests[index] = weight;
-                employee.Schedule.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateWeightRange(weight);
                 return true;
             }
             return false;
@@ -535,7 +535,7 @@ namespace Constraints
                     requests.ShiftOnRequests = new double[employee.Schedule.DayCount * employee.Schedule.ShiftTypeCount()];
                 }
                 requests.ShiftOnRequests[index] = weight;
-                employee.Schedule.UpdateMinMaxHours(weight);
+                employee.Schedule.UpdateWeightRange(weight);
                 return true;
             }
             return false;
@@ -605,7 +605,7 @@ namespace Constraints
                 Array.Resize(ref requests.GroupRequestsByDay[day], requests.GroupRequestsByDay[day].Length + 1);
                 requests.GroupRequestsByDay[day][requests.GroupRequestsByDay[day].Length - 1] = request;
             }
-            employee.Schedule.UpdateMinMaxHours(request.Weight);
+            employee.Schedule.UpdateWeightRange(request.Weight);
         }
     }
 }

@@ -231,7 +231,7 @@ namespace Constraints
                 {
                     StartTimeConstraint[] constraints = state.Constraints[day];
                     // A day with a sequence but no constraints is skipped entirely, so its cached
-                    // SlotPenalties entry is neither subtracted nor overwritten.
+                    // DayPenalties entry is neither subtracted nor overwritten.
                     if (constraints == null)
                     {
                         continue;
@@ -249,12 +249,12 @@ namespace Constraints
                 }
                 // Swaps the old day penalty for the new one. For example, total 10 with old 4 and
                 // new 1 gives 10 - (4 - 1) = 7. Days with no sequence drop to 0.
-                total -= state.SlotPenalties[day] - dayPenalty;
+                total -= state.DayPenalties[day] - dayPenalty;
                 // With update false this is a what-if: the total is returned without touching the
                 // cache.
                 if (update)
                 {
-                    state.SlotPenalties[day] = dayPenalty;
+                    state.DayPenalties[day] = dayPenalty;
                 }
             }
             if (update)
@@ -333,11 +333,11 @@ namespace Constraints
                 startIndex = schedule.GetStartSlot(request.Offset, day, false);
             }
             DateTime dateTime = schedule.GetDayDate(day).Add(request.Offset);
-            StartTimeConstraint constraint = new StartTimeConstraint(request.Weight, request.Kind, startIndex, request.Label, request.Limit, dateTime, request.IsEnabled);
+            StartTimeConstraint constraint = new StartTimeConstraint(request.Weight, request.Kind, startIndex, request.Label, request.Limit, dateTime, request.IsHard);
             ArrayHelper.Add(constraints, day, constraint);
             // Called once per day the constraint is added to, so a general request updates the
             // min/max once per day.
-            schedule.UpdateMinMaxHours(constraint.Weight);
+            schedule.UpdateWeightRange(constraint.Weight);
             return true;
         }
     }

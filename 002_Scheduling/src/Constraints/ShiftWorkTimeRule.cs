@@ -46,7 +46,7 @@ namespace Constraints
                     ArrayHelper.Add(WorkTimeConstraints, day, constraint);
                     hasDayConstraint[day] = true;
                     // The schedule's min/max is updated once per day-specific constraint.
-                    schedule.UpdateMinMaxHours(constraint.Weight);
+                    schedule.UpdateWeightRange(constraint.Weight);
                 }
             }
             for (int i = 0; i < constraints.Count; i++)
@@ -67,7 +67,7 @@ namespace Constraints
                     // placed on at least one day.
                     if (added)
                     {
-                        schedule.UpdateMinMaxHours(generalConstraint.Weight);
+                        schedule.UpdateWeightRange(generalConstraint.Weight);
                     }
                 }
             }
@@ -274,10 +274,10 @@ namespace Constraints
                 }
                 // Swaps the day's old penalty for the new one in the running total. A day with no
                 // sequence resets to 0.
-                total -= state.SlotPenalties[day] - dayPenalty;
+                total -= state.DayPenalties[day] - dayPenalty;
                 if (update)
                 {
-                    state.SlotPenalties[day] = dayPenalty;
+                    state.DayPenalties[day] = dayPenalty;
                 }
             }
             if (update)
@@ -296,9 +296,9 @@ namespace Constraints
         internal double Length;
         internal LimitKind Limit;
         internal int Day;
-        internal bool IsEnabled;
+        internal bool IsHard;
 
-        internal WorkTimeConstraint(int day, double length, LimitKind limit, double weight, PenaltyFunction kind, string label, bool isEnabled)
+        internal WorkTimeConstraint(int day, double length, LimitKind limit, double weight, PenaltyFunction kind, string label, bool isHard)
         {
             Day = day;
             Weight = weight;
@@ -306,12 +306,12 @@ namespace Constraints
             Length = length;
             Label = label;
             Limit = limit;
-            IsEnabled = isEnabled;
+            IsHard = isHard;
         }
 
         internal WorkTimeConstraint Clone()
         {
-            return new WorkTimeConstraint(Day, Length, Limit, Weight, Kind, Label, IsEnabled);
+            return new WorkTimeConstraint(Day, Length, Limit, Weight, Kind, Label, IsHard);
         }
     }
 }

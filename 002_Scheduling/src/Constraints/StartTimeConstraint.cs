@@ -14,9 +14,9 @@ namespace Constraints
         internal int StartIndex;
         internal DateTime StartTime;
         internal LimitKind Limit;
-        internal bool IsEnabled;
+        internal bool IsHard;
 
-        internal StartTimeConstraint(double weight, PenaltyFunction kind, int startIndex, string label, LimitKind limit, DateTime startTime, bool isEnabled)
+        internal StartTimeConstraint(double weight, PenaltyFunction kind, int startIndex, string label, LimitKind limit, DateTime startTime, bool isHard)
         {
             Weight = weight;
             Kind = kind;
@@ -24,7 +24,7 @@ namespace Constraints
             Label = label;
             Limit = limit;
             StartTime = startTime;
-            IsEnabled = isEnabled;
+            IsHard = isHard;
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace Constraints
         /// </summary>
         internal StartTimeConstraint Clone()
         {
-            return new StartTimeConstraint(Weight, Kind, StartIndex, Label, Limit, StartTime, IsEnabled);
+            return new StartTimeConstraint(Weight, Kind, StartIndex, Label, Limit, StartTime, IsHard);
         }
     }
 
@@ -45,9 +45,9 @@ namespace Constraints
         internal TimeSpan Offset;
         internal LimitKind Limit;
         internal int Day;
-        internal bool IsEnabled;
+        internal bool IsHard;
 
-        internal StartTimeRequest(int day, TimeSpan offset, LimitKind limit, double weight, PenaltyFunction kind, string label, bool isEnabled)
+        internal StartTimeRequest(int day, TimeSpan offset, LimitKind limit, double weight, PenaltyFunction kind, string label, bool isHard)
         {
             Day = day;
             Weight = weight;
@@ -55,7 +55,7 @@ namespace Constraints
             Label = label;
             Limit = limit;
             Offset = offset;
-            IsEnabled = isEnabled;
+            IsHard = isHard;
         }
     }
 }

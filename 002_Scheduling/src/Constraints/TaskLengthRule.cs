@@ -420,7 +420,7 @@ namespace Constraints
                             });
                         }
                     }
-                    schedule.UpdateMinMaxHours(constraint.Weight);
+                    schedule.UpdateWeightRange(constraint.Weight);
                 }
             }
             // General constraints (Day < 0) go into a single default map that is used for any day
@@ -443,9 +443,9 @@ namespace Constraints
                             constraint
                         });
                     }
-                    // UpdateMinMaxHours is called once per constraint, whether it is day-specific
+                    // UpdateWeightRange is called once per constraint, whether it is day-specific
                     // or general.
-                    schedule.UpdateMinMaxHours(constraint.Weight);
+                    schedule.UpdateWeightRange(constraint.Weight);
                 }
             }
         }

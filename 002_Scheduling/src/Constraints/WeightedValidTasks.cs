@@ -57,7 +57,7 @@ namespace Constraints {
 						double length = 0;
 						// A day with no sequence reports a length of 0 for every task.
 						if (sequence != null) {
-							length = sequence.TotalFor(assignment.Task.Index) * slotMinutes;
+							length = sequence.SlotsOfTask(assignment.Task.Index) * slotMinutes;
 						}
 						stringBuilder.Append("<tr>");
 						bool exceeded = false;
@@ -102,7 +102,7 @@ namespace Constraints {
 				if (sequence != null) {
 					foreach (KeyValuePair<int, TaskAssignment[]> current in tasks) {
 						foreach (TaskAssignment assignment in current.Value) {
-							double length = sequence.TotalFor(assignment.Task.Index) * slotMinutes;
+							double length = sequence.SlotsOfTask(assignment.Task.Index) * slotMinutes;
 							if (!Scheduling.Tolerance.IsLessOrEqual(length, 0)) {
 								double penalty = assignment.ApplyWeight(length);
 								Scheduling.ConstraintRule item = new Scheduling.ConstraintRule();

@@ -33,11 +33,11 @@ namespace Constraints {
 		}
 
 		/// <summary>
-		/// Only linear, quadratic and constant rules pass their weight to UpdateMinMaxHours.
+		/// Only linear, quadratic and constant rules pass their weight to UpdateWeightRange.
 		/// </summary>
 		internal void AddRule(WorkloadRule rule) {
 			if (rule.Kind == Scheduling.PenaltyFunction.Linear || rule.Kind == Scheduling.PenaltyFunction.Quadratic || rule.Kind == Scheduling.PenaltyFunction.Constant) {
-				this.schedule.UpdateMinMaxHours(rule.Weight);
+				this.schedule.UpdateWeightRange(rule.Weight);
 			}
 			// The array grows by one on every add, so adding n rules costs O(n²) copies.
 			Array.Resize<WorkloadRule>(ref this.Rules, this.Rules.Length + 1);
@@ -177,7 +177,7 @@ namespace Constraints {
 					}
 				}
 				// When a period does not overlap the range, its cached excess is reused as is.
-				if (firstDay > period.LastSlot || firstDay < period.FirstSlot && last < period.FirstSlot) {
+				if (firstDay > period.LastDay || firstDay < period.FirstDay && last < period.FirstDay) {
 					cost += tracker.Excess[j];
 					// With limited set, evaluation stops once the cost reaches the limit, so the
 					// value returned may be only part of the cost.
@@ -190,24 +190,24 @@ namespace Constraints {
 					int k = firstDay;
 					while (k <= last) {
 						// Jumps straight to the first day of the period.
-						if (k < period.FirstSlot) {
-							k = period.FirstSlot;
+						if (k < period.FirstDay) {
+							k = period.FirstDay;
 							continue;
 						}
-						if (k > period.LastSlot) {
+						if (k > period.LastDay) {
 							break;
 						}
-						// Contributions are indexed relative to FirstSlot, so k - FirstSlot runs
-						// from 0 to LastSlot - FirstSlot.
-						total -= tracker.Contributions[j][k - period.FirstSlot];
-						double value = this.SlotWorkload(context, slotMinutes, period, k);
+						// Contributions are indexed relative to FirstDay, so k - FirstDay runs
+						// from 0 to LastDay - FirstDay.
+						total -= tracker.Contributions[j][k - period.FirstDay];
+						double value = this.DayWorkload(context, slotMinutes, period, k);
 						// Negative values are not added, so they are stored as a contribution of
 						// 0 and the next pass subtracts only what was added.
 						if (value > 0) {
 							total += value;
 						}
 						if (update) {
-							tracker.Contributions[j][k - period.FirstSlot] = value > 0 ? value : 0;
+							tracker.Contributions[j][k - period.FirstDay] = value > 0 ? value : 0;
 						}
 						k++;
 					}
@@ -250,7 +250,7 @@ namespace Constraints {
 		/// A rolling period counts the shifts that end on this day, including one that started the
 		/// day before. A non-rolling period counts the shift of this day.
 		/// </summary>
-		private double SlotWorkload(Scheduling.EvaluationContext context, int slotMinutes, WorkloadPeriod period, int day) {
+		private double DayWorkload(Scheduling.EvaluationContext context, int slotMinutes, WorkloadPeriod period, int day) {
 			double value = 0;
 			if (period.IsRolling) {
 				if (day > 0) {
@@ -288,13 +288,13 @@ namespace Constraints {
 		}
 
 		/// <summary>
-		/// Groups the rules that share the same days, unit and rolling flag. FirstSlot and LastSlot
+		/// Groups the rules that share the same days, unit and rolling flag. FirstDay and LastDay
 		/// hold the rule's day bounds.
 		/// </summary>
 		internal class WorkloadPeriod
 		{
-			readonly internal int FirstSlot;
-			readonly internal int LastSlot;
+			readonly internal int FirstDay;
+			readonly internal int LastDay;
 			readonly internal WorkloadRule.WorkloadUnit Unit;
 			readonly internal bool IsRolling;
 			internal WorkloadRule[] Rules;
@@ -302,8 +302,8 @@ namespace Constraints {
 
 
 			internal WorkloadPeriod(int firstSlot, int lastSlot, WorkloadRule.WorkloadUnit unit, int index, bool isRolling) {
-				this.FirstSlot = firstSlot;
-				this.LastSlot = lastSlot;
+				this.FirstDay = firstSlot;
+				this.LastDay = lastSlot;
 				this.Unit = unit;
 				this.IsRolling = isRolling;
 				this.Rules = new WorkloadRule[0];

@@ -8,11 +8,11 @@ namespace Scheduling
     class ScheduleEntry2
     {
         internal readonly Sequence Sequence;
-        internal readonly bool IsPinned;
-        internal ScheduleEntry2(Sequence sequence, bool isPinned)
+        internal readonly bool IsValid;
+        internal ScheduleEntry2(Sequence sequence, bool isValid)
         {
             Sequence = sequence;
-            IsPinned = isPinned;
+            IsValid = isValid;
         }
     }
 

@@ -129,7 +129,7 @@ namespace Scheduling
             return string.Join(", ", this.Problem.Names);
         }
 
-        internal global::Constraints.SplitShiftsRule GetContract()
+        internal global::Constraints.SplitShiftsRule GetSplitShifts()
         {
             return this.Problem.SplitShifts;
         }
@@ -234,7 +234,7 @@ namespace Scheduling
             {
                 foreach (TaskLink link in this.DependentTasks.TasksById.Values)
                 {
-                    if (link.StartOffset > 0 || link.EndOffset > 0)
+                    if (link.SlotsBefore > 0 || link.SlotsAfter > 0)
                     {
                         this.hasPadding = true;
                         break;
@@ -261,9 +261,9 @@ namespace Scheduling
                     }
                     foreach (SortableEvent taskEvent in dayEvents)
                     {
-                        if (taskEvent.Service.Index != this.Schedule.BreakTask.Index)
+                        if (taskEvent.Task.Index != this.Schedule.BreakTask.Index)
                         {
-                            this.fixedTaskFlags[taskEvent.Service.Index] = true;
+                            this.fixedTaskFlags[taskEvent.Task.Index] = true;
                         }
                     }
                 }
@@ -383,7 +383,7 @@ namespace Scheduling
                 TaskLink link = this.DependentTasks.FindTask(Block.FirstTask(block.Assignments));
                 if (link != null)
                 {
-                    ticks -= (long)(link.StartCost * TimeSpan.TicksPerMinute);
+                    ticks -= (long)(link.MinutesBefore * TimeSpan.TicksPerMinute);
                 }
             }
             return ticks;
@@ -401,7 +401,7 @@ namespace Scheduling
                 TaskLink link = this.DependentTasks.FindTask(Block.LastTask(block.Assignments));
                 if (link != null)
                 {
-                    ticks += (long)(link.EndCost * TimeSpan.TicksPerMinute);
+                    ticks += (long)(link.MinutesAfter * TimeSpan.TicksPerMinute);
                 }
             }
             return ticks;
@@ -426,7 +426,7 @@ namespace Scheduling
                 return 0;
             }
             TaskLink link = this.DependentTasks.FindTask(Block.FirstTask(block.Assignments));
-            return link != null ? link.StartOffset : 0;
+            return link != null ? link.SlotsBefore : 0;
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace Scheduling
                 return 0;
             }
             TaskLink link = this.DependentTasks.FindTask(Block.LastTask(block.Assignments));
-            return link != null ? link.EndOffset : 0;
+            return link != null ? link.SlotsAfter : 0;
         }
     }
 }

@@ -108,7 +108,7 @@ namespace Scheduling
 				{
 					// Outside extend mode, a start is kept only when its shift bounds fall on the
 					// same day index as the sequence.
-					if (extend || DaySlot.SameIndex(schedule.GetProblem().GetShiftBounds(start, length, offset), days))
+					if (extend || DaySlot.SameIndex(schedule.GetProblem().MatchShiftPattern(start, length, offset), days))
 					{
 						int index = start - firstStart;
 						starts[startCount++] = start;
@@ -158,14 +158,14 @@ namespace Scheduling
 					TaskLink link = context.Vy.vo.A(taskId);
 					if (link != null)
 					{
-						if (link.StartCost != 0 || link.EndCost != 0)
+						if (link.MinutesBefore != 0 || link.MinutesAfter != 0)
 						{
 							timed = true;
-							// 600,000,000 ticks of 100 ns each make 60 seconds, so StartCost and
-							// EndCost are taken as minutes. For example, StartCost 0.5 gives a
+							// 600,000,000 ticks of 100 ns each make 60 seconds, so MinutesBefore and
+							// MinutesAfter are taken as minutes. For example, MinutesBefore 0.5 gives a
 							// lead of 300,000,000 ticks, which is 30 seconds.
-							leadTicks = (long)(link.StartCost * 600000000);
-							trailTicks = (long)(link.EndCost * 600000000);
+							leadTicks = (long)(link.MinutesBefore * 600000000);
+							trailTicks = (long)(link.MinutesAfter * 600000000);
 						}
 					}
 					// For timed links the cost penalty depends on the start, so it is recomputed
@@ -1171,8 +1171,8 @@ namespace Scheduling
 			this.ElapsedMs = 0L;
 			int taskCount = solution.GetProblem().TaskCount();
 			this.ActiveCount = solution.GetProblem().BreakTask.vu;
-			this.CachedPenalty = solution.GetProblem().MinHours();
-			this.BestPenalty = solution.GetProblem().MaxHours();
+			this.CachedPenalty = solution.GetProblem().MinWeight();
+			this.BestPenalty = solution.GetProblem().MaxWeight();
 			// The random generator is seeded with the parallelism setting, so runs with the same
 			// setting make the same random choices.
 			this.random = new Random(GetParallelism());
@@ -1283,7 +1283,7 @@ namespace Scheduling
 			}
 			foreach (Constraints.IndexSpanConstraint rule in solution.GetProblem().IndexSpanRules)
 			{
-				if (rule.Kind3 == PatternGroup.GroupKind.Group)
+				if (rule.TaskKind == PatternGroup.GroupKind.Group)
 				{
 					this.HasGroupRules = true;
 					SkillSet skills = solution.GetProblem().GetTaskGroup(rule.Target);
@@ -1295,7 +1295,7 @@ namespace Scheduling
 				}
 				else
 				{
-					if (rule.Kind3 == PatternGroup.GroupKind.Task)
+					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
 						this.DirtyFlags[rule.Target] = true;
 					}
@@ -1303,7 +1303,7 @@ namespace Scheduling
 			}
 			foreach (Constraints.DaySpanConstraint rule in solution.GetProblem().DaySpanRules)
 			{
-				if (rule.Kind2 == PatternGroup.GroupKind.Group)
+				if (rule.TaskKind == PatternGroup.GroupKind.Group)
 				{
 					this.HasGroupRules = true;
 					SkillSet skills = solution.GetProblem().GetTaskGroup(rule.Target);
@@ -1315,7 +1315,7 @@ namespace Scheduling
 				}
 				else
 				{
-					if (rule.Kind2 == PatternGroup.GroupKind.Task)
+					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
 						this.DirtyFlags[rule.Target] = true;
 					}
@@ -1323,7 +1323,7 @@ namespace Scheduling
 			}
 			foreach (Constraints.ConsecutiveTasksConstraint rule in solution.GetProblem().ConsecutiveRules)
 			{
-				if (rule.Kind4 == PatternGroup.GroupKind.Group)
+				if (rule.TaskKind == PatternGroup.GroupKind.Group)
 				{
 					this.HasGroupRules = true;
 					SkillSet skills = solution.GetProblem().GetTaskGroup(rule.Target);
@@ -1335,7 +1335,7 @@ namespace Scheduling
 				}
 				else
 				{
-					if (rule.Kind4 == PatternGroup.GroupKind.Task)
+					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
 						this.DirtyFlags[rule.Target] = true;
 					}

@@ -283,7 +283,7 @@ namespace Scheduling
 		{
 			if (sequence.Segments.Count == 1)
 			{
-				return solution.GetProblem().GetShiftBounds(start, length, sequence.Offset);
+				return solution.GetProblem().MatchShiftPattern(start, length, sequence.Offset);
 			}
 			int first;
 			if (index == 0)
@@ -304,7 +304,7 @@ namespace Scheduling
 				Block last = sequence.Segments[sequence.Segments.Count - 1];
 				span = last.Start + last.Length - first;
 			}
-			return solution.GetProblem().GetShiftBounds(first, span, sequence.Offset);
+			return solution.GetProblem().MatchShiftPattern(first, span, sequence.Offset);
 		}
 
 		/// <summary>
@@ -889,7 +889,7 @@ namespace Scheduling
 							Assignment next = tasks[n];
 							if (next.Length > 0)
 							{
-								if (next.TaskId != dependency.SecondTask.Id || next.Length < dependency.MinMinutes)
+								if (next.TaskId != dependency.SecondTask.Id || next.Length < dependency.MinSlots)
 								{
 									break;
 								}

@@ -41,7 +41,7 @@ namespace Scheduling
                     ConstraintModel.FixedDependency j = FixedLinks[id];
                     j.SecondTask = n.SecondTask;
                     j.Duration = n.Duration;
-                    j.MinMinutes = n.MinMinutes;
+                    j.MinSlots = n.MinSlots;
                 }
                 else
                 {
@@ -70,7 +70,7 @@ namespace Scheduling
 
         /// <summary>
         /// True only when every active linked task is followed by the required task for at least
-        /// MinMinutes; a linked task that is last in the block fails.
+        /// MinSlots; a linked task that is last in the block fails.
         /// </summary>
         internal bool CheckOrder(Block r)
         {
@@ -92,7 +92,7 @@ namespace Scheduling
                         {
                             // Only the next active assignment counts; inactive ones (WK of 0 or
                             // less) are skipped.
-                            if (e.TaskIndex != ak.SecondTask.Index || e.Length < ak.MinMinutes)
+                            if (e.TaskIndex != ak.SecondTask.Index || e.Length < ak.MinSlots)
                             {
                                 return false;
                             }
@@ -124,14 +124,14 @@ namespace ConstraintModel
 
         internal double Duration;
 
-        internal int MinMinutes;
+        internal int MinSlots;
 
         internal FixedDependency(Scheduling.Task2 a, Scheduling.Task2 b, double x, int r)
         {
             this.FirstTask = a;
             this.SecondTask = b;
             this.Duration = x;
-            this.MinMinutes = r;
+            this.MinSlots = r;
         }
     }
 }

@@ -14,18 +14,18 @@ namespace Scheduling
 
         internal DateTime PeriodEnd;
 
-        internal int StartShift;
+        internal int StartDay;
 
-        internal int EndShift;
+        internal int EndDay;
 
-        internal bool PerTask;
+        internal bool SplitShiftRest;
 
         internal bool IsHardConstraint;
 
         internal MinRestConstraint(int b, int e, DateTime f, DateTime g, Double h, string i, TimeSpan j, bool k, bool l)
         {
-            this.StartShift = b;
-            this.EndShift = e;
+            this.StartDay = b;
+            this.EndDay = e;
             this.PeriodStart = f;
             this.PeriodEnd = g;
             this.MinRest = j;
@@ -33,14 +33,14 @@ namespace Scheduling
             this.Label = i;
             // The default Kind is Linear.
             this.Kind = PenaltyFunction.Linear;
-            this.PerTask = k;
+            this.SplitShiftRest = k;
             this.IsHardConstraint = l;
         }
 
         internal string Describe()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(this.MinRest.TotalMinutes.ToString() +
-                " minutes consecutive rest between " + this.PeriodStart.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " (" + this.StartShift.ToString() + ") - " + this.PeriodEnd.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " (" + this.EndShift.ToString() + "), weight=" + this.Weight.ToString());
+                " minutes consecutive rest between " + this.PeriodStart.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " (" + this.StartDay.ToString() + ") - " + this.PeriodEnd.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " (" + this.EndDay.ToString() + "), weight=" + this.Weight.ToString());
 
             if (this.IsHardConstraint)
             {

@@ -3,12 +3,12 @@ using System;
 namespace Scheduling
 {
     /// <summary>
-    /// A minimum rest between shifts together with a count.
+    /// A minimum rest between shifts, in minutes and in slots.
     /// </summary>
     internal class MinRestTimeConstraint : ConstraintModel.ConstraintBase
     {
-        internal readonly double MinRestHours;
-        internal readonly Int32 Count;
+        internal readonly double MinRestMinutes;
+        internal readonly Int32 MinRestSlots;
 
         internal readonly Int64 MinRestTicks;
 
@@ -22,19 +22,17 @@ namespace Scheduling
             get { return "MinRestTime"; }
         }
 
-        internal MinRestTimeConstraint(double x, Int32 xG)
+        internal MinRestTimeConstraint(double minutes, Int32 slots)
         {
-            this.MinRestHours = x;
-            this.Count = xG;
+            this.MinRestMinutes = minutes;
+            this.MinRestSlots = slots;
 
-            // 600000000 ticks are one minute, so x is treated as minutes even though the field is
-            // named MinRestHours, which matches the unit shown in the HTML.
-            this.MinRestTicks = ( Int64 ) ( x * 600000000 );
+            this.MinRestTicks = ( Int64 ) ( minutes * TimeSpan.TicksPerMinute );
         }
 
         internal override string RenderHtml(EvaluationContext r)
         {
-            return "<p style=\"padding-top:2px;\">Min rest time between shifts = " + Schedule.FormatNumber(this.MinRestHours) + " minutes.</p>";
+            return "<p style=\"padding-top:2px;\">Min rest time between shifts = " + Schedule.FormatNumber(this.MinRestMinutes) + " minutes.</p>";
         }
     }
 }

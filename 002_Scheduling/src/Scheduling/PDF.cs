@@ -659,30 +659,30 @@ namespace Constraints
     /// </summary>
     internal class IndexSpanConstraint : ConstraintModel.WeightedCost
     {
-        internal Scheduling.PatternGroup.GroupKind Kind3;
+        internal Scheduling.PatternGroup.GroupKind TaskKind;
 
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
         /// Gets the weight of this constraint.
         /// </summary>
-        internal double Weight3;
+        internal double Limit;
 
         /// <summary>
         /// Gets the Label for this constraint, i.e., a descriptive name.
         /// </summary>
-        internal string Label3;
+        internal string CoverLabel;
 
         internal int Target;
 
         internal IndexSpanConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startIndex, int endIndex, int target, string name)
         {
-            this.Kind3 = kind;
+            this.TaskKind = kind;
             this.Objective = objective;
             this.Target = target;
             // Negative one is the weight until something else sets it, and Describe prints it as
             // given.
-            this.Weight3 = -1d;
+            this.Limit = -1d;
             this.StartIndex = startIndex;
             this.EndIndex = endIndex;
             this.Name = name;
@@ -701,7 +701,7 @@ namespace Constraints
                 skills = (" (Skill(s)" + (skills + ")"));
             }
 
-            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight3.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.Kind3, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label3 + "\')"))))))))))));
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Limit.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.TaskKind, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.CoverLabel + "\')"))))))))))));
         }
 
         internal string SoftDescription()
@@ -732,28 +732,28 @@ namespace Constraints
     /// </summary>
     internal class DaySpanConstraint : ConstraintModel.WeightedCost
     {
-        internal Scheduling.PatternGroup.GroupKind Kind2;
+        internal Scheduling.PatternGroup.GroupKind TaskKind;
 
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
         /// Gets the weight of this constraint.
         /// </summary>
-        internal double Weight2;
+        internal double Limit;
 
         /// <summary>
         /// Gets the Label for this constraint, i.e., a descriptive name.
         /// </summary>
-        internal string Label2;
+        internal string CoverLabel;
 
         internal int Target;
 
         internal DaySpanConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startDay, int endDay, int target, string name, bool byShiftEnd)
         {
-            this.Kind2 = kind;
+            this.TaskKind = kind;
             this.Objective = objective;
             this.Target = target;
-            this.Weight2 = -1d;
+            this.Limit = -1d;
             this.StartDay = startDay;
             this.EndDay = endDay;
             this.Name = name;
@@ -773,7 +773,7 @@ namespace Constraints
                 skills = (" (Skill(s)" + (skills + ")"));
             }
 
-            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight2.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.Kind2, this.Target) + ("\' tasks between days " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label2 + ("\')" + (this.ByShiftEnd == true ? " [by shift end time]" : ""))))))))))))));
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Limit.ToString() + (" \'" + (schedule.GetRequirementTargetName(this.TaskKind, this.Target) + ("\' tasks between days " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.CoverLabel + ("\')" + (this.ByShiftEnd == true ? " [by shift end time]" : ""))))))))))))));
         }
 
         internal string SoftDescription()
@@ -805,28 +805,28 @@ namespace Constraints
     /// </summary>
     internal class ConsecutiveTasksConstraint : ConstraintModel.WeightedCost
     {
-        internal Scheduling.PatternGroup.GroupKind Kind4;
+        internal Scheduling.PatternGroup.GroupKind TaskKind;
 
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
         /// Gets the weight of this constraint.
         /// </summary>
-        internal double Weight4;
+        internal double Limit;
 
         /// <summary>
         /// Gets the Label for this constraint, i.e., a descriptive name.
         /// </summary>
-        internal string Label4;
+        internal string CoverLabel;
 
         internal int Target;
 
         internal ConsecutiveTasksConstraint(Scheduling.PatternGroup.GroupKind kind, Scheduling.LimitKind objective, int startIndex, int endIndex, int target, string name)
         {
-            this.Kind4 = kind;
+            this.TaskKind = kind;
             this.Objective = objective;
             this.Target = target;
-            this.Weight4 = -1d;
+            this.Limit = -1d;
             this.StartIndex = startIndex;
             this.EndIndex = endIndex;
             this.Name = name;
@@ -845,7 +845,7 @@ namespace Constraints
                 skills = (" (Skill(s)" + (skills + ")"));
             }
 
-            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Weight4.ToString() + (" CONSECUTIVE \'" + (schedule.GetRequirementTargetName(this.Kind4, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.Label4 + "\')"))))))))))));
+            return (Scheduling.Schedule.GetObjectiveName(this.Objective) + (" " + (this.Limit.ToString() + (" CONSECUTIVE \'" + (schedule.GetRequirementTargetName(this.TaskKind, this.Target) + ("\' tasks between indexes " + (this.RangeText() + (skills + (". " + (this.SoftDescription() + (" (Label=\'" + (this.CoverLabel + "\')"))))))))))));
         }
 
         internal string SoftDescription()
@@ -875,7 +875,7 @@ namespace Constraints
         /// </summary>
         internal bool IsSatisfied(Scheduling.Employee employee)
         {
-            if ((this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift)) {
+            if ((this.TaskKind == Scheduling.PatternGroup.GroupKind.Shift)) {
                 return (employee.CanDoTask(this.Target) || employee.HasFixedTask(this.Target));
             } else {
                 Scheduling.SkillSet skillSet = employee.Schedule.GetTaskGroup(this.Target);
@@ -902,9 +902,9 @@ namespace Constraints
             int longest = 0;
             int index = this.StartIndex;
 
-            Scheduling.SkillSet skillSet = (this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift ? null : context.Employee.Schedule.GetTaskGroup(this.Target));
+            Scheduling.SkillSet skillSet = (this.TaskKind == Scheduling.PatternGroup.GroupKind.Shift ? null : context.Employee.Schedule.GetTaskGroup(this.Target));
 
-            if ((this.Kind4 == Scheduling.PatternGroup.GroupKind.Shift)) {
+            if ((this.TaskKind == Scheduling.PatternGroup.GroupKind.Shift)) {
                 int run = 0;
 
                 for (; (index <= this.EndIndex); index++) {
@@ -1153,7 +1153,7 @@ namespace Scheduling
                     }
 
                     df.SetSlot(objectiveID2, w);
-                    this.schedule.UpdateMinMaxHours(j.Weight);
+                    this.schedule.UpdateWeightRange(j.Weight);
 
                 }
             }

@@ -35,7 +35,7 @@ namespace Scheduling
         }
 
         // 便名
-        public string RouteName()
+        public string EmployeeId()
         {
             // Route name of the forward context. The return context is not used here.
             return context.Employee.Id;

@@ -56,17 +56,17 @@ namespace Scheduling
     internal TimeSpan Span;
     internal TimeSpan LocalSpan;
     internal bool[][] ShiftGroupUsage;
-    private double maxHours;
+    private double maxWeight;
     /// <summary>
     /// One seed per shift type, filled by PrepareSchedule from a generator with a fixed seed, so
     /// every run gets the same sequence.
     /// </summary>
     internal static int[] RandomSeeds;
     /// <summary>
-    /// -1 means no rule weight has been recorded yet. UpdateMinMaxHours checks for a negative value
+    /// -1 means no rule weight has been recorded yet. UpdateWeightRange checks for a negative value
     /// before comparing.
     /// </summary>
-    private double minHours = -1;
+    private double minWeight = -1;
     internal int TaskCount()
     {
       return this.tasks.Length;
@@ -95,33 +95,33 @@ namespace Scheduling
     {
       return this.shiftGroups.Length;
     }
-    internal double MaxHours()
+    internal double MaxWeight()
     {
-      return maxHours;
+      return maxWeight;
     }
-    private void SetMaxHours(double hours)
+    private void SetMaxWeight(double hours)
     {
-      maxHours = hours;
+      maxWeight = hours;
     }
     internal int ShiftPatternCount()
     {
       return shiftPatterns.Length;
     }
-    internal double MinHours()
+    internal double MinWeight()
     {
-      return this.minHours;
+      return this.minWeight;
     }
     /// <summary>
     /// Zero and negative values are ignored, so the -1 "unset" marker can only be replaced by a
     /// positive weight.
     /// </summary>
-    internal void SetMinHours(double hours)
+    internal void SetMinWeight(double hours)
     {
       if (Tolerance.IsLessOrEqual(hours, 0.0))
       {
         return;
       }
-      this.minHours = hours;
+      this.minWeight = hours;
     }
     /// <summary>
     /// The range includes both end dates. For StartDate Jan 1 and EndDate Jan 3, Span is 72 hours
@@ -1314,7 +1314,7 @@ namespace Scheduling
     /// Returns the first pattern whose bounds contain the shift. The last pattern is left out of
     /// the scan and is used as the fallback.
     /// </summary>
-    internal DaySlot GetShiftBounds(int start, int length, int day)
+    internal DaySlot MatchShiftPattern(int start, int length, int day)
     {
       int end = start + length - 1;
       for (int i = 0; i < (this.shiftPatterns.Length - 1); i++)
@@ -1355,19 +1355,19 @@ namespace Scheduling
     {
       Array.Resize(ref this.IndexSpanRules, (this.IndexSpanRules.Length + 1));
       this.IndexSpanRules[this.IndexSpanRules.Length - 1] = rule;
-      this.UpdateMinMaxHours(rule.Weight);
+      this.UpdateWeightRange(rule.Weight);
     }
     internal void AddDaySpanRule(DaySpanConstraint rule)
     {
       Array.Resize(ref this.DaySpanRules, (this.DaySpanRules.Length + 1));
       this.DaySpanRules[this.DaySpanRules.Length - 1] = rule;
-      this.UpdateMinMaxHours(rule.Weight);
+      this.UpdateWeightRange(rule.Weight);
     }
     internal void AddConsecutiveRule(ConsecutiveTasksConstraint rule)
     {
       Array.Resize(ref this.ConsecutiveRules, (this.ConsecutiveRules.Length + 1));
       this.ConsecutiveRules[this.ConsecutiveRules.Length - 1] = rule;
-      this.UpdateMinMaxHours(rule.Weight);
+      this.UpdateWeightRange(rule.Weight);
     }
     /// <summary>
     /// Turns a requested shift into a Sequence of slot blocks. Returns null, with a warning, for a
@@ -1496,7 +1496,7 @@ namespace Scheduling
         }
         blocks.Add(block);
       }
-      DaySlot slot = this.GetShiftBounds(startSlot, totalSlots, day);
+      DaySlot slot = this.MatchShiftPattern(startSlot, totalSlots, day);
       Sequence sequence = new Sequence(day, 0, slot, blocks.Count, mode, addBreaks, label);
       sequence.SetSegments(blocks);
       if (mode == CoverMode.Fixed || mode == CoverMode.SemiFixed)
@@ -1575,7 +1575,7 @@ namespace Scheduling
         for (int e = 0; e < events.Length; e++)
         {
           SortableEvent taskEvent = events[e];
-          if (taskEvent.Service.Index != assignment.TaskIndex)
+          if (taskEvent.Task.Index != assignment.TaskIndex)
           {
             continue;
           }
@@ -1593,20 +1593,20 @@ namespace Scheduling
             continue;
           }
           int eventStart;
-          // AssignedIndex is an absolute slot. PrecedingIndex counts from the block start.
-          // FollowingIndex counts back from the block end: for a block at 10 with length 8 and
-          // FollowingIndex 1, the start is 16.
-          if (taskEvent.AssignedIndex >= 0)
+          // StartSlot is an absolute slot. OffsetFromStart counts from the block start.
+          // OffsetFromEnd counts back from the block end: for a block at 10 with length 8 and
+          // OffsetFromEnd 1, the start is 16.
+          if (taskEvent.StartSlot >= 0)
           {
-            eventStart = taskEvent.AssignedIndex;
+            eventStart = taskEvent.StartSlot;
           }
-          else if (taskEvent.PrecedingIndex >= 0)
+          else if (taskEvent.OffsetFromStart >= 0)
           {
-            eventStart = taskEvent.PrecedingIndex + block.Start;
+            eventStart = taskEvent.OffsetFromStart + block.Start;
           }
-          else if (taskEvent.FollowingIndex >= 0)
+          else if (taskEvent.OffsetFromEnd >= 0)
           {
-            eventStart = (block.Length - (taskEvent.FollowingIndex + 1)) + block.Start;
+            eventStart = (block.Length - (taskEvent.OffsetFromEnd + 1)) + block.Start;
           }
           else
           {
@@ -1660,7 +1660,7 @@ namespace Scheduling
             continue;
           }
           // Zero-length entries are skipped. The first real entry after the trigger must be the
-          // dependent task, and at least MinMinutes long, or the search stops.
+          // dependent task, and at least MinSlots long, or the search stops.
           for (int nextIndex = assignmentIndex + 1; nextIndex < (block.Assignments.Count); nextIndex++)
           {
             Assignment next = assignments[nextIndex];
@@ -1668,7 +1668,7 @@ namespace Scheduling
             {
               continue;
             }
-            if (next.TaskIndex != dependency.SecondTask.Index || next.Length < dependency.MinMinutes)
+            if (next.TaskIndex != dependency.SecondTask.Index || next.Length < dependency.MinSlots)
             {
               break;
             }
@@ -1736,7 +1736,7 @@ namespace Scheduling
             for (int i = 0; i < taskEvent.Duration; i++)
             {
               int taskIndex = block.TaskAt(start + i);
-              if (taskIndex != taskEvent.Service.Index && taskIndex != this.BreakTask.Index)
+              if (taskIndex != taskEvent.Task.Index && taskIndex != this.BreakTask.Index)
               {
                 return false;
               }
@@ -1797,7 +1797,7 @@ namespace Scheduling
       }
       return new ScheduleEntry2(moved, valid);
     }
-    internal int GetBreakSlots(int day)
+    internal int GetTrailSlots(int day)
     {
       // The break slots for a day are the slot gap before the next day's window, so back-to-back
       // days give 0.
@@ -2068,17 +2068,17 @@ namespace Scheduling
     }
     /// <summary>
     /// Tracks the smallest and largest rule weights. Weights of zero or less never become the
-    /// minimum, because SetMinHours ignores them.
+    /// minimum, because SetMinWeight ignores them.
     /// </summary>
-    internal void UpdateMinMaxHours(double hours)
+    internal void UpdateWeightRange(double hours)
     {
-      if (hours < MinHours() || MinHours() < 0)
+      if (hours < MinWeight() || MinWeight() < 0)
       {
-        SetMinHours(hours);
+        SetMinWeight(hours);
       }
-      if (hours > this.MaxHours())
+      if (hours > this.MaxWeight())
       {
-        this.SetMaxHours(hours);
+        this.SetMaxWeight(hours);
       }
     }
     /// <summary>

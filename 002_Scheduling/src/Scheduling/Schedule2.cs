@@ -174,14 +174,14 @@ namespace Scheduling
                                 IndexSpanConstraint rule = schedule.IndexSpanRules[r];
                                 if (applies[r])
                                 {
-                                    if (rule.Kind3 == PatternGroup.GroupKind.Shift)
+                                    if (rule.TaskKind == PatternGroup.GroupKind.Shift)
                                     {
                                         if (rule.Target != task)
                                         {
                                             continue;
                                         }
                                     }
-                                    else if (rule.Kind3 != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
+                                    else if (rule.TaskKind != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
                                     {
                                         continue;
                                     }
@@ -229,14 +229,14 @@ namespace Scheduling
                             DaySpanConstraint rule = schedule.DaySpanRules[r];
                             if (applies[r])
                             {
-                                if (rule.Kind2 == PatternGroup.GroupKind.Shift)
+                                if (rule.TaskKind == PatternGroup.GroupKind.Shift)
                                 {
                                     if (rule.Target != task)
                                     {
                                         continue;
                                     }
                                 }
-                                else if (rule.Kind2 != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
+                                else if (rule.TaskKind != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
                                 {
                                     continue;
                                 }
@@ -297,14 +297,14 @@ namespace Scheduling
                         ConsecutiveTasksConstraint rule = schedule.ConsecutiveRules[r];
                         if (applies[r])
                         {
-                            if (rule.Kind4 == PatternGroup.GroupKind.Shift)
+                            if (rule.TaskKind == PatternGroup.GroupKind.Shift)
                             {
                                 if (rule.Target != task)
                                 {
                                     continue;
                                 }
                             }
-                            else if (rule.Kind4 != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
+                            else if (rule.TaskKind != PatternGroup.GroupKind.Day || !schedule.IsTaskGroupMember(rule.Target, task))
                             {
                                 continue;
                             }
@@ -621,14 +621,14 @@ namespace Scheduling
                     double measured = evaluation.Penalty;
                     if (rule.Objective == LimitKind.Min)
                     {
-                        if (Tolerance.IsGreater(rule.Weight3, measured))
+                        if (Tolerance.IsGreater(rule.Limit, measured))
                         {
-                            penalty = rule.ApplyWeight(rule.Weight3 - measured);
+                            penalty = rule.ApplyWeight(rule.Limit - measured);
                         }
                     }
                     else
                     {
-                        double limit = rule.Weight3;
+                        double limit = rule.Limit;
                         if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
                         {
                             penalty = rule.ApplyWeight(measured - limit);
@@ -687,14 +687,14 @@ namespace Scheduling
                     double measured = entry.Limit;
                     if (rule.Objective == LimitKind.Min)
                     {
-                        if (Tolerance.IsGreater(rule.Weight2, measured))
+                        if (Tolerance.IsGreater(rule.Limit, measured))
                         {
-                            penalty = rule.ApplyWeight(rule.Weight2 - measured);
+                            penalty = rule.ApplyWeight(rule.Limit - measured);
                         }
                     }
                     else
                     {
-                        double limit = rule.Weight2;
+                        double limit = rule.Limit;
                         if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
                         {
                             penalty = rule.ApplyWeight(measured - limit);
@@ -752,14 +752,14 @@ namespace Scheduling
                         // of all entries then sees the updated value.
                         if (commit)
                         {
-                            int run = rule.LongestRun(context, true, rule.Weight4);
+                            int run = rule.LongestRun(context, true, rule.Limit);
                             tally.SetCount(context, run);
-                            reached = Tolerance.IsGreaterOrEqual(run, rule.Weight4);
+                            reached = Tolerance.IsGreaterOrEqual(run, rule.Limit);
                             if (!reached)
                             {
                                 foreach (AssignmentTally.TallyEntry entry in tally.Entries)
                                 {
-                                    if (Tolerance.IsGreaterOrEqual(entry.Count, rule.Weight4))
+                                    if (Tolerance.IsGreaterOrEqual(entry.Count, rule.Limit))
                                     {
                                         reached = true;
                                         break;
@@ -779,7 +779,7 @@ namespace Scheduling
                             {
                                 if (entry.Roster.Employee.Id != context.Employee.Id)
                                 {
-                                    if (Tolerance.IsGreaterOrEqual(entry.Count, rule.Weight4))
+                                    if (Tolerance.IsGreaterOrEqual(entry.Count, rule.Limit))
                                     {
                                         reached = true;
                                         break;
@@ -792,8 +792,8 @@ namespace Scheduling
                             }
                             if (!reached)
                             {
-                                int run = rule.LongestRun(context, true, rule.Weight4);
-                                if (Tolerance.IsGreaterOrEqual(run, rule.Weight4))
+                                int run = rule.LongestRun(context, true, rule.Limit);
+                                if (Tolerance.IsGreaterOrEqual(run, rule.Limit))
                                 {
                                     reached = true;
                                 }
@@ -807,7 +807,7 @@ namespace Scheduling
                         {
                             // Charges only the shortfall of the best run across employees. For
                             // example, a target of 5 with a best run of 3 costs Cost(2).
-                            penalty = rule.ApplyWeight(rule.Weight4 - longest);
+                            penalty = rule.ApplyWeight(rule.Limit - longest);
                         }
                     }
                     else
@@ -833,9 +833,9 @@ namespace Scheduling
                             }
                         }
                         // For example, a cap of 4 with a longest run of 6 costs Cost(2).
-                        if (Tolerance.IsGreater(longest, rule.Weight4))
+                        if (Tolerance.IsGreater(longest, rule.Limit))
                         {
-                            penalty = rule.ApplyWeight(longest - rule.Weight4);
+                            penalty = rule.ApplyWeight(longest - rule.Limit);
                         }
                     }
                     total += penalty - tally.TotalWeight;
@@ -1046,16 +1046,16 @@ namespace Scheduling
                     if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
-                        if (Tolerance.IsGreater(rule.Weight3, evaluation.Penalty))
+                        if (Tolerance.IsGreater(rule.Limit, evaluation.Penalty))
                         {
-                            penalty = rule.ApplyWeight(rule.Weight3 - evaluation.Penalty);
+                            penalty = rule.ApplyWeight(rule.Limit - evaluation.Penalty);
                             total += penalty;
                         }
                         evaluation.Cost = penalty;
                         continue;
                     }
                     penalty = 0.0;
-                    double limit = rule.Weight3;
+                    double limit = rule.Limit;
                     // For these rules the cap counts only when the limit is at least 0 within
                     // tolerance.
                     if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, evaluation.Penalty))
@@ -1076,16 +1076,16 @@ namespace Scheduling
                     if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
-                        if (Tolerance.IsGreater(rule.Weight2, entry.Limit))
+                        if (Tolerance.IsGreater(rule.Limit, entry.Limit))
                         {
-                            penalty = rule.ApplyWeight(rule.Weight2 - entry.Limit);
+                            penalty = rule.ApplyWeight(rule.Limit - entry.Limit);
                             total += penalty;
                         }
                         entry.Penalty = penalty;
                         continue;
                     }
                     penalty = 0.0;
-                    double limit = rule.Weight2;
+                    double limit = rule.Limit;
                     if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, entry.Limit))
                     {
                         penalty = rule.ApplyWeight(entry.Limit - limit);
@@ -1113,7 +1113,7 @@ namespace Scheduling
                             EvaluationContext context = Employees[e];
                             // Employees the rule does not apply to count as a run of 0 and are not
                             // recorded.
-                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ConsecutiveRuleApplies[context.Employee.Index][k] ? rule.LongestRun(context, true, rule.Weight4) : 0);
+                            int run = (rule.IsSatisfied(context.Employee) && GetProblem().ConsecutiveRuleApplies[context.Employee.Index][k] ? rule.LongestRun(context, true, rule.Limit) : 0);
                             if (run > 0)
                             {
                                 tally.Entries.Add(new AssignmentTally.TallyEntry(context, run));
@@ -1123,9 +1123,9 @@ namespace Scheduling
                                 }
                             }
                         }
-                        if (Tolerance.IsLess(longest, rule.Weight4))
+                        if (Tolerance.IsLess(longest, rule.Limit))
                         {
-                            penalty = rule.ApplyWeight(rule.Weight4 - longest);
+                            penalty = rule.ApplyWeight(rule.Limit - longest);
                         }
                     }
                     else
@@ -1139,14 +1139,14 @@ namespace Scheduling
                             {
                                 longest = run;
                             }
-                            if (run > 0 && Tolerance.IsGreater(run, rule.Weight4))
+                            if (run > 0 && Tolerance.IsGreater(run, rule.Limit))
                             {
                                 tally.Entries.Add(new AssignmentTally.TallyEntry(context, run));
                             }
                         }
-                        if (Tolerance.IsGreater(longest, rule.Weight4))
+                        if (Tolerance.IsGreater(longest, rule.Limit))
                         {
-                            penalty = rule.ApplyWeight(longest - rule.Weight4);
+                            penalty = rule.ApplyWeight(longest - rule.Limit);
                         }
                     }
                     tally.TotalWeight = penalty;
@@ -1349,19 +1349,19 @@ namespace Scheduling
                             if (context.Employee.DependentTasks != null && shift.Mode == CoverMode.Normal && n == 0)
                             {
                                 TaskLink link = context.Employee.DependentTasks.FindTask(assignment.TaskIndex);
-                                if (link != null && link.StartCost > 0.0)
+                                if (link != null && link.MinutesBefore > 0.0)
                                 {
-                                    preTaskId = link.StartNote;
-                                    preTaskLength = link.StartCost;
+                                    preTaskId = link.TaskIdBefore;
+                                    preTaskLength = link.MinutesBefore;
                                 }
                             }
                             if (context.Employee.DependentTasks != null && shift.Mode == CoverMode.Normal && n == block.Assignments.Count - 1)
                             {
                                 TaskLink link = context.Employee.DependentTasks.FindTask(assignment.TaskIndex);
-                                if (link != null && link.EndCost > 0.0)
+                                if (link != null && link.MinutesAfter > 0.0)
                                 {
-                                    postTaskId = link.EndNote;
-                                    postTaskLength = link.EndCost;
+                                    postTaskId = link.TaskIdAfter;
+                                    postTaskLength = link.MinutesAfter;
                                 }
                             }
                             WriteTask(writer, assignment.TaskIndex, breakIndex, assignment.Length * slotMinutes, breakNumber, block, preTaskId, preTaskLength, postTaskId, postTaskLength);

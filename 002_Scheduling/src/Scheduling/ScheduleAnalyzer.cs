@@ -147,7 +147,7 @@ namespace Scheduling
                 foreach (Evaluation term in this.GetIndexSpanTerms(name))
                 {
                     Constraints.IndexSpanConstraint constraint = term.Source;
-                    total += constraint.Weight3;
+                    total += constraint.Limit;
                 }
             }
             if (this.Solution().HasDaySpanTerms)
@@ -155,7 +155,7 @@ namespace Scheduling
                 foreach (ConstraintPenalty term in this.GetDaySpanTerms(name))
                 {
                     Constraints.DaySpanConstraint constraint = term.Constraint;
-                    total += constraint.Weight2;
+                    total += constraint.Limit;
                 }
             }
             if (this.Solution().HasConsecutiveTerms)
@@ -163,7 +163,7 @@ namespace Scheduling
                 foreach (AssignmentTally tally in this.GetConsecutiveTerms(name))
                 {
                     Constraints.ConsecutiveTasksConstraint constraint = tally.Constraint;
-                    total += constraint.Weight4;
+                    total += constraint.Limit;
                 }
             }
             // Slot costs are counted for every slot of each matching group, whatever the
@@ -210,7 +210,7 @@ namespace Scheduling
                     if (Tolerance.IsGreater(term.Cost, 0.0))
                     {
                         double actual = term.Penalty;
-                        double deviation = Tolerance.Abs(constraint.Weight3 - actual);
+                        double deviation = Tolerance.Abs(constraint.Limit - actual);
                         total += deviation;
                     }
                 }
@@ -223,7 +223,7 @@ namespace Scheduling
                     if (Tolerance.IsGreater(term.Penalty, 0.0))
                     {
                         double actual = term.Limit;
-                        double deviation = Tolerance.Abs(constraint.Weight2 - actual);
+                        double deviation = Tolerance.Abs(constraint.Limit - actual);
                         total += deviation;
                     }
                 }
@@ -246,7 +246,7 @@ namespace Scheduling
                             }
                         }
                         double actual = longest;
-                        double deviation = Tolerance.Abs(constraint.Weight4 - actual);
+                        double deviation = Tolerance.Abs(constraint.Limit - actual);
                         total += deviation;
                     }
                 }
@@ -390,15 +390,15 @@ namespace Scheduling
                     row.SetConstraintName("CoverMultiPeriod");
                     row.SetPenalty(term.Cost);
                     row.SetSolutionValue(Schedule.FormatNumber(term.Penalty));
-                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight3));
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Limit));
                     row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind3, constraint.Target));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.TaskKind, constraint.Target));
                     row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
                     row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetLabel(constraint.Label3);
+                    row.SetLabel(constraint.CoverLabel);
                     target.Add(row);
                 }
             }
@@ -413,15 +413,15 @@ namespace Scheduling
                     row.SetConstraintName("CoverMultiPeriodByDay");
                     row.SetPenalty(term.Penalty);
                     row.SetSolutionValue(Schedule.FormatNumber(term.Limit));
-                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight2));
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Limit));
                     row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind2, constraint.Target));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.TaskKind, constraint.Target));
                     row.SetStartDate(problem.GetDayDate(constraint.StartDay));
                     row.SetEndDate(problem.GetDayDate(constraint.EndDay));
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetLabel(constraint.Label2);
+                    row.SetLabel(constraint.CoverLabel);
                     target.Add(row);
                 }
             }
@@ -447,15 +447,15 @@ namespace Scheduling
                     row.SetConstraintName("CoverMultiPeriodConsecutive");
                     row.SetPenalty(tally.TotalWeight);
                     row.SetSolutionValue(highest.ToString());
-                    row.SetTargetValue(Schedule.FormatNumber(constraint.Weight4));
+                    row.SetTargetValue(Schedule.FormatNumber(constraint.Limit));
                     row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
-                    row.SetTask(problem.GetRequirementTargetName(constraint.Kind4, constraint.Target));
+                    row.SetTask(problem.GetRequirementTargetName(constraint.TaskKind, constraint.Target));
                     row.SetStartDate(problem.GetSlotTime(constraint.StartIndex));
                     row.SetEndDate(problem.GetSlotTime(constraint.EndIndex));
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
-                    row.SetLabel(constraint.Label4);
+                    row.SetLabel(constraint.CoverLabel);
                     target.Add(row);
                 }
             }

@@ -75,14 +75,14 @@ namespace Scheduling
             return copy;
         }
         /// <summary>
-        /// Days is derived from the schedule after the segments are set, because GetShiftBounds
+        /// Days is derived from the schedule after the segments are set, because MatchShiftPattern
         /// needs the start and length they provide.
         /// </summary>
         internal static Sequence Create(List<Block> segments, int offset, Schedule schedule)
         {
             Sequence sequence = new Sequence(offset, 0.0, DaySlot.Empty, segments.Count, CoverMode.Normal, true);
             sequence.SetSegments(segments);
-            sequence.Days = schedule.GetShiftBounds(sequence.Start(), sequence.Length(), offset);
+            sequence.Days = schedule.MatchShiftPattern(sequence.Start(), sequence.Length(), offset);
             return sequence;
         }
 
@@ -166,7 +166,7 @@ namespace Scheduling
             return true;
         }
 
-        internal int TotalFor(int value)
+        internal int SlotsOfTask(int value)
         {
             int total = 0;
             for (int i = 0; i < this.Segments.Count; i++)
@@ -222,12 +222,12 @@ namespace Scheduling
                             TaskLink link = employee.DependentTasks.FindTask(Block.FirstTask(tasks));
                             if (link != null)
                             {
-                                value += link.StartCost;
+                                value += link.MinutesBefore;
                             }
                             link = employee.DependentTasks.FindTask(Block.LastTask(tasks));
                             if (link != null)
                             {
-                                value += link.EndCost;
+                                value += link.MinutesAfter;
                             }
                         }
                     }

@@ -9,25 +9,25 @@ namespace Scheduling
     internal class SortableEvent : IComparable<SortableEvent>
     {
         internal int Order;
-        internal Task2 Service;
+        internal Task2 Task;
         internal int Duration;
-        internal int PrecedingIndex;
-        internal int FollowingIndex;
-        internal int AssignedIndex;
+        internal int OffsetFromStart;
+        internal int OffsetFromEnd;
+        internal int StartSlot;
         internal long Stamp;
 
         // コンストラクタ
         internal SortableEvent(int order, Task2 service, int duration, int precedingIndex, int followingIndex, long stamp)
         {
             Order = order;
-            Service = service;
+            Task = service;
             Duration = duration;
-            PrecedingIndex = precedingIndex;
-            FollowingIndex = followingIndex;
+            OffsetFromStart = precedingIndex;
+            OffsetFromEnd = followingIndex;
             Stamp = stamp;
             // -1 means not assigned yet. It sorts last in CompareTo and is skipped in
             // FindFreeSlot.
-            AssignedIndex = -1;
+            StartSlot = -1;
         }
 
         // 比較
@@ -37,41 +37,41 @@ namespace Scheduling
             {
                 return Order - other.Order;
             }
-            if (PrecedingIndex != other.PrecedingIndex)
+            if (OffsetFromStart != other.OffsetFromStart)
             {
-                if (PrecedingIndex == -1)
+                if (OffsetFromStart == -1)
                 {
                     return 1;
                 }
-                if (other.PrecedingIndex == -1)
+                if (other.OffsetFromStart == -1)
                 {
                     return -1;
                 }
-                return PrecedingIndex - other.PrecedingIndex;
+                return OffsetFromStart - other.OffsetFromStart;
             }
-            if (FollowingIndex != other.FollowingIndex)
+            if (OffsetFromEnd != other.OffsetFromEnd)
             {
-                if (FollowingIndex == -1)
+                if (OffsetFromEnd == -1)
                 {
                     return 1;
                 }
-                if (other.FollowingIndex == -1)
+                if (other.OffsetFromEnd == -1)
                 {
                     return -1;
                 }
-                return FollowingIndex - other.FollowingIndex;
+                return OffsetFromEnd - other.OffsetFromEnd;
             }
-            if (AssignedIndex != other.AssignedIndex)
+            if (StartSlot != other.StartSlot)
             {
-                if (AssignedIndex == -1)
+                if (StartSlot == -1)
                 {
                     return 1;
                 }
-                if (other.AssignedIndex == -1)
+                if (other.StartSlot == -1)
                 {
                     return -1;
                 }
-                return AssignedIndex - other.AssignedIndex;
+                return StartSlot - other.StartSlot;
             }
             return 0;
         }
@@ -82,32 +82,32 @@ namespace Scheduling
         /// </summary>
         internal int FindFreeSlot(int length, int origin)
         {
-            if (AssignedIndex >= 0)
+            if (StartSlot >= 0)
             {
                 // An assigned event is rejected when its duration equals the window length or when
                 // it does not fit inside the window.
-                if (Duration == length || AssignedIndex < origin || AssignedIndex + Duration > origin + length)
+                if (Duration == length || StartSlot < origin || StartSlot + Duration > origin + length)
                 {
                     return -1;
                 }
-                return AssignedIndex;
+                return StartSlot;
             }
-            if (PrecedingIndex >= 0)
+            if (OffsetFromStart >= 0)
             {
                 // The preceding index is relative to the window. For example, index 2 with
                 // duration 3 fits in length 6 and gives origin + 2. Index 3 still fits: it ends
                 // at the window end.
-                if (PrecedingIndex + Duration <= length)
+                if (OffsetFromStart + Duration <= length)
                 {
-                    return PrecedingIndex + origin;
+                    return OffsetFromStart + origin;
                 }
                 return -1;
             }
-            if (FollowingIndex >= 0)
+            if (OffsetFromEnd >= 0)
             {
                 // The index counts back from the window end. For example, length 10 with index 3
                 // gives origin + 6, and index 9 gives origin.
-                int remaining = length - (FollowingIndex + 1);
+                int remaining = length - (OffsetFromEnd + 1);
                 if (remaining >= 0)
                 {
                     return remaining + origin;

@@ -6,17 +6,17 @@ namespace Scheduling
     {
         internal Task2 Task;
 
-        internal string StartNote;
+        internal string TaskIdBefore;
 
-        internal string EndNote;
+        internal string TaskIdAfter;
 
-        internal double StartCost;
+        internal double MinutesBefore;
 
-        internal double EndCost;
+        internal double MinutesAfter;
 
-        internal int StartOffset;
+        internal int SlotsBefore;
 
-        internal int EndOffset;
+        internal int SlotsAfter;
 
         /// <summary>
         /// Constructor.
@@ -28,12 +28,12 @@ namespace Scheduling
             this.Task = x;
             this.Weight = t;
             this.Label = q;
-            this.StartNote = s;
-            this.EndNote = p;
-            this.StartCost = r;
-            this.EndCost = o;
-            this.StartOffset = n;
-            this.EndOffset = l;
+            this.TaskIdBefore = s;
+            this.TaskIdAfter = p;
+            this.MinutesBefore = r;
+            this.MinutesAfter = o;
+            this.SlotsBefore = n;
+            this.SlotsAfter = l;
         }
     }
 }
