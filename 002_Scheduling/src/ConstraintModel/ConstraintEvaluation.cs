@@ -6,13 +6,13 @@ namespace ConstraintModel
     /// </summary>
     class ConstraintEvaluation
     {
-        internal bool Satisfied;
+        internal bool Violated;
         internal double Penalty;
         internal double Offset;
 
-        internal ConstraintEvaluation(bool satisfied, double penalty, double offset)
+        internal ConstraintEvaluation(bool violated, double penalty, double offset)
         {
-            Satisfied = satisfied;
+            Violated = violated;
             Penalty = penalty;
             Offset = offset;
         }

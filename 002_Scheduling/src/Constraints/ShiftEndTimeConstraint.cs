@@ -62,9 +62,8 @@ namespace Constraints {
                     for (int j = 0; j < rules.Length; j++) {
                         StartTimeConstraint rule = rules[j];
                         stringBuilder.Append("<tr>");
-                        // Evaluate's Satisfied flag is true when the rule is broken, so true gets
-                        // the cross mark.
-                        if (sequence != null && Evaluate(sequence, rule, context).Satisfied) {
+                        // A violated rule gets the cross mark.
+                        if (sequence != null && Evaluate(sequence, rule, context).Violated) {
                             stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
                         }
                         else {
@@ -125,7 +124,7 @@ namespace Constraints {
                         for (int j = 0; j < rules.Length; j++) {
                             StartTimeConstraint rule = rules[j];
                             ConstraintEvaluation evaluation = Evaluate(sequence, rule, context);
-                            if (evaluation.Satisfied) {
+                            if (evaluation.Violated) {
                                 ConstraintRule constraintRule = new ConstraintRule();
                                 // The day index is stored as both first and last day.
                                 constraintRule.SetFirstDay(i);
@@ -181,7 +180,7 @@ namespace Constraints {
                     for (int j = 0; j < rules.Length; j++) {
                         ConstraintEvaluation evaluation = Evaluate(sequence, rules[j], context);
                         // Only broken rules with a positive penalty add to the day's cost.
-                        if (evaluation.Satisfied && Tolerance.IsGreater(evaluation.Penalty, 0)) {
+                        if (evaluation.Violated && Tolerance.IsGreater(evaluation.Penalty, 0)) {
                             dayCost += evaluation.Penalty;
                         }
                     }

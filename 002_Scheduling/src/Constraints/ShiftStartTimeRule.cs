@@ -99,7 +99,7 @@ namespace Constraints
                         stringBuilder.Append("<tr>");
                         // With no sequence for the day, Evaluate is not called and the row always
                         // takes the second marker.
-                        if (sequence != null && this.Evaluate(sequence, constraint, context).Satisfied)
+                        if (sequence != null && this.Evaluate(sequence, constraint, context).Violated)
                         {
                             stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
                         }
@@ -172,7 +172,7 @@ namespace Constraints
                         {
                             StartTimeConstraint constraint = constraints[index];
                             ConstraintEvaluation evaluation = this.Evaluate(sequence, constraint, context);
-                            if (evaluation.Satisfied)
+                            if (evaluation.Violated)
                             {
                                 ConstraintRule rule = new ConstraintRule();
                                 // The day index is stored through both SetFirstDay and
@@ -241,7 +241,7 @@ namespace Constraints
                         ConstraintEvaluation evaluation = this.Evaluate(sequence, constraints[index], context);
                         // Only positive penalties are added, so a penalty function that returns
                         // zero or a negative value contributes nothing.
-                        if (evaluation.Satisfied && Tolerance.IsGreater(evaluation.Penalty, 0.0))
+                        if (evaluation.Violated && Tolerance.IsGreater(evaluation.Penalty, 0.0))
                         {
                             dayPenalty += evaluation.Penalty;
                         }

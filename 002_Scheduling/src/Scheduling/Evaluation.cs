@@ -1,11 +1,11 @@
 namespace Scheduling {
 	/// <summary>
-	/// Holds the cost, penalty and count for one constraint source.
+	/// Holds the cost, the measured amount and the evaluation stamp for one constraint source.
 	/// </summary>
 	internal class Evaluation {
 		internal double Cost;
-		internal double Penalty;
-		internal int Count;
+		internal double Measured;
+		internal int Stamp;
 		internal Constraints.IndexSpanConstraint Source;
 
 

@@ -299,7 +299,7 @@ namespace Scheduling
                 {
                     foreach (Evaluation evaluation in row)
                     {
-                        evaluation.Penalty += amount;
+                        evaluation.Measured += amount;
                     }
                 }
             }
@@ -312,7 +312,7 @@ namespace Scheduling
                     {
                         if (endDay == day || !entry.Constraint.ByShiftEnd)
                         {
-                            entry.Limit += amount;
+                            entry.Measured += amount;
                         }
                     }
                 }
@@ -322,7 +322,7 @@ namespace Scheduling
                     {
                         if (entry.Constraint.ByShiftEnd)
                         {
-                            entry.Limit += amount;
+                            entry.Measured += amount;
                         }
                     }
                 }

@@ -5,7 +5,7 @@ namespace Scheduling
     /// </summary>
     internal class AssignmentTally
     {
-        internal int Total;
+        internal int Stamp;
 
         internal double TotalWeight;
 
@@ -84,9 +84,9 @@ namespace Scheduling
 
         internal double Penalty;
 
-        internal double Limit;
+        internal double Measured;
 
-        internal int Count;
+        internal int Stamp;
 
         internal Constraints.DaySpanConstraint Constraint;
 

@@ -106,7 +106,7 @@ namespace Scheduling
                 DemandRows[j] = new Results(group);
                 DayState state = GetOrCreateDayState(group);
                 DemandRows[j].State = state;
-                state.AddTask(group);
+                state.AddGroup(group);
             }
             for (int k = 0; k < Employees.Length; k++)
             {
@@ -322,7 +322,7 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// Returns the existing ledger whose Kind, MaxSlot, Scope and Label equal the group's Kind,
+        /// Returns the existing ledger whose Kind, TargetId, Scope and Label equal the group's Kind,
         /// Id, Scope and Key. Otherwise it appends a new one, whose index is the array length
         /// before the append.
         /// </summary>
@@ -331,7 +331,7 @@ namespace Scheduling
             for (int i = 0; i < SharedLedgers.Length; i++)
             {
                 DayState state = SharedLedgers[i];
-                if (state.Kind == group.Kind && state.MaxSlot == group.Id && state.Scope == group.Scope && state.Label == group.Key)
+                if (state.Kind == group.Kind && state.TargetId == group.Id && state.Scope == group.Scope && state.Label == group.Key)
                 {
                     return state;
                 }
@@ -494,16 +494,15 @@ namespace Scheduling
                 {
                     for (int i = 0; i < IndexSpanTerms.Length; i++)
                     {
-                        IndexSpanTerms[i].Count = 0;
+                        IndexSpanTerms[i].Stamp = 0;
                     }
                     for (int j = 0; j < DaySpanTerms.Length; j++)
                     {
-                        DaySpanTerms[j].Count = 0;
+                        DaySpanTerms[j].Stamp = 0;
                     }
                     for (int k = 0; k < ConsecutiveTerms.Length; k++)
                     {
-                        // For span terms, Total doubles as the stamp field.
-                        ConsecutiveTerms[k].Total = 0;
+                        ConsecutiveTerms[k].Stamp = 0;
                     }
                     evaluationStamp = 1;
                 }
@@ -611,14 +610,14 @@ namespace Scheduling
                     Evaluation evaluation = row[j];
                     // This rule was already scored in the current pass through an earlier slot or
                     // task.
-                    if (evaluation.Count == evaluationStamp)
+                    if (evaluation.Stamp == evaluationStamp)
                     {
                         continue;
                     }
-                    evaluation.Count = evaluationStamp;
+                    evaluation.Stamp = evaluationStamp;
                     IndexSpanConstraint rule = evaluation.Source;
                     double penalty = 0.0;
-                    double measured = evaluation.Penalty;
+                    double measured = evaluation.Measured;
                     if (rule.Objective == LimitKind.Min)
                     {
                         if (Tolerance.IsGreater(rule.Limit, measured))
@@ -677,14 +676,14 @@ namespace Scheduling
                 for (int j = 0; j < row.Length; j++)
                 {
                     ConstraintPenalty entry = row[j];
-                    if (entry.Count == evaluationStamp)
+                    if (entry.Stamp == evaluationStamp)
                     {
                         continue;
                     }
-                    entry.Count = evaluationStamp;
+                    entry.Stamp = evaluationStamp;
                     DaySpanConstraint rule = entry.Constraint;
                     double penalty = 0.0;
-                    double measured = entry.Limit;
+                    double measured = entry.Measured;
                     if (rule.Objective == LimitKind.Min)
                     {
                         if (Tolerance.IsGreater(rule.Limit, measured))
@@ -737,11 +736,11 @@ namespace Scheduling
                 for (int j = 0; j < row.Length; j++)
                 {
                     AssignmentTally tally = row[j];
-                    if (tally.Total == evaluationStamp)
+                    if (tally.Stamp == evaluationStamp)
                     {
                         continue;
                     }
-                    tally.Total = evaluationStamp;
+                    tally.Stamp = evaluationStamp;
                     ConsecutiveTasksConstraint rule = tally.Constraint;
                     double penalty = 0.0;
                     if (rule.Objective == LimitKind.Min)
@@ -900,9 +899,9 @@ namespace Scheduling
                             for (int k = 0; k < row.Length; k++)
                             {
                                 Evaluation evaluation = row[k];
-                                if (evaluation.Count != evaluationStamp)
+                                if (evaluation.Stamp != evaluationStamp)
                                 {
-                                    evaluation.Count = evaluationStamp;
+                                    evaluation.Stamp = evaluationStamp;
                                     total += evaluation.Cost;
                                 }
                             }
@@ -924,9 +923,9 @@ namespace Scheduling
                             for (int k = 0; k < row.Length; k++)
                             {
                                 ConstraintPenalty entry = row[k];
-                                if (entry.Count != evaluationStamp)
+                                if (entry.Stamp != evaluationStamp)
                                 {
-                                    entry.Count = evaluationStamp;
+                                    entry.Stamp = evaluationStamp;
                                     total += entry.Penalty;
                                 }
                             }
@@ -952,9 +951,9 @@ namespace Scheduling
                     for (int k = 0; k < row.Length; k++)
                     {
                         AssignmentTally tally = row[k];
-                        if (tally.Total != evaluationStamp)
+                        if (tally.Stamp != evaluationStamp)
                         {
-                            tally.Total = evaluationStamp;
+                            tally.Stamp = evaluationStamp;
                             total += tally.TotalWeight;
                         }
                     }
@@ -1046,9 +1045,9 @@ namespace Scheduling
                     if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
-                        if (Tolerance.IsGreater(rule.Limit, evaluation.Penalty))
+                        if (Tolerance.IsGreater(rule.Limit, evaluation.Measured))
                         {
-                            penalty = rule.ApplyWeight(rule.Limit - evaluation.Penalty);
+                            penalty = rule.ApplyWeight(rule.Limit - evaluation.Measured);
                             total += penalty;
                         }
                         evaluation.Cost = penalty;
@@ -1058,9 +1057,9 @@ namespace Scheduling
                     double limit = rule.Limit;
                     // For these rules the cap counts only when the limit is at least 0 within
                     // tolerance.
-                    if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, evaluation.Penalty))
+                    if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, evaluation.Measured))
                     {
-                        penalty = rule.ApplyWeight(evaluation.Penalty - limit);
+                        penalty = rule.ApplyWeight(evaluation.Measured - limit);
                         total += penalty;
                     }
                     evaluation.Cost = penalty;
@@ -1076,9 +1075,9 @@ namespace Scheduling
                     if (rule.Objective == LimitKind.Min)
                     {
                         penalty = 0.0;
-                        if (Tolerance.IsGreater(rule.Limit, entry.Limit))
+                        if (Tolerance.IsGreater(rule.Limit, entry.Measured))
                         {
-                            penalty = rule.ApplyWeight(rule.Limit - entry.Limit);
+                            penalty = rule.ApplyWeight(rule.Limit - entry.Measured);
                             total += penalty;
                         }
                         entry.Penalty = penalty;
@@ -1086,9 +1085,9 @@ namespace Scheduling
                     }
                     penalty = 0.0;
                     double limit = rule.Limit;
-                    if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, entry.Limit))
+                    if (Tolerance.IsGreaterOrEqual(limit, 0.0) && Tolerance.IsLess(limit, entry.Measured))
                     {
-                        penalty = rule.ApplyWeight(entry.Limit - limit);
+                        penalty = rule.ApplyWeight(entry.Measured - limit);
                         total += penalty;
                     }
                     entry.Penalty = penalty;
@@ -1555,14 +1554,14 @@ namespace Scheduling
             {
                 for (int n = 0; n < IndexSpanTerms.Length; n++)
                 {
-                    IndexSpanTerms[n].Penalty = source.IndexSpanTerms[n].Penalty;
+                    IndexSpanTerms[n].Measured = source.IndexSpanTerms[n].Measured;
                 }
             }
             if (HasDaySpanTerms)
             {
                 for (int n = 0; n < DaySpanTerms.Length; n++)
                 {
-                    DaySpanTerms[n].Limit = source.DaySpanTerms[n].Limit;
+                    DaySpanTerms[n].Measured = source.DaySpanTerms[n].Measured;
                 }
             }
             // Clears this roster's shift types before re-adding the source's, so every shift type

@@ -209,7 +209,7 @@ namespace Scheduling
                     Constraints.IndexSpanConstraint constraint = term.Source;
                     if (Tolerance.IsGreater(term.Cost, 0.0))
                     {
-                        double actual = term.Penalty;
+                        double actual = term.Measured;
                         double deviation = Tolerance.Abs(constraint.Limit - actual);
                         total += deviation;
                     }
@@ -222,7 +222,7 @@ namespace Scheduling
                     Constraints.DaySpanConstraint constraint = term.Constraint;
                     if (Tolerance.IsGreater(term.Penalty, 0.0))
                     {
-                        double actual = term.Limit;
+                        double actual = term.Measured;
                         double deviation = Tolerance.Abs(constraint.Limit - actual);
                         total += deviation;
                     }
@@ -389,7 +389,7 @@ namespace Scheduling
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetConstraintName("CoverMultiPeriod");
                     row.SetPenalty(term.Cost);
-                    row.SetSolutionValue(Schedule.FormatNumber(term.Penalty));
+                    row.SetSolutionValue(Schedule.FormatNumber(term.Measured));
                     row.SetTargetValue(Schedule.FormatNumber(constraint.Limit));
                     row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
@@ -412,7 +412,7 @@ namespace Scheduling
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetConstraintName("CoverMultiPeriodByDay");
                     row.SetPenalty(term.Penalty);
-                    row.SetSolutionValue(Schedule.FormatNumber(term.Limit));
+                    row.SetSolutionValue(Schedule.FormatNumber(term.Measured));
                     row.SetTargetValue(Schedule.FormatNumber(constraint.Limit));
                     row.SetMinMax(Schedule.GetObjectiveName(constraint.Objective));
                     row.SetSkill(problem.GetRequirementName(constraint.SkillScope, constraint.Skills));
