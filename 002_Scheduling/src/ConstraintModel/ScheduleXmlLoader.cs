@@ -678,9 +678,9 @@ namespace ConstraintModel
                     for (int i = 0; i < events.Count; i++)
                     {
                         global::Scheduling.SortableEvent fixedEvent = events[i];
-                        if (fixedEvent.Stamp >= 0)
+                        if (fixedEvent.StartTicks >= 0)
                         {
-                            DateTime eventStart = midnight.AddTicks(fixedEvent.Stamp);
+                            DateTime eventStart = midnight.AddTicks(fixedEvent.StartTicks);
                             global::Scheduling.Priority position = schedule.GetDayPosition(eventStart);
                             if (position.Level != 0)
                             {

@@ -21,8 +21,8 @@ namespace ConstraintModel {
 		internal TimeSpan EndUntil;
 		private Scheduling.Schedule schedule;
 		private Scheduling.TimeLimits limits;
-		internal readonly int MinSlot;
-		internal readonly int MaxSlot;
+		internal readonly int MaxLengthSlots;
+		internal readonly int MinLengthSlots;
 
 
 
@@ -96,19 +96,17 @@ namespace ConstraintModel {
 				segment.MinEndSlot = (int)Math.Ceiling(segment.MinWorkAfter / schedule.SlotMinutes);
 				segment.MaxEndSlot = (int)Math.Floor(segment.MaxWorkAfter / schedule.SlotMinutes);
 			}
-			// MinSlot starts from the max bounds and MaxSlot from the min bounds, so the names are
-			// swapped compared with what they add up.
 			if (this.Segments.Length != 0) {
-				this.MinSlot = this.Segments[0].MaxStartSlot;
-				this.MaxSlot = this.Segments[0].MinStartSlot;
+				this.MaxLengthSlots = this.Segments[0].MaxStartSlot;
+				this.MinLengthSlots = this.Segments[0].MinStartSlot;
 				for (int j = 0; j < this.Segments.Length; j++) {
-					this.MinSlot += this.Segments[j].Slots + this.Segments[j].MaxEndSlot;
-					this.MaxSlot += this.Segments[j].Slots + this.Segments[j].MinEndSlot;
+					this.MaxLengthSlots += this.Segments[j].Slots + this.Segments[j].MaxEndSlot;
+					this.MinLengthSlots += this.Segments[j].Slots + this.Segments[j].MinEndSlot;
 				}
 			}
 			else {
-				this.MaxSlot = (int)Math.Ceiling(minWorkBetween / schedule.SlotMinutes);
-				this.MinSlot = (int)Math.Floor(maxWorkBetween / schedule.SlotMinutes);
+				this.MinLengthSlots = (int)Math.Ceiling(minWorkBetween / schedule.SlotMinutes);
+				this.MaxLengthSlots = (int)Math.Floor(maxWorkBetween / schedule.SlotMinutes);
 			}
 		}
 

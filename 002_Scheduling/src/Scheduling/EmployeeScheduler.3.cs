@@ -820,7 +820,7 @@ namespace Scheduling
 				for (int i = 0; i < events.Length; i++)
 				{
 					SortableEvent sortableEvent = events[i];
-					if (sortableEvent.Order == order)
+					if (sortableEvent.SegmentIndex == order)
 					{
 						return true;
 					}
@@ -831,7 +831,7 @@ namespace Scheduling
 				for (int j = 0; j < events.Length; j++)
 				{
 					SortableEvent sortableEvent = events[j];
-					if (sortableEvent.Order < 0)
+					if (sortableEvent.SegmentIndex < 0)
 					{
 						return true;
 					}
@@ -856,7 +856,7 @@ namespace Scheduling
 					for (int i = 0; i < events.Length; i++)
 					{
 						SortableEvent sortableEvent = events[i];
-						if ((matchOrder && sortableEvent.Order == order) || (!matchOrder && sortableEvent.Order < 0))
+						if ((matchOrder && sortableEvent.SegmentIndex == order) || (!matchOrder && sortableEvent.SegmentIndex < 0))
 						{
 							int slot = sortableEvent.FindFreeSlot(block.Length, block.Start);
 							if (slot >= 0)
@@ -945,7 +945,7 @@ namespace Scheduling
 				if (pattern.Fits(start, end, length, day, days))
 				{
 					matched = true;
-					if (length <= pattern.MinSlot && length >= pattern.MaxSlot)
+					if (length <= pattern.MaxLengthSlots && length >= pattern.MinLengthSlots)
 					{
 						return true;
 					}

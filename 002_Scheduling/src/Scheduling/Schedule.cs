@@ -1583,12 +1583,12 @@ namespace Scheduling
           // Order. With one segment, only events with a negative Order apply.
           if (multipleSegments)
           {
-            if (taskEvent.Order != segmentIndex)
+            if (taskEvent.SegmentIndex != segmentIndex)
             {
               continue;
             }
           }
-          else if (taskEvent.Order >= 0)
+          else if (taskEvent.SegmentIndex >= 0)
           {
             continue;
           }
@@ -1717,12 +1717,12 @@ namespace Scheduling
             SortableEvent taskEvent = events[e];
             if (multipleSegments)
             {
-              if (taskEvent.Order != s)
+              if (taskEvent.SegmentIndex != s)
               {
                 continue;
               }
             }
-            else if (taskEvent.Order >= 0)
+            else if (taskEvent.SegmentIndex >= 0)
             {
               continue;
             }

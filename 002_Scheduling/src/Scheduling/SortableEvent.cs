@@ -3,39 +3,37 @@ using System;
 namespace Scheduling
 {
     /// <summary>
-    /// Sorts by Order, then by preceding, following and assigned index. A -1 index always sorts
-    /// after any set index.
+    /// Sorts by SegmentIndex, then by OffsetFromStart, OffsetFromEnd and StartSlot. A -1 index
+    /// always sorts after any set index.
     /// </summary>
     internal class SortableEvent : IComparable<SortableEvent>
     {
-        internal int Order;
+        internal int SegmentIndex;
         internal Task2 Task;
         internal int Duration;
         internal int OffsetFromStart;
         internal int OffsetFromEnd;
         internal int StartSlot;
-        internal long Stamp;
+        internal long StartTicks;
 
-        // コンストラクタ
-        internal SortableEvent(int order, Task2 service, int duration, int precedingIndex, int followingIndex, long stamp)
+        internal SortableEvent(int segmentIndex, Task2 task, int duration, int offsetFromStart, int offsetFromEnd, long startTicks)
         {
-            Order = order;
-            Task = service;
+            SegmentIndex = segmentIndex;
+            Task = task;
             Duration = duration;
-            OffsetFromStart = precedingIndex;
-            OffsetFromEnd = followingIndex;
-            Stamp = stamp;
+            OffsetFromStart = offsetFromStart;
+            OffsetFromEnd = offsetFromEnd;
+            StartTicks = startTicks;
             // -1 means not assigned yet. It sorts last in CompareTo and is skipped in
             // FindFreeSlot.
             StartSlot = -1;
         }
 
-        // 比較
         public int CompareTo(SortableEvent other)
         {
-            if (Order != other.Order)
+            if (SegmentIndex != other.SegmentIndex)
             {
-                return Order - other.Order;
+                return SegmentIndex - other.SegmentIndex;
             }
             if (OffsetFromStart != other.OffsetFromStart)
             {

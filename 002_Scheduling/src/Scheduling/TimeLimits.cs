@@ -10,10 +10,10 @@ namespace Scheduling
     {
         internal readonly long MinStart;
         internal readonly long MaxStart;
-        internal readonly long MinLength;
-        internal readonly long MaxLength;
-        internal readonly long MinTicks;
-        internal readonly long MaxTicks;
+        internal readonly long MinEnd;
+        internal readonly long MaxEnd;
+        internal readonly long MinLengthTicks;
+        internal readonly long MaxLengthTicks;
         private readonly int minCount;
         private readonly int maxCount;
         private int[] minStartSlots;
@@ -21,16 +21,14 @@ namespace Scheduling
         private int[] minEndSlots;
         private int[] maxEndSlots;
         private int dayCount;
-        internal TimeLimits(Schedule schedule, double minMinutes, double maxMinutes, TimeSpan minStart, TimeSpan maxStart, TimeSpan minLength, TimeSpan maxLength)
+        internal TimeLimits(Schedule schedule, double minMinutes, double maxMinutes, TimeSpan minStart, TimeSpan maxStart, TimeSpan minEnd, TimeSpan maxEnd)
         {
             this.MinStart = minStart.Ticks;
             this.MaxStart = maxStart.Ticks;
-            this.MinLength = minLength.Ticks;
-            this.MaxLength = maxLength.Ticks;
-            // One minute is 6E+08 ticks (600,000,000). For example, 30 minutes gives
-            // 18,000,000,000 ticks.
-            this.MinTicks = (long)(6E+08 * minMinutes);
-            this.MaxTicks = (long)(6E+08 * maxMinutes);
+            this.MinEnd = minEnd.Ticks;
+            this.MaxEnd = maxEnd.Ticks;
+            this.MinLengthTicks = (long)(TimeSpan.TicksPerMinute * minMinutes);
+            this.MaxLengthTicks = (long)(TimeSpan.TicksPerMinute * maxMinutes);
             int slotMinutes = schedule.SlotMinutes;
             // The minimum rounds up and the maximum rounds down, so only whole slots that stay
             // inside the minutes count. With 15-minute slots, 40 to 100 minutes allows 3 to 6
@@ -46,8 +44,8 @@ namespace Scheduling
             {
                 this.minStartSlots[day] = schedule.GetEndSlot(minStart, day, false);
                 this.maxStartSlots[day] = schedule.GetStartSlot(maxStart, day, false);
-                this.minEndSlots[day] = schedule.GetLatestEndSlot(minLength, day);
-                this.maxEndSlots[day] = schedule.GetEarliestEndSlot(maxLength, day);
+                this.minEndSlots[day] = schedule.GetLatestEndSlot(minEnd, day);
+                this.maxEndSlots[day] = schedule.GetEarliestEndSlot(maxEnd, day);
             }
         }
 
