@@ -22,7 +22,7 @@ namespace ConstraintModel
         /// <summary>
         /// The XML document indented one element per line, its declaration kept as written.
         /// </summary>
-        internal static string Format(string xml)
+        internal static string IndentXml(string xml)
         {
             XDocument document = XDocument.Parse(xml);
             string body = document.ToString(SaveOptions.None);

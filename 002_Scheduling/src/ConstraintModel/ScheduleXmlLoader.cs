@@ -690,7 +690,7 @@ namespace ConstraintModel
                                 events.RemoveAt(i);
                                 i--;
                             }
-                            else { fixedEvent.StartSlot = position.Rank; }
+                            else { fixedEvent.StartSlot = position.Slot; }
                         }
                     }
                     if (events.Count > 0) { employee.AddFixedTasks(day, events); }
@@ -2101,7 +2101,7 @@ namespace ConstraintModel
         
         /// <summary>
         /// Reads one Min or Max workload limit. It starts as a WorkTime count of 0 with weight
-        /// 10000 and the Flag set. A Weight child clears the Flag.
+        /// 10000 and IsHard set. A Weight child clears IsHard.
         /// </summary>
         private global::Constraints.WorkloadRule ReadWorkloadLimit(XmlReader reader, global::Scheduling.Schedule schedule)
         {
@@ -2112,10 +2112,10 @@ namespace ConstraintModel
             rule.Limit = 0;
             rule.EndsByShift = false;
             rule.Unit = global::Constraints.WorkloadRule.WorkloadUnit.WorkTime;
-            rule.Flag = true;
+            rule.IsHard = true;
             while (!reader.Name.Equals("Max", StringComparison.Ordinal) && !reader.Name.Equals("Min", StringComparison.Ordinal))
             {
-                rule.Note = reader.GetAttribute("ID");
+                rule.Id = reader.GetAttribute("ID");
                 if (reader.Name.Equals("Count", StringComparison.Ordinal))
                 {
                     string unitText = reader.GetAttribute("units");
@@ -2141,7 +2141,7 @@ namespace ConstraintModel
                     }
                     else { rule.Kind = global::Scheduling.PenaltyFunction.Linear; }
                     rule.Weight = double.Parse(reader.ReadElementContentAsString(), Culture);
-                    rule.Flag = false;
+                    rule.IsHard = false;
                 }
                 else if (reader.Name.Equals("Label", StringComparison.Ordinal)) { rule.Label = reader.ReadElementContentAsString(); }
                 else
@@ -2774,7 +2774,7 @@ namespace ConstraintModel
                         global::Constraints.ShiftRequests.SetShiftOn(employee, shiftTypes[0], day, weight);
                         return;
                     }
-                    global::Constraints.ShiftSet shiftGroup = schedule.FindMatchingTaskGroup(shiftTypes);
+                    global::Constraints.ShiftSet shiftGroup = schedule.FindMatchingShiftGroup(shiftTypes);
                     if (shiftGroup != null) { global::Constraints.ShiftRequests.AddGroup(employee, shiftGroup, day, weight); return; }
                     global::Constraints.ShiftRequests.AddGroupOfShifts(employee, shiftTypes, day, weight);
                 }

@@ -27,15 +27,15 @@ namespace Constraints
         internal GroupRequest[][] GroupRequestsByDay;
 
         /// <summary>
-        /// Costs[day][shift] is the full penalty for the day when exactly that one shift is
+        /// SingleShiftCosts[day][shift] is the full penalty for the day when exactly that one shift is
         /// assigned. It is filled by Prepare.
         /// </summary>
-        internal double[][] Costs;
+        internal double[][] SingleShiftCosts;
 
         /// <summary>
-        /// DayCosts[day] is the full penalty for the day when no shift is assigned.
+        /// EmptyDayCosts[day] is the full penalty for the day when no shift is assigned.
         /// </summary>
-        internal double[] DayCosts;
+        internal double[] EmptyDayCosts;
 
         /// <summary>
         /// Flat list of group requests, used by Prepare and GetResult. Duplicates are kept and each
@@ -57,12 +57,12 @@ namespace Constraints
         /// </summary>
         internal void Prepare(Schedule schedule)
         {
-            this.Costs = new double[schedule.DayCount][];
-            for (int i = 0; i < this.Costs.Length; i++)
+            this.SingleShiftCosts = new double[schedule.DayCount][];
+            for (int i = 0; i < this.SingleShiftCosts.Length; i++)
             {
-                this.Costs[i] = new double[schedule.ShiftTypeCount()];
+                this.SingleShiftCosts[i] = new double[schedule.ShiftTypeCount()];
             }
-            this.DayCosts = new double[schedule.DayCount];
+            this.EmptyDayCosts = new double[schedule.DayCount];
             if (this.DayOffRequests != null)
             {
                 this.AddDayOffCosts(schedule);
@@ -102,10 +102,10 @@ namespace Constraints
                     Shift shift = schedule.GetShiftType(k);
                     if (!shifts.ContainsShift(shift))
                     {
-                        this.Costs[day][k] += weight;
+                        this.SingleShiftCosts[day][k] += weight;
                     }
                 }
-                this.DayCosts[day] += weight;
+                this.EmptyDayCosts[day] += weight;
             }
         }
 
@@ -128,17 +128,17 @@ namespace Constraints
                         total += this.ShiftOnRequests[index];
                     }
                 }
-                this.DayCosts[day] += total;
+                this.EmptyDayCosts[day] += total;
                 for (int k = 0; k < shiftCount; k++)
                 {
                     int index = day * shiftCount + k;
                     if (this.ShiftOnRequests != null && Tolerance.AreNotEqual(this.ShiftOnRequests[index], 0.0))
                     {
-                        this.Costs[day][k] += total - this.ShiftOnRequests[index];
+                        this.SingleShiftCosts[day][k] += total - this.ShiftOnRequests[index];
                     }
                     else
                     {
-                        this.Costs[day][k] += total;
+                        this.SingleShiftCosts[day][k] += total;
                     }
                 }
             }
@@ -158,7 +158,7 @@ namespace Constraints
                     int index = day * shiftCount + k;
                     if (Tolerance.AreNotEqual(this.ShiftOffRequests[index], 0.0))
                     {
-                        this.Costs[day][k] += this.ShiftOffRequests[index];
+                        this.SingleShiftCosts[day][k] += this.ShiftOffRequests[index];
                     }
                 }
             }
@@ -177,7 +177,7 @@ namespace Constraints
             {
                 if (Tolerance.AreNotEqual(this.DayOnRequests[day], 0.0))
                 {
-                    this.DayCosts[day] += this.DayOnRequests[day];
+                    this.EmptyDayCosts[day] += this.DayOnRequests[day];
                 }
             }
         }
@@ -199,7 +199,7 @@ namespace Constraints
                 {
                     for (int k = 0; k < shiftCount; k++)
                     {
-                        this.Costs[day][k] += this.DayOffRequests[day];
+                        this.SingleShiftCosts[day][k] += this.DayOffRequests[day];
                     }
                 }
             }
@@ -240,12 +240,12 @@ namespace Constraints
                 // Zero or one shift is the common case and uses the tables built by Prepare.
                 if (assignedCount == 0)
                 {
-                    cost = this.DayCosts[day];
+                    cost = this.EmptyDayCosts[day];
                 }
                 else if (assignedCount == 1)
                 {
                     int shift = context.ShiftTypes[day][0];
-                    cost = this.Costs[day][shift];
+                    cost = this.SingleShiftCosts[day][shift];
                 }
                 else
                 {

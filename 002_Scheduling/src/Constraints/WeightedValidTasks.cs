@@ -144,7 +144,7 @@ namespace Constraints {
 		/// </summary>
 		internal override double ComputeCostRangeLimited(Scheduling.EvaluationContext context, int firstDay, int lastDay, bool update, bool limited, double limit) {
 			double slotMinutes = context.Employee.Schedule.SlotMinutes;
-			CostState costs = context.Costs;
+			CostState costs = context.WeightedValidTaskCosts;
 			double total = costs.TotalCost;
 			// One dictionary is reused across days and cleared after each day that has a sequence.
 			// A day without a sequence leaves it empty, so it gets a cost of 0.

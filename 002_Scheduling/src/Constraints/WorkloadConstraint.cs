@@ -139,7 +139,7 @@ namespace Constraints {
 						item.SetSolutionValue(Scheduling.Schedule.FormatNumber(total));
 						item.SetTargetUnit(WorkloadRule.GetUnitName(rule.Unit));
 						item.SetPenalty(penalty);
-						item.SetId(rule.Note);
+						item.SetId(rule.Id);
 						list.Add(item);
 					}
 				}

@@ -11,8 +11,8 @@ namespace Constraints {
 		internal double Limit;
 		internal Scheduling.LimitKind Comparison;
 		internal bool EndsByShift;
-		internal string Note;
-		internal bool Flag;
+		internal string Id;
+		internal bool IsHard;
 
 
 
@@ -49,8 +49,8 @@ namespace Constraints {
 				Label = this.Label,
 				Weight = this.Weight,
 				Kind = this.Kind,
-				Flag = this.Flag,
-				Note = this.Note
+				IsHard = this.IsHard,
+				Id = this.Id
 			};
 		}
 

@@ -17,17 +17,16 @@ namespace Scheduling
     }
 
     /// <summary>
-    /// Holds a priority level plus an integer rank, so entries that share a level can still be told
-    /// apart.
+    /// Where a moment falls on the slot grid: a level plus the slot that goes with it.
     /// </summary>
     class Priority
     {
         internal Priority.PriorityLevel Level;
-        internal int Rank;
-        internal Priority(Priority.PriorityLevel level, int rank)
+        internal int Slot;
+        internal Priority(Priority.PriorityLevel level, int slot)
         {
             Level = level;
-            Rank = rank;
+            Slot = slot;
         }
         internal enum PriorityLevel
         {

@@ -68,7 +68,7 @@ namespace Scheduling
         internal CostState EndTimeCosts;
         internal CostState ShiftLengthCosts;
         internal CostState TaskLengthCosts;
-        internal CostState Costs;
+        internal CostState WeightedValidTaskCosts;
 
         /// <summary>
         /// Starts with no shifts and every slot free. The rule tables are filled in afterwards by
@@ -144,7 +144,7 @@ namespace Scheduling
             }
             else if (constraint is global::Constraints.WeightedValidTasks)
             {
-                this.Costs = new CostState(schedule);
+                this.WeightedValidTaskCosts = new CostState(schedule);
             }
         }
 

@@ -430,8 +430,8 @@ namespace Scheduling
         ErrorLogger.WriteError("Warning: Unable to add SkillGroup : " + name + " because a SkillGroup with the same ID already exists.");
         return false;
       }
-      // Rank is the group's position in skillGroups.
-      group.Rank = this.SkillGroupCount();
+      // Index is the group's position in skillGroups.
+      group.Index = this.SkillGroupCount();
       this.skillGroupsById.Add(name, group);
       ArrayHelper.Append(ref this.skillGroups, group);
       return true;
@@ -718,7 +718,7 @@ namespace Scheduling
       Priority position = this.GetDayPosition(moment);
       if (position.Level == Priority.PriorityLevel.Lowest)
       {
-        return position.Rank;
+        return position.Slot;
       }
       if (position.Level == Priority.PriorityLevel.Low)
       {
@@ -763,7 +763,7 @@ namespace Scheduling
       Priority position = this.GetDayPosition(moment);
       if (position.Level == Priority.PriorityLevel.Lowest)
       {
-        return position.Rank;
+        return position.Slot;
       }
       if (position.Level == Priority.PriorityLevel.Low)
       {
@@ -788,7 +788,7 @@ namespace Scheduling
     }
     /// <summary>
     /// Gives the last slot that can be occupied, which is why most cases return one less than
-    /// GetEndSlot. The exception is a rank equal to Lead, which is kept as it is.
+    /// GetEndSlot. The exception is a slot equal to Lead, which is kept as it is.
     /// </summary>
     internal int GetLatestEndSlot(TimeSpan time, int dayIndex)
     {
@@ -797,11 +797,11 @@ namespace Scheduling
       Priority position = this.GetDayPosition(moment);
       if (position.Level == Priority.PriorityLevel.Lowest)
       {
-        if (position.Rank == this.Days[dayIndex].Lead)
+        if (position.Slot == this.Days[dayIndex].Lead)
         {
-          return position.Rank;
+          return position.Slot;
         }
-        return position.Rank - 1;
+        return position.Slot - 1;
       }
       if (position.Level == Priority.PriorityLevel.Low)
       {
@@ -843,7 +843,7 @@ namespace Scheduling
       Priority position = this.GetDayPosition(moment);
       if (position.Level == Priority.PriorityLevel.Lowest)
       {
-        return position.Rank;
+        return position.Slot;
       }
       if (position.Level == Priority.PriorityLevel.Low)
       {
@@ -1399,7 +1399,7 @@ namespace Scheduling
       }
       bool addBreaks = request.AddBreaks;
       int breakIndex = this.BreakTask.Index;
-      int startSlot = position.Rank;
+      int startSlot = position.Slot;
       List<Block> blocks = new List<Block>(4);
       int totalSlots = 0;
       int partSlots = 0;
@@ -1994,10 +1994,9 @@ namespace Scheduling
       return null;
     }
     /// <summary>
-    /// Despite its name, this searches shift groups and matches by ContainsShift, not by code
-    /// strings.
+    /// Searches shift groups and matches by ContainsShift, not by code strings.
     /// </summary>
-    internal ShiftSet FindMatchingTaskGroup(List<Constraints.Shift> shiftTypeList)
+    internal ShiftSet FindMatchingShiftGroup(List<Constraints.Shift> shiftTypeList)
     {
       for (int g = 0; g < this.shiftGroups.Length; g++)
       {

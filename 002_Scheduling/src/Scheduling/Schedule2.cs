@@ -563,7 +563,7 @@ namespace Scheduling
                             // Maximum target: a negative limit, below the -1E-06 tolerance,
                             // disables the cap. Otherwise only the excess over the limit is
                             // charged.
-                            if (limit > -1E-06 && Tolerance.IsLess(limit, hours))
+                            if (limit > Tolerance.NegativeEpsilon && Tolerance.IsLess(limit, hours))
                             {
                                 penalty = cost.Cost(hours - limit);
                             }
@@ -628,7 +628,7 @@ namespace Scheduling
                     else
                     {
                         double limit = rule.Limit;
-                        if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
+                        if (limit > Tolerance.NegativeEpsilon && Tolerance.IsLess(limit, measured))
                         {
                             penalty = rule.ApplyWeight(measured - limit);
                         }
@@ -694,7 +694,7 @@ namespace Scheduling
                     else
                     {
                         double limit = rule.Limit;
-                        if (limit > -1E-06 && Tolerance.IsLess(limit, measured))
+                        if (limit > Tolerance.NegativeEpsilon && Tolerance.IsLess(limit, measured))
                         {
                             penalty = rule.ApplyWeight(measured - limit);
                         }
@@ -1182,7 +1182,7 @@ namespace Scheduling
                         else
                         {
                             double excess = 0.0;
-                            if (value > -1E-06 && Tolerance.IsLess(value, actual))
+                            if (value > Tolerance.NegativeEpsilon && Tolerance.IsLess(value, actual))
                             {
                                 excess = cost.Cost(actual - value);
                                 total += excess;
@@ -1439,7 +1439,7 @@ namespace Scheduling
             stringWriter.Write("</Solution>");
             if (format)
             {
-                return DurationFormatter.Format(stringWriter.ToString());
+                return DurationFormatter.IndentXml(stringWriter.ToString());
             }
             return stringWriter.ToString();
         }

@@ -11,7 +11,7 @@ namespace Scheduling
         private string joinedNames = "";
         internal Skill[] Skills = new Skill[0];
         internal readonly string Name = "";
-        internal int Rank = -1;
+        internal int Index = -1;
         internal SkillGroup(string name)
         {
             Name = name;

@@ -9,7 +9,7 @@ namespace Scheduling {
 		internal const double NegativeEpsilon = -1E-06;
 
 		internal static bool AreEqual(double first, double second) {
-			return Math.Abs(first - second) < 1E-06;
+			return Math.Abs(first - second) < Epsilon;
 		}
 
 		internal static bool AreNotEqual(double first, double second) {
@@ -17,11 +17,11 @@ namespace Scheduling {
 		}
 
 		internal static bool IsLess(double first, double second) {
-			return first < second - 1E-06;
+			return first < second - Epsilon;
 		}
 
 		internal static bool IsGreater(double first, double second) {
-			return first > second + 1E-06;
+			return first > second + Epsilon;
 		}
 
 		internal static bool IsLessOrEqual(double first, double second) {
