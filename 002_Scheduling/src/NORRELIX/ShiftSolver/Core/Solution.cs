@@ -27,12 +27,12 @@ namespace NORRELIX.ShiftSolver.Core
         }
 
         // Counts
-        private Dictionary<string, A.MultiRequirementSummaryLine[]> m_task = new Dictionary<string, A.MultiRequirementSummaryLine[]> ();
+        private Dictionary<string, A.MultiRequirementSummaryLine[]> m_multiPeriod = new Dictionary<string, A.MultiRequirementSummaryLine[]> ();
         /// <summary>
         /// The count dictionaries start empty and no shown member fills or reads them.
         /// </summary>
-        private Dictionary<string, A.MultiByDayRequirementSummaryLine[]> m_staff = new Dictionary<string, A.MultiByDayRequirementSummaryLine[]> ();
-        private Dictionary<string, A.MultiConsecutiveRequirementSummaryLine[]> m_categ = new Dictionary<string, A.MultiConsecutiveRequirementSummaryLine[]> ();
+        private Dictionary<string, A.MultiByDayRequirementSummaryLine[]> m_byDay = new Dictionary<string, A.MultiByDayRequirementSummaryLine[]> ();
+        private Dictionary<string, A.MultiConsecutiveRequirementSummaryLine[]> m_consecutive = new Dictionary<string, A.MultiConsecutiveRequirementSummaryLine[]> ();
         /// <summary>
         /// When false, employee violations come back empty and other violations come back as an
         /// empty array.
@@ -67,14 +67,14 @@ namespace NORRELIX.ShiftSolver.Core
         /// <returns>The names of the employees</returns>
         public string[] GetEmployees ()
         {
-            string[] emps = new string[m_instance.Employees.Length];
-            for (int i = 0; i < emps.Length; i++)
+            string[] employees = new string[m_instance.Employees.Length];
+            for (int i = 0; i < employees.Length; i++)
             {
                 // Names come out in the instance's employee order, one per employee, with
                 // duplicates kept as they are.
-                emps[i] = m_instance.Employees[i].Type.Name;
+                employees[i] = m_instance.Employees[i].Type.Name;
             }
-            return emps;
+            return employees;
         }
 
         /// <summary>
@@ -130,16 +130,16 @@ namespace NORRELIX.ShiftSolver.Core
                         A.CoverRequirementManningLine crm = manningLines[j];
 
                         // Check
-                        double pen = line.manningShortfallPenalty[day][j];
+                        double penalty = line.manningShortfallPenalty[day][j];
                         // A tolerant compare keeps rounding noise near zero from being reported as
                         // a breach.
-                        if (NORRELIX.Math.IsGreater ( pen, 0.0 ))
+                        if (NORRELIX.Math.IsGreater ( penalty, 0.0 ))
                         {
                             // Compare violation...
                             violations.Add ( new OtherViolation ()
                             {
                                 ConstraintName = "Cover",
-                                Penalty = pen,
+                                Penalty = penalty,
                                 SolutionValue = A.ProblemFile.ToStringTwoDP ( counts[day] ),
                                 TargetValue = A.ProblemFile.ToStringTwoDP ( crm.ManningLevel ),
                                 MinMax = A.ProblemFile.ToMinMax ( crm.MinOrMax ),
@@ -165,16 +165,16 @@ namespace NORRELIX.ShiftSolver.Core
                 a.CoverRequirementMultiPeriodLine cvr = line.requirement;
 
                 // Check
-                double pen = line.Overall;
+                double penalty = line.Overall;
                 // Only the overall penalty is checked; the line's separate parts are never listed
                 // on their own.
-                if (NORRELIX.Math.IsGreater ( pen, 0.0 ))
+                if (NORRELIX.Math.IsGreater ( penalty, 0.0 ))
                 {
                     // Compare violation...
                     violations.Add ( new OtherViolation ()
                     {
                         ConstraintName = "CoverMultiPeriod",
-                        Penalty = pen,
+                        Penalty = penalty,
                         SolutionValue = A.ProblemFile.ToStringTwoDP ( line.workTotal ),
                         TargetValue = A.ProblemFile.ToStringTwoDP ( cvr.ManningLevel ),
                         MinMax = A.ProblemFile.ToMinMax ( cvr.MinimumMaximum ),
@@ -197,16 +197,16 @@ namespace NORRELIX.ShiftSolver.Core
                 a.CoverRequirementMultiPeriodByDayLine cvr = line.requirement;
 
                 // Check
-                double pen = line.Overall;
+                double penalty = line.Overall;
                 // By-day requirements take their times from time-of-day values, not period
                 // indexes.
-                if (NORRELIX.Math.IsGreater ( pen, 0.0 ))
+                if (NORRELIX.Math.IsGreater ( penalty, 0.0 ))
                 {
                     // Compare violation...
                     violations.Add ( new OtherViolation ()
                     {
                         ConstraintName = "CoverMultiPeriodByDay",
-                        Penalty = pen,
+                        Penalty = penalty,
                         SolutionValue = A.ProblemFile.ToStringTwoDP ( line.workTotal ),
                         TargetValue = A.ProblemFile.ToStringTwoDP ( cvr.ManningLevel ),
                         MinMax = A.ProblemFile.ToMinMax ( cvr.MinimumMaximum ),
@@ -228,10 +228,10 @@ namespace NORRELIX.ShiftSolver.Core
                 a.CoverRequirementMultiPeriodConsecutiveLine cvr = line.requirement;
 
                 // Check
-                double pen = line.Overall;
+                double penalty = line.Overall;
                 // Runs are only scanned when there is a breach, which keeps the cost down for
                 // lines that pass.
-                if (NORRELIX.Math.IsGreater ( pen, 0.0 ))
+                if (NORRELIX.Math.IsGreater ( penalty, 0.0 ))
                 {
                     // Find the shortest and longest runs
                     int shortestRun = line.runs.Count > 0 ? line.runs[0].length : 0;
@@ -254,7 +254,7 @@ namespace NORRELIX.ShiftSolver.Core
                     violations.Add ( new OtherViolation ()
                     {
                         ConstraintName = "CoverMultiPeriodConsecutive",
-                        Penalty = pen,
+                        Penalty = penalty,
                         SolutionValue = (cvr.MinimumOrMaximum == a.CoverRequirementMultiPeriodConsecutiveLine.AtLeastOrAtMost.Maximum) ?
                         longestRun.ToString () : shortestRun.ToString (),
                         TargetValue = A.ProblemFile.ToStringTwoDP ( cvr.MinimumMaximumRun ),
