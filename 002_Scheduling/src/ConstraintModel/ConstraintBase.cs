@@ -8,7 +8,7 @@ namespace ConstraintModel
     internal abstract class ConstraintBase
     {
         internal abstract string Name { get; }
-        internal abstract string RenderHtml(EvaluationContext r);
+        internal abstract string RenderHtml(EvaluationContext context);
         internal abstract string Key { get; }
     }
 }

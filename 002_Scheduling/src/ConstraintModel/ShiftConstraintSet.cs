@@ -64,8 +64,8 @@ namespace ConstraintModel {
 
 namespace Constraints {
     /// <summary>
-    /// Hard rule limiting a shift's start slot. It reuses ShiftRangeBounds, so the fields named
-    /// min/maxEndIndex hold start slots here.
+    /// Hard rule limiting a shift's start slot. It reuses ShiftRangeBounds, whose minSlot and
+    /// maxSlot hold start slots here.
     /// </summary>
     class ShiftStartRangeConstraint : ConstraintBase {
         internal ShiftRangeBounds[][] startRangesByDay;
@@ -98,7 +98,7 @@ namespace Constraints {
                         ShiftRangeBounds range = ranges[j];
                         // Start bounds are inclusive at both ends, so unlike the end range, max is
                         // shown without subtracting one.
-                        stringBuilder.Append("Min=" + range.minEndIndex.ToString() + " (" + range.minTime.ToString("HH:mm") + ") Max=" + range.maxEndIndex.ToString() + " (" + range.maxTime.ToString("HH:mm") + ")");
+                        stringBuilder.Append("Min=" + range.minSlot.ToString() + " (" + range.minTime.ToString("HH:mm") + ") Max=" + range.maxSlot.ToString() + " (" + range.maxTime.ToString("HH:mm") + ")");
                         if (j + 1 < ranges.Length) {
                             stringBuilder.Append("<br/>");
                         }
@@ -120,7 +120,7 @@ namespace Constraints {
             for (int i = 0; i < ranges.Length; i++) {
                 ShiftRangeBounds range = ranges[i];
                 // Both bounds are inclusive, so min 4 and max 8 allow starts at slots 4 to 8.
-                if (range.maxEndIndex >= slot && range.minEndIndex <= slot) {
+                if (range.maxSlot >= slot && range.minSlot <= slot) {
                     return true;
                 }
             }

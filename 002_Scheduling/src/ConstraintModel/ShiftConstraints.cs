@@ -6,13 +6,13 @@ namespace ConstraintModel {
     /// depends on the constraint using them.
     /// </summary>
     class ShiftRangeBounds  {
-        internal readonly int minEndIndex;
-        internal readonly int maxEndIndex;
+        internal readonly int minSlot;
+        internal readonly int maxSlot;
         internal readonly DateTime minTime;
         internal readonly DateTime maxTime;
-        internal ShiftRangeBounds(int minEndIndex, int maxEndIndex, DateTime minTime, DateTime maxTime) {
-            this.minEndIndex = minEndIndex;
-            this.maxEndIndex = maxEndIndex;
+        internal ShiftRangeBounds(int minSlot, int maxSlot, DateTime minTime, DateTime maxTime) {
+            this.minSlot = minSlot;
+            this.maxSlot = maxSlot;
             this.minTime = minTime;
             this.maxTime = maxTime;
         }

@@ -40,9 +40,9 @@ namespace Constraints {
                 if (ranges != null) {
                     for (int j = 0; j < ranges.Length; j++) {
                         ShiftRangeBounds range = ranges[j];
-                        // maxEndIndex is an exclusive slot bound, so the last valid end slot shown
+                        // maxSlot is an exclusive slot bound, so the last valid end slot shown
                         // is one less than it.
-                        stringBuilder.Append("Min=" + range.minEndIndex.ToString() + " (" + range.minTime.ToString("HH:mm") + ") Max=" + (range.maxEndIndex-1).ToString() + " (" + range.maxTime.ToString("HH:mm") + ")");
+                        stringBuilder.Append("Min=" + range.minSlot.ToString() + " (" + range.minTime.ToString("HH:mm") + ") Max=" + (range.maxSlot-1).ToString() + " (" + range.maxTime.ToString("HH:mm") + ")");
                         if (j + 1 < ranges.Length) {
                             stringBuilder.Append("<br/>");
                         }
@@ -67,7 +67,7 @@ namespace Constraints {
             }
             for (int i = 0; i < ranges.Length; i++) {
                 ShiftRangeBounds range = ranges[i];
-                if (slot <= range.maxEndIndex && slot > range.minEndIndex) {
+                if (slot <= range.maxSlot && slot > range.minSlot) {
                     return true;
                 }
             }

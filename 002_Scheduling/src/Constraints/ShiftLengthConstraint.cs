@@ -51,12 +51,12 @@ namespace Constraints {
                         stringBuilder.Append("<tr>");
                         bool violated = false;
                         if (sequence != null) {
-                            if (rule.kind == LimitKind.Max) {
+                            if (rule.limit == LimitKind.Max) {
                                 if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                     violated = true;
                                 }
                             }
-                            else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
+                            else if (rule.limit == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                                 violated = true;
                             }
                         }
@@ -70,7 +70,7 @@ namespace Constraints {
                         if (!string.IsNullOrEmpty(rule.Label)) {
                             stringBuilder.Append("<i>" + rule.Label + " (Date=" + schedule.GetDayDate(i).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        if (rule.kind == LimitKind.Max) {
+                        if (rule.limit == LimitKind.Max) {
                             stringBuilder.Append("Max ");
                         }
                         else {
@@ -107,7 +107,7 @@ namespace Constraints {
                             ShiftLengthRule rule = rules[j];
                             bool violated = false;
                             double penalty = 0;
-                            if (rule.kind == LimitKind.Max) {
+                            if (rule.limit == LimitKind.Max) {
                                 if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                     // Comparisons use Tolerance so that float noise at the exact
                                     // limit adds no penalty.
@@ -115,7 +115,7 @@ namespace Constraints {
                                     violated = true;
                                 }
                             }
-                            else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
+                            else if (rule.limit == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                                 penalty = rule.ApplyWeight(rule.length-shiftLength);
                                 violated = true;
                             }
@@ -129,7 +129,7 @@ namespace Constraints {
                                 constraintRule.SetWeight(rule.Weight);
                                 constraintRule.SetWeightFunction(Schedule.GetCostKindName(rule.Kind));
                                 constraintRule.SetLabel(rule.Label == null ? "" : rule.Label);
-                                constraintRule.SetMinMax(Schedule.GetObjectiveName(rule.kind));
+                                constraintRule.SetMinMax(Schedule.GetObjectiveName(rule.limit));
                                 constraintRule.SetTargetValue(Schedule.FormatNumber(rule.length));
                                 constraintRule.SetSolutionValue(Schedule.FormatNumber(shiftLength));
                                 constraintRule.SetTargetUnit("");
@@ -175,12 +175,12 @@ namespace Constraints {
                     double shiftLength = sequence.Length() * slotMinutes;
                     for (int j = 0; j < rules.Length; j++) {
                         ShiftLengthRule rule = rules[j];
-                        if (rule.kind == LimitKind.Max) {
+                        if (rule.limit == LimitKind.Max) {
                             if (Tolerance.IsGreater(shiftLength, rule.length)) {
                                 dayCost += rule.ApplyWeight(shiftLength - rule.length);
                             }
                         }
-                        else if (rule.kind == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
+                        else if (rule.limit == LimitKind.Min && Tolerance.IsLess(shiftLength, rule.length)) {
                             dayCost += rule.ApplyWeight(rule.length - shiftLength);
                         }
                     }

@@ -31,13 +31,13 @@ namespace Scheduling
             get { return "Breaks"; }
         }
 
-        internal BreaksConstraint(Schedule x, List<ConstraintModel.ShiftPattern> bs)
+        internal BreaksConstraint(Schedule schedule, List<ConstraintModel.ShiftPattern> patterns)
         {
-            this.schedule = x;
-            LoadBreaks(x, bs);
+            this.schedule = schedule;
+            LoadBreaks(schedule, patterns);
         }
 
-        internal override string RenderHtml(EvaluationContext r)
+        internal override string RenderHtml(EvaluationContext context)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -55,44 +55,44 @@ namespace Scheduling
                         );
                 sb.Append("</tr>");
 
-                for (int ic = 0; ic < this.defaultPatterns.Length; ic++)
+                for (int i = 0; i < this.defaultPatterns.Length; i++)
                 {
-                    ConstraintModel.ShiftPattern ft = this.defaultPatterns[ic];
-                    string ss, si, sj, sk;
+                    ConstraintModel.ShiftPattern pattern = this.defaultPatterns[i];
+                    string shiftTypes, startRange, endRange, lengthRange;
 
                     // An empty AllowedIds list means the pattern applies to every shift type.
-                    if (ft.AllowedIds.Length == 0)
+                    if (pattern.AllowedIds.Length == 0)
                     {
-                        ss = "All";
+                        shiftTypes = "All";
                     }
                     else
                     {
-                        ss = System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[0]).Label);
+                        shiftTypes = System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(pattern.AllowedIds[0]).Label);
 
-                        for (int u = 1; u < ft.AllowedIds.Length; u++)
+                        for (int k = 1; k < pattern.AllowedIds.Length; k++)
                         {
-                            ss = ss + "," + System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(ft.AllowedIds[u]).Label);
+                            shiftTypes = shiftTypes + "," + System.Net.WebUtility.HtmlEncode(this.schedule.GetShiftType(pattern.AllowedIds[k]).Label);
                         }
                     }
 
-                    si = ft.StartFrom.ToString() + "-" + ft.StartUntil.ToString();
-                    sj = ft.EndFrom.ToString() + "-" + ft.EndUntil.ToString();
-                    sk = ft.MinWork.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + "-" + ft.MaxWork.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " mins";
+                    startRange = pattern.StartFrom.ToString() + "-" + pattern.StartUntil.ToString();
+                    endRange = pattern.EndFrom.ToString() + "-" + pattern.EndUntil.ToString();
+                    lengthRange = pattern.MinWork.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + "-" + pattern.MaxWork.ToString("G", ConstraintModel.ScheduleXmlLoader.Culture) + " mins";
 
                     sb.Append("<tr>");
-                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + ss + "</td>");
-                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + si + "</td>");
-                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + sj + "</td>");
-                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + sk + "</td>");
+                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + shiftTypes + "</td>");
+                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + startRange + "</td>");
+                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + endRange + "</td>");
+                    sb.Append("<td style=\"text-align : left;\" class=\"ptrnTblCell\">" + lengthRange + "</td>");
                     sb.Append("<td style=\"text-align : left; vertical-align: top;\" class=\"ptrnTblCell\">");
 
-                    for (int v = 0; v < ft.Segments.Length; v++)
+                    for (int breakIndex = 0; breakIndex < pattern.Segments.Length; breakIndex++)
                     {
-                        ConstraintModel.ShiftSegment m = ft.Segments[v];
+                        ConstraintModel.ShiftSegment segment = pattern.Segments[breakIndex];
 
-                        sb.Append("Break " + ( v + 1 ).ToString() + " : " + m.ToString());
+                        sb.Append("Break " + ( breakIndex + 1 ).ToString() + " : " + segment.ToString());
 
-                        if (v < ft.Segments.Length - 1)
+                        if (breakIndex < pattern.Segments.Length - 1)
                         {
                             sb.Append("<br/>");
                         }
@@ -119,40 +119,40 @@ namespace Scheduling
 
         /// <summary>
         /// Patterns with a negative Index are defaults; any other Index is a day, which must be
-        /// below x.DayCount.
+        /// below schedule.DayCount.
         /// </summary>
-        internal void LoadBreaks(Schedule x, List<ConstraintModel.ShiftPattern> bs)
+        internal void LoadBreaks(Schedule schedule, List<ConstraintModel.ShiftPattern> patterns)
         {
-            List<ConstraintModel.ShiftPattern> ks = new List<ConstraintModel.ShiftPattern>();
-            this.patternsByDay = new ConstraintModel.ShiftPattern[x.DayCount][];
-            for (int ic = 0; ic < bs.Count; ic++)
+            List<ConstraintModel.ShiftPattern> defaults = new List<ConstraintModel.ShiftPattern>();
+            this.patternsByDay = new ConstraintModel.ShiftPattern[schedule.DayCount][];
+            for (int i = 0; i < patterns.Count; i++)
             {
-                ConstraintModel.ShiftPattern ft = bs[ic];
-                int i = ft.Index; // day
+                ConstraintModel.ShiftPattern pattern = patterns[i];
+                int day = pattern.Index;
 
-                if (i < 0)
+                if (day < 0)
                 {
-                    ks.Add(ft);
+                    defaults.Add(pattern);
                     continue;
                 }
 
                 this.hasDateSpecific = true;
                 // Several patterns for the same day are collected into that day's array.
-                ConstraintModel.ArrayHelper.Add<ConstraintModel.ShiftPattern>(this.patternsByDay, i, ft);
+                ConstraintModel.ArrayHelper.Add<ConstraintModel.ShiftPattern>(this.patternsByDay, day, pattern);
             }
 
-            this.defaultPatterns = ks.ToArray();
+            this.defaultPatterns = defaults.ToArray();
         }
 
         /// <summary>
-        /// i must be a valid day index. A day with its own patterns uses only those, and the
+        /// day must be a valid day index. A day with its own patterns uses only those, and the
         /// defaults are not merged in.
         /// </summary>
-        internal ConstraintModel.ShiftPattern[] BreaksForDay(int i)
+        internal ConstraintModel.ShiftPattern[] BreaksForDay(int day)
         {
-            if (( this.patternsByDay != null ) && ( this.patternsByDay[i] != null ))
+            if (( this.patternsByDay != null ) && ( this.patternsByDay[day] != null ))
             {
-                return this.patternsByDay[i];
+                return this.patternsByDay[day];
             }
 
             return this.defaultPatterns;

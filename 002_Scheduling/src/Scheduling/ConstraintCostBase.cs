@@ -8,12 +8,12 @@ namespace Scheduling
     /// </summary>
     internal abstract class ConstraintCostBase : ConstraintModel.ConstraintBase
     {
-        internal abstract Double ComputeCost(EvaluationContext r);
-        internal abstract Double ComputeCostRange(EvaluationContext r, Int32 i, Int32 i0, Boolean b);
+        internal abstract Double ComputeCost(EvaluationContext context);
+        internal abstract Double ComputeCostRange(EvaluationContext context, Int32 firstDay, Int32 lastDay, Boolean commit);
         /// <summary>
         /// The limited variant can stop early once the running cost reaches the given bound.
         /// </summary>
-        internal abstract Double ComputeCostRangeLimited(EvaluationContext b, Int32 t, Int32 t0, Boolean l, Boolean x, Double j);
-        internal abstract ConstraintSummary GetResult(EvaluationContext r, Boolean b);
+        internal abstract Double ComputeCostRangeLimited(EvaluationContext context, Int32 firstDay, Int32 lastDay, Boolean commit, Boolean limited, Double limit);
+        internal abstract ConstraintSummary GetResult(EvaluationContext context, Boolean includeAll);
     }
 }

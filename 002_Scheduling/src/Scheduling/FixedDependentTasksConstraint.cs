@@ -24,43 +24,43 @@ namespace Scheduling
             get { return "FixedDependentTasks"; }
         }
 
-        internal FixedDependentTasksConstraint(Schedule x, List<ConstraintModel.FixedDependency> xs)
+        internal FixedDependentTasksConstraint(Schedule schedule, List<ConstraintModel.FixedDependency> dependencies)
         {
-            x.CacheSlotTimes();
+            schedule.CacheSlotTimes();
 
-            FixedLinks = new Dictionary<int, ConstraintModel.FixedDependency>(xs.Count);
+            FixedLinks = new Dictionary<int, ConstraintModel.FixedDependency>(dependencies.Count);
 
-            for (int i = 0; i < xs.Count; i++)
+            for (int i = 0; i < dependencies.Count; i++)
             {
-                ConstraintModel.FixedDependency n = xs[i];
-                int id = n.FirstTask.Index;
+                ConstraintModel.FixedDependency dependency = dependencies[i];
+                int firstTaskIndex = dependency.FirstTask.Index;
                 // A later link for the same first task overwrites the second task, duration and
                 // minimum.
-                if (FixedLinks.ContainsKey(id))
+                if (FixedLinks.ContainsKey(firstTaskIndex))
                 {
-                    ConstraintModel.FixedDependency j = FixedLinks[id];
-                    j.SecondTask = n.SecondTask;
-                    j.Duration = n.Duration;
-                    j.MinSlots = n.MinSlots;
+                    ConstraintModel.FixedDependency existing = FixedLinks[firstTaskIndex];
+                    existing.SecondTask = dependency.SecondTask;
+                    existing.Duration = dependency.Duration;
+                    existing.MinSlots = dependency.MinSlots;
                 }
                 else
                 {
-                    FixedLinks.Add(id, n);
+                    FixedLinks.Add(firstTaskIndex, dependency);
                 }
             }
         }
 
-        internal override string RenderHtml(EvaluationContext r)
+        internal override string RenderHtml(EvaluationContext context)
         {
             StringBuilder sb = new StringBuilder();
 
             sb.Append("<p style=\"padding-top:2px;\">Dependent tasks:<br/>");
 
-            Schedule x = r.GetSolution().GetProblem();
+            Schedule schedule = context.GetSolution().GetProblem();
 
-            foreach (KeyValuePair<int, ConstraintModel.FixedDependency> e in FixedLinks)
+            foreach (KeyValuePair<int, ConstraintModel.FixedDependency> entry in FixedLinks)
             {
-                sb.Append(System.Net.WebUtility.HtmlEncode(x.GetTask(e.Key).Name) + " must be followed by " + System.Net.WebUtility.HtmlEncode(e.Value.SecondTask.Name) + " for " + e.Value.Duration.ToString() + " minutes<br/>");
+                sb.Append(System.Net.WebUtility.HtmlEncode(schedule.GetTask(entry.Key).Name) + " must be followed by " + System.Net.WebUtility.HtmlEncode(entry.Value.SecondTask.Name) + " for " + entry.Value.Duration.ToString() + " minutes<br/>");
             }
 
             sb.Append("</p>");
@@ -72,27 +72,27 @@ namespace Scheduling
         /// True only when every active linked task is followed by the required task for at least
         /// MinSlots; a linked task that is last in the block fails.
         /// </summary>
-        internal bool CheckOrder(Block r)
+        internal bool CheckOrder(Block block)
         {
-            List<Assignment> ds = r.Assignments;
-            for (int ic = 0; ic < ds.Count; ic++)
+            List<Assignment> assignments = block.Assignments;
+            for (int index = 0; index < assignments.Count; index++)
             {
-                Assignment t = ds[ic];
-                ConstraintModel.FixedDependency ak;
+                Assignment assignment = assignments[index];
+                ConstraintModel.FixedDependency dependency;
 
                 // only look for tasks that are active
-                if (t.Length > 0 && FixedLinks.TryGetValue(t.TaskIndex, out ak))
+                if (assignment.Length > 0 && FixedLinks.TryGetValue(assignment.TaskIndex, out dependency))
                 {
                     bool followed = false;
 
-                    for (int i = ic + 1; i < r.Assignments.Count; i++)
+                    for (int i = index + 1; i < block.Assignments.Count; i++)
                     {
-                        Assignment e = ds[i];
-                        if (e.Length > 0)
+                        Assignment next = assignments[i];
+                        if (next.Length > 0)
                         {
                             // Only the next active assignment counts; inactive ones (WK of 0 or
                             // less) are skipped.
-                            if (e.TaskIndex != ak.SecondTask.Index || e.Length < ak.MinSlots)
+                            if (next.TaskIndex != dependency.SecondTask.Index || next.Length < dependency.MinSlots)
                             {
                                 return false;
                             }
@@ -126,12 +126,12 @@ namespace ConstraintModel
 
         internal int MinSlots;
 
-        internal FixedDependency(Scheduling.Task2 a, Scheduling.Task2 b, double x, int r)
+        internal FixedDependency(Scheduling.Task2 firstTask, Scheduling.Task2 secondTask, double durationMinutes, int minSlots)
         {
-            this.FirstTask = a;
-            this.SecondTask = b;
-            this.Duration = x;
-            this.MinSlots = r;
+            this.FirstTask = firstTask;
+            this.SecondTask = secondTask;
+            this.Duration = durationMinutes;
+            this.MinSlots = minSlots;
         }
     }
 }

@@ -22,19 +22,19 @@ namespace Scheduling
 
         internal bool IsHardConstraint;
 
-        internal MinRestConstraint(int b, int e, DateTime f, DateTime g, Double h, string i, TimeSpan j, bool k, bool l)
+        internal MinRestConstraint(int startDay, int endDay, DateTime periodStart, DateTime periodEnd, Double weight, string label, TimeSpan minRest, bool splitShiftRest, bool isHard)
         {
-            this.StartDay = b;
-            this.EndDay = e;
-            this.PeriodStart = f;
-            this.PeriodEnd = g;
-            this.MinRest = j;
-            this.Weight = h;
-            this.Label = i;
+            this.StartDay = startDay;
+            this.EndDay = endDay;
+            this.PeriodStart = periodStart;
+            this.PeriodEnd = periodEnd;
+            this.MinRest = minRest;
+            this.Weight = weight;
+            this.Label = label;
             // The default Kind is Linear.
             this.Kind = PenaltyFunction.Linear;
-            this.SplitShiftRest = k;
-            this.IsHardConstraint = l;
+            this.SplitShiftRest = splitShiftRest;
+            this.IsHardConstraint = isHard;
         }
 
         internal string Describe()

@@ -30,7 +30,7 @@ namespace Scheduling
             this.MinRestTicks = ( Int64 ) ( minutes * TimeSpan.TicksPerMinute );
         }
 
-        internal override string RenderHtml(EvaluationContext r)
+        internal override string RenderHtml(EvaluationContext context)
         {
             return "<p style=\"padding-top:2px;\">Min rest time between shifts = " + Schedule.FormatNumber(this.MinRestMinutes) + " minutes.</p>";
         }

@@ -1,6 +1,6 @@
 namespace Scheduling {
 	/// <summary>
-	/// Contains information about some other datatypes
+	/// The rules of one set of contracts, shared by every employee with those contracts.
 	/// </summary>
 	internal class ProblemData {
 		internal readonly string[] Names;

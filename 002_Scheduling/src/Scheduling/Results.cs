@@ -9,10 +9,10 @@ namespace Scheduling {
 			WeightedCost[][] slots = group.Slots;
 			this.Values = new double[slots.Length][];
 			for (int i = 0; i < slots.Length; i++) {
-				WeightedCost[] array = slots[i];
+				WeightedCost[] slotCosts = slots[i];
 				// A null slot array leaves its row null in Values.
-				if (array != null) {
-					this.Values[i] = new double[array.Length];
+				if (slotCosts != null) {
+					this.Values[i] = new double[slotCosts.Length];
 				}
 			}
 		}

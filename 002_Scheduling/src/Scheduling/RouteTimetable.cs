@@ -7,10 +7,8 @@ namespace Scheduling
     {
         private int offset;
         private EvaluationContext context;
-        // Ｈパターン
         private Sequence forwardSequence;
         private EvaluationContext returnContext;
-        // Ｓパターン
         private Sequence returnSequence;
 
         internal RouteTimetable(int offset, EvaluationContext context, Sequence forwardSequence, EvaluationContext returnContext, Sequence returnSequence)
@@ -22,51 +20,52 @@ namespace Scheduling
             this.returnSequence = returnSequence;
         }
 
-        // Ｈパターンがあるか
+        // True when there is a forward sequence.
         public bool HasForward()
         {
             return forwardSequence != null;
         }
 
-        // Ｓパターンがあるか
+        // True when there is a return sequence.
         public bool HasReturn()
         {
             return returnSequence != null;
         }
 
-        // 便名
+        // The Id of the employee of the forward context.
         public string EmployeeId()
         {
-            // Route name of the forward context. The return context is not used here.
+            // The return context is not used here.
             return context.Employee.Id;
         }
 
-        // 発時刻
+        // The date of the day this timetable was built for.
         public DateTime ServiceDate()
         {
             // The date is looked up by the day offset this timetable was built with.
             return context.GetSolution().GetProblem().GetDayDate(offset);
         }
 
-        // 旅行idx
+        // The day index this timetable was built with.
         public int Offset()
         {
             return offset;
         }
 
-        // Ｈパターン文字列
+        // The forward sequence as text; empty when there is none.
         public string ForwardSchedule()
         {
             return FormatSequence(forwardSequence);
         }
 
-        // Ｓパターン文字列
+        // The return sequence as text; empty when there is none.
         public string ReturnSchedule()
         {
             return FormatSequence(returnSequence);
         }
 
-        // パターンを文字列に変換
+        // One "HH:mm,task id,<minutes>m" entry per assignment, "|" between assignments and a tab
+        // between blocks.
         private string FormatSequence(Sequence sequence)
         {
             if (sequence == null)

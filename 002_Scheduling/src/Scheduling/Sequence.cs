@@ -208,8 +208,8 @@ namespace Scheduling
                     }
                 }
             }
-            // Start and end costs of the linked tasks are added only for flat-rate sequences whose
-            // employee has a link table.
+            // The dependent-task minutes before and after each block are added only for Normal
+            // sequences whose employee has a link table.
             if (employee.DependentTasks != null && this.Mode == CoverMode.Normal)
             {
                 foreach (Block segment in this.Segments)

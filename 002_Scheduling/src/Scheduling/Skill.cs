@@ -27,7 +27,7 @@ namespace Scheduling
                 return -1;
             }
 
-            return Name.CompareTo(((Skill)other).Name);
+            return Name.CompareTo(other.Name);
         }
         public override bool Equals(object obj)
         {

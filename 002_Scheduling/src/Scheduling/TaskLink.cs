@@ -21,19 +21,19 @@ namespace Scheduling
         /// <summary>
         /// Constructor.
         /// </summary>
-        internal TaskLink(Task2 x, string s, string p, double t, double r, double o, string q, int n, int l)
+        internal TaskLink(Task2 task, string taskIdBefore, string taskIdAfter, double weight, double minutesBefore, double minutesAfter, string label, int slotsBefore, int slotsAfter)
         {
             this.Kind = PenaltyFunction.Constant;
 
-            this.Task = x;
-            this.Weight = t;
-            this.Label = q;
-            this.TaskIdBefore = s;
-            this.TaskIdAfter = p;
-            this.MinutesBefore = r;
-            this.MinutesAfter = o;
-            this.SlotsBefore = n;
-            this.SlotsAfter = l;
+            this.Task = task;
+            this.Weight = weight;
+            this.Label = label;
+            this.TaskIdBefore = taskIdBefore;
+            this.TaskIdAfter = taskIdAfter;
+            this.MinutesBefore = minutesBefore;
+            this.MinutesAfter = minutesAfter;
+            this.SlotsBefore = slotsBefore;
+            this.SlotsAfter = slotsAfter;
         }
     }
 }
