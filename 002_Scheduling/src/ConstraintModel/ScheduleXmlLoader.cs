@@ -486,8 +486,7 @@ namespace ConstraintModel
                         // which keeps the reader on the next sibling.
                         if (valid)
                         {
-                            Shift fixedShift = new Shift(employeeId, day, startTime, parts, coverMode, addBreaks, externalId);
-                            fixedShifts.Add(fixedShift);
+                            fixedShifts.Add(new Shift(employeeId, day, startTime, parts, coverMode, addBreaks, externalId));
                         }
                     }
                     else
@@ -657,8 +656,7 @@ namespace ConstraintModel
                         else if (task == null) { ErrorLogger.WriteError("Warning: Task is not defined in FixedTask (" + DescribeLocation(reader) + ")."); }
                         else
                         {
-                            global::Scheduling.SortableEvent fixedEvent = new global::Scheduling.SortableEvent(splitShift, task, length, start, startFromEnd, startTicks);
-                            events.Add(fixedEvent);
+                            events.Add(new global::Scheduling.SortableEvent(splitShift, task, length, start, startFromEnd, startTicks));
                         }
                     }
                     else
@@ -682,7 +680,7 @@ namespace ConstraintModel
                         {
                             DateTime eventStart = midnight.AddTicks(fixedEvent.StartTicks);
                             global::Scheduling.Priority position = schedule.GetDayPosition(eventStart);
-                            if (position.Level != 0)
+                            if (position.Level != global::Scheduling.Priority.PriorityLevel.Lowest)
                             {
                                 ErrorLogger.WriteError("Warning: Unable to add FixedShiftTask constraint. StartTime : '" + eventStart.ToString(DateTimeFormat) + "' is outside the scheduling range.");
                                 // The index is stepped back after removal so the element that
@@ -727,8 +725,7 @@ namespace ConstraintModel
                 {
                     if (reader.Name.Equals("Label", StringComparison.Ordinal))
                     {
-                        string label = reader.ReadElementContentAsString();
-                        contract.Label = label;
+                        contract.Label = reader.ReadElementContentAsString();
                     }
                     else if (reader.Name.Equals("AllowTaskTransfers", StringComparison.Ordinal)) { contract.AllowTaskTransfers = System.Xml.XmlConvert.ToBoolean(reader.ReadElementContentAsString()); }
                     else if (reader.Name.Equals("Patterns", StringComparison.Ordinal))
@@ -880,8 +877,7 @@ namespace ConstraintModel
                             }
                             reader.ReadEndElement();
                         }
-                        global::Constraints.SplitShiftsRule splitShifts = new global::Constraints.SplitShiftsRule(true, minShiftLength, maxShiftLength, minSplitLength, maxSplitLength, slotLength);
-                        contract.SplitShifts = splitShifts;
+                        contract.SplitShifts = new global::Constraints.SplitShiftsRule(true, minShiftLength, maxShiftLength, minSplitLength, maxSplitLength, slotLength);
                     }
                     else if (reader.Name.Equals("UseIfNeeded", StringComparison.Ordinal))
                     {
@@ -890,12 +886,11 @@ namespace ConstraintModel
                     }
                     else if (reader.Name.Equals("MinRestTime", StringComparison.Ordinal))
                     {
-                        double restMinutes = double.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
+                        double restMinutes = double.Parse(reader.ReadElementContentAsString(), Culture);
                         // Rest is rounded up to whole slots. With 15-minute slots, 50 minutes
                         // needs 4 slots.
                         int restSlots = (int)Math.Ceiling(restMinutes / schedule.SlotMinutes);
-                        global::Scheduling.MinRestTimeConstraint minRest = new global::Scheduling.MinRestTimeConstraint(restMinutes, restSlots);
-                        contract.MinRestTime = minRest;
+                        contract.MinRestTime = new global::Scheduling.MinRestTimeConstraint(restMinutes, restSlots);
                     }
                     else if (reader.Name.Equals("MinRestInPeriod", StringComparison.Ordinal))
                     {
@@ -909,16 +904,16 @@ namespace ConstraintModel
                         // null.
                         bool isHard = true;
                         bool splitShiftRest = (splitShiftRestText != null) ? XmlConvert.ToBoolean(splitShiftRestText) : false;
-                        DateTime periodStart = DateTime.Parse(startText, CultureInfo.InvariantCulture);
-                        DateTime periodEnd = DateTime.Parse(endText, CultureInfo.InvariantCulture);
+                        DateTime periodStart = DateTime.Parse(startText, Culture);
+                        DateTime periodEnd = DateTime.Parse(endText, Culture);
                         double weight;
                         if (weightText == null) { weight = 0; }
                         else
                         {
-                            weight = double.Parse(weightText, CultureInfo.InvariantCulture);
+                            weight = double.Parse(weightText, Culture);
                             isHard = false;
                         }
-                        double restMinutesInPeriod = double.Parse(reader.ReadElementContentAsString("MinRestInPeriod", ""), CultureInfo.InvariantCulture);
+                        double restMinutesInPeriod = double.Parse(reader.ReadElementContentAsString("MinRestInPeriod", ""), Culture);
                         // Minutes are converted to ticks, so fractional minutes are kept. For
                         // example, 90.5 minutes becomes 1h30m30s.
                         TimeSpan restLength = new TimeSpan((long)(TimeSpan.TicksPerMinute * restMinutesInPeriod));
@@ -933,8 +928,7 @@ namespace ConstraintModel
                         }
                         else
                         {
-                            global::Scheduling.MinRestConstraint restConstraint = new global::Scheduling.MinRestConstraint(startDay, endDay, periodStart, periodEnd, weight, label, restLength, splitShiftRest, isHard);
-                            contract.MinRestInPeriods.Add(restConstraint);
+                            contract.MinRestInPeriods.Add(new global::Scheduling.MinRestConstraint(startDay, endDay, periodStart, periodEnd, weight, label, restLength, splitShiftRest, isHard));
                         }
                     }
                     else if (reader.Name.Equals("MinTot", StringComparison.Ordinal)) { ReadConstraint(reader, schedule, contract.Sequences, global::Scheduling.LimitKind.Min, false); }
@@ -950,24 +944,24 @@ namespace ConstraintModel
                             while (!reader.Name.Equals("FixedDependentTasks", StringComparison.Ordinal))
                             {
                                 string durationAfter = reader.GetAttribute("durationAfter");
-                                string taskID = reader.GetAttribute("taskID");
-                                string taskIDAfter = reader.GetAttribute("taskIDAfter");
+                                string taskId = reader.GetAttribute("taskID");
+                                string taskIdAfter = reader.GetAttribute("taskIDAfter");
                                 // The minimum gap after the task defaults to 0 minutes and is
                                 // rounded up to slots. With 15-minute slots, 20 minutes becomes 2.
-                                double minutesAfter = durationAfter != null ? double.Parse(durationAfter, CultureInfo.InvariantCulture) : 0;
+                                double minutesAfter = durationAfter != null ? double.Parse(durationAfter, Culture) : 0;
                                 if (reader.IsEmptyElement) { reader.Read(); }
                                 else
                                 {
                                     reader.ReadStartElement();
                                     reader.ReadEndElement();
                                 }
-                                global::Scheduling.Task2 task = schedule.FindTask(taskID);
-                                if (task == null) { ErrorLogger.WriteError("Warning: Task '" + taskID + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
+                                global::Scheduling.Task2 task = schedule.FindTask(taskId);
+                                if (task == null) { ErrorLogger.WriteError("Warning: Task '" + taskId + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
                                 else if (task == schedule.BreakTask) { ErrorLogger.WriteError("Warning: The task in a FixedDependentTask constraint cannot be the break task (" + DescribeLocation(reader) + ")."); }
                                 else
                                 {
-                                    global::Scheduling.Task2 taskAfter = schedule.FindTask(taskIDAfter);
-                                    if (taskAfter == null) { ErrorLogger.WriteError("Warning: Task '" + taskIDAfter + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
+                                    global::Scheduling.Task2 taskAfter = schedule.FindTask(taskIdAfter);
+                                    if (taskAfter == null) { ErrorLogger.WriteError("Warning: Task '" + taskIdAfter + "' in FixedDependentTask not defined (" + DescribeLocation(reader) + ")."); }
                                     else { contract.FixedDependentTasks.Add(new FixedDependency(task, taskAfter, minutesAfter, (int)Math.Ceiling(minutesAfter / schedule.SlotMinutes))); }
                                 }
                             }
@@ -1006,7 +1000,7 @@ namespace ConstraintModel
             TimeSpan minShiftStart = new TimeSpan(0, 0, 0, 0);
             TimeSpan maxShiftStart = new TimeSpan(1, 0, 0, 0);
             TimeSpan minShiftEnd = new TimeSpan(0, 0, 0, 0);
-            TimeSpan maxShiftEnd = new TimeSpan(schedule.LocalSpan.Ticks);
+            TimeSpan maxShiftEnd = schedule.LocalSpan;
             bool valid = true;
             string definitionId = reader.GetAttribute("ID");
             reader.ReadStartElement("BreakDefinition");
@@ -1079,8 +1073,8 @@ namespace ConstraintModel
                     longest = longest + segment.Length + segment.MaxWorkAfter;
                     shortest = shortest + segment.Length + segment.MinWorkAfter;
                 }
-                if (global::Scheduling.Tolerance.IsLess(longest, definition.MaxWork) == true) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is greater than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts longer than " + longest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
-                if (global::Scheduling.Tolerance.IsGreater(shortest, definition.MinWork)) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is less than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes long (this means shifts shorter than " + shortest.ToString("G", CultureInfo.InvariantCulture) + " minutes cannot be created)."); }
+                if (global::Scheduling.Tolerance.IsLess(longest, definition.MaxWork) == true) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is greater than " + longest.ToString("G", Culture) + " minutes long (this means shifts longer than " + longest.ToString("G", Culture) + " minutes cannot be created)."); }
+                if (global::Scheduling.Tolerance.IsGreater(shortest, definition.MinWork)) { ErrorLogger.WriteError("Warning: Break definition (" + DescribeLocation(reader) + ") constraints will not allow breaks to be assigned if the shift is less than " + shortest.ToString("G", Culture) + " minutes long (this means shifts shorter than " + shortest.ToString("G", Culture) + " minutes cannot be created)."); }
             }
             if (valid) { return definition; }
             return null;
@@ -1097,7 +1091,7 @@ namespace ConstraintModel
             double length = 0;
             double workLength = 0;
             TimeSpan minStart = new TimeSpan(0, 0, 0);
-            TimeSpan maxEnd = new TimeSpan(schedule.LocalSpan.Ticks);
+            TimeSpan maxEnd = schedule.LocalSpan;
             double minWorkBefore = -1;
             double maxWorkBefore = -1;
             double minWorkAfter = -1;
@@ -1148,7 +1142,7 @@ namespace ConstraintModel
             TimeSpan minStart = new TimeSpan(0, 0, 0, 0);
             TimeSpan maxStart = new TimeSpan(1, 0, 0, 0);
             TimeSpan minEnd = new TimeSpan(0, 0, 0, 0);
-            TimeSpan maxEnd = new TimeSpan(schedule.LocalSpan.Ticks);
+            TimeSpan maxEnd = schedule.LocalSpan;
             string dateText = reader.GetAttribute("date");
             if (dateText != null)
             {
@@ -1228,7 +1222,7 @@ namespace ConstraintModel
             else
             {
                 min = new TimeSpan(0, 0, 0, 0);
-                max = new TimeSpan(schedule.LocalSpan.Ticks);
+                max = schedule.LocalSpan;
             }
             string dateText = reader.GetAttribute("date");
             if (dateText != null)
@@ -1475,7 +1469,7 @@ namespace ConstraintModel
         /// </summary>
         private void ReadCoverRequirements(XmlReader reader, global::Scheduling.Schedule schedule)
         {
-            List<ConstraintGroup> coverDays = schedule.Constraints.Groups;
+            List<ConstraintGroup> slotGroups = schedule.Constraints.Groups;
             while (!reader.Name.Equals("CoverRequirements", StringComparison.Ordinal))
             {
                 if (reader.Name.Equals("Cov", StringComparison.Ordinal))
@@ -1634,7 +1628,7 @@ namespace ConstraintModel
                                 // constraint over the whole span.
                                 if (isFloat == false)
                                 {
-                                    for (int slot = slotSpan.Start; slot <= slotSpan.End; slot++) { coverDays.Add(new ConstraintGroup(slot, inputs)); }
+                                    for (int slot = slotSpan.Start; slot <= slotSpan.End; slot++) { slotGroups.Add(new ConstraintGroup(slot, inputs)); }
                                 }
                                 else { AddCoverConstraints(schedule, slotSpan, inputs); }
                             }
@@ -1672,7 +1666,7 @@ namespace ConstraintModel
                     {
                         // A single-slot requirement becomes a per-slot group, and a range becomes
                         // span constraints.
-                        if (requirementSpan.Start == requirementSpan.End) { coverDays.Add(new ConstraintGroup(requirementSpan.Start, covers)); }
+                        if (requirementSpan.Start == requirementSpan.End) { slotGroups.Add(new ConstraintGroup(requirementSpan.Start, covers)); }
                         else { AddCoverConstraints(schedule, requirementSpan, covers); }
                     }
                 }
@@ -1926,7 +1920,7 @@ namespace ConstraintModel
                         DateTime dayDate = schedule.GetDayDate(day);
                         DateTime midnight = new DateTime(dayDate.Year, dayDate.Month, dayDate.Day, 0, 0, 0, 0, DateTimeKind.Utc);
                         DateTime rangeStart = midnight.Add(defaultRange.StartDate().TimeOfDay);
-                        DateTime rangeEnd = rangeStart.AddMinutes((double)(defaultRange.Length() * schedule.SlotMinutes));
+                        DateTime rangeEnd = rangeStart.AddMinutes(defaultRange.Length() * schedule.SlotMinutes);
                         schedule.Days[day] = new global::Scheduling.PeriodWindow(day, rangeStart, rangeEnd, defaultRange.Length());
                     }
                     break;
@@ -1992,9 +1986,8 @@ namespace ConstraintModel
             else { length = (int)(endTime.Subtract(startTime).TotalMinutes / schedule.SlotMinutes); }
             if (valid)
             {
-                DateTime rangeEnd = rangeStart.AddMinutes((double)(length * schedule.SlotMinutes));
-                global::Scheduling.PeriodWindow range = new global::Scheduling.PeriodWindow(day, rangeStart, rangeEnd, length);
-                return range;
+                DateTime rangeEnd = rangeStart.AddMinutes(length * schedule.SlotMinutes);
+                return new global::Scheduling.PeriodWindow(day, rangeStart, rangeEnd, length);
             }
             return null;
         }
@@ -2039,8 +2032,7 @@ namespace ConstraintModel
                 {
                     if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionStart> element in <TimeUnits> is obsolete. Use <PeriodStart> instead."); }
                     int regionStart = int.Parse(reader.ReadElementContentAsString(), Culture);
-                    int dayCount = schedule.DayCount;
-                    if (regionStart >= 0 && regionStart < dayCount) { startDay = regionStart; }
+                    if (regionStart >= 0 && regionStart < schedule.DayCount) { startDay = regionStart; }
                     else
                     {
                         ErrorLogger.WriteError("Warning: TimeUnits->RegionStart '" + regionStart.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
@@ -2062,8 +2054,7 @@ namespace ConstraintModel
                 {
                     if (warnObsolete) { ErrorLogger.WriteError("Warning: <RegionEnd> element in <TimeUnits> is obsolete. Use <PeriodEnd> instead."); }
                     int regionEnd = int.Parse(reader.ReadElementContentAsString(), Culture);
-                    int dayCount = schedule.DayCount;
-                    if (regionEnd >= 0 && regionEnd < dayCount) { endDay = regionEnd; }
+                    if (regionEnd >= 0 && regionEnd < schedule.DayCount) { endDay = regionEnd; }
                     else
                     {
                         ErrorLogger.WriteError("Warning: TimeUnits->RegionEnd '" + regionEnd.ToString() + "' is outside of the planning period (" + DescribeLocation(reader) + ").");
@@ -2218,15 +2209,15 @@ namespace ConstraintModel
                             {
                                 double taskWeight = 0;
                                 global::Scheduling.PenaltyFunction taskFunction = global::Scheduling.PenaltyFunction.Linear;
-                                string weight = reader.GetAttribute("weight");
-                                string function = reader.GetAttribute("function");
-                                if (weight != null) { taskWeight = double.Parse(weight, Culture); taskFunction = global::Scheduling.PenaltyFunction.Linear; }
-                                if (function != null)
+                                string weightText = reader.GetAttribute("weight");
+                                string functionText = reader.GetAttribute("function");
+                                if (weightText != null) { taskWeight = double.Parse(weightText, Culture); taskFunction = global::Scheduling.PenaltyFunction.Linear; }
+                                if (functionText != null)
                                 {
-                                    if (function.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Linear; }
-                                    else if (function.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Quadratic; }
-                                    else if (function.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Constant; }
-                                    else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + function + "' (" + DescribeLocation(reader) + ")."); }
+                                    if (functionText.Equals("Linear", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Linear; }
+                                    else if (functionText.Equals("Quadratic", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Quadratic; }
+                                    else if (functionText.Equals("Constant", StringComparison.OrdinalIgnoreCase)) { taskFunction = global::Scheduling.PenaltyFunction.Constant; }
+                                    else { ErrorLogger.WriteError("Warning: Unknown function attribute '" + functionText + "' (" + DescribeLocation(reader) + ")."); }
                                 }
                                 string taskId = reader.ReadElementContentAsString("Task", "");
                                 global::Scheduling.Task2 validTask = schedule.FindTask(taskId);
@@ -2274,31 +2265,31 @@ namespace ConstraintModel
                             reader.ReadStartElement("DependentTasks");
                             while (!reader.Name.Equals("DependentTasks", StringComparison.Ordinal))
                             {
-                                string weight = reader.GetAttribute("weight");
+                                string weightText = reader.GetAttribute("weight");
                                 string durationBefore = reader.GetAttribute("durationBefore");
                                 string durationAfter = reader.GetAttribute("durationAfter");
-                                string taskID = reader.GetAttribute("taskID");
-                                string taskIDBefore = reader.GetAttribute("taskIDBefore");
-                                string taskIDAfter = reader.GetAttribute("taskIDAfter");
+                                string taskId = reader.GetAttribute("taskID");
+                                string taskIdBefore = reader.GetAttribute("taskIDBefore");
+                                string taskIdAfter = reader.GetAttribute("taskIDAfter");
                                 string label = reader.GetAttribute("label");
-                                double dweight = weight != null ? double.Parse(weight, Culture) : 0;
-                                double dbefore = durationBefore != null ? double.Parse(durationBefore, Culture) : 0;
-                                double dafter = durationAfter != null ? double.Parse(durationAfter, Culture) : 0;
+                                double weight = weightText != null ? double.Parse(weightText, Culture) : 0;
+                                double minutesBefore = durationBefore != null ? double.Parse(durationBefore, Culture) : 0;
+                                double minutesAfter = durationAfter != null ? double.Parse(durationAfter, Culture) : 0;
                                 if (reader.IsEmptyElement) { reader.Read(); }
                                 else
                                 {
                                     reader.ReadStartElement();
                                     reader.ReadEndElement();
                                 }
-                                global::Scheduling.Task2 task = schedule.FindTask(taskID);
+                                global::Scheduling.Task2 task = schedule.FindTask(taskId);
                                 if (task == null)
                                 {
-                                    ErrorLogger.WriteError("Warning: Task '" + taskID + "' in DependentTasks not defined (" + DescribeLocation(reader) + ").");
+                                    ErrorLogger.WriteError("Warning: Task '" + taskId + "' in DependentTasks not defined (" + DescribeLocation(reader) + ").");
                                     continue;
                                 }
                                 // The before and after durations are rounded up to slots. With
                                 // 15-minute slots, 20 minutes becomes 2.
-                                dependentTasks.Add(new global::Scheduling.TaskLink(task, taskIDBefore, taskIDAfter, dweight, dbefore, dafter, label, (int)Math.Ceiling(dbefore / schedule.SlotMinutes), (int)Math.Ceiling(dafter / schedule.SlotMinutes)));
+                                dependentTasks.Add(new global::Scheduling.TaskLink(task, taskIdBefore, taskIdAfter, weight, minutesBefore, minutesAfter, label, (int)Math.Ceiling(minutesBefore / schedule.SlotMinutes), (int)Math.Ceiling(minutesAfter / schedule.SlotMinutes)));
                             }
                             reader.ReadEndElement();
                         }
@@ -2381,8 +2372,7 @@ namespace ConstraintModel
             reader.ReadStartElement("SkillGroups");
             while (!reader.Name.Equals("SkillGroups", StringComparison.Ordinal))
             {
-                global::Scheduling.SkillGroup skillGroup = ReadSkillGroup(reader, schedule);
-                schedule.AddSkillGroup(skillGroup);
+                schedule.AddSkillGroup(ReadSkillGroup(reader, schedule));
             }
             reader.ReadEndElement();
         }
@@ -2403,7 +2393,7 @@ namespace ConstraintModel
                 if (shiftType != null) { shiftTypes.Add(shiftType); }
             }
             schedule.SetShiftPatterns(shiftTypes.ToArray());
-            foreach (global::Constraints.CoveredShift item in shiftTypes) { schedule.AddShiftType(item); }
+            foreach (global::Constraints.CoveredShift shiftType in shiftTypes) { schedule.AddShiftType(shiftType); }
             schedule.SortShiftTypes();
             schedule.IndexShiftPatterns();
             reader.ReadEndElement();
@@ -2417,7 +2407,7 @@ namespace ConstraintModel
             TimeSpan minStart = new TimeSpan(0, 0, 0, 0);
             TimeSpan maxStart = new TimeSpan(1, 0, 0, 0);
             TimeSpan minEnd = new TimeSpan(0, 0, 0, 0);
-            TimeSpan maxEnd = new TimeSpan(schedule.LocalSpan.Ticks);
+            TimeSpan maxEnd = schedule.LocalSpan;
             bool hasBounds = false;
             bool valid = true;
             if (reader.IsEmptyElement) { reader.Read(); }
@@ -2863,8 +2853,8 @@ namespace ConstraintModel
                 }
                 else if (reader.Name.Equals("Pattern", StringComparison.Ordinal))
                 {
-                    Pattern[] read = ReadSequencePattern(reader, schedule);
-                    if (read != null && read.Length != 0) { patterns.AddRange(read); }
+                    Pattern[] readPatterns = ReadSequencePattern(reader, schedule);
+                    if (readPatterns != null && readPatterns.Length != 0) { patterns.AddRange(readPatterns); }
                 }
                 else
                 {
@@ -3607,8 +3597,7 @@ namespace ConstraintModel
                         runStates[runStates.Length - 1] = boundary;
                         global::Scheduling.ValueHolder[] runValues = new global::Scheduling.ValueHolder[size];
                         if (target != null) { for (int i = 0; i < runValues.Length; i++) { runValues[i] = target; } }
-                        Pattern shortRun = new Pattern(0, DayOfWeek.Sunday, Pattern.StartDayType.AnyDay, runStates, runValues);
-                        shortRuns.Add(shortRun);
+                        shortRuns.Add(new Pattern(0, DayOfWeek.Sunday, Pattern.StartDayType.AnyDay, runStates, runValues));
                     }
                     constraint.Patterns = shortRuns;
                 }
@@ -3751,8 +3740,8 @@ namespace ConstraintModel
                 }
                 else if (reader.Name.Equals("Pattern", StringComparison.Ordinal))
                 {
-                    Pattern[] read = ReadMatchPattern(reader, schedule);
-                    if (read != null && read.Length != 0) { patterns.AddRange(read); }
+                    Pattern[] readPatterns = ReadMatchPattern(reader, schedule);
+                    if (readPatterns != null && readPatterns.Length != 0) { patterns.AddRange(readPatterns); }
                 }
                 else
                 {
@@ -3806,8 +3795,8 @@ namespace ConstraintModel
                 if (reader.Name.Equals("Count", StringComparison.Ordinal)) { limit.Limit = int.Parse(reader.ReadElementContentAsString(), Culture); }
                 else if (reader.Name.Equals("Weight", StringComparison.Ordinal))
                 {
-                    string function = reader.GetAttribute("function");
-                    if (function != null) { limit.CostFunction = ParseFunctionKind(function, reader); }
+                    string functionText = reader.GetAttribute("function");
+                    if (functionText != null) { limit.CostFunction = ParseFunctionKind(functionText, reader); }
                     else { limit.CostFunction = global::Scheduling.PenaltyFunction.Linear; }
                     limit.Weight = double.Parse(reader.ReadElementContentAsString(), Culture);
                 }
