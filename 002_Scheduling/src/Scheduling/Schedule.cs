@@ -630,7 +630,10 @@ namespace Scheduling
       return new Span(first, last);
     }
     /// <summary>
-    /// Classifies a moment against the slot grid:
+    /// Classifies a moment against the slot grid: Lowest = inside a slot (Slot = that slot),
+    /// Low = before the day's window (Slot = StartIndex), Normal = after the window's last slot
+    /// (Slot = that last slot), High = date before StartDate, Highest = date after EndDate
+    /// (Slot = 0 for both).
     /// </summary>
     internal Priority GetDayPosition(DateTime time)
     {
@@ -1303,8 +1306,7 @@ namespace Scheduling
     }
     internal int[] GetTaskGroupIndexes(int taskIndex)
     {
-      int[] indexes = this.taskGroupIndexes[taskIndex];
-      return indexes;
+      return this.taskGroupIndexes[taskIndex];
     }
     internal bool IsTaskGroupMember(int groupIndex, int taskIndex)
     {
@@ -1394,7 +1396,7 @@ namespace Scheduling
       // The start must fall inside a slot. Times in a gap between day windows are rejected.
       if (position.Level != Priority.PriorityLevel.Lowest)
       {
-        ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. StartTime : '" + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + "' outside of scheduling range.");
+        ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "'. StartTime : '" + startTime.ToString(ScheduleXmlLoader.DateTimeFormat) + "' outside of scheduling range.");
         return null;
       }
       bool addBreaks = request.AddBreaks;
@@ -1509,12 +1511,12 @@ namespace Scheduling
       for (int b = 0; b < blocks.Count; b++)
       {
         Block current = blocks[b];
-        int offset = current.Start;
+        int assignmentStart = current.Start;
         foreach (Assignment assignment in current.Assignments)
         {
           // A task the employee lacks the skill for is still allowed when CanAssignTask shows
           // every slot is covered by a task event or a fixed dependency.
-          if (assignment.TaskIndex != breakIndex && !employee.CanDoTask(assignment.TaskIndex) && !CanAssignTask(assignment, sequence, employee, b, offset))
+          if (assignment.TaskIndex != breakIndex && !employee.CanDoTask(assignment.TaskIndex) && !CanAssignTask(assignment, sequence, employee, b, assignmentStart))
           {
             if (logWarnings)
             {
@@ -1522,7 +1524,7 @@ namespace Scheduling
             }
             return null;
           }
-          offset += assignment.Length;
+          assignmentStart += assignment.Length;
         }
       }
       foreach (Block current in blocks)
@@ -1531,7 +1533,7 @@ namespace Scheduling
         {
           if (logWarnings)
           {
-            ErrorLogger.WriteError("Warning: Unable to assign the shift starting at " + startTime.ToString("yyyy-MM-dd'T'HH:mm:ss") + " to employee " + request.EmployeeId + "  because the shift start or end time is defined as not valid for this employee.");
+            ErrorLogger.WriteError("Warning: Unable to assign the shift starting at " + startTime.ToString(ScheduleXmlLoader.DateTimeFormat) + " to employee " + request.EmployeeId + "  because the shift start or end time is defined as not valid for this employee.");
           }
           return null;
         }
@@ -1564,7 +1566,7 @@ namespace Scheduling
     /// True when every slot of 'assignment' is covered by either the day's task events or a fixed
     /// dependency inside the block. Either source alone must cover all slots.
     /// </summary>
-    internal static bool CanAssignTask(Assignment assignment, Sequence sequence, Employee employee, int segmentIndex, int offset)
+    internal static bool CanAssignTask(Assignment assignment, Sequence sequence, Employee employee, int segmentIndex, int assignmentStart)
     {
       Block block = sequence.Segments[segmentIndex];
       if (employee.TaskEvents != null && employee.TaskEvents[sequence.Offset] != null)
@@ -1614,7 +1616,7 @@ namespace Scheduling
           }
           for (int i = 0; i < taskEvent.Duration; i++)
           {
-            int index = (eventStart + i) - offset;
+            int index = (eventStart + i) - assignmentStart;
             if (index >= 0 && index < covered.Length)
             {
               covered[index] = true;
@@ -1674,7 +1676,7 @@ namespace Scheduling
             }
             for (int i = 0; i < next.Length; i++)
             {
-              int index = (position + i) - offset;
+              int index = (position + i) - assignmentStart;
               if (index >= 0 && index < covered.Length)
               {
                 covered[index] = true;
@@ -1770,7 +1772,7 @@ namespace Scheduling
     /// start, and clones the assignments so the original is left alone. Returns the copy and
     /// whether every block passes ShiftPattern.CanAssign.
     /// </summary>
-    internal static ScheduleEntry2 EvaluateShift(Sequence sequence, int day, EvaluationContext context, int start)
+    internal static ScheduleEntry2 MoveShift(Sequence sequence, int day, EvaluationContext context, int start)
     {
       Schedule schedule = context.GetSolution().GetProblem();
       List<Block> blocks = new List<Block>(sequence.Segments.Count);

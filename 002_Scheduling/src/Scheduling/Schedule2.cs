@@ -120,9 +120,9 @@ namespace Scheduling
                     if (groups != null)
                     {
                         List<DayState> states = new List<DayState>(groups.Length);
-                        foreach (PatternGroup taskGroup in groups)
+                        foreach (PatternGroup pattern in groups)
                         {
-                            DayState state = DemandRows[taskGroup.Index].State;
+                            DayState state = DemandRows[pattern.Index].State;
                             // Several groups of one task can share a ledger. Each ledger is listed
                             // once so it is not updated twice.
                             if (!states.Contains(state))
@@ -1285,8 +1285,7 @@ namespace Scheduling
         {
             double slotMinutes = GetProblem().SlotMinutes;
             int breakIndex = GetProblem().BreakTask.Index;
-            EvaluationContext[] employees = Employees;
-            foreach (EvaluationContext context in employees)
+            foreach (EvaluationContext context in Employees)
             {
                 writer.Write("<Employee ID=\"" + context.Employee.Id + "\">");
                 for (int day = 0; day < GetProblem().DayCount; day++)
@@ -1303,7 +1302,7 @@ namespace Scheduling
                     {
                         writer.Write(" ExternalID=\"" + shift.Label + "\"");
                     }
-                    StringBuilder sb = new StringBuilder();
+                    StringBuilder breakDefIds = new StringBuilder();
                     bool hasBreakDefinition = false;
                     // BreakDefID holds one comma-separated position per segment. A segment with no
                     // break definition id leaves its position empty.
@@ -1315,20 +1314,20 @@ namespace Scheduling
                         block.Fill(context.Slots, block.Start, block.Start + block.Length, breakIndex);
                         if (block.Pattern != null && block.Pattern.Label != null)
                         {
-                            sb.Append(block.Pattern.Label);
+                            breakDefIds.Append(block.Pattern.Label);
                             hasBreakDefinition = true;
                         }
                         if (k + 1 < shift.Segments.Count)
                         {
-                            sb.Append(",");
+                            breakDefIds.Append(",");
                         }
                     }
                     if (hasBreakDefinition)
                     {
-                        writer.Write(" BreakDefID=\"" + sb.ToString() + "\"");
+                        writer.Write(" BreakDefID=\"" + breakDefIds.ToString() + "\"");
                     }
                     writer.Write(">");
-                    writer.Write("<Day>" + day + "</Day><Start>" + start.ToString("HH:mm:ss") + "</Start>");
+                    writer.Write("<Day>" + day + "</Day><Start>" + start.ToString(ScheduleXmlLoader.TimeFormat) + "</Start>");
                     for (int m = 0; m < shift.Segments.Count; m++)
                     {
                         Block block = shift.Segments[m];
@@ -1344,7 +1343,7 @@ namespace Scheduling
                             double postTaskLength = 0.0;
                             // Pre-dependent tasks are written only on a segment's first
                             // assignment, and post-dependent tasks only on its last. Both apply
-                            // only in Default mode and only when the link's cost is positive.
+                            // only in Normal mode and only when the link's cost is positive.
                             if (context.Employee.DependentTasks != null && shift.Mode == CoverMode.Normal && n == 0)
                             {
                                 TaskLink link = context.Employee.DependentTasks.FindTask(assignment.TaskIndex);
@@ -1375,7 +1374,7 @@ namespace Scheduling
                             // Gap in slots between this segment's end and the next segment's
                             // start, converted to minutes below.
                             int gap = next.Start - (block.Start + block.Length);
-                            WriteTask(writer, NoneIndex, breakIndex, (double)gap * slotMinutes, breakNumber, block, null, 0.0, null, 0.0);
+                            WriteTask(writer, NoneIndex, breakIndex, gap * slotMinutes, breakNumber, block, null, 0.0, null, 0.0);
                         }
                     }
                     writer.Write("</Shift>");
@@ -1580,8 +1579,8 @@ namespace Scheduling
                     if (original.ShiftTypes[day].Count != 0)
                     {
                         // A new list is built so the source's per-day list is not shared.
-                        DaySlot slot = new DaySlot(new List<int>(original.ShiftTypes[day]));
-                        AddAssignments(target, new DaySlot[1] { slot }, day);
+                        DaySlot dayShiftType = new DaySlot(new List<int>(original.ShiftTypes[day]));
+                        AddAssignments(target, new DaySlot[1] { dayShiftType }, day);
                     }
                 }
             }
@@ -1596,17 +1595,17 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// Entry i of slots applies to day firstDay + i. Entries with IsSet equal to 0 are skipped.
+        /// Entry i of dayShiftTypes applies to day firstDay + i. Entries with IsSet equal to 0 are skipped.
         /// </summary>
-        internal void AddAssignments(EvaluationContext context, DaySlot[] slots, int firstDay)
+        internal void AddAssignments(EvaluationContext context, DaySlot[] dayShiftTypes, int firstDay)
         {
-            for (int i = 0; i < slots.Length; i++)
+            for (int i = 0; i < dayShiftTypes.Length; i++)
             {
-                DaySlot slot = slots[i];
-                if (slot.IsSet != 0)
+                DaySlot dayShiftType = dayShiftTypes[i];
+                if (dayShiftType.IsSet != 0)
                 {
                     int day = firstDay + i;
-                    int shiftType = slot.Index;
+                    int shiftType = dayShiftType.Index;
                     context.ShiftTypes[day].Add(shiftType);
                     OnAssignmentAdded(context, shiftType, day);
                 }
@@ -1617,15 +1616,15 @@ namespace Scheduling
         /// Mirrors AddAssignments, with day firstDay + i for entry i. Removes one occurrence of the
         /// shift type per set entry.
         /// </summary>
-        internal void RemoveAssignments(EvaluationContext context, int firstDay, DaySlot[] slots)
+        internal void RemoveAssignments(EvaluationContext context, int firstDay, DaySlot[] dayShiftTypes)
         {
-            for (int i = 0; i < slots.Length; i++)
+            for (int i = 0; i < dayShiftTypes.Length; i++)
             {
                 int day = firstDay + i;
-                DaySlot slot = slots[i];
-                if (slot.IsSet != 0)
+                DaySlot dayShiftType = dayShiftTypes[i];
+                if (dayShiftType.IsSet != 0)
                 {
-                    int shiftType = slot.Index;
+                    int shiftType = dayShiftType.Index;
                     context.ShiftTypes[day].Remove(shiftType);
                     OnAssignmentRemoved(context, day, shiftType);
                 }
@@ -1716,8 +1715,7 @@ namespace Scheduling
         /// </summary>
         internal void AssignFixedShifts()
         {
-            EvaluationContext[] employees = Employees;
-            foreach (EvaluationContext context in employees)
+            foreach (EvaluationContext context in Employees)
             {
                 for (int day = 0; day < GetProblem().DayCount; day++)
                 {
@@ -1735,14 +1733,14 @@ namespace Scheduling
                         context.AssignTasks(segment.Assignments, segment.Start, shift.Offset);
                     }
                     context.Shifts[day] = shift;
-                    DaySlot days = shift.Days;
+                    DaySlot dayShiftType = shift.Days;
                     // A failed shift-type assignment only logs a warning. The shift stays placed
                     // and the shift types are still added.
-                    if (!context.CanAssignShiftType(day, days))
+                    if (!context.CanAssignShiftType(day, dayShiftType))
                     {
                         ErrorLogger.WriteError("Warning: Unable to assign shift type in fixed shift to employee '" + context.Employee.Id + "'");
                     }
-                    context.GetSolution().AddAssignments(context, new DaySlot[1] { days }, day);
+                    context.GetSolution().AddAssignments(context, new DaySlot[1] { dayShiftType }, day);
                 }
             }
         }
