@@ -29,18 +29,18 @@ namespace Scheduling
         internal System.Collections.Generic.List<AssignmentTally.TallyEntry> Entries = new System.Collections.Generic.List<AssignmentTally.TallyEntry>();
 
         /// <summary>
-        /// Track the number of consecutive tasks of 'resource' that will be used by the consecutive tasks soft constraint optimizer.
+        /// Track the number of consecutive tasks of 'roster' that will be used by the consecutive tasks soft constraint optimizer.
         /// </summary>
-        /// <param name="resource">The resource whose num. of consecutive tasks to track.</param>
-        /// <param name="numConsTasks">If positive, the number of consecutive tasks for the provided resource.
-        /// If zero or negative, the provided resource is forgotten.
+        /// <param name="roster">The roster whose num. of consecutive tasks to track.</param>
+        /// <param name="numConsTasks">If positive, the number of consecutive tasks for the provided roster.
+        /// If zero or negative, the provided roster is forgotten.
         /// </param>
-        internal void SetCount(EvaluationContext resource, int numConsTasks)
+        internal void SetCount(EvaluationContext roster, int numConsTasks)
         {
             // Matches rosters by employee Id, so each employee has at most one entry.
             int index = -1;
             for (int i = 0; i < this.Entries.Count; i++) {
-                if ((this.Entries[i].Roster.Employee.Id == resource.Employee.Id)) {
+                if ((this.Entries[i].Roster.Employee.Id == roster.Employee.Id)) {
                     index = i;
                     break;
                 }
@@ -50,7 +50,7 @@ namespace Scheduling
                 if ((index >= 0)) {
                     this.Entries[index].Count = numConsTasks;
                 } else {
-                    this.Entries.Add(new AssignmentTally.TallyEntry(resource, numConsTasks));
+                    this.Entries.Add(new AssignmentTally.TallyEntry(roster, numConsTasks));
                 }
             } else {
                 if ((index >= 0)) {
@@ -102,7 +102,7 @@ namespace Scheduling
     {
         internal ConstraintRule()
         {
-            this.SetId((string)null);
+            this.SetId(null);
         }
 
         private int firstDay;
@@ -299,18 +299,18 @@ namespace Scheduling
         internal void CollectSummaries()
         {
             System.Collections.Generic.List<Scheduling.ConstraintSummary> list = new System.Collections.Generic.List<Scheduling.ConstraintSummary>(32);
-            foreach (Scheduling.ConstraintCostBase x in this.context.Employee.Constraints) {
+            foreach (Scheduling.ConstraintCostBase constraint in this.context.Employee.Constraints) {
                 // Passing false for the second argument; only non-null results are kept, from
                 // regular constraints first and then extra ones.
-                Scheduling.ConstraintSummary df = x.GetResult(this.context, false);
-                if ((df != null)) {
-                    list.Add(df);
+                Scheduling.ConstraintSummary summary = constraint.GetResult(this.context, false);
+                if ((summary != null)) {
+                    list.Add(summary);
                 }
             }
-            foreach (Scheduling.ConstraintCostBase x in this.context.Employee.ExtraConstraints()) {
-                Scheduling.ConstraintSummary df = x.GetResult(this.context, false);
-                if ((df != null)) {
-                    list.Add(df);
+            foreach (Scheduling.ConstraintCostBase constraint in this.context.Employee.ExtraConstraints()) {
+                Scheduling.ConstraintSummary summary = constraint.GetResult(this.context, false);
+                if ((summary != null)) {
+                    list.Add(summary);
                 }
             }
 
@@ -433,7 +433,7 @@ namespace Scheduling
     {
         internal ScheduleEntry()
         {
-            this.SetId((string)null);
+            this.SetId(null);
 
         }
 
@@ -990,17 +990,17 @@ namespace Scheduling
         /// <summary>
         /// Initializes a new instance of the PatternGroup class.
         /// </summary>
-        /// <param name="world">The schedule.</param>
-        /// <param name="df">The group kind.</param>
-        /// <param name="number">The id of the task or task group to which this object refers.</param>
-        /// <param name="taskIdCollection">The filter of this object.</param>
-        internal PatternGroup(Schedule world, PatternGroup.GroupKind df, int number, string taskIdCollection)
+        /// <param name="schedule">The schedule.</param>
+        /// <param name="kind">The group kind.</param>
+        /// <param name="id">The id of the task or task group to which this object refers.</param>
+        /// <param name="filter">The filter of this object.</param>
+        internal PatternGroup(Schedule schedule, PatternGroup.GroupKind kind, int id, string filter)
         {
-            this.Kind = df;
-            this.Id = number;
-            this.Filter = taskIdCollection;
+            this.Kind = kind;
+            this.Id = id;
+            this.Filter = filter;
 
-            this.Slots = new WeightedCost[world.SlotCount][];
+            this.Slots = new WeightedCost[schedule.SlotCount][];
         }
 
         public int CompareTo(PatternGroup other)
@@ -1008,26 +1008,26 @@ namespace Scheduling
             // Sorts Shift patterns (rank 2) after Day patterns (rank 1), then by Key with
             // culture-sensitive comparison, then by Id. Subtracting the Ids is exact only while
             // they stay far from int overflow.
-            int num = (KindRank(this.Kind) - KindRank(other.Kind));
+            int result = (KindRank(this.Kind) - KindRank(other.Kind));
 
-            if ((num != 0)) {
-                return num;
+            if ((result != 0)) {
+                return result;
             }
-            num = string.Compare(this.Key, other.Key);
+            result = string.Compare(this.Key, other.Key);
 
-            if ((num != 0)) {
-                return num;
+            if ((result != 0)) {
+                return result;
             }
             return (this.Id - other.Id);
         }
 
         /// <summary>
-        /// Appends the cost to the array held for slot contextNr; one slot can collect several
+        /// Appends the cost to the array held for the given slot; one slot can collect several
         /// costs.
         /// </summary>
-        internal void SetSlot(WeightedCost value, int contextNr)
+        internal void SetSlot(WeightedCost value, int slot)
         {
-            ConstraintModel.ArrayHelper.Add<WeightedCost>(this.Slots, contextNr, value);
+            ConstraintModel.ArrayHelper.Add<WeightedCost>(this.Slots, slot, value);
         }
 
         internal enum ScopeMode
@@ -1046,23 +1046,23 @@ namespace Scheduling
             Day = 1,
         }
 
-        internal bool MatchesFilter(string tgId)
+        internal bool MatchesFilter(string filter)
         {
             // Two null filters match each other; null never matches a non-null filter, and
             // non-null filters must be equal ordinally.
-            if ((this.Filter == null && tgId == null)) {
+            if ((this.Filter == null && filter == null)) {
                 return true;
             }
-            if ((this.Filter != null && tgId != null)) {
-                return this.Filter.Equals(tgId, System.StringComparison.Ordinal);
+            if ((this.Filter != null && filter != null)) {
+                return this.Filter.Equals(filter, System.StringComparison.Ordinal);
             } else {
                 return false;
             }
         }
 
-        internal static int KindRank(PatternGroup.GroupKind df)
+        internal static int KindRank(PatternGroup.GroupKind kind)
         {
-            switch (df) {
+            switch (kind) {
                 case PatternGroup.GroupKind.Shift:
                     return 2;
 
@@ -1075,9 +1075,9 @@ namespace Scheduling
         }
 
 
-        internal static string ObjectiveName(LimitKind goal)
+        internal static string ObjectiveName(LimitKind objective)
         {
-            switch (goal) {
+            switch (objective) {
                 case Scheduling.LimitKind.Min:
                     return "Minimum";
 
@@ -1135,25 +1135,25 @@ namespace Scheduling
             // Starts from an empty pattern list; patterns from an earlier Build are discarded, not
             // merged.
             Patterns = new PatternGroup[0];
-            PatternIndex clvContextNrDict = new PatternIndex();
+            PatternIndex index = new PatternIndex();
             System.Collections.Generic.Dictionary<PatternBuilder.PatternKey, PatternBuilder.PatternKey> dict;
-            foreach (ConstraintModel.ConstraintGroup i in this.Groups) {
-                int w = i.Slot;
+            foreach (ConstraintModel.ConstraintGroup group in this.Groups) {
+                int slot = group.Slot;
 
-                foreach (Scheduling.ConstraintInput j in i.Inputs) {
-                    Scheduling.PatternGroup df = GetOrCreatePattern(j, clvContextNrDict);
-                    WeightedCost objectiveID = new WeightedCost(j.Value, j.Kind, j.Weight, j.Limit, j.Label);
-                    WeightedCost objectiveID2;
+                foreach (Scheduling.ConstraintInput input in group.Inputs) {
+                    Scheduling.PatternGroup pattern = GetOrCreatePattern(input, index);
+                    WeightedCost cost = new WeightedCost(input.Value, input.Kind, input.Weight, input.Limit, input.Label);
+                    WeightedCost sharedCost;
 
                     // Reuses an equal existing cost instead of the new one. Because the hash
                     // covers Weight, costs must not be re-weighted while this lookup is in use.
-                    if ((!this.costs.TryGetValue(objectiveID, out objectiveID2))) {
-                        objectiveID2 = objectiveID;
-                        this.costs.Add(objectiveID2, objectiveID2);
+                    if ((!this.costs.TryGetValue(cost, out sharedCost))) {
+                        sharedCost = cost;
+                        this.costs.Add(sharedCost, sharedCost);
                     }
 
-                    df.SetSlot(objectiveID2, w);
-                    this.schedule.UpdateWeightRange(j.Weight);
+                    pattern.SetSlot(sharedCost, slot);
+                    this.schedule.UpdateWeightRange(input.Weight);
 
                 }
             }
@@ -1166,24 +1166,24 @@ namespace Scheduling
                 }
             }
             dict = new System.Collections.Generic.Dictionary<PatternBuilder.PatternKey, PatternBuilder.PatternKey>();
-            for (int iDictArray = 0; (iDictArray < this.Patterns.Length); iDictArray++) {
-                Scheduling.PatternGroup df = this.Patterns[iDictArray];
-                for (int objNr = 0; (objNr < df.Slots.Length); objNr++) {
-                    WeightedCost[] value = df.Slots[objNr];
+            for (int i = 0; (i < this.Patterns.Length); i++) {
+                Scheduling.PatternGroup pattern = this.Patterns[i];
+                for (int slot = 0; (slot < pattern.Slots.Length); slot++) {
+                    WeightedCost[] value = pattern.Slots[slot];
                     if ((value != null)) {
-                        PatternBuilder.PatternKey tempKey = new PatternBuilder.PatternKey(value);
-                        PatternBuilder.PatternKey tempValue;
-                        dict.TryGetValue(tempKey, out tempValue);
-                        if ((tempValue != null)) {
+                        PatternBuilder.PatternKey key = new PatternBuilder.PatternKey(value);
+                        PatternBuilder.PatternKey existing;
+                        dict.TryGetValue(key, out existing);
+                        if ((existing != null)) {
                             // Replaces this slot's array with an equal earlier one, so patterns
                             // with the same cost set share a single array.
-                            df.Slots[objNr] = tempValue.Items;
+                            pattern.Slots[slot] = existing.Items;
                         } else {
                             // Caps the number of distinct slot sets remembered at 100; sets seen
                             // after that keep their own arrays, which is still correct, just
                             // without sharing.
                             if ((dict.Count < 100)) {
-                                dict.Add(tempKey, tempKey);
+                                dict.Add(key, key);
                             }
                         }
                     }
@@ -1224,23 +1224,23 @@ namespace Scheduling
 
             internal Scheduling.PatternGroup Find(Scheduling.ConstraintInput input, int id)
             {
-                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> df;
+                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> byKind;
 
-                this.byId.TryGetValue(id, out df);
-                if ((df == null)) {
+                this.byId.TryGetValue(id, out byKind);
+                if ((byKind == null)) {
                     return null;
                 }
                 System.Collections.Generic.List<Scheduling.PatternGroup> list;
-                df.TryGetValue(input.TaskKind, out list);
+                byKind.TryGetValue(input.TaskKind, out list);
                 if ((list == null)) {
                     return null;
                 }
                 for (int i = 0; (i < list.Count); i++) {
-                    Scheduling.PatternGroup df2 = list[i];
+                    Scheduling.PatternGroup group = list[i];
                     // Key is compared with ordinal string equality here, while CompareTo orders
                     // keys culture-sensitively.
-                    if (((df2.Scope == input.SkillScope) && ((df2.Key == input.Skill) && df2.MatchesFilter(input.Id)))) {
-                        return df2;
+                    if (((group.Scope == input.SkillScope) && ((group.Key == input.Skill) && group.MatchesFilter(input.Id)))) {
+                        return group;
                     }
                 }
                 return null;
@@ -1248,18 +1248,18 @@ namespace Scheduling
 
             internal void Add(Scheduling.PatternGroup value, int id)
             {
-                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> df;
+                System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>> byKind;
 
-                this.byId.TryGetValue(id, out df);
-                if ((df == null)) {
-                    df = new System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>>();
-                    this.byId.Add(id, df);
+                this.byId.TryGetValue(id, out byKind);
+                if ((byKind == null)) {
+                    byKind = new System.Collections.Generic.Dictionary<Scheduling.PatternGroup.GroupKind, System.Collections.Generic.List<Scheduling.PatternGroup>>();
+                    this.byId.Add(id, byKind);
                 }
                 System.Collections.Generic.List<Scheduling.PatternGroup> list;
-                df.TryGetValue(value.Kind, out list);
+                byKind.TryGetValue(value.Kind, out list);
                 if ((list == null)) {
                     list = new System.Collections.Generic.List<Scheduling.PatternGroup>();
-                    df.Add(value.Kind, list);
+                    byKind.Add(value.Kind, list);
                 }
                 list.Add(value);
             }
@@ -1284,32 +1284,32 @@ namespace Scheduling
                 
                 // insertion sort
                 for (int i = 1; (i < this.Items.Length); i++) {
-                    Scheduling.WeightedCost df = this.Items[i];
+                    Scheduling.WeightedCost current = this.Items[i];
                     int j = (i - 1);
                         
                     // Orders by hash code only, so two distinct costs with equal hashes can end up
                     // in a different order in each key and make equal sets compare unequal; that
                     // only costs a missed sharing, never a wrong merge.
-                    while ((j >= 0 && (this.Items[j].GetHashCode() > df.GetHashCode()))) {
+                    while ((j >= 0 && (this.Items[j].GetHashCode() > current.GetHashCode()))) {
                         this.Items[(j + 1)] = this.Items[j];
                         j = (j - 1);
                     }
-                    this.Items[(j + 1)] = df;
+                    this.Items[(j + 1)] = current;
                 }
                 this.sorted = true;
             }
 
-            public PatternKey(Scheduling.WeightedCost[] other)
+            public PatternKey(Scheduling.WeightedCost[] items)
             {
-                this.Items = other;
+                this.Items = items;
                 this.hash = 1;
                 
                 // hashcode calc.
-                for (int i = 0; (i < other.Length); i++) {
+                for (int i = 0; (i < items.Length); i++) {
                     // Multiplying per-item terms makes the hash independent of item order,
                     // matching Equals, which sorts before comparing. Overflow wraps silently under
                     // default unchecked arithmetic, which only weakens the hash.
-                    this.hash *= (0x6A09E667 + (2 * other[i].GetHashCode()));
+                    this.hash *= (0x6A09E667 + (2 * items[i].GetHashCode()));
                 }
             }
 
@@ -1324,21 +1324,21 @@ namespace Scheduling
                 if (((obj == null) || (GetType() != obj.GetType()))) {
                     return false;
                 }
-                Scheduling.PatternBuilder.PatternKey other2 = (PatternBuilder.PatternKey)obj;
+                Scheduling.PatternBuilder.PatternKey other = (PatternBuilder.PatternKey)obj;
 
-                if ((other2.Items.Length != this.Items.Length)) {
+                if ((other.Items.Length != this.Items.Length)) {
                     return false;
                 }
 
                 // Sorting rearranges the Items array in place, and that array may be the same one
                 // stored in a pattern slot, so slot contents can change order after a lookup.
-                other2.Sort();
+                other.Sort();
                 Sort();
                 
                 for (int i = 0; (i < this.Items.Length); i++) {
                     // Compares by reference, which works because Build gives equal costs one
                     // shared instance through the costs dictionary.
-                    if (((object)other2.Items[i] != (object)this.Items[i])) {
+                    if ((other.Items[i] != this.Items[i])) {
                         return false;
                     }
                 }
@@ -1361,8 +1361,8 @@ namespace Scheduling
                 }
                 this.weightsSaved = true;
             }
-            foreach (System.ValueTuple<WeightedCost, double> tupleDEP in this.savedWeights) {
-                Scheduling.WeightedCost item = tupleDEP.Item1;
+            foreach (System.ValueTuple<WeightedCost, double> saved in this.savedWeights) {
+                Scheduling.WeightedCost item = saved.Item1;
                 if ((item.Objective == Scheduling.LimitKind.Min)) {
                     if ((changeMinObj == true)) {
                         // Changing Weight after construction leaves the stored hash stale, so the
@@ -1384,9 +1384,9 @@ namespace Scheduling
         /// </summary>
         internal void RestoreWeights()
         {
-            foreach (System.ValueTuple<WeightedCost, double> tupleDEP in this.savedWeights) {
-                Scheduling.WeightedCost item = tupleDEP.Item1;
-                double weight = tupleDEP.Item2;
+            foreach (System.ValueTuple<WeightedCost, double> saved in this.savedWeights) {
+                Scheduling.WeightedCost item = saved.Item1;
+                double weight = saved.Item2;
                 item.Weight = weight;
             }
         }
@@ -1508,13 +1508,13 @@ namespace Scheduling
             return this.hash;
         }
 
-        public override bool Equals(object b)
+        public override bool Equals(object obj)
         {
 
-            if (ReferenceEquals(null, b)) return false;
-            if (ReferenceEquals(this, b)) return true;
-            if (b.GetType() != this.GetType()) return false;
-            return SameAs((WeightedCost)b);
+            if (ReferenceEquals(null, obj)) return false;
+            if (ReferenceEquals(this, obj)) return true;
+            if (obj.GetType() != this.GetType()) return false;
+            return SameAs((WeightedCost)obj);
         }
 
         internal bool SameAs(WeightedCost other)

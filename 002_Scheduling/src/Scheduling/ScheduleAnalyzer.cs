@@ -181,8 +181,7 @@ namespace Scheduling
                         {
                             for (int k = 0; k < costs.Length; k++)
                             {
-                                double value = costs[k].Value;
-                                total += value;
+                                total += costs[k].Value;
                             }
                         }
                     }
@@ -304,12 +303,12 @@ namespace Scheduling
         }
         public string[] GetEmployees()
         {
-            string[] labels = new string[this.Solution().Employees.Length];
-            for (int i = 0; i < labels.Length; i++)
+            string[] ids = new string[this.Solution().Employees.Length];
+            for (int i = 0; i < ids.Length; i++)
             {
-                labels[i] = this.Solution().Employees[i].Employee.Id;
+                ids[i] = this.Solution().Employees[i].Employee.Id;
             }
-            return labels;
+            return ids;
         }
         /// <summary>
         /// Returns null for an unknown employee. Summaries are collected only when covers are
@@ -357,7 +356,6 @@ namespace Scheduling
                             double shortfall = results.Values[slot][k];
                             if (Tolerance.IsGreater(shortfall, 0.0))
                             {
-                                List<ScheduleEntry> target = rows;
                                 ScheduleEntry row = new ScheduleEntry();
                                 row.SetConstraintName("Cover");
                                 row.SetPenalty(shortfall);
@@ -373,7 +371,7 @@ namespace Scheduling
                                 row.SetWeight(cost.Weight);
                                 row.SetWeightFunction(Schedule.GetCostKindName(cost.Function));
                                 row.SetLabel(cost.Name);
-                                target.Add(row);
+                                rows.Add(row);
                             }
                         }
                     }
@@ -385,7 +383,6 @@ namespace Scheduling
                 Constraints.IndexSpanConstraint constraint = term.Source;
                 if (Tolerance.IsGreater(term.Cost, 0.0))
                 {
-                    List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetConstraintName("CoverMultiPeriod");
                     row.SetPenalty(term.Cost);
@@ -399,7 +396,7 @@ namespace Scheduling
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
                     row.SetLabel(constraint.CoverLabel);
-                    target.Add(row);
+                    rows.Add(row);
                 }
             }
             for (int i = 0; i < this.Solution().DaySpanTerms.Length; i++)
@@ -408,7 +405,6 @@ namespace Scheduling
                 Constraints.DaySpanConstraint constraint = term.Constraint;
                 if (Tolerance.IsGreater(term.Penalty, 0.0))
                 {
-                    List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetConstraintName("CoverMultiPeriodByDay");
                     row.SetPenalty(term.Penalty);
@@ -422,7 +418,7 @@ namespace Scheduling
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
                     row.SetLabel(constraint.CoverLabel);
-                    target.Add(row);
+                    rows.Add(row);
                 }
             }
             for (int i = 0; i < this.Solution().ConsecutiveTerms.Length; i++)
@@ -442,7 +438,6 @@ namespace Scheduling
                             highest = count;
                         }
                     }
-                    List<ScheduleEntry> target = rows;
                     ScheduleEntry row = new ScheduleEntry();
                     row.SetConstraintName("CoverMultiPeriodConsecutive");
                     row.SetPenalty(tally.TotalWeight);
@@ -456,7 +451,7 @@ namespace Scheduling
                     row.SetWeight(constraint.Weight);
                     row.SetWeightFunction(Schedule.GetCostKindName(constraint.Kind));
                     row.SetLabel(constraint.CoverLabel);
-                    target.Add(row);
+                    rows.Add(row);
                 }
             }
             return rows.ToArray();
