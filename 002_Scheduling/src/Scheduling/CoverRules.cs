@@ -664,7 +664,7 @@ namespace Constraints
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
-        /// Gets the weight of this constraint.
+        /// The number of tasks this constraint sets as its limit.
         /// </summary>
         internal double Limit;
 
@@ -680,7 +680,7 @@ namespace Constraints
             this.TaskKind = kind;
             this.Objective = objective;
             this.Target = target;
-            // Negative one is the weight until something else sets it, and Describe prints it as
+            // Negative one is the limit until something else sets it, and Describe prints it as
             // given.
             this.Limit = -1d;
             this.StartIndex = startIndex;
@@ -737,7 +737,7 @@ namespace Constraints
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
-        /// Gets the weight of this constraint.
+        /// The number of tasks this constraint sets as its limit.
         /// </summary>
         internal double Limit;
 
@@ -810,7 +810,7 @@ namespace Constraints
         internal Scheduling.LimitKind Objective;
 
         /// <summary>
-        /// Gets the weight of this constraint.
+        /// The number of tasks this constraint sets as its limit.
         /// </summary>
         internal double Limit;
 

@@ -314,9 +314,9 @@ namespace Scheduling
         /// Returns null for an unknown employee. Summaries are collected only when covers are
         /// enabled.
         /// </summary>
-        public ConstraintReport GetViolationsForEmployee(string name)
+        public ConstraintReport GetViolationsForEmployee(string id)
         {
-            EvaluationContext employee = this.Solution().FindEmployee(name);
+            EvaluationContext employee = this.Solution().FindEmployee(id);
             if (employee == null)
             {
                 return null;
