@@ -6,223 +6,223 @@ namespace Scheduling
     public partial class EmployeeScheduler : IOptimizer, ISolver
     {
         /// <summary>
-        /// Scores swapping the block's pattern for newD without keeping it: each new segment is
+        /// Scores the block under the given pattern without keeping it: each new segment is
         /// written, the penalties are read, and then every change is undone in the reverse order
         /// before returning.
         /// </summary>
-        private double ScoreSwap(EvaluationContext employee, Sequence what, Block block, ShiftPattern newD, int[] newPos, double oldScore, double oldCorr, int newStart)
+        private double ScoreBreakPattern(EvaluationContext employee, Sequence sequence, Block block, ShiftPattern pattern, int[] positions, double basePenalty, double baseCost, int blockStart)
         {
-            int tf = what.Offset;
+            int day = sequence.Offset;
             Schedule2 schedule = employee.A();
-            ShiftPattern oldD = block.Wh;
-            block.Wh = newD;
+            ShiftPattern previousPattern = block.Wh;
+            block.Wh = pattern;
 
-            // newArr is indexed from newStart, so every newPos[i] + TC - 1 must fall inside
-            // [newStart, newStart + block.Wi) or the saved values would be written outside the
+            // savedValues is indexed from blockStart, so every positions[i] + TC - 1 must fall inside
+            // [blockStart, blockStart + block.Wi) or the saved values would be written outside the
             // array.
-            int[] newArr = new int[block.Wi];
-            List<Assignment> chs = block.b();
+            int[] savedValues = new int[block.Wi];
+            List<Assignment> savedParts = block.b();
 
-            for (int i = 0; i < newD.Segments.Length; i++)
+            for (int i = 0; i < pattern.Segments.Length; i++)
             {
-                int numShift = newD.Segments[i].TC;
-                int pos = newPos[i];
-                int[] shl = new int[numShift];
-                for (int j = 0; j < shl.Length; j++)
+                int numShift = pattern.Segments[i].TC;
+                int pos = positions[i];
+                int[] values = new int[numShift];
+                for (int j = 0; j < values.Length; j++)
                 {
                     int index = pos + j;
-                    int tq = employee.VU[index];
-                    newArr[index - newStart] = tq;
-                    shl[j] = tq;
+                    int value = employee.VU[index];
+                    savedValues[index - blockStart] = value;
+                    values[j] = value;
                 }
-                employee.A(pos, numShift, tf);
-                schedule.SecondaryCost += schedule.EvaluateSequence(shl, pos, employee, tf, true);
+                employee.A(pos, numShift, day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(values, pos, employee, day, true);
 
-                employee.A(ActiveCount, numShift, pos, tf);
-                schedule.SecondaryCost += schedule.EvaluateShift(ActiveCount, numShift, pos, employee, tf, true);
+                employee.A(BreakTaskId, numShift, pos, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, numShift, pos, employee, day, true);
             }
-            block.A(employee.VU, block.WI, block.WI + block.Wi, ActiveCount);
+            block.A(employee.VU, block.WI, block.WI + block.Wi, BreakTaskId);
 
-            // The difference is taken against the caller's oldScore and oldCorr, so both must have
+            // The difference is taken against the caller's basePenalty and baseCost, so both must have
             // been measured on this same employee and offset just before the call.
-            double penalty = ComputeLinkPenalty(employee, tf) + ComputeTotalPenalty(employee, tf) + ComputeDirectPenalty(employee, tf);
-            double v2 = schedule.SecondaryCost - oldCorr + (penalty - oldScore);
+            double penalty = ComputeLinkPenalty(employee, day) + ComputeTotalPenalty(employee, day) + ComputeDirectPenalty(employee, day);
+            double delta = schedule.SecondaryCost - baseCost + (penalty - basePenalty);
 
-            // Restoring reverses the two writes per segment: the ActiveCount run is removed and
+            // Restoring reverses the two writes per segment: the BreakTaskId run is removed and
             // then the saved shifts are put back.
-            block.Wh = oldD;
-            for (int i = 0; i < newD.Segments.Length; i++)
+            block.Wh = previousPattern;
+            for (int i = 0; i < pattern.Segments.Length; i++)
             {
-                int numShift = newD.Segments[i].TC;
-                int pos = newPos[i];
-                int[] shl = new int[numShift];
-                for (int j = 0; j < shl.Length; j++)
+                int numShift = pattern.Segments[i].TC;
+                int pos = positions[i];
+                int[] values = new int[numShift];
+                for (int j = 0; j < values.Length; j++)
                 {
                     int index = pos + j;
-                    int saved = newArr[index - newStart];
-                    shl[j] = saved;
+                    int saved = savedValues[index - blockStart];
+                    values[j] = saved;
                 }
-                employee.A(pos, numShift, tf);
-                schedule.SecondaryCost += schedule.EvaluateShift(ActiveCount, numShift, pos, employee, tf, true);
+                employee.A(pos, numShift, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, numShift, pos, employee, day, true);
 
-                employee.A(shl, pos, tf);
-                schedule.SecondaryCost += schedule.EvaluateSequence(shl, pos, employee, tf, true);
+                employee.A(values, pos, day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(values, pos, employee, day, true);
             }
             // The assignment list is put back from the copy taken before block.A rebuilt it from
             // VU.
-            block.WH = chs;
-            return v2;
+            block.WH = savedParts;
+            return delta;
         }
 
 
-        private FitSpan PickBestPosition(EvaluationContext l, int want, int start, int nLeaves, int para)
+        private FitSpan PickBestPosition(EvaluationContext employee, int earliest, int latest, int breakLength, int day)
         {
-            int nPossibilities = start + nLeaves - want;
+            int nPossibilities = latest + breakLength - earliest;
             // Fewer possible positions than leave slots means the window is too short to slide the
             // leaves through, so no position is offered and the schedule is left untouched.
-            if (nPossibilities < nLeaves) { return null; }
+            if (nPossibilities < breakLength) { return null; }
 
-            Schedule2 cor = l.A();
+            Schedule2 schedule = employee.A();
 
-            // The shifts array holds every value from want onward; slot k of it is the original
-            // value at want + k, and it drives both sliding the leaves and restoring the tail.
+            // The shifts array holds every value from earliest onward; slot k of it is the original
+            // value at earliest + k, and it drives both sliding the leaves and restoring the tail.
             int[] shifts = new int[nPossibilities];
             for (int i = 0; i < shifts.Length; i++)
             {
-                shifts[i] = l.VU[want + i];
+                shifts[i] = employee.VU[earliest + i];
             }
-            int[] leaves = new int[nLeaves];
-            for (int j = 0; j < leaves.Length; j++)
+            int[] savedValues = new int[breakLength];
+            for (int j = 0; j < savedValues.Length; j++)
             {
-                leaves[j] = l.VU[want + j];
+                savedValues[j] = employee.VU[earliest + j];
             }
 
-            // Places the leave run at want first; its cost is the baseline v that every later
+            // Places the leave run at earliest first; its cost is the baseline bestCost that every later
             // position must match or beat.
-            l.A(want, nLeaves, para);
-            cor.SecondaryCost += cor.EvaluateSequence(leaves, want, l, para, true);
-            l.A(ActiveCount, nLeaves, want, para);
-            cor.SecondaryCost += cor.EvaluateShift(ActiveCount, nLeaves, want, l, para, true);
+            employee.A(earliest, breakLength, day);
+            schedule.SecondaryCost += schedule.EvaluateSequence(savedValues, earliest, employee, day, true);
+            employee.A(BreakTaskId, breakLength, earliest, day);
+            schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, breakLength, earliest, employee, day, true);
             MovesTested++;
-            double v = cor.CostTotal();
+            double bestCost = schedule.CostTotal();
 
-            List<int> ch = new List<int>() { want };
+            List<int> bestPositions = new List<int>() { earliest };
 
             int shiftIndex = 0;
-            // Each step moves the leave run one day later: the day it leaves gets its original
-            // shift back and the day it enters becomes ActiveCount, so only two days are re-scored
+            // Each step moves the leave run one cell later: the cell it leaves gets its original
+            // shift back and the cell it enters becomes BreakTaskId, so only two cells are re-scored
             // per step.
-            for (int parent = want + 1; parent <= start; parent++)
+            for (int position = earliest + 1; position <= latest; position++)
             {
-                l.A(parent - 1, 1, para);
-                cor.SecondaryCost += cor.EvaluateShift(ActiveCount, 1, parent - 1, l, para, true);
+                employee.A(position - 1, 1, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, 1, position - 1, employee, day, true);
 
                 int shift = shifts[shiftIndex];
-                l.A(shift, 1, parent - 1, para);
-                cor.SecondaryCost += cor.EvaluateShift(shift, 1, parent - 1, l, para, true);
+                employee.A(shift, 1, position - 1, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(shift, 1, position - 1, employee, day, true);
 
-                int leavePos = parent + nLeaves - 1;
-                // The day the run now covers held shifts[shiftIndex + nLeaves] before the move,
-                // which is taken back off before ActiveCount is laid there.
-                shift = shifts[shiftIndex + nLeaves];
-                l.A(leavePos, 1, para);
-                cor.SecondaryCost += cor.EvaluateShift(shift, 1, leavePos, l, para, true);
-                l.A(ActiveCount, 1, leavePos, para);
-                cor.SecondaryCost += cor.EvaluateShift(ActiveCount, 1, leavePos, l, para, true);
+                int leavePos = position + breakLength - 1;
+                // The cell the run now covers held shifts[shiftIndex + breakLength] before the move,
+                // which is taken back off before BreakTaskId is laid there.
+                shift = shifts[shiftIndex + breakLength];
+                employee.A(leavePos, 1, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(shift, 1, leavePos, employee, day, true);
+                employee.A(BreakTaskId, 1, leavePos, day);
+                schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, 1, leavePos, employee, day, true);
 
                 shiftIndex++;
                 MovesTested++;
 
-                double cv = cor.CostTotal();
+                double cost = schedule.CostTotal();
                 // Equal-cost positions are collected and one is drawn at random below; a strictly
                 // cheaper one clears the earlier ties first.
-                if (Tolerance.IsLessOrEqual(cv, v))
+                if (Tolerance.IsLessOrEqual(cost, bestCost))
                 {
-                    if (Tolerance.IsLess(cv, v))
+                    if (Tolerance.IsLess(cost, bestCost))
                     {
-                        v = cv;
-                        ch.Clear();
+                        bestCost = cost;
+                        bestPositions.Clear();
                     }
-                    ch.Add(parent);
+                    bestPositions.Add(position);
                 }
             }
 
-            // Undo: the run ends at start, so those nLeaves days are cleared and reloaded from the
-            // last nLeaves entries of shifts, leaving the schedule as it was found.
-            l.A(start, nLeaves, para);
-            cor.SecondaryCost += cor.EvaluateShift(ActiveCount, nLeaves, start, l, para, true);
+            // Undo: the run ends at latest, so those breakLength cells are cleared and reloaded from the
+            // last breakLength entries of shifts, leaving the schedule as it was found.
+            employee.A(latest, breakLength, day);
+            schedule.SecondaryCost += schedule.EvaluateShift(BreakTaskId, breakLength, latest, employee, day, true);
 
-            for (int i = 0; i < leaves.Length; i++)
+            for (int i = 0; i < savedValues.Length; i++)
             {
-                leaves[i] = shifts[shifts.Length - nLeaves + i];
+                savedValues[i] = shifts[shifts.Length - breakLength + i];
             }
 
-            l.A(leaves, start, para);
-            cor.SecondaryCost += cor.EvaluateSequence(leaves, start, l, para, true);
+            employee.A(savedValues, latest, day);
+            schedule.SecondaryCost += schedule.EvaluateSequence(savedValues, latest, employee, day, true);
 
-            int bestIndex = ch.Count == 1 ? 0 : random.Next(ch.Count);
+            int bestIndex = bestPositions.Count == 1 ? 0 : random.Next(bestPositions.Count);
             // The gain is the best cost seen minus the cost after restoring, so a negative value
-            // means the chosen position improves the schedule. For example v = 95 against a
+            // means the chosen position improves the schedule. For example bestCost = 95 against a
             // restored 100 gives -5.
-            return new FitSpan(ch[bestIndex], v - cor.CostTotal());
+            return new FitSpan(bestPositions[bestIndex], bestCost - schedule.CostTotal());
         }
 
         /// <summary>
-        /// Tries, for every allowed shift type, turning the block's leading days from their current
-        /// task into that type one day at a time, and keeps the best improving length. It then runs
+        /// Tries, for every allowed shift type, turning the block's leading cells from their current
+        /// task into that type one cell at a time, and keeps the best improving length. It then runs
         /// the left-hand pass and adds the two gains.
         /// </summary>
-        private double ScoreRightExtension(EvaluationContext l, int para, Block block, int v, Sequence param, bool m4)
+        private double ScoreRightExtension(EvaluationContext employee, int day, Block block, int maxLength, Sequence sequence, bool withBreaks)
         {
-            Schedule2 Cor = l.A();
-            int numShifts = Cor.GetProblem().TaskCount();
-            int wi = block.Wi;
+            Schedule2 schedule = employee.A();
+            int taskCount = schedule.GetProblem().TaskCount();
+            int length = block.Wi;
             int pos = block.WI;
 
-            double cscore = ComputeTotalPenalty(l, para);
-            double oldcorr = Cor.SecondaryCost;
-            double scorediff = 0;
+            double basePenalty = ComputeTotalPenalty(employee, day);
+            double baseCost = schedule.SecondaryCost;
+            double bestGain = 0;
 
 
-            bool cm = false;
-            int bCs = 0;
-            int bMo = 0;
+            bool found = false;
+            int bestTask = 0;
+            int bestLength = 0;
 
             List<Assignment> ch = new List<Assignment>();
             ch.AddRange(block.WH);
-            int[] cgt = new int[v];
-            int[] newArr = new int[v];
+            int[] cgt = new int[maxLength];
+            int[] newArr = new int[maxLength];
 
-            for (int i = 0; i < v; i++)
+            for (int i = 0; i < maxLength; i++)
             {
-                int x = l.VU[pos + i];
-                // Original values are saved with ActiveCount mapped to NoneIndex, so the restore
-                // step rewrites only working days.
-                if (x != ActiveCount) { newArr[i] = x; } else { newArr[i] = Cor.NoneIndex; }
+                int x = employee.VU[pos + i];
+                // Original values are saved with BreakTaskId mapped to NoneIndex, so the restore
+                // step rewrites only working cells.
+                if (x != BreakTaskId) { newArr[i] = x; } else { newArr[i] = schedule.NoneIndex; }
             }
 
-            // front is the first working day's value, or VU[pos] if the first wi days are all
-            // ActiveCount; the candidate type must differ from it and be allowed to follow it.
-            int front = l.VU[pos];
-            for (int i = 0; i < wi; i++)
+            // front is the first working cell's value, or VU[pos] if the first length cells are all
+            // BreakTaskId; the candidate type must differ from it and be allowed to follow it.
+            int front = employee.VU[pos];
+            for (int i = 0; i < length; i++)
             {
-                int x = l.VU[pos + i];
-                if (x != ActiveCount) { front = x; break; }
+                int x = employee.VU[pos + i];
+                if (x != BreakTaskId) { front = x; break; }
             }
 
-            for (int shiftType = 0; shiftType < numShifts; shiftType++)
+            for (int shiftType = 0; shiftType < taskCount; shiftType++)
             {
-                if (shiftType == ActiveCount) { continue; }
+                if (shiftType == BreakTaskId) { continue; }
                 if (shiftType == front) { continue; }
-                if (!Allowed[l.Vy.vq, shiftType]) { continue; }
-                if (!Cor.GetProblem().GetTask(shiftType).vV) { continue; }
-                if (l.Vy.vP != null && !l.Vy.vP.A(shiftType, front)) { continue; }
+                if (!Allowed[employee.Vy.vq, shiftType]) { continue; }
+                if (!schedule.GetProblem().GetTask(shiftType).vV) { continue; }
+                if (employee.Vy.vP != null && !employee.Vy.vP.A(shiftType, front)) { continue; }
 
                 List<Assignment> newChanges = new List<Assignment>(ch.Count * 2);
                 foreach (Assignment o in ch)
                 {
                     // Each original run is given a zero-length partner of the candidate type in
-                    // front of it; days move from the run into that partner as it grows.
+                    // front of it; cells move from the run into that partner as it grows.
                     newChanges.Add(new Assignment(shiftType, 0));
                     newChanges.Add(o.A());
                 }
@@ -234,26 +234,26 @@ namespace Scheduling
                 {
 
                     Assignment wt = newChanges[i];
-                    // ActiveCount runs are skipped over but still count toward rlength, so the
-                    // conversion only ever reaches working days, up to v days from pos.
-                    if (wt.Wj == ActiveCount) { rlength += wt.WK; continue; }
+                    // BreakTaskId runs are skipped over but still count toward rlength, so the
+                    // conversion only ever reaches working cells, up to maxLength cells from pos.
+                    if (wt.Wj == BreakTaskId) { rlength += wt.WK; continue; }
 
                     Assignment prn = newChanges[i - 1];
 
                     for (int j = wt.WK, y = 0; y < j; y++)
                     {
                         rlength++;
-                        if (rlength > v)
+                        if (rlength > maxLength)
                         {
                             exceeded = true;
                             break;
                         }
                         int nPos = pos + rlength - 1;
 
-                        l.A(nPos, 1, para);
-                        Cor.SecondaryCost += Cor.EvaluateShift(wt.Wj, 1, nPos, l, para, true);
-                        l.A(shiftType, 1, nPos, para);
-                        Cor.SecondaryCost += Cor.EvaluateShift(shiftType, 1, nPos, l, para, true);
+                        employee.A(nPos, 1, day);
+                        schedule.SecondaryCost += schedule.EvaluateShift(wt.Wj, 1, nPos, employee, day, true);
+                        employee.A(shiftType, 1, nPos, day);
+                        schedule.SecondaryCost += schedule.EvaluateShift(shiftType, 1, nPos, employee, day, true);
 
 
                         wt.WK--;
@@ -262,107 +262,107 @@ namespace Scheduling
 
                         // A candidate is scored only when the day rules pass, or when the employee
                         // has no such rules (Vy.M false).
-                        if (!l.Vy.M() || l.Vy.A(para, block, param) && l.A(param)
-                            && (!m4 || ShiftPattern.CanAssign(l, para, block, ActiveCount, false, false)))
+                        if (!employee.Vy.M() || employee.Vy.A(day, block, sequence) && employee.A(sequence)
+                            && (!withBreaks || ShiftPattern.CanAssign(employee, day, block, BreakTaskId, false, false)))
                         {
 
-                            double newCorrelictions = Cor.SecondaryCost - oldcorr;
-                            // cScDiff is the ceiling handed to ComputePenaltyUpTo, which
-                            // presumably lets it stop early once a trial cannot beat the best gain
+                            double costDelta = schedule.SecondaryCost - baseCost;
+                            // limit is the ceiling handed to ComputePenaltyUpTo, which
+                            // lets it stop early once a trial cannot beat the best gain
                             // so far.
-                            double cScDiff = scorediff + cscore - newCorrelictions;
-                            double nScore = ComputePenaltyUpTo(l, para, cScDiff);
-                            double rScoreDiff = newCorrelictions + (nScore - cscore);
+                            double limit = bestGain + basePenalty - costDelta;
+                            double nScore = ComputePenaltyUpTo(employee, day, limit);
+                            double gain = costDelta + (nScore - basePenalty);
 
                             // Only a strictly better gain is kept, so the first type and length
                             // reaching a given gain stays recorded.
-                            if (Tolerance.IsLess(rScoreDiff, scorediff))
+                            if (Tolerance.IsLess(gain, bestGain))
                             {
-                                cm = true;
-                                scorediff = rScoreDiff;
-                                bCs = shiftType;
-                                bMo = rlength;
+                                found = true;
+                                bestGain = gain;
+                                bestTask = shiftType;
+                                bestLength = rlength;
                             }
                         }
                     }
                 }
 
-                // Every working day in the v-day window is cleared and the saved originals
+                // Every working cell in the maxLength-cell window is cleared and the saved originals
                 // rewritten before the next shift type is tried, so each type starts from the same
                 // schedule.
-                for (int i = 0; i < v; i++)
+                for (int i = 0; i < maxLength; i++)
                 {
-                    int x = l.VU[pos + i];
-                    if (x != ActiveCount) { cgt[i] = x; l.A(pos + i, 1, para); }
-                    else { cgt[i] = Cor.NoneIndex; }
+                    int x = employee.VU[pos + i];
+                    if (x != BreakTaskId) { cgt[i] = x; employee.A(pos + i, 1, day); }
+                    else { cgt[i] = schedule.NoneIndex; }
                 }
-                Cor.SecondaryCost += Cor.EvaluateSequence(cgt, pos, l, para, true);
-                l.A(newArr, pos, para);
-                Cor.SecondaryCost += Cor.EvaluateSequence(newArr, pos, l, para, true);
+                schedule.SecondaryCost += schedule.EvaluateSequence(cgt, pos, employee, day, true);
+                employee.A(newArr, pos, day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(newArr, pos, employee, day, true);
                 block.A(ch);
 
             }
 
-            // The best change is reapplied for real: bMo days from pos, working days only, then
+            // The best change is reapplied for real: bestLength cells from pos, working cells only, then
             // the block's runs are rebuilt from VU.
-            if (cm)
+            if (found)
             {
-                int[] arr = new int[bMo];
-                int[] nds = new int[bMo];
+                int[] arr = new int[bestLength];
+                int[] nds = new int[bestLength];
                 for (int i = 0; i < nds.Length; i++)
                 {
-                    int x = l.VU[pos + i];
-                    if (x != ActiveCount) { nds[i] = x; arr[i] = bCs; l.A(pos + i, 1, para); }
-                    else { nds[i] = Cor.NoneIndex; arr[i] = Cor.NoneIndex; }
+                    int x = employee.VU[pos + i];
+                    if (x != BreakTaskId) { nds[i] = x; arr[i] = bestTask; employee.A(pos + i, 1, day); }
+                    else { nds[i] = schedule.NoneIndex; arr[i] = schedule.NoneIndex; }
                 }
-                Cor.SecondaryCost += Cor.EvaluateSequence(nds, pos, l, para, true);
-                l.A(arr, pos, para);
-                Cor.SecondaryCost += Cor.EvaluateSequence(arr, pos, l, para, true);
-                block.A(l.VU, pos, pos + wi, ActiveCount);
+                schedule.SecondaryCost += schedule.EvaluateSequence(nds, pos, employee, day, true);
+                employee.A(arr, pos, day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(arr, pos, employee, day, true);
+                block.A(employee.VU, pos, pos + length, BreakTaskId);
             }
 
-            double leftGain = ScoreLeftExtension(l, para, block, param, m4);
-            return scorediff + leftGain;
+            double leftGain = ScoreLeftExtension(employee, day, block, sequence, withBreaks);
+            return bestGain + leftGain;
         }
 
         /// <summary>
-        /// Mirror of the right-hand pass: converts the block's trailing days backward from its last
-        /// day. The window is the whole block, wi days ending at pos.
+        /// Mirror of the right-hand pass: converts the block's trailing cells backward from its last
+        /// cell. The window is the whole block, length cells ending at pos.
         /// </summary>
-        private double ScoreLeftExtension(EvaluationContext l, int para, Block block, Sequence param, bool m4)
+        private double ScoreLeftExtension(EvaluationContext employee, int day, Block block, Sequence sequence, bool withBreaks)
         {
-            Schedule2 Cor = l.A();
-            int numShifts = Cor.GetProblem().TaskCount();
-            int wi = block.Wi;
+            Schedule2 schedule = employee.A();
+            int taskCount = schedule.GetProblem().TaskCount();
+            int length = block.Wi;
             int oldpos = block.WI;
             int pos = block.WI + block.Wi - 1;
 
-            double cscore = ComputeTotalPenalty(l, para);
-            double oldcorr = Cor.SecondaryCost;
-            double scorediff = 0;
+            double basePenalty = ComputeTotalPenalty(employee, day);
+            double baseCost = schedule.SecondaryCost;
+            double bestGain = 0;
 
-            bool cm = false;
-            int bCs = 0;
-            int bMo = 0;
+            bool found = false;
+            int bestTask = 0;
+            int bestLength = 0;
 
             List<Assignment> ch = new List<Assignment>();
             ch.AddRange(block.WH);
-            int v = wi;
+            int v = length;
             int prlength = pos - v + 1;
             int[] cgt = new int[v];
             int[] newArr = new int[v];
 
             for (int i = 0; i < v; i++)
             {
-                int x = l.VU[prlength + i];
-                if (x != ActiveCount) { newArr[i] = x; } else { newArr[i] = Cor.NoneIndex; }
+                int x = employee.VU[prlength + i];
+                if (x != BreakTaskId) { newArr[i] = x; } else { newArr[i] = schedule.NoneIndex; }
             }
 
-            for (int shiftType = 0; shiftType < numShifts; shiftType++)
+            for (int shiftType = 0; shiftType < taskCount; shiftType++)
             {
-                if (shiftType == ActiveCount) { continue; }
-                if (!Allowed[l.Vy.vq, shiftType]) { continue; }
-                if (!Cor.GetProblem().GetTask(shiftType).vV) { continue; }
+                if (shiftType == BreakTaskId) { continue; }
+                if (!Allowed[employee.Vy.vq, shiftType]) { continue; }
+                if (!schedule.GetProblem().GetTask(shiftType).vV) { continue; }
 
                 List<Assignment> newChanges = new List<Assignment>(ch.Count * 2);
                 foreach (Assignment o in ch)
@@ -380,7 +380,7 @@ namespace Scheduling
                     Assignment t = newChanges[i];
                     // Runs that are breaks, already the candidate type, or followed by a run of
                     // that type are passed over but still counted toward rlength.
-                    if (t.Wj == ActiveCount || t.Wj == shiftType || (i + 2 < newChanges.Count && shiftType == newChanges[i + 2].Wj))
+                    if (t.Wj == BreakTaskId || t.Wj == shiftType || (i + 2 < newChanges.Count && shiftType == newChanges[i + 2].Wj))
                     {
                         rlength += t.WK;
                         continue;
@@ -400,10 +400,10 @@ namespace Scheduling
                         int nPos = pos - rlength + 1;
                         valid = true;
 
-                        l.A(nPos, 1, para);
-                        Cor.SecondaryCost += Cor.EvaluateShift(t.Wj, 1, nPos, l, para, true);
-                        l.A(shiftType, 1, nPos, para);
-                        Cor.SecondaryCost += Cor.EvaluateShift(shiftType, 1, nPos, l, para, true);
+                        employee.A(nPos, 1, day);
+                        schedule.SecondaryCost += schedule.EvaluateShift(t.Wj, 1, nPos, employee, day, true);
+                        employee.A(shiftType, 1, nPos, day);
+                        schedule.SecondaryCost += schedule.EvaluateShift(shiftType, 1, nPos, employee, day, true);
 
 
                         nxt.WK += 1;
@@ -411,7 +411,7 @@ namespace Scheduling
 
 
                         // When a run is emptied and the run before it has the same type as nxt,
-                        // the two are merged and the absorbed days are counted as covered.
+                        // the two are merged and the absorbed cells are counted as covered.
                         if (t.WK == 0 && i - 2 >= 0)
                         {
                             Assignment rts = newChanges[i - 2];
@@ -425,34 +425,34 @@ namespace Scheduling
                         }
                         MovesTested++;
 
-                        // If the candidate cannot follow the previous day's shift under vP, the
-                        // trial is left in place but not scored, so later days can still be tried.
-                        if (l.Vy.vP != null)
+                        // If the candidate cannot follow the previous cell's shift under vP, the
+                        // trial is left in place but not scored, so later cells can still be tried.
+                        if (employee.Vy.vP != null)
                         {
                             int prv = nPos - 1;
-                            if (prv >= oldpos && l.VU[prv] != shiftType && !l.Vy.vP.A(l.VU[prv], shiftType))
+                            if (prv >= oldpos && employee.VU[prv] != shiftType && !employee.Vy.vP.A(employee.VU[prv], shiftType))
                             {
                                 continue;
                             }
                         }
 
 
-                        if (!l.Vy.M() || l.Vy.A(para, block, param) && l.A(param)
-                            && (!m4 || ShiftPattern.CanAssign(l, para, block, ActiveCount, false, false)))
+                        if (!employee.Vy.M() || employee.Vy.A(day, block, sequence) && employee.A(sequence)
+                            && (!withBreaks || ShiftPattern.CanAssign(employee, day, block, BreakTaskId, false, false)))
                         {
 
 
-                            double newCorrelictions = Cor.SecondaryCost - oldcorr;
-                            double cScDiff = scorediff + cscore - newCorrelictions;
-                            double nScore = ComputePenaltyUpTo(l, para, cScDiff);
-                            double rScoreDiff = newCorrelictions + (nScore - cscore);
+                            double costDelta = schedule.SecondaryCost - baseCost;
+                            double limit = bestGain + basePenalty - costDelta;
+                            double nScore = ComputePenaltyUpTo(employee, day, limit);
+                            double gain = costDelta + (nScore - basePenalty);
 
-                            if (Tolerance.IsLess(rScoreDiff, scorediff))
+                            if (Tolerance.IsLess(gain, bestGain))
                             {
-                                cm = true;
-                                scorediff = rScoreDiff;
-                                bCs = shiftType;
-                                bMo = rlength;
+                                found = true;
+                                bestGain = gain;
+                                bestTask = shiftType;
+                                bestLength = rlength;
                             }
 
                         }
@@ -462,41 +462,41 @@ namespace Scheduling
                 }
 
                 block.A(ch);
-                // The schedule is restored only when some day was actually changed for this type;
+                // The schedule is restored only when some cell was actually changed for this type;
                 // the runs are always reset from ch.
                 if (valid)
                 {
                     for (int i = 0; i < v; i++)
                     {
-                        int x = l.VU[prlength + i];
-                        if (x != ActiveCount) { cgt[i] = x; l.A(prlength + i, 1, para); }
-                        else { cgt[i] = Cor.NoneIndex; }
+                        int x = employee.VU[prlength + i];
+                        if (x != BreakTaskId) { cgt[i] = x; employee.A(prlength + i, 1, day); }
+                        else { cgt[i] = schedule.NoneIndex; }
                     }
-                    Cor.SecondaryCost += Cor.EvaluateSequence(cgt, prlength, l, para, true);
-                    l.A(newArr, prlength, para);
-                    Cor.SecondaryCost += Cor.EvaluateSequence(newArr, prlength, l, para, true);
+                    schedule.SecondaryCost += schedule.EvaluateSequence(cgt, prlength, employee, day, true);
+                    employee.A(newArr, prlength, day);
+                    schedule.SecondaryCost += schedule.EvaluateSequence(newArr, prlength, employee, day, true);
                 }
             }
             block.A(ch);
 
-            if (cm)
+            if (found)
             {
-                int[] arr = new int[bMo];
-                int[] nds = new int[bMo];
-                int prlength2 = pos - bMo + 1;
+                int[] arr = new int[bestLength];
+                int[] nds = new int[bestLength];
+                int prlength2 = pos - bestLength + 1;
                 for (int i = 0; i < nds.Length; i++)
                 {
-                    int x = l.VU[prlength2 + i];
-                    if (x != ActiveCount) { nds[i] = x; arr[i] = bCs; l.A(prlength2 + i, 1, para); }
-                    else { nds[i] = Cor.NoneIndex; arr[i] = Cor.NoneIndex; }
+                    int x = employee.VU[prlength2 + i];
+                    if (x != BreakTaskId) { nds[i] = x; arr[i] = bestTask; employee.A(prlength2 + i, 1, day); }
+                    else { nds[i] = schedule.NoneIndex; arr[i] = schedule.NoneIndex; }
                 }
-                Cor.SecondaryCost += Cor.EvaluateSequence(nds, prlength2, l, para, true);
-                l.A(arr, prlength2, para);
-                Cor.SecondaryCost += Cor.EvaluateSequence(arr, prlength2, l, para, true);
-                block.A(l.VU, oldpos, oldpos + wi, ActiveCount);
+                schedule.SecondaryCost += schedule.EvaluateSequence(nds, prlength2, employee, day, true);
+                employee.A(arr, prlength2, day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(arr, prlength2, employee, day, true);
+                block.A(employee.VU, oldpos, oldpos + length, BreakTaskId);
             }
 
-            return scorediff;
+            return bestGain;
         }
 
         /// <summary>
@@ -530,39 +530,39 @@ namespace Scheduling
             }
         }
 
-        private bool TryExtendRight(Schedule2 cor, EvaluationContext con, Block me, Bounds extreme, int minShift, int nShifts, Sequence param, double oldScore, Limits test1, int target)
+        private bool TryShrinkRight(Schedule2 cor, EvaluationContext con, Block me, Bounds bounds, int taskId, int maxSteps, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
-            // nShifts is clipped so the block never shrinks below extreme.YT days and its last day
-            // never passes extreme.YV; zero or less means no move.
-            if (me.Wi - extreme.YT < nShifts)
+            // maxSteps is clipped so the block never shrinks below bounds.YT cells and its last cell
+            // never passes bounds.YV; zero or less means no move.
+            if (me.Wi - bounds.YT < maxSteps)
             {
-                nShifts = me.Wi - extreme.YT;
+                maxSteps = me.Wi - bounds.YT;
             }
             int max = me.WI + me.Wi - 1;
-            if (max - extreme.YV < nShifts)
+            if (max - bounds.YV < maxSteps)
             {
-                nShifts = max - extreme.YV;
+                maxSteps = max - bounds.YV;
             }
-            if (nShifts <= 0) { return false; }
+            if (maxSteps <= 0) { return false; }
 
 
             List<Assignment> challenges = me.b();
             ShiftPattern oldD = me.Wh;
             int rightMost = me.Wi;
-            int[] test5 = new int[nShifts];
+            int[] test5 = new int[maxSteps];
             Schedule2 r;
 
-            // The last nShifts values are saved before removal so they can be rewritten if no step
+            // The last maxSteps values are saved before removal so they can be rewritten if no step
             // succeeds.
-            for (int i2 = 0; i2 < nShifts; i2++) { test5[i2] = con.VU[me.WI + me.Wi + i2 - (nShifts)]; }
+            for (int i2 = 0; i2 < maxSteps; i2++) { test5[i2] = con.VU[me.WI + me.Wi + i2 - (maxSteps)]; }
 
-            // Up to nShifts trailing days are removed one at a time, and it stops at the first
+            // Up to maxSteps trailing cells are removed one at a time, and it stops at the first
             // result that improves, is no longer than Yt, and passes the day check.
-            for (int i = 0; i < nShifts; i++)
+            for (int i = 0; i < maxSteps; i++)
             {
-                if (TryRemoveRight(con, me, cor, param, oldScore, test1, target))
+                if (TryRemoveRight(con, me, cor, param, penalty, limits, segmentIndex))
                 {
-                    if (me.Wi <= extreme.Yt && con.Vy.A(param.Offset, me, param))
+                    if (me.Wi <= bounds.Yt && con.Vy.A(param.Offset, me, param))
                     {
                         return true;
                     }
@@ -581,27 +581,27 @@ namespace Scheduling
             return false;
         }
 
-        private bool TryExtendLeft(Schedule2 cor, EvaluationContext con, Block block, Bounds extreme, int newVal, int nShifts, Sequence param, double newScore, Limits test1, int target)
+        private bool TryGrowRight(Schedule2 cor, EvaluationContext con, Block block, Bounds bounds, int taskId, int maxSteps, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
-            // Clipped so the block stays within Yt days and its end stays before Yv.
-            if (extreme.Yt - block.Wi < nShifts)
+            // Clipped so the block stays within Yt cells and its end stays before Yv.
+            if (bounds.Yt - block.Wi < maxSteps)
             {
-                nShifts = extreme.Yt - block.Wi;
+                maxSteps = bounds.Yt - block.Wi;
             }
             int max = block.WI + block.Wi - 1;
-            if (extreme.Yv - max < nShifts)
+            if (bounds.Yv - max < maxSteps)
             {
-                nShifts = extreme.Yv - max;
+                maxSteps = bounds.Yv - max;
             }
-            if (nShifts <= 0) { return false; }
+            if (maxSteps <= 0) { return false; }
 
             ShiftPattern before = block.Wh;
             int rightMost = block.Wi;
             List<Assignment> challenges = block.b();
 
-            for (int i = 0; i < nShifts; i++)
+            for (int i = 0; i < maxSteps; i++)
             {
-                if (TryInsertRight(con, block, newVal, cor, param, newScore, test1, target) && block.Wi >= extreme.YT && con.Vy.A(param.Offset, block, param))
+                if (TryInsertRight(con, block, taskId, cor, param, penalty, limits, segmentIndex) && block.Wi >= bounds.YT && con.Vy.A(param.Offset, block, param))
                 {
                     return true;
                 }
@@ -609,7 +609,7 @@ namespace Scheduling
 
             Schedule2 schedule = con.A();
 
-            // On failure, exactly the days added since rightMost are cleared from the end of the
+            // On failure, exactly the cells added since rightMost are cleared from the end of the
             // runs list, run by run, before the runs are restored.
             int nxtr = block.Wi - rightMost;
             int oldEdge = block.WI + block.Wi;
@@ -641,36 +641,36 @@ namespace Scheduling
             return false;
         }
 
-        private bool TryInsertRight(EvaluationContext con, Block us, int newVal, Schedule2 core, Sequence param, double newScore, Limits test1, int target)
+        private bool TryInsertRight(EvaluationContext con, Block us, int taskId, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             Schedule2 cor = con.A();
             int max = us.WI + us.Wi;
 
             us.Wi++;
-            con.A(newVal, 1, max, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(newVal, 1, max, con, param.Offset, true);
+            con.A(taskId, 1, max, param.Offset);
+            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, max, con, param.Offset, true);
 
             if (us.WH.Count == 0)
             {
-                us.WH.Add(new Assignment(newVal, 1));
+                us.WH.Add(new Assignment(taskId, 1));
             }
             else
             {
                 Assignment last = us.WH[us.WH.Count - 1];
 
-                if (last.Wj == newVal)
+                if (last.Wj == taskId)
                 {
                     last.WK++;
                 }
                 else
                 {
-                    us.WH.Add(new Assignment(newVal, 1));
+                    us.WH.Add(new Assignment(taskId, 1));
                 }
             }
 
-            // Each edit is scored as it stands and again with the last break run moved one day;
+            // Each edit is scored as it stands and again with the last break run moved one cell;
             // the better of the two is kept, the first when tied.
-            MoveResult first = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult first = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
 
             if (first.YQ && Tolerance.IsLess(first.Yp, 0))
             {
@@ -682,7 +682,7 @@ namespace Scheduling
                 return false;
             }
             ShiftPattern oldD = us.Wh;
-            MoveResult second = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult second = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
             if (second.YQ && Tolerance.IsLess(second.Yp, 0))
             {
                 return true;
@@ -697,37 +697,37 @@ namespace Scheduling
             return false;
         }
 
-        private bool TryInsertLeft(EvaluationContext con, Block us, int newVal, Schedule2 core, Sequence param, double newScore, Limits test1, int target)
+        private bool TryInsertLeft(EvaluationContext con, Block us, int taskId, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             Schedule2 cor = con.A();
             int min = us.WI - 1;
 
             us.WI = min;
             us.Wi++;
-            con.A(newVal, 1, min, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(newVal, 1, min, con, param.Offset, true);
+            con.A(taskId, 1, min, param.Offset);
+            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, min, con, param.Offset, true);
 
             if (us.WH.Count == 0)
             {
-                us.WH.Add(new Assignment(newVal, 1));
+                us.WH.Add(new Assignment(taskId, 1));
             }
             else
             {
 
                 Assignment head = us.WH[0];
 
-                if (head.Wj == newVal)
+                if (head.Wj == taskId)
                 {
                     head.WK++;
                 }
                 else if (head.WK == 0)
                 {
-                    head.Wj = newVal;
+                    head.Wj = taskId;
                     head.WK = 1;
                 }
                 else
                 {
-                    us.WH.Insert(0, new Assignment(newVal, 1));
+                    us.WH.Insert(0, new Assignment(taskId, 1));
                 }
 
             }
@@ -736,10 +736,10 @@ namespace Scheduling
             int minimum = cor.GetProblem().Days[param.Offset].UA;
             if (min < minimum)
             {
-                ShiftRouteBackward(1, con, param, target, us);
-                test1.A();
+                ShiftRouteBackward(1, con, param, segmentIndex, us);
+                limits.A();
             }
-            MoveResult first = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult first = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
 
             if (first.YQ && Tolerance.IsLess(first.Yp, 0))
             {
@@ -751,7 +751,7 @@ namespace Scheduling
                 return false;
             }
             ShiftPattern oldD = us.Wh;
-            MoveResult second = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult second = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
             if (second.YQ && Tolerance.IsLess(second.Yp, 0))
             {
                 return true;
@@ -764,7 +764,7 @@ namespace Scheduling
             return false;
         }
 
-        private bool TryRemoveRight(EvaluationContext con, Block et, Schedule2 core, Sequence param, double newScore, Limits test1, int target)
+        private bool TryRemoveRight(EvaluationContext con, Block et, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             Schedule2 cor = con.A();
             int max = et.WI + et.Wi - 1;
@@ -784,7 +784,7 @@ namespace Scheduling
             }
 
 
-            MoveResult first = EvaluateCandidate(core, param, et, con, newScore, test1, target);
+            MoveResult first = EvaluateCandidate(core, param, et, con, penalty, limits, segmentIndex);
 
             if (first.YQ && Tolerance.IsLess(first.Yp, 0))
             {
@@ -798,7 +798,7 @@ namespace Scheduling
             }
 
             ShiftPattern oldD = et.Wh;
-            MoveResult second = EvaluateCandidate(core, param, et, con, newScore, test1, target);
+            MoveResult second = EvaluateCandidate(core, param, et, con, penalty, limits, segmentIndex);
             if(second.YQ && Tolerance.IsLess(second.Yp, 0))
             {
                 return true;
@@ -811,7 +811,7 @@ namespace Scheduling
             return false;
         }
 
-        private bool TryRemoveLeft(EvaluationContext con, Block us, Schedule2 core, Sequence param, double newScore, Limits test1, int target)
+        private bool TryRemoveLeft(EvaluationContext con, Block us, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             Schedule2 cor = con.A();
             int memb = con.VU[us.WI];
@@ -834,12 +834,12 @@ namespace Scheduling
             // later.
             if (us.WI > minimum)
             {
-                ShiftRouteForward(1, con, param, target, us);
-                test1.A();
+                ShiftRouteForward(1, con, param, segmentIndex, us);
+                limits.A();
             }
 
 
-            MoveResult first = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult first = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
 
             if (first.YQ && Tolerance.IsLess(first.Yp, 0))
             {
@@ -853,7 +853,7 @@ namespace Scheduling
             }
 
             ShiftPattern oldD = us.Wh;
-            MoveResult second = EvaluateCandidate(core, param, us, con, newScore, test1, target);
+            MoveResult second = EvaluateCandidate(core, param, us, con, penalty, limits, segmentIndex);
             if(second.YQ && Tolerance.IsLess(second.Yp, 0))
             {
                 return true;
@@ -867,10 +867,10 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// For each break run in turn, tries moving it one day left and then one day right, undoing
+        /// For each break run in turn, tries moving it one cell left and then one cell right, undoing
         /// each move that does not improve.
         /// </summary>
-        private bool SearchAllRuns(EvaluationContext con, Block block, Schedule2 core, Sequence param, double newScore, Limits test1, int target)
+        private bool SearchAllRuns(EvaluationContext con, Block block, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             RunCursor t = FindRun(con, block, 0);
             int eh = param.Offset;
@@ -881,7 +881,7 @@ namespace Scheduling
                 {
 
                     ShiftPattern oldD = block.Wh;
-                    MoveResult first = EvaluateCandidate(core, param, block, con, newScore, test1, target);
+                    MoveResult first = EvaluateCandidate(core, param, block, con, penalty, limits, segmentIndex);
 
                     if (first.YQ && Tolerance.IsLess(first.Yp, 0))
                     {
@@ -894,7 +894,7 @@ namespace Scheduling
                 if (ShiftRunRight(con, block, t, eh))
                 {
                     ShiftPattern oldD2 = block.Wh;
-                    MoveResult second = EvaluateCandidate(core, param, block, con, newScore, test1, target);
+                    MoveResult second = EvaluateCandidate(core, param, block, con, penalty, limits, segmentIndex);
                     if (second.YQ && Tolerance.IsLess(second.Yp, 0))
                     {
                         return true;
@@ -911,136 +911,136 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// Moves a break run one day earlier by taking a day from the run before it and giving one
-        /// day to the run after it. The run list and cursor indexes change with it.
+        /// Moves a break run one cell earlier by taking a cell from the run before it and giving one
+        /// cell to the run after it. The run list and cursor indexes change with it.
         /// </summary>
-        private bool ShiftRunLeft(EvaluationContext con, Block us, RunCursor info, int param)
+        private bool ShiftRunLeft(EvaluationContext con, Block us, RunCursor run, int day)
         {
-            if (info.YW == null || info.YW.WK == 0)
+            if (run.YW == null || run.YW.WK == 0)
             {
                 return false;
             }
 
-            info.YW.WK--;
+            run.YW.WK--;
 
-            int aw = info.YW.Wj;
+            int aw = run.YW.Wj;
 
-            if (info.YW.WK == 0)
+            if (run.YW.WK == 0)
             {
                 // An emptied run is removed and YY drops by one, so the cursor keeps pointing at
                 // the break run.
-                us.WH.RemoveAt(info.YY - 1);
-                info.YY--;
+                us.WH.RemoveAt(run.YY - 1);
+                run.YY--;
             }
 
-            int minimum = info.Yx - 1;
+            int minimum = run.Yx - 1;
             Schedule2 cor = con.A();
-            int am = info.Yw.Wj;
+            int am = run.Yw.Wj;
 
-            con.A(minimum, 1, param);
-            cor.SecondaryCost += cor.EvaluateShift(aw, 1, minimum, con, param, true);
+            con.A(minimum, 1, day);
+            cor.SecondaryCost += cor.EvaluateShift(aw, 1, minimum, con, day, true);
 
-            con.A(am, 1, minimum, param);
-            cor.SecondaryCost += cor.EvaluateShift(am, 1, minimum, con, param, true);
+            con.A(am, 1, minimum, day);
+            cor.SecondaryCost += cor.EvaluateShift(am, 1, minimum, con, day, true);
 
-            if (info.YX == null)
+            if (run.YX == null)
             {
-                info.YX = new Assignment(aw, 1);
-                us.WH.Add(info.YX);
+                run.YX = new Assignment(aw, 1);
+                us.WH.Add(run.YX);
             }
-            else if (info.YX.WK == 0)
+            else if (run.YX.WK == 0)
             {
-                info.YX.WK = 1;
-                us.WH.Insert(info.YY + 1, info.YX);
+                run.YX.WK = 1;
+                us.WH.Insert(run.YY + 1, run.YX);
             }
             else
             {
-                info.YX.WK++;
+                run.YX.WK++;
             }
 
-            int maximum = info.Yx + info.Yw.WK - 1;
-            con.A(maximum, 1, param);
-            cor.SecondaryCost += cor.EvaluateShift(am, 1, maximum, con, param, true);
+            int maximum = run.Yx + run.Yw.WK - 1;
+            con.A(maximum, 1, day);
+            cor.SecondaryCost += cor.EvaluateShift(am, 1, maximum, con, day, true);
 
-            con.A(info.YX.Wj, 1, maximum, param);
-            cor.SecondaryCost += cor.EvaluateShift(info.YX.Wj, 1, maximum, con, param, true);
+            con.A(run.YX.Wj, 1, maximum, day);
+            cor.SecondaryCost += cor.EvaluateShift(run.YX.Wj, 1, maximum, con, day, true);
 
-            info.Yx--;
+            run.Yx--;
 
             return true;
         }
 
         /// <summary>
-        /// Mirror of ShiftRunLeft, moving the run one day later; a new or refilled previous run is
+        /// Mirror of ShiftRunLeft, moving the run one cell later; a new or refilled previous run is
         /// inserted and YY grows by one.
         /// </summary>
-        private bool ShiftRunRight(EvaluationContext con, Block us, RunCursor info, int param)
+        private bool ShiftRunRight(EvaluationContext con, Block us, RunCursor run, int day)
         {
-            if (info.YX == null || info.YX.WK == 0)
+            if (run.YX == null || run.YX.WK == 0)
             {
                 return false;
             }
 
-            info.YX.WK--;
+            run.YX.WK--;
 
-            int aw = info.YX.Wj;
+            int aw = run.YX.Wj;
 
-            if (info.YX.WK == 0)
+            if (run.YX.WK == 0)
             {
-                us.WH.RemoveAt(info.YY + 1);
+                us.WH.RemoveAt(run.YY + 1);
             }
 
-            int maximum = info.Yx + info.Yw.WK;
+            int maximum = run.Yx + run.Yw.WK;
             Schedule2 cor = con.A();
-            int am = info.Yw.Wj;
+            int am = run.Yw.Wj;
 
-            con.A(maximum, 1, param);
-            cor.SecondaryCost += cor.EvaluateShift(aw, 1, maximum, con, param, true);
+            con.A(maximum, 1, day);
+            cor.SecondaryCost += cor.EvaluateShift(aw, 1, maximum, con, day, true);
 
-            con.A(am, 1, maximum, param);
-            cor.SecondaryCost += cor.EvaluateShift(am, 1, maximum, con, param, true);
+            con.A(am, 1, maximum, day);
+            cor.SecondaryCost += cor.EvaluateShift(am, 1, maximum, con, day, true);
 
-            if (info.YW == null)
+            if (run.YW == null)
             {
-                info.YW = new Assignment(aw, 1);
-                us.WH.Insert(0, info.YW);
-                info.YY++;
+                run.YW = new Assignment(aw, 1);
+                us.WH.Insert(0, run.YW);
+                run.YY++;
             }
-            else if (info.YW.WK == 0)
+            else if (run.YW.WK == 0)
             {
-                info.YW.WK = 1;
-                us.WH.Insert(info.YY, info.YW);
-                info.YY++;
+                run.YW.WK = 1;
+                us.WH.Insert(run.YY, run.YW);
+                run.YY++;
             }
             else
             {
-                info.YW.WK++;
+                run.YW.WK++;
             }
 
-            int minimum = info.Yx;
-            con.A(minimum, 1, param);
-            cor.SecondaryCost += cor.EvaluateShift(am, 1, minimum, con, param, true);
+            int minimum = run.Yx;
+            con.A(minimum, 1, day);
+            cor.SecondaryCost += cor.EvaluateShift(am, 1, minimum, con, day, true);
 
-            con.A(info.YW.Wj, 1, minimum, param);
-            cor.SecondaryCost += cor.EvaluateShift(info.YW.Wj, 1, minimum, con, param, true);
+            con.A(run.YW.Wj, 1, minimum, day);
+            cor.SecondaryCost += cor.EvaluateShift(run.YW.Wj, 1, minimum, con, day, true);
 
-            info.Yx++;
+            run.Yx++;
 
             return true;
         }
 
         /// <summary>
-        /// Returns the first break run at index ignore or later, with its neighbours and its start
-        /// day, or null when none is found.
+        /// Returns the first break run at index fromIndex or later, with its neighbours and its start
+        /// cell, or null when none is found.
         /// </summary>
-        private RunCursor FindRun(EvaluationContext con, Block us, int ignore)
+        private RunCursor FindRun(EvaluationContext con, Block us, int fromIndex)
         {
-            int medical = con.A().GetProblem().BreakTask.vu;
+            int breakTaskId = con.A().GetProblem().BreakTask.vu;
             int pos = us.WI;
             for (int i = 0; i < us.WH.Count; i++)
             {
                 Assignment change = us.WH[i];
-                if (i >= ignore && change.Wj == medical)
+                if (i >= fromIndex && change.Wj == breakTaskId)
                 {
                     Assignment previous = null;
                     Assignment after = null;
@@ -1070,13 +1070,13 @@ namespace Scheduling
 
         private RunCursor FindLastRun(EvaluationContext con, Block us)
         {
-            int medical = con.A().GetProblem().BreakTask.vu;
+            int breakTaskId = con.A().GetProblem().BreakTask.vu;
             int pos = us.WI + us.Wi;
             for (int i = us.WH.Count - 1; i >= 0; i--)
             {
                 Assignment change = us.WH[i];
                 pos -= change.WK;
-                if (change.Wj == medical)
+                if (change.Wj == breakTaskId)
                 {
                     Assignment previous = null;
                     Assignment after = null;
@@ -1120,21 +1120,21 @@ namespace Scheduling
         }
 
         /// <summary>
-        /// Builds two run lists in which days matching the other schedule become NoneIndex, writes
-        /// both back, and then sets the block as segment id.
+        /// Builds two run lists in which cells matching the other schedule become NoneIndex, writes
+        /// both back, and then sets the block as the segment at segmentIndex.
         /// </summary>
-        private void ApplyRearrangement(Sequence names, int id, Block us, EvaluationContext con)
+        private void ApplyRearrangement(Sequence sequence, int segmentIndex, Block block, EvaluationContext employee)
         {
-            int medical = con.A().NoneIndex;
-            List<Assignment> newChanges = new List<Assignment>(us.WH.Count + 8);
+            int noneIndex = employee.A().NoneIndex;
+            List<Assignment> newChanges = new List<Assignment>(block.WH.Count + 8);
             Assignment ch = new Assignment(-1, 0);
-            int pos = us.WI;
-            for (int i = 0; i < us.WH.Count; i++)
+            int pos = block.WI;
+            for (int i = 0; i < block.WH.Count; i++)
             {
-                Assignment my = us.WH[i];
+                Assignment my = block.WH[i];
                 for (int j = 0; j < my.WK; j++)
                 {
-                    int my2 = (con.VU[pos] == my.Wj) ? medical : my.Wj;
+                    int my2 = (employee.VU[pos] == my.Wj) ? noneIndex : my.Wj;
                     if (ch.Wj != my2)
                     {
                         ch = new Assignment(my2, 1);
@@ -1148,7 +1148,7 @@ namespace Scheduling
                 }
             }
 
-            Block segment = names.Segments[id];
+            Block segment = sequence.Segments[segmentIndex];
             pos = segment.WI;
 
             List<Assignment> newChanges2 = new List<Assignment>(segment.WH.Count + 8);
@@ -1158,14 +1158,14 @@ namespace Scheduling
                 Assignment ye = segment.WH[i];
                 for (int j = 0; j < ye.WK; j++)
                 {
-                    int lmk = pos - us.WI;
+                    int lmk = pos - block.WI;
                     int my2;
-                    if (lmk >= 0 && lmk < us.Wi)
+                    if (lmk >= 0 && lmk < block.Wi)
                     {
-                        int my = us.A(lmk);
+                        int my = block.A(lmk);
                         if (ye.Wj == my)
                         {
-                            my2 = medical;
+                            my2 = noneIndex;
                         }
                         else
                         {
@@ -1191,55 +1191,55 @@ namespace Scheduling
                 }
             }
 
-            int param = names.Offset;
-            Schedule2 cor = con.A();
+            int param = sequence.Offset;
+            Schedule2 cor = employee.A();
             pos = segment.WI;
             foreach (Assignment my in newChanges2)
             {
-                if (my.Wj != medical)
+                if (my.Wj != noneIndex)
                 {
-                    con.A(pos, my.WK, param);
+                    employee.A(pos, my.WK, param);
                 }
                 pos += my.WK;
             }
-            cor.SecondaryCost += cor.EvaluateTaskList(newChanges2, segment.WI, con, param, true);
-            con.A(newChanges, us.WI, param);
-            cor.SecondaryCost += cor.EvaluateTaskList(newChanges, us.WI, con, param, true);
+            cor.SecondaryCost += cor.EvaluateTaskList(newChanges2, segment.WI, employee, param, true);
+            employee.A(newChanges, block.WI, param);
+            cor.SecondaryCost += cor.EvaluateTaskList(newChanges, block.WI, employee, param, true);
 
-            names.SetSegment(id, us);
+            sequence.SetSegment(segmentIndex, block);
         }
 
         /// <summary>
         /// Scores the block at this offset without keeping it: primary cost and Vz are restored
-        /// after the grand total is read. The value is relative to newScore, so negative means an
+        /// after the grand total is read. The value is relative to penalty, so negative means an
         /// improvement.
         /// </summary>
-        private MoveResult EvaluateCandidate(Schedule2 cor, Sequence param, Block me, EvaluationContext con, double newScore, Limits test1, int target)
+        private MoveResult EvaluateCandidate(Schedule2 cor, Sequence param, Block me, EvaluationContext con, double penalty, Limits limits, int segmentIndex)
         {
             MovesTested++;
-            bool correct = CanPlace(cor.GetProblem(), param, me, con);
+            bool placeable = CanPlace(cor.GetProblem(), param, me, con);
 
             int param2 = param.Offset;
-            DaySlot info = BuildSubsequence(cor, param, target, me.WI, me.Wi);
-            double newCorr = test1.A(info);
-            double oldD = con.Vz;
-            double mm = cor.PrimaryCost;
+            DaySlot slot = BuildShiftBounds(cor, param, segmentIndex, me.WI, me.Wi);
+            double slotCost = limits.A(slot);
+            double savedPenalty = con.Vz;
+            double savedPrimary = cor.PrimaryCost;
             con.a(param2, param2, false);
-            double v = cor.GrandTotal() + newCorr - (newScore);
-            con.Vz = oldD;
-            cor.PrimaryCost = mm;
-            return new MoveResult(correct, v);
+            double delta = cor.GrandTotal() + slotCost - (penalty);
+            con.Vz = savedPenalty;
+            cor.PrimaryCost = savedPrimary;
+            return new MoveResult(placeable, delta);
         }
 
         /// <summary>
         /// Commits the block at this offset and replaces the sequence's day chain with one rebuilt
         /// from the block's span.
         /// </summary>
-        private void RecordSnapshot(Schedule2 cor, EvaluationContext con, Sequence param, int target, Block change)
+        private void CommitBlockMove(Schedule2 cor, EvaluationContext con, Sequence param, int segmentIndex, Block change)
         {
-            DaySlot info = BuildSubsequence(cor, param, target, change.WI, change.Wi);
+            DaySlot info = BuildShiftBounds(cor, param, segmentIndex, change.WI, change.Wi);
             con.a(param.Offset, param.Offset, true);
-            ExchangeChains(con, param.Offset, param.Days, info);
+            ReplaceDaySlot(con, param.Offset, param.Days, info);
             param.Days = info;
         }
 
@@ -1255,7 +1255,7 @@ namespace Scheduling
             }
             if (!problem.CheckFixedDependency(con.Vy, param)) { return false; }
             if (con.Vy.e() != null && !con.Vy.e().A(us)) { return false; }
-            return ShiftPattern.CanAssign(con, param.Offset, us, ActiveCount, true, (param.Mode != fh.vK));
+            return ShiftPattern.CanAssign(con, param.Offset, us, BreakTaskId, true, (param.Mode != fh.vK));
         }
     }
 }

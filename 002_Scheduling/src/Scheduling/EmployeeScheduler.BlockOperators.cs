@@ -16,7 +16,7 @@ namespace Scheduling
         /// penaltyBefore, and that includes a rise. It returns false when no employee has a
         /// work-time rule.
         /// </summary>
-        private bool RunReweightedPass(Schedule2 schedule, SearchMode mode)
+        private bool SearchWithWorkTimeReweighted(Schedule2 schedule, SearchMode mode)
         {
             // When no employee has a work-time rule, the pass returns before doing any work, so
             // neither cost recalculation runs.
@@ -39,10 +39,10 @@ namespace Scheduling
             // Indexed by employee.Vy.vq and sized from the problem. Slots for employees without a
             // work-time rule stay null, and the restore loop never reads them.
             double[][][] savedWeights = new double[schedule.GetProblem().a()][][];
-            // For example, BestPenalty 3 gives highWeight 300, and CachedPenalty 50 gives
+            // For example, MaxRuleWeight 3 gives highWeight 300, and MinRuleWeight 50 gives
             // lowWeight 5.
-            double highWeight = this.BestPenalty * 100.0;
-            double lowWeight = this.CachedPenalty / 10.0;
+            double highWeight = this.MaxRuleWeight * 100.0;
+            double lowWeight = this.MinRuleWeight / 10.0;
             foreach (EvaluationContext employee in schedule.Employees)
             {
                 if (employee.Vy.f() != null)
@@ -118,7 +118,7 @@ namespace Scheduling
             return true;
         }
         /// <summary>
-        /// Returns the employees for which IsExcluded is true, in an order set by the mode. Restart
+        /// Returns the employees for which IsIncluded is true, in an order set by the mode. Restart
         /// sorts by availability, yP sorts by employee order, and any other mode shuffles. A new
         /// array is built on every call.
         /// </summary>
@@ -127,7 +127,7 @@ namespace Scheduling
             List<EvaluationContext> selected = new List<EvaluationContext>(schedule.Employees.Length);
             foreach (EvaluationContext employee in schedule.Employees)
             {
-                if (this.IsExcluded(employee))
+                if (this.IsIncluded(employee))
                 {
                     selected.Add(employee);
                 }
@@ -135,7 +135,7 @@ namespace Scheduling
             EvaluationContext[] candidates = selected.ToArray();
             if (mode == SearchMode.Restart)
             {
-                Array.Sort(candidates, new AvailabilityComparer(this.Assignments, this.Allowed));
+                Array.Sort(candidates, new AvailabilityComparer(this.RankedTasks, this.Allowed));
             }
             else if (mode == SearchMode.yP)
             {
@@ -148,8 +148,8 @@ namespace Scheduling
             return candidates;
         }
         /// <summary>
-        /// Greedy inclusion. Each employee that is not excluded is tried once, in PenaltyComparer
-        /// order. The employee is marked excluded, the schedule is rebuilt around it, and the
+        /// Greedy inclusion. Each employee that is not included is tried once, in PenaltyComparer
+        /// order. The employee is marked included, the schedule is rebuilt around it, and the
         /// operators run. If the total did not drop strictly, the mark is cleared again.
         /// </summary>
         private void RunBasicSearch(Schedule2 schedule, double limit, bool report, SearchMode mode)
@@ -157,7 +157,7 @@ namespace Scheduling
             List<EvaluationContext> pending = new List<EvaluationContext>();
             foreach (EvaluationContext employee in schedule.Employees)
             {
-                if (!this.IsExcluded(employee))
+                if (!this.IsIncluded(employee))
                 {
                     pending.Add(employee);
                 }
@@ -174,7 +174,7 @@ namespace Scheduling
                 pending.Remove(candidate);
                 // The employee is marked before RebuildSchedule and RunOperators so that both see
                 // it with its new flag.
-                this.SetExcluded(candidate, true);
+                this.SetIncluded(candidate, true);
                 double penaltyBefore = schedule.GrandTotal();
                 this.RebuildSchedule(schedule, candidate, mode);
                 this.RunOperators(schedule, limit, report, mode);
@@ -183,7 +183,7 @@ namespace Scheduling
                 if (Tolerance.IsGreaterOrEqual(schedule.GrandTotal(), penaltyBefore))
                 {
                     this.ReleaseCandidate(pending, candidate);
-                    this.SetExcluded(candidate, false);
+                    this.SetIncluded(candidate, false);
                     // Logs when a rejected attempt still left the total different from its value
                     // before the attempt.
                     if (Tolerance.AreNotEqual(schedule.GrandTotal(), penaltyBefore))
@@ -216,27 +216,27 @@ namespace Scheduling
             pending.Sort(new PenaltyComparer());
             return pending[0];
         }
-        private void SetExcluded(EvaluationContext employee, bool value)
+        private void SetIncluded(EvaluationContext employee, bool value)
         {
-            this.Excluded[employee.Vy.vq] = value;
+            this.Included[employee.Vy.vq] = value;
         }
-        private bool IsExcluded(EvaluationContext employee)
+        private bool IsIncluded(EvaluationContext employee)
         {
-            return this.Excluded[employee.Vy.vq];
+            return this.Included[employee.Vy.vq];
         }
         /// <summary>
-        /// Excluded is sized from the problem and indexed by employee.Vy.vq, the same index used
+        /// Included is sized from the problem and indexed by employee.Vy.vq, the same index used
         /// everywhere else in this class.
         /// </summary>
-        private void InitializeExclusions(Schedule2 schedule)
+        private void InitializeInclusions(Schedule2 schedule)
         {
-            this.Excluded = new bool[schedule.GetProblem().a()];
+            this.Included = new bool[schedule.GetProblem().a()];
             foreach (EvaluationContext employee in schedule.Employees)
             {
                 // An employee is flagged when I() is null or its ZD is empty.
                 bool free = employee.Vy.I() == null || employee.Vy.I().ZD.Count == 0;
                 // When HasLinks is set, any non-null vL entry clears the flag, so the employee is
-                // not marked excluded.
+                // not marked included.
                 if (free && this.HasLinks)
                 {
                     for (int day = 0; day < employee.Vy.vL.Length; day++)
@@ -248,7 +248,7 @@ namespace Scheduling
                         }
                     }
                 }
-                this.SetExcluded(employee, free);
+                this.SetIncluded(employee, free);
             }
         }
         private void ReleaseCandidate(List<EvaluationContext> pending, EvaluationContext candidate)
@@ -262,9 +262,9 @@ namespace Scheduling
         {
             int failures = 0;
             Stopwatch watch = new Stopwatch();
-            // The step size is refreshed before the first operator and again after every operator,
-            // because each operator can change the schedule.
-            this.UpdateStepSize(schedule, true);
+            // The total is fully re-evaluated before the first operator and again after every
+            // operator, because each operator can change the schedule.
+            this.CheckIncrementalTotal(schedule, true);
             this.RestartCount++;
             while (true)
             {
@@ -276,7 +276,7 @@ namespace Scheduling
                     double penaltyBefore = schedule.GrandTotal();
                     HeuristicOperator op = this.Operators[index];
                     int moves = op.yL(schedule, limit, report, mode, op.yl);
-                    this.UpdateStepSize(schedule, true);
+                    this.CheckIncrementalTotal(schedule, true);
                     bool improved = Tolerance.IsLess(schedule.GrandTotal(), penaltyBefore);
                     // Statistics are looked up by the operator delegate's method name. The lookup
                     // throws if that name has no entry.
@@ -336,13 +336,13 @@ namespace Scheduling
                 {
                     EvaluationContext employee = candidates[candidateIndex];
                     bool[] options;
-                    bool isFixed;
-                    // An employee with fixed days tries option true, and also false when G() is
-                    // non-null. Setting isFixed also lets the unchanged start and length be
-                    // re-evaluated (see line 335).
-                    if (this.FixedDays[employee.Vy.vq])
+                    bool scoresExtension;
+                    // An employee with ScoreExtensions set tries option true, and also false when
+                    // G() is non-null. Setting scoresExtension also lets the unchanged start and
+                    // length be re-evaluated.
+                    if (this.ScoreExtensions[employee.Vy.vq])
                     {
-                        isFixed = true;
+                        scoresExtension = true;
                         if (employee.Vy.G() != null)
                         {
                             options = new[] { true, false };
@@ -354,14 +354,14 @@ namespace Scheduling
                     }
                     else
                     {
-                        isFixed = false;
+                        scoresExtension = false;
                         options = new[] { true };
                     }
-                    this.UpdateStepSize(schedule, false);
+                    this.CheckIncrementalTotal(schedule, false);
                     int maxLeft, maxRight, maxShorter, maxLonger;
-                    // Employees with fixed days get a window of 8 cells in each direction; all
-                    // others get 10.
-                    if (isFixed)
+                    // Employees with ScoreExtensions set get a window of 8 cells in each direction;
+                    // all others get 10.
+                    if (scoresExtension)
                     {
                         maxLeft = 8;
                         maxRight = 8;
@@ -398,7 +398,7 @@ namespace Scheduling
                                     // The window can only narrow the bounds, never widen them. For
                                     // example, with WI 20, maxLeft 10 and bounds.YU 5, YU becomes
                                     // 10.
-                                    Bounds bounds = this.A(employee, sequence, segment, false);
+                                    Bounds bounds = this.GetBounds(employee, sequence, segment, false);
                                     if (block.WI - maxLeft > bounds.YU)
                                     {
                                         bounds.YU = block.WI - maxLeft;
@@ -415,16 +415,16 @@ namespace Scheduling
                                     {
                                         bounds.Yt = block.Wi + maxLonger;
                                     }
-                                    Choice choice = this.ChooseNeighbor(block, employee, day, multiple, segment);
+                                    Choice choice = this.ChooseTask(block, employee, day, multiple, segment);
                                     for (int newLength = bounds.YT; newLength <= bounds.Yt; newLength++)
                                     {
                                         for (int lastStart = bounds.A(newLength), newStart = bounds.a(newLength); newStart <= lastStart; newStart++)
                                         {
-                                            // Skips the current placement unless the employee has
-                                            // fixed days, so only a real change is tested.
-                                            if (isFixed || newStart != start || newLength != length)
+                                            // Skips the current placement unless scoresExtension
+                                            // is set, so only a real change is tested.
+                                            if (scoresExtension || newStart != start || newLength != length)
                                             {
-                                                DaySlot slot = this.BuildSubsequence(schedule, sequence, segment, newStart, newLength);
+                                                DaySlot slot = this.BuildShiftBounds(schedule, sequence, segment, newStart, newLength);
                                                 double slotCost = limits.A(slot);
                                                 // A move must make the total drop below
                                                 // penaltyBefore minus the cost of the rebuilt day
@@ -432,7 +432,7 @@ namespace Scheduling
                                                 double target = penaltyBefore - slotCost;
                                                 foreach (bool option in options)
                                                 {
-                                                    if (this.TryAddAssignment(employee, newLength, newStart, choice.Yz, sequence, segment, option, isFixed, newLength, true, target, schedule, multiple, choice.yA, false) != null)
+                                                    if (this.TryAddAssignment(employee, newLength, newStart, choice.Yz, sequence, segment, option, scoresExtension, newLength, true, target, schedule, multiple, choice.yA, false) != null)
                                                     {
                                                         double contextAfter = employee.Vz;
                                                         double primaryAfter = schedule.PrimaryCost;
@@ -446,10 +446,10 @@ namespace Scheduling
                                                             lastEmployee = employee.VZ;
                                                             lastDay = day;
                                                             moves++;
-                                                            // ExchangeChains gets the old sequence.Days, so it
+                                                            // ReplaceDaySlot gets the old sequence.Days, so it
                                                             // must run before Days is replaced with the new
                                                             // slot.
-                                                            this.ExchangeChains(employee, day, sequence.Days, slot);
+                                                            this.ReplaceDaySlot(employee, day, sequence.Days, slot);
                                                             sequence.Days = slot;
                                                             moved = true;
                                                             break;
@@ -554,7 +554,7 @@ namespace Scheduling
                 for (int candidateIndex = 0; candidateIndex < candidates.Length; candidateIndex++)
                 {
                     EvaluationContext employee = candidates[candidateIndex];
-                    this.UpdateStepSize(schedule, false);
+                    this.CheckIncrementalTotal(schedule, false);
                     for (int day = 0; day < dayCount; day++)
                     {
                         if (employee.Vy.vk[day] == null)
@@ -627,17 +627,17 @@ namespace Scheduling
         private bool TryShiftBlock(Schedule2 schedule, Sequence sequence, int segment, EvaluationContext employee, double penalty, Limits limits, int maxLeft, int maxRight, int leftSpan, int rightSpan)
         {
             Block block = sequence.Segments[segment];
-            // Blocks that touch an external node are left alone.
-            if (this.HasExternalNode(schedule.GetProblem(), block))
+            // Blocks that hold an external task are left alone.
+            if (this.HasExternalTask(schedule.GetProblem(), block))
             {
                 return false;
             }
-            int firstKind = block.WH[0].Wj;
-            int lastKind = block.WH[block.WH.Count - 1].Wj;
+            int firstTaskId = block.WH[0].Wj;
+            int lastTaskId = block.WH[block.WH.Count - 1].Wj;
             // "Unconstrained" means the sequence has a single segment and vL holds nothing at its
             // offset. It widens the bounds computed next.
             bool unconstrained = !sequence.HasMultipleSegments() && employee.Vy.vL[sequence.Offset] == null;
-            Bounds bounds = this.A(employee, sequence, segment, unconstrained);
+            Bounds bounds = this.GetBounds(employee, sequence, segment, unconstrained);
             if (block.WI - maxLeft > bounds.YU)
             {
                 bounds.YU = block.WI - maxLeft;
@@ -653,7 +653,7 @@ namespace Scheduling
             int originalStart = block.WI;
             if (this.SearchAllRuns(employee, block, schedule, sequence, penalty, limits, segment))
             {
-                this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                this.CommitBlockMove(schedule, employee, sequence, segment, block);
                 return true;
             }
             int originalOffset = sequence.Offset;
@@ -669,7 +669,7 @@ namespace Scheduling
                     {
                         break;
                     }
-                    bool inserted = this.TryInsertLeft(employee, block, firstKind, schedule, sequence, penalty, limits, segment);
+                    bool inserted = this.TryInsertLeft(employee, block, firstTaskId, schedule, sequence, penalty, limits, segment);
                     // When A reports the new start for this offset, the extension tests for this
                     // step are skipped and growth continues with the next cell.
                     if (employee.Vy.A(block.WI, sequence.Offset))
@@ -680,20 +680,20 @@ namespace Scheduling
                     // bounds.Yt and the employee accepts the block at this offset.
                     if (inserted && block.Wi <= bounds.Yt && employee.Vy.A(sequence.Offset, block, sequence))
                     {
-                        this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                        this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
                     }
                 }
                 int span = leftSpan - step + 1;
-                if (this.TryExtendLeft(schedule, employee, block, bounds, lastKind, span, sequence, penalty, limits, segment))
+                if (this.TryGrowRight(schedule, employee, block, bounds, lastTaskId, span, sequence, penalty, limits, segment))
                 {
-                    this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                    this.CommitBlockMove(schedule, employee, sequence, segment, block);
                     return true;
                 }
                 span = rightSpan + step;
-                if (this.TryExtendRight(schedule, employee, block, bounds, lastKind, span, sequence, penalty, limits, segment))
+                if (this.TryShrinkRight(schedule, employee, block, bounds, lastTaskId, span, sequence, penalty, limits, segment))
                 {
-                    this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                    this.CommitBlockMove(schedule, employee, sequence, segment, block);
                     return true;
                 }
             }
@@ -736,7 +736,7 @@ namespace Scheduling
             // Never removes more than maxRight cells, more than the room up to bounds.Yu, or more
             // than the block's length. With maxRight 16, Yu - WI = 5 and Wi 7, the count is 5.
             int count = System.Math.Min(System.Math.Min(maxRight, bounds.Yu - block.WI), block.Wi);
-            // The cell values are saved before removal so line 630 can put them back.
+            // The cell values are saved before removal so the restore block below can put them back.
             int[] removed = new int[count];
             for (int i = 0; i < count; i++)
             {
@@ -753,19 +753,19 @@ namespace Scheduling
                     // bounds.YT and the employee accepts the block.
                     if (removedOne && block.Wi >= bounds.YT && employee.Vy.A(sequence.Offset, block, sequence))
                     {
-                        this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                        this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
                     }
                     int span = leftSpan + step;
-                    if (this.TryExtendLeft(schedule, employee, block, bounds, lastKind, span, sequence, penalty, limits, segment))
+                    if (this.TryGrowRight(schedule, employee, block, bounds, lastTaskId, span, sequence, penalty, limits, segment))
                     {
-                        this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                        this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
                     }
                     span = rightSpan - step + 1;
-                    if (this.TryExtendRight(schedule, employee, block, bounds, lastKind, span, sequence, penalty, limits, segment))
+                    if (this.TryShrinkRight(schedule, employee, block, bounds, lastTaskId, span, sequence, penalty, limits, segment))
                     {
-                        this.RecordSnapshot(schedule, employee, sequence, segment, block);
+                        this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
                     }
                 }
@@ -806,8 +806,8 @@ namespace Scheduling
             Schedule2 owner = employee.A();
             double contextBefore = employee.Vz;
             double primaryBefore = owner.PrimaryCost;
-            bool isFixed = this.FixedDays[employee.Vy.vq];
-            Choice choice = this.ChooseNeighbor(block, employee, offset, multiple, segment);
+            bool scoresExtension = this.ScoreExtensions[employee.Vy.vq];
+            Choice choice = this.ChooseTask(block, employee, offset, multiple, segment);
             Limits limits = new Limits(employee, sequence);
             foreach (Cell cell in cells)
             {
@@ -815,10 +815,10 @@ namespace Scheduling
                 {
                     int start = cell.YS;
                     int length = cell.Ys;
-                    DaySlot slot = this.BuildSubsequence(owner, sequence, segment, start, length);
+                    DaySlot slot = this.BuildShiftBounds(owner, sequence, segment, start, length);
                     double slotCost = limits.A(slot);
                     double target = penalty - slotCost;
-                    if (this.TryAddAssignment(employee, length, start, choice.Yz, sequence, segment, false, isFixed, length, true, target, schedule, multiple, choice.yA, false) != null)
+                    if (this.TryAddAssignment(employee, length, start, choice.Yz, sequence, segment, false, scoresExtension, length, true, target, schedule, multiple, choice.yA, false) != null)
                     {
                         double contextAfter = employee.Vz;
                         double primaryAfter = owner.PrimaryCost;
@@ -829,7 +829,7 @@ namespace Scheduling
                         if (Tolerance.IsLess(schedule.GrandTotal() + slotCost, penalty))
                         {
                             employee.a(offset, offset, true);
-                            this.ExchangeChains(employee, offset, sequence.Days, slot);
+                            this.ReplaceDaySlot(employee, offset, sequence.Days, slot);
                             sequence.Days = slot;
                             return true;
                         }
@@ -872,7 +872,7 @@ namespace Scheduling
                 for (int candidateIndex = 0; candidateIndex < candidates.Length; candidateIndex++)
                 {
                     EvaluationContext employee = candidates[candidateIndex];
-                    this.UpdateStepSize(schedule, false);
+                    this.CheckIncrementalTotal(schedule, false);
                     for (int day = 0; day < dayCount; day++)
                     {
                         if (employee.Vy.vk[day] == null)
@@ -887,7 +887,7 @@ namespace Scheduling
                                 {
                                     double penaltyBefore = schedule.GrandTotal();
                                     Block block = sequence.Segments[segment];
-                                    Bounds bounds = this.A(employee, sequence, segment, false);
+                                    Bounds bounds = this.GetBounds(employee, sequence, segment, false);
                                     // On the first day the start may move by at most 2 cells, and
                                     // the length may only shrink, by up to 2 (range Wi-2 to Wi).
                                     if (block.WI - 2 > bounds.YU)
@@ -906,7 +906,7 @@ namespace Scheduling
                                     {
                                         bounds.Yt = block.Wi;
                                     }
-                                    Choice choice = this.ChooseNeighbor(block, employee, day, multiple, segment);
+                                    Choice choice = this.ChooseTask(block, employee, day, multiple, segment);
                                     for (int length = bounds.YT; length <= bounds.Yt; length++)
                                     {
                                         int lastStart = bounds.A(length);
@@ -924,7 +924,7 @@ namespace Scheduling
                                         {
                                             if (start != block.WI || length != block.Wi)
                                             {
-                                                Block candidate = this.TryAddAssignment(employee, length, start, choice.Yz, sequence, segment, false, this.FixedDays[employee.Vy.vq], length, false, 0.0, schedule, multiple, choice.yA, false);
+                                                Block candidate = this.TryAddAssignment(employee, length, start, choice.Yz, sequence, segment, false, this.ScoreExtensions[employee.Vy.vq], length, false, 0.0, schedule, multiple, choice.yA, false);
                                                 if (candidate != null)
                                                 {
                                                     DaySlot slot = schedule.GetProblem().A(sequence.Start(), sequence.Length(), sequence.Offset);
@@ -951,7 +951,7 @@ namespace Scheduling
                                             this.ApplyRearrangement(sequence, segment, best, employee);
                                             employee.a(day, day, true);
                                             previousSlot = sequence.Days;
-                                            this.ExchangeChains(employee, day, previousSlot, bestSlot);
+                                            this.ReplaceDaySlot(employee, day, previousSlot, bestSlot);
                                             sequence.Days = bestSlot;
                                             for (int otherDay = 0; otherDay < dayCount; otherDay++)
                                             {
@@ -965,7 +965,7 @@ namespace Scheduling
                                                         for (int otherSegment = 0; otherSegment < otherSequence.Segments.Count; otherSegment++)
                                                         {
                                                             Block otherBlock = otherSequence.Segments[otherSegment];
-                                                            Bounds otherBounds = this.A(employee, otherSequence, otherSegment, false);
+                                                            Bounds otherBounds = this.GetBounds(employee, otherSequence, otherSegment, false);
                                                             if (otherBlock.WI - 2 > otherBounds.YU)
                                                             {
                                                                 otherBounds.YU = otherBlock.WI - 2;
@@ -1032,7 +1032,7 @@ namespace Scheduling
                                             // No second change worked, so the first day's chains
                                             // and slot are reverted before the original block is
                                             // restored.
-                                            this.ExchangeChains(employee, day, bestSlot, previousSlot);
+                                            this.ReplaceDaySlot(employee, day, bestSlot, previousSlot);
                                             sequence.Days = previousSlot;
                                         }
                                         // Restores the original block after each length that did

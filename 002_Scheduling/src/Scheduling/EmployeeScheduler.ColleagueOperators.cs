@@ -25,40 +25,40 @@ namespace Scheduling
 
             // Set when the same employee and day that last produced a kept move come up again with
             // no new move; that ends the whole search early.
-            bool improvementMade = false;
+            bool stalled = false;
             bool finished = false;
 
-            // For checking if an IC is visited twice in a row
-            int prev_m = -1;    // Employee
-            int prev_i = -1;    // IC index
+            // Last (employee, day) that produced a kept move
+            int lastMoveEmployee = -1;
+            int lastMoveDay = -1;
 
             // Counts completed passes over all candidates. It is used only in the verbose log.
             int iteration = 0;
             int moveCount = 0;
             // Each day holds at most one Sequence per employee, so days are the nodes walked here.
-            int numNodes = schedule.GetProblem().DayCount;
+            int dayCount = schedule.GetProblem().DayCount;
 
             Employee[] workers = GetCandidates(mode, schedule);
-            var pre = "M" + moveNumber;
+            var label = "M" + moveNumber;
             double startPen;
             do
             {
                 // Report back to the user what we're doing.
-                ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
                 // Baseline for the do-while test. A pass that leaves the penalty no lower than
                 // this value ends the loop.
                 startPen = schedule.GrandTotal();
                 for (int worker_it = 0; worker_it < workers.Length; worker_it++)
                 {
                     Employee worker = workers[worker_it];
-                    // Read from FixedDays by contract. When true, the unchanged start and length
+                    // Read from ScoreExtensions by contract. When true, the unchanged start and length
                     // are also tried (see the check below).
-                    bool worker_improves_solutions = FixedDays[worker.Profile.ContractIndex];
+                    bool scoresExtension = ScoreExtensions[worker.Profile.ContractIndex];
 
                     // Called once per employee, before any of that employee's days are examined.
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     var sw = worker.Sequences;
-                    for (int day = 0; day < numNodes; day++)
+                    for (int day = 0; day < dayCount; day++)
                     {
                         // Days with a fixed shift in the profile are never changed.
                         if (worker.Profile.FixedShifts[day] == null)
@@ -75,7 +75,6 @@ namespace Scheduling
                                 continue;
                             }
 
-                            // Perform the single node move.
                             int firstDay;
                             int lastDay;
                             // With spacing enforced, colleagues' blocks on the day before and the
@@ -85,7 +84,7 @@ namespace Scheduling
                             if (EnforceSpacing)
                             {
                                 firstDay = day == 0 ? 0 : day - 1;
-                                lastDay = day + 1 < numNodes ? day + 1 : numNodes - 1;
+                                lastDay = day + 1 < dayCount ? day + 1 : dayCount - 1;
                             }
                             else
                             {
@@ -104,7 +103,7 @@ namespace Scheduling
                                 // move must beat.
                                 double oldPen = schedule.GrandTotal();
                                 double oldCost = worker.Cost;
-                                double oldContractVio = schedule.PrimaryCost;
+                                double primaryBefore = schedule.PrimaryCost;
 
                                 Assignment node = ic_a.Segments[nodeIdx];
 
@@ -141,20 +140,20 @@ namespace Scheduling
 
                                 // Chosen once per segment and reused for every start and length
                                 // tried.
-                                EmployeeScheduler.Choice choice = ChooseNeighbor(node, worker, day, multiNode, nodeIdx);
+                                EmployeeScheduler.Choice choice = ChooseTask(node, worker, day, multiNode, nodeIdx);
 
-                                // Try and move a single node from ic_a to a break of an IC assigned to worker.
-                                for (int jobIdx = anchorLU.MinLength; jobIdx <= anchorLU.MaxLength; jobIdx++)
+                                // Try each new start and length for this segment.
+                                for (int length = anchorLU.MinLength; length <= anchorLU.MaxLength; length++)
                                 {
                                     // The valid start range depends on the length, so it is
                                     // fetched again for each length.
-                                    int ub = anchorLU.UpperStart(jobIdx);
-                                    int lb = anchorLU.LowerStart(jobIdx);
+                                    int ub = anchorLU.UpperStart(length);
+                                    int lb = anchorLU.LowerStart(length);
 
                                     for (int startIdx = lb; startIdx <= ub; startIdx++)
                                     {
                                         // Invalid move.
-                                        if (!worker_improves_solutions && (startIdx == node.Start && jobIdx == node.Length))
+                                        if (!scoresExtension && (startIdx == node.Start && length == node.Length))
                                         {
                                             continue;
                                         }
@@ -162,7 +161,7 @@ namespace Scheduling
                                         // Returns null when the placement is not feasible. On
                                         // success the candidate is already written into ic_a, so
                                         // every path below must either keep it or undo it.
-                                        Assignment added = TryAddAssignment(worker, jobIdx, startIdx, choice.Gap, ic_a, nodeIdx, false, worker_improves_solutions, jobIdx, false, 0d, schedule, multiNode, choice.Split, false);
+                                        Assignment added = TryAddAssignment(worker, length, startIdx, choice.Gap, ic_a, nodeIdx, false, scoresExtension, length, false, 0d, schedule, multiNode, choice.Split, false);
                                         if (added == null)
                                         {
                                             continue;
@@ -174,11 +173,11 @@ namespace Scheduling
                                         DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Offset);
                                         DaySlot oldDays = ic_a.Days;
 
-                                        ExchangeChains(worker, day, oldDays, newDays);
+                                        ReplaceDaySlot(worker, day, oldDays, newDays);
                                         ic_a.Days = newDays;
 
                                         double addedCost = worker.Cost;
-                                        double addedContractVio = schedule.PrimaryCost;
+                                        double primaryAfter = schedule.PrimaryCost;
 
                                         // false evaluates the day without committing. true, called
                                         // only on acceptance, commits the evaluation.
@@ -193,8 +192,8 @@ namespace Scheduling
                                             // Remember where the last improvement happened. Coming
                                             // back to it with no further gain means the
                                             // neighbourhood is exhausted.
-                                            prev_m = worker.Index;
-                                            prev_i = day;
+                                            lastMoveEmployee = worker.Index;
+                                            lastMoveDay = day;
                                             moveCount++;
                                             moved = true;
                                             break;
@@ -287,13 +286,13 @@ namespace Scheduling
                                                             // stay null.
                                                             var cells = new EmployeeScheduler.Cell[cellCount];
                                                             int cellIdx = 0;
-                                                            for (int jobStampIdx = adjacentLU.MinLength; jobStampIdx <= adjacentLU.MaxLength; jobStampIdx++)
+                                                            for (int cellLength = adjacentLU.MinLength; cellLength <= adjacentLU.MaxLength; cellLength++)
                                                             {
-                                                                int upper = adjacentLU.UpperStart(jobStampIdx);
-                                                                int lower = adjacentLU.LowerStart(jobStampIdx);
+                                                                int upper = adjacentLU.UpperStart(cellLength);
+                                                                int lower = adjacentLU.LowerStart(cellLength);
                                                                 for (int cellStart = lower; cellStart <= upper; cellStart++)
                                                                 {
-                                                                    cells[cellIdx++] = new EmployeeScheduler.Cell(cellStart, jobStampIdx);
+                                                                    cells[cellIdx++] = new EmployeeScheduler.Cell(cellStart, cellLength);
                                                                 }
                                                             }
 
@@ -303,8 +302,8 @@ namespace Scheduling
                                                             if (TryAssignCells(cells, schedule, anchor, anchor_ic, j, oldPen))
                                                             {
                                                                 worker.EvaluateRange(day, day, true);
-                                                                prev_m = worker.Index;
-                                                                prev_i = day;
+                                                                lastMoveEmployee = worker.Index;
+                                                                lastMoveDay = day;
                                                                 moveCount++;
                                                                 moved = true;
                                                                 break;
@@ -338,9 +337,9 @@ namespace Scheduling
                                         // step out leaves the chains or the cost totals out of
                                         // step with ic_a.
                                         worker.Cost = addedCost;
-                                        schedule.PrimaryCost = addedContractVio;
+                                        schedule.PrimaryCost = primaryAfter;
 
-                                        ExchangeChains(worker, day, newDays, oldDays);
+                                        ReplaceDaySlot(worker, day, newDays, oldDays);
                                         ic_a.Days = oldDays;
                                     }
 
@@ -360,7 +359,7 @@ namespace Scheduling
                                 // segment.
                                 ApplyRearrangement(ic_a, nodeIdx, node, worker);
                                 worker.Cost = oldCost;
-                                schedule.PrimaryCost = oldContractVio;
+                                schedule.PrimaryCost = primaryBefore;
                             }
 
                             // After a kept move, go on to the next day rather than retrying the
@@ -372,18 +371,18 @@ namespace Scheduling
 
                             // This day produced the last kept move, and a full lap back to it
                             // found nothing better.
-                            if (prev_m == worker.Index && prev_i == day)
+                            if (lastMoveEmployee == worker.Index && lastMoveDay == day)
                             {
-                                improvementMade = true;
+                                stalled = true;
                                 break;
                             }
                         }
                     }
 
-                    ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                    ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
                     // Stopping is checked after each employee, not after each move, so one
                     // employee's scan is always completed.
-                    if (Cancelled || improvementMade || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
+                    if (Cancelled || stalled || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
                     {
                         finished = true;
                         break;
@@ -392,7 +391,7 @@ namespace Scheduling
                     WaitIfPaused();
                     if (DebugOutput)
                     {
-                        Console.WriteLine("  " + pre + ":  Employee " + worker.Profile.GetId() + " finished (Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + ").");
+                        Console.WriteLine("  " + label + ":  Employee " + worker.Profile.GetId() + " finished (Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + ").");
                     }
                 }
 
@@ -406,12 +405,12 @@ namespace Scheduling
 
                 if (Verbose)
                 {
-                    ConstraintModel.Logger.Log(" " + pre + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
+                    ConstraintModel.Logger.Log(" " + label + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
                 }
             } while (!Tolerance.IsGreaterOrEqual(schedule.GrandTotal(), startPen));
             if (Verbose)
             {
-                ConstraintModel.Logger.Log(pre + " finished. Total moves tested=" + GetMovesTested());
+                ConstraintModel.Logger.Log(label + " finished. Total moves tested=" + GetMovesTested());
             }
 
             return moveCount;
@@ -431,33 +430,33 @@ namespace Scheduling
             }
             WaitIfPaused();
 
-            bool improvementMade = false;
+            bool stalled = false;
             bool finished = false;
 
-            // For checking if an IC is visited twice in a row
-            int prev_m = -1;    // Employee
-            int prev_i = -1;    // IC index
+            // Last (employee, day) that produced a kept move
+            int lastMoveEmployee = -1;
+            int lastMoveDay = -1;
 
             int iteration = 0;
             int moveCount = 0;
-            int numNodes = schedule.GetProblem().DayCount;
+            int dayCount = schedule.GetProblem().DayCount;
 
             Employee[] workers = GetCandidates(mode, schedule);
-            var pre = "M" + moveNumber;
+            var label = "M" + moveNumber;
             double startPen;
             do
             {
                 // Report back to the user what we're doing.
-                ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
                 startPen = schedule.GrandTotal();
                 for (int worker_it = 0; worker_it < workers.Length; worker_it++)
                 {
                     Employee worker = workers[worker_it];
-                    bool worker_improves_solutions = FixedDays[worker.Profile.ContractIndex];
+                    bool scoresExtension = ScoreExtensions[worker.Profile.ContractIndex];
 
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     var sw = worker.Sequences;
-                    for (int day = 0; day < numNodes; day++)
+                    for (int day = 0; day < dayCount; day++)
                     {
                         if (worker.Profile.FixedShifts[day] == null)
                         {
@@ -473,13 +472,12 @@ namespace Scheduling
                                 continue;
                             }
 
-                            // Perform the single node move.
                             int firstDay;
                             int lastDay;
                             if (EnforceSpacing)
                             {
                                 firstDay = day == 0 ? 0 : day - 1;
-                                lastDay = day + 1 < numNodes ? day + 1 : numNodes - 1;
+                                lastDay = day + 1 < dayCount ? day + 1 : dayCount - 1;
                             }
                             else
                             {
@@ -493,7 +491,7 @@ namespace Scheduling
                             {
                                 double oldPen = schedule.GrandTotal();
                                 double oldCost = worker.Cost;
-                                double oldContractVio = schedule.PrimaryCost;
+                                double primaryBefore = schedule.PrimaryCost;
 
                                 Assignment node = ic_a.Segments[nodeIdx];
 
@@ -524,23 +522,23 @@ namespace Scheduling
                                 int startTimeIdx = anchorLU.MinStart;
                                 int endTimeIdx = anchorLU.MaxStart + anchorLU.MaxLength;
 
-                                EmployeeScheduler.Choice choice = ChooseNeighbor(node, worker, day, multiNode, nodeIdx);
+                                EmployeeScheduler.Choice choice = ChooseTask(node, worker, day, multiNode, nodeIdx);
 
-                                // Try and move a single node from ic_a to a break of an IC assigned to worker.
-                                for (int jobIdx = anchorLU.MinLength; jobIdx <= anchorLU.MaxLength; jobIdx++)
+                                // Try each new start and length for this segment.
+                                for (int length = anchorLU.MinLength; length <= anchorLU.MaxLength; length++)
                                 {
-                                    int ub = anchorLU.UpperStart(jobIdx);
-                                    int lb = anchorLU.LowerStart(jobIdx);
+                                    int ub = anchorLU.UpperStart(length);
+                                    int lb = anchorLU.LowerStart(length);
 
                                     for (int startIdx = lb; startIdx <= ub; startIdx++)
                                     {
                                         // Invalid move.
-                                        if (!worker_improves_solutions && (startIdx == node.Start && jobIdx == node.Length))
+                                        if (!scoresExtension && (startIdx == node.Start && length == node.Length))
                                         {
                                             continue;
                                         }
 
-                                        Assignment added = TryAddAssignment(worker, jobIdx, startIdx, choice.Gap, ic_a, nodeIdx, false, worker_improves_solutions, jobIdx, false, 0d, schedule, multiNode, choice.Split, false);
+                                        Assignment added = TryAddAssignment(worker, length, startIdx, choice.Gap, ic_a, nodeIdx, false, scoresExtension, length, false, 0d, schedule, multiNode, choice.Split, false);
                                         if (added == null)
                                         {
                                             continue;
@@ -549,11 +547,11 @@ namespace Scheduling
                                         DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Offset);
                                         DaySlot oldDays = ic_a.Days;
 
-                                        ExchangeChains(worker, day, oldDays, newDays);
+                                        ReplaceDaySlot(worker, day, oldDays, newDays);
                                         ic_a.Days = newDays;
 
                                         double addedCost = worker.Cost;
-                                        double addedContractVio = schedule.PrimaryCost;
+                                        double primaryAfter = schedule.PrimaryCost;
 
                                         // Evaluated without committing. No early acceptance
                                         // follows here, so the worker's change stands only when a
@@ -645,8 +643,8 @@ namespace Scheduling
                                                         if (TryShiftBlock(schedule, anchor_ic, j, anchor, oldPen, searchInfo, 4, 4, 1, 1))
                                                         {
                                                             worker.EvaluateRange(day, day, true);
-                                                            prev_m = worker.Index;
-                                                            prev_i = day;
+                                                            lastMoveEmployee = worker.Index;
+                                                            lastMoveDay = day;
                                                             moveCount++;
                                                             moved = true;
                                                             break;
@@ -672,9 +670,9 @@ namespace Scheduling
                                         }
 
                                         worker.Cost = addedCost;
-                                        schedule.PrimaryCost = addedContractVio;
+                                        schedule.PrimaryCost = primaryAfter;
 
-                                        ExchangeChains(worker, day, newDays, oldDays);
+                                        ReplaceDaySlot(worker, day, newDays, oldDays);
                                         ic_a.Days = oldDays;
                                     }
 
@@ -691,7 +689,7 @@ namespace Scheduling
 
                                 ApplyRearrangement(ic_a, nodeIdx, node, worker);
                                 worker.Cost = oldCost;
-                                schedule.PrimaryCost = oldContractVio;
+                                schedule.PrimaryCost = primaryBefore;
                             }
 
                             if (moved)
@@ -699,16 +697,16 @@ namespace Scheduling
                                 continue;
                             }
 
-                            if (prev_m == worker.Index && prev_i == day)
+                            if (lastMoveEmployee == worker.Index && lastMoveDay == day)
                             {
-                                improvementMade = true;
+                                stalled = true;
                                 break;
                             }
                         }
                     }
 
-                    ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
-                    if (Cancelled || improvementMade || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
+                    ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                    if (Cancelled || stalled || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
                     {
                         finished = true;
                         break;
@@ -727,12 +725,12 @@ namespace Scheduling
 
                 if (Verbose)
                 {
-                    ConstraintModel.Logger.Log(" " + pre + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
+                    ConstraintModel.Logger.Log(" " + label + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
                 }
             } while (!Tolerance.IsGreaterOrEqual(schedule.GrandTotal(), startPen));
             if (Verbose)
             {
-                ConstraintModel.Logger.Log(pre + " finished. Total moves tested=" + GetMovesTested());
+                ConstraintModel.Logger.Log(label + " finished. Total moves tested=" + GetMovesTested());
             }
 
             return moveCount;
@@ -752,32 +750,32 @@ namespace Scheduling
             }
             WaitIfPaused();
 
-            bool improvementMade = false;
+            bool stalled = false;
             bool finished = false;
 
-            // For checking if an IC is visited twice in a row
-            int prev_m = -1;    // Employee
-            int prev_i = -1;    // IC index
+            // Last (employee, day) that produced a kept move
+            int lastMoveEmployee = -1;
+            int lastMoveDay = -1;
 
-            int motion_count = 0;
+            int moveCount = 0;
             int iteration = 0;
-            int num_nodes = schedule.GetProblem().DayCount;
+            int dayCount = schedule.GetProblem().DayCount;
 
             Employee[] workers = GetCandidates(mode, schedule);
-            var pre = "M" + moveNumber;
+            var label = "M" + moveNumber;
             double startPen;
             do
             {
                 // Report back to the user what we're doing.
-                ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
                 startPen = schedule.GrandTotal();
                 for (int worker_it = 0; worker_it < workers.Length; worker_it++)
                 {
                     Employee worker = workers[worker_it];
 
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     var sw = worker.Sequences;
-                    for (int day = 0; day < num_nodes; day++)
+                    for (int day = 0; day < dayCount; day++)
                     {
                         // Unlike the shift moves, request days are also left alone, because this
                         // move takes work away from the day.
@@ -795,7 +793,7 @@ namespace Scheduling
                             if (EnforceSpacing)
                             {
                                 firstDay = day == 0 ? 0 : day - 1;
-                                lastDay = day + 1 < num_nodes ? day + 1 : num_nodes - 1;
+                                lastDay = day + 1 < dayCount ? day + 1 : dayCount - 1;
                             }
                             else
                             {
@@ -809,7 +807,7 @@ namespace Scheduling
                             var anchorData = ic_a.Days;
                             bool moved = false;
 
-                            // For each node in the 'a' IC
+                            // Each segment is tried in turn.
                             for (int nodeIdx = 0; nodeIdx < ic_a.Segments.Count; nodeIdx++)
                             {
                                 Sequence ic_a2;
@@ -838,7 +836,7 @@ namespace Scheduling
                                 // Save certain values so that we can restore the schedule if the move search failed.
                                 double oldPen = schedule.GrandTotal();
                                 double oldCost = worker.Cost;
-                                double oldContractVio = schedule.PrimaryCost;
+                                double primaryBefore = schedule.PrimaryCost;
 
                                 Assignment node = ic_a.Segments[nodeIdx];
 
@@ -846,7 +844,7 @@ namespace Scheduling
                                 worker.UpdateShift(node.Start, node.Length, ic_a.Offset);
                                 schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Offset, true);
                                 worker.Sequences[day] = ic_a2;
-                                ExchangeChains(worker, day, anchorData, remainderDays);
+                                ReplaceDaySlot(worker, day, anchorData, remainderDays);
                                 worker.EvaluateRange(day, day, false);
 
                                 // Every other candidate is tried, earlier ones too, because the
@@ -922,9 +920,9 @@ namespace Scheduling
                                                     if (TryAssignCells(cells, schedule, anchor, anchor_ic, j, oldPen))
                                                     {
                                                         worker.EvaluateRange(day, day, true);
-                                                        prev_m = worker.Index;
-                                                        prev_i = day;
-                                                        motion_count++;
+                                                        lastMoveEmployee = worker.Index;
+                                                        lastMoveDay = day;
+                                                        moveCount++;
                                                         moved = true;
                                                         break;
                                                     }
@@ -953,9 +951,9 @@ namespace Scheduling
                                                     if (TryAssignCells(cells, schedule, anchor, anchor_ic, j, oldPen))
                                                     {
                                                         worker.EvaluateRange(day, day, true);
-                                                        prev_m = worker.Index;
-                                                        prev_i = day;
-                                                        motion_count++;
+                                                        lastMoveEmployee = worker.Index;
+                                                        lastMoveDay = day;
+                                                        moveCount++;
                                                         moved = true;
                                                         break;
                                                     }
@@ -982,11 +980,11 @@ namespace Scheduling
 
                                 // Restore changes to the rosters and associated metrics.
                                 worker.Sequences[day] = ic_a;
-                                ExchangeChains(worker, day, remainderDays, anchorData);
+                                ReplaceDaySlot(worker, day, remainderDays, anchorData);
                                 worker.UpdateShift(node.Pattern, node.Start, ic_a.Offset);
                                 schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Offset, true);
                                 worker.Cost = oldCost;
-                                schedule.PrimaryCost = oldContractVio;
+                                schedule.PrimaryCost = primaryBefore;
                             }
 
                             if (moved)
@@ -994,16 +992,16 @@ namespace Scheduling
                                 continue;
                             }
 
-                            if (prev_m == worker.Index && prev_i == day)
+                            if (lastMoveEmployee == worker.Index && lastMoveDay == day)
                             {
-                                improvementMade = true;
+                                stalled = true;
                                 break;
                             }
                         }
                     }
 
-                    ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
-                    if (Cancelled || improvementMade || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
+                    ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                    if (Cancelled || stalled || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
                     {
                         finished = true;
                         break;
@@ -1012,7 +1010,7 @@ namespace Scheduling
                     WaitIfPaused();
                     if (DebugOutput)
                     {
-                        Console.WriteLine("  " + pre + ":  Employee " + worker.Profile.GetId() + " finished (Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + ").");
+                        Console.WriteLine("  " + label + ":  Employee " + worker.Profile.GetId() + " finished (Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + ").");
                     }
                 }
 
@@ -1025,15 +1023,15 @@ namespace Scheduling
                 iteration++;
                 if (Verbose)
                 {
-                    ConstraintModel.Logger.Log(" " + pre + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
+                    ConstraintModel.Logger.Log(" " + label + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
                 }
             } while (!Tolerance.IsGreaterOrEqual(schedule.GrandTotal(), startPen));
             if (Verbose)
             {
-                ConstraintModel.Logger.Log(pre + " finished. Total moves tested=" + GetMovesTested());
+                ConstraintModel.Logger.Log(label + " finished. Total moves tested=" + GetMovesTested());
             }
 
-            return motion_count;
+            return moveCount;
         }
 
         /// <summary>
@@ -1049,32 +1047,32 @@ namespace Scheduling
             }
             WaitIfPaused();
 
-            bool improvementMade = false;
+            bool stalled = false;
             bool finished = false;
 
-            // For checking if an IC is visited twice in a row
-            int prev_m = -1;    // Employee
-            int prev_i = -1;    // IC index
+            // Last (employee, day) that produced a kept move
+            int lastMoveEmployee = -1;
+            int lastMoveDay = -1;
 
             int iteration = 0;
             int moveCount = 0;
-            int numNodes = schedule.GetProblem().DayCount;
+            int dayCount = schedule.GetProblem().DayCount;
 
             Employee[] workers = GetCandidates(mode, schedule);
-            var pre = "M" + moveNumber;
+            var label = "M" + moveNumber;
             double startPen;
             do
             {
                 // Report back to the user what we're doing.
-                ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
                 startPen = schedule.GrandTotal();
                 for (int worker_it = 0; worker_it < workers.Length; worker_it++)
                 {
                     Employee worker = workers[worker_it];
 
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     var sw = worker.Sequences;
-                    for (int day = 0; day < numNodes; day++)
+                    for (int day = 0; day < dayCount; day++)
                     {
                         if (worker.Profile.FixedShifts[day] == null)
                         {
@@ -1156,13 +1154,13 @@ namespace Scheduling
                                     // is tried.
                                     if (newStart < window.StartIndex || newStart > limit || (newStart + segLength) > window.Lead || !CanPlaceSegment(worker, day, segLength, newStart, segment.Start, segment.Length))
                                     {
-                                        ReinsertRoute(tic_a, worker);
+                                        UnplaceRoute(tic_a, worker);
                                         InsertRoute(undisturber_ic, undisturber, false);
                                         failed = true;
                                         break;
                                     }
 
-                                    var result = ChooseNeighbor(segment, worker, day, ic_a_useTimesetOnly, workIdx);
+                                    var result = ChooseTask(segment, worker, day, ic_a_useTimesetOnly, workIdx);
 
                                     if (TryAddAssignment(
                                             worker,
@@ -1172,7 +1170,7 @@ namespace Scheduling
                                             tic_a,
                                             workIdx,
                                             false,
-                                            FixedDays[worker.Profile.ContractIndex],
+                                            ScoreExtensions[worker.Profile.ContractIndex],
                                             segLength,
                                             false,
                                             0,
@@ -1183,7 +1181,7 @@ namespace Scheduling
                                         ) == null
                                     )
                                     {
-                                        ReinsertRoute(tic_a, worker);
+                                        UnplaceRoute(tic_a, worker);
                                         InsertRoute(undisturber_ic, undisturber, false);
                                         failed = true;
                                         break;
@@ -1211,14 +1209,14 @@ namespace Scheduling
                                     {
                                         // The worker's copy is already placed at this point, so
                                         // both temporary copies must be withdrawn.
-                                        ReinsertRoute(tic_a, worker);
-                                        ReinsertRoute(tic_b, undisturber);
+                                        UnplaceRoute(tic_a, worker);
+                                        UnplaceRoute(tic_b, undisturber);
                                         InsertRoute(undisturber_ic, undisturber, false);
                                         failed = true;
                                         break;
                                     }
 
-                                    var result = ChooseNeighbor(segment, undisturber, day, undisturber_ic_useTimesetOnly, workIdx);
+                                    var result = ChooseTask(segment, undisturber, day, undisturber_ic_useTimesetOnly, workIdx);
                                     if (TryAddAssignment(
                                             undisturber,
                                             segLength,
@@ -1227,7 +1225,7 @@ namespace Scheduling
                                             tic_b,
                                             workIdx,
                                             false,
-                                            FixedDays[undisturber.Profile.ContractIndex],
+                                            ScoreExtensions[undisturber.Profile.ContractIndex],
                                             segLength,
                                             false,
                                             0,
@@ -1238,8 +1236,8 @@ namespace Scheduling
                                         ) == null
                                     )
                                     {
-                                        ReinsertRoute(tic_a, worker);
-                                        ReinsertRoute(tic_b, undisturber);
+                                        UnplaceRoute(tic_a, worker);
+                                        UnplaceRoute(tic_b, undisturber);
                                         InsertRoute(undisturber_ic, undisturber, false);
                                         failed = true;
                                         break;
@@ -1258,11 +1256,11 @@ namespace Scheduling
 
                                 DaySlot newDays = schedule.GetProblem().GetSlot(tic_a.Start(), tic_a.Length(), day);
                                 DaySlot oldDays = ic_a.Days;
-                                ExchangeChains(worker, day, oldDays, newDays);
+                                ReplaceDaySlot(worker, day, oldDays, newDays);
 
                                 // Saved after the chain swap and before evaluation, so a rejected
                                 // swap can restore these exact values.
-                                double oldContractVio = schedule.PrimaryCost;
+                                double primaryBefore = schedule.PrimaryCost;
                                 double oldWorkerCost = worker.Cost;
                                 double oldUndisturberCost = undisturber.Cost;
 
@@ -1270,7 +1268,7 @@ namespace Scheduling
 
                                 DaySlot undisturberNewDays = schedule.GetProblem().GetSlot(tic_b.Start(), tic_b.Length(), day);
                                 DaySlot undisturberOldDays = undisturber_ic.Days;
-                                ExchangeChains(undisturber, day, undisturberOldDays, undisturberNewDays);
+                                ReplaceDaySlot(undisturber, day, undisturberOldDays, undisturberNewDays);
 
                                 undisturber.EvaluateRange(day, day, false);
 
@@ -1283,8 +1281,8 @@ namespace Scheduling
                                     // unchanged.
                                     tic_a.Days = newDays;
                                     tic_b.Days = undisturberNewDays;
-                                    prev_m = worker.Index;
-                                    prev_i = day;
+                                    lastMoveEmployee = worker.Index;
+                                    lastMoveDay = day;
                                     moveCount++;
                                     moved = true;
                                     break;
@@ -1297,11 +1295,11 @@ namespace Scheduling
                                 InsertRoute(undisturber_ic, undisturber, false);
 
                                 RemoveRoute(tic_a, worker, false);
-                                ExchangeChains(worker, day, newDays, oldDays);
-                                ExchangeChains(undisturber, day, undisturberNewDays, undisturberOldDays);
+                                ReplaceDaySlot(worker, day, newDays, oldDays);
+                                ReplaceDaySlot(undisturber, day, undisturberNewDays, undisturberOldDays);
                                 worker.Cost = oldWorkerCost;
                                 undisturber.Cost = oldUndisturberCost;
-                                schedule.PrimaryCost = oldContractVio;
+                                schedule.PrimaryCost = primaryBefore;
                             }
 
                             if (moved)
@@ -1313,16 +1311,16 @@ namespace Scheduling
                             // before the next day is tried.
                             InsertRoute(ic_a, worker, false);
 
-                            if (prev_m == worker.Index && prev_i == day)
+                            if (lastMoveEmployee == worker.Index && lastMoveDay == day)
                             {
-                                improvementMade = true;
+                                stalled = true;
                                 break;
                             }
                         }
                     }
 
-                    ReportProgress("Stage : Searching for improvements (" + pre + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
-                    if (Cancelled || improvementMade || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
+                    ReportProgress("Stage : Searching for improvements (" + label + ", s=" + RunCount + ", h=" + HeuristicLevel + ")", schedule, showProgress);
+                    if (Cancelled || stalled || IsTimeUp() || IsWithinBounds(schedule, penaltyBound))
                     {
                         finished = true;
                         break;
@@ -1341,13 +1339,13 @@ namespace Scheduling
 
                 if (Verbose)
                 {
-                    ConstraintModel.Logger.Log(" " + pre + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
+                    ConstraintModel.Logger.Log(" " + label + " S=" + RunCount + " H=" + HeuristicLevel + " Iter " + iteration + ": Pen=" + schedule.GrandTotal().ToString("G", ScheduleXmlLoader.Culture) + " TR.E-Pen=" + schedule.PrimaryCost.ToString("G", ScheduleXmlLoader.Culture) + " TR.V-Pen=" + schedule.SecondaryCost.ToString("G", ScheduleXmlLoader.Culture));
                 }
             } while (!Tolerance.IsGreaterOrEqual(schedule.GrandTotal(), startPen));
 
             if (Verbose)
             {
-                ConstraintModel.Logger.Log(pre + " finished. Total moves tested=" + GetMovesTested());
+                ConstraintModel.Logger.Log(label + " finished. Total moves tested=" + GetMovesTested());
             }
 
             return moveCount;

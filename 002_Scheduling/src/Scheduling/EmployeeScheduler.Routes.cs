@@ -19,12 +19,12 @@ namespace Scheduling
 			{
 				return;
 			}
-			System.TimeSpan sinceLast = System.DateTime.UtcNow.Subtract(this.LastCheck);
+			System.TimeSpan sinceLast = System.DateTime.UtcNow.Subtract(this.LastProgressReport);
 			if (sinceLast.TotalMilliseconds < 100.0)
 			{
 				return;
 			}
-			this.LastCheck = System.DateTime.UtcNow;
+			this.LastProgressReport = System.DateTime.UtcNow;
 			// Only an exact report may offer current as the best; otherwise its total is marked as
 			// an artificial score because weights may be temporarily altered.
 			if (exact)
@@ -36,7 +36,7 @@ namespace Scheduling
 			double seconds = elapsed.TotalSeconds;
 			if (seconds > 0.0)
 			{
-				rate = (double)this.MovesTested / seconds;
+				rate = this.MovesTested / seconds;
 			}
 			string currentLine = (!exact) ? ("Current iteration : " + current.GrandTotal().ToString("#,#", ScheduleXmlLoader.Culture) + " (artificial score)") : ("Current iteration : " + current.GrandTotal().ToString("#,#", ScheduleXmlLoader.Culture));
 			string bestLine = (!this.BestSolution.IsLocked()) ? ("Best so far : " + this.BestSolution.GrandTotal().ToString("#,#", ScheduleXmlLoader.Culture)) : ("Best so far : " + this.BestSolution.GrandTotal().ToString("#,#", ScheduleXmlLoader.Culture) + " (local optimum)");
@@ -73,7 +73,7 @@ namespace Scheduling
 			target.SetLocked(source.IsLocked());
 			if (Tolerance.AreNotEqual(target.GrandTotal(), source.GrandTotal()))
 			{
-				this.UpdateStepSize(source, true);
+				this.CheckIncrementalTotal(source, true);
 				if (Tolerance.AreNotEqual(target.GrandTotal(), source.GrandTotal()))
 				{
 					Logger.Log("Warning: solution1.Penalty != solution2.Penalty at SetSolution()");
@@ -89,13 +89,13 @@ namespace Scheduling
 		/// example, 64 becomes 32 after a mismatch and 128 after a match. With force set, the full
 		/// evaluation always runs but the interval is left unchanged.
 		/// </summary>
-		private void UpdateStepSize(Schedule2 solution, bool force)
+		private void CheckIncrementalTotal(Schedule2 solution, bool force)
 		{
-			if (force || this.MovesTested - this.ElapsedTicks >= this.CheckInterval)
+			if (force || this.MovesTested - this.MovesAtLastCheck >= this.CheckInterval)
 			{
-				// ElapsedTicks records the MovesTested count at the last check, so the next check
+				// MovesAtLastCheck records the MovesTested count at the last check, so the next check
 				// is due CheckInterval moves later.
-				this.ElapsedTicks = this.MovesTested;
+				this.MovesAtLastCheck = this.MovesTested;
 				double estimated = solution.GrandTotal();
 				solution.EvaluateFull();
 				double exactTotal = solution.GrandTotal();
@@ -123,10 +123,10 @@ namespace Scheduling
 		/// </summary>
 		private bool AcceptIfBest(Schedule2 solution)
 		{
-			this.UpdateStepSize(solution, false);
+			this.CheckIncrementalTotal(solution, false);
 			if (Tolerance.IsLess(solution.GrandTotal(), this.BestSolution.GrandTotal()))
 			{
-				this.UpdateStepSize(solution, true);
+				this.CheckIncrementalTotal(solution, true);
 				if (Tolerance.IsLess(solution.GrandTotal(), this.BestSolution.GrandTotal()) && this.TryAcceptSolution(this.BestSolution, solution, false))
 				{
 					if (this.Verbose)
@@ -141,9 +141,9 @@ namespace Scheduling
 
 		internal string GetLabel()
 		{
-			if (this.BuildOptions != null)
+			if (this.HeuristicStats != null)
 			{
-				return this.BuildOptions.Describe();
+				return this.HeuristicStats.Describe();
 			}
 			return "";
 		}
@@ -162,10 +162,10 @@ namespace Scheduling
 				total += entry.Value.Time;
 			}
 			long time = this.ElapsedMs;
-			total += (double)this.ElapsedMs;
-			double share = (double)time / total * 100.0;
+			total += this.ElapsedMs;
+			double share = time / total * 100.0;
 			int minutes = (int)(total / 60000.0);
-			double seconds = (total - (double)(minutes * 60000)) / 1000.0;
+			double seconds = (total - minutes * 60000) / 1000.0;
 			string duration;
 			if (minutes > 0)
 			{
@@ -185,7 +185,7 @@ namespace Scheduling
 				// must already have an entry or the indexer throws.
 				OperatorStats stats = this.OperatorStatistics[name];
 				time = stats.Time;
-				share = (double)time / total * 100.0;
+				share = time / total * 100.0;
 				stringBuilder.Append("\t" + time.ToString() + " (" + share.ToString("0.0") + "%)\t" + stats.Count.ToString());
 			}
 			return stringBuilder.ToString();
@@ -260,7 +260,7 @@ namespace Scheduling
 			return length;
 		}
 
-		private void ReinsertRoute(Sequence sequence, EvaluationContext context)
+		private void UnplaceRoute(Sequence sequence, EvaluationContext context)
 		{
 			List<Block> segments = sequence.Segments;
 			for (int i = 0; i < segments.Count; i++)
@@ -279,7 +279,7 @@ namespace Scheduling
 		/// span runs from the first segment's start to the last segment's end, with the segment at
 		/// index replaced by start/length because it is the one being moved or resized.
 		/// </summary>
-		private DaySlot BuildSubsequence(Schedule2 solution, Sequence sequence, int index, int start, int length)
+		private DaySlot BuildShiftBounds(Schedule2 solution, Sequence sequence, int index, int start, int length)
 		{
 			if (sequence.Segments.Count == 1)
 			{
@@ -311,7 +311,7 @@ namespace Scheduling
 		/// Swaps day assignments only when the index changes; an unset slot (IsSet not above zero)
 		/// is neither removed nor added.
 		/// </summary>
-		private static void ExchangeChains(EvaluationContext context, int day, DaySlot oldDays, DaySlot newDays)
+		private static void ReplaceDaySlot(EvaluationContext context, int day, DaySlot oldDays, DaySlot newDays)
 		{
 			if (!DaySlot.SameIndex(oldDays, newDays))
 			{
@@ -371,7 +371,7 @@ namespace Scheduling
 			// passes newDay first.
 			context.InvalidateDays(oldDay, newDay, true);
 			DaySlot oldDays = sequence.Days;
-			DaySlot newDays = this.BuildSubsequence(solution, sequence, index, block.Start, block.Length);
+			DaySlot newDays = this.BuildShiftBounds(solution, sequence, index, block.Start, block.Length);
 			sequence.Days = newDays;
 			DaySlot[] days = new DaySlot[1];
 			days[0] = oldDays;
@@ -415,7 +415,7 @@ namespace Scheduling
 			context.DaySequences[newDay] = sequence;
 			context.InvalidateDays(newDay, oldDay, true);
 			DaySlot oldDays = sequence.Days;
-			DaySlot newDays = this.BuildSubsequence(context.GetSolution(), sequence, index, block.Start, block.Length);
+			DaySlot newDays = this.BuildShiftBounds(context.GetSolution(), sequence, index, block.Start, block.Length);
 			sequence.Days = newDays;
 			DaySlot[] days = new DaySlot[1];
 			days[0] = oldDays;
@@ -427,13 +427,13 @@ namespace Scheduling
 			context.RefreshDays(newDay, oldDay, true);
 		}
 
-		private void ResetVehicles(Schedule2 solution)
+		private void RestoreAllFixedRoutes(Schedule2 solution)
 		{
 			EvaluationContext[] employees = solution.Employees;
 			for (int i = 0; i < employees.Length; i++)
 			{
 				EvaluationContext context = employees[i];
-				this.RestoreRoutes(context);
+				this.RestoreFixedRoutes(context);
 				context.Reevaluate();
 			}
 		}
@@ -443,7 +443,7 @@ namespace Scheduling
 		/// default. Days with an unlocked sequence are left as they are, and days with neither have
 		/// their current route removed.
 		/// </summary>
-		private void RestoreRoutes(EvaluationContext context)
+		private void RestoreFixedRoutes(EvaluationContext context)
 		{
 			int dayCount = context.GetSolution().GetProblem().DayCount;
 			for (int day = 0; day < dayCount; day++)
@@ -496,7 +496,7 @@ namespace Scheduling
 				return;
 			}
 			int day = sequence.Offset;
-			this.ReinsertRoute(sequence, context);
+			this.UnplaceRoute(sequence, context);
 			if (releaseDays)
 			{
 				List<int> pending = context.PendingTasks[day];
@@ -520,7 +520,7 @@ namespace Scheduling
 				Sequence sequence = sequences[i];
 				if (sequence != null)
 				{
-					this.ReinsertRoute(sequence, context);
+					this.UnplaceRoute(sequence, context);
 					context.DaySequences[firstDay + i] = null;
 				}
 			}
@@ -641,7 +641,7 @@ namespace Scheduling
 			}
 			foreach (Assignment assignment in first.Tasks)
 			{
-				if (assignment.Length > 0 && this.DirtyFlags[assignment.TaskId] && this.Allowed[context.Employee.Index, assignment.TaskId])
+				if (assignment.Length > 0 && this.TasksInRules[assignment.TaskId] && this.Allowed[context.Employee.Index, assignment.TaskId])
 				{
 					return true;
 				}
@@ -650,7 +650,7 @@ namespace Scheduling
 			{
 				foreach (Assignment assignment in second.Tasks)
 				{
-					if (assignment.Length > 0 && this.DirtyFlags[assignment.TaskId] && this.Allowed[context.Employee.Index, assignment.TaskId])
+					if (assignment.Length > 0 && this.TasksInRules[assignment.TaskId] && this.Allowed[context.Employee.Index, assignment.TaskId])
 					{
 						return true;
 					}
@@ -667,14 +667,14 @@ namespace Scheduling
 			}
 			foreach (Assignment assignment in first.Tasks)
 			{
-				if (assignment.Length > 0 && this.DirtyFlags[assignment.TaskId] && neighbor.DurationOf(assignment.TaskId) > 0)
+				if (assignment.Length > 0 && this.TasksInRules[assignment.TaskId] && neighbor.DurationOf(assignment.TaskId) > 0)
 				{
 					return true;
 				}
 			}
 			foreach (Assignment assignment in second.Tasks)
 			{
-				if (assignment.Length > 0 && this.DirtyFlags[assignment.TaskId] && neighbor.DurationOf(assignment.TaskId) > 0)
+				if (assignment.Length > 0 && this.TasksInRules[assignment.TaskId] && neighbor.DurationOf(assignment.TaskId) > 0)
 				{
 					return true;
 				}
@@ -684,33 +684,33 @@ namespace Scheduling
 
 		private bool ConflictsBetween(EvaluationContext first, EvaluationContext second)
 		{
-			Task2[] tasks = this.ResourcesPerRoute[first.Employee.Index];
+			Task2[] tasks = this.TasksByEmployee[first.Employee.Index];
 			foreach (Task2 task in tasks)
 			{
 				int taskId = task.Id;
-				if (this.DirtyFlags[taskId] && this.Allowed[second.Employee.Index, taskId])
+				if (this.TasksInRules[taskId] && this.Allowed[second.Employee.Index, taskId])
 				{
 					return true;
 				}
 			}
-			// Index ActiveCount is used as an extra task slot beyond the real task ids, and it
+			// Index BreakTaskId is used as an extra task slot beyond the real task ids, and it
 			// must be dirty and allowed for both employees.
-			return this.DirtyFlags[this.ActiveCount] && this.Allowed[first.Employee.Index, this.ActiveCount] && this.Allowed[second.Employee.Index, this.ActiveCount];
+			return this.TasksInRules[this.BreakTaskId] && this.Allowed[first.Employee.Index, this.BreakTaskId] && this.Allowed[second.Employee.Index, this.BreakTaskId];
 		}
 
 		/// <summary>
-		/// Picks the task with the longest duration, ignoring the ActiveCount slot. If that task
+		/// Picks the task with the longest duration, ignoring the BreakTaskId slot. If that task
 		/// lies more than two distinct tasks in from both ends, the end task with the longer
 		/// duration is used instead. Event windows or fixed dependencies override the choice with
 		/// the first unblocked task.
 		/// </summary>
-		private Choice ChooseNeighbor(Block block, EvaluationContext context, int day, bool matchOrder, int order)
+		private Choice ChooseTask(Block block, EvaluationContext context, int day, bool matchOrder, int order)
 		{
-			int chosen = this.ActiveCount;
+			int chosen = this.BreakTaskId;
 			int longest = -1;
 			foreach (Assignment assignment in block.Tasks)
 			{
-				if (assignment.TaskId != this.ActiveCount && assignment.TaskId != chosen)
+				if (assignment.TaskId != this.BreakTaskId && assignment.TaskId != chosen)
 				{
 					int duration = block.DurationOf(assignment.TaskId);
 					if (duration > longest)
@@ -726,7 +726,7 @@ namespace Scheduling
 			for (int i = block.Tasks.Count - 1; i >= 0; i--)
 			{
 				Assignment assignment = block.Tasks[i];
-				if (assignment.TaskId != this.ActiveCount)
+				if (assignment.TaskId != this.BreakTaskId)
 				{
 					if (assignment.TaskId != lastTask)
 					{
@@ -750,7 +750,7 @@ namespace Scheduling
 				for (int j = 0; j < block.Tasks.Count; j++)
 				{
 					Assignment assignment = block.Tasks[j];
-					if (assignment.TaskId != this.ActiveCount)
+					if (assignment.TaskId != this.BreakTaskId)
 					{
 						if (assignment.TaskId != lastTask)
 						{
@@ -775,7 +775,7 @@ namespace Scheduling
 				for (int k = block.Tasks.Count - 1; k >= 0; k--)
 				{
 					Assignment assignment = block.Tasks[k];
-					if (assignment.TaskId != this.ActiveCount)
+					if (assignment.TaskId != this.BreakTaskId)
 					{
 						lastId = assignment.TaskId;
 						lastDuration = block.DurationOf(assignment.TaskId);
@@ -787,7 +787,7 @@ namespace Scheduling
 				for (int n = 0; n < block.Tasks.Count; n++)
 				{
 					Assignment assignment = block.Tasks[n];
-					if (assignment.TaskId != this.ActiveCount)
+					if (assignment.TaskId != this.BreakTaskId)
 					{
 						firstId = assignment.TaskId;
 						firstDuration = block.DurationOf(assignment.TaskId);
@@ -796,15 +796,15 @@ namespace Scheduling
 				}
 				chosen = ((firstDuration > lastDuration) ? firstId : lastId);
 			}
-			bool windowSatisfied = this.IsWindowSatisfied(context, day, matchOrder, order);
-			if (windowSatisfied || context.Employee.GetFixedDependencies() != null)
+			bool hasEvents = this.HasEventsOnDay(context, day, matchOrder, order);
+			if (hasEvents || context.Employee.GetFixedDependencies() != null)
 			{
-				chosen = this.FindFirstBlockedIndex(block, context, day, matchOrder, order);
+				chosen = this.FindFirstUnblockedTask(block, context, day, matchOrder, order);
 			}
-			return new Choice(chosen, windowSatisfied);
+			return new Choice(chosen, hasEvents);
 		}
 
-		private bool IsWindowSatisfied(EvaluationContext context, int day, bool matchOrder, int order)
+		private bool HasEventsOnDay(EvaluationContext context, int day, bool matchOrder, int order)
 		{
 			if (context.Employee.EventsByDay == null)
 			{
@@ -842,10 +842,10 @@ namespace Scheduling
 
 		/// <summary>
 		/// Marks slots that event windows and fixed dependency successors occupy, then returns the
-		/// first task, walking in block order, with an unmarked slot; ActiveCount entries are
+		/// first task, walking in block order, with an unmarked slot; BreakTaskId entries are
 		/// skipped. If every slot is marked, the first task is returned.
 		/// </summary>
-		private int FindFirstBlockedIndex(Block block, EvaluationContext context, int day, bool matchOrder, int order)
+		private int FindFirstUnblockedTask(Block block, EvaluationContext context, int day, bool matchOrder, int order)
 		{
 			bool[] blocked = new bool[block.Length];
 			if (context.Employee.EventsByDay != null)
@@ -906,7 +906,7 @@ namespace Scheduling
 			int index = 0;
 			foreach (Assignment current in block.Tasks)
 			{
-				if (current.TaskId == this.ActiveCount)
+				if (current.TaskId == this.BreakTaskId)
 				{
 					index += current.Length;
 				}
@@ -954,10 +954,10 @@ namespace Scheduling
 			return !matched;
 		}
 
-		private int RoundedCost(Sequence sequence, int count, EvaluationContext context)
+		private int RoundedCost(Sequence sequence, int slotMinutes, EvaluationContext context)
 		{
-			// Average value per item, rounded to nearest; count must be nonzero.
-			return (int)System.Math.Round((double)sequence.ComputeValue(count, context.Employee) / (double)count);
+			// The value in minutes over slotMinutes, rounded to nearest; slotMinutes must be nonzero.
+			return (int)System.Math.Round(sequence.ComputeValue(slotMinutes, context.Employee) / slotMinutes);
 		}
 
 		private bool CanAssign(EvaluationContext context, int day, Sequence sequence)
@@ -1009,7 +1009,7 @@ namespace Scheduling
 			return false;
 		}
 
-		private bool HasExternalNode(Schedule problem, Block block)
+		private bool HasExternalTask(Schedule problem, Block block)
 		{
 			for (int i = 0; i < block.Tasks.Count; i++)
 			{
@@ -1048,7 +1048,7 @@ namespace Scheduling
 				for (int i = 0; i < count; i++)
 				{
 					EvaluationContext context = solution.Employees[i];
-					this.RestoreRoutes(context);
+					this.RestoreFixedRoutes(context);
 					context.Reevaluate();
 					pattern[i] = context.Employee.Index;
 				}
@@ -1067,7 +1067,7 @@ namespace Scheduling
 				while (picked < count && misses < maxTries)
 				{
 					int candidate = this.random.Next(employeeCount);
-					if (!chosen[candidate] && System.Math.Min((double)(employeeCount - candidate) / (double)employeeCount, 0.5) >= this.random.NextDouble())
+					if (!chosen[candidate] && System.Math.Min((double)(employeeCount - candidate) / employeeCount, 0.5) >= this.random.NextDouble())
 					{
 						EvaluationContext context = solution.Employees[candidate];
 						selected.Add(context.Employee.Index);
@@ -1110,12 +1110,11 @@ namespace Scheduling
 							if (chosen[n])
 							{
 								EvaluationContext context = solution.Employees[n];
-								this.RestoreRoutes(context);
+								this.RestoreFixedRoutes(context);
 								context.Reevaluate();
 							}
 						}
-						int[] newPattern = selected.ToArray();
-						this.SeenPatterns.Add(newPattern);
+						this.SeenPatterns.Add(selected.ToArray());
 						return true;
 					}
 				}
@@ -1145,7 +1144,7 @@ namespace Scheduling
 					}
 				}
 			}
-			int target = (int)((double)removable * fraction);
+			int target = (int)(removable * fraction);
 			if (target == 0)
 			{
 				return false;
@@ -1183,9 +1182,9 @@ namespace Scheduling
 		/// Temporarily overrides soft-constraint weights on the problem, runs one search step, then
 		/// restores every weight and recomputes costs. When SecondaryCost is above zero, only the
 		/// side with a positive cost (First for Minimum rules, Second for the others) is scaled to
-		/// BestPenalty*100; when it is zero, both sides get CachedPenalty/10.
+		/// MaxRuleWeight*100; when it is zero, both sides get MinRuleWeight/10.
 		/// </summary>
-		private void ApplyScaledEvaluation(Schedule2 solution, SearchMode mode)
+		private void SearchWithRuleWeightsScaled(Schedule2 solution, SearchMode mode)
 		{
 			double cost = solution.SecondaryCost;
 			bool scaleFirst = false;
@@ -1198,18 +1197,18 @@ namespace Scheduling
 				if (costs.First > 0.0)
 				{
 					scaleFirst = true;
-					firstWeight = this.BestPenalty * 100.0;
+					firstWeight = this.MaxRuleWeight * 100.0;
 				}
 				if (costs.Second > 0.0)
 				{
 					scaleSecond = true;
-					secondWeight = this.BestPenalty * 100.0;
+					secondWeight = this.MaxRuleWeight * 100.0;
 				}
 			}
 			else
 			{
-				firstWeight = this.CachedPenalty / 10.0;
-				secondWeight = this.CachedPenalty / 10.0;
+				firstWeight = this.MinRuleWeight / 10.0;
+				secondWeight = this.MinRuleWeight / 10.0;
 				scaleFirst = true;
 				scaleSecond = true;
 			}
@@ -1295,7 +1294,7 @@ namespace Scheduling
 		/// distorted step moved the roster at all. Returns false at once when no employee has a
 		/// workload constraint.
 		/// </summary>
-		private bool EvaluateWithPenaltyScaling(Schedule2 solution, SearchMode mode)
+		private bool SearchWithWorkloadReweighted(Schedule2 solution, SearchMode mode)
 		{
 			bool hasWorkload = false;
 			EvaluationContext[] employees = solution.Employees;
@@ -1385,12 +1384,12 @@ namespace Scheduling
 		}
 
 		/// <summary>
-		/// Same pattern as EvaluateWithPenaltyScaling but for start-time rules: when an employee's
-		/// deviation is positive, all of that employee's start-time rules get BestPenalty*100,
-		/// otherwise CachedPenalty/10. For example, BestPenalty 3 gives 300 and CachedPenalty 50
+		/// Same pattern as SearchWithWorkloadReweighted but for start-time rules: when an employee's
+		/// deviation is positive, all of that employee's start-time rules get MaxRuleWeight*100,
+		/// otherwise MinRuleWeight/10. For example, MaxRuleWeight 3 gives 300 and MinRuleWeight 50
 		/// gives 5.
 		/// </summary>
-		private bool EvaluateWithCoefficients(Schedule2 solution, SearchMode mode)
+		private bool SearchWithStartTimesReweighted(Schedule2 solution, SearchMode mode)
 		{
 			bool hasStartTimes = false;
 			EvaluationContext[] employees = solution.Employees;
@@ -1409,8 +1408,8 @@ namespace Scheduling
 			}
 			double before = solution.GrandTotal();
 			double[][][] savedWeights = new double[solution.GetProblem().EmployeeCount()][][];
-			double strongWeight = this.BestPenalty * 100.0;
-			double weakWeight = this.CachedPenalty / 10.0;
+			double strongWeight = this.MaxRuleWeight * 100.0;
+			double weakWeight = this.MinRuleWeight / 10.0;
 			for (int j = 0; j < employees.Length; j++)
 			{
 				EvaluationContext context = employees[j];

@@ -35,7 +35,7 @@ namespace Scheduling
                 previousTotal = schedule.GrandTotal();
                 for (int i = 0; i < employees.Length; i++) {
                     EvaluationContext first = employees[i];
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     // The run arrays are allocated once per length and reused for every day and
                     // partner. Only their contents change, never their size.
                     for (int length = 1; length <= 5; length++) {
@@ -110,9 +110,9 @@ namespace Scheduling
                                         // to the receiving employee. Both directions must adapt
                                         // before any state is touched, so a failed check needs no
                                         // rollback.
-                                        var forFirst = first.AdaptShifts(day, secondShifts, second, ResourcesPerRoute[second.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
+                                        var forFirst = first.AdaptShifts(day, secondShifts, second, TasksByEmployee[second.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
                                         if (forFirst != null) {
-                                            var forSecond = second.AdaptShifts(day, firstShifts, first, ResourcesPerRoute[first.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
+                                            var forSecond = second.AdaptShifts(day, firstShifts, first, TasksByEmployee[first.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
                                             if (forSecond != null) {
                                                 schedule.RemoveAssignments(second, day, secondSlots);
                                                 RemoveRoutes(secondShifts, second, day);
@@ -249,7 +249,7 @@ namespace Scheduling
         /// Tries dropping a run of 1 to 5 consecutive shifts from one employee and keeps the drop
         /// only when the grand total falls. The stopping rules are the same as in TrySwapPairs.
         /// </summary>
-        int SearchSingleMoves(Schedule2 schedule, double bound, bool report, SearchMode mode, int operatorId) {
+        int SearchDropRuns(Schedule2 schedule, double bound, bool report, SearchMode mode, int operatorId) {
             if (Cancelled || IsTimeUp() || IsWithinBounds(schedule, bound)) {
                 return 0;
             }
@@ -270,7 +270,7 @@ namespace Scheduling
                 previousTotal = schedule.GrandTotal();
                 for (int i = 0; i < employees.Length; i++) {
                     EvaluationContext employee = employees[i];
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     for (int length = 1; length <= 5; length++) {
                         Sequence[] shifts = new Sequence[length];
                         DaySlot[] slots = new DaySlot[length];
@@ -390,7 +390,7 @@ namespace Scheduling
                 previousTotal = schedule.GrandTotal();
                 for (int i = 0; i < employees.Length; i++) {
                     EvaluationContext employee = employees[i];
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     Sequence[] moved = new Sequence[1];
                     DaySlot[] slots = new DaySlot[1];
                     for (int day = 0; day < dayCount; day++) {
@@ -426,7 +426,7 @@ namespace Scheduling
                                         // Only employees with no shift on that day can receive it.
                                         // This avoids replacing an existing shift.
                                         if (other.Shifts[day] == null) {
-                                            var adapted = other.AdaptShifts(day, moved, employee, ResourcesPerRoute[employee.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
+                                            var adapted = other.AdaptShifts(day, moved, employee, TasksByEmployee[employee.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
                                             if (adapted != null) {
                                                 schedule.AddAssignments(other, slots, day);
                                                 schedule.SecondaryPenalty += schedule.EvaluatePlaceholder(slots, day, other, true);
@@ -552,7 +552,7 @@ namespace Scheduling
                 previousTotal = schedule.GrandTotal();
                 for (int i = 0; i < employees.Length; i++) {
                     EvaluationContext employee = employees[i];
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     Sequence[] moved = new Sequence[1];
                     for (int day = 0; day < dayCount; day++) {
                         if (employee.Profile.LockedShifts[day] == null && employee.Profile.FixedShifts[day] != null) {
@@ -597,7 +597,7 @@ namespace Scheduling
                                                 if (other.Profile.LockedShifts[day] == null) {
                                                     var otherShift = other.Shifts[day];
                                                     if (otherShift == null || otherShift.Mode == CoverMode.Fixed) {
-                                                        var adapted = other.AdaptShifts(day, moved, employee, ResourcesPerRoute[employee.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
+                                                        var adapted = other.AdaptShifts(day, moved, employee, TasksByEmployee[employee.Profile.ContractIndex], EnforceSpacing, HasUnassignable);
                                                         if (adapted != null) {
                                                             // A Fixed-mode shift on the receiver is taken out
                                                             // first and reinserted if the move is rejected.
@@ -682,12 +682,12 @@ namespace Scheduling
             return improvements;
         }
         /// <summary>
-        /// Only runs when penalty rules exist. Replaces a locked Primary or Fixed shift with a
+        /// Only runs when a shift is locked. Replaces a locked Primary or Fixed shift with a
         /// fresh clone of its profile template (the locked shift first, otherwise the preset fixed
         /// shift) with breaks refitted, and keeps it when CostTotal falls.
         /// </summary>
         int SearchFlipMoves(Schedule2 schedule, double bound, bool report, SearchMode mode, int operatorId) {
-            if (!HasPenaltyRules) {
+            if (!HasLockedShifts) {
                 return 0;
             }
             if (Cancelled || IsTimeUp() || IsWithinBounds(schedule, bound)) {
@@ -709,7 +709,7 @@ namespace Scheduling
                 previousTotal = schedule.GrandTotal();
                 for (int i = 0; i < employees.Length; i++) {
                     EvaluationContext employee = employees[i];
-                    UpdateStepSize(schedule, false);
+                    CheckIncrementalTotal(schedule, false);
                     for (int day = 0; day < dayCount; day++) {
                         bool improved = false;
                         Sequence current = employee.Shifts[day];
@@ -864,7 +864,7 @@ namespace Scheduling
                             if (employee.Profile.AllowsBlock(sequence.Offset, block, sequence)) {
                                 if (employee.AcceptsAt(sequence.Offset, sequence)) {
                                     if (employee.Accepts(sequence)) {
-                                        if (ShiftPattern.CanAssign(employee, day, block, ActiveCount, false, false)) {
+                                        if (ShiftPattern.CanAssign(employee, day, block, BreakTaskId, false, false)) {
                                             return block;
                                         }
                                     }
@@ -1052,7 +1052,7 @@ namespace Scheduling
                         positions[s] = span.Position;
                     }
                     else {
-                        if (Converged) {
+                        if (WarnOnBreakFailure) {
                             Logger.Log("Warning: Could not fit break (1).");
                         }
                         fitted = false;
@@ -1063,7 +1063,7 @@ namespace Scheduling
                     continue;
                 }
                 if (fitting.Count > 1) {
-                    score = ScoreSwap(employee, sequence, block, pattern, positions, basePenalty, initialCost, blockStart);
+                    score = ScoreBreakPattern(employee, sequence, block, pattern, positions, basePenalty, initialCost, blockStart);
                 }
                 // Scores equal within Tolerance are all kept. A strictly lower score clears
                 // earlier options, and the final pick is random among those left.
@@ -1108,14 +1108,14 @@ namespace Scheduling
                         }
                         values[x] = value;
                     }
-                    // Each break range is cleared and re-evaluated, then filled with ActiveCount,
+                    // Each break range is cleared and re-evaluated, then filled with BreakTaskId,
                     // keeping SecondaryCost in step with every slot change.
                     employee.ClearSlots(start, slots, day);
                     owner.SecondaryCost += owner.EvaluateSequence(values, start, employee, day, true);
-                    employee.FillSlots(ActiveCount, slots, start, day);
-                    owner.SecondaryCost += owner.EvaluateShift(ActiveCount, slots, start, employee, day, true);
+                    employee.FillSlots(BreakTaskId, slots, start, day);
+                    owner.SecondaryCost += owner.EvaluateShift(BreakTaskId, slots, start, employee, day, true);
                 }
-                block.Apply(employee.SlotValues, block.Start, block.Start + block.Length, ActiveCount);
+                block.Apply(employee.SlotValues, block.Start, block.Start + block.Length, BreakTaskId);
                 double delta = 0d;
                 if (measure) {
                     double penalty = ComputeLinkPenalty(employee, day) + ComputeTotalPenalty(employee, day);
@@ -1135,7 +1135,7 @@ namespace Scheduling
                             values[x] = value;
                         }
                         employee.ClearSlots(start, slots, day);
-                        owner.SecondaryCost += owner.EvaluateShift(ActiveCount, slots, start, employee, day, true);
+                        owner.SecondaryCost += owner.EvaluateShift(BreakTaskId, slots, start, employee, day, true);
                         employee.SetSlots(values, start, day);
                         owner.SecondaryCost += owner.EvaluateSequence(values, start, employee, day, true);
                     }
@@ -1144,7 +1144,7 @@ namespace Scheduling
                 return new MoveResult(true, delta);
             }
             else {
-                if (Converged) {
+                if (WarnOnBreakFailure) {
                     Logger.Log("Warning: (2) Could not fit break. (Shift Length=" +
                     windowLength + ").");
                 }

@@ -15,7 +15,7 @@ namespace Scheduling
         /// commits the lowest-scoring pair to the sequence. It returns the placed block, or null
         /// after removing the route when no pair is valid or a later check rejects the best one.
         /// </summary>
-        private Block TryInsertAssignment(EvaluationContext context, int length, int firstStart, int lastStart, bool extend, Sequence sequence, MoveMode mode, bool useRuns, double baseCost, double[][] costTable, int tableOffset)
+        private Block TryInsertAssignment(EvaluationContext context, int length, int firstStart, int lastStart, bool extend, Sequence sequence, MoveMode mode, bool checkAdjacent, double baseCost, double[][] costTable, int tableOffset)
 		{
 			// An empty range, where lastStart is before firstStart, means the sequence cannot hold
 			// a block of this length, so the route is dropped at once.
@@ -35,7 +35,7 @@ namespace Scheduling
 			int bestStart = 0;
 			int bestTask = 0;
 			bool linked = context.Vy.M();
-			bool hasSequenceRule = context.Vy.e() != null;
+			bool hasSlotRules = context.Vy.e() != null;
 			bool hasWindowRule = context.Vy.G() != null;
 
 			// The block joins the sequence before scoring because the penalty helpers and run
@@ -51,19 +51,19 @@ namespace Scheduling
 			{
 				basePenalty += ComputeFlatPenalty(context, offset);
 			}
-			// runIndex stays 0 unless runs are used while extending in Shift mode.
-			int runIndex = 0;
-			if (useRuns & extend)
+			// position stays 0 unless adjacency is checked while extending in Shift mode.
+			int position = 0;
+			if (checkAdjacent & extend)
 			{
 				if (mode == MoveMode.Insert)
 				{
-					runIndex = 0;
+					position = 0;
 				}
 				else
 				{
 					if (mode == MoveMode.Shift)
 					{
-						runIndex = 1;
+						position = 1;
 					}
 				}
 			}
@@ -141,7 +141,7 @@ namespace Scheduling
 			// With no cost table, each move is applied to the schedule and evaluated. With a
 			// table, a running sum over row is kept instead and the schedule is not touched.
 			bool evaluateDirectly = costTable == null;
-			Task2[] tasks = ResourcesPerRoute[context.Vy.vq];
+			Task2[] tasks = TasksByEmployee[context.Vy.vq];
 			long leadTicks = 0;
 			long trailTicks = 0;
 			for (int taskIndex = 0; taskIndex < tasks.Length; taskIndex++)
@@ -164,8 +164,8 @@ namespace Scheduling
 							// 600,000,000 ticks of 100 ns each make 60 seconds, so MinutesBefore and
 							// MinutesAfter are taken as minutes. For example, MinutesBefore 0.5 gives a
 							// lead of 300,000,000 ticks, which is 30 seconds.
-							leadTicks = (long)(link.MinutesBefore * 600000000);
-							trailTicks = (long)(link.MinutesAfter * 600000000);
+							leadTicks = (long)(link.MinutesBefore * TimeSpan.TicksPerMinute);
+							trailTicks = (long)(link.MinutesAfter * TimeSpan.TicksPerMinute);
 						}
 					}
 					// For timed links the cost penalty depends on the start, so it is recomputed
@@ -267,9 +267,9 @@ namespace Scheduling
 						// The score adds the change in the schedule's cost, the penalties for this
 						// start, the fixed penalties for this task, and the running table sum.
 						double score = schedule.SecondaryCost + startPenalty + fixedPenalty + tableCost;
-						if (useRuns)
+						if (checkAdjacent)
 						{
-							MoveResult runResult = A(runIndex, extend, context, block, offset, false, false);
+							MoveResult runResult = CheckAdjacent(position, extend, context, block, offset, false, false);
 							if (runResult.YQ)
 							{
 								score += runResult.Yp;
@@ -281,9 +281,9 @@ namespace Scheduling
 						}
 						else
 						{
-							if (hasSequenceRule)
+							if (hasSlotRules)
 							{
-								MoveResult sequenceResult = A(context, runIndex, sequence, block, false, false);
+								MoveResult sequenceResult = CheckSlotRules(context, position, sequence, block, false, false);
 								if (sequenceResult.YQ)
 								{
 									score += sequenceResult.Yp;
@@ -382,9 +382,9 @@ namespace Scheduling
 					return null;
 				}
 				sequence.Weight = sequence.Weight + breakResult.Yp;
-				if (useRuns)
+				if (checkAdjacent)
 				{
-					MoveResult runResult = A(runIndex, extend, context, block, offset, true, true);
+					MoveResult runResult = CheckAdjacent(position, extend, context, block, offset, true, true);
 					if (!runResult.YQ)
 					{
 						RemoveRoute(sequence, context, false);
@@ -394,14 +394,14 @@ namespace Scheduling
 				}
 				else
 				{
-					if (FixedDays[context.Vy.vq])
+					if (ScoreExtensions[context.Vy.vq])
 					{
 						sequence.Weight += ScoreRightExtension(context, offset, block, length, sequence, true);
 					}
 				}
-				if (hasSequenceRule)
+				if (hasSlotRules)
 				{
-					MoveResult sequenceResult = A(context, runIndex, sequence, block, true, true);
+					MoveResult sequenceResult = CheckSlotRules(context, position, sequence, block, true, true);
 					if (!sequenceResult.YQ)
 					{
 						RemoveRoute(sequence, context, false);
@@ -742,9 +742,9 @@ namespace Scheduling
 		}
 		public string Describe()
 		{
-			// MaxSL and MinSL report MaxSpanLimit and Budget, which are converted to slot counts
+			// MaxSL and MinSL report MaxSpanLimit and MinSpanLimit, which are converted to slot counts
 			// in SolveWithBound.
-			return "1.16 (" + global::Version.A() + ") MaxSL=" + MaxSpanLimit + " MinSL=" + Budget;
+			return VersionTag + " (" + global::Version.A() + ") MaxSL=" + MaxSpanLimit + " MinSL=" + MinSpanLimit;
 		}
 		public long GetMovesTested()
 		{
@@ -847,16 +847,16 @@ namespace Scheduling
 		{
 			Schedule2 solution = analyzer.Solution();
 			StartTime = DateTime.UtcNow;
-			Deadline = DateTime.UtcNow.AddMilliseconds((double)TimeLimitMs);
-			// LastCheck is set one second in the past so the first periodic check runs at once.
-			LastCheck = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1));
-			// MaxShift is the longest span in slots. For example, 1440 minutes with 15-minute
+			Deadline = DateTime.UtcNow.AddMilliseconds(TimeLimitMs);
+			// LastProgressReport is set one second in the past so the first periodic check runs at once.
+			LastProgressReport = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1));
+			// MaxSpanSteps is the longest span in slots. For example, 1440 minutes with 15-minute
 			// slots gives 96, capped at the number of slots.
-			MaxShift = (int)(MaxSpanLimit / (double)solution.GetProblem().SlotMinutes);
-			MaxShift = Math.Min(MaxShift, solution.GetProblem().SlotCount);
-			// The minimum span is rounded up to whole slots. For example, a Budget of 100 with
+			MaxSpanSteps = (int)(MaxSpanLimit / solution.GetProblem().SlotMinutes);
+			MaxSpanSteps = Math.Min(MaxSpanSteps, solution.GetProblem().SlotCount);
+			// The minimum span is rounded up to whole slots. For example, a MinSpanLimit of 100 with
 			// 15-minute slots gives 7.
-			MinSpanSteps = (int)Math.Ceiling(Budget / (double)solution.GetProblem().SlotMinutes);
+			MinSpanSteps = (int)Math.Ceiling(MinSpanLimit / solution.GetProblem().SlotMinutes);
 			this.Initialize(solution);
 			// An empty problem, or one that is already feasible at or below the lower bound, needs
 			// no search.
@@ -900,13 +900,13 @@ namespace Scheduling
 						bool applied = true;
 						if (HeuristicLevel == 0)
 						{
-							ApplyScaledEvaluation(solution, restartMode);
+							SearchWithRuleWeightsScaled(solution, restartMode);
 							mode = restartMode;
-							BuildOptions.yb++;
+							HeuristicStats.yb++;
 						}
 						else if (HeuristicLevel == 4)
 						{
-							applied = EvaluateWithPenaltyScaling(solution, restartMode);
+							applied = SearchWithWorkloadReweighted(solution, restartMode);
 							mode = restartMode;
 							if (!applied)
 							{
@@ -914,12 +914,12 @@ namespace Scheduling
 							}
 							else
 							{
-								BuildOptions.yc++;
+								HeuristicStats.yc++;
 							}
 						}
 						else if (HeuristicLevel == 5)
 						{
-							applied = EvaluateWithCoefficients(solution, restartMode);
+							applied = SearchWithStartTimesReweighted(solution, restartMode);
 							mode = restartMode;
 							if (!applied)
 							{
@@ -927,12 +927,12 @@ namespace Scheduling
 							}
 							else
 							{
-								BuildOptions.yd++;
+								HeuristicStats.yd++;
 							}
 						}
 						else if (HeuristicLevel == 6)
 						{
-							applied = RunReweightedPass(solution, restartMode);
+							applied = SearchWithWorkTimeReweighted(solution, restartMode);
 							mode = restartMode;
 							if (!applied)
 							{
@@ -940,7 +940,7 @@ namespace Scheduling
 							}
 							else
 							{
-								BuildOptions.ye++;
+								HeuristicStats.ye++;
 							}
 						}
 						else if (HeuristicLevel == 1 || HeuristicLevel == 2 || HeuristicLevel == 3)
@@ -956,7 +956,7 @@ namespace Scheduling
 							}
 							else
 							{
-								BuildOptions.ya++;
+								HeuristicStats.ya++;
 							}
 						}
 						else if (HeuristicLevel == 7)
@@ -970,7 +970,7 @@ namespace Scheduling
 							}
 							else
 							{
-								BuildOptions.yg++;
+								HeuristicStats.yg++;
 							}
 						}
 						else
@@ -978,49 +978,49 @@ namespace Scheduling
 							// The full restart sets the level to -1 so that the increment after a
 							// failed step brings it back to 0.
 							previousTotal = solution.GrandTotal();
-							ResetVehicles(solution);
+							RestoreAllFixedRoutes(solution);
 							TrySetSolution(backup, solution);
 							HeuristicLevel = -1;
-							InitializeExclusions(solution);
+							InitializeInclusions(solution);
 							restartMode = SearchMode.Restart;
 							mode = SearchMode.Resume;
-							BuildOptions.yf++;
+							HeuristicStats.yf++;
 						}
 						if (applied)
 						{
 							RunSearchStep(solution, lowerBound, true, mode, true);
-							UpdateStepSize(solution, true);
+							CheckIncrementalTotal(solution, true);
 							// backup only takes a strictly better result, and BestSolution is then
 							// updated from it.
 							if (TryAcceptSolution(backup, solution, false))
 							{
 								if (HeuristicLevel == 0)
 								{
-									BuildOptions.yC++;
+									HeuristicStats.yC++;
 								}
 								else if (HeuristicLevel == 4)
 								{
-									BuildOptions.yD++;
+									HeuristicStats.yD++;
 								}
 								else if (HeuristicLevel == 5)
 								{
-									BuildOptions.yE++;
+									HeuristicStats.yE++;
 								}
 								else if (HeuristicLevel == 6)
 								{
-									BuildOptions.yF++;
+									HeuristicStats.yF++;
 								}
 								else if (HeuristicLevel == 1 || HeuristicLevel == 2 || HeuristicLevel == 3)
 								{
-									BuildOptions.yB++;
+									HeuristicStats.yB++;
 								}
 								else if (HeuristicLevel == 7)
 								{
-									BuildOptions.yH++;
+									HeuristicStats.yH++;
 								}
 								else if (Tolerance.IsLess(solution.GrandTotal(), previousTotal))
 								{
-									BuildOptions.yG++;
+									HeuristicStats.yG++;
 								}
 								HeuristicLevel = 0;
 								this.TryAcceptSolution(BestSolution, backup, false);
@@ -1106,7 +1106,7 @@ namespace Scheduling
 			// The rate stays 0 when no time has elapsed, which avoids dividing by zero.
 			if (seconds > 0)
 			{
-				rate = (double)MovesTested / seconds;
+				rate = MovesTested / seconds;
 			}
 			report.Append("Solutions examined : ");
 			report.AppendLine(MovesTested.ToString("#,#", ScheduleXmlLoader.Culture));
@@ -1145,7 +1145,7 @@ namespace Scheduling
 		}
 		private void Initialize(Schedule2 solution)
 		{
-			this.BuildOptions = new Labeler();
+			this.HeuristicStats = new Labeler();
 			Operators = new HeuristicOperator[]
 			{
 				new HeuristicOperator(new OperatorDelegate(ImproveWithInsertions), 0),
@@ -1159,7 +1159,7 @@ namespace Scheduling
 				new HeuristicOperator(new OperatorDelegate(SearchShiftMoves), 8),
 				new HeuristicOperator(new OperatorDelegate(SearchFlipMoves), 9),
 				new HeuristicOperator(new OperatorDelegate(SearchFixedSwaps), 10),
-				new HeuristicOperator(new OperatorDelegate(SearchSingleMoves), 11)
+				new HeuristicOperator(new OperatorDelegate(SearchDropRuns), 11)
 			};
 			OperatorStatistics.Clear();
 			HeuristicOperator[] operators = Operators;
@@ -1170,9 +1170,9 @@ namespace Scheduling
 			}
 			this.ElapsedMs = 0L;
 			int taskCount = solution.GetProblem().TaskCount();
-			this.ActiveCount = solution.GetProblem().BreakTask.vu;
-			this.CachedPenalty = solution.GetProblem().MinWeight();
-			this.BestPenalty = solution.GetProblem().MaxWeight();
+			this.BreakTaskId = solution.GetProblem().BreakTask.vu;
+			this.MinRuleWeight = solution.GetProblem().MinWeight();
+			this.MaxRuleWeight = solution.GetProblem().MaxWeight();
 			// The random generator is seeded with the parallelism setting, so runs with the same
 			// setting make the same random choices.
 			this.random = new Random(GetParallelism());
@@ -1181,10 +1181,10 @@ namespace Scheduling
 			this.RunCount = 0;
 			this.RestartCount = 0;
 			this.AccuracyCorrected = false;
-			this.ElapsedTicks = 0L;
+			this.MovesAtLastCheck = 0L;
 			this.CheckInterval = 100000L;
 			int[] candidateCounts = new int[taskCount];
-			this.DemandCounts = new int[solution.GetProblem().EmployeeCount()];
+			this.AllowedTaskCounts = new int[solution.GetProblem().EmployeeCount()];
 			this.Allowed = new bool[solution.GetProblem().EmployeeCount(), taskCount];
 			for (int j = 0; j < solution.Employees.Length; j++)
 			{
@@ -1193,11 +1193,11 @@ namespace Scheduling
 				{
 					if (context.Vy.A(task))
 					{
-						// Allowed is indexed by the employee id vq and the task id. DemandCounts
+						// Allowed is indexed by the employee id vq and the task id. AllowedTaskCounts
 						// counts how many tasks each employee may do.
 						this.Allowed[context.Vy.vq, task] = true;
 						candidateCounts[task]++;
-						this.DemandCounts[context.Vy.vq]++;
+						this.AllowedTaskCounts[context.Vy.vq]++;
 					}
 				}
 			}
@@ -1207,7 +1207,7 @@ namespace Scheduling
 			{
 				// The break task is left out of ranking. Tasks whose vV is false are not ranked,
 				// and they only set HasUnassignable.
-				if (task != this.ActiveCount)
+				if (task != this.BreakTaskId)
 				{
 					Task2 candidate = solution.GetProblem().GetTask(task);
 					if (!candidate.vV)
@@ -1220,7 +1220,7 @@ namespace Scheduling
 					}
 				}
 			}
-			// The order from CandidateRank's comparison is kept in every ResourcesPerRoute list,
+			// The order from CandidateRank's comparison is kept in every TasksByEmployee list,
 			// so TryInsertAssignment tries tasks in that order.
 			ranks.Sort();
 			Task2[] orderedTasks = new Task2[ranks.Count];
@@ -1228,8 +1228,8 @@ namespace Scheduling
 			{
 				orderedTasks[k] = ranks[k].Yo;
 			}
-			this.Assignments = ranks.ToArray();
-			this.ResourcesPerRoute = new Task2[solution.GetProblem().EmployeeCount()][];
+			this.RankedTasks = ranks.ToArray();
+			this.TasksByEmployee = new Task2[solution.GetProblem().EmployeeCount()][];
 			for (int n = 0; n < solution.Employees.Length; n++)
 			{
 				EvaluationContext context = solution.Employees[n];
@@ -1242,7 +1242,7 @@ namespace Scheduling
 						allowedTasks.Add(candidate);
 					}
 				}
-				this.ResourcesPerRoute[context.Vy.vq] = allowedTasks.ToArray();
+				this.TasksByEmployee[context.Vy.vq] = allowedTasks.ToArray();
 			}
 			this.EnforceSpacing = false;
 			for (int r = 0; r < solution.GetProblem().Days.Length; r++)
@@ -1256,9 +1256,9 @@ namespace Scheduling
 					break;
 				}
 			}
-			// DirtyFlags marks every task named by a pattern, assignment, dependency or
+			// TasksInRules marks every task named by a pattern, assignment, dependency or
 			// consecutive rule, either directly or through its group.
-			this.DirtyFlags = new bool[taskCount];
+			this.TasksInRules = new bool[taskCount];
 			this.HasGroupRules = false;
 			for (int s = 0; s < solution.GetProblem().Constraints.tU.Length; s++)
 			{
@@ -1270,14 +1270,14 @@ namespace Scheduling
 					for (int u = 0; u < skills.vw.Length; u++)
 					{
 						Task2 member = skills.vw[u];
-						this.DirtyFlags[member.vu] = true;
+						this.TasksInRules[member.vu] = true;
 					}
 				}
 				else
 				{
 					if (group.Kind == PatternGroup.GroupKind.Task)
 					{
-						this.DirtyFlags[group.Id] = true;
+						this.TasksInRules[group.Id] = true;
 					}
 				}
 			}
@@ -1290,14 +1290,14 @@ namespace Scheduling
 					for (int x = 0; x < skills.vw.Length; x++)
 					{
 						Task2 member = skills.vw[x];
-						this.DirtyFlags[member.vu] = true;
+						this.TasksInRules[member.vu] = true;
 					}
 				}
 				else
 				{
 					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
-						this.DirtyFlags[rule.Target] = true;
+						this.TasksInRules[rule.Target] = true;
 					}
 				}
 			}
@@ -1310,14 +1310,14 @@ namespace Scheduling
 					for (int y = 0; y < skills.vw.Length; y++)
 					{
 						Task2 member = skills.vw[y];
-						this.DirtyFlags[member.vu] = true;
+						this.TasksInRules[member.vu] = true;
 					}
 				}
 				else
 				{
 					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
-						this.DirtyFlags[rule.Target] = true;
+						this.TasksInRules[rule.Target] = true;
 					}
 				}
 			}
@@ -1330,19 +1330,19 @@ namespace Scheduling
 					for (int z = 0; z < skills.vw.Length; z++)
 					{
 						Task2 member = skills.vw[z];
-						this.DirtyFlags[member.vu] = true;
+						this.TasksInRules[member.vu] = true;
 					}
 				}
 				else
 				{
 					if (rule.TaskKind == PatternGroup.GroupKind.Task)
 					{
-						this.DirtyFlags[rule.Target] = true;
+						this.TasksInRules[rule.Target] = true;
 					}
 				}
 			}
-			this.FixedDays = new bool[solution.GetProblem().EmployeeCount()];
-			// FixedDays is set only for employees flagged by xC who can do more than two tasks,
+			this.ScoreExtensions = new bool[solution.GetProblem().EmployeeCount()];
+			// ScoreExtensions is set only for employees flagged by xC who can do more than two tasks,
 			// and only when shuffling is on and there are more than two tasks.
 			if (this.UseShuffle && solution.GetProblem().TaskCount() > 2)
 			{
@@ -1350,9 +1350,9 @@ namespace Scheduling
 				{
 					if (context.Vy.H().xC)
 					{
-						if (this.DemandCounts[context.Vy.vq] > 2)
+						if (this.AllowedTaskCounts[context.Vy.vq] > 2)
 						{
-							this.FixedDays[context.Vy.vq] = true;
+							this.ScoreExtensions[context.Vy.vq] = true;
 						}
 					}
 				}
@@ -1370,22 +1370,22 @@ namespace Scheduling
 					}
 				}
 			}
-			this.HasPenaltyRules = false;
+			this.HasLockedShifts = false;
 			for (int e = 0; e < solution.Employees.Length; e++)
 			{
 				Employee employee = solution.Employees[e].Vy;
 				for (int day = 0; day < solution.GetProblem().DayCount; day++)
 				{
-					// HasPenaltyRules is true when any employee has a locked entry. Only then does
+					// HasLockedShifts is true when any employee has a locked entry. Only then does
 					// HasFeasibleAssignments need to inspect the blocks.
 					if ((employee.vL[day] != null && employee.vL[day].IsLocked) || (employee.vk[day] != null && employee.vk[day].IsLocked))
 					{
-						this.HasPenaltyRules = true;
+						this.HasLockedShifts = true;
 						break;
 					}
 				}
 			}
-			this.InitializeExclusions(solution);
+			this.InitializeInclusions(solution);
 		}
         /// <summary>
         /// The schedule is infeasible when a locked VE or Ve sequence contains a block without an
@@ -1393,7 +1393,7 @@ namespace Scheduling
         /// </summary>
         private bool HasFeasibleAssignments(Schedule2 solution)
 		{
-			if (HasPenaltyRules)
+			if (HasLockedShifts)
 			{
 				foreach (EvaluationContext context in solution.Employees)
 				{

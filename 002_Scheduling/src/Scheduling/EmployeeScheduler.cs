@@ -13,9 +13,9 @@ namespace Scheduling
         internal bool DeprecatedFlag;
         internal bool Verbose;
         internal bool DebugOutput;
-        public double Budget;
+        public double MinSpanLimit;
         private int MinSpanSteps;
-        private int MaxShift;
+        private int MaxSpanSteps;
         private Random random = new Random();
         private DateTime StartTime;
         private DateTime Deadline;
@@ -26,29 +26,29 @@ namespace Scheduling
         private int RunCount;
         private int RestartCount;
         internal bool AccuracyCorrected = false;
-        private double CachedPenalty;
-        private double BestPenalty;
+        private double MinRuleWeight;
+        private double MaxRuleWeight;
         private int HeuristicLevel;
         private List<int[]> SeenPatterns;
-        private bool Converged;
-        private Labeler BuildOptions;
+        private bool WarnOnBreakFailure;
+        private Labeler HeuristicStats;
         internal long ElapsedMs;
         internal HeuristicOperator[] Operators;
-        private int ActiveCount;
-        private CandidateRank[] Assignments;
+        private int BreakTaskId;
+        private CandidateRank[] RankedTasks;
         private bool[ , ] Allowed;
-        private int[] DemandCounts;
-        private Task2[][] ResourcesPerRoute;
+        private int[] AllowedTaskCounts;
+        private Task2[][] TasksByEmployee;
         internal bool EnforceSpacing;
         private bool HasUnassignable;
-        private DateTime LastCheck;
-        private long ElapsedTicks;
-        internal bool[] FixedDays;
+        private DateTime LastProgressReport;
+        private long MovesAtLastCheck;
+        internal bool[] ScoreExtensions;
         private bool HasGroupRules = false;
-        private bool[] Excluded;
-        private bool[] DirtyFlags;
+        private bool[] Included;
+        private bool[] TasksInRules;
         private bool HasLinks = false;
-        private bool HasPenaltyRules = false;
+        private bool HasLockedShifts = false;
         private EventHandler<ProgressEventArgs> ProgressChanged;
         private bool Cancelled;
         /// <summary>
@@ -139,7 +139,7 @@ namespace Scheduling
         private bool RebuildSchedule(Schedule2 schedule, EvaluationContext context, SearchMode mode)
         {
             int dayCount = schedule.GetProblem().DayCount;
-            this.UpdateStepSize(schedule, false);
+            this.CheckIncrementalTotal(schedule, false);
             bool consistent = true;
             double startPenalty = schedule.GrandTotal();
             // Shallow copy of the day references, used to restore the schedule if the rebuild ends
@@ -149,9 +149,9 @@ namespace Scheduling
             {
                 original[day] = context.Sequences[day];
             }
-            // With penalty rules on, locked fixed or flexible days are checked first; any block
+            // With HasLockedShifts set, locked fixed or flexible days are checked first; any block
             // without resources marks the schedule inconsistent, which later forces a true return.
-            if (this.HasPenaltyRules)
+            if (this.HasLockedShifts)
             {
                 for (int day = 0; day < dayCount && consistent; day++)
                 {
@@ -217,7 +217,7 @@ namespace Scheduling
                     int latest = window.Lead;
                     // Shift length is capped both by the configured maximum and by the day's
                     // window; for a window from 10 to 40 and a maximum of 50, the cap becomes 30.
-                    int maxLength = MaxShift;
+                    int maxLength = MaxSpanSteps;
                     int span = latest - earliest;
                     if (maxLength > span) maxLength = span;
                     int lastIndex = window.StartIndex + window.Length() - 1;
@@ -276,9 +276,9 @@ namespace Scheduling
                 }
             }
             this.RecomputePenalties(context, 0, dayCount - 1, true);
-            // In the default mode with a negative heuristic level, half the time a forced
-            // insertion pass runs first to shake the schedule out of its current state.
-            if (mode == default(SearchMode) && this.HeuristicLevel < 0 && this.random.NextDouble() > 0.5) this.TryInsertMoves(tables, context);
+            // In the default mode with a negative heuristic level, half the time a random
+            // perturbation pass runs first to shake the schedule out of its current state.
+            if (mode == default(SearchMode) && this.HeuristicLevel < 0 && this.random.NextDouble() > 0.5) this.PerturbDays(tables, context);
             // Relocation and swapping alternate; the loop ends after two consecutive operators
             // fail, and any success resets the count to one so the other operator gets another
             // try.
@@ -291,7 +291,7 @@ namespace Scheduling
                 else if ((++failures) == 2) break;
             } while (!this.Cancelled && !this.IsTimeUp());
             context.Commit();
-            this.UpdateStepSize(schedule, false);
+            this.CheckIncrementalTotal(schedule, false);
             // A rebuild is also reported as successful when consistency was broken, so a schedule
             // that needed repair is not put back.
             if (!consistent || Tolerance.IsLess(schedule.GrandTotal(), startPenalty))
@@ -299,29 +299,29 @@ namespace Scheduling
                 return true;
             }
             // On a worse total, every rebuilt day is removed and the saved shifts reinserted; with
-            // penalty rules on, fixed days are also reset because they were re-cloned above.
+            // HasLockedShifts set, fixed days are also reset because they were re-cloned above.
             if (Tolerance.IsGreater(schedule.GrandTotal(), startPenalty))
             {
                 for (int day = 0; day < dayCount; day++)
                 {
-                    if (this.HasPenaltyRules || context.Owner.FixedSequences[day] == null) this.RemoveRoute(context.Sequences[day], context, true);
+                    if (this.HasLockedShifts || context.Owner.FixedSequences[day] == null) this.RemoveRoute(context.Sequences[day], context, true);
                 }
                 context.RefreshCosts(0, dayCount - 1, true);
                 for (int day = 0; day < original.Length; day++)
                 {
-                    if (this.HasPenaltyRules || context.Owner.FixedSequences[day] == null)
+                    if (this.HasLockedShifts || context.Owner.FixedSequences[day] == null)
                     {
                         Sequence previous = original[day];
                         if (previous != null) this.InsertRoute(previous, context, true);
                     }
                 }
                 context.RefreshCosts(0, dayCount - 1, true);
-                // If restoring does not reproduce the start total, the step size is recomputed; a
-                // further change from both totals is logged as floating-point drift.
+                // If restoring does not reproduce the start total, the total is fully re-evaluated;
+                // a further change from both totals is logged as floating-point drift.
                 if (Tolerance.AreNotEqual(schedule.GrandTotal(), startPenalty))
                 {
                     double restored = schedule.GrandTotal();
-                    this.UpdateStepSize(schedule, true);
+                    this.CheckIncrementalTotal(schedule, true);
                     if (Tolerance.AreNotEqual(schedule.GrandTotal(), restored) && Tolerance.AreNotEqual(schedule.GrandTotal(), startPenalty))
                     {
                         ConstraintModel.Logger.Log("Corrected possible accuracy loss");
@@ -728,7 +728,7 @@ namespace Scheduling
                                                                                     schedule.SecondaryPenalty += schedule.EvaluatePlaceholder(chosen, day, context, true);
                                                                                     context.RefreshPenalties(day, day, true);
                                                                                 }
-                                                                                this.ExchangeChains(context, other, otherSlot, otherTrial);
+                                                                                this.ReplaceDaySlot(context, other, otherSlot, otherTrial);
                                                                                 touched[day] = true;
                                                                                 touched[other] = true;
                                                                                 changed = true;
@@ -810,7 +810,7 @@ namespace Scheduling
         /// Visits roughly half the free days at random and applies the best option found there even
         /// when it is worse, to move the search off a local optimum.
         /// </summary>
-        private bool TryInsertMoves(Dictionary<DaySlot, Sequence[]>[] tables, EvaluationContext context)
+        private bool PerturbDays(Dictionary<DaySlot, Sequence[]>[] tables, EvaluationContext context)
         {
             Schedule2 schedule = context.GetSchedule();
             int dayCount = schedule.GetProblem().DayCount;
@@ -1003,20 +1003,20 @@ namespace Scheduling
                     }
                 }
             }
-            bool windowSatisfied = this.IsWindowSatisfied(context, day, false, 0);
+            bool hasEvents = this.HasEventsOnDay(context, day, false, 0);
             int tableLength = maxLength + 1;
             int shortest = minLength < 1 ? 1 : minLength;
             double[][] precomputed = null;
             // Per-task, per-time penalties are precomputed only when no workload rule, overrides,
             // requests or preferences can make them depend on the other placements.
-            if (windowSatisfied == false && context.Owner.GetWorkloadRule() == null && context.Overrides == null && context.Requests == null && context.Preferences == null)
+            if (hasEvents == false && context.Owner.GetWorkloadRule() == null && context.Overrides == null && context.Requests == null && context.Preferences == null)
             {
                 // The range spans from the earliest start to the latest start plus the longest
                 // shift, covering every step a shift could occupy.
                 int range = (this.ClampLength(latest, maxLength, lastIndex, nextStart) + maxLength) - earliest;
                 if (range > 0)
                 {
-                    Task2[] tasks = this.ResourcesPerRoute[context.Owner.TypeIndex];
+                    Task2[] tasks = this.TasksByEmployee[context.Owner.TypeIndex];
                     precomputed = new double[tasks.Length][];
                     for (int taskIndex = 0; taskIndex < tasks.Length; taskIndex++)
                     {
@@ -1067,7 +1067,7 @@ namespace Scheduling
                     // The candidate is placed on the day so insertion evaluates it in context; it
                     // is removed again after scoring.
                     context.Sequences[day] = candidate;
-                    if (this.TryInsertAssignment(context, length, firstStart, lastStart, false, candidate, MoveMode.Whole, windowSatisfied, secondaryCost, precomputed, earliest) != null)
+                    if (this.TryInsertAssignment(context, length, firstStart, lastStart, false, candidate, MoveMode.Whole, hasEvents, secondaryCost, precomputed, earliest) != null)
                     {
                         candidate.Weight -= basePenalty;
                         int rank = this.RoundedCost(candidate, costScale, context);
@@ -1111,8 +1111,8 @@ namespace Scheduling
                 int minGap = context.Owner.GetSplitRule().MinGap;
                 int maxGap = context.Owner.GetSplitRule().MaxGap;
                 int firstEarliest = earliest;
-                bool firstSatisfied = this.IsWindowSatisfied(context, day, true, 0);
-                bool secondSatisfied = this.IsWindowSatisfied(context, day, true, 1);
+                bool firstSatisfied = this.HasEventsOnDay(context, day, true, 0);
+                bool secondSatisfied = this.HasEventsOnDay(context, day, true, 1);
                 int shortestSplit = 2;
                 if (minLength > shortestSplit) shortestSplit = minLength;
                 for (int total = shortestSplit; total <= maxLength; total++)
