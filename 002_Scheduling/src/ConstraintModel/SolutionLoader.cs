@@ -47,7 +47,7 @@ namespace ConstraintModel
 			if (!IsShiftWithinSchedule(shift, context.Employee, checkFixed)) {
 				return false;
 			}
-			int day = shift.Offset;
+			int day = shift.Day;
 			if (context.Shifts[day] != null) {
 				return false;
 			}
@@ -168,7 +168,7 @@ namespace ConstraintModel
 				ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + employeeName + "'. Shift overlaps with an assigned shift.");
 				return false;
 			}
-			Scheduling.DaySlot dayShift = shift.Days;
+			Scheduling.DaySlot dayShift = shift.ShiftType;
 			// A shift-type conflict only logs a warning; the shift is still assigned below.
 			if (!context.CanAssignShiftType(day, dayShift))
 			{
@@ -197,7 +197,7 @@ namespace ConstraintModel
 		/// <returns>True if shift can be legally assigned to given employee, otherwise false.</returns>
 		internal static bool IsShiftWithinSchedule(Scheduling.Sequence shift, Scheduling.Employee employee, bool checkFixed)
 		{
-			int day = shift.Offset;
+			int day = shift.Day;
 			Scheduling.Schedule problem = employee.Schedule;
 			// The shift must end within the horizon: start 90 with length 12 fails when SlotCount
 			// is 100.
@@ -247,7 +247,7 @@ namespace ConstraintModel
 					if (semiFixed != null)
 					{
 						hasSemiFixed = true;
-						int day = semiFixed.Offset;
+						int day = semiFixed.Day;
 						// Only a semi-fixed shift still sitting in its own day slot is removed; a
 						// day holding some other shift is left as it is.
 						if (context.Shifts[day] != null && context.Shifts[day] == semiFixed)
@@ -260,7 +260,7 @@ namespace ConstraintModel
 								}
 							}
 							var current = new Scheduling.DaySlot(new List<int>(context.ShiftTypes[day]));
-							if (!Scheduling.DaySlot.SameIndex(current, semiFixed.Days)) {
+							if (!Scheduling.DaySlot.SameIndex(current, semiFixed.ShiftType)) {
 								ErrorLogger.WriteError("Warning: Missing Semi-fixed shift type @ MakeAssignments.");
 							}
 							// Shift-type assignments are removed only when some type is set for

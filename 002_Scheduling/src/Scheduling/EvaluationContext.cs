@@ -418,9 +418,9 @@ namespace Scheduling
         /// Checks only: true when the shift names no shift type or the day has none yet. The
         /// caller adds the type through Schedule2.AddAssignments either way.
         /// </summary>
-        internal bool CanAssignShiftType(int day, DaySlot days)
+        internal bool CanAssignShiftType(int day, DaySlot shiftType)
         {
-            return days.IsSet == 0 || this.ShiftTypes[day].Count == 0;
+            return shiftType.IsSet == 0 || this.ShiftTypes[day].Count == 0;
         }
 
         /// <summary>

@@ -1507,7 +1507,7 @@ namespace Scheduling
       }
       // Warnings are written only when the day has no fixed or semi-fixed shift yet. This avoids
       // duplicate messages for days that are already taken.
-      bool logWarnings = (employee.FixedShifts[sequence.Offset] == null && employee.SemiFixedShifts[sequence.Offset] == null);
+      bool logWarnings = (employee.FixedShifts[sequence.Day] == null && employee.SemiFixedShifts[sequence.Day] == null);
       for (int b = 0; b < blocks.Count; b++)
       {
         Block current = blocks[b];
@@ -1542,7 +1542,7 @@ namespace Scheduling
       {
         if (logWarnings)
         {
-          ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not contain a required FixedShiftTask.");
+          ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Day + " because the shift does not contain a required FixedShiftTask.");
         }
         return null;
       }
@@ -1554,7 +1554,7 @@ namespace Scheduling
           {
             if (logWarnings)
             {
-              ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Offset + " because the shift does not satisfy the FixedDependentTask constraint.");
+              ErrorLogger.WriteError("Warning: Unable to assign shift to employee '" + request.EmployeeId + "' on day " + sequence.Day + " because the shift does not satisfy the FixedDependentTask constraint.");
             }
             return null;
           }
@@ -1569,10 +1569,10 @@ namespace Scheduling
     internal static bool CanAssignTask(Assignment assignment, Sequence sequence, Employee employee, int segmentIndex, int assignmentStart)
     {
       Block block = sequence.Segments[segmentIndex];
-      if (employee.TaskEvents != null && employee.TaskEvents[sequence.Offset] != null)
+      if (employee.TaskEvents != null && employee.TaskEvents[sequence.Day] != null)
       {
         bool[] covered = new bool[assignment.Length];
-        SortableEvent[] events = employee.TaskEvents[sequence.Offset];
+        SortableEvent[] events = employee.TaskEvents[sequence.Day];
         bool multipleSegments = sequence.Segments.Count > 1;
         for (int e = 0; e < events.Length; e++)
         {
@@ -1707,9 +1707,9 @@ namespace Scheduling
     /// </summary>
     internal bool CheckFixedDependency(Employee employee, Sequence sequence)
     {
-      if (employee.TaskEvents != null && employee.TaskEvents[sequence.Offset] != null)
+      if (employee.TaskEvents != null && employee.TaskEvents[sequence.Day] != null)
       {
-        SortableEvent[] events = employee.TaskEvents[sequence.Offset];
+        SortableEvent[] events = employee.TaskEvents[sequence.Day];
         bool multipleSegments = sequence.Segments.Count > 1;
         for (int s = 0; s < sequence.Segments.Count; s++)
         {
@@ -1792,7 +1792,7 @@ namespace Scheduling
       bool valid = true;
       foreach (Block block in moved.Segments)
       {
-        if (!ShiftPattern.CanAssign(context, moved.Offset, block, schedule.BreakTask.Index, true, moved.Mode != CoverMode.Normal))
+        if (!ShiftPattern.CanAssign(context, moved.Day, block, schedule.BreakTask.Index, true, moved.Mode != CoverMode.Normal))
         {
           valid = false;
         }

@@ -1730,10 +1730,10 @@ namespace Scheduling
                     }
                     foreach (Block segment in shift.Segments)
                     {
-                        context.AssignTasks(segment.Assignments, segment.Start, shift.Offset);
+                        context.AssignTasks(segment.Assignments, segment.Start, shift.Day);
                     }
                     context.Shifts[day] = shift;
-                    DaySlot dayShiftType = shift.Days;
+                    DaySlot dayShiftType = shift.ShiftType;
                     // A failed shift-type assignment only logs a warning. The shift stays placed
                     // and the shift types are still added.
                     if (!context.CanAssignShiftType(day, dayShiftType))

@@ -10,8 +10,8 @@ namespace Scheduling
     class Sequence
     {
         internal string Label;
-        internal int Offset;
-        internal DaySlot Days;
+        internal int Day;
+        internal DaySlot ShiftType;
         internal double Weight;
         internal List<Block> Segments;
         internal CoverMode Mode;
@@ -49,12 +49,12 @@ namespace Scheduling
             Block last = this.Segments[this.Segments.Count - 1];
             return last.Start + last.Length - 1;
         }
-        internal Sequence(int offset, double weight, DaySlot days, int capacity, CoverMode mode, bool isLocked, string label = null)
+        internal Sequence(int day, double weight, DaySlot shiftType, int capacity, CoverMode mode, bool isLocked, string label = null)
         {
             this.Label = label;
-            this.Offset = offset;
+            this.Day = day;
             this.Weight = weight;
-            this.Days = days;
+            this.ShiftType = shiftType;
             this.Mode = mode;
             this.IsLocked = isLocked;
             this.Segments = new List<Block>(capacity);
@@ -65,7 +65,7 @@ namespace Scheduling
         /// </summary>
         internal Sequence Clone()
         {
-            Sequence copy = new Sequence(this.Offset, this.Weight, this.Days, this.Segments.Count, this.Mode, this.IsLocked, this.Label);
+            Sequence copy = new Sequence(this.Day, this.Weight, this.ShiftType, this.Segments.Count, this.Mode, this.IsLocked, this.Label);
             List<Block> segments = new List<Block>(this.Segments.Count);
             foreach (Block segment in this.Segments)
             {
@@ -75,14 +75,14 @@ namespace Scheduling
             return copy;
         }
         /// <summary>
-        /// Days is derived from the schedule after the segments are set, because MatchShiftPattern
-        /// needs the start and length they provide.
+        /// ShiftType is derived from the schedule after the segments are set, because
+        /// MatchShiftPattern needs the start and length they provide.
         /// </summary>
-        internal static Sequence Create(List<Block> segments, int offset, Schedule schedule)
+        internal static Sequence Create(List<Block> segments, int day, Schedule schedule)
         {
-            Sequence sequence = new Sequence(offset, 0.0, DaySlot.Empty, segments.Count, CoverMode.Normal, true);
+            Sequence sequence = new Sequence(day, 0.0, DaySlot.Empty, segments.Count, CoverMode.Normal, true);
             sequence.SetSegments(segments);
-            sequence.Days = schedule.MatchShiftPattern(sequence.Start(), sequence.Length(), offset);
+            sequence.ShiftType = schedule.MatchShiftPattern(sequence.Start(), sequence.Length(), day);
             return sequence;
         }
 
@@ -108,7 +108,7 @@ namespace Scheduling
             {
                 return false;
             }
-            if (this.Offset != other.Offset)
+            if (this.Day != other.Day)
             {
                 return false;
             }
@@ -120,7 +120,7 @@ namespace Scheduling
             {
                 return false;
             }
-            if (!DaySlot.SameIndex(this.Days, other.Days))
+            if (!DaySlot.SameIndex(this.ShiftType, other.ShiftType))
             {
                 return false;
             }
