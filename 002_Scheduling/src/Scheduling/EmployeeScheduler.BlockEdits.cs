@@ -12,7 +12,7 @@ namespace Scheduling
         /// </summary>
         private double ScoreBreakPattern(EvaluationContext employee, Sequence sequence, Block block, ShiftPattern pattern, int[] positions, double basePenalty, double baseCost, int blockStart)
         {
-            int day = sequence.Offset;
+            int day = sequence.Day;
             Schedule2 schedule = employee.A();
             ShiftPattern previousPattern = block.Wh;
             block.Wh = pattern;
@@ -506,7 +506,7 @@ namespace Scheduling
         /// </summary>
         private bool TryCommit(Schedule2 schedule, Sequence param, EvaluationContext employee)
         {
-            if (employee.Vy.vL[param.Offset] != null)
+            if (employee.Vy.vL[param.Day] != null)
             { return false; }
 
             double oldTotal = schedule.GrandTotal();
@@ -514,11 +514,11 @@ namespace Scheduling
 
             double oldPrimary = schedule.PrimaryCost;
             double oldVz = employee.Vz;
-            employee.a(param.Offset, param.Offset, false);
+            employee.a(param.Day, param.Day, false);
             MovesTested++;
             if (Tolerance.IsLess(schedule.GrandTotal(), oldTotal))
             {
-                employee.a(param.Offset, param.Offset, true);
+                employee.a(param.Day, param.Day, true);
                 return true;
             }
             else
@@ -562,7 +562,7 @@ namespace Scheduling
             {
                 if (TryRemoveRight(con, me, cor, param, penalty, limits, segmentIndex))
                 {
-                    if (me.Wi <= bounds.Yt && con.Vy.A(param.Offset, me, param))
+                    if (me.Wi <= bounds.Yt && con.Vy.A(param.Day, me, param))
                     {
                         return true;
                     }
@@ -570,12 +570,12 @@ namespace Scheduling
             }
 
             r = con.A();
-            con.A(test5, me.WI + me.Wi, param.Offset);
-            r.SecondaryCost += r.EvaluateSequence(test5, me.WI + me.Wi, con, param.Offset, true);
+            con.A(test5, me.WI + me.Wi, param.Day);
+            r.SecondaryCost += r.EvaluateSequence(test5, me.WI + me.Wi, con, param.Day, true);
 
             me.Wi = rightMost;
             me.A(challenges);
-            RefreshPositions(con, me, param.Offset);
+            RefreshPositions(con, me, param.Day);
             me.Wh = oldD;
 
             return false;
@@ -601,7 +601,7 @@ namespace Scheduling
 
             for (int i = 0; i < maxSteps; i++)
             {
-                if (TryInsertRight(con, block, taskId, cor, param, penalty, limits, segmentIndex) && block.Wi >= bounds.YT && con.Vy.A(param.Offset, block, param))
+                if (TryInsertRight(con, block, taskId, cor, param, penalty, limits, segmentIndex) && block.Wi >= bounds.YT && con.Vy.A(param.Day, block, param))
                 {
                     return true;
                 }
@@ -619,8 +619,8 @@ namespace Scheduling
                 Assignment o = block.WH[i];
                 if (o.WK >= nxtr)//This is the last one we want
                 {
-                    con.A(oldEdge - nxtr, nxtr, param.Offset);
-                    schedule.SecondaryCost += schedule.EvaluateShift(o.Wj, nxtr, oldEdge - nxtr, con, param.Offset, true);
+                    con.A(oldEdge - nxtr, nxtr, param.Day);
+                    schedule.SecondaryCost += schedule.EvaluateShift(o.Wj, nxtr, oldEdge - nxtr, con, param.Day, true);
 
                     break;
                 }
@@ -628,14 +628,14 @@ namespace Scheduling
                 {
                     nxtr -= o.WK;
                     oldEdge -= o.WK;
-                    con.A(oldEdge, o.WK, param.Offset);
-                    schedule.SecondaryCost += schedule.EvaluateShift(o.Wj, o.WK, oldEdge, con, param.Offset, true);
+                    con.A(oldEdge, o.WK, param.Day);
+                    schedule.SecondaryCost += schedule.EvaluateShift(o.Wj, o.WK, oldEdge, con, param.Day, true);
                 }
             }
 
             block.Wi = rightMost;
             block.A(challenges);
-            RefreshPositions(con, block, param.Offset);
+            RefreshPositions(con, block, param.Day);
             block.Wh = before;
 
             return false;
@@ -647,8 +647,8 @@ namespace Scheduling
             int max = us.WI + us.Wi;
 
             us.Wi++;
-            con.A(taskId, 1, max, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, max, con, param.Offset, true);
+            con.A(taskId, 1, max, param.Day);
+            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, max, con, param.Day, true);
 
             if (us.WH.Count == 0)
             {
@@ -677,7 +677,7 @@ namespace Scheduling
                 return true;
             }
             RunCursor run = FindLastRun(con, us);
-            if (run == null || !ShiftRunRight(con, us, run, param.Offset))
+            if (run == null || !ShiftRunRight(con, us, run, param.Day))
             {
                 return false;
             }
@@ -691,7 +691,7 @@ namespace Scheduling
             // first was valid, the break run is moved back.
             if ((first.YQ == second.YQ && Tolerance.IsLess(first.Yp, second.Yp)) || (first.YQ && !second.YQ))
             {
-                ShiftRunLeft(con, us, run, param.Offset);
+                ShiftRunLeft(con, us, run, param.Day);
                 us.Wh = oldD;
             }
             return false;
@@ -704,8 +704,8 @@ namespace Scheduling
 
             us.WI = min;
             us.Wi++;
-            con.A(taskId, 1, min, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, min, con, param.Offset, true);
+            con.A(taskId, 1, min, param.Day);
+            cor.SecondaryCost += cor.EvaluateShift(taskId, 1, min, con, param.Day, true);
 
             if (us.WH.Count == 0)
             {
@@ -733,7 +733,7 @@ namespace Scheduling
             }
             // Stepping before the day's earliest allowed slot moves the route one day earlier and
             // refreshes the limits.
-            int minimum = cor.GetProblem().Days[param.Offset].UA;
+            int minimum = cor.GetProblem().Days[param.Day].UA;
             if (min < minimum)
             {
                 ShiftRouteBackward(1, con, param, segmentIndex, us);
@@ -746,7 +746,7 @@ namespace Scheduling
                 return true;
             }
             RunCursor run = FindFirstRun(con, us);
-            if (run == null || !ShiftRunLeft(con, us, run, param.Offset))
+            if (run == null || !ShiftRunLeft(con, us, run, param.Day))
             {
                 return false;
             }
@@ -758,7 +758,7 @@ namespace Scheduling
             }
             if ((first.YQ == second.YQ && Tolerance.IsLess(first.Yp, second.Yp)) || (first.YQ && !second.YQ))
             {
-                ShiftRunRight(con, us, run, param.Offset);
+                ShiftRunRight(con, us, run, param.Day);
                 us.Wh = oldD;
             }
             return false;
@@ -772,8 +772,8 @@ namespace Scheduling
 
             et.Wi--;
 
-            con.A(max, 1, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(val, 1, max, con, param.Offset, true);
+            con.A(max, 1, param.Day);
+            cor.SecondaryCost += cor.EvaluateShift(val, 1, max, con, param.Day, true);
 
             Assignment last = et.WH[et.WH.Count - 1];
 
@@ -792,7 +792,7 @@ namespace Scheduling
             }
 
             RunCursor run = FindLastRun(con, et);
-            if (run == null || !ShiftRunLeft(con, et, run, param.Offset))
+            if (run == null || !ShiftRunLeft(con, et, run, param.Day))
             {
                 return false;
             }
@@ -805,7 +805,7 @@ namespace Scheduling
             }
             if ((first.YQ == second.YQ && Tolerance.IsLess(first.Yp, second.Yp)) || (first.YQ && !second.YQ))
             {
-                ShiftRunRight(con, et, run, param.Offset);
+                ShiftRunRight(con, et, run, param.Day);
                 et.Wh = oldD;
             }
             return false;
@@ -815,8 +815,8 @@ namespace Scheduling
         {
             Schedule2 cor = con.A();
             int memb = con.VU[us.WI];
-            con.A(us.WI, 1, param.Offset);
-            cor.SecondaryCost += cor.EvaluateShift(memb, 1, us.WI, con, param.Offset, true);
+            con.A(us.WI, 1, param.Day);
+            cor.SecondaryCost += cor.EvaluateShift(memb, 1, us.WI, con, param.Day, true);
 
             us.WI++;
             us.Wi--;
@@ -829,7 +829,7 @@ namespace Scheduling
                 us.WH.RemoveAt(0);
             }
 
-            int minimum = cor.GetProblem().Days[param.Offset].C();
+            int minimum = cor.GetProblem().Days[param.Day].C();
             // Mirror case for a start moved past the latest allowed day: the route moves one day
             // later.
             if (us.WI > minimum)
@@ -847,7 +847,7 @@ namespace Scheduling
             }
 
             RunCursor run = FindFirstRun(con, us);
-            if (run == null || !ShiftRunRight(con, us, run, param.Offset))
+            if (run == null || !ShiftRunRight(con, us, run, param.Day))
             {
                 return false;
             }
@@ -860,7 +860,7 @@ namespace Scheduling
             }
             if ((first.YQ == second.YQ && Tolerance.IsLess(first.Yp, second.Yp)) || (first.YQ && !second.YQ))
             {
-                ShiftRunLeft(con, us, run, param.Offset);
+                ShiftRunLeft(con, us, run, param.Day);
                 us.Wh = oldD;
             }
             return false;
@@ -873,7 +873,7 @@ namespace Scheduling
         private bool SearchAllRuns(EvaluationContext con, Block block, Schedule2 core, Sequence param, double penalty, Limits limits, int segmentIndex)
         {
             RunCursor t = FindRun(con, block, 0);
-            int eh = param.Offset;
+            int eh = param.Day;
 
             while (t != null)
             {
@@ -1191,7 +1191,7 @@ namespace Scheduling
                 }
             }
 
-            int param = sequence.Offset;
+            int param = sequence.Day;
             Schedule2 cor = employee.A();
             pos = segment.WI;
             foreach (Assignment my in newChanges2)
@@ -1219,7 +1219,7 @@ namespace Scheduling
             MovesTested++;
             bool placeable = CanPlace(cor.GetProblem(), param, me, con);
 
-            int param2 = param.Offset;
+            int param2 = param.Day;
             DaySlot slot = BuildShiftBounds(cor, param, segmentIndex, me.WI, me.Wi);
             double slotCost = limits.A(slot);
             double savedPenalty = con.Vz;
@@ -1238,9 +1238,9 @@ namespace Scheduling
         private void CommitBlockMove(Schedule2 cor, EvaluationContext con, Sequence param, int segmentIndex, Block change)
         {
             DaySlot info = BuildShiftBounds(cor, param, segmentIndex, change.WI, change.Wi);
-            con.a(param.Offset, param.Offset, true);
-            ReplaceDaySlot(con, param.Offset, param.Days, info);
-            param.Days = info;
+            con.a(param.Day, param.Day, true);
+            ReplaceDaySlot(con, param.Day, param.ShiftType, info);
+            param.ShiftType = info;
         }
 
         /// <summary>
@@ -1251,11 +1251,11 @@ namespace Scheduling
         {
             if (con.Vy.M())
             {
-                if (!con.A(param.Offset, param) || !con.A(param)) { return false; }
+                if (!con.A(param.Day, param) || !con.A(param)) { return false; }
             }
             if (!problem.CheckFixedDependency(con.Vy, param)) { return false; }
             if (con.Vy.e() != null && !con.Vy.e().A(us)) { return false; }
-            return ShiftPattern.CanAssign(con, param.Offset, us, BreakTaskId, true, (param.Mode != fh.vK));
+            return ShiftPattern.CanAssign(con, param.Day, us, BreakTaskId, true, (param.Mode != fh.vK));
         }
     }
 }

@@ -446,11 +446,11 @@ namespace Scheduling
                                                             lastEmployee = employee.VZ;
                                                             lastDay = day;
                                                             moves++;
-                                                            // ReplaceDaySlot gets the old sequence.Days, so it
-                                                            // must run before Days is replaced with the new
+                                                            // ReplaceDaySlot gets the old sequence.ShiftType, so it
+                                                            // must run before ShiftType is replaced with the new
                                                             // slot.
-                                                            this.ReplaceDaySlot(employee, day, sequence.Days, slot);
-                                                            sequence.Days = slot;
+                                                            this.ReplaceDaySlot(employee, day, sequence.ShiftType, slot);
+                                                            sequence.ShiftType = slot;
                                                             moved = true;
                                                             break;
                                                         }
@@ -636,7 +636,7 @@ namespace Scheduling
             int lastTaskId = block.WH[block.WH.Count - 1].Wj;
             // "Unconstrained" means the sequence has a single segment and vL holds nothing at its
             // offset. It widens the bounds computed next.
-            bool unconstrained = !sequence.HasMultipleSegments() && employee.Vy.vL[sequence.Offset] == null;
+            bool unconstrained = !sequence.HasMultipleSegments() && employee.Vy.vL[sequence.Day] == null;
             Bounds bounds = this.GetBounds(employee, sequence, segment, unconstrained);
             if (block.WI - maxLeft > bounds.YU)
             {
@@ -656,7 +656,7 @@ namespace Scheduling
                 this.CommitBlockMove(schedule, employee, sequence, segment, block);
                 return true;
             }
-            int originalOffset = sequence.Offset;
+            int originalOffset = sequence.Day;
             // Step 0 tests extensions without inserting anything; each later step first inserts
             // one more cell on the left. The left span shrinks while the right span grows. With
             // leftSpan 8 and step 3, the left span is 6 and the right span is 11.
@@ -672,13 +672,13 @@ namespace Scheduling
                     bool inserted = this.TryInsertLeft(employee, block, firstTaskId, schedule, sequence, penalty, limits, segment);
                     // When A reports the new start for this offset, the extension tests for this
                     // step are skipped and growth continues with the next cell.
-                    if (employee.Vy.A(block.WI, sequence.Offset))
+                    if (employee.Vy.A(block.WI, sequence.Day))
                     {
                         continue;
                     }
                     // A plain insertion counts as success only if the length stays within
                     // bounds.Yt and the employee accepts the block at this offset.
-                    if (inserted && block.Wi <= bounds.Yt && employee.Vy.A(sequence.Offset, block, sequence))
+                    if (inserted && block.Wi <= bounds.Yt && employee.Vy.A(sequence.Day, block, sequence))
                     {
                         this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
@@ -709,12 +709,12 @@ namespace Scheduling
                 {
                     if (part.WK >= remaining)
                     {
-                        employee.A(position, remaining, sequence.Offset);
-                        schedule.SecondaryCost += schedule.EvaluateShift(part.Wj, remaining, position, employee, sequence.Offset, true);
+                        employee.A(position, remaining, sequence.Day);
+                        schedule.SecondaryCost += schedule.EvaluateShift(part.Wj, remaining, position, employee, sequence.Day, true);
                         break;
                     }
-                    employee.A(position, part.WK, sequence.Offset);
-                    schedule.SecondaryCost += schedule.EvaluateShift(part.Wj, part.WK, position, employee, sequence.Offset, true);
+                    employee.A(position, part.WK, sequence.Day);
+                    schedule.SecondaryCost += schedule.EvaluateShift(part.Wj, part.WK, position, employee, sequence.Day, true);
                     remaining -= part.WK;
                     position += part.WK;
                 }
@@ -722,13 +722,13 @@ namespace Scheduling
                 block.Wi -= shifted;
                 block.Wh = pattern;
                 block.A(parts);
-                this.RefreshPositions(employee, block, sequence.Offset);
+                this.RefreshPositions(employee, block, sequence.Day);
             }
             // Growth may have moved the route offset. It is shifted back and the limits are
             // refreshed before shrinking starts.
-            if (sequence.Offset != originalOffset)
+            if (sequence.Day != originalOffset)
             {
-                int delta = originalOffset - sequence.Offset;
+                int delta = originalOffset - sequence.Day;
                 this.ShiftRouteForward(delta, employee, sequence, segment, block);
                 limits.A();
             }
@@ -747,11 +747,11 @@ namespace Scheduling
             for (int step = 1; step <= count; step++)
             {
                 bool removedOne = this.TryRemoveLeft(employee, block, schedule, sequence, penalty, limits, segment);
-                if (!employee.Vy.A(block.WI, sequence.Offset))
+                if (!employee.Vy.A(block.WI, sequence.Day))
                 {
                     // A plain removal counts as success only if the length stays at or above
                     // bounds.YT and the employee accepts the block.
-                    if (removedOne && block.Wi >= bounds.YT && employee.Vy.A(sequence.Offset, block, sequence))
+                    if (removedOne && block.Wi >= bounds.YT && employee.Vy.A(sequence.Day, block, sequence))
                     {
                         this.CommitBlockMove(schedule, employee, sequence, segment, block);
                         return true;
@@ -775,17 +775,17 @@ namespace Scheduling
             // reattached.
             if (removed.Length != 0)
             {
-                employee.A(removed, originalStart, sequence.Offset);
-                schedule.SecondaryCost += schedule.EvaluateSequence(removed, originalStart, employee, sequence.Offset, true);
+                employee.A(removed, originalStart, sequence.Day);
+                schedule.SecondaryCost += schedule.EvaluateSequence(removed, originalStart, employee, sequence.Day, true);
                 block.WI = originalStart;
                 block.Wi += removed.Length;
                 block.WH = parts;
                 block.Wh = pattern;
-                this.RefreshPositions(employee, block, sequence.Offset);
+                this.RefreshPositions(employee, block, sequence.Day);
             }
-            if (sequence.Offset != originalOffset)
+            if (sequence.Day != originalOffset)
             {
-                int delta = sequence.Offset - originalOffset;
+                int delta = sequence.Day - originalOffset;
                 this.ShiftRouteBackward(delta, employee, sequence, segment, block);
                 limits.A();
             }
@@ -800,7 +800,7 @@ namespace Scheduling
         {
             Block block = sequence.Segments[segment];
             bool multiple = sequence.Segments.Count > 1;
-            int offset = sequence.Offset;
+            int offset = sequence.Day;
             // Costs are read and restored on the schedule returned by employee.A(), which can
             // differ from the schedule argument.
             Schedule2 owner = employee.A();
@@ -829,8 +829,8 @@ namespace Scheduling
                         if (Tolerance.IsLess(schedule.GrandTotal() + slotCost, penalty))
                         {
                             employee.a(offset, offset, true);
-                            this.ReplaceDaySlot(employee, offset, sequence.Days, slot);
-                            sequence.Days = slot;
+                            this.ReplaceDaySlot(employee, offset, sequence.ShiftType, slot);
+                            sequence.ShiftType = slot;
                             return true;
                         }
                         employee.Vz = contextAfter;
@@ -915,7 +915,7 @@ namespace Scheduling
                                         // The initial value is never compared, because the first
                                         // candidate is always taken while best is null.
                                         double bestPenalty = 0.0;
-                                        DaySlot bestSlot = sequence.Days;
+                                        DaySlot bestSlot = sequence.ShiftType;
                                         DaySlot previousSlot;
                                         // Unlike the other passes, each length keeps the best
                                         // start instead of the first improving one. The best start
@@ -927,7 +927,7 @@ namespace Scheduling
                                                 Block candidate = this.TryAddAssignment(employee, length, start, choice.Yz, sequence, segment, false, this.ScoreExtensions[employee.Vy.vq], length, false, 0.0, schedule, multiple, choice.yA, false);
                                                 if (candidate != null)
                                                 {
-                                                    DaySlot slot = schedule.GetProblem().A(sequence.Start(), sequence.Length(), sequence.Offset);
+                                                    DaySlot slot = schedule.GetProblem().A(sequence.Start(), sequence.Length(), sequence.Day);
                                                     double slotCost = limits.A(slot);
                                                     double contextAfter = employee.Vz;
                                                     double primaryAfter = schedule.PrimaryCost;
@@ -950,9 +950,9 @@ namespace Scheduling
                                             // second block can be judged against it.
                                             this.ApplyRearrangement(sequence, segment, best, employee);
                                             employee.a(day, day, true);
-                                            previousSlot = sequence.Days;
+                                            previousSlot = sequence.ShiftType;
                                             this.ReplaceDaySlot(employee, day, previousSlot, bestSlot);
-                                            sequence.Days = bestSlot;
+                                            sequence.ShiftType = bestSlot;
                                             for (int otherDay = 0; otherDay < dayCount; otherDay++)
                                             {
                                                 // The first day itself and days where vk is set are
@@ -1033,7 +1033,7 @@ namespace Scheduling
                                             // and slot are reverted before the original block is
                                             // restored.
                                             this.ReplaceDaySlot(employee, day, bestSlot, previousSlot);
-                                            sequence.Days = previousSlot;
+                                            sequence.ShiftType = previousSlot;
                                         }
                                         // Restores the original block after each length that did
                                         // not produce a kept pair, so the next length starts from

@@ -170,11 +170,11 @@ namespace Scheduling
                                         // The day slot is derived from the sequence's new start
                                         // and length, so it has to be swapped in the chains before
                                         // the day is evaluated.
-                                        DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Offset);
-                                        DaySlot oldDays = ic_a.Days;
+                                        DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Day);
+                                        DaySlot oldDays = ic_a.ShiftType;
 
                                         ReplaceDaySlot(worker, day, oldDays, newDays);
-                                        ic_a.Days = newDays;
+                                        ic_a.ShiftType = newDays;
 
                                         double addedCost = worker.Cost;
                                         double primaryAfter = schedule.PrimaryCost;
@@ -340,7 +340,7 @@ namespace Scheduling
                                         schedule.PrimaryCost = primaryAfter;
 
                                         ReplaceDaySlot(worker, day, newDays, oldDays);
-                                        ic_a.Days = oldDays;
+                                        ic_a.ShiftType = oldDays;
                                     }
 
                                     if (moved)
@@ -544,11 +544,11 @@ namespace Scheduling
                                             continue;
                                         }
 
-                                        DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Offset);
-                                        DaySlot oldDays = ic_a.Days;
+                                        DaySlot newDays = schedule.GetProblem().GetSlot(ic_a.Start(), ic_a.Length(), ic_a.Day);
+                                        DaySlot oldDays = ic_a.ShiftType;
 
                                         ReplaceDaySlot(worker, day, oldDays, newDays);
-                                        ic_a.Days = newDays;
+                                        ic_a.ShiftType = newDays;
 
                                         double addedCost = worker.Cost;
                                         double primaryAfter = schedule.PrimaryCost;
@@ -673,7 +673,7 @@ namespace Scheduling
                                         schedule.PrimaryCost = primaryAfter;
 
                                         ReplaceDaySlot(worker, day, newDays, oldDays);
-                                        ic_a.Days = oldDays;
+                                        ic_a.ShiftType = oldDays;
                                     }
 
                                     if (moved)
@@ -804,7 +804,7 @@ namespace Scheduling
                             var multiNode = ic_a.Segments.Count > 1;
                             // Saved day slot of the full sequence. It is needed to restore the
                             // chains if no colleague takes the work.
-                            var anchorData = ic_a.Days;
+                            var anchorData = ic_a.ShiftType;
                             bool moved = false;
 
                             // Each segment is tried in turn.
@@ -830,7 +830,7 @@ namespace Scheduling
                                         continue;
                                     }
 
-                                    remainderDays = ic_a2.Days;
+                                    remainderDays = ic_a2.ShiftType;
                                 }
 
                                 // Save certain values so that we can restore the schedule if the move search failed.
@@ -841,8 +841,8 @@ namespace Scheduling
                                 Assignment node = ic_a.Segments[nodeIdx];
 
                                 // Take the node out of the worker's schedule.
-                                worker.UpdateShift(node.Start, node.Length, ic_a.Offset);
-                                schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Offset, true);
+                                worker.UpdateShift(node.Start, node.Length, ic_a.Day);
+                                schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Day, true);
                                 worker.Sequences[day] = ic_a2;
                                 ReplaceDaySlot(worker, day, anchorData, remainderDays);
                                 worker.EvaluateRange(day, day, false);
@@ -981,8 +981,8 @@ namespace Scheduling
                                 // Restore changes to the rosters and associated metrics.
                                 worker.Sequences[day] = ic_a;
                                 ReplaceDaySlot(worker, day, remainderDays, anchorData);
-                                worker.UpdateShift(node.Pattern, node.Start, ic_a.Offset);
-                                schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Offset, true);
+                                worker.UpdateShift(node.Pattern, node.Start, ic_a.Day);
+                                schedule.SecondaryCost += schedule.EvaluateSequence(node.Pattern, node.Start, worker, ic_a.Day, true);
                                 worker.Cost = oldCost;
                                 schedule.PrimaryCost = primaryBefore;
                             }
@@ -1137,7 +1137,7 @@ namespace Scheduling
                                 // Temporary copy that holds the shifted segments. Null
                                 // placeholders are added first, and TryAddAssignment fills them in
                                 // at workIdx.
-                                Sequence tic_a = new Sequence(day, 0d, ic_a.Days, ic_a.Segments.Count, CoverMode.Temporary, true, null);
+                                Sequence tic_a = new Sequence(day, 0d, ic_a.ShiftType, ic_a.Segments.Count, CoverMode.Temporary, true, null);
                                 bool failed = false;
 
                                 for (int workIdx = 0; workIdx < ic_a.Segments.Count; workIdx++)
@@ -1193,7 +1193,7 @@ namespace Scheduling
                                     continue;
                                 }
 
-                                Sequence tic_b = new Sequence(day, 0d, undisturber_ic.Days, undisturber_ic.Segments.Count, CoverMode.Temporary, true, null);
+                                Sequence tic_b = new Sequence(day, 0d, undisturber_ic.ShiftType, undisturber_ic.Segments.Count, CoverMode.Temporary, true, null);
 
                                 // Do the same simulation for undisturber ...
                                 for (int workIdx = 0; workIdx < undisturber_ic.Segments.Count; workIdx++)
@@ -1255,7 +1255,7 @@ namespace Scheduling
                                 undisturber.Sequences[day] = tic_b;
 
                                 DaySlot newDays = schedule.GetProblem().GetSlot(tic_a.Start(), tic_a.Length(), day);
-                                DaySlot oldDays = ic_a.Days;
+                                DaySlot oldDays = ic_a.ShiftType;
                                 ReplaceDaySlot(worker, day, oldDays, newDays);
 
                                 // Saved after the chain swap and before evaluation, so a rejected
@@ -1267,7 +1267,7 @@ namespace Scheduling
                                 worker.EvaluateRange(day, day, false);
 
                                 DaySlot undisturberNewDays = schedule.GetProblem().GetSlot(tic_b.Start(), tic_b.Length(), day);
-                                DaySlot undisturberOldDays = undisturber_ic.Days;
+                                DaySlot undisturberOldDays = undisturber_ic.ShiftType;
                                 ReplaceDaySlot(undisturber, day, undisturberOldDays, undisturberNewDays);
 
                                 undisturber.EvaluateRange(day, day, false);
@@ -1279,8 +1279,8 @@ namespace Scheduling
                                     // The new day slots are attached to the copies only on
                                     // acceptance. On rejection the old sequences keep their slots
                                     // unchanged.
-                                    tic_a.Days = newDays;
-                                    tic_b.Days = undisturberNewDays;
+                                    tic_a.ShiftType = newDays;
+                                    tic_b.ShiftType = undisturberNewDays;
                                     lastMoveEmployee = worker.Index;
                                     lastMoveDay = day;
                                     moveCount++;

@@ -268,8 +268,8 @@ namespace Scheduling
 				Block segment = segments[i];
 				if (segment != null)
 				{
-					context.ClearRange(segment.Start, segment.Length, sequence.Offset);
-					context.GetSolution().SecondaryCost += context.GetSolution().EvaluateTaskList(segment.Tasks, segment.Start, context, sequence.Offset, true);
+					context.ClearRange(segment.Start, segment.Length, sequence.Day);
+					context.GetSolution().SecondaryCost += context.GetSolution().EvaluateTaskList(segment.Tasks, segment.Start, context, sequence.Day, true);
 				}
 			}
 		}
@@ -283,7 +283,7 @@ namespace Scheduling
 		{
 			if (sequence.Segments.Count == 1)
 			{
-				return solution.GetProblem().MatchShiftPattern(start, length, sequence.Offset);
+				return solution.GetProblem().MatchShiftPattern(start, length, sequence.Day);
 			}
 			int first;
 			if (index == 0)
@@ -304,7 +304,7 @@ namespace Scheduling
 				Block last = sequence.Segments[sequence.Segments.Count - 1];
 				span = last.Start + last.Length - first;
 			}
-			return solution.GetProblem().MatchShiftPattern(first, span, sequence.Offset);
+			return solution.GetProblem().MatchShiftPattern(first, span, sequence.Day);
 		}
 
 		/// <summary>
@@ -342,9 +342,9 @@ namespace Scheduling
 		/// </summary>
 		private void ShiftRouteForward(int offset, EvaluationContext context, Sequence sequence, int index, Block block)
 		{
-			int oldDay = sequence.Offset;
+			int oldDay = sequence.Day;
 			int newDay = oldDay + offset;
-			sequence.Offset = newDay;
+			sequence.Day = newDay;
 			Schedule2 solution = context.GetSolution();
 			List<Block> segments = sequence.Segments;
 			for (int i = 0; i < segments.Count; i++)
@@ -370,9 +370,9 @@ namespace Scheduling
 			// The invalidated range is passed as (low, high), which is why the backward move
 			// passes newDay first.
 			context.InvalidateDays(oldDay, newDay, true);
-			DaySlot oldDays = sequence.Days;
+			DaySlot oldDays = sequence.ShiftType;
 			DaySlot newDays = this.BuildShiftBounds(solution, sequence, index, block.Start, block.Length);
-			sequence.Days = newDays;
+			sequence.ShiftType = newDays;
 			DaySlot[] days = new DaySlot[1];
 			days[0] = oldDays;
 			solution.RemoveAssignments(context, oldDay, days);
@@ -388,9 +388,9 @@ namespace Scheduling
 		/// </summary>
 		private void ShiftRouteBackward(int offset, EvaluationContext context, Sequence sequence, int index, Block block)
 		{
-			int oldDay = sequence.Offset;
+			int oldDay = sequence.Day;
 			int newDay = oldDay - offset;
-			sequence.Offset = newDay;
+			sequence.Day = newDay;
 			Schedule2 solution = context.GetSolution();
 			List<Block> segments = sequence.Segments;
 			for (int i = 0; i < segments.Count; i++)
@@ -414,9 +414,9 @@ namespace Scheduling
 			context.DaySequences[oldDay] = null;
 			context.DaySequences[newDay] = sequence;
 			context.InvalidateDays(newDay, oldDay, true);
-			DaySlot oldDays = sequence.Days;
+			DaySlot oldDays = sequence.ShiftType;
 			DaySlot newDays = this.BuildShiftBounds(context.GetSolution(), sequence, index, block.Start, block.Length);
-			sequence.Days = newDays;
+			sequence.ShiftType = newDays;
 			DaySlot[] days = new DaySlot[1];
 			days[0] = oldDays;
 			solution.RemoveAssignments(context, oldDay, days);
@@ -464,11 +464,11 @@ namespace Scheduling
 					for (int j = 0; j < segments.Count; j++)
 					{
 						Block segment = segments[j];
-						context.PlaceTasks(segment.Tasks, segment.Start, fixedSequence.Offset);
+						context.PlaceTasks(segment.Tasks, segment.Start, fixedSequence.Day);
 					}
 					context.DaySequences[day] = fixedSequence;
 					DaySlot[] days = new DaySlot[1];
-					days[0] = fixedSequence.Days;
+					days[0] = fixedSequence.ShiftType;
 					context.GetSolution().AddAssignments(context, days, day);
 					context.GetSolution().SecondaryPenalty += context.GetSolution().EvaluatePlaceholder(days, day, context, true);
 					context.RefreshDays(day, day, true);
@@ -495,7 +495,7 @@ namespace Scheduling
 			{
 				return;
 			}
-			int day = sequence.Offset;
+			int day = sequence.Day;
 			this.UnplaceRoute(sequence, context);
 			if (releaseDays)
 			{
@@ -538,8 +538,8 @@ namespace Scheduling
 					for (int j = 0; j < segments.Count; j++)
 					{
 						Block segment = segments[j];
-						context.PlaceTasks(segment.Tasks, segment.Start, sequence.Offset);
-						solution.SecondaryCost += solution.EvaluateTaskList(segment.Tasks, segment.Start, context, sequence.Offset, true);
+						context.PlaceTasks(segment.Tasks, segment.Start, sequence.Day);
+						solution.SecondaryCost += solution.EvaluateTaskList(segment.Tasks, segment.Start, context, sequence.Day, true);
 					}
 				}
 				// The day entry is assigned even when the sequence is null, so a null entry clears
@@ -551,7 +551,7 @@ namespace Scheduling
 		private void InsertRoute(Sequence sequence, EvaluationContext context, bool addDays)
 		{
 			Schedule2 solution = context.GetSolution();
-			int day = sequence.Offset;
+			int day = sequence.Day;
 			List<Block> segments = sequence.Segments;
 			for (int i = 0; i < segments.Count; i++)
 			{
@@ -561,7 +561,7 @@ namespace Scheduling
 			}
 			if (addDays)
 			{
-				DaySlot sequenceDays = sequence.Days;
+				DaySlot sequenceDays = sequence.ShiftType;
 				if (sequenceDays.IsSet > 0)
 				{
 					DaySlot[] days = new DaySlot[1];
@@ -590,7 +590,7 @@ namespace Scheduling
 					remaining.Add(sequence.Segments[i]);
 				}
 			}
-			Sequence result = Sequence.Create(remaining, sequence.Offset, context.GetSolution().GetProblem());
+			Sequence result = Sequence.Create(remaining, sequence.Day, context.GetSolution().GetProblem());
 			if (count > 1)
 			{
 				for (int j = 0; j < result.Segments.Count; j++)

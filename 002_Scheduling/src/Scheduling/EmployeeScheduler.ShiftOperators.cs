@@ -802,10 +802,10 @@ namespace Scheduling
         bool strict, bool checkAdjacent, bool applySlots) {
             // Without slot rules, availability is checked up front so an unavailable start costs
             // nothing.
-            if (!employee.Profile.HasSlotRules() && !employee.Profile.IsAvailable(start, length, sequence.Offset)) {
+            if (!employee.Profile.HasSlotRules() && !employee.Profile.IsAvailable(start, length, sequence.Day)) {
                 return null;
             }
-            int day = sequence.Offset;
+            int day = sequence.Day;
             var owner = employee.GetSchedule();
             var block = new Block(start, length, 0);
             block.Add(new Assignment(taskId, length));
@@ -861,8 +861,8 @@ namespace Scheduling
                     // Without them, passing the slot-rule check is enough.
                     if (!rejected && (employee.Profile.GetSlotRules() == null || CheckSlotRules(employee, position, sequence, block, true, true).IsFeasible)) {
                         if (employee.Profile.HasSlotRules()) {
-                            if (employee.Profile.AllowsBlock(sequence.Offset, block, sequence)) {
-                                if (employee.AcceptsAt(sequence.Offset, sequence)) {
+                            if (employee.Profile.AllowsBlock(sequence.Day, block, sequence)) {
+                                if (employee.AcceptsAt(sequence.Day, sequence)) {
                                     if (employee.Accepts(sequence)) {
                                         if (ShiftPattern.CanAssign(employee, day, block, BreakTaskId, false, false)) {
                                             return block;
@@ -914,8 +914,8 @@ namespace Scheduling
                 if (!rejected && FitBreaks(employee, sequence, block, true, false).IsFeasible) {
                     if (employee.Profile.GetSlotRules() == null || CheckSlotRules(employee, position, sequence, block, true, true).IsFeasible) {
                         if (employee.Profile.HasSlotRules()) {
-                            if (employee.Profile.AllowsBlock(sequence.Offset, block, sequence)) {
-                                if (employee.AcceptsAt(sequence.Offset, sequence)) {
+                            if (employee.Profile.AllowsBlock(sequence.Day, block, sequence)) {
+                                if (employee.AcceptsAt(sequence.Day, sequence)) {
                                     if (employee.Accepts(sequence)) {
                                         return block;
                                     }
@@ -952,7 +952,7 @@ namespace Scheduling
             if (breaks == null) {
                 return new MoveResult(true, 0);
             }
-            int day = sequence.Offset;
+            int day = sequence.Day;
             var patterns = breaks.BreaksForDay(day);
             if (patterns == null || patterns.Length == 0) {
                 return new MoveResult(true, 0);

@@ -26,8 +26,8 @@ namespace Scheduling
 				return null;
 			}
 			int bestTieBreak = -1;
-			int offset = sequence.Offset;
-			DaySlot days = sequence.Days;
+			int offset = sequence.Day;
+			DaySlot days = sequence.ShiftType;
 			Schedule2 schedule = context.A();
 			double bestScore = 0;
 			double bestExtra = 0;
@@ -411,7 +411,7 @@ namespace Scheduling
 				}
 				if (linked)
 				{
-					if (!context.Vy.A(sequence.Offset, block, sequence) || !context.A(sequence))
+					if (!context.Vy.A(sequence.Day, block, sequence) || !context.A(sequence))
 					{
 						RemoveRoute(sequence, context, false);
 						return null;

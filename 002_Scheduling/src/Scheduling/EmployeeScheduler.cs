@@ -260,11 +260,11 @@ namespace Scheduling
                         // stored; the slot array grows when the rank exceeds its length.
                         if (rank > 0)
                         {
-                            Sequence[] slots = tables[day][candidate.Days];
+                            Sequence[] slots = tables[day][candidate.ShiftType];
                             if (rank >= slots.Length)
                             {
                                 Array.Resize<Sequence>(ref slots, rank + 1);
-                                tables[day][candidate.Days] = slots;
+                                tables[day][candidate.ShiftType] = slots;
                             }
                             Sequence existing = slots[rank];
                             if (existing == null || Tolerance.IsLessOrEqual(candidate.Weight, existing.Weight))
@@ -384,7 +384,7 @@ namespace Scheduling
                         }
                         else
                         {
-                            slot = current.Days;
+                            slot = current.ShiftType;
                             currentWeight = current.Weight;
                             currentRank = this.RoundedCost(current, schedule.GetProblem().CostScale, context);
                         }
@@ -546,7 +546,7 @@ namespace Scheduling
                         Sequence current = context.Sequences[day];
                         if (current != null)
                         {
-                            DaySlot slot = current.Days;
+                            DaySlot slot = current.ShiftType;
                             int currentRank = this.RoundedCost(current, schedule.GetProblem().CostScale, context);
                             double currentWeight = current.Weight;
                             currentSlot[0] = slot;
@@ -640,7 +640,7 @@ namespace Scheduling
                                                             // balances out.
                                                             targetRank = step + this.RoundedCost(otherCurrent, schedule.GetProblem().CostScale, context);
                                                             otherWeight = otherCurrent.Weight;
-                                                            otherSlot = otherCurrent.Days;
+                                                            otherSlot = otherCurrent.ShiftType;
                                                         }
                                                         else
                                                         {
@@ -838,7 +838,7 @@ namespace Scheduling
                     }
                     else
                     {
-                        slot = current.Days;
+                        slot = current.ShiftType;
                         currentWeight = current.Weight;
                         currentRank = this.RoundedCost(current, schedule.GetProblem().CostScale, context);
                     }
@@ -1145,7 +1145,7 @@ namespace Scheduling
                                 {
                                     split.Weight -= basePenalty;
                                     DaySlot splitSlot = schedule.GetProblem().SlotAt(split.Start(), split.Length(), day);
-                                    split.Days = splitSlot;
+                                    split.ShiftType = splitSlot;
                                     Sequence[] splitOptions = table[splitSlot];
                                     int rank = this.RoundedCost(split, costScale, context);
                                     if (rank > 0 && rank >= minLength && rank < splitOptions.Length)
